@@ -1,0 +1,12 @@
+namespace TorreTia.App.Services
+{
+    /// <summary>
+    /// OperLog is 0 and is therefore the value of any unset destination.
+    /// </summary>
+    public enum OperNoticeDestination
+    {
+        OperLog,
+        CurrentTab,
+        Both
+    }
+}

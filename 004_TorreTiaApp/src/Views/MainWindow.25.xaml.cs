@@ -1,0 +1,764 @@
+using TorreTia.App.Services;
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using TorreTia.App.Models;
+using TorreTia.Core;
+using Ellipse = System.Windows.Shapes.Ellipse;
+
+namespace TorreTia.App.Views
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// These fields are assigned in InitializeComponent rather than by XAML. The null! only
+        /// silences nullable warnings, so none of them may be read before that call.
+        /// </summary>
+        internal MenuItem ThemeMossItem = null!;
+        internal MenuItem ThemeDarkItem = null!;
+        internal MenuItem ThemeLightItem = null!;
+        internal MenuItem ThemeMidnightItem = null!;
+        internal MenuItem ThemeTerminalItem = null!;
+        internal MenuItem ThemeIrssiItem = null!;
+        internal MenuItem ThemeOceanItem = null!;
+        internal MenuItem ThemeAquaItem = null!;
+        internal MenuItem ThemeMinecraftItem = null!;
+        internal MenuItem ThemeAnimeItem = null!;
+        internal MenuItem ThemeDarkSadItem = null!;
+        internal MenuItem ThemePigeonItem = null!;
+        internal MenuItem ThemeLinuxItem = null!;
+        internal MenuItem ThemeCustomItem = null!;
+        internal MenuItem AwayToggleMenuItem = null!;
+        internal MenuItem StatusAvailableMenuItem = null!;
+        internal MenuItem StatusWorkingMenuItem = null!;
+        internal MenuItem StatusGamingMenuItem = null!;
+        internal MenuItem StatusAwayMenuItem = null!;
+        internal MenuItem StatusDndMenuItem = null!;
+        internal Button ConversationBackButton = null!;
+        internal Button ConversationForwardButton = null!;
+        internal Button AwayToggleButton = null!;
+        internal Ellipse AwayActiveIndicator = null!;
+        internal Border TopUtilityShortcutSeparator = null!;
+        internal WrapPanel TopUtilityShortcutPanel = null!;
+        internal Border StatusConnectionWidget = null!;
+        internal TextBlock StatusConnectionText = null!;
+        internal Border StatusLatencyWidget = null!;
+        internal TextBlock StatusLatencyText = null!;
+        internal Border StatusTlsWidget = null!;
+        internal TextBlock StatusTlsText = null!;
+        internal Border StatusProfileWidget = null!;
+        internal TextBlock StatusProfileText = null!;
+        internal Border StatusUnreadWidget = null!;
+        internal TextBlock StatusUnreadText = null!;
+        internal Border StatusMutedWidget = null!;
+        internal TextBlock StatusMutedText = null!;
+        internal Border StatusReminderWidget = null!;
+        internal TextBlock StatusReminderText = null!;
+        internal Border StatusNowPlayingWidget = null!;
+        internal TextBlock StatusNowPlayingText = null!;
+        internal ColumnDefinition PeopleGapColumn = null!;
+        internal ColumnDefinition NickListColumn = null!;
+        internal TextBox SidebarConversationSearchBox = null!;
+        internal TreeView BufferTree = null!;
+        internal TextBlock UserLocalTimeHeaderText = null!;
+        internal Border TopicBar = null!;
+        internal TextBlock TopicTextDisplay = null!;
+        internal Button ScreenshotButton = null!;
+        internal Button TranslateSendButton = null!;
+        internal Button VoiceButton = null!;
+        internal Button QuickSnippetsButton = null!;
+        internal Button ColorPickerButton = null!;
+        internal Button SymbolPickerButton = null!;
+        internal Button ComposerIdentityBadge = null!;
+        internal TextBlock ComposerIdentityText = null!;
+        internal RichTextBox InputBox = null!;
+        internal Border NotifyWatchDashboardOverlay = null!;
+        internal Button NotifyWatchedUsersButton = null!;
+        internal Button NotifyActivityLogButton = null!;
+        internal ContentControl NotifyWatchDashboardContent = null!;
+        internal Button NotifyBackToWatchButton = null!;
+        internal RichTextBox MessageDisplay = null!;
+        internal Paragraph MessageParagraph = null!;
+        internal Button EarlierSessionMessagesButton = null!;
+        internal Border OlderLoggedMessagesPanel = null!;
+        internal Button OlderLoggedMessagesButton = null!;
+        internal Button DismissOlderLoggedMessagesButton = null!;
+        internal Button NewMessagesButton = null!;
+        internal Border ThreadPanel = null!;
+        internal TextBlock ThreadTitleText = null!;
+        internal TextBlock ThreadRootText = null!;
+        internal TextBlock ThreadCountText = null!;
+        internal ListBox ThreadRepliesList = null!;
+        internal Border SearchBar = null!;
+        internal TextBox SearchBox = null!;
+        internal TextBlock SearchStatusText = null!;
+        internal GridSplitter PeopleSplitter = null!;
+        internal Border PeoplePanel = null!;
+        internal TextBox PeopleSearchBox = null!;
+        internal ComboBox PeopleFilterBox = null!;
+        internal TextBlock PeopleFilterCount = null!;
+        internal ComboBox PeopleGroupBox = null!;
+        internal Border DesktopActivityPanel = null!;
+        internal Thumb DesktopActivityResizeGrip = null!;
+        internal Button DesktopActivityToggle = null!;
+        internal ComboBox DesktopActivityRange = null!;
+        internal ScrollViewer DesktopActivityContent = null!;
+        internal TextBlock DesktopActivityMessages = null!;
+        internal TextBlock DesktopActivityHistory = null!;
+        internal TextBlock DesktopActivitySenders = null!;
+        internal TextBlock DesktopActivityEvents = null!;
+        internal TextBlock DesktopActivityLastMessage = null!;
+        internal StackPanel DesktopActivityTopTalkers = null!;
+        internal Grid DesktopActivityChart = null!;
+        internal ListBox NickList = null!;
+        internal Border PmUserInfoPanel = null!;
+        internal TextBlock PmNickText = null!;
+        internal TextBlock PmWhoisStatusText = null!;
+        internal TextBlock PmIdentityText = null!;
+        internal TextBlock PmStatusText = null!;
+        internal TextBlock PmChannelsText = null!;
+        internal TextBlock PmLocalTimeText = null!;
+        internal ComboBox PmTranslationLanguageCombo = null!;
+        internal TextBlock PmTranslationStatusText = null!;
+        internal TextBlock PmNoteText = null!;
+
+        /// <summary>
+        /// Builds the whole visual tree in code. DockPanel fills the remaining space with its last
+        /// child, so each docked part must be added before the element meant to fill. The theme
+        /// fields must also be set before ThemeMenuItems is enumerated, or it yields nulls.
+        /// </summary>
+        public void InitializeComponent()
+        {
+            PreviewKeyDown += MainWindow_PreviewKeyDown;
+
+            var fileMenu = new MenuItem { Header = "_File" };
+            AddLayoutItems(fileMenu,
+                LayoutMenuItem("New Network", NewNetwork_Click),
+                LayoutMenuItem("Account", Account_Click),
+                LayoutMenuItem("Options", Options_Click),
+                LayoutMenuItem("Exit", Exit_Click));
+
+            ThemeMossItem = LayoutMenuItem("Moss", ThemeMenuItem_Click);
+            ThemeDarkItem = LayoutMenuItem("Dark", ThemeMenuItem_Click);
+            ThemeLightItem = LayoutMenuItem("Light", ThemeMenuItem_Click);
+            ThemeMidnightItem = LayoutMenuItem("Midnight", ThemeMenuItem_Click);
+            ThemeTerminalItem = LayoutMenuItem("Terminal", ThemeMenuItem_Click);
+            ThemeIrssiItem = LayoutMenuItem("Irssi", ThemeMenuItem_Click);
+            ThemeOceanItem = LayoutMenuItem("Ocean", ThemeMenuItem_Click);
+            ThemeAquaItem = LayoutMenuItem("Aqua", ThemeMenuItem_Click);
+            ThemeMinecraftItem = LayoutMenuItem("Minecraft", ThemeMenuItem_Click);
+            ThemeAnimeItem = LayoutMenuItem("Anime", ThemeMenuItem_Click);
+            ThemeDarkSadItem = LayoutMenuItem("Dark Sad", ThemeMenuItem_Click);
+            ThemePigeonItem = LayoutMenuItem("Pigeon", ThemeMenuItem_Click);
+            ThemeLinuxItem = LayoutMenuItem("Linux", ThemeMenuItem_Click);
+            ThemeCustomItem = LayoutMenuItem("Custom");
+
+            var themeMenu = new MenuItem { Header = "Theme" };
+            foreach (var item in ThemeMenuItems())
+                themeMenu.Items.Add(item);
+            AddLayoutItems(themeMenu,
+                ThemeCustomItem,
+                LayoutMenuItem("Theme Builder", ThemeBuilder_Click));
+
+            var viewMenu = new MenuItem { Header = "_View" };
+            AddLayoutItems(viewMenu,
+                LayoutMenuItem("Workspaces", Workspaces_Click),
+                themeMenu,
+                LayoutMenuItem("Clear Buffer", ClearBuffer_Click));
+
+            AwayToggleMenuItem = LayoutMenuItem("Away", AwayToggle_Click);
+            StatusAvailableMenuItem = LayoutMenuItem("Available", StatusProfile_Click);
+            StatusWorkingMenuItem = LayoutMenuItem("Working", StatusProfile_Click);
+            StatusGamingMenuItem = LayoutMenuItem("Gaming", StatusProfile_Click);
+            StatusAwayMenuItem = LayoutMenuItem("Away", StatusProfile_Click);
+            StatusDndMenuItem = LayoutMenuItem("Do Not Disturb", StatusProfile_Click);
+
+            var statusMenu = new MenuItem { Header = "Status" };
+            AddLayoutItems(statusMenu,
+                StatusAvailableMenuItem,
+                StatusWorkingMenuItem,
+                StatusGamingMenuItem,
+                StatusAwayMenuItem,
+                StatusDndMenuItem);
+
+            var serverMenu = new MenuItem { Header = "_Server" };
+            serverMenu.SubmenuOpened += ServerMenu_SubmenuOpened;
+            AddLayoutItems(serverMenu,
+                LayoutMenuItem("Connect", ConnectActive_Click),
+                LayoutMenuItem("Disconnect", DisconnectActive_Click),
+                AwayToggleMenuItem,
+                statusMenu,
+                LayoutMenuItem("Edit Network", EditActiveNetwork_Click),
+                LayoutMenuItem("User Lists", UserLists_Click));
+
+            var goMenu = new MenuItem { Header = "_Go" };
+            AddLayoutItems(goMenu,
+                LayoutMenuItem("Command Palette", CommandPalette_Click),
+                LayoutMenuItem("Quick Switcher", QuickSwitcher_Click),
+                LayoutMenuItem("Recent Conversations", RecentConversations_Click),
+                LayoutMenuItem("Back", ConversationBack_Click),
+                LayoutMenuItem("Forward", ConversationForward_Click),
+                LayoutMenuItem("Next Unread", NextUnread_Click),
+                LayoutMenuItem("Next Mention", NextMention_Click),
+                LayoutMenuItem("Mark Read", MarkCurrentRead_Click),
+                LayoutMenuItem("Mark All Read", MarkAllRead_Click));
+
+            var toolsMenu = new MenuItem { Header = "_Tools" };
+            AddLayoutItems(toolsMenu,
+                LayoutMenuItem("Web Companion", WebCompanionManager_Click),
+                LayoutMenuItem("Connection Health", ConnectionHealth_Click),
+                LayoutMenuItem("Network Dashboard", GlobalNetworkDashboard_Click),
+                LayoutMenuItem("Connection Diagnostics", ConnectionDiagnostics_Click),
+                LayoutMenuItem("Raw IRC Viewer", RawIrcViewer_Click),
+                LayoutMenuItem("Operator Action History", OperatorActionHistory_Click),
+                LayoutMenuItem("IRC Operator Tools", IrcOperatorTools_Click),
+                LayoutMenuItem("UI Responsiveness", UiResponsiveness_Click),
+                LayoutMenuItem("Mentions Inbox", MentionsInbox_Click),
+                LayoutMenuItem("Conversation Dashboard", GlobalConversationDashboard_Click),
+                LayoutMenuItem("Message Search", MessageSearch_Click),
+                LayoutMenuItem("Search Conversation", SearchCurrentConversation_Click),
+                LayoutMenuItem("Contacts", UserContacts_Click),
+                LayoutMenuItem("Open User Card", OpenUserCardByNickname_Click),
+                LayoutMenuItem("Add Nick Watch", AddNickWatchByNickname_Click),
+                LayoutMenuItem("Nick Watch Dashboard", NickWatchDashboard_Click),
+                LayoutMenuItem("Log Viewer", LogViewer_Click),
+                LayoutMenuItem("Bookmarks", ConversationBookmarks_Click),
+                LayoutMenuItem("Moderation History", ModerationHistory_Click),
+                LayoutMenuItem("Quick Snippets", QuickSnippets_Click),
+                LayoutMenuItem("Smart Highlight Rules", SmartHighlightRules_Click),
+                LayoutMenuItem("Protections", Protections_Click),
+                LayoutMenuItem("Plugin Manager", PluginManager_Click),
+                LayoutMenuItem("Script Manager", ScriptManager_Click),
+                LayoutMenuItem("Custom Popups", CustomPopups_Click),
+                LayoutMenuItem("Script Editor", ScriptEditor_Click),
+                LayoutMenuItem("Scheduled Commands", ScheduledCommands_Click),
+                LayoutMenuItem("Privacy Dashboard", PrivacyDashboard_Click),
+                LayoutMenuItem("Local Data", LocalData_Click),
+                LayoutMenuItem("DCC Security Centre", DccSecurityCentre_Click),
+                LayoutMenuItem("VirusTotal Check", VirusTotalCheck_Click),
+                LayoutMenuItem("Dashboard", Dashboard_Click));
+
+            var helpMenu = new MenuItem { Header = "_Help" };
+            AddLayoutItems(helpMenu,
+                LayoutMenuItem("Help Topics", HelpTopics_Click),
+                LayoutMenuItem("Report Feedback", ReportFeedback_Click),
+                LayoutMenuItem("Create Support Bundle", CreateSupportBundle_Click),
+                LayoutMenuItem("About", About_Click));
+
+            var mainMenu = new Menu();
+            mainMenu.Items.Add(fileMenu);
+            mainMenu.Items.Add(viewMenu);
+            mainMenu.Items.Add(serverMenu);
+            mainMenu.Items.Add(goMenu);
+            mainMenu.Items.Add(toolsMenu);
+            mainMenu.Items.Add(helpMenu);
+
+            ConversationBackButton = LayoutButton("Back", ConversationBack_Click);
+            ConversationForwardButton = LayoutButton("Forward", ConversationForward_Click);
+            AwayActiveIndicator = new Ellipse { Width = 8, Height = 8 };
+            var awayContent = new StackPanel { Orientation = Orientation.Horizontal };
+            awayContent.Children.Add(new TextBlock { Text = "Away" });
+            awayContent.Children.Add(AwayActiveIndicator);
+            AwayToggleButton = new Button { Content = awayContent };
+            AwayToggleButton.Click += AwayToggle_Click;
+            AwayToggleButton.PreviewMouseRightButtonDown += AwayToggle_RightClick;
+            TopUtilityShortcutSeparator = new Border();
+            TopUtilityShortcutPanel = new WrapPanel();
+
+            var toolbar = new WrapPanel();
+            AddLayoutChildren(toolbar,
+                LayoutButton("New Network", NewNetwork_Click),
+                LayoutButton("Connect", ConnectActive_Click),
+                LayoutButton("Disconnect", DisconnectActive_Click),
+                ConversationBackButton,
+                ConversationForwardButton,
+                AwayToggleButton,
+                LayoutButton("Protections", Protections_Click),
+                LayoutButton("Protect", ToolbarProtect_Click),
+                LayoutButton("Options", Options_Click),
+                LayoutButton("User Lists", UserLists_Click),
+                LayoutButton("Contacts", UserContacts_Click),
+                LayoutButton("Mentions", MentionsInbox_Click),
+                LayoutButton("Dashboard", Dashboard_Click),
+                LayoutButton("Help", HelpTopics_Click),
+                TopUtilityShortcutSeparator,
+                TopUtilityShortcutPanel);
+
+            StatusConnectionText = new TextBlock();
+            StatusConnectionWidget = new Border { Child = StatusConnectionText };
+            StatusConnectionWidget.MouseLeftButtonUp += StatusConnectionWidget_Click;
+            StatusLatencyText = new TextBlock();
+            StatusLatencyWidget = new Border { Child = StatusLatencyText };
+            StatusTlsText = new TextBlock();
+            StatusTlsWidget = new Border { Child = StatusTlsText };
+            StatusProfileText = new TextBlock();
+            StatusProfileWidget = new Border { Child = StatusProfileText };
+            StatusUnreadText = new TextBlock();
+            StatusUnreadWidget = new Border { Child = StatusUnreadText };
+            StatusUnreadWidget.MouseLeftButtonUp += StatusUnreadWidget_Click;
+            StatusMutedText = new TextBlock();
+            StatusMutedWidget = new Border { Child = StatusMutedText };
+            StatusMutedWidget.MouseLeftButtonUp += StatusMutedWidget_Click;
+            StatusReminderText = new TextBlock();
+            StatusReminderWidget = new Border { Child = StatusReminderText };
+            StatusReminderWidget.MouseLeftButtonUp += StatusReminderWidget_Click;
+            StatusNowPlayingText = new TextBlock();
+            StatusNowPlayingWidget = new Border { Child = StatusNowPlayingText };
+
+            var statusBar = new StackPanel { Orientation = Orientation.Horizontal };
+            AddLayoutChildren(statusBar,
+                StatusConnectionWidget,
+                StatusLatencyWidget,
+                StatusTlsWidget,
+                StatusProfileWidget,
+                StatusUnreadWidget,
+                StatusMutedWidget,
+                StatusReminderWidget,
+                StatusNowPlayingWidget);
+
+            var closePrivateMessagesButton = LayoutButton("Close Private Messages", ClosePrivateMessages_Click);
+            var resetMenu = new ContextMenu();
+            resetMenu.Items.Add(LayoutMenuItem("Reset Current Network", ResetActiveCurrentNetwork_Click));
+            resetMenu.Items.Add(LayoutMenuItem("Reset All Networks", ResetActiveAllNetworks_Click));
+            closePrivateMessagesButton.ContextMenu = resetMenu;
+
+            SidebarConversationSearchBox = new TextBox();
+            SidebarConversationSearchBox.PreviewKeyDown += SidebarConversationSearchBox_PreviewKeyDown;
+
+            BufferTree = new TreeView { AllowDrop = true };
+            BufferTree.SelectedItemChanged += BufferTree_SelectedItemChanged;
+            BufferTree.PreviewMouseRightButtonDown += BufferTree_PreviewMouseRightButtonDown;
+            BufferTree.PreviewMouseLeftButtonDown += BufferTree_PreviewMouseLeftButtonDown;
+            BufferTree.PreviewMouseMove += BufferTree_PreviewMouseMove;
+            BufferTree.DragOver += BufferTree_DragOver;
+            BufferTree.Drop += BufferTree_Drop;
+            BufferTree.MouseDoubleClick += BufferTree_MouseDoubleClick;
+
+            var sidebar = new DockPanel();
+            var sidebarHeader = new WrapPanel();
+            AddLayoutChildren(sidebarHeader,
+                LayoutButton("New Network", NewNetwork_Click),
+                LayoutButton("Next Unread", NextUnread_Click),
+                LayoutButton("Next Mention", NextMention_Click),
+                LayoutButton("Mark All Read", MarkAllRead_Click),
+                closePrivateMessagesButton,
+                LayoutButton("Clear Focus", ClearSidebarFocus_Click),
+                SidebarConversationSearchBox,
+                LayoutButton("Clear", SidebarConversationSearchClear_Click));
+            DockPanel.SetDock(sidebarHeader, Dock.Top);
+            sidebar.Children.Add(sidebarHeader);
+            sidebar.Children.Add(BufferTree);
+
+            UserLocalTimeHeaderText = new TextBlock();
+            TopicTextDisplay = new TextBlock();
+            TopicBar = new Border { Child = TopicTextDisplay };
+            TopicBar.MouseLeftButtonDown += TopicBar_MouseLeftButtonDown;
+
+            var conversationHeader = new WrapPanel();
+            AddLayoutChildren(conversationHeader,
+                LayoutButton("Reconnect", ReconnectBanner_Click),
+                LayoutButton("Rejoin", RejoinChannelBanner_Click),
+                LayoutButton("Channel Tools", ChannelQuickActions_Click),
+                LayoutButton("Channel Info", ChannelInfo_Click),
+                UserLocalTimeHeaderText,
+                TopicBar,
+                LayoutButton("Dashboard", Dashboard_Click),
+                LayoutButton("Members", ChannelShortcutDashboard_Click),
+                LayoutButton("Info", ChannelShortcutInfo_Click),
+                LayoutButton("Protection", ChannelShortcutProtection_Click),
+                LayoutButton("Timeline", ChannelShortcutTimeline_Click),
+                LayoutButton("Conversation", ChannelShortcutWhois_Click),
+                LayoutButton("Awards", ChannelShortcutRejoin_Click));
+
+            ScreenshotButton = LayoutButton("Screenshot", Screenshot_Click);
+            TranslateSendButton = LayoutButton("Translate", TranslateSend_Click);
+            VoiceButton = LayoutButton("Voice", VoiceButton_Click);
+            QuickSnippetsButton = LayoutButton("Snippets", QuickSnippets_Click);
+            ColorPickerButton = LayoutButton("Colour", ColorPickerButton_Click);
+            SymbolPickerButton = LayoutButton("Symbols", SymbolPickerButton_Click);
+            ComposerIdentityText = new TextBlock();
+            ComposerIdentityBadge = new Button { Content = ComposerIdentityText };
+            ComposerIdentityBadge.Click += ComposerIdentityBadge_Click;
+
+            InputBox = new RichTextBox();
+            InputBox.Loaded += ComposerInput_Loaded;
+            InputBox.PreviewKeyDown += InputBox_PreviewKeyDown;
+            InputBox.TextChanged += InputBox_TextChanged;
+            InputBox.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(InputBox_Pasting));
+            var translateMenu = new ContextMenu();
+            for (var i = 0; i < 4; i++)
+                translateMenu.Items.Add(LayoutMenuItem(string.Empty, GenZTranslate_Click));
+            InputBox.ContextMenu = translateMenu;
+
+            var composer = new DockPanel();
+            var composerButtons = new StackPanel { Orientation = Orientation.Horizontal };
+            AddLayoutChildren(composerButtons,
+                ScreenshotButton,
+                TranslateSendButton,
+                VoiceButton,
+                QuickSnippetsButton,
+                ColorPickerButton,
+                SymbolPickerButton,
+                ComposerIdentityBadge);
+            DockPanel.SetDock(composerButtons, Dock.Right);
+            composer.Children.Add(composerButtons);
+            composer.Children.Add(InputBox);
+
+            NotifyWatchedUsersButton = LayoutButton("Watched Users", NotifyWatchedUsers_Click);
+            NotifyActivityLogButton = LayoutButton("Activity Log", NotifyActivityLog_Click);
+            NotifyWatchDashboardContent = new ContentControl();
+            NotifyBackToWatchButton = LayoutButton("Back", NotifyWatchedUsers_Click);
+            var notifyContent = new StackPanel();
+            AddLayoutChildren(notifyContent,
+                NotifyWatchedUsersButton,
+                NotifyActivityLogButton,
+                NotifyWatchDashboardContent,
+                NotifyBackToWatchButton);
+            NotifyWatchDashboardOverlay = new Border { Child = notifyContent };
+
+            MessageParagraph = new Paragraph();
+            MessageDisplay = new RichTextBox { Document = new FlowDocument(MessageParagraph) };
+            MessageDisplay.PreviewMouseLeftButtonDown += MessageDisplay_SelectionPreviewMouseLeftButtonDown;
+            MessageDisplay.PreviewMouseMove += MessageDisplay_PreviewMouseMove;
+            MessageDisplay.PreviewMouseLeftButtonUp += MessageDisplay_PreviewMouseLeftButtonUp;
+            MessageDisplay.PreviewMouseWheel += MessageDisplay_PreviewMouseWheel;
+            MessageDisplay.PreviewMouseRightButtonDown += MessageDisplay_PreviewMouseRightButtonDown;
+
+            EarlierSessionMessagesButton = LayoutButton("Earlier Messages", EarlierSessionMessagesButton_Click);
+            OlderLoggedMessagesButton = LayoutButton("Older Logged Messages", OlderLoggedMessagesButton_Click);
+            DismissOlderLoggedMessagesButton = LayoutButton("Dismiss", DismissOlderLoggedMessagesButton_Click);
+            var olderLoggedContent = new StackPanel { Orientation = Orientation.Horizontal };
+            AddLayoutChildren(olderLoggedContent, OlderLoggedMessagesButton, DismissOlderLoggedMessagesButton);
+            OlderLoggedMessagesPanel = new Border { Child = olderLoggedContent };
+            NewMessagesButton = LayoutButton("New Messages", NewMessagesButton_Click);
+
+            ThreadTitleText = new TextBlock();
+            ThreadRootText = new TextBlock();
+            ThreadCountText = new TextBlock();
+            ThreadRepliesList = new ListBox();
+            var threadContent = new StackPanel();
+            AddLayoutChildren(threadContent,
+                LayoutButton("Close", CloseThread_Click),
+                ThreadTitleText,
+                ThreadRootText,
+                ThreadCountText,
+                ThreadRepliesList);
+            ThreadPanel = new Border { Child = threadContent };
+
+            SearchBox = new TextBox();
+            SearchBox.KeyDown += SearchBox_KeyDown;
+            SearchStatusText = new TextBlock();
+            var searchContent = new StackPanel { Orientation = Orientation.Horizontal };
+            AddLayoutChildren(searchContent,
+                SearchBox,
+                SearchStatusText,
+                LayoutButton("Previous", SearchPrevious_Click),
+                LayoutButton("Next", SearchNext_Click),
+                LayoutButton("Close", SearchClose_Click));
+            SearchBar = new Border { Child = searchContent };
+
+            var messageArea = new Grid();
+            AddLayoutChildren(messageArea,
+                NotifyWatchDashboardOverlay,
+                MessageDisplay,
+                EarlierSessionMessagesButton,
+                OlderLoggedMessagesPanel,
+                NewMessagesButton,
+                ThreadPanel,
+                SearchBar);
+
+            var conversation = new DockPanel();
+            DockPanel.SetDock(conversationHeader, Dock.Top);
+            conversation.Children.Add(conversationHeader);
+            DockPanel.SetDock(composer, Dock.Bottom);
+            conversation.Children.Add(composer);
+            conversation.Children.Add(messageArea);
+
+            PeopleSplitter = new GridSplitter();
+            PeopleSplitter.DragCompleted += NickListSplitter_DragCompleted;
+
+            PeopleSearchBox = new TextBox();
+            PeopleSearchBox.TextChanged += PeopleSearchBox_TextChanged;
+            PeopleFilterBox = new ComboBox();
+            PeopleFilterBox.SelectionChanged += PeopleFilterBox_SelectionChanged;
+            PeopleFilterCount = new TextBlock();
+            PeopleGroupBox = new ComboBox();
+            PeopleGroupBox.SelectionChanged += PeopleGroupBox_SelectionChanged;
+
+            DesktopActivityResizeGrip = new Thumb();
+            DesktopActivityResizeGrip.DragDelta += DesktopActivityResizeGrip_DragDelta;
+            DesktopActivityToggle = LayoutButton("Activity", DesktopActivityToggle_Click);
+            DesktopActivityRange = new ComboBox();
+            DesktopActivityRange.SelectionChanged += DesktopActivityRange_SelectionChanged;
+            DesktopActivityMessages = new TextBlock();
+            DesktopActivityHistory = new TextBlock();
+            DesktopActivitySenders = new TextBlock();
+            DesktopActivityEvents = new TextBlock();
+            DesktopActivityLastMessage = new TextBlock();
+            DesktopActivityTopTalkers = new StackPanel();
+            DesktopActivityChart = new Grid();
+            var activityDetails = new StackPanel();
+            AddLayoutChildren(activityDetails,
+                DesktopActivityMessages,
+                DesktopActivityHistory,
+                DesktopActivitySenders,
+                DesktopActivityEvents,
+                DesktopActivityLastMessage,
+                DesktopActivityTopTalkers,
+                DesktopActivityChart);
+            DesktopActivityContent = new ScrollViewer { Content = activityDetails };
+            var activityContent = new StackPanel();
+            AddLayoutChildren(activityContent,
+                DesktopActivityResizeGrip,
+                DesktopActivityToggle,
+                DesktopActivityRange,
+                DesktopActivityContent);
+            DesktopActivityPanel = new Border { Child = activityContent };
+
+            NickList = new ListBox();
+            NickList.PreviewKeyDown += NickList_PreviewKeyDown;
+            NickList.PreviewMouseRightButtonDown += NickList_PreviewMouseRightButtonDown;
+
+            PmNickText = new TextBlock();
+            PmWhoisStatusText = new TextBlock();
+            PmIdentityText = new TextBlock();
+            PmStatusText = new TextBlock();
+            PmChannelsText = new TextBlock();
+            PmLocalTimeText = new TextBlock();
+            PmTranslationLanguageCombo = new ComboBox();
+            PmTranslationLanguageCombo.SelectionChanged += PmTranslationLanguageCombo_SelectionChanged;
+            PmTranslationStatusText = new TextBlock();
+            PmNoteText = new TextBlock();
+            var pmContent = new StackPanel();
+            AddLayoutChildren(pmContent,
+                PmNickText,
+                PmWhoisStatusText,
+                LayoutButton("Refresh", PmRefreshWhois_Click),
+                LayoutButton("Whois Card", PmWhoisCard_Click),
+                LayoutButton("Edit Note", PmEditNote_Click),
+                PmIdentityText,
+                PmStatusText,
+                PmChannelsText,
+                PmLocalTimeText,
+                PmTranslationLanguageCombo,
+                PmTranslationStatusText,
+                PmNoteText);
+            PmUserInfoPanel = new Border { Child = pmContent };
+
+            var peopleContent = new DockPanel();
+            var peopleHeader = new StackPanel();
+            AddLayoutChildren(peopleHeader,
+                PeopleSearchBox,
+                LayoutButton("Clear", PeopleSearchClear_Click),
+                PeopleFilterBox,
+                PeopleFilterCount,
+                PeopleGroupBox,
+                DesktopActivityPanel);
+            DockPanel.SetDock(peopleHeader, Dock.Top);
+            peopleContent.Children.Add(peopleHeader);
+            DockPanel.SetDock(PmUserInfoPanel, Dock.Bottom);
+            peopleContent.Children.Add(PmUserInfoPanel);
+            peopleContent.Children.Add(NickList);
+            PeoplePanel = new Border { Child = peopleContent };
+
+            PeopleGapColumn = new ColumnDefinition();
+            NickListColumn = new ColumnDefinition();
+            var mainGrid = new Grid();
+            mainGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            mainGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            mainGrid.ColumnDefinitions.Add(PeopleGapColumn);
+            mainGrid.ColumnDefinitions.Add(NickListColumn);
+            Grid.SetColumn(sidebar, 0);
+            Grid.SetColumn(conversation, 1);
+            Grid.SetColumn(PeopleSplitter, 2);
+            Grid.SetColumn(PeoplePanel, 3);
+            AddLayoutChildren(mainGrid, sidebar, conversation, PeopleSplitter, PeoplePanel);
+
+            var root = new DockPanel();
+            DockPanel.SetDock(mainMenu, Dock.Top);
+            root.Children.Add(mainMenu);
+            DockPanel.SetDock(toolbar, Dock.Top);
+            root.Children.Add(toolbar);
+            DockPanel.SetDock(statusBar, Dock.Bottom);
+            root.Children.Add(statusBar);
+            root.Children.Add(mainGrid);
+            Content = root;
+        }
+
+        /// <summary>
+        /// Click is optional. The Custom theme item is made without a handler, so clicking it runs
+        /// nothing of its own.
+        /// </summary>
+        private static MenuItem LayoutMenuItem(string header, RoutedEventHandler? click = null)
+        {
+            var item = new MenuItem { Header = header };
+            if (click != null)
+                item.Click += click;
+            return item;
+        }
+
+        /// <summary>
+        /// Unlike menu items, every button must be given a handler.
+        /// </summary>
+        private static Button LayoutButton(string content, RoutedEventHandler click)
+        {
+            var button = new Button { Content = content };
+            button.Click += click;
+            return button;
+        }
+
+        /// <summary>
+        /// Items appear in the order passed.
+        /// </summary>
+        private static void AddLayoutItems(MenuItem parent, params MenuItem[] items)
+        {
+            foreach (var item in items)
+                parent.Items.Add(item);
+        }
+
+        /// <summary>
+        /// Children are added in the order passed, which sets visual order and, in a DockPanel,
+        /// which child fills. WPF throws if an element already has a parent, so each element can be
+        /// placed only once.
+        /// </summary>
+        private static void AddLayoutChildren(Panel parent, params UIElement[] children)
+        {
+            foreach (var child in children)
+                parent.Children.Add(child);
+        }
+
+        /// <summary>
+        /// Refreshes check marks only. An item is checked when its Tag matches the active theme,
+        /// ignoring case. The Custom item is not in the loop, so its check state is never changed
+        /// here.
+        /// </summary>
+        private void ThemeMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (var item in ThemeMenuItems())
+                item.IsChecked = string.Equals(item.Tag?.ToString(), _config.ActiveTheme, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// ShowDialog blocks until the selector closes. The dialog result is ignored, so the theme
+        /// is reapplied however the window was closed.
+        /// </summary>
+        private void ThemeBuilder_Click(object sender, RoutedEventArgs e)
+        {
+            var selector = new ThemeSelectorWindow(_config) { Owner = this };
+            selector.ShowDialog();
+            ApplyTheme();
+        }
+
+        /// <summary>
+        /// The iterator reads the fields when enumerated, not when called. It deliberately leaves
+        /// out the Custom item.
+        /// </summary>
+        private IEnumerable<MenuItem> ThemeMenuItems()
+        {
+            yield return ThemeMossItem;
+            yield return ThemeDarkItem;
+            yield return ThemeLightItem;
+            yield return ThemeMidnightItem;
+            yield return ThemeTerminalItem;
+            yield return ThemeIrssiItem;
+            yield return ThemeOceanItem;
+            yield return ThemeAquaItem;
+            yield return ThemeMinecraftItem;
+            yield return ThemeAnimeItem;
+            yield return ThemeDarkSadItem;
+            yield return ThemePigeonItem;
+            yield return ThemeLinuxItem;
+        }
+
+        private void ClearBuffer_Click(object sender, RoutedEventArgs e)
+        {
+            // Covers both no selection and a selected tree node that is not a buffer.
+            if (BufferTree.SelectedItem is BufferViewModel buffer)
+                ClearBufferView(buffer);
+            else
+                AddInfo("No buffer selected");
+        }
+
+        private void RejoinChannelBanner_Click(object sender, RoutedEventArgs e)
+        {
+            // Returns silently when nothing is selected or the buffer is not a channel.
+            if (BufferTree.SelectedItem is not BufferViewModel buffer || buffer.Kind != IrcChannelKind.Channel) return;
+            var client = _manager.GetClient(buffer.NetworkId);
+            // A missing or disconnected client also gets no feedback.
+            if (client != null && client.IsConnected)
+            {
+                client.QueueMessage("JOIN " + buffer.Name);
+                // Reports only that the command was queued, not that the server accepted the join.
+                AddInfo("Join request sent");
+            }
+        }
+
+        private void ChannelQuickActions_Click(object sender, RoutedEventArgs e) => OpenChannelQuickActions(sender as FrameworkElement);
+
+        /// <summary>
+        /// Shows a freshly built menu each time; nothing keeps a reference to it.
+        /// </summary>
+        private void OpenChannelQuickActions(FrameworkElement? anchor = null)
+        {
+            if (BufferTree.SelectedItem is not BufferViewModel b || b.Kind != IrcChannelKind.Channel)
+            {
+                MessageBox.Show("Select a channel first", "Channel Tools", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            // The recent-conversation target is only overwritten by a non-blank channel name, so a
+            // nameless buffer leaves the previous one in place.
+            if (!string.IsNullOrWhiteSpace(b.Name))
+            {
+                _config.LastRecentConversationTarget = b.Name;
+                _config.LastRecentConversationNetworkId = b.NetworkId;
+            }
+
+            // The menu is anchored to the clicking element if one exists, otherwise the
+            // keyboard-focused element, otherwise the window. A focused ContentElement is not a
+            // UIElement, so the cast yields null and the window is used.
+            var menu = new ContextMenu
+            {
+                PlacementTarget = anchor ?? Keyboard.FocusedElement as UIElement ?? this
+            };
+            AddContextItem(menu, "Channel info card", (_, _) => OpenChannelInfoForSelected());
+            AddContextItem(menu, "Channel access groups", (_, _) => OpenChannelAccessGroupsForSelected());
+            AddContextItem(menu, "Temporary bans and quiets", (_, _) => OpenChannelBanQuietManagerForSelected());
+            AddContextItem(menu, "Voted actions", (_, _) => OpenVoteActionManagerForSelected());
+            AddContextItem(menu, "Raid and spam protection", (_, _) => OpenChannelProtectionForSelected());
+            AddContextItem(menu, "Voice, halfop, and op awards", (_, _) => OpenChannelAwardManagerForSelected());
+            AddContextItem(menu, "Channel praise dashboard", (_, _) => OpenChannelPraiseForSelected());
+            AddContextItem(menu, "Members and stored contacts", (_, _) => OpenChannelMembersForSelected());
+            AddContextItem(menu, "Searchable conversation", (_, _) => OpenChannelConversationForSelected());
+            AddContextItem(menu, "Message tools", (_, _) => OpenRoomToolsForSelected());
+            AddContextItem(menu, "Channel timeline", (_, _) => OpenChannelTimelineForSelected());
+            AddContextItem(menu, "Move to the active channel view", (_, _) => OpenChannelWorkspaceForSelected(false));
+            AddContextItem(menu, "Move to a compact channel hub", (_, _) => OpenChannelWorkspaceForSelected(true));
+            AddContextItem(menu, "Who is in this channel", (_, _) => InvokeWhoCommand());
+            AddContextItem(menu, "Refresh channel names", (_, _) => UpdateCurrentNamesView());
+            AddContextItem(menu, "Channel details from network", (_, _) => ShowChannelInfoForCurrent());
+            AddContextItem(menu, "Request fresher channel details", (_, _) => RequestChannelModesForCurrent());
+
+            // Opening the menu is not modal; this method returns while the menu is still shown.
+            menu.IsOpen = true;
+        }
+
+        private void ChannelInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
+
+        private void ChannelShortcutDashboard_Click(object sender, RoutedEventArgs e) => OpenChannelMembersForSelected();
+
+        private void ChannelShortcutInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
+
+        private void ChannelShortcutProtection_Click(object sender, RoutedEventArgs e) => OpenChannelProtectionForSelected();
+
+        private void ChannelShortcutTimeline_Click(object sender, RoutedEventArgs e) => OpenChannelTimelineForSelected();
+
+        private void ChannelShortcutWhois_Click(object sender, RoutedEventArgs e) => OpenChannelConversationForSelected();
+
+        private void ChannelShortcutRejoin_Click(object sender, RoutedEventArgs e) => OpenChannelAwardManagerForSelected();
+    }
+}
