@@ -530,7 +530,7 @@ namespace TorreTia.App.ViewModels
 
         private bool StartSilentWhois(string nick, string operation, long generation)
         {
-            if (!IsCurrentLiveSession(generation))
+            if (!IsLiveSessionCurrent(generation))
                 return false;
 
             var automatic = string.Equals(operation, "Silent WHOIS", StringComparison.Ordinal);
@@ -576,7 +576,7 @@ namespace TorreTia.App.ViewModels
             bool throttleForZnc,
             bool requestIdleAndSignon = false)
         {
-            if (!IsCurrentLiveSession(generation))
+            if (!IsLiveSessionCurrent(generation))
             {
                 // This return comes before the try block, so the finally block will not release
                 // the slot. It has to be released here.
@@ -600,7 +600,7 @@ namespace TorreTia.App.ViewModels
                     // queues behind it instead of sending during the pause.
                     if (_backgroundWhoPauseUntil > now)
                         await System.Threading.Tasks.Task.Delay(_backgroundWhoPauseUntil - now).ConfigureAwait(false);
-                    if (!IsCurrentLiveSession(generation))
+                    if (!IsLiveSessionCurrent(generation))
                         return;
 
                     // The request may have completed while waiting for the gate.

@@ -217,7 +217,7 @@ namespace TorreTia.App.ViewModels
         {
             // A reconnect since the hold changes the generation, and the held notice is then
             // discarded unseen.
-            if (!IsCurrentLiveSession(generation))
+            if (!IsLiveSessionCurrent(generation))
                 return;
 
             var pending = _pendingGenericKlines.FirstOrDefault(x => x.Id == id);

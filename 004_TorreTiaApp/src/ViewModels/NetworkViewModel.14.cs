@@ -495,7 +495,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private async Task SendAutoMessageWhoisAsync(string nick, string whoisKey, long generation)
     {
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
             return;
         try
         {
@@ -674,7 +674,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         bool requestIdleAndSignon,
         string? explicitWhoisTarget)
     {
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
             return;
         try
         {
@@ -736,7 +736,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             {
                 // Unlike the not-sent path, this also requires the session generation to match, so
                 // a failure from an older connection leaves current state untouched.
-                if (!IsCurrentLiveSession(generation))
+                if (!IsLiveSessionCurrent(generation))
                     return;
 
                 if (!_manualWhoisRequestTokens.TryGetValue(key, out var activeToken) || activeToken != token)

@@ -12,7 +12,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 {
     private async System.Threading.Tasks.Task SendManualCtcpAsync(string nick, string command, string args, string key, long token, long generation)
     {
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
             return;
         try
         {
@@ -24,7 +24,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             DispatchIfActive(() =>
             {
-                if (!IsCurrentLiveSession(generation))
+                if (!IsLiveSessionCurrent(generation))
                     return;
                 // A newer request for the same key may have replaced the token. Only the entry
                 // this request created is removed, and the exception is rethrown so the observer
@@ -170,7 +170,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             {
                 // A new session has reset the MONITOR state, so a failure from an older session
                 // must not undo anything.
-                if (!IsCurrentLiveSession(generation))
+                if (!IsLiveSessionCurrent(generation))
                     return;
                 foreach (var nick in nicks)
                     _monitorRegisteredNicks.Remove(nick);
@@ -190,7 +190,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             DispatchIfActive(() =>
             {
-                if (!IsCurrentLiveSession(generation))
+                if (!IsLiveSessionCurrent(generation))
                     return;
                 foreach (var nick in nicks)
                     _monitorRegisteredNicks.Add(nick);
@@ -376,7 +376,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(nick))
             return System.Threading.Tasks.Task.CompletedTask;
         var generation = CurrentLiveSessionGeneration;
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
             return System.Threading.Tasks.Task.CompletedTask;
         // When the WHOIS is not registered, nothing is sent.
         if (!RegisterSilentWhois(nick))

@@ -530,12 +530,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
         catch (OperationCanceledException) { return; }
         // The session and target are checked again after the delay. Either may have changed while
         // waiting.
-        if (!IsCurrentLiveSession(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey()))
+        if (!IsLiveSessionCurrent(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey()))
             return;
         var restoreJoinSent = false;
         foreach (var channel in channels)
         {
-            if (!IsCurrentLiveSession(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
+            if (!IsLiveSessionCurrent(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
             if (!Client.IsOnChannel(channel))
             {
                 // The pause comes only between JOINs, never before the first one.
@@ -551,7 +551,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         await Task.Delay(350, cancellation.Token);
                     }
                     catch (OperationCanceledException) { return; }
-                    if (!IsCurrentLiveSession(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
+                    if (!IsLiveSessionCurrent(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
                     if (Client.IsOnChannel(channel)) continue;
                 }
                 string? key;
@@ -578,12 +578,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
             }
         }
 
-        if (!IsCurrentLiveSession(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
+        if (!IsLiveSessionCurrent(sessionGeneration) || !LogicalSessionTarget.Matches(currentTarget, BuildLogicalTargetKey())) return;
         lock (_joinedChannelSync)
         {
             // A newer reconnect may have written its own snapshot meanwhile. The lists are cleared
             // only if the target still matches the one read at the start.
-            if (!IsCurrentLiveSession(sessionGeneration) || !LogicalSessionTarget.Matches(snapshotTarget, _restoreSnapshotTargetKey)) return;
+            if (!IsLiveSessionCurrent(sessionGeneration) || !LogicalSessionTarget.Matches(snapshotTarget, _restoreSnapshotTargetKey)) return;
             _channelsToRestoreAfterReconnect.Clear();
             _channelKeysToRestoreAfterReconnect.Clear();
             _restoreSnapshotTargetKey = null;

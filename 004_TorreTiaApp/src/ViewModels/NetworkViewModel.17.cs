@@ -21,7 +21,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         /// </summary>
         private void OnChannelJoined(ChannelJoinedEventArgs e, long eventGeneration)
     {
-        if (!IsCurrentLiveSession(eventGeneration))
+        if (!IsLiveSessionCurrent(eventGeneration))
         {
             return;
         }
@@ -491,7 +491,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     /// </summary>
     private string QueueBackgroundChannelWho(string channel, long generation, bool force = false)
     {
-        if (!IsCurrentLiveSession(generation) || Client.State != ConnectionState.Ready)
+        if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
         {
             return "skipped: disconnected or stale session";
         }
@@ -544,7 +544,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             for (var attempt = 1; attempt <= 2; attempt++)
             {
                 // A stale session exits without updating the channel status.
-                if (!IsCurrentLiveSession(generation) || Client.State != ConnectionState.Ready)
+                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
                 {
                     return;
                 }
@@ -570,7 +570,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 {
                     await Task.Delay(earliest - now).ConfigureAwait(false);
                 }
-                if (!IsCurrentLiveSession(generation) || Client.State != ConnectionState.Ready)
+                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
                 {
                     return;
                 }

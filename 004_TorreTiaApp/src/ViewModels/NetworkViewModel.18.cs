@@ -16,7 +16,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 {
     private void CompleteDalnetPrivilegeWhois(WhoisInfo info)
     {
-        string key = IrcClient.FoldIrcIdentifier(info.Nick);
+        string key = Client.FoldIrcIdentifier(info.Nick);
         // The entry is removed before any check, so each pending grant is consumed by the first
         // WHOIS reply for that nick, even when a later check rejects it.
         if (!_pendingDalnetPrivileges.Remove(key, out PendingDalnetPrivilege? pending))
@@ -25,10 +25,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // session, the setting, our own q/a/o status and the target's presence can all have
         // changed, and a reply with no registered-nick text never grants.
         if (DateTimeOffset.UtcNow > pending.Expires
-            || !IsCurrentLiveSession(pending.Generation)
+            || !IsLiveSessionCurrent(pending.Generation)
             || !AppSettings.Instance.AutoPrivilegesEnabled
             || string.IsNullOrWhiteSpace(info.RegisteredNickText)
-            || !IrcClient.IrcEquals(info.Nick, pending.Nick)
+            || !Client.IrcEquals(info.Nick, pending.Nick)
             || !Client.IsOnChannel(pending.Channel)
             || !Client.TryGetChannelUserState(pending.Channel, pending.Nick, out ChannelUser? pendingChannelUser)
             || pendingChannelUser is null
@@ -49,8 +49,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (parsed.Count != 0 || !rules.Any(r => r.Kind == "account"
                      && r.Mode == pending.Mode
                      && string.Equals(r.Network, Profile.Name, StringComparison.OrdinalIgnoreCase)
-                     && IrcClient.IrcEquals(r.Channel, pending.Channel)
-                     && IrcClient.IrcEquals(r.Identity, pending.Nick)))
+                     && Client.IrcEquals(r.Channel, pending.Channel)
+                     && Client.IrcEquals(r.Identity, pending.Nick)))
             return;
         // Same redundancy rule as the join path: no repeat of a held mode, and no voice over
         // q/a/o/h.
@@ -64,7 +64,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void TryGrantConfiguredPrivilege(string channel, string nick, string? joinUserHost, long generation)
     {
-        if (!IsCurrentLiveSession(generation) || !AppSettings.Instance.AutoPrivilegesEnabled) return;
+        if (!IsLiveSessionCurrent(generation) || !AppSettings.Instance.AutoPrivilegesEnabled) return;
         if (!Client.IsOnChannel(channel)) return;
         var parsed = AutoPrivilegeRules.Parse(AppSettings.Instance.AutoPrivilegesRules, out var rules);
         // Any parse error disables every rule, not just the malformed one. An empty rule set also
@@ -88,7 +88,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             if (!string.Equals(rule.Network, Profile.Name, StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (!IrcClient.IrcEquals(rule.Channel, channel))
+            if (!Client.IrcEquals(rule.Channel, channel))
                 continue;
             // An account of "*" counts as not logged in and never matches.
             bool accountMatch = rule.Kind == "account"
@@ -103,11 +103,11 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 // host. Account-only identities need a separate fresh WHOIS comparison before getting ops.
                 if (rule.Kind == "account"
                     && string.Equals(Profile.Name, "DALnet", StringComparison.OrdinalIgnoreCase)
-                    && IrcClient.IrcEquals(rule.Identity, nick)
+                    && Client.IrcEquals(rule.Identity, nick)
                     && !string.IsNullOrWhiteSpace(joinedUser.User)
                     && !string.IsNullOrWhiteSpace(joinedUser.Host))
                 {
-                    string whoisKey = IrcClient.FoldIrcIdentifier(nick);
+                    string whoisKey = Client.FoldIrcIdentifier(nick);
                     // At most one WHOIS is in flight per folded nick. A new one is sent only once
                     // the previous entry has expired.
                     if (!(_pendingDalnetPrivileges.TryGetValue(whoisKey, out var existing)
@@ -152,7 +152,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void OnTopicInfo(string channel, string? topic, string? setBy, DateTimeOffset? setAt, long eventGeneration)
     {
-        if (!IsCurrentLiveSession(eventGeneration)) return;
+        if (!IsLiveSessionCurrent(eventGeneration)) return;
         // Only a Channel-kind buffer is updated. Anything else reports to the server buffer and
         // never stores topic state.
         bool resolvedChannel = _bufferIndex.TryGetValue(channel, out var capturedChannel)
@@ -208,7 +208,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void OnChannelModesInfo(string channel, string summary, long eventGeneration)
     {
-        if (!IsCurrentLiveSession(eventGeneration)) return;
+        if (!IsLiveSessionCurrent(eventGeneration)) return;
         // The silent flag and its token are consumed by the reply, so the next request for this
         // channel is allowed. ModesDisplay is updated either way.
         bool silent = _silentModeRequests.Remove(channel);
@@ -227,12 +227,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
     public void RequestModesSilently(string channel, long generation)
     {
         channel = (channel ?? "").Trim();
-        if (channel.Length == 0 || !IsCurrentLiveSession(generation)) return;
+        if (channel.Length == 0 || !IsLiveSessionCurrent(generation)) return;
         if (IsLikelyZncSession())
         {
             // Through ZNC, a channel is queried silently at most once per session under its folded
             // name. The slot is used up even if a request is already in flight.
-            string zncKey = IrcClient.FoldIrcIdentifier(channel);
+            string zncKey = Client.FoldIrcIdentifier(channel);
             if (!_silentModeRequestedThisSession.Add(zncKey))
                 return;
         }
@@ -256,7 +256,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 var delay = startupReady - DateTimeOffset.UtcNow;
                 if (delay > TimeSpan.Zero)
                     await Task.Delay(delay).ConfigureAwait(false);
-                if (!IsCurrentLiveSession(generation)) return;
+                if (!IsLiveSessionCurrent(generation)) return;
             }
             bool sent = await TryRunLiveSessionSendAsync(generation, () => Client.RequestModesAsync(channel));
             if (!sent) return;
@@ -267,7 +267,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // token is still current. The exception is rethrown so the observer records it.
             DispatchIfActive(() =>
             {
-                if (!IsCurrentLiveSession(generation)) return;
+                if (!IsLiveSessionCurrent(generation)) return;
                 if (_silentModeRequestTokens.TryGetValue(channel, out long current) && current == token)
                 {
                     _silentModeRequestTokens.Remove(channel);
@@ -359,7 +359,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         int beforeCount = names.Count;
         // The summary appears once per buffer and identity per session. With no earlier names, no
         // key is spent.
-        string displayKey = IrcClient.FoldIrcIdentifier(buf.Name) + "|" + identityKey.ToLowerInvariant();
+        string displayKey = Client.FoldIrcIdentifier(buf.Name) + "|" + identityKey.ToLowerInvariant();
         bool summaryIsNew = before.Count > 0
                             && AddBoundedSessionKey(_aliasSummaryShownThisSession, displayKey, 8192);
         string? summary = null;
@@ -382,8 +382,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
     public void VerifySelectedChannelMembership(string channel)
     {
         long generation = CaptureLiveSessionGeneration();
-        if (!IsCurrentLiveSession(generation) || State != ConnectionState.Registered
-            || string.IsNullOrWhiteSpace(channel) || !IrcClient.IsChannelName(channel)) return;
+        if (!IsLiveSessionCurrent(generation) || State != ConnectionState.Registered
+            || string.IsNullOrWhiteSpace(channel) || !Client.IsChannelName(channel)) return;
         // A new live session starts with an empty verified set, so each channel is re-checked once
         // per session.
         if (_selectedChannelNamesVerifiedGeneration != generation)
@@ -391,7 +391,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             _selectedChannelNamesVerified.Clear();
             _selectedChannelNamesVerifiedGeneration = generation;
         }
-        if (!_selectedChannelNamesVerified.Add(IrcClient.FoldIrcIdentifier(channel)))
+        if (!_selectedChannelNamesVerified.Add(Client.FoldIrcIdentifier(channel)))
             return;
         // Content protection uses the 353 roster to build its visual block list. A bouncer can deliver
         // chat history while that roster or a reconnect side effect is late, so verify a selected channel
@@ -403,10 +403,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void RequestZncRecoveryNamesOnce(string channel, long generation, string operation)
     {
-        if (!IsCurrentLiveSession(generation) || string.IsNullOrWhiteSpace(channel)) return;
+        if (!IsLiveSessionCurrent(generation) || string.IsNullOrWhiteSpace(channel)) return;
         // A bouncer's JOIN replay proves signal, not a current snapshot. NAMES replies repopulate the
         // whole roster, including modes, and the ZNC-only opening gate prevents sync amplification.
-        string key = IrcClient.FoldIrcIdentifier(channel);
+        string key = Client.FoldIrcIdentifier(channel);
         // NAMES is sent at most once per folded channel per session, across every recovery path
         // that calls this.
         if (!_zncRecoveryNamesRequestedThisSession.Add(key))
@@ -418,7 +418,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void QueueRecoveredChannelMaterialization(string channel, long generation)
     {
-        if (!IsCurrentLiveSession(generation) || !Client.IsOnChannel(channel)) return;
+        if (!IsLiveSessionCurrent(generation) || !Client.IsOnChannel(channel)) return;
         _pendingRecoveredChannelMaterialization.Add(channel);
         // This is a debounce: each call bumps the token, and only the timer of the last call
         // flushes. Channels queued 300 ms apart are flushed together about 1.2 s after the last
@@ -436,7 +436,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private void FlushRecoveredChannelMaterialization(long generation)
     {
         // A stale session drops the whole batch.
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
         {
             _pendingRecoveredChannelMaterialization.Clear();
             return;
@@ -481,14 +481,14 @@ public sealed partial class NetworkViewModel : ViewModelBase
     public void ReconcileExistingBncChannels()
     {
         long generation = CaptureLiveSessionGeneration();
-        if (!IsCurrentLiveSession(generation) || !IsLikelyZncSession()) return;
+        if (!IsLiveSessionCurrent(generation) || !IsLikelyZncSession()) return;
         StartSilentWhois(Client.CurrentNick, "Post-startup membership recovery WHOIS", generation);
         StartZncMembershipRecoveryProbe(generation);
     }
 
     private void StartZncMembershipRecoveryProbe(long generation)
     {
-        if (!IsCurrentLiveSession(generation) || !IsLikelyZncSession()) return;
+        if (!IsLiveSessionCurrent(generation) || !IsLikelyZncSession()) return;
         // A second start for the same session is ignored while a probe is running.
         if (_zncMembershipProbeActive && _zncMembershipProbeGeneration == generation)
             return;
@@ -512,7 +512,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // shown. Returning false leaves other messages untouched.
         if (!_zncMembershipProbeActive || _zncMembershipProbeGeneration != CurrentLiveSessionGeneration
             || DateTimeOffset.UtcNow > _zncMembershipProbeUntil
-            || !IrcClient.IrcEquals(e.FromNick, "*status"))
+            || !Client.IrcEquals(e.FromNick, "*status"))
             return false;
         foreach (ZncListChansEntry entry in ZncListChansParser.ExtractEntries(
                      e.Text, Client.NormalizeMembershipChannel, IrcClient.IsChannelName))
@@ -536,7 +536,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (!_zncMembershipProbeActive || _zncMembershipProbeGeneration != generation)
             return;
         _zncMembershipProbeActive = false;
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
         {
             _zncMembershipProbeChannels.Clear();
             return;

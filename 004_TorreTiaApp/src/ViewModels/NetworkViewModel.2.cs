@@ -11,7 +11,7 @@ using TorreTia.Scripting;
 
 namespace TorreTia.App.ViewModels;
 
-public sealed class NetworkViewModel : ViewModelBase
+public sealed partial class NetworkViewModel : ViewModelBase
 {
     private void RemoveProtectionStateForChannel(string channel)
     {

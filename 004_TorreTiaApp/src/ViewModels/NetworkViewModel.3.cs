@@ -9,7 +9,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private void OnTopicChanged(TopicChangedEventArgs e, long eventGeneration)
     {
         // Events from an older session generation are dropped.
-        if (!IsCurrentLiveSession(eventGeneration)) return;
+        if (!IsLiveSessionCurrent(eventGeneration)) return;
         if (!_bufferIndex.TryGetValue(e.Channel, out var buffer) || buffer.Kind != BufferKind.Channel) return;
         buffer.RawTopic = e.Topic;
         buffer.Topic = MircTextFormatter.StripFormatting(e.Topic);
@@ -22,7 +22,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void OnModeChanged(ModeChangedEventArgs e, long eventGeneration)
     {
-        if (!IsCurrentLiveSession(eventGeneration)) return;
+        if (!IsLiveSessionCurrent(eventGeneration)) return;
 
         MaybeRelieveTransientTrackerPressure();
 

@@ -126,7 +126,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<string, GameBotObservation> _gameBotObservations = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _sessionAutoIgnoredGameBots = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _announcedAutoIgnoredGameBots = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, SolsazoReportedIdentity> _solsazoReportedIdentities = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, AyoadeReportedIdentity> _ayoadeReportedIdentities = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<PendingGenericKline> _pendingGenericKlines = new();
     private readonly object _disconnectOperationSync = new();
     /// <summary>
@@ -364,7 +364,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         });
         // Unlike the other client events, this one is queued with InvokeAsync, so the client
         // thread does not wait. By the time the lambda runs, the connection may have moved on,
-        // which is why the session lookup below reads Client.CurrentState rather than the captured
+        // which is why the session lookup below reads Client.State rather than the captured
         // state.
         Client.StateChanged += state => _dispatcher.InvokeAsync(() =>
         {
@@ -375,7 +375,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 PersistSessionStatistics();
                 _liveSessionStartedUtc = DateTimeOffset.UtcNow;
                 CurrentServerDisplay = "Unknown";
-                var session = Client.CurrentState == ConnectionState.Connected ? _connectedSessionStartedAt : null;
+                var session = Client.State == ConnectionState.Connected ? _connectedSessionStartedAt : null;
                 if (session is not null && (_lastConnectionSession?.Equals(session) ?? true))
                 {
                     _lastConnectionSession = session;
@@ -514,7 +514,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     // No reconnect follows. The review is completed against the server buffer
                     // before the client is disposed, and the view model is marked disposed last.
                     CompleteAutomaticUserListReviewAfterDisconnect(ServerBuffer);
-                    Client.Dispose();
+                    _ = Client.DisposeAsync();
                     ClearDisconnectedChannelPresenceAndTopicState();
                     _isDisposed = true;
                 }

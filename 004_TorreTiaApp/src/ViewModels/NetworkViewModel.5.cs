@@ -274,7 +274,7 @@ namespace TorreTia.App.ViewModels
         /// to this network, it is a channel buffer, and we are still joined.
         /// </summary>
         private bool IsProtectionExecutionContextLive(string channel, BufferViewModel buf, long generation)
-            => IsCurrentLiveSession(generation)
+            => IsLiveSessionCurrent(generation)
                && OwnsLiveBuffer(buf)
                && buf.Kind == BufferKind.Channel
                && Client.IsOnChannel(channel);

@@ -423,7 +423,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     internal void RegisterManualChannelListRequest(string channel, string listType, BufferViewModel destination)
     {
         long generation = CaptureLiveSessionGeneration();
-        if (!IsCurrentLiveSession(generation)) return;
+        if (!IsLiveSessionCurrent(generation)) return;
         // Started holds an expiry time 30 seconds after registration, not a start time. Entries
         // that have expired or belong to an older session are pruned.
         foreach (string stale in _manualChannelLists.Where(x =>

@@ -57,7 +57,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // Everything is checked again after the await, since the session may have ended or the
             // buffer been retired or removed while translating.
             if (translated is null || detectedCode is null || cancellation.IsCancellationRequested
-                || !IsCurrentLiveSession(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
+                || !IsLiveSessionCurrent(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
             buf.LastDetectedTranslationSourceCode = detectedCode;
             buf.LastDetectedTranslationSourceAt = DateTimeOffset.UtcNow;
             var languageName = TranslationService.LanguageName(detectedCode);
@@ -68,7 +68,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 {
                     // The dispatched action runs later, so the session and buffer are checked once
                     // more before touching the line.
-                    if (!IsCurrentLiveSession(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
+                    if (!IsLiveSessionCurrent(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
                     originalLine.TranslationPreviewLanguageCode = detectedCode;
                     originalLine.TranslationPreviewLanguage = languageName;
                     originalLine.TranslationPreviewText = translated;
@@ -83,7 +83,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             var bubbleText = $"\x1D↳ Translated from {languageName}: {translated}\x1D";
             DispatchIfActive(() =>
             {
-                if (!IsCurrentLiveSession(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
+                if (!IsLiveSessionCurrent(sessionGeneration) || buf.IsRetired || !Buffers.Contains(buf)) return;
                 buf.InsertLineAfter(
                     originalLine,
                     MessageKind.Translation,
@@ -138,7 +138,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     {
         try
         {
-            if (!IsCurrentLiveSession(inviteSessionGeneration)) return;
+            if (!IsLiveSessionCurrent(inviteSessionGeneration)) return;
             var sent = await TryRunLiveSessionSendAsync(
                 inviteSessionGeneration,
                 () => Client.SendRawAsync("NAMES " + channel));

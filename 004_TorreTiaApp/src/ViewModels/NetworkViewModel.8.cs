@@ -114,7 +114,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     /// </summary>
     private async Task ExecuteKickAutoRejoinAsync(string channel, string? key, BufferViewModel buffer, long generation)
     {
-        if (!IsCurrentLiveSession(generation) || !OwnsLiveBuffer(buffer) || Client.IsOnChannel(channel))
+        if (!IsLiveSessionCurrent(generation) || !OwnsLiveBuffer(buffer) || Client.IsOnChannel(channel))
             return;
 
         buffer.AddLine(MessageKind.System, "", $"*** Attempting to rejoin {channel}...");

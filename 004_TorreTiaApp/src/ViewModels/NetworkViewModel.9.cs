@@ -819,7 +819,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         long eventGeneration)
     {
         // Events from an earlier session are ignored.
-        if (!IsCurrentLiveSession(eventGeneration))
+        if (!IsLiveSessionCurrent(eventGeneration))
         {
             return;
         }

@@ -453,7 +453,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void OnChannelBanChanged(ChannelBanChangedEventArgs e, long eventGeneration)
     {
-        if (!IsCurrentLiveSession(eventGeneration)) return;
+        if (!IsLiveSessionCurrent(eventGeneration)) return;
         // Ban events for channels we are neither in nor have a buffer for are not cached.
         if (!Client.IsOnChannel(e.Channel) && !_bufferIndex.ContainsKey(e.Channel)) return;
         if (!_observedBans.TryGetValue(e.Channel, out var list))

@@ -565,7 +565,7 @@ public sealed partial class NetworkViewModel
         // The live-session generation is captured and checked before any state changes. The NAMES
         // request below is tied to that same generation.
         long generation = CaptureLiveSessionGeneration();
-        if (!IsCurrentLiveSession(generation))
+        if (!IsLiveSessionCurrent(generation))
             return;
 
         Client.RestoreBouncerJoinedChannelMembership(channel);

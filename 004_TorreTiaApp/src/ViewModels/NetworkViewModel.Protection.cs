@@ -317,7 +317,7 @@ public sealed partial class NetworkViewModel
         Action action,
         DispatcherPriority priority = DispatcherPriority.Normal)
     {
-        if (!IsCurrentLiveSession(generation)
+        if (!IsLiveSessionCurrent(generation)
             || _dispatcher.HasShutdownStarted
             || _dispatcher.HasShutdownFinished)
         {
@@ -327,7 +327,7 @@ public sealed partial class NetworkViewModel
 
         _dispatcher.BeginInvoke((Action)(() =>
         {
-            if (!IsCurrentLiveSession(generation)
+            if (!IsLiveSessionCurrent(generation)
                 || _dispatcher.HasShutdownStarted
                 || _dispatcher.HasShutdownFinished)
             {

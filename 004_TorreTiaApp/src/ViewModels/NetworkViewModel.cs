@@ -121,7 +121,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     {
         // Events stamped with an earlier session's generation are dropped, so a KICK that arrives
         // late after a reconnect cannot change the new session's state.
-        if (!IsCurrentLiveSession(eventGeneration))
+        if (!IsLiveSessionCurrent(eventGeneration))
             return;
         MaybeRelieveTransientTrackerPressure();
         // Only a channel-kind buffer counts. A buffer of another kind under the same name is

@@ -1,0 +1,769 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Windows.Threading;
+using TorreTia.App.Services;
+using TorreTia.Core;
+
+namespace TorreTia.App.ViewModels;
+
+/// <summary>
+/// The network's core state: its client and profile, the fixed buffers, selection, unread totals,
+/// and the live-session generation that every send and queued UI update is checked against.
+/// </summary>
+public sealed partial class NetworkViewModel
+{
+    private BufferViewModel? _selectedBuffer;
+    private bool _suppressScrollCapture;
+    private BufferViewModel? _translationInputTarget;
+    private BufferViewModel? _translationInputLongMessageBypassTarget;
+    private bool _isTranslationInputEnabled;
+    private BufferViewModel? _renameDraftBuffer;
+    private bool _isRenameWindowOpen;
+    private BufferViewModel? _pendingConnectionErrorBuffer;
+    private string? _pendingConnectionError;
+    private bool _isOperationInProgress;
+    private bool _isClosing;
+    private string? _friendsTarget;
+    private BufferViewModel? _friendsBufferIdentity;
+    private bool _isFriendsBufferVisible;
+    private string _autoJoinGeneral = "";
+    private bool _isBahamutServer;
+    private DateTimeOffset? _lastAwaySessionStartedAt;
+    private DateTimeOffset? _lastAwaySessionEndedAt;
+    private bool _intentionalDisconnect;
+    private string? _connectedServerName;
+    private readonly List<Action> _clientEventUnsubscribers = [];
+    private readonly List<Action> _asyncEventUnsubscribers = [];
+    private readonly DispatcherTimer _isonPollTimer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly ConcurrentDictionary<string, byte> _mutedBufferNotificationTypes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> _openProfileChannels = [];
+    private readonly Dictionary<BufferViewModel, double> _scrollPositions = new();
+    private readonly Dictionary<string, string> _rememberedJoinKeys = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _myAccessLevels = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _ignoreReasons = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _aliasTrackerIdentHosts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _cloneProtectionIgnoredHosts = new(StringComparer.OrdinalIgnoreCase);
+    private DateTimeOffset _statsKRouteStartedUntil;
+
+    /// <summary>The IRC client for this network; one per view model, created in the constructor.</summary>
+    public IrcClient Client { get; private set; }
+
+    public ServerProfile Profile { get; }
+
+    public BufferViewModel ServerBuffer { get; }
+    public BufferViewModel NoticesBuffer { get; }
+    public BufferViewModel NotifyBuffer { get; }
+    public BufferViewModel WhoisBuffer { get; }
+    public BufferViewModel RwhoBuffer { get; }
+    public BufferViewModel OperLogBuffer { get; }
+    public BufferViewModel OperConnectionsBuffer { get; }
+    public BufferViewModel OperMonitorBuffer { get; }
+    public BufferViewModel OperCommunicationsBuffer { get; }
+    public BufferViewModel WallopsBuffer { get; }
+    public BufferViewModel MentionsBuffer { get; }
+    public BufferViewModel AwayLogBuffer { get; }
+
+    /// <summary>Friends (MONITOR list) entries shown while the friends buffer is visible.</summary>
+    public ObservableCollection<FriendEntry> FriendsList { get; } = [];
+
+    /// <summary>The buffer the last command was typed in; replies with no other home go there.</summary>
+    public BufferViewModel? LastCommandBuffer { get; set; }
+
+    public ConnectionState State
+    {
+        get => _state;
+        private set
+        {
+            if (!SetField(ref _state, value)) return;
+            OnPropertyChanged(nameof(IsConnected));
+        }
+    }
+
+    public bool IsConnected => _state == ConnectionState.Connected;
+
+    public DateTimeOffset? ConnectedSince
+    {
+        get => _connectedSince;
+        private set => SetField(ref _connectedSince, value);
+    }
+
+    public int CurrentReconnectAttempt
+    {
+        get => _currentReconnectAttempt;
+        private set
+        {
+            if (!SetField(ref _currentReconnectAttempt, value)) return;
+            OnPropertyChanged(nameof(ConnectionRecoveryText));
+        }
+    }
+
+    /// <summary>The profile name, or its host when the profile has no name.</summary>
+    public string DisplayLabel => string.IsNullOrWhiteSpace(Profile.Name) ? Profile.Host : Profile.Name;
+
+    /// <summary>The network name the server announced, falling back to the profile's label.</summary>
+    public string NetworkDetailsName => Client.NetworkName is { Length: > 0 } name ? name : DisplayLabel;
+
+    /// <summary>The server actually connected to, as the server names itself.</summary>
+    public string ConnectedServerDisplay => _connectedServerName ?? Client.CurrentServerName ?? Profile.Host;
+
+    public string EffectiveServer => Profile.Host;
+
+    public bool IsExpanded
+    {
+        get => _isExpanded;
+        set
+        {
+            if (!SetField(ref _isExpanded, value)) return;
+            Profile.SidebarExpanded = value;
+        }
+    }
+
+    public BufferViewModel? SelectedBuffer
+    {
+        get => _selectedBuffer;
+        set
+        {
+            var previous = _selectedBuffer;
+            if (ReferenceEquals(previous, value)) return;
+            if (previous is not null && !_suppressScrollCapture) SaveScrollPosition(previous);
+            _selectedBuffer = value;
+            OnPropertyChanged();
+            if (value is not null) RestoreTargetScopedDraft(value);
+        }
+    }
+
+    public bool IsRetired => _isRetired;
+
+    /// <summary>Raised once when the network is removed; windows bound to it close on it.</summary>
+    public event EventHandler? Retired;
+
+    public bool IsClosing
+    {
+        get => _isClosing;
+        private set => SetField(ref _isClosing, value);
+    }
+
+    public bool IsDisconnectOperationInProgress
+    {
+        get { lock (_disconnectOperationSync) return _disconnectOperationInProgress; }
+    }
+
+    public bool IsOperationInProgress
+    {
+        get => _isOperationInProgress;
+        private set => SetField(ref _isOperationInProgress, value);
+    }
+
+    public bool IsSelfAway
+    {
+        get => _isSelfAway;
+        private set => SetField(ref _isSelfAway, value);
+    }
+
+    public DateTimeOffset? LastAwaySessionStartedAt
+    {
+        get => _lastAwaySessionStartedAt;
+        private set => SetField(ref _lastAwaySessionStartedAt, value);
+    }
+
+    public DateTimeOffset? LastAwaySessionEndedAt
+    {
+        get => _lastAwaySessionEndedAt;
+        private set => SetField(ref _lastAwaySessionEndedAt, value);
+    }
+
+    public string UserModesDisplay
+    {
+        get => _userModesDisplay;
+        private set => SetField(ref _userModesDisplay, value);
+    }
+
+    public string ServicesSoftwareDisplay
+    {
+        get => _servicesSoftwareDisplay;
+        private set => SetField(ref _servicesSoftwareDisplay, value);
+    }
+
+    /// <summary>Set once DALnet or a Bahamut server is detected; enables the RWHO paths.</summary>
+    public bool IsBahamutServer
+    {
+        get => _isBahamutServer;
+        private set
+        {
+            if (!SetField(ref _isBahamutServer, value)) return;
+            OnPropertyChanged(nameof(SupportsBahamutRwho));
+        }
+    }
+
+    public bool SupportsBahamutRwho => _isBahamutServer;
+
+    public string? PendingConnectionError
+    {
+        get => _pendingConnectionError;
+        private set
+        {
+            if (!SetField(ref _pendingConnectionError, value)) return;
+            if (value is null) _pendingConnectionErrorBuffer = null;
+        }
+    }
+
+    public bool IsRenameWindowOpen
+    {
+        get => _isRenameWindowOpen;
+        set
+        {
+            if (!SetField(ref _isRenameWindowOpen, value)) return;
+            if (!value) _renameDraftBuffer = null;
+        }
+    }
+
+    public bool IsTranslationInputEnabled
+    {
+        get => _isTranslationInputEnabled;
+        set
+        {
+            if (!SetField(ref _isTranslationInputEnabled, value)) return;
+            _translationInputTarget = value ? _selectedBuffer : null;
+            _translationInputLongMessageBypassTarget = null;
+            OnPropertyChanged(nameof(CanShowTranslationInputPopOutWindow));
+            OnPropertyChanged(nameof(PreviewBroadcastText));
+        }
+    }
+
+    public bool CanShowTranslationInputPopOutWindow => _isTranslationInputEnabled && _translationInputTarget is not null;
+
+    /// <summary>Tells which conversation translated input is about to be sent to.</summary>
+    public string PreviewBroadcastText => _translationInputTarget is { } target && _isTranslationInputEnabled
+        ? $"Translated input goes to {target.Name} on {DisplayLabel}."
+        : string.Empty;
+
+    public bool IsFriendsBufferVisible => _isFriendsBufferVisible && _friendsBufferIdentity is not null;
+
+    public int UnreadCount => _cachedUnreadCount;
+    public int MentionCount => _cachedMentionCount;
+    public bool HasUnread => _cachedUnreadConversationCount > 0;
+    public bool HasMentions => _cachedMentionConversationCount > 0;
+
+    public string ConnectionRecoveryText => _currentReconnectAttempt > 0
+        ? $"Reconnecting (attempt {_currentReconnectAttempt}). {_reconnectCount} successful reconnect{(_reconnectCount == 1 ? "" : "s")} this session."
+        : $"{_reconnectCount} successful reconnect{(_reconnectCount == 1 ? "" : "s")} this session. Last disconnect: {_lastDisconnectReason}";
+
+    // ---- Live session generation -------------------------------------------------------------
+
+    /// <summary>
+    /// The generation of the current live session. It advances whenever the connection becomes
+    /// Connected or Disconnected, so work captured under an older generation is dropped.
+    /// </summary>
+    public long CurrentLiveSessionGeneration => Interlocked.Read(ref _liveSessionGeneration);
+
+    public long CaptureLiveSessionGeneration() => Interlocked.Read(ref _liveSessionGeneration);
+
+    public bool IsLiveSessionCurrent(long generation)
+        => !_isRetired && generation == Interlocked.Read(ref _liveSessionGeneration);
+
+    public long CaptureConnectionAttemptSerial() => Interlocked.Read(ref _connectionAttemptSerial);
+
+    public long NextOneShotRequestToken() => Interlocked.Increment(ref _oneShotRequestSerial);
+
+    private string BuildLogicalTargetKey() => LogicalSessionTarget.Build(Profile);
+
+    public bool OwnsClient(IrcClient? client) => client is not null && ReferenceEquals(client, Client) && !_isRetired;
+
+    /// <summary>True while the buffer belongs to this network and has not been closed.</summary>
+    public bool OwnsLiveBuffer(BufferViewModel? buffer)
+        => buffer is not null && ReferenceEquals(buffer.Network, this) && !buffer.IsRetired && !_isRetired;
+
+    /// <summary>The buffer itself while this network still owns it, else the server buffer.</summary>
+    private BufferViewModel ResolveOwnedResultBuffer(BufferViewModel? buffer)
+        => buffer is not null && OwnsLiveBuffer(buffer) && (Buffers.Contains(buffer) || IsFixedBuffer(buffer)) ? buffer : ServerBuffer;
+
+    private bool IsFixedBuffer(BufferViewModel buffer)
+        => ReferenceEquals(buffer, ServerBuffer) || ReferenceEquals(buffer, NoticesBuffer) || ReferenceEquals(buffer, NotifyBuffer)
+        || ReferenceEquals(buffer, WhoisBuffer) || ReferenceEquals(buffer, RwhoBuffer) || ReferenceEquals(buffer, OperLogBuffer)
+        || ReferenceEquals(buffer, OperConnectionsBuffer) || ReferenceEquals(buffer, OperMonitorBuffer)
+        || ReferenceEquals(buffer, OperCommunicationsBuffer) || ReferenceEquals(buffer, WallopsBuffer)
+        || ReferenceEquals(buffer, MentionsBuffer) || ReferenceEquals(buffer, AwayLogBuffer);
+
+    /// <summary>
+    /// Runs the send only while the generation is current; a failed send is logged. Returns true
+    /// only when the send ran and completed.
+    /// </summary>
+    public async Task<bool> TryRunLiveSessionSendAsync(long generation, Func<Task> send)
+    {
+        if (!IsLiveSessionCurrent(generation)) return false;
+        try
+        {
+            await send().ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ErrorLogService.Write($"Send on {DisplayLabel}", ex);
+            return false;
+        }
+    }
+
+    /// <summary>Fire-and-forget send for the current live session.</summary>
+    public void ObserveLiveSessionSend(Func<Task> send, string source)
+        => ObserveLiveSessionSend(CaptureLiveSessionGeneration(), send, source);
+
+    /// <summary>Fire-and-forget send tied to the given generation; failures are observed and logged.</summary>
+    public void ObserveLiveSessionSend(long generation, Func<Task> send, string source)
+        => TaskReliability.Observe(TryRunLiveSessionSendAsync(generation, send), source);
+
+    /// <summary>Waits, then runs the action on the UI thread if the session is still the same one.</summary>
+    private async Task RunDelayedForLiveSessionAsync(TimeSpan delay, long generation, Action action)
+    {
+        if (!IsLiveSessionCurrent(generation)) return;
+        try
+        {
+            await Task.Delay(delay, _lifetimeCts.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        DispatchIfLiveSession(generation, action);
+    }
+
+    /// <summary>A token cancelled when the live session ends or the network is retired.</summary>
+    private CancellationTokenSource CreateLiveSessionCancellation(long generation)
+    {
+        CancellationTokenSource linked;
+        lock (_liveSessionLifetimeSync)
+        {
+            linked = CancellationTokenSource.CreateLinkedTokenSource(_liveSessionCts.Token, _lifetimeCts.Token);
+        }
+        if (!IsLiveSessionCurrent(generation)) linked.Cancel();
+        return linked;
+    }
+
+    /// <summary>Queues the action on the UI thread unless the view is retired or shutting down.</summary>
+    private void DispatchIfActive(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+    {
+        if (_isRetired || _dispatcher.HasShutdownStarted || _dispatcher.HasShutdownFinished) return;
+        _dispatcher.BeginInvoke((Action)(() =>
+        {
+            if (_isRetired || _dispatcher.HasShutdownStarted || _dispatcher.HasShutdownFinished) return;
+            action();
+        }), priority);
+    }
+
+    /// <summary>Like <see cref="DispatchIfActive"/>, but dropped once a newer connection attempt began.</summary>
+    private void DispatchIfConnectionAttempt(long attemptSerial, Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+    {
+        if (attemptSerial != CaptureConnectionAttemptSerial()) return;
+        DispatchIfActive(() =>
+        {
+            if (attemptSerial != CaptureConnectionAttemptSerial()) return;
+            action();
+        }, priority);
+    }
+
+    /// <summary>
+    /// Applies a client state change on the UI thread: the state, the connected time, the
+    /// reconnect counters and the attempt's logical target.
+    /// </summary>
+    private void HandleConnectionStateChanged(ConnectionState state, long attemptSerial, string? attemptTargetKey)
+    {
+        if (_isRetired || attemptSerial != CaptureConnectionAttemptSerial()) return;
+        if (attemptTargetKey is not null) _connectionAttemptTargetKey = attemptTargetKey;
+        var previous = _state;
+        State = state;
+        if (state == ConnectionState.Connected)
+        {
+            if (_hasConnectedOnce && previous != ConnectionState.Connected) ReconnectCount++;
+            _hasConnectedOnce = true;
+            _intentionalDisconnect = false;
+            CurrentReconnectAttempt = 0;
+            ConnectedSince = DateTimeOffset.Now;
+            LastSuccessfulConnectAt = DateTimeOffset.Now;
+            _activeSessionTargetKey = _connectionAttemptTargetKey;
+        }
+        else if (state == ConnectionState.Disconnected)
+        {
+            ConnectedSince = null;
+            _activeSessionTargetKey = null;
+        }
+        else if (state == ConnectionState.Connecting && _hasConnectedOnce && !_intentionalDisconnect)
+        {
+            CurrentReconnectAttempt++;
+        }
+        OnPropertyChanged(nameof(ConnectedServerDisplay));
+        OnPropertyChanged(nameof(NetworkDetailsName));
+    }
+
+    /// <summary>Marks the next disconnect as asked for, so it is not counted as a reconnect.</summary>
+    public void MarkIntentionalDisconnect() => _intentionalDisconnect = true;
+
+    /// <summary>
+    /// Quits and disconnects unless a disconnect is already running. Returns false when one was.
+    /// </summary>
+    public async Task<bool> TryDisconnectAsync(string? quitMessage)
+    {
+        lock (_disconnectOperationSync)
+        {
+            if (_disconnectOperationInProgress) return false;
+            _disconnectOperationInProgress = true;
+        }
+        OnPropertyChanged(nameof(IsDisconnectOperationInProgress));
+        IsOperationInProgress = true;
+        try
+        {
+            _intentionalDisconnect = true;
+            await Client.DisconnectAsync(quitMessage).ConfigureAwait(true);
+            return true;
+        }
+        finally
+        {
+            lock (_disconnectOperationSync) _disconnectOperationInProgress = false;
+            IsOperationInProgress = false;
+            OnPropertyChanged(nameof(IsDisconnectOperationInProgress));
+        }
+    }
+
+    /// <summary>
+    /// The network keeps one client for its whole life. Returns true while that client can be used
+    /// (the view is not retired); reserveSession marks an operation as running on it.
+    /// </summary>
+    public bool EnsurePermanentClient(bool reserveSession)
+    {
+        if (_isRetired || _isClosing) return false;
+        if (reserveSession) IsOperationInProgress = true;
+        return true;
+    }
+
+    /// <summary>Retires the network: unhooks the client and timers, cancels its work and raises Retired.</summary>
+    public void Retire()
+    {
+        if (_isRetired) return;
+        IsClosing = true;
+        _isRetired = true;
+        foreach (var unsubscribe in _clientEventUnsubscribers) unsubscribe();
+        _clientEventUnsubscribers.Clear();
+        foreach (var unsubscribe in _asyncEventUnsubscribers) unsubscribe();
+        _asyncEventUnsubscribers.Clear();
+        _uptimeTimer.Stop();
+        _isonTimer.Stop();
+        _lagCheckTimer.Stop();
+        _isonPollTimer.Stop();
+        _nickWatchChannelTimer.Stop();
+        _transientStateHousekeepingTimer.Stop();
+        _historicalPlaybackSummaryTimer.Stop();
+        _lifetimeCts.Cancel();
+        lock (_liveSessionLifetimeSync) _liveSessionCts.Cancel();
+        foreach (var buffer in Buffers.ToList()) buffer.Retire();
+        OnPropertyChanged(nameof(IsRetired));
+        Retired?.Invoke(this, EventArgs.Empty);
+    }
+
+    // ---- Timers --------------------------------------------------------------------------------
+
+    private void UptimeTimer_Tick(object? sender, EventArgs e)
+    {
+        if (_connectedSince is null) return;
+        OnPropertyChanged("UptimeDisplay");
+    }
+
+    private void IsonTimer_Tick(object? sender, EventArgs e)
+    {
+        if (State != ConnectionState.Connected || Client.SupportsMonitor || _watchedNicks.Count == 0) return;
+        ObserveLiveSessionSend(() => Client.IsonAsync(_watchedNicks), "Watch-list ISON");
+    }
+
+    private void LagCheckTimer_Tick(object? sender, EventArgs e)
+    {
+        var settings = AppSettings.Instance;
+        if (State != ConnectionState.Connected || !settings.SelfLagCheckEnabled && !settings.StatusWidgetLatency) return;
+        ObserveLiveSessionSend(() => Client.SendLagPingAsync(), "Lag ping");
+    }
+
+    // ---- Buffers and unread totals -------------------------------------------------------------
+
+    private void Buffers_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (e.NewItems is not null)
+        {
+            foreach (BufferViewModel buffer in e.NewItems)
+            {
+                buffer.PropertyChanged -= BufferUnreadPropertyChanged;
+                buffer.PropertyChanged += BufferUnreadPropertyChanged;
+            }
+        }
+        if (e.OldItems is not null)
+        {
+            foreach (BufferViewModel buffer in e.OldItems)
+                buffer.PropertyChanged -= BufferUnreadPropertyChanged;
+        }
+        UpdateUnreadTotals();
+    }
+
+    private void AppNetworkBuffer_CollectionChangedLocal(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Channel).ToList());
+        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Query).ToList());
+    }
+
+    private void BufferUnreadPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(BufferViewModel.UnreadCount) or nameof(BufferViewModel.MentionCount)
+            or nameof(BufferViewModel.HasUnread) or nameof(BufferViewModel.IsMentioned))
+            UpdateUnreadTotals();
+    }
+
+    /// <summary>Recounts unread lines and mentions over the network's buffers and raises the totals that changed.</summary>
+    private void UpdateUnreadTotals()
+    {
+        int unread = 0, mentions = 0, unreadConversations = 0, mentionConversations = 0;
+        foreach (var buffer in Buffers)
+        {
+            if (buffer.IsRetired) continue;
+            unread += buffer.UnreadCount;
+            mentions += buffer.MentionCount;
+            if (buffer.UnreadCount > 0) unreadConversations++;
+            if (buffer.MentionCount > 0) mentionConversations++;
+        }
+        if (_cachedUnreadCount != unread) { _cachedUnreadCount = unread; OnPropertyChanged(nameof(UnreadCount)); }
+        if (_cachedMentionCount != mentions) { _cachedMentionCount = mentions; OnPropertyChanged(nameof(MentionCount)); }
+        if (_cachedUnreadConversationCount != unreadConversations) { _cachedUnreadConversationCount = unreadConversations; OnPropertyChanged(nameof(HasUnread)); }
+        if (_cachedMentionConversationCount != mentionConversations) { _cachedMentionConversationCount = mentionConversations; OnPropertyChanged(nameof(HasMentions)); }
+    }
+
+    /// <summary>Makes target hold exactly items, in order, touching only what differs.</summary>
+    private static void ReplaceAll<T>(ObservableCollection<T> target, IReadOnlyList<T> items)
+    {
+        for (int i = 0; i < items.Count; i++)
+        {
+            if (i < target.Count && EqualityComparer<T>.Default.Equals(target[i], items[i])) continue;
+            var existing = target.IndexOf(items[i]);
+            if (existing > i) target.Move(existing, i);
+            else target.Insert(i, items[i]);
+        }
+        while (target.Count > items.Count) target.RemoveAt(target.Count - 1);
+    }
+
+    private void SaveScrollPosition(BufferViewModel buffer)
+    {
+        if (_suppressScrollCapture) return;
+        _scrollPositions[buffer] = buffer.Messages.Count;
+    }
+
+    private void EnsureNoticesBufferVisible() => EnsureBufferVisible(NoticesBuffer);
+    private void EnsureWhoisBufferVisible() => EnsureBufferVisible(WhoisBuffer);
+    private void EnsureRwhoBufferVisible() => EnsureBufferVisible(RwhoBuffer);
+    private void EnsureOperLogBufferVisible() => EnsureBufferVisible(OperLogBuffer);
+    private void EnsureOperConnectionsBufferVisible() => EnsureBufferVisible(OperConnectionsBuffer);
+    private void EnsureOperMonitorBufferVisible() => EnsureBufferVisible(OperMonitorBuffer);
+    private void EnsureOperCommunicationsBufferVisible() => EnsureBufferVisible(OperCommunicationsBuffer);
+    private void EnsureWallopsBufferVisible() => EnsureBufferVisible(WallopsBuffer);
+
+    // ---- Join keys, hopping and access ---------------------------------------------------------
+
+    /// <summary>Remembers the key a channel was joined with, so rejoin and cycle can reuse it.</summary>
+    public void RememberJoinKey(string channel, string? key)
+    {
+        if (string.IsNullOrWhiteSpace(channel)) return;
+        if (string.IsNullOrWhiteSpace(key)) _rememberedJoinKeys.Remove(channel);
+        else _rememberedJoinKeys[channel] = key.Trim();
+    }
+
+    /// <summary>A key saved for reconnect, then one remembered from a join, then the buffer's key; null when none.</summary>
+    public string? GetPreferredJoinKey(string channel)
+    {
+        lock (_joinedChannelSync)
+        {
+            if (_channelKeysToRestoreAfterReconnect.TryGetValue(channel, out var restored) && !string.IsNullOrWhiteSpace(restored))
+                return restored;
+            if (_joinedChannelKeysThisConnection.TryGetValue(channel, out var joined) && !string.IsNullOrWhiteSpace(joined))
+                return joined;
+        }
+        if (_rememberedJoinKeys.TryGetValue(channel, out var remembered)) return remembered;
+        return _bufferIndex.TryGetValue(channel, out var buffer) && !string.IsNullOrWhiteSpace(buffer.ChannelKey) ? buffer.ChannelKey : null;
+    }
+
+    /// <summary>Joins a channel with its preferred key, only for the given (or current) live session.</summary>
+    public Task<bool> JoinKnownChannelAsync(string channel, long? sessionGeneration = null)
+    {
+        var generation = sessionGeneration ?? CaptureLiveSessionGeneration();
+        var key = GetPreferredJoinKey(channel);
+        return TryRunLiveSessionSendAsync(generation, () => Client.JoinAsync(channel, key));
+    }
+
+    /// <summary>Marks a channel as being cycled (part then join), so the part is not treated as leaving it.</summary>
+    public void MarkHopping(string channel)
+    {
+        _hoppingChannels.Add(channel);
+        _hopRequestTokens[channel] = NextOneShotRequestToken();
+    }
+
+    public void CancelHopping(string channel)
+    {
+        _hoppingChannels.Remove(channel);
+        _hopRequestTokens.Remove(channel);
+    }
+
+    /// <summary>Records the access level services reported for this user in a channel.</summary>
+    public void SetMyAccessLevel(string channel, string level)
+    {
+        _myAccessLevels[channel] = level;
+        if (_bufferIndex.TryGetValue(channel, out var buffer)) buffer.RefreshUsers();
+    }
+
+    /// <summary>True when this user holds half-op or above in the channel, or is an IRC operator.</summary>
+    public bool CanModerate(string channel)
+    {
+        if (Client.IsOper) return true;
+        return Client.TryGetChannelUserState(channel, Client.CurrentNick, out var self)
+            && self.Modes.Overlaps(ModerationModes);
+    }
+
+    private static readonly char[] ModerationModes = ['q', 'a', 'o', 'h'];
+
+    /// <summary>True when this user is in the channel on a connected session.</summary>
+    public bool CanInteract(string channel) => State == ConnectionState.Connected && Client.IsOnChannel(channel);
+
+    public bool CanUseIrcOperAdministration() => State == ConnectionState.Connected && Client.IsOper;
+
+    /// <summary>The services convention of the profile, or one matching the detected services software.</summary>
+    public ServicesConvention? EffectiveServicesConvention()
+        => NetworkServicesCatalog.ResolveForProfile(Client.NetworkName, Profile.Name, Profile.Host);
+
+    /// <summary>"nick!user@host" and "nick (host)" forms shortened to the nick.</summary>
+    public static string StripHostSuffix(string value)
+    {
+        if (string.IsNullOrEmpty(value)) return value;
+        var bang = value.IndexOf('!');
+        if (bang > 0) return value[..bang];
+        var paren = value.IndexOf(" (", StringComparison.Ordinal);
+        return paren > 0 ? value[..paren] : value;
+    }
+
+    /// <summary>Channel names compared the server's way (CASEMAPPING).</summary>
+    private bool ChannelMatches(string a, string b) => Client.IrcEquals(a, b);
+
+    /// <summary>Glob match (* and ?) of an IRC name, folded with the server's case mapping.</summary>
+    private bool MatchesWildcardPattern(string pattern, string value)
+    {
+        if (string.IsNullOrEmpty(pattern)) return false;
+        var regex = "^" + System.Text.RegularExpressions.Regex.Escape(Client.FoldIrcIdentifier(pattern))
+            .Replace("\\*", ".*").Replace("\\?", ".") + "$";
+        return System.Text.RegularExpressions.Regex.IsMatch(Client.FoldIrcIdentifier(value), regex,
+            System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    }
+
+    /// <summary>True when a mask part is only wildcards (and, for the ident, an optional ~).</summary>
+    private static bool IsWildcardOnlyPattern(string part, bool allowTilde)
+    {
+        if (string.IsNullOrEmpty(part)) return true;
+        foreach (var c in part)
+        {
+            if (c == '*' || c == '?') continue;
+            if (allowTilde && c == '~') continue;
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>True when the folded channel name contains the pattern with its wildcards and leading # removed.</summary>
+    private bool ChannelNameContainsPattern(string pattern, string channel)
+    {
+        var core = pattern.Trim().Trim('*').TrimStart('#', '&');
+        if (core.Length == 0) return false;
+        if (core.Contains('*') || core.Contains('?')) return MatchesWildcardPattern("*" + core + "*", channel);
+        return Client.FoldIrcIdentifier(channel).Contains(Client.FoldIrcIdentifier(core), StringComparison.Ordinal);
+    }
+
+    // ---- Ignore and notify ---------------------------------------------------------------------
+
+    public bool IsIgnoring(string nick) => MatchesIgnoreList(Profile.FullyIgnoredNicks, nick) is not null;
+
+    public bool IsNotifyWhenOnline(string nick) => _watchedNicks.Contains(nick);
+
+    /// <summary>Ignores everything from the nick or mask.</summary>
+    public void IgnoreEverything(string pattern, string? reason = null)
+    {
+        if (!Profile.FullyIgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.FullyIgnoredNicks.Add(pattern);
+        if (!string.IsNullOrWhiteSpace(reason)) _ignoreReasons["full:" + pattern] = reason.Trim();
+        NotifyProfileChanged();
+    }
+
+    public void StopIgnoringEverything(string pattern)
+    {
+        Profile.FullyIgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
+        _ignoreReasons.Remove("full:" + pattern);
+        NotifyProfileChanged();
+    }
+
+    /// <summary>Ignores private messages and notices from the nick or mask.</summary>
+    public void IgnorePrivates(string pattern, string? reason = null)
+    {
+        if (!Profile.IgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.IgnoredNicks.Add(pattern);
+        if (!string.IsNullOrWhiteSpace(reason)) _ignoreReasons["private:" + pattern] = reason.Trim();
+        NotifyProfileChanged();
+    }
+
+    public void StopIgnoringPrivates(string pattern)
+    {
+        Profile.IgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
+        _ignoreReasons.Remove("private:" + pattern);
+        NotifyProfileChanged();
+    }
+
+    private string? GetIgnoreReason(string pattern, bool fullIgnore)
+        => _ignoreReasons.TryGetValue((fullIgnore ? "full:" : "private:") + pattern, out var reason) ? reason : null;
+
+    /// <summary>The first entry that names the nick or whose mask matches it; null when none does.</summary>
+    private string? MatchesIgnoreList(IEnumerable<string> entries, string nick)
+    {
+        foreach (var entry in entries)
+        {
+            if (Client.IrcEquals(entry, nick)) return entry;
+            if ((entry.Contains('*') || entry.Contains('?')) && MatchesWildcardPattern(entry, nick)) return entry;
+        }
+        return null;
+    }
+
+    /// <summary>Uses the ident rather than the host as the alias-tracker key for a shared host.</summary>
+    public bool UseIdentForAliasTrackerHost(string host) => !string.IsNullOrWhiteSpace(host) && _aliasTrackerIdentHosts.Add(host.Trim());
+
+    /// <summary>Leaves a host out of clone detection (shared hosts, bouncers).</summary>
+    public bool IgnoreHostForCloneProtection(string host) => !string.IsNullOrWhiteSpace(host) && _cloneProtectionIgnoredHosts.Add(host.Trim());
+
+    /// <summary>Applies a watched nick coming online or going offline to the notify buffer and friends list.</summary>
+    private void OnNotifyStatusChanged(string nick, bool isOnline)
+    {
+        if (string.IsNullOrWhiteSpace(nick) || !_watchedNicks.Contains(nick)) return;
+        var changed = isOnline ? _knownOnline.Add(nick) : _knownOnline.Remove(nick);
+        var friend = FriendsList.FirstOrDefault(f => Client.IrcEquals(f.Nick, nick));
+        if (friend is not null) friend.IsOnline = isOnline;
+        if (!changed) return;
+        NotifyBuffer.AddLine(MessageKind.System, "", isOnline
+            ? $"*** {nick} is now online on {DisplayLabel}."
+            : $"*** {nick} has gone offline on {DisplayLabel}.", null, false, true);
+    }
+
+    /// <summary>Tells bindings and the settings store that the profile changed.</summary>
+    public void NotifyProfileChanged()
+    {
+        OnPropertyChanged(nameof(Profile));
+        OnPropertyChanged(nameof(DisplayLabel));
+        AppSettings.Instance.TrySave();
+    }
+
+    /// <summary>Begins routing STATS k replies to the buffer of the last command for a short while.</summary>
+    public void BeginStatsKReplyRouting() => _statsKRouteUntil = DateTimeOffset.Now.AddSeconds(15);
+
+    /// <summary>While STATS k routing is active, K-line reply lines go to the last command's buffer.</summary>
+    private bool TryRouteStatsKReply(string text)
+    {
+        if (DateTimeOffset.Now > _statsKRouteUntil || string.IsNullOrEmpty(text)) return false;
+        var isKLine = text.StartsWith("K ", StringComparison.Ordinal) || text.Contains("K-line", StringComparison.OrdinalIgnoreCase)
+            || text.Contains("End of /STATS", StringComparison.OrdinalIgnoreCase);
+        if (!isKLine) return false;
+        ResolveOwnedResultBuffer(LastCommandBuffer).AddLine(MessageKind.System, "", text);
+        if (text.Contains("End of /STATS", StringComparison.OrdinalIgnoreCase)) _statsKRouteUntil = DateTimeOffset.MinValue;
+        return true;
+    }
+}
