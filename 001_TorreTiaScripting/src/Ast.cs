@@ -12,7 +12,7 @@ public sealed record LiteralExpr(string Value) : Expr;
 public sealed record IdentifierExpr(string Name, List<Expr> Args, string? Property = null) : Expr;
 public sealed record VariableExpr(string Name) : Expr;
 public sealed record BinaryExpr(Expr Left, TokenType Op, Expr Right) : Expr;
-public sealed record MircConditionExpr(Expr Left, string Op, Expr Right, bool Negated = false) : Expr;
+public sealed record MircConditionExpr(Expr Left, string Op, Expr? Right, bool Negated = false) : Expr;
 public sealed record UnaryExpr(TokenType Op, Expr Operand) : Expr;
 public sealed record TemplateExpr(string Text) : Expr;
 
@@ -24,4 +24,4 @@ public sealed record CommandStatement(string RawLine) : Statement;
 /// Then and Else are also compared by reference, so equal-looking branches are unequal unless they
 /// share the same lists.
 /// </summary>
-public sealed record IfStatement(Expr Condition, List<Statement> Then, List<Statement> Else) : Statement;
+public sealed record IfStatement(Expr Condition, List<Statement> Then, List<Statement>? Else) : Statement;

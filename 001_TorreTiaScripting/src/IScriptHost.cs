@@ -85,11 +85,11 @@ public interface IScriptHost
 
     void SendAction(string target, string text);
 
-    void Join(string channel, string key);
+    void Join(string channel, string? key);
 
-    void Part(string channel, string reason);
+    void Part(string channel, string? reason);
 
-    void Kick(string channel, string nick, string reason);
+    void Kick(string channel, string nick, string? reason);
 
     void SetMode(string target, string modes);
 
@@ -106,7 +106,7 @@ public interface IScriptHost
     /// the same kind of value to run the command under that file.
     /// </summary>
     void SetTimer(
-        string name,
+        string? name,
         int repeatCount,
         double intervalSeconds,
         string commandToRun,
@@ -163,7 +163,7 @@ public interface IScriptHost
 
     void SetTimestampsEnabled(bool enabled);
 
-    void SetTitleBar(string text);
+    void SetTitleBar(string? text);
 
     void Beep();
 

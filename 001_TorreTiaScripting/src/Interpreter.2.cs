@@ -123,10 +123,21 @@ public sealed partial class Interpreter
             return "";
 
         // A root such as "C:\" already ends in a separator, so none is added.
-        return directory.EndsWith(Path.DirectorySeparatorChar) ||
-               directory.EndsWith(Path.AltDirectorySeparatorChar)
-            ? directory
-            : directory + Path.DirectorySeparatorChar;
+        return EnsureTrailingSeparator(directory);
+    }
+
+    /// <summary>
+    /// Blank input gives "". For example, "C:\logs" becomes "C:\logs\" and a path that already ends
+    /// with a separator is left as it is.
+    /// </summary>
+    private static string EnsureTrailingSeparator(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return "";
+        var trimmed = path.Trim();
+        return trimmed.EndsWith(Path.DirectorySeparatorChar)
+            || trimmed.EndsWith(Path.AltDirectorySeparatorChar)
+            ? trimmed
+            : trimmed + Path.DirectorySeparatorChar;
     }
 
     private string EvalScript(List<string> args)
@@ -518,7 +529,7 @@ public sealed partial class Interpreter
         DateTimeOffset now = DateTimeOffset.UtcNow;
         // With no format the result is Unix seconds, not a formatted date.
         return args.Count > 0 && args[0].Length > 0
-            ? FormatMircDateTime(now, args[0], utc: true)
+            ? FormatMircDateTime(now, args[0], forceUtc: true)
             : now.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
     }
 

@@ -264,9 +264,7 @@ public sealed partial class Interpreter
         var directory = Path.GetDirectoryName(args[0]);
         // A bare file name or a root path has no parent here, so the result is "".
         if (string.IsNullOrEmpty(directory)) return "";
-        return directory.EndsWith(Path.DirectorySeparatorChar) || directory.EndsWith(Path.AltDirectorySeparatorChar)
-            ? directory
-            : directory + Path.DirectorySeparatorChar;
+        return EnsureTrailingSeparator(directory);
     }
 
     private string EvalExists(List<string> args, bool wantFile, bool wantDirectory)

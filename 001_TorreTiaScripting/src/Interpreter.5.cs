@@ -183,6 +183,17 @@ public sealed partial class Interpreter
         return parts.Any(p => string.Equals(p, args[1], StringComparison.Ordinal)) ? "1" : "0";
     }
 
+    private static string EvalRepTok(List<string> args)
+    {
+        if (args.Count < 4 || !int.TryParse(args[3], out int delNum)) return args.Count > 0 ? args[0] : "";
+        var delimChar = (char)delNum;
+        var parts = args[0].Split(delimChar);
+        // Replaces every match, ignoring case; there is no N selecting one occurrence.
+        for (int i = 0; i < parts.Length; i++)
+            if (string.Equals(parts[i], args[1], StringComparison.OrdinalIgnoreCase)) parts[i] = args[2];
+        return string.Join(delimChar, parts);
+    }
+
     private static string EvalRepTokCaseSensitive(List<string> args)
     {
         if (args.Count < 4 || !int.TryParse(args[3], out int delNum)) return args.Count > 0 ? args[0] : "";
@@ -758,6 +769,48 @@ public sealed partial class Interpreter
         // Otherwise args[1] is a key. A numeric index given without a third argument, or out of
         // range, is looked up as a key.
         return table.GetValueOrDefault(args[1], "");
+    }
+
+    /// <summary>
+    /// $hfind(table, pattern[, N[, mode]])[.item|.data]: the key of the Nth item (1 by default,
+    /// 0 = number of matches) whose key matches the pattern. Modes: w wildcard (the default), n
+    /// exact text, r regular expression. The .data property matches the pattern against the
+    /// values instead, still returning the key; .item is the key search.
+    /// </summary>
+    private string EvalHfind(List<string> args)
+    {
+        if (args.Count < 2 || !_hashTables.TryGetValue(args[0], out var table))
+            return "";
+        string pattern = args[1];
+        // The padding paths put the property at index 4; a bare call carries none.
+        bool searchData = args.Count > 4 && args[^1].Equals("data", StringComparison.OrdinalIgnoreCase);
+        int n = 1;
+        if (args.Count > 2 && !int.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out n))
+            return "";
+        string mode = args.Count > 3 && args[3].Length > 0 ? args[3].ToLowerInvariant() : "w";
+
+        Func<string, bool> matches;
+        switch (mode)
+        {
+            case "w": matches = s => ScriptEngine.WildcardMatches(pattern, s); break;
+            case "n": matches = s => string.Equals(s, pattern, StringComparison.OrdinalIgnoreCase); break;
+            case "r": matches = s => Regex.IsMatch(s, pattern, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100)); break;
+            default: return "";
+        }
+
+        try
+        {
+            // Positions follow the table's enumeration order, as in $hget.
+            var found = table.Where(item => matches(searchData ? item.Value : item.Key)).Select(item => item.Key).ToList();
+            if (n == 0)
+                return found.Count.ToString(CultureInfo.InvariantCulture);
+            return n >= 1 && n <= found.Count ? found[n - 1] : "";
+        }
+        // An invalid or runaway regular expression finds nothing.
+        catch (Exception ex) when (ex is ArgumentException or RegexMatchTimeoutException)
+        {
+            return "";
+        }
     }
 }
 }

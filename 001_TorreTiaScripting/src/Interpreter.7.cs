@@ -799,6 +799,24 @@ public sealed partial class Interpreter
     }
 
     /// <summary>
+    /// Takes the first word off <paramref name="remaining"/> (see SplitFirstWord) and returns it;
+    /// "" when nothing is left.
+    /// </summary>
+    private static string NextWord(ref string remaining)
+    {
+        var (word, rest) = SplitFirstWord(remaining);
+        remaining = rest;
+        return word;
+    }
+
+    /// <summary>
+    /// Case-insensitive wildcard match of <paramref name="candidate"/> against
+    /// <paramref name="pattern"/>; ScriptEngine.WildcardMatches with the arguments the other way round.
+    /// </summary>
+    private static bool LikePattern(string candidate, string pattern)
+        => ScriptEngine.WildcardMatches(pattern, candidate);
+
+    /// <summary>
     /// Only spaces separate tokens; tabs stay inside them.
     /// </summary>
     private static List<string> SplitWhitespace(string s)

@@ -478,7 +478,7 @@ public sealed partial class Interpreter
         // same name and receives any suffix as an extra argument.
         if (HasAlias(name))
         {
-            return (CallAlias(name, args, returnValue: true), callEnd);
+            return (CallAlias(name, args, asIdentifier: true), callEnd);
         }
 
         return (EvaluateIdentifier(name, args), callEnd);

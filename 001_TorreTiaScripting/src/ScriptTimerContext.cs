@@ -7,7 +7,7 @@ public sealed record ScriptTimerContext(
     string? Nick,
     string? Channel,
     string? UserHost,
-    string EventType,
+    string? EventType,
     string? Target,
     int UserLevel,
     int MatchedLevel);

@@ -11,7 +11,7 @@ public sealed record LabelStatement(string Name) : Statement;
 /// Target is an expression, unlike LabelStatement's fixed name.
 /// </summary>
 public sealed record GotoStatement(Expr Target) : Statement;
-public sealed record VarDeclStatement(string Name, Expr Value) : Statement;
+public sealed record VarDeclStatement(string Name, Expr? Value) : Statement;
 public sealed record AssignStatement(string Name, Expr Value) : Statement;
-public sealed record ReturnStatement(Expr Value) : Statement;
+public sealed record ReturnStatement(Expr? Value) : Statement;
 public sealed record HaltStatement : Statement;
