@@ -1,6 +1,3 @@
-using TorreTia.Core.Ctcp;
-using TorreTia.Core.Dcc;
-using TorreTia.Core.Modes;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;

@@ -911,4 +911,99 @@ public sealed partial class IrcClient : IAsyncDisposable
                 break;
         }
     }
+
+    /// <summary>
+    /// Reads one 005 RPL_ISUPPORT line: the tokens between our nick and the closing text. A
+    /// "-TOKEN" puts that setting back to its default. Raises NetworkNameDetected for NETWORK and
+    /// MonitorCapabilitiesChanged for MONITOR.
+    /// </summary>
+    private void HandleISupport(IrcMessage msg)
+    {
+        for (var i = 1; i < msg.Parameters.Count - 1; i++)
+        {
+            var token = msg.Parameters[i];
+            var negated = token.StartsWith('-');
+            if (negated) token = token[1..];
+            var eq = token.IndexOf('=');
+            var key = (eq < 0 ? token : token[..eq]).ToUpperInvariant();
+            var value = negated || eq < 0 ? null : UnescapeISupportValue(token[(eq + 1)..]);
+            switch (key)
+            {
+                case "PREFIX":
+                    // "(qaohv)~&@%+": letters and symbols pair by index; an empty value means none.
+                    if (value is null)
+                    {
+                        _prefixLetters = DefaultPrefixLetters;
+                        _prefixSymbols = DefaultPrefixSymbols;
+                    }
+                    else if (value.Length == 0)
+                    {
+                        _prefixLetters = "";
+                        _prefixSymbols = "";
+                    }
+                    else if (value.StartsWith('(') && value.IndexOf(')') is var close and > 0
+                        && close - 1 == value.Length - close - 1)
+                    {
+                        _prefixLetters = value[1..close];
+                        _prefixSymbols = value[(close + 1)..];
+                    }
+                    break;
+                case "CHANTYPES":
+                    _channelTypes = value is null
+                        ? DefaultChannelTypes
+                        : new string(value.Where(c => c > ' ' && c != ',' && c != ':' && !char.IsLetterOrDigit(c)).Distinct().ToArray());
+                    break;
+                case "STATUSMSG":
+                    _statusMsgPrefixes = value ?? "";
+                    break;
+                case "CHANMODES":
+                    var groups = (value ?? $"{DefaultChanModesA},{DefaultChanModesB},{DefaultChanModesC},{DefaultChanModesD}").Split(',');
+                    _chanModesA = groups.Length > 0 ? groups[0] : "";
+                    _chanModesB = groups.Length > 1 ? groups[1] : "";
+                    _chanModesC = groups.Length > 2 ? groups[2] : "";
+                    _chanModesD = groups.Length > 3 ? groups[3] : "";
+                    break;
+                case "MODES":
+                    if (value is null) _modesPerLine = DefaultModesPerLine;
+                    else if (int.TryParse(value, out var modes) && modes > 0) _modesPerLine = modes;
+                    break;
+                case "CASEMAPPING":
+                    _caseMapping = IrcCaseMapping.NormalizeMappingName(value);
+                    break;
+                case "ELIST":
+                    _extendedListOptions = value ?? "";
+                    break;
+                case "MONITOR":
+                    SupportsMonitor = !negated;
+                    MonitorLimit = value is not null && int.TryParse(value, out var limit) && limit > 0 ? limit : null;
+                    MonitorCapabilitiesChanged?.Invoke();
+                    break;
+                case "NETWORK":
+                    NetworkName = string.IsNullOrWhiteSpace(value) ? null : value;
+                    if (NetworkName is not null) NetworkNameDetected?.Invoke(NetworkName);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Decodes the \xHH escapes 005 values use for spaces, backslashes and '='.</summary>
+    private static string UnescapeISupportValue(string value)
+    {
+        if (!value.Contains("\\x", StringComparison.Ordinal)) return value;
+        var sb = new System.Text.StringBuilder(value.Length);
+        for (var i = 0; i < value.Length; i++)
+        {
+            if (value[i] == '\\' && i + 3 < value.Length && value[i + 1] == 'x'
+                && byte.TryParse(value.AsSpan(i + 2, 2), System.Globalization.NumberStyles.HexNumber, null, out var b))
+            {
+                sb.Append((char)b);
+                i += 3;
+            }
+            else
+            {
+                sb.Append(value[i]);
+            }
+        }
+        return sb.ToString();
+    }
 }

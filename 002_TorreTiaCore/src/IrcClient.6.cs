@@ -236,7 +236,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 if (!DesiredCapabilities.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
                 if (_enabledCaps.Contains(name) || _requestedCaps.Contains(name)) continue;
                 if (name.Equals("sasl", StringComparison.OrdinalIgnoreCase)
-                    && !(IsSaslConfigured() && IsSaslPlainOffered())) continue;
+                    && !(WantsSasl() && ServerOffersSaslPlain())) continue;
 
                 _requestedCaps.Add(name);
                 toReq.Add(name);
@@ -257,14 +257,14 @@ public sealed partial class IrcClient : IAsyncDisposable
             // it belongs to an older connection.
             var connectionGeneration = _connectionGeneration;
             if (_enabledCaps.Contains("sasl")
-                && IsSaslConfigured()
+                && WantsSasl()
                 && !_saslInFlight)
             {
                 // _saslInFlight stops a repeated ACK from starting a second exchange.
                 // HandleAuthenticate also ignores challenges unless it is set.
                 _saslInFlight = true;
                 ObserveBackgroundAsync(SendAsync("AUTHENTICATE PLAIN"));
-                ObserveBackgroundAsync(StartSaslAfterCapacceptedAsync(connectionGeneration, CurrentSessionToken));
+                ObserveBackgroundAsync(SaslTimeoutAsync(connectionGeneration, CurrentSessionToken));
             }
             else
                 ObserveBackgroundAsync(SendAsync("CAP END"));
@@ -283,7 +283,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 var hasContinuation = msg.Parameters.Count >= 3 && msg.Parameters[2] == "*";
                 foreach (var token in tokens)
                 {
-                    var (name, value, negated) = ParseCapToken(token);
+                    var (name, value, negated) = ParseCapabilityToken(token);
                     if (negated || string.IsNullOrWhiteSpace(name)) continue;
 
                     _offeredCaps[name] = value;
@@ -300,10 +300,10 @@ public sealed partial class IrcClient : IAsyncDisposable
 
                 foreach (var cap in _offeredCaps.Keys.Where(cap => DesiredCapabilities.Contains(cap, StringComparer.OrdinalIgnoreCase))
                     .Where(cap => !cap.Equals("sasl", StringComparison.OrdinalIgnoreCase)
-                        || (IsSaslConfigured() && IsSaslPlainOffered())).ToArray())
+                        || (WantsSasl() && ServerOffersSaslPlain())).ToArray())
                     _requestedCaps.Add(cap);
 
-                if (IsSaslConfigured() && _offeredCaps.ContainsKey("sasl") && !IsSaslPlainOffered())
+                if (WantsSasl() && _offeredCaps.ContainsKey("sasl") && !ServerOffersSaslPlain())
                     Error?.Invoke(new ClientErrorEventArgs { Message = "SASL is configured, but this network does not offer the PLAIN mechanism TorreTia uses - connecting without SASL." });
 
                 // With nothing to request, CAP END goes out immediately, because no ACK or NAK
@@ -318,7 +318,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             {
                 foreach (var token in tokens)
                 {
-                    var (name, _, negated) = ParseCapToken(token);
+                    var (name, _, negated) = ParseCapabilityToken(token);
                     if (string.IsNullOrWhiteSpace(name))
                     {
                         continue;
@@ -341,7 +341,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 var naked = new List<string>();
                 foreach (var token in nakedCaps)
                 {
-                    var name = ParseCapToken(token).Name;
+                    var name = ParseCapabilityToken(token).Name;
                     if (string.IsNullOrWhiteSpace(name))
                     {
                         continue;
@@ -350,7 +350,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                     _requestedCaps.Remove(name);
                     naked.Add(name);
                 }
-                if (naked.Contains("sasl", StringComparer.OrdinalIgnoreCase) && IsSaslConfigured())
+                if (naked.Contains("sasl", StringComparer.OrdinalIgnoreCase) && WantsSasl())
                     Error?.Invoke(new ClientErrorEventArgs { Message = "SASL is configured, but this network refused it - connecting without it." });
 
                 ContinueRegistrationAfterCapResponses();
@@ -363,7 +363,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 var addedNames = new List<string>();
                 foreach (var token in tokens)
                 {
-                    var (name, value, negated) = ParseCapToken(token);
+                    var (name, value, negated) = ParseCapabilityToken(token);
                     if (negated || string.IsNullOrWhiteSpace(name)) continue;
                     _offeredCaps[name] = value;
                     addedNames.Add(name);
@@ -377,7 +377,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             {
                 foreach (var token in tokens)
                 {
-                    var name = ParseCapToken(token).Name;
+                    var name = ParseCapabilityToken(token).Name;
                     if (string.IsNullOrWhiteSpace(name))
                     {
                         continue;

@@ -256,7 +256,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// </summary>
     private async Task TryRecoverPreferredNickAfterIdentifyAsync()
     {
-        // Captured before any await, so StillCurrent can detect a reconnect or disconnect that
+        // Captured before any await, so IsCycleSessionCurrent can detect a reconnect or disconnect that
         // happens during the delays below.
         int generation = _connectionGeneration;
         CancellationToken sessionToken = CurrentSessionToken;
@@ -277,7 +277,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         _preferredNickRecoveryGeneration = generation;
         try
         {
-            if (!StillCurrent(generation, sessionToken))
+            if (!IsCycleSessionCurrent(generation, sessionToken))
             {
                 return;
             }
@@ -291,7 +291,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             await PrivmsgAsync(servicesTarget, "GHOST " + preferredNick + " " + Profile.ServicesPassword, sessionToken).ConfigureAwait(false);
             // A 350 ms gap between GHOST and RELEASE, checked against the session afterwards.
             await Task.Delay(350, sessionToken).ConfigureAwait(false);
-            if (!StillCurrent(generation, sessionToken))
+            if (!IsCycleSessionCurrent(generation, sessionToken))
             {
                 return;
             }
@@ -306,11 +306,11 @@ public sealed partial class IrcClient : IAsyncDisposable
             {
                 await PrivmsgAsync(servicesTarget, "RELEASE " + preferredNick + " " + Profile.ServicesPassword, sessionToken).ConfigureAwait(false);
                 // A cancelled session token ends the delay task, which WhenAny returns without
-                // throwing; the StillCurrent check that follows then exits.
+                // throwing; the IsCycleSessionCurrent check that follows then exits.
                 Task released = await Task.WhenAny(releaseWaiter.Task, Task.Delay(TimeSpan.FromSeconds(4), sessionToken)).ConfigureAwait(false);
                 // By now the nick may already be ours, for example if services released it and the
                 // nick change has already been applied.
-                if (!StillCurrent(generation, sessionToken) || IrcEquals(CurrentNick, preferredNick))
+                if (!IsCycleSessionCurrent(generation, sessionToken) || IrcEquals(CurrentNick, preferredNick))
                 {
                     return;
                 }
@@ -358,7 +358,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         int generation = _connectionGeneration;
         CancellationToken sessionToken = CurrentSessionToken;
         string preferredNick = Profile.Nickname?.Trim() ?? string.Empty;
-        if (!StillCurrent(generation, sessionToken) ||
+        if (!IsCycleSessionCurrent(generation, sessionToken) ||
             string.IsNullOrWhiteSpace(Profile.ServicesPassword) ||
             string.IsNullOrWhiteSpace(preferredNick))
         {
@@ -374,7 +374,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             ServerInfoLine?.Invoke("*** " + preferredNick + " remains occupied after GHOST; trying RECOVER and RELEASE once (password hidden).");
             await PrivmsgAsync(servicesTarget, "RECOVER " + preferredNick + " " + Profile.ServicesPassword, sessionToken).ConfigureAwait(false);
             await Task.Delay(350, sessionToken).ConfigureAwait(false);
-            if (!StillCurrent(generation, sessionToken))
+            if (!IsCycleSessionCurrent(generation, sessionToken))
             {
                 return;
             }
@@ -387,7 +387,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 // The outcome is ignored: an acknowledgement and a four-second timeout both lead
                 // to a single NICK attempt.
                 await Task.WhenAny(releaseWaiter.Task, Task.Delay(TimeSpan.FromSeconds(4), sessionToken)).ConfigureAwait(false);
-                if (!StillCurrent(generation, sessionToken))
+                if (!IsCycleSessionCurrent(generation, sessionToken))
                 {
                     return;
                 }
@@ -428,7 +428,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         CancellationToken sessionToken = CurrentSessionToken;
         try
         {
-            if (!StillCurrent(myGeneration, sessionToken))
+            if (!IsCycleSessionCurrent(myGeneration, sessionToken))
             {
                 return;
             }
@@ -441,7 +441,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             {
                 // Give the network a tiny moment after registration before messaging services.
                 await Task.Delay(350, sessionToken).ConfigureAwait(false);
-                if (!StillCurrent(myGeneration, sessionToken))
+                if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                 {
                     return;
                 }
@@ -491,7 +491,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             else
             {
                 await Task.Delay(300, sessionToken).ConfigureAwait(false);
-                if (!StillCurrent(myGeneration, sessionToken))
+                if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                 {
                     return;
                 }
@@ -511,7 +511,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                     if (!string.IsNullOrEmpty(convention.ServicesNick))
                     {
                         await Task.Delay(500, sessionToken).ConfigureAwait(false);
-                        if (!StillCurrent(myGeneration, sessionToken))
+                        if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                         {
                             return;
                         }
@@ -532,7 +532,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             if (Profile.AutoOper && !string.IsNullOrEmpty(Profile.OperName) && !string.IsNullOrEmpty(Profile.OperPassword))
             {
                 await Task.Delay(500, sessionToken).ConfigureAwait(false);
-                if (!StillCurrent(myGeneration, sessionToken))
+                if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                 {
                     return;
                 }
@@ -551,7 +551,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                         ServerInfoLine?.Invoke($"*** Automatic /OPER: verifying current server modes (check {attempt}/2).");
                         await RequestUserModesAsync(sessionToken).ConfigureAwait(false);
                         Task completed = await Task.WhenAny(snapshot.Task, Task.Delay(2500, sessionToken)).ConfigureAwait(false);
-                        if (!StillCurrent(myGeneration, sessionToken))
+                        if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                         {
                             return;
                         }
@@ -574,7 +574,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                         break;
                     }
                 }
-                if (!StillCurrent(myGeneration, sessionToken))
+                if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                 {
                     return;
                 }
@@ -617,7 +617,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 // The 600 ms pause comes before every non-blank line, including the first, which
                 // spaces the startup commands out.
                 await Task.Delay(600, sessionToken).ConfigureAwait(false);
-                if (!StillCurrent(myGeneration, sessionToken))
+                if (!IsCycleSessionCurrent(myGeneration, sessionToken))
                 {
                     return;
                 }
@@ -916,7 +916,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     {
         _manualDisconnectRequested = true;
         // The generation is bumped before anything is torn down, so in-flight flows comparing
-        // against it stop at their next StillCurrent check.
+        // against it stop at their next IsCycleSessionCurrent check.
         _connectionGeneration++;
         CancelSessionLifetime();
         _reconnectCts?.Cancel();

@@ -560,7 +560,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         }
     }
 
-    public static Func<Task<(string appId, string token)>>? GetGatewayToken { get; set; }
+    public static Func<Task<(string? token, string? error)>>? GetGatewayToken { get; set; }
 
     /// <summary>
     /// Every exception, cancellation included, is absorbed, because callers discard the returned
