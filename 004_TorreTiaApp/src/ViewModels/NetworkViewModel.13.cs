@@ -607,7 +607,7 @@ namespace TorreTia.App.ViewModels
                 return false;
             // Also requires registration and current channel membership. A blank nick skips the
             // user check.
-            if (State != ConnectionState.Registered || !Client.IsOnChannel(channel)) return false;
+            if (State != ConnectionState.Connected || !Client.IsOnChannel(channel)) return false;
             return string.IsNullOrWhiteSpace(nick) || Client.IsChannelUser(channel, nick);
         }
 

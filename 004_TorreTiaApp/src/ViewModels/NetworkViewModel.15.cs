@@ -96,7 +96,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void ActivateWatchList()
     {
-        if (State != ConnectionState.Registered)
+        if (State != ConnectionState.Connected)
             return;
 
         // An empty watch list stops polling and withdraws every MONITOR entry.
@@ -416,7 +416,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void PollWatchedNickChannels()
     {
-        if (!AppSettings.Instance.NickWatchChannelPollingEnabled || State != ConnectionState.Registered)
+        if (!AppSettings.Instance.NickWatchChannelPollingEnabled || State != ConnectionState.Connected)
         {
             // Disabling polling or losing registration discards all state, so resuming starts with
             // new baselines.

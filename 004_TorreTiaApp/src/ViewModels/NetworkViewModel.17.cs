@@ -411,7 +411,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         var settings = AppSettings.Instance;
         if (!settings.UseNickColors
             || settings.NickColourMode != NicknameColourScheme.RoleBased
-            || Client.State != ConnectionState.Ready
+            || Client.State != ConnectionState.Connected
             || !Client.IsOnChannel(channel)
             || !Client.TryGetChannelState(channel, out var state)
             || state.Users.Count == 0
@@ -491,7 +491,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     /// </summary>
     private string QueueBackgroundChannelWho(string channel, long generation, bool force = false)
     {
-        if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
+        if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Connected)
         {
             return "skipped: disconnected or stale session";
         }
@@ -544,7 +544,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             for (var attempt = 1; attempt <= 2; attempt++)
             {
                 // A stale session exits without updating the channel status.
-                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
+                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Connected)
                 {
                     return;
                 }
@@ -570,7 +570,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 {
                     await Task.Delay(earliest - now).ConfigureAwait(false);
                 }
-                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Ready)
+                if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Connected)
                 {
                     return;
                 }

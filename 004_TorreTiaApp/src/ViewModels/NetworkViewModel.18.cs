@@ -382,7 +382,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     public void VerifySelectedChannelMembership(string channel)
     {
         long generation = CaptureLiveSessionGeneration();
-        if (!IsLiveSessionCurrent(generation) || State != ConnectionState.Registered
+        if (!IsLiveSessionCurrent(generation) || State != ConnectionState.Connected
             || string.IsNullOrWhiteSpace(channel) || !Client.IsChannelName(channel)) return;
         // A new live session starts with an empty verified set, so each channel is re-checked once
         // per session.

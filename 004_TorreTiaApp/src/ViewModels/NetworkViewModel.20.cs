@@ -171,7 +171,7 @@ public sealed partial class NetworkViewModel : ViewModelBase {
         var isOper = Client.IsOper;
         // Only a change seen while registered is announced. The baseline is still updated below,
         // so modes set during registration stay silent.
-        if (State == ConnectionState.Registered && isOper != _lastObservedOperStatus) {
+        if (State == ConnectionState.Connected && isOper != _lastObservedOperStatus) {
             ServerBuffer.AddLine(MessageKind.System, "", isOper
                 ? "*** IRC operator status confirmed (+o). Operator traffic routing is active."
                 : "*** IRC operator status removed (-o). Operator traffic routing is paused until +o is confirmed again.");

@@ -329,10 +329,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             Interval = TimeSpan.FromSeconds(20)
         };
-        _isonTimer.Tick += IsonTimer_Tick;
-
+        // The ISON poll and the lag ping are wired in AttachClient.
         _lagCheckTimer = new DispatcherTimer();
-        _lagCheckTimer.Tick += LagCheckTimer_Tick;
 
         _transientStateHousekeepingTimer = new DispatcherTimer
         {
@@ -340,14 +338,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         };
         _transientStateHousekeepingTimer.Tick += (_, _) => CleanupTransientProtectionState();
 
-        _historicalPlaybackSummaryTimer = new DispatcherTimer
-        {
-            Interval = TimeSpan.FromMilliseconds(1200)
-        };
-        _historicalPlaybackSummaryTimer.Tick += (_, _) => FlushPendingHistoricalPlaybackNotices();
-
         Client.HistoricalStateEventObserved += OnHistoricalStateEventObserved;
-        Client.HistoricalStateEventSuppressed += OnHistoricalStateEventSuppressed;
         // The timestamp is taken on the client thread before the UI call, so it reflects when the
         // lag was measured rather than when the display updated.
         Client.LagMeasured += latency =>
@@ -522,239 +513,34 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         });
         Client.RawLine += OnRawDebugLine;
-        // Runs on the client's thread. Plugin hooks are raised here, before dispatching, so the
-        // UI-thread handler sees any text or channel the plugin rewrote.
-        Client.MessageReceived += msg =>
-        {
-            // Resolve the target buffer on the background thread BEFORE dispatching so
-            // that hook-modified text (msg.Text) and any resolved buffer are available
-            // for the UI thread write below.
-            //
-            // We check PluginHooks.HasIncomingListeners first: when no plugin is
-            // subscribed the object[] and PluginHookData are never allocated.
-            BufferViewModel? resolvedHookBuffer = null;
-            if (PluginHooks.HasIncomingListeners)
-            {
-                var hookData = new PluginHookData(msg.Channel);
-                object[]? hookArgs = null;
-                // The argument layout differs per kind. Private, notice and other messages put the
-                // text at 3 and the buffer name at 4; action and channel messages put the target
-                // at 3 and the text at 4. Only channel messages let a plugin change the channel.
-                var hookTextIndex = 3;
-                var hookChannelIndex = -1;
-                if (msg.Kind == MessageKind.Private)
-                {
-                    resolvedHookBuffer = ResolvePrivateSender(msg.Sender);
-                    hookArgs = [Profile.Id, msg.Sender, msg.HostMask ?? string.Empty, msg.Text, resolvedHookBuffer.Name, hookData];
-                }
-                else if (msg.Kind == MessageKind.Action)
-                {
-                    resolvedHookBuffer = GetMessageTargetBuffer(true);
-                    hookArgs = [Profile.Id, msg.Sender, msg.HostMask ?? string.Empty, resolvedHookBuffer.Name, msg.Text, hookData];
-                    hookTextIndex = 4;
-                }
-                else if (msg.Kind == MessageKind.Notice)
-                {
-                    resolvedHookBuffer = ServerBuffer;
-                    hookArgs = [Profile.Id, msg.Sender, msg.HostMask ?? string.Empty, msg.Text, resolvedHookBuffer.Name, hookData];
-                }
-                else if (!string.IsNullOrWhiteSpace(msg.Channel))
-                {
-                    resolvedHookBuffer = GetOrCreateChannelBuffer(msg.Channel);
-                    hookArgs = [Profile.Id, msg.Sender, msg.HostMask ?? string.Empty, msg.Channel, msg.Text, hookData];
-                    hookTextIndex = 4;
-                    hookChannelIndex = 3;
-                }
-                else
-                {
-                    resolvedHookBuffer = ServerBuffer;
-                    hookArgs = [Profile.Id, msg.Sender, msg.HostMask ?? string.Empty, msg.Text, resolvedHookBuffer.Name, hookData];
-                }
-
-                // A private message from our own nick is marked suppressed without raising the
-                // hook, so while listeners exist it is not dispatched.
-                bool suppressed = false;
-                if (msg.Kind == MessageKind.Private &&
-                    string.Equals(msg.Sender, Client.CurrentNick, StringComparison.OrdinalIgnoreCase))
-                {
-                    suppressed = true;
-                }
-                else
-                {
-                    // A throwing plugin is logged and does not stop delivery; any Suppress it set
-                    // before throwing still applies.
-                    try { PluginHooks.RaiseIncomingMessage(hookArgs); }
-                    catch (Exception ex) { MarkScriptStorageFaultAndLog("incoming hook", ex); }
-                    suppressed = hookData.Suppress;
-                }
-
-                // Write modified fields back so msg.Text / msg.Channel
-                // reflect any changes the plugin made via Set* methods.
-                msg.Text    = hookArgs[hookTextIndex] as string ?? msg.Text;
-                // The text is written back before the suppression check; a non-string value in the
-                // slot keeps the original.
-                if (hookChannelIndex >= 0)
-                    msg.Channel = hookArgs[hookChannelIndex] as string ?? msg.Channel;
-
-                if (suppressed)
-                {
-                    return;
-                }
-            }
-
-            // Up to three dispatches. The filter lets the first two failures retry after sleeping
-            // this thread 150 ms, then 300 ms, but only without a debugger; with one attached the
-            // first failure goes straight to the fallback. A retry reruns the whole handler,
-            // including any part that ran before it threw.
-            for (var attempt = 0; attempt < 3; attempt++)
-            {
-                try
-                {
-                    _dispatcher.Invoke(() => HandleMessageReceivedCore(msg, resolvedHookBuffer));
-                    return;
-                }
-                catch (Exception ex) when (!Debugger.IsAttached && attempt < 2)
-                {
-                    DebugConsoleService.Log("MessageReceived", $"Message receive handling failed on attempt {attempt + 1}.", ex, Profile.Name);
-                    Thread.Sleep(150 * (attempt + 1));
-                }
-                catch (Exception ex)
-                {
-                    DebugConsoleService.Log("MessageReceived", "Message receive handling failed after retries; recording diagnostic fallback.", ex, Profile.Name);
-                    // The fallback also runs on the UI thread; if it throws, Dispatcher.Invoke
-                    // rethrows to the client's event raiser.
-                    _dispatcher.Invoke(() =>
-                    {
-                        // Context classification must survive diagnostic fallback.
-                        var kind = BufferKind.UnclassifiedTraffic;
-                        if (msg.Kind == MessageKind.Notice && string.IsNullOrWhiteSpace(msg.Channel))
-                            kind = BufferKind.Notices;
-                        else if (msg.Kind == MessageKind.Private &&
-                                 string.Equals(msg.Sender, Client.CurrentNick, StringComparison.OrdinalIgnoreCase))
-                        {
-                            kind = BufferKind.UnclassifiedTraffic;
-                        }
-                        else if (msg.Kind == MessageKind.Private && !string.IsNullOrWhiteSpace(msg.Sender))
-                        {
-                            var existing = FindQueryBuffer(msg.Sender);
-                            kind = existing is not null ? BufferKind.Query
-                                 : msg.HostMask is not null ? BufferKind.Query  // host present — likely a real query
-                                 : BufferKind.UnclassifiedTraffic;
-                        }
-                        else if (!string.IsNullOrWhiteSpace(msg.Channel))
-                        {
-                            var existing = FindBuffer(msg.Channel);
-                            kind = existing is not null ? BufferKind.Channel : BufferKind.UnclassifiedTraffic;
-                        }
-                        // Sender and text are redacted before being stored in the fallback buffer.
-                        AddMessageWithHold(UnclassifiedTrafficBuffer, msg.Kind, $"[{kind}] {Infrastructure.Helpers.PrivacyRedactor.Redact(msg.Sender)}: {Infrastructure.Helpers.PrivacyRedactor.Redact(msg.Text)}");
-                        AddChatMessage(ServerBuffer, MessageKind.Error, $"Message receive handling failed and was captured: {ex.Message}");
-                    });
-                    return;
-                }
-            }
-        };
+        // The remaining client events (messages, numerics, channel and user changes, WHOIS,
+        // services, MOTD, notices, CTCP transcript, WATCH and MONITOR lists) are wired once, in
+        // AttachClient.
+        AttachClient();
         // Dispatcher.Invoke blocks the client thread until the UI handler finishes, so these
         // events are handled one at a time and in arrival order.
-        Client.Numeric += n =>
-            _dispatcher.Invoke(() => HandleNumeric(n));
-        Client.ChannelJoined += joined =>
-            _dispatcher.Invoke(() => HandleChannelJoinedCore(joined));
-        Client.ChannelJoinFailed += failed =>
-            _dispatcher.Invoke(() => HandleChannelJoinFailedCore(failed));
-        Client.ChannelParted += parted =>
-            _dispatcher.Invoke(() => HandleChannelPartedCore(parted));
-        Client.UserKicked += kicked =>
-            _dispatcher.Invoke(() => HandleUserKickedCore(kicked));
-        Client.TopicInfo += (channel, nick, topic, created) =>
-            _dispatcher.Invoke(() => HandleTopicInfoCore(channel, nick, topic, created));
-        Client.ChannelModesInfo += (channel, modes) =>
-            _dispatcher.Invoke(() => HandleChannelModesInfoCore(channel, modes));
-        Client.BanListEntry += (channel, mask, by, timestamp, rawTimestamp) =>
-            _dispatcher.Invoke(() => HandleBanListEntryCore(channel, mask, by, timestamp, rawTimestamp));
-        Client.BanListEnd += (channel, message) =>
-            _dispatcher.Invoke(() => HandleBanListEndCore(channel, message));
-        Client.UserModesInfo += modes =>
-            _dispatcher.Invoke(() => HandleUserModesInfoCore(modes));
-        Client.ServicesSoftwareDetected += (family, signature) =>
-            _dispatcher.Invoke(() => RecordServicesSoftwareDetection(family, signature));
-        Client.UserQuit += quit =>
-            _dispatcher.Invoke(() => HandleUserQuitCore(quit));
-        Client.UserKilled += killed =>
-            _dispatcher.Invoke(() => HandleUserKilledCore(killed));
-        Client.NickChanged += changed =>
-            _dispatcher.Invoke(() => HandleNickChangedCore(changed));
-        Client.TopicChanged += changed =>
-            _dispatcher.Invoke(() => HandleTopicChangedCore(changed));
-        Client.ModeChanged += changed =>
-            _dispatcher.Invoke(() => HandleModeChangedCore(changed));
-        Client.ChannelBanChanged += changed =>
-            _dispatcher.Invoke(() => HandleChannelBanChangedCore(changed));
-        Client.NamesEnd += channel =>
-            _dispatcher.Invoke(() => CompleteChannelSnapshotActions(channel));
-        // Not marshalled: these two run on the thread raising the event, so anything they touch
-        // must tolerate access off the UI thread.
-        Client.IalWhoRecordObserved += (nick, channel, silent, host) =>
-            ObserveIalWhoRecord(nick, channel, silent, host);
-        Client.ChannelWhoCompleted += channel =>
-            CompleteBackgroundChannelWho(channel);
-        Client.WhoisResult += whois =>
-        {
-            // Hook arguments are built on the client thread and only when a WHOIS listener exists;
-            // otherwise null is passed.
-            var hookArgs = PluginHooks.HasWhoisListeners
-                ? new object[] { Profile.Id, whois.Nick }
-                : null;
-            _dispatcher.Invoke(() => HandleWhoisResultCore(whois, hookArgs));
-        };
-        Client.TypingReceived += typing =>
-            _dispatcher.Invoke(() => HandleTypingReceivedCore(typing));
-        Client.UserAwayChanged += e =>
-            _dispatcher.Invoke(() => HandleUserAwayChangedCore(e));
-        Client.UserAccountChanged += e =>
-            _dispatcher.Invoke(() => HandleUserAccountChangedCore(e));
-        Client.UserHostChanged += e =>
-            _dispatcher.Invoke(() => HandleUserHostChangedCore(e));
-        Client.SelfAwayChanged += e =>
-            _dispatcher.Invoke(() => HandleSelfAwayChangedCore(e));
-        Client.Error += e =>
-            _dispatcher.Invoke(() => HandleClientErrorCore(e));
-        Client.Registered += () =>
-            _dispatcher.Invoke(() => HandleClientRegisteredCore());
-        Client.CurrentServerNameChanged += name =>
-            _dispatcher.Invoke(() => HandleCurrentServerNameChangedCore(name));
-        Client.NetworkNameDetected += name =>
-            _dispatcher.Invoke(() => HandleNetworkNameDetectedCore(name));
-        Client.ServicesIdentifyResult += e =>
-            _dispatcher.Invoke(() => HandleServicesIdentifyResultCore(e));
-        Client.SaslResult += success =>
-            _dispatcher.Invoke(() => HandleSaslResultCore(success));
-        Client.MotdLine += line =>
-            _dispatcher.Invoke(() => HandleMotdLineCore(line));
-        Client.ServerInfoQueryLine += line =>
-            _dispatcher.Invoke(() => HandleServerInfoQueryLineCore(line));
         Client.UnhandledNumeric += e =>
-            _dispatcher.Invoke(() => HandleUnhandledNumericCore(e));
+            _dispatcher.Invoke(() => OnNumericReceived(e));
         Client.ServerInfoLine += line =>
-            _dispatcher.Invoke(() => HandleServerInfoLineCore(line));
+            _dispatcher.Invoke(() => OnRawMessageReceived(line));
         Client.CtcpReplyReceived += e =>
-            _dispatcher.Invoke(() => HandleCtcpReplyReceivedCore(e));
+            _dispatcher.Invoke(() => OnCtcpReplyReceived(e));
         Client.CtcpRequestReceived += e =>
-            _dispatcher.Invoke(() => HandleCtcpRequestReceivedCore(e));
+            _dispatcher.Invoke(() => OnCtcpRequestReceived(e));
         Client.DccOfferReceived += offer =>
-            _dispatcher.Invoke(() => HandleDccOfferReceivedCore(offer));
+            _dispatcher.Invoke(() => OnDccOfferReceived(offer));
         Client.DccChatOfferReceived += offer =>
-            _dispatcher.Invoke(() => HandleDccChatOfferReceivedCore(offer));
+            _dispatcher.Invoke(() => OnDccChatOfferReceived(offer));
         Client.InviteReceived += invite =>
-            _dispatcher.Invoke(() => HandleInviteReceivedCore(invite));
+            _dispatcher.Invoke(() => OnInviteReceived((invite.inviter, invite.channel)));
         Client.WallopsReceived += wallops =>
-            _dispatcher.Invoke(() => HandleWallopsReceivedCore(wallops));
+            _dispatcher.Invoke(() => OnWallopsReceived(wallops));
         Client.IsonResult += result =>
-            _dispatcher.Invoke(() => HandleIsonResultCore(result));
+            _dispatcher.Invoke(() => OnIsonResultReceived(result));
         Client.MonitorNicksOnline += nicks =>
-            _dispatcher.Invoke(() => HandleMonitorNicksOnlineCore(nicks));
+            _dispatcher.Invoke(() => OnMonitorOnline(nicks));
         Client.MonitorNicksOffline += nicks =>
-            _dispatcher.Invoke(() => HandleMonitorNicksOfflineCore(nicks));
+            _dispatcher.Invoke(() => OnMonitorOffline(nicks));
         Client.MonitorCapabilitiesChanged += () =>
             _dispatcher.Invoke(() => _ = RefreshNeededNickMonitorsAsync());
     }

@@ -20,9 +20,9 @@ public sealed partial class NetworkViewModel
         // Each helper captures the same client and delegate for the -= as for the +=; a lambda is
         // removed only by its identical delegate reference.
         void observe(IrcClient client, Action<ConnectionState> h)
-        { client.ConnectionStateChanged += h; _clientEventUnsubscribers.Add(() => client.ConnectionStateChanged -= h); }
+        { client.StateChanged += h; _clientEventUnsubscribers.Add(() => client.StateChanged -= h); }
         void observeHP(IrcClient client, Action<string> h)
-        { client.HistoricalPlaybackStateEvent += h; _clientEventUnsubscribers.Add(() => client.HistoricalPlaybackStateEvent -= h); }
+        { client.HistoricalStateEventSuppressed += h; _clientEventUnsubscribers.Add(() => client.HistoricalStateEventSuppressed -= h); }
         void observeLAG(IrcClient client, Action<TimeSpan> h)
         { client.LagMeasured += h; _clientEventUnsubscribers.Add(() => client.LagMeasured -= h); }
         void observeACT(IrcClient client, Action h)
@@ -30,7 +30,7 @@ public sealed partial class NetworkViewModel
         void observeM(IrcClient client, Action<ChatMessageEventArgs> h)
         { client.MessageReceived += h; _clientEventUnsubscribers.Add(() => client.MessageReceived -= h); }
         void observeN(IrcClient client, Action<NumericEventArgs> h)
-        { client.NumericReceived += h; _clientEventUnsubscribers.Add(() => client.NumericReceived -= h); }
+        { client.Numeric += h; _clientEventUnsubscribers.Add(() => client.Numeric -= h); }
         void observeJ(IrcClient client, Action<ChannelJoinedEventArgs> h)
         { client.ChannelJoined += h; _clientEventUnsubscribers.Add(() => client.ChannelJoined -= h); }
         void observeJF(IrcClient client, Action<ChannelJoinFailedEventArgs> h)
@@ -40,17 +40,17 @@ public sealed partial class NetworkViewModel
         void observeK(IrcClient client, Action<ChannelKickedEventArgs> h)
         { client.UserKicked += h; _clientEventUnsubscribers.Add(() => client.UserKicked -= h); }
         void observeT(IrcClient client, Action<string, string, string, DateTimeOffset?> h)
-        { client.TopicInfoReceived += h; _clientEventUnsubscribers.Add(() => client.TopicInfoReceived -= h); }
+        { client.TopicInfo += h; _clientEventUnsubscribers.Add(() => client.TopicInfo -= h); }
         void observeCM(IrcClient client, Action<string, string> h)
-        { client.ChannelModesInfoReceived += h; _clientEventUnsubscribers.Add(() => client.ChannelModesInfoReceived -= h); }
+        { client.ChannelModesInfo += h; _clientEventUnsubscribers.Add(() => client.ChannelModesInfo -= h); }
         void observeML(IrcClient client, Action<string, string, string, string, DateTimeOffset?> h)
-        { client.ManualChannelListEntryReceived += h; _clientEventUnsubscribers.Add(() => client.ManualChannelListEntryReceived -= h); }
+        { client.BanListEntry += h; _clientEventUnsubscribers.Add(() => client.BanListEntry -= h); }
         void observeMLE(IrcClient client, Action<string, string> h)
-        { client.ManualChannelListEndReceived += h; _clientEventUnsubscribers.Add(() => client.ManualChannelListEndReceived -= h); }
+        { client.BanListEnd += h; _clientEventUnsubscribers.Add(() => client.BanListEnd -= h); }
         void observeUM(IrcClient client, Action<string> h)
-        { client.UserModesInfoReceived += h; _clientEventUnsubscribers.Add(() => client.UserModesInfoReceived -= h); }
+        { client.UserModesInfo += h; _clientEventUnsubscribers.Add(() => client.UserModesInfo -= h); }
         void observeVER(IrcClient client, Action<string?, string?> h)
-        { client.ServicesVersionReceived += h; _clientEventUnsubscribers.Add(() => client.ServicesVersionReceived -= h); }
+        { client.ServicesSoftwareDetected += h; _clientEventUnsubscribers.Add(() => client.ServicesSoftwareDetected -= h); }
         void observeQ(IrcClient client, Action<UserQuitEventArgs> h)
         { client.UserQuit += h; _clientEventUnsubscribers.Add(() => client.UserQuit -= h); }
         void observeKL(IrcClient client, Action<UserKilledEventArgs> h)
@@ -64,13 +64,13 @@ public sealed partial class NetworkViewModel
         void observeBAN(IrcClient client, Action<ChannelBanChangedEventArgs> h)
         { client.ChannelBanChanged += h; _clientEventUnsubscribers.Add(() => client.ChannelBanChanged -= h); }
         void observeNm(IrcClient client, Action<string> h)
-        { client.ChannelNameListReceived += h; _clientEventUnsubscribers.Add(() => client.ChannelNameListReceived -= h); }
-        void observeWE(IrcClient client, Action<string, string, bool, string> h)
-        { client.WhoxReplyReceived += h; _clientEventUnsubscribers.Add(() => client.WhoxReplyReceived -= h); }
+        { client.NamesEnd += h; _clientEventUnsubscribers.Add(() => client.NamesEnd -= h); }
+        void observeWE(IrcClient client, Action<string, string, bool, string?> h)
+        { client.IalWhoRecordObserved += h; _clientEventUnsubscribers.Add(() => client.IalWhoRecordObserved -= h); }
         void observeWEND(IrcClient client, Action<string> h)
         { client.ChannelWhoCompleted += h; _clientEventUnsubscribers.Add(() => client.ChannelWhoCompleted -= h); }
         void observeWR(IrcClient client, Action<WhoisResultEventArgs> h)
-        { client.WhoisResultReceived += h; _clientEventUnsubscribers.Add(() => client.WhoisResultReceived -= h); }
+        { client.WhoisResult += h; _clientEventUnsubscribers.Add(() => client.WhoisResult -= h); }
         void observeTY(IrcClient client, Action<TypingEventArgs> h)
         { client.TypingReceived += h; _clientEventUnsubscribers.Add(() => client.TypingReceived -= h); }
         void observeAW(IrcClient client, Action<UserAwayChangedEventArgs> h)
@@ -82,29 +82,27 @@ public sealed partial class NetworkViewModel
         void observeSA(IrcClient client, Action<SelfAwayChangedEventArgs> h)
         { client.SelfAwayChanged += h; _clientEventUnsubscribers.Add(() => client.SelfAwayChanged -= h); }
         void observeER(IrcClient client, Action<ClientErrorEventArgs> h)
-        { client.ErrorOccurred += h; _clientEventUnsubscribers.Add(() => client.ErrorOccurred -= h); }
+        { client.Error += h; _clientEventUnsubscribers.Add(() => client.Error -= h); }
         void observeREG(IrcClient client, Action h)
         { client.Registered += h; _clientEventUnsubscribers.Add(() => client.Registered -= h); }
-        void observeSRV(IrcClient client, Action<string> h)
-        { client.ServerNameChanged += h; _clientEventUnsubscribers.Add(() => client.ServerNameChanged -= h); }
+        void observeSRV(IrcClient client, Action<string?> h)
+        { client.CurrentServerNameChanged += h; _clientEventUnsubscribers.Add(() => client.CurrentServerNameChanged -= h); }
         void observeNET(IrcClient client, Action<string> h)
         { client.NetworkNameDetected += h; _clientEventUnsubscribers.Add(() => client.NetworkNameDetected -= h); }
         void observeID(IrcClient client, Action<ServicesIdentifyEventArgs> h)
         { client.ServicesIdentifyResult += h; _clientEventUnsubscribers.Add(() => client.ServicesIdentifyResult -= h); }
         void observeSASL(IrcClient client, Action<bool> h)
-        { client.SaslCompleted += h; _clientEventUnsubscribers.Add(() => client.SaslCompleted -= h); }
+        { client.SaslResult += h; _clientEventUnsubscribers.Add(() => client.SaslResult -= h); }
         void observeMOTD(IrcClient client, Action<string> h)
-        { client.MotdLineReceived += h; _clientEventUnsubscribers.Add(() => client.MotdLineReceived -= h); }
+        { client.MotdLine += h; _clientEventUnsubscribers.Add(() => client.MotdLine -= h); }
         void observeSI(IrcClient client, Action<ServerInfoQueryLineEventArgs> h)
-        { client.ServerInfoQueryReplyReceived += h; _clientEventUnsubscribers.Add(() => client.ServerInfoQueryReplyReceived -= h); }
+        { client.ServerInfoQueryLine += h; _clientEventUnsubscribers.Add(() => client.ServerInfoQueryLine -= h); }
         void observeCN(IrcClient client, Action<ChanNoticeEventArgs> h)
         { client.ChannelNoticeReceived += h; _clientEventUnsubscribers.Add(() => client.ChannelNoticeReceived -= h); }
         void observeON(IrcClient client, Action<OnlineNotifyEventArgs> h)
         { client.OnlineNotifyReceived += h; _clientEventUnsubscribers.Add(() => client.OnlineNotifyReceived -= h); }
         void observeOFF(IrcClient client, Action<OfflineNotifyEventArgs> h)
         { client.OfflineNotifyReceived += h; _clientEventUnsubscribers.Add(() => client.OfflineNotifyReceived -= h); }
-        void observeMS(IrcClient client, Action<MonitorStatusEventArgs> h)
-        { client.MonitorStatusReceived += h; _clientEventUnsubscribers.Add(() => client.MonitorStatusReceived -= h); }
         void observeML2(IrcClient client, Action<MonitorListEventArgs> h)
         { client.MonitorListReceived += h; _clientEventUnsubscribers.Add(() => client.MonitorListReceived -= h); }
         void observeMF(IrcClient client, Action<MonitorListFullEventArgs> h)
@@ -113,8 +111,8 @@ public sealed partial class NetworkViewModel
         { client.MonitorUsageReceived += h; _clientEventUnsubscribers.Add(() => client.MonitorUsageReceived -= h); }
         void observeCTCP(IrcClient client, Action<CtcpRequestEventArgs> h)
         { client.CtcpRequestReceived += h; _clientEventUnsubscribers.Add(() => client.CtcpRequestReceived -= h); }
-        void observeCTCPR(IrcClient client, Action<CtcpResponseEventArgs> h)
-        { client.CtcpResponseReceived += h; _clientEventUnsubscribers.Add(() => client.CtcpResponseReceived -= h); }
+        void observeCTCPR(IrcClient client, Action<CtcpReplyEventArgs> h)
+        { client.CtcpReplyReceived += h; _clientEventUnsubscribers.Add(() => client.CtcpReplyReceived -= h); }
 
         _isonPollTimer.Tick += (_, _) =>
         {
@@ -250,6 +248,10 @@ public sealed partial class NetworkViewModel
                 ? Interlocked.Increment(ref _connectionAttemptSerial)
                 : CaptureConnectionAttemptSerial();
             var attemptTargetKey = s is ConnectionState.Connecting ? BuildLogicalTargetKey() : null;
+            // A live session begins at Connected and ends at Disconnected; each edge starts a new
+            // generation, so work captured under the old one is dropped.
+            if (s is ConnectionState.Connected or ConnectionState.Disconnected)
+                Interlocked.Increment(ref _liveSessionGeneration);
             // On the UI thread the state change is handled inline. From any other thread it is
             // queued, and only while the view is active.
             if (_dispatcher.CheckAccess()) HandleConnectionStateChanged(s, attemptSerial, attemptTargetKey);
@@ -723,11 +725,11 @@ public sealed partial class NetworkViewModel
                         settings.CtcpTranscriptTypes.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries),
                         StringComparer.OrdinalIgnoreCase);
                     if (!allowedTypes.Contains(e.Command)) return;
-                    var buf = EnsureConversationBuffer(e.Sender, activate: false);
+                    var buf = EnsureConversationBuffer(e.Nick, activate: false);
                     // Parameters are appended after a space only when non-empty.
-                    var extra = e.Parameters.Length > 0 ? $" {e.Parameters}" : "";
-                    buf.AddLine(MessageKind.Notice, e.Sender,
-                        $"[CTCP] {e.Sender} {e.Command}{extra}");
+                    var extra = !string.IsNullOrEmpty(e.Args) ? $" {e.Args}" : "";
+                    buf.AddLine(MessageKind.Notice, e.Nick,
+                        $"[CTCP] {e.Nick} {e.Command}{extra}");
                 })), "CTCP queue");
         });
 
@@ -738,14 +740,14 @@ public sealed partial class NetworkViewModel
                 IrcClient.IngressGate, id + ":ctcpr", CancellationToken.None,
                 () => DispatchIfConnectionAttempt(generation, () =>
                 {
-                    var text = $"[CTCP] {e.Sender} {e.Tag} reply: {e.Payload}";
+                    var text = $"[CTCP] {e.Nick} {e.Command} reply: {e.Text}";
                     // The routing result is discarded. The transcript copy depends only on
                     // ShowCtcpInTranscript, not on whether routing took the line.
-                    _ = RouteOperLine(MessageKind.Notice, e.Sender, text, DateTimeOffset.Now, false, false, false, false);
+                    _ = RouteOperLine(MessageKind.Notice, e.Nick, text, DateTimeOffset.Now, false, false, false, false);
                     if (AppSettings.Instance.ShowCtcpInTranscript)
                     {
-                        var buf = EnsureConversationBuffer(e.Sender, activate: false);
-                        buf.AddLine(MessageKind.Notice, e.Sender, text);
+                        var buf = EnsureConversationBuffer(e.Nick, activate: false);
+                        buf.AddLine(MessageKind.Notice, e.Nick, text);
                     }
                 })), "CTCP-reply queue");
         });
@@ -753,7 +755,6 @@ public sealed partial class NetworkViewModel
         // ISON WATCH and MONITOR status observers.
         observeON(Client, e => { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnNotifyStatusChanged(e.Nick, true)); });
         observeOFF(Client, e => { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnNotifyStatusChanged(e.Nick, false)); });
-        observeMS(Client, e => { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnNotifyStatusChanged(e.Nick, e.IsOnline)); });
         observeML2(Client, e =>
         {
             var display = _friendsTarget is not null &&
@@ -780,13 +781,6 @@ public sealed partial class NetworkViewModel
             DispatchIfLiveSession(generation, () =>
             ServerBuffer.AddLine(MessageKind.System, "", $"*** MONITOR usage: [{e.RawLine.TrimStart(':')}]"));
         });
-
-        // Also handle WATCH status numerics.
-        Client.RawNumericReceived += raw =>
-        {
-            // WATCH on-line/off-line numerics
-            Client.HandleWatchNumeric(raw);
-        };
 
         // Takes the first rule flagged IsGeneralConfirmation, or an empty string when there is
         // none.

@@ -36,7 +36,6 @@ public sealed partial class NetworkViewModel
     private string? _connectedServerName;
     private readonly List<Action> _clientEventUnsubscribers = [];
     private readonly List<Action> _asyncEventUnsubscribers = [];
-    private readonly DispatcherTimer _isonPollTimer = new() { Interval = TimeSpan.FromSeconds(60) };
     private readonly ConcurrentDictionary<string, byte> _mutedBufferNotificationTypes = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _openProfileChannels = [];
     private readonly Dictionary<BufferViewModel, double> _scrollPositions = new();
@@ -46,6 +45,9 @@ public sealed partial class NetworkViewModel
     private readonly HashSet<string> _aliasTrackerIdentHosts = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _cloneProtectionIgnoredHosts = new(StringComparer.OrdinalIgnoreCase);
     private DateTimeOffset _statsKRouteStartedUntil;
+
+    /// <summary>The ISON poll timer: the same timer the Connected state starts and every other state stops.</summary>
+    private DispatcherTimer _isonPollTimer => _isonTimer;
 
     /// <summary>The IRC client for this network; one per view model, created in the constructor.</summary>
     public IrcClient Client { get; private set; }
@@ -467,19 +469,6 @@ public sealed partial class NetworkViewModel
         OnPropertyChanged("UptimeDisplay");
     }
 
-    private void IsonTimer_Tick(object? sender, EventArgs e)
-    {
-        if (State != ConnectionState.Connected || Client.SupportsMonitor || _watchedNicks.Count == 0) return;
-        ObserveLiveSessionSend(() => Client.IsonAsync(_watchedNicks), "Watch-list ISON");
-    }
-
-    private void LagCheckTimer_Tick(object? sender, EventArgs e)
-    {
-        var settings = AppSettings.Instance;
-        if (State != ConnectionState.Connected || !settings.SelfLagCheckEnabled && !settings.StatusWidgetLatency) return;
-        ObserveLiveSessionSend(() => Client.SendLagPingAsync(), "Lag ping");
-    }
-
     // ---- Buffers and unread totals -------------------------------------------------------------
 
     private void Buffers_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -731,18 +720,8 @@ public sealed partial class NetworkViewModel
     /// <summary>Leaves a host out of clone detection (shared hosts, bouncers).</summary>
     public bool IgnoreHostForCloneProtection(string host) => !string.IsNullOrWhiteSpace(host) && _cloneProtectionIgnoredHosts.Add(host.Trim());
 
-    /// <summary>Applies a watched nick coming online or going offline to the notify buffer and friends list.</summary>
-    private void OnNotifyStatusChanged(string nick, bool isOnline)
-    {
-        if (string.IsNullOrWhiteSpace(nick) || !_watchedNicks.Contains(nick)) return;
-        var changed = isOnline ? _knownOnline.Add(nick) : _knownOnline.Remove(nick);
-        var friend = FriendsList.FirstOrDefault(f => Client.IrcEquals(f.Nick, nick));
-        if (friend is not null) friend.IsOnline = isOnline;
-        if (!changed) return;
-        NotifyBuffer.AddLine(MessageKind.System, "", isOnline
-            ? $"*** {nick} is now online on {DisplayLabel}."
-            : $"*** {nick} has gone offline on {DisplayLabel}.", null, false, true);
-    }
+    /// <summary>Applies a WATCH report of a watched nick coming online or going offline.</summary>
+    private void OnNotifyStatusChanged(string nick, bool isOnline) => HandleMonitorTransition([nick], isOnline);
 
     /// <summary>Tells bindings and the settings store that the profile changed.</summary>
     public void NotifyProfileChanged()

@@ -100,7 +100,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly DispatcherTimer _uptimeTimer;
     private readonly DispatcherTimer _isonTimer;
     private readonly DispatcherTimer _lagCheckTimer;
-    private readonly DispatcherTimer _historicalPlaybackSummaryTimer;
+    private DispatcherTimer _historicalPlaybackSummaryTimer;
     private readonly DispatcherTimer _transientStateHousekeepingTimer;
     private const int MaxQueuedHistoricalPlaybackMessages = 30_000;
     private const int MaxPendingHistoricalMessagesPerChannel = 5_000;
