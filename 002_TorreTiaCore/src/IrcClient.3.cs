@@ -254,7 +254,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         => IrcLineSafety.TryValidate(IrcMessage.Format("PRIVMSG", target, text), out error);
 
     public static bool TryValidateAction(string target, string text, out string error)
-        => IrcLineSafety.TryValidate(IrcMessage.Format("PRIVMSG", target, $"\x01ACTION {text}\x01"), out error);
+        => IrcLineSafety.TryValidate(IrcMessage.Format("PRIVMSG", target, $"\u0001ACTION {text}\u0001"), out error);
 
     public static bool TrySplitPrivmsg(string target, string text, out IReadOnlyList<string> chunks, out string error)
         => IrcLineSafety.TrySplitTrailingText("PRIVMSG", target, text, string.Empty, string.Empty, out chunks, out error);
@@ -263,7 +263,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         => IrcLineSafety.TrySplitTrailingText("NOTICE", target, text, string.Empty, string.Empty, out chunks, out error);
 
     public static bool TrySplitAction(string target, string text, out IReadOnlyList<string> chunks, out string error)
-        => IrcLineSafety.TrySplitTrailingText("PRIVMSG", target, text, "\x01ACTION ", "\x01", out chunks, out error);
+        => IrcLineSafety.TrySplitTrailingText("PRIVMSG", target, text, "\u0001ACTION ", "\u0001", out chunks, out error);
 
     public Task JoinAsync(string channel, string? key = null, CancellationToken ct = default)
         => SendAsync(key is null ? $"JOIN {channel}" : $"JOIN {channel} {key}", ct);
@@ -288,7 +288,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     public Task ActionAsync(string target, string text, CancellationToken ct = default)
     {
         MessageSent?.Invoke();
-        return SendAsync(IrcMessage.Format("PRIVMSG", target, $"\x01ACTION {text}\x01"), ct);
+        return SendAsync(IrcMessage.Format("PRIVMSG", target, $"\u0001ACTION {text}\u0001"), ct);
     }
 
     public Task ChangeNickAsync(string newNick, CancellationToken ct = default)
