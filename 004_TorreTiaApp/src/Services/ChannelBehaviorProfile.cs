@@ -1,13 +1,9 @@
 using TorreTia.App;
 using TorreTia.App.Services;
-using TorreTia.Core.Dcc;
-using TorreTia.Core.Networking;
-using TorreTia.Core.Preferences;
 using System.Collections.Concurrent;
 using System.Media;
 using System.Net.Http;
 using System.Text.Json;
-using IrcChannel = TorreTia.Core.Networking.IrcChannel;
 
 namespace TorreTia.App.Services;
 /// <summary>
@@ -23,4 +19,6 @@ public sealed class ChannelBehaviorProfile
     public bool? TextToSpeechEnabled { get; set; }
     public bool? LoggingEnabled { get; set; }
     public bool? TranslationEnabled { get; set; }
+    /// <summary>Colour the channel's tab takes on activity; None leaves the default.</summary>
+    public ChannelTabColor TabColour { get; set; }
 }

@@ -326,7 +326,7 @@ public static class MircTextFormatter
             return defaultForeground;
 
         var mode = AppSettings.Instance.IrcColorReadability;
-        if (mode == IrcColorReadabilityMode.Original)
+        if (mode == IrcColorReadabilityMode.AsSent)
             return requested;
         if (mode == IrcColorReadabilityMode.IgnoreColors)
             return defaultForeground;

@@ -46,7 +46,7 @@ public static class NickColorProvider
         AppSettings settings = AppSettings.Instance;
         if (!settings.UseNickColors || settings.NickColourMode == NicknameColourScheme.None)
             return (Brush)Application.Current.Resources["AppForeground"];
-        if (settings.NickColourMode == NicknameColourScheme.HashedRainbow)
+        if (settings.NickColourMode == NicknameColourScheme.Individual)
             return GetBrush(nick);
         // Precedence runs IRC operator, then away (only when away overrides role), then & or ~, @,
         // %, +, then regular, then away, then normal.
@@ -79,7 +79,7 @@ public static class NickColorProvider
         AppSettings settings = AppSettings.Instance;
         if (!settings.UseNickColors || settings.NickColourMode == NicknameColourScheme.None)
             return (Brush)Application.Current.Resources["AppForeground"];
-        if (settings.NickColourMode == NicknameColourScheme.HashedRainbow)
+        if (settings.NickColourMode == NicknameColourScheme.Individual)
             return GetBrush(nick);
         string value = isSelf ? settings.NickColourPmSelf : settings.NickColourPmOther;
         try

@@ -7,6 +7,10 @@ namespace TorreTia.App.Services
     {
         OperLog,
         CurrentTab,
-        Both
+        Both,
+        /// <summary>Other names the code uses for the echo to the focused buffer.</summary>
+        Context = CurrentTab,
+        CurrentBuffer = CurrentTab,
+        SecondaryWindow = Both
     }
 }

@@ -14,6 +14,8 @@ namespace TorreTia.App.Services
         Wallops,
         Communications,
         Spy,
-        Other
+        Other,
+        OpChatter,
+        IpChatter
     }
 }

@@ -151,7 +151,7 @@ public sealed class ScheduledCommandService
             // A one-shot item is disabled, not removed. A recurring item is rescheduled from the
             // time it actually ran, so missed runs are not replayed. For example, an Hourly item
             // that runs at 10:07 is next due at 11:07.
-            if (item.Recurrence == ScheduledCommandRecurrence.None)
+            if (item.Recurrence == ScheduledCommandRecurrence.Once)
                 item.Enabled = false;
             else
                 item.NextRunUtc = CalculateNextRun(item, executedUtc);
@@ -167,7 +167,7 @@ public sealed class ScheduledCommandService
     /// from now.
     /// </summary>
     public static DateTimeOffset CalculateInitialNextRun(ScheduledCommandItem item, DateTimeOffset nowUtc)
-        => item.Recurrence == ScheduledCommandRecurrence.None ? item.NextRunUtc : CalculateNextRun(item, nowUtc);
+        => item.Recurrence == ScheduledCommandRecurrence.Once ? item.NextRunUtc : CalculateNextRun(item, nowUtc);
 
     private static DateTimeOffset CalculateNextRun(ScheduledCommandItem item, DateTimeOffset fromUtc)
     {

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Threading;
-using TorreTia.Core.Messages;
-using TorreTia.App.Scripting;
 using TorreTia.App.ViewModels;
 
 namespace TorreTia.App.Services

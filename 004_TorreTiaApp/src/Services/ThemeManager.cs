@@ -1,4 +1,3 @@
-using TorreTia.Client.Models;
 using System.IO;
 using System.Linq;
 using System.Windows;

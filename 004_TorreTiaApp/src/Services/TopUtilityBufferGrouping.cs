@@ -7,6 +7,8 @@ namespace TorreTia.App.Services
     {
         Flat,
         Network,
-        Server
+        Server,
+        /// <summary>No grouping: the same as Flat.</summary>
+        None = Flat
     }
 }
