@@ -1,3 +1,4 @@
+using System.IO;
 using Windows.Media.Control;
 
 namespace TorreTia.App.Services;
