@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -26,7 +27,7 @@ public static class RegistrationService
             // failed result in the catch below.
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd(
-                "TorreTia/" + Core.TorreTiaVersion.VersionLabel.Replace("TorreTia ", ""));
+                "TorreTia/" + Core.IrcClient.ClientVersion.Replace("TorreTia ", ""));
 
             using var request = new HttpRequestMessage(HttpMethod.Post, RedeemUrl)
             {

@@ -40,7 +40,7 @@ public static class UpdateChecker
 			using var client = new HttpClient();
 			client.Timeout = TimeSpan.FromSeconds(10);
 			client.DefaultRequestHeaders.UserAgent.ParseAdd(
-				$"TorreTia/{AppVersion.Value.Replace("TorreTia ", "")}");
+				$"TorreTia/{TorreTia.Core.IrcClient.ClientVersion.Replace("TorreTia ", "")}");
 
 			// ResponseHeadersRead stops HttpClient from buffering the whole body, so the body is
 			// read only through the 512 KB (524,288 byte) limited reader below.
@@ -169,7 +169,7 @@ public static class UpdateChecker
 			Timeout = TimeSpan.FromMinutes(5)
 		};
 		client.DefaultRequestHeaders.UserAgent.ParseAdd(
-			$"TorreTia/{AppVersion.Value.Replace("TorreTia ", "")}");
+			$"TorreTia/{TorreTia.Core.IrcClient.ClientVersion.Replace("TorreTia ", "")}");
 
 		// A fresh GUID name for each download stops FileMode.Create from overwriting an earlier
 		// installer.
