@@ -101,6 +101,30 @@ namespace TorreTia.App.Services
         public static bool SettingsWriteProtectionActive { get; private set; }
         public static bool SettingsMissingFromExistingProfile { get; private set; }
         public static string? SettingsRecoveryReason { get; private set; }
+
+        /// <summary>
+        /// The backup of an unreadable settings.json, handed out once so the start-up warning
+        /// shows only one time; null when the file loaded normally.
+        /// </summary>
+        public static string? ConsumeLoadRecoveryBackupPath()
+        {
+            var path = SettingsLoadFailedBackupPath;
+            SettingsLoadFailedBackupPath = null;
+            return path;
+        }
+
+        private static bool _missingFileRecoveryReported;
+
+        /// <summary>
+        /// Where settings.json came back from when it was missing at start-up, handed out once;
+        /// null when it was not missing.
+        /// </summary>
+        public static string? ConsumeMissingFileRecoverySourcePath()
+        {
+            if (!SettingsRecoveredFromMissingLiveFile || _missingFileRecoveryReported) return null;
+            _missingFileRecoveryReported = true;
+            return SettingsRecoverySourcePath;
+        }
         /// <summary>
         /// Both flags are per process, so each kind of message is logged once per run.
         /// </summary>
@@ -348,8 +372,25 @@ namespace TorreTia.App.Services
         }
 
         /// <summary>
+        /// Stores the profile under network|channel, replacing any entry whose key differs only in
+        /// case. Saving is left to the caller.
+        /// </summary>
+        public void SetChannelBehaviorProfile(string network, string channel, ChannelBehaviorProfile profile)
+        {
+            string key = network + "|" + channel;
+            foreach (var existing in ChannelBehaviorProfiles.Keys.Where(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase)).ToList())
+                ChannelBehaviorProfiles.Remove(existing);
+            ChannelBehaviorProfiles[key] = profile;
+            OnChanged(nameof(ChannelBehaviorProfiles));
+        }
+
+        /// <summary>
         /// A null per-channel setting inherits the global value.
         /// </summary>
+        /// <summary>The services login saved with a server profile; null when there is no profile.</summary>
+        public CredentialEntry? ResolveCredential(TorreTia.Core.ServerProfile? server)
+            => server is null ? null : new CredentialEntry(server.ServicesAccount, server.ServicesPassword);
+
         public bool IsChannelLoggingEnabled(string network, string channel)
             => GetChannelBehaviorProfile(network, channel).LoggingEnabled ?? EnableLogging;
 
@@ -1295,6 +1336,13 @@ namespace TorreTia.App.Services
         public int TotalKickCount { get; set; }
 
         public List<string> CloneProtectionIgnoredHosts { get; set; } = new();
+        /// <summary>The clone-protection ignore list, read and replaced as a whole.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public IReadOnlyList<string> IgnoredHosts
+        {
+            get => CloneProtectionIgnoredHosts;
+            set => CloneProtectionIgnoredHosts = value.ToList();
+        }
         public List<string> ChannelProtectionIgnoredCommandPrefixes { get; set; } = new();
         public List<string> AliasTrackerIgnoredHosts { get; set; } = new();
         public List<string> GlobalIgnoredNicks { get; set; } = new();
@@ -1784,6 +1832,28 @@ namespace TorreTia.App.Services
         {
             get => _showOtherOperNotices;
             set { if (_showOtherOperNotices != value) { _showOtherOperNotices = value; OnChanged(); } }
+        }
+
+        private bool _notifyOnPm = true;
+        /// <summary>Private messages mark their tab and call for attention.</summary>
+        public bool NotifyOnPm
+        {
+            get => _notifyOnPm;
+            set { if (_notifyOnPm != value) { _notifyOnPm = value; OnChanged(); } }
+        }
+
+        private bool _playSoundOnPm = true;
+        public bool PlaySoundOnPm
+        {
+            get => _playSoundOnPm;
+            set { if (_playSoundOnPm != value) { _playSoundOnPm = value; OnChanged(); } }
+        }
+
+        private bool _flashOnPm = true;
+        public bool FlashOnPm
+        {
+            get => _flashOnPm;
+            set { if (_flashOnPm != value) { _flashOnPm = value; OnChanged(); } }
         }
 
         private bool _flashOnNotice = true;

@@ -32,6 +32,14 @@ public sealed class UserNotesService
 
     public string? LoadFailedBackupPath { get; private set; }
 
+    /// <summary>The backup of an unreadable notes file, handed out once; null when the notes loaded.</summary>
+    public string? ConsumeLoadRecoveryBackupPath()
+    {
+        var path = LoadFailedBackupPath;
+        LoadFailedBackupPath = null;
+        return path;
+    }
+
     /// <summary>
     /// Raised only after a successful save, or after a clear has been written.
     /// </summary>

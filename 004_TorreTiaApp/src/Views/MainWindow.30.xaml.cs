@@ -504,7 +504,7 @@ public partial class MainWindow : Window
 
         // The Consume* calls run once, here in the constructor. The dialogs are deferred to Loaded
         // so they have a shown owner window to centre on.
-        var notesBackupPath = UserNotesStore.ConsumeLoadRecoveryBackupPath();
+        var notesBackupPath = UserNotesService.Instance.ConsumeLoadRecoveryBackupPath();
         if (notesBackupPath != null)
         {
             // The notes text names the backup path so the user can swap it in manually after
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
 
         // This case and the unreadable-settings case below are checked independently, so both
         // dialogs can appear in one startup.
-        var missingRecoverySource = NetworkSettingsStore.ConsumeMissingFileRecoverySourcePath();
+        var missingRecoverySource = AppSettings.ConsumeMissingFileRecoverySourcePath();
         if (missingRecoverySource != null)
         {
             Loaded += (_, _) =>

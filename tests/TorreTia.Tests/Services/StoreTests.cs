@@ -1,0 +1,43 @@
+using TorreTia.App.Services;
+
+namespace TorreTia.Tests.Services;
+
+public class StoreTests
+{
+    public StoreTests() => TestProfile.Ensure();
+
+    [Fact]
+    public void ScheduledCommandsComeDueAndAreRescheduled()
+    {
+        var store = ScheduledCommandService.Instance;
+        var now = DateTimeOffset.UtcNow;
+        var hourly = new ScheduledCommandItem { Recurrence = ScheduledCommandRecurrence.Hourly, NextRunUtc = now.AddMinutes(-1), Command = "/msg #a hi" };
+        var once = new ScheduledCommandItem { Recurrence = ScheduledCommandRecurrence.Once, NextRunUtc = now.AddMinutes(-1), Command = "/away" };
+        var later = new ScheduledCommandItem { Recurrence = ScheduledCommandRecurrence.EveryMinutes, NextRunUtc = now.AddMinutes(10), Command = "/away" };
+        Assert.True(store.Upsert(hourly) && store.Upsert(once) && store.Upsert(later));
+
+        var due = store.GetDue(now).Select(i => i.Id).ToList();
+        Assert.Contains(hourly.Id, due);
+        Assert.Contains(once.Id, due);
+        Assert.DoesNotContain(later.Id, due);
+
+        store.RecordExecution(hourly.Id, true, "Sent", now);
+        store.RecordExecution(once.Id, true, "Sent", now);
+        var reloaded = TestProfile.Reload<ScheduledCommandService>().Snapshot();
+        Assert.Equal(now.AddHours(1), reloaded.Single(i => i.Id == hourly.Id).NextRunUtc);
+        Assert.False(reloaded.Single(i => i.Id == once.Id).Enabled);
+        Assert.Equal("/msg #a hi", reloaded.Single(i => i.Id == hourly.Id).Command);
+        Assert.DoesNotContain(store.GetDue(now.AddMinutes(30)), i => i.Id == hourly.Id || i.Id == once.Id);
+    }
+
+    [Fact]
+    public void UserNotesStoreAndReadBack()
+    {
+        Assert.True(UserNotesService.Instance.SetNote("irc.example.net", "Alice", "  met at the meetup "));
+        var reloaded = TestProfile.Reload<UserNotesService>();
+        Assert.Equal("met at the meetup", reloaded.GetNoteText("irc.example.net", "ALICE"));
+        Assert.Null(reloaded.GetNoteText("other.example.net", "Alice"));
+        Assert.True(UserNotesService.Instance.SetNote("irc.example.net", "Alice", ""));
+        Assert.False(TestProfile.Reload<UserNotesService>().HasNote("irc.example.net", "Alice"));
+    }
+}
