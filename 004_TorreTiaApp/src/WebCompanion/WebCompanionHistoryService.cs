@@ -1,3 +1,4 @@
+using System.IO;
 using TorreTia.App.Services;
 
 namespace TorreTia.App.WebCompanion;

@@ -107,6 +107,75 @@ internal sealed partial class WebCompanionLoopbackService : IDisposable
         }
     }
 
+    /// <summary>
+    /// Routes one request by method and path: the page and its script, the token-checked snapshot
+    /// and history reads, and the POST actions, each of which checks its own token. Every response
+    /// is closed here, and a handler that throws answers 400 for bad JSON and 500 otherwise.
+    /// </summary>
+    private async Task HandleAsync(HttpListenerContext context)
+    {
+        var request = context.Request;
+        var response = context.Response;
+        try
+        {
+            var path = request.Url?.AbsolutePath ?? "/";
+            Func<HttpListenerContext, Task>? post = path switch
+            {
+                "/api/nick" => HandleNickAsync,
+                "/api/away" => HandleSetAwayAsync,
+                "/api/back" => HandleBackAsync,
+                "/api/query" => HandleOpenQueryAsync,
+                "/api/channel" => HandleChannelAsync,
+                "/api/mark-read" => HandleMarkReadAsync,
+                "/api/send" => HandleSendAsync,
+                _ => null
+            };
+            if (post != null)
+            {
+                if (request.HttpMethod != "POST") { response.StatusCode = 405; return; }
+                await post(context).ConfigureAwait(false);
+                return;
+            }
+            if (path is not ("/" or "/index.html" or "/app.js" or "/api/snapshot" or "/api/history")) { response.StatusCode = 404; return; }
+            if (request.HttpMethod != "GET") { response.StatusCode = 405; return; }
+            switch (path)
+            {
+                case "/" or "/index.html": await WriteResourceAsync(response, "index.html", "text/html; charset=utf-8").ConfigureAwait(false); return;
+                case "/app.js": await WriteResourceAsync(response, "app.js", "text/javascript; charset=utf-8").ConfigureAwait(false); return;
+            }
+            if (!SecureEquals(request.Headers["Authorization"], "Bearer " + _token)) { response.StatusCode = 401; return; }
+            if (path == "/api/snapshot")
+            {
+                var snapshot = await _dispatcher.InvokeAsync(_snapshot);
+                await WriteJsonAsync(response, snapshot).ConfigureAwait(false);
+                return;
+            }
+            var network = request.QueryString["network"] ?? ""; var buffer = request.QueryString["buffer"] ?? "";
+            if (network.Length is < 1 or > 160 || buffer.Length is < 1 or > 160 || network.Any(char.IsControl) || buffer.Any(char.IsControl)
+                || !int.TryParse(request.QueryString["offset"] ?? "0", out var offset) || offset is < 0 or > 100_000) { response.StatusCode = 400; return; }
+            // Only a buffer the desktop has open may have its local log read.
+            if (!await _dispatcher.InvokeAsync(() => _isOpenBuffer(network, buffer))) { response.StatusCode = 404; return; }
+            await WriteJsonAsync(response, WebCompanionHistoryService.ReadPage(network, buffer, offset)).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            try { response.StatusCode = ex is JsonException ? 400 : 500; } catch (InvalidOperationException) { }
+        }
+        finally
+        {
+            try { response.Close(); } catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { }
+        }
+    }
+
+    private static async Task WriteJsonAsync(HttpListenerResponse response, object value)
+    {
+        response.StatusCode = 200;
+        response.ContentType = "application/json; charset=utf-8";
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(value);
+        response.ContentLength64 = bytes.Length;
+        await response.OutputStream.WriteAsync(bytes);
+    }
+
     private async Task HandleNickAsync(HttpListenerContext context)
     {
         var request = context.Request;
