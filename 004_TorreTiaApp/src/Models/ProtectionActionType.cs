@@ -27,5 +27,10 @@ namespace TorreTia.App.Models
         OperGLine,
         OperKLineKill,
         OperGLineKill,
+        IrcOperBanNick,
+        IrcOperBanIp,
+        IrcOperBanDomain,
+        IrcOperLocalKill,
+        IrcOperGlobalKill,
     }
 }

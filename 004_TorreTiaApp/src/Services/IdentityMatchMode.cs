@@ -1,0 +1,12 @@
+namespace TorreTia.App.Services;
+
+/// <summary>
+/// How ident, host, account, real-name and exception patterns are compared with a value.
+/// </summary>
+public enum IdentityMatchMode
+{
+    Contains,
+    Exact,
+    Wildcard,
+    Regex
+}

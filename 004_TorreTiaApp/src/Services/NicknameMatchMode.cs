@@ -1,0 +1,12 @@
+namespace TorreTia.App.Services;
+
+/// <summary>
+/// How nickname and phrase patterns are compared with the normalized text.
+/// </summary>
+public enum NicknameMatchMode
+{
+    Contains,
+    Exact,
+    Wildcard,
+    Regex
+}
