@@ -9,6 +9,12 @@ namespace TorreTia.App.Models
         public int SingleMessageChannelThreshold { get; set; } = 3;
         public int RollingMessageThreshold { get; set; } = 3;
         public int RollingWindowSeconds { get; set; } = 30;
+        public bool DetectInviteWording { get; set; } = true;
+        public bool LinkProtectionEnabled { get; set; }
+        public List<string> BlockedDomains { get; set; } = new();
+        public bool RepeatedLinkProtectionEnabled { get; set; }
+        public int RepeatedLinkMessageThreshold { get; set; } = 3;
+        public int RepeatedLinkWindowSeconds { get; set; } = 60;
         public ProtectionActionChain Actions { get; set; } = new();
     }
 }

@@ -9,6 +9,10 @@ namespace TorreTia.App.Models
         public int SingleMessageThreshold { get; set; } = 5;
         public int RollingUniqueThreshold { get; set; } = 8;
         public int RollingWindowSeconds { get; set; } = 15;
+        /// <summary>
+        /// Messages shorter than this are not checked.
+        /// </summary>
+        public int MinimumMessageLength { get; set; }
         public ProtectionActionChain Actions { get; set; } = new();
     }
 }

@@ -13,6 +13,10 @@ namespace TorreTia.App.Models
         public bool DetectBansAgainstYou { get; set; } = true;
         public bool KickCounterEnabled { get; set; }
         /// <summary>
+        /// Removes channel operator status from users who gain it without being recognised.
+        /// </summary>
+        public bool DeopUnrecognizedUsers { get; set; }
+        /// <summary>
         /// A channel override with this set takes its immunity settings from the default profile.
         /// </summary>
         public bool UseDefaultImmunity { get; set; } = true;
@@ -26,8 +30,13 @@ namespace TorreTia.App.Models
         public int NickFloodCount { get; set; } = 4;
         public int NickFloodWindowSeconds { get; set; } = 30;
         public ProtectionActionChain NickFloodActions { get; set; } = new();
+        public bool HostNickFloodEnabled { get; set; }
+        public int HostNickFloodCount { get; set; } = 4;
         public int HostNickFloodWindowSeconds { get; set; } = 30;
         public ProtectionActionChain HostNickFloodActions { get; set; } = new();
+        public bool MassNickFloodEnabled { get; set; }
+        public int MassNickFloodCount { get; set; } = 6;
+        public int MassNickFloodDistinctUsers { get; set; } = 3;
         public int MassNickFloodWindowSeconds { get; set; } = 30;
         public ProtectionActionChain MassNickFloodActions { get; set; } = new();
     }

@@ -9,6 +9,16 @@ namespace TorreTia.App.Models
         public int TextFloodBytes { get; set; } = 500;
         public int TextFloodWindowSeconds { get; set; } = 5;
         public ProtectionActionChain TextFloodActions { get; set; } = new();
+        /// <summary>
+        /// One message that repeats a phrase of MinLength to MaxLength characters RepeatCount times;
+        /// messages shorter than MinMessageLength are not checked.
+        /// </summary>
+        public bool InlinePhraseRepeatEnabled { get; set; }
+        public int InlinePhraseMinLength { get; set; } = 8;
+        public int InlinePhraseMaxLength { get; set; } = 48;
+        public int InlinePhraseRepeatCount { get; set; } = 5;
+        public int InlinePhraseMinMessageLength { get; set; } = 160;
+        public ProtectionActionChain InlinePhraseRepeatActions { get; set; } = new();
         public bool TextScrollEnabled { get; set; }
         public int TextScrollLines { get; set; } = 6;
         public int TextScrollWindowSeconds { get; set; } = 5;
@@ -24,11 +34,11 @@ namespace TorreTia.App.Models
         /// <summary>
         /// How many text-scroll lines one sound request counts as.
         /// </summary>
-        public int SoundRequestEqualsLines { get; set; } = 1;
+        public int SoundRequestEqualsLines { get; set; } = 3;
         /// <summary>
         /// How many text-scroll lines one topic request counts as.
         /// </summary>
-        public int TopicRequestEqualsLines { get; set; } = 1;
+        public int TopicRequestEqualsLines { get; set; } = 3;
         public List<WordComboFlagGroup> ComboFlags { get; set; } = new();
     }
 }

@@ -13,9 +13,9 @@ public static class ProtectionExceptionMatcher
         ChannelProtectionProfile profile,
         string category,
         string nick,
-        string ident,
-        string host,
-        string account)
+        string? ident = null,
+        string? host = null,
+        string? account = null)
     {
         // The category-specific entry is checked before the "*" entry, so it wins when both would
         // match, and the result records which key supplied the match. If the category is itself
@@ -80,7 +80,7 @@ public static class ProtectionExceptionMatcher
 
     private static (string Type, string Value, string Pattern)? MatchField(
         string field,
-        string value,
+        string? value,
         IEnumerable<string> patterns,
         ProtectionExceptionSettings settings)
     {
