@@ -101,7 +101,7 @@ namespace TorreTia.App.Views
                         if (isRegular)
                             regularService.RemoveRegular(regularNetworkKey, channelContext!, nick);
                         else
-                            regularService.AddManualRegular(regularNetworkKey, channelContext!, nick);
+                            regularService.AddOrUpdateRegular(regularNetworkKey, channelContext!, nick);
                     }), true, regularToolTip));
             }
 

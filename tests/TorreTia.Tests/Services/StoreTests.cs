@@ -40,4 +40,18 @@ public class StoreTests
         Assert.True(UserNotesService.Instance.SetNote("irc.example.net", "Alice", ""));
         Assert.False(TestProfile.Reload<UserNotesService>().HasNote("irc.example.net", "Alice"));
     }
+
+    [Fact]
+    public void ChannelRegularsStoreAndReadBack()
+    {
+        AppSettings.Instance.ChannelRegularsAddonEnabled = true;
+        Assert.True(ChannelRegularsService.Instance.AddOrUpdateRegular("irc.example.net", "#chat", "bob", "bobby", "*", "BobAcct"));
+        var reloaded = TestProfile.Reload<ChannelRegularsService>();
+        var entry = Assert.Single(reloaded.GetRegulars("irc.example.net", "#CHAT"));
+        Assert.Equal(("bob", "bobby", "", true), (entry.Nick, entry.Ident, entry.Host, entry.IsManual));
+        // The account decides alone when both sides have one: a new nick still matches, the same nick on another account does not.
+        Assert.True(reloaded.IsRegular("irc.example.net", "#chat", "bob_away", "x", "h", "bobacct"));
+        Assert.False(reloaded.IsRegular("irc.example.net", "#chat", "bob", "bobby", "h", "mallory"));
+        Assert.Empty(reloaded.GetRegulars("other.example.net", "#chat"));
+    }
 }
