@@ -36,11 +36,12 @@ public static class WhoisRemoteRealHostPolicy
 public static class WhoisRequestPolicy
 {
     /// <summary>
-    /// Bahamut servers (DALnet) give idle time only from the user's own server, so the repeated
-    /// form is always used there; elsewhere only when the caller asks for it.
+    /// A manual WHOIS sends the repeated form (WHOIS nick nick) so the target's own server answers
+    /// with idle and signon time. On Bahamut servers (DALnet) it is sent only when the caller
+    /// asks for it (extended WHOIS or the idle syntax typed out).
     /// </summary>
     public static bool RequestIdleAndSignon(bool supportsBahamutRwho, bool requested)
-        => supportsBahamutRwho || requested;
+        => !supportsBahamutRwho || requested;
 }
 
 /// <summary>Tells whether a WHOIS result is shown in the network's dedicated WHOIS buffer.</summary>

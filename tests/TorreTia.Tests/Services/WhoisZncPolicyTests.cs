@@ -1,4 +1,5 @@
 using TorreTia.App.Services;
+using TorreTia.Core;
 
 namespace TorreTia.Tests.Services;
 
@@ -45,11 +46,28 @@ public class WhoisZncPolicyTests
         var whoisBuffer = new object();
         Assert.True(WhoisResultRoutingPolicy.IsDedicatedWhoisTarget(whoisBuffer, whoisBuffer));
         Assert.False(WhoisResultRoutingPolicy.IsDedicatedWhoisTarget(new object(), whoisBuffer));
-        Assert.True(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: true, requested: false));
-        Assert.False(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: false, requested: false));
+        Assert.True(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: false, requested: false));
+        Assert.False(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: true, requested: false));
+        Assert.True(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: true, requested: true));
         Assert.False(WhoisLocationDisplayPolicy.ShouldEmitFollowup(true, " "));
         Assert.True(WhoisManualRequestPolicy.DelayedNoticeAfter < WhoisManualRequestPolicy.FinalCleanupAfter);
         Assert.Equal("#b", DalnetFailedNoticeRelayPolicy.SelectFallbackChannel("#B", ["#a", "#b"]));
         Assert.Equal("#a", DalnetFailedNoticeRelayPolicy.SelectFallbackChannel("#gone", ["#a", "#b"]));
+    }
+
+    [Fact]
+    public void WhoisFormatterShowsRealHostAndTheFieldsAsked()
+    {
+        TestProfile.Ensure();
+        var info = new WhoisInfo { Nick = "bob", User = "b", Host = "cloak.example", Account = "bobacct", ConnectingFromText = "is connecting from *@dsl.example 203.0.113.9" };
+        Assert.Equal("*@dsl.example 203.0.113.9", WhoisDisplayFormatter.GetRealHostIp(info));
+        info.ActualHostText = "198.51.100.7";
+        Assert.Equal("Real host/IP: 198.51.100.7", WhoisDisplayFormatter.FormatRealHostIpLine(info));
+        Assert.Equal("Real host/IP: cloak.example (WHOIS-visible host, unverified)",
+            WhoisDisplayFormatter.FormatRealHostIpLine(new WhoisInfo { Nick = "x", Host = "cloak.example" }));
+
+        AppSettings.Instance.WhoisShowAccount = false;
+        Assert.DoesNotContain("Account: bobacct", WhoisDisplayFormatter.Format(info, extended: false));
+        Assert.Contains("Account: bobacct", WhoisDisplayFormatter.Format(info, extended: true));
     }
 }
