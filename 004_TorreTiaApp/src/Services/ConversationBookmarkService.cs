@@ -115,6 +115,24 @@ public static class ConversationBookmarkService
         }
     }
 
+    /// <summary>
+    /// Bookmarks the line, or removes its bookmark when it has one. True (with the bookmark) only
+    /// when the line ends up bookmarked.
+    /// </summary>
+    public static bool Toggle(BufferViewModel buffer, MessageLine line, out ConversationBookmark? bookmark)
+    {
+        lock (Sync)
+        {
+            if (LoadUnlocked().Any(x => SameLine(x, buffer, line)))
+            {
+                bookmark = null;
+                Remove(buffer, line);
+                return false;
+            }
+            return TryAdd(buffer, line, "", out bookmark, out _);
+        }
+    }
+
     public static bool Remove(BufferViewModel buffer, MessageLine line)
     {
         lock (Sync)

@@ -573,7 +573,7 @@ namespace TorreTia.App.ViewModels
             void Apply()
             {
                 foreach (var target in deliveryTargets)
-                    target.AddLine(kind, displaySender, text, timestamp, isHistorical, notifyWorthy);
+                    target.Destination.AddLine(kind, displaySender, text, timestamp, isHistorical, notifyWorthy && target.OwnsAttention);
             }
         }
 
