@@ -4,6 +4,7 @@ using TorreTia.Core;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 
 namespace TorreTia.App.ViewModels;
@@ -27,6 +28,8 @@ public sealed class MainViewModel : ViewModelBase
     private readonly CommandProcessor _commandProcessor = new();
     private readonly object _connectOperationSync = new();
     private readonly HashSet<NetworkViewModel> _connectOperations = [];
+    /// <summary>Each network's notify list as last saved; entries go with their network.</summary>
+    private readonly ConditionalWeakTable<NetworkViewModel, string[]> _savedNotifyLists = new();
 
     public event Action<NetworkViewModel>? NetworkAdded;
     public event Action<NetworkViewModel>? NetworkRemoving;
@@ -620,7 +623,7 @@ public sealed class MainViewModel : ViewModelBase
 
         if (!network.IsLiveSessionCurrent(sessionGeneration) || !network.OwnsLiveBuffer(buffer))
             throw new InvalidOperationException("The IRC connection or target changed before the command could run.");
-        await _commandProcessor.HandleInputAsync(network, buffer, input);
+        await _commandProcessor.HandleAsync(network, buffer, input);
         if (!network.IsLiveSessionCurrent(sessionGeneration))
             throw new InvalidOperationException("The IRC connection changed while the command was running.");
     }
@@ -645,7 +648,7 @@ public sealed class MainViewModel : ViewModelBase
         if (targetBuffer.Network.IsRetired || !targetBuffer.Network.OwnsLiveBuffer(targetBuffer))
             throw new InvalidOperationException("That conversation is no longer open.");
 
-        await _commandProcessor.HandleInputAsync(targetBuffer.Network, targetBuffer, text);
+        await _commandProcessor.HandleAsync(targetBuffer.Network, targetBuffer, text);
 
         var history = GetInputHistoryForBuffer(targetBuffer);
         // A line identical to the previous entry is not stored again. The list is capped at 500
@@ -682,7 +685,7 @@ public sealed class MainViewModel : ViewModelBase
         // A leading '/' is doubled before routing the line through the command path;
         // the history entry below keeps the text exactly as typed.
         var submittedText = text.StartsWith('/') ? "/" + text : text;
-        await _commandProcessor.HandleInputAsync(targetBuffer.Network, targetBuffer, submittedText);
+        await _commandProcessor.HandleAsync(targetBuffer.Network, targetBuffer, submittedText);
 
         var history = GetInputHistoryForBuffer(targetBuffer);
         if (history.Count == 0 || history[^1] != text)
@@ -702,6 +705,39 @@ public sealed class MainViewModel : ViewModelBase
             _backgroundProfileSaveFailureLogged = true;
             ErrorLogService.WriteMessage("Background network profile save", "TorreTia could not save network profiles after a submitted command/message. IRC sending was not affected.");
         }
+    }
+
+    /// <summary>The user's nick on the active buffer's network; empty without an active buffer.</summary>
+    public string CurrentNick => ActiveBuffer?.Network.Client.CurrentNick ?? string.Empty;
+
+    /// <summary>
+    /// Tidies the network's notify list in its profile (blank and repeated nicks dropped, ignoring
+    /// case) and tells whether it differs from the list last saved for that network.
+    /// </summary>
+    public bool ApplyNotifyListToSettings(NetworkViewModel network)
+    {
+        var nicks = network.Profile.NotifyOnlineNicks;
+        var tidy = nicks.Where(nick => !string.IsNullOrWhiteSpace(nick))
+            .Select(nick => nick.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        if (!tidy.SequenceEqual(nicks, StringComparer.Ordinal))
+        {
+            nicks.Clear();
+            nicks.AddRange(tidy);
+        }
+        return !_savedNotifyLists.TryGetValue(network, out var saved)
+               || !saved.SequenceEqual(tidy, StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Saves the profiles when the notify list changed; a failed save is logged and retried next time.</summary>
+    public void PersistNotifyListToSettingsIfDirty(NetworkViewModel network, bool dirty)
+    {
+        if (!dirty) return;
+        if (TrySaveProfiles())
+            _savedNotifyLists.AddOrUpdate(network, network.Profile.NotifyOnlineNicks.ToArray());
+        else
+            ErrorLogService.WriteMessage("Notify list save", $"TorreTia could not save the notify list for {network.DisplayLabel}.");
     }
 
     public List<string> GetInputHistoryForBuffer(BufferViewModel buffer)

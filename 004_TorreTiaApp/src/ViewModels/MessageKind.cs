@@ -18,6 +18,16 @@ namespace TorreTia.App.ViewModels
         Error,
         Raw,
         Translation,
-        AliasTracker
+        AliasTracker,
+        // Other names the code uses for the kinds above; each shares its kind's number, so
+        // checks such as "kind <= Notice" still read them as conversation.
+        Normal = Chat,
+        Message = Chat,
+        Privmsg = Chat,
+        Status = System,
+        Info = System,
+        Own = System,
+        Protection = System,
+        UserCommand = System
     }
 }
