@@ -1534,6 +1534,9 @@ namespace TorreTia.App.Services
             set { if (_awayLogChannelMentions != value) { _awayLogChannelMentions = value; OnChanged(); } }
         }
 
+        /// <summary>Messages logged while away (newest last), kept with the settings.</summary>
+        public List<TorreTia.App.ViewModels.AwayLogEntry> AwayLog { get; set; } = new();
+
         public const int AliasTrackerMaxPerHostDefault = 20;
         private int _aliasTrackerMaxPerHost = AliasTrackerMaxPerHostDefault;
         public int AliasTrackerMaxPerHost
