@@ -225,7 +225,7 @@ public partial class MainWindow
             .SelectMany(g => g.Networks)
             .ToList();
         var activeNetworks = networks
-            .Where(n => n.State != NetworkState.Disconnected)
+            .Where(n => n.State != TorreTia.Core.ConnectionState.Disconnected)
             .ToList();
 
         string prompt;
