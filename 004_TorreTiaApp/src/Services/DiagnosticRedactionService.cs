@@ -6,7 +6,8 @@ namespace TorreTia.App.Services;
 /// <summary>
 /// Hides secrets in a line before it reaches a diagnostic window or log: raw IRC lines that carry
 /// passwords (PASS, AUTHENTICATE, OPER, WEBIRC, services commands and messages to services) and, in
-/// any text, services passwords, <c>name=value</c> secrets, bearer tokens and URL credentials.
+/// any text, what follows a services password command (<c>NickServ IDENTIFY</c>, <c>/login</c>),
+/// <c>name=value</c> secrets, bearer tokens and URL credentials.
 /// </summary>
 public static class DiagnosticRedactionService
 {
@@ -17,7 +18,7 @@ public static class DiagnosticRedactionService
     private static readonly string[] ServiceTargets = ["NickServ", "NS", "ChanServ", "CS", "OperServ", "OS", "*status"];
 
     private static readonly Regex ServicesPassword = new(
-        @"\b(IDENTIFY|GHOST|RECOVER|REGAIN|RELEASE|REGISTER|LOGIN)\s+\S.*$",
+        @"(?<lead>\b(?:NickServ|NS|ChanServ|CS|OperServ|OS)\s*:?\s*|(?<![\w/])/)(?<word>IDENTIFY|GHOST|RECOVER|REGAIN|RELEASE|REGISTER|LOGIN)\s+\S.*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private static readonly Regex NamedSecret = new(
@@ -41,7 +42,7 @@ public static class DiagnosticRedactionService
         if (raw is not null)
             return raw;
 
-        var text = ServicesPassword.Replace(line, m => m.Groups[1].Value + " " + Hidden);
+        var text = ServicesPassword.Replace(line, m => m.Groups["lead"].Value + m.Groups["word"].Value + " " + Hidden);
         text = NamedSecret.Replace(text, m => m.Groups[1].Value + m.Groups[2].Value + Hidden);
         text = BearerToken.Replace(text, "Bearer " + Hidden);
         return UrlCredentials.Replace(text, Hidden + "@");
