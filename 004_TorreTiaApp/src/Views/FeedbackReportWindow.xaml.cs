@@ -103,7 +103,7 @@ public partial class FeedbackReportWindow : Window
         }
         catch (Exception ex)
         {
-            ErrorLogService.Log("feedback.window", ex);
+            ErrorLogService.Write("feedback.window", ex);
             string message = ex is HttpRequestException or TaskCanceledException
                 ? "Couldn't send the report right now. Please check your internet connection, or use the GitHub/email links in the About dialog."
                 : ex.Message;
