@@ -48,7 +48,11 @@ public static class ButtonPressFeedback
 
     private static void Release(ButtonBase? button)
     {
+        // Clearing the local values hands the button back to its style.
         if (button is not null && ReferenceEquals(button.RenderTransform, Pressed))
-            button.RenderTransform = Transform.Identity;
+        {
+            button.ClearValue(UIElement.RenderTransformProperty);
+            button.ClearValue(UIElement.RenderTransformOriginProperty);
+        }
     }
 }
