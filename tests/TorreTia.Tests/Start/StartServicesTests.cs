@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using TorreTia.App.Services;
+using TorreTia.Tests.Services;
 
 namespace TorreTia.Tests.Start;
 
