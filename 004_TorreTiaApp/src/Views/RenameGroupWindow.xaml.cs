@@ -12,7 +12,7 @@ public partial class RenameGroupWindow : Window
     /// </summary>
     public string ResultName { get; private set; } = "";
 
-    public RenameGroupWindow(string title, string prompt, string initialValue, bool allowEmpty = false, string confirmText = "Save")
+    public RenameGroupWindow(string title, string prompt, string initialValue, bool allowEmpty = false, string actionText = "Save")
     {
         InitializeComponent();
         WindowPlacementService.Attach(this, "RenameGroup");
@@ -21,7 +21,7 @@ public partial class RenameGroupWindow : Window
         NameBox.Text = initialValue;
         _allowEmpty = allowEmpty;
         // A blank confirm label falls back to "Save".
-        ConfirmButton.Content = string.IsNullOrWhiteSpace(confirmText) ? "Save" : confirmText;
+        ConfirmButton.Content = string.IsNullOrWhiteSpace(actionText) ? "Save" : actionText;
         Loaded += (_, _) =>
         {
             NameBox.Focus();
