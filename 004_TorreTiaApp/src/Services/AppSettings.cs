@@ -387,9 +387,18 @@ namespace TorreTia.App.Services
         /// <summary>
         /// A null per-channel setting inherits the global value.
         /// </summary>
-        /// <summary>The services login saved with a server profile; null when there is no profile.</summary>
-        public CredentialEntry? ResolveCredential(TorreTia.Core.ServerProfile? server)
-            => server is null ? null : new CredentialEntry(server.ServicesAccount, server.ServicesPassword);
+        /// <summary>
+        /// The services login saved with the network profile of this server host, read from the
+        /// saved profiles at the time of asking; null when no saved profile has that host.
+        /// </summary>
+        public CredentialEntry? ResolveCredential(string? server)
+        {
+            if (string.IsNullOrWhiteSpace(server)) return null;
+            var profile = new ProfileStore().Load()
+                .SelectMany(group => group.Servers)
+                .FirstOrDefault(p => string.Equals(p.Host?.Trim(), server.Trim(), StringComparison.OrdinalIgnoreCase));
+            return profile is null ? null : new CredentialEntry(profile.ServicesAccount, profile.ServicesPassword);
+        }
 
         public bool IsChannelLoggingEnabled(string network, string channel)
             => GetChannelBehaviorProfile(network, channel).LoggingEnabled ?? EnableLogging;
