@@ -69,3 +69,96 @@ public sealed record ChannelEventDigest(
             parts.Add($"{count} {(count == 1 ? singular : plural)}");
     }
 }
+
+/// <summary>
+/// The Away Event Digests: for each channel, what happened there during the user's last away
+/// period. They are kept in away-event-digests.json in the profile until the channel or network
+/// goes away or the user clears them.
+/// </summary>
+public static partial class ChannelEventDigestService
+{
+    private static readonly object Gate = new();
+    private static Dictionary<string, ChannelEventDigest>? _digests;
+
+    private static string FilePath => System.IO.Path.Combine(AppProfilePaths.RootPath, "away-event-digests.json");
+
+    private static string Key(string networkName, string networkHost, string channel)
+        => $"{networkName}\n{networkHost}\n{channel}".ToLowerInvariant();
+
+    /// <summary>Keeps the digest as the channel's latest, replacing the one before.</summary>
+    internal static void Store(ChannelEventDigest digest)
+    {
+        lock (Gate)
+        {
+            var digests = LoadLocked();
+            digests[Key(digest.NetworkName, digest.NetworkHost, digest.Channel)] = digest;
+            TrySaveLocked(digests);
+        }
+    }
+
+    public static void RemoveChannel(string networkName, string networkHost, string channel)
+        => RemoveWhere(d => Key(d.NetworkName, d.NetworkHost, d.Channel) == Key(networkName, networkHost, channel));
+
+    public static void RemoveNetwork(string networkName, string networkHost)
+        => RemoveWhere(d => string.Equals(d.NetworkName, networkName, StringComparison.OrdinalIgnoreCase)
+                            && string.Equals(d.NetworkHost, networkHost, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Forgets every digest; false when the saved file could not be cleared.</summary>
+    public static bool TryClearAll()
+    {
+        lock (Gate)
+        {
+            var digests = LoadLocked();
+            var before = digests.ToList();
+            digests.Clear();
+            if (TrySaveLocked(digests)) return true;
+            foreach (var pair in before) digests[pair.Key] = pair.Value;
+            return false;
+        }
+    }
+
+    private static void RemoveWhere(Func<ChannelEventDigest, bool> predicate)
+    {
+        lock (Gate)
+        {
+            var digests = LoadLocked();
+            var keys = digests.Where(pair => predicate(pair.Value)).Select(pair => pair.Key).ToList();
+            if (keys.Count == 0) return;
+            foreach (var key in keys) digests.Remove(key);
+            TrySaveLocked(digests);
+        }
+    }
+
+    private static Dictionary<string, ChannelEventDigest> LoadLocked()
+    {
+        if (_digests != null) return _digests;
+        _digests = new(StringComparer.Ordinal);
+        try
+        {
+            if (JsonFileSafety.TryDeserializeWithLastGood(FilePath, out List<ChannelEventDigest>? saved, maxBytes: 16 * 1024 * 1024) && saved != null)
+                foreach (var digest in saved)
+                    _digests[Key(digest.NetworkName, digest.NetworkHost, digest.Channel)] = digest;
+        }
+        catch (Exception ex)
+        {
+            JsonFileSafety.PreserveCorruptFile(FilePath);
+            ErrorLogService.Write("Away Event Digest load", ex);
+        }
+        return _digests;
+    }
+
+    private static bool TrySaveLocked(Dictionary<string, ChannelEventDigest> digests)
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(AppProfilePaths.RootPath);
+            JsonFileSafety.WriteAllTextAtomicWithLastGood(FilePath, System.Text.Json.JsonSerializer.Serialize(digests.Values.ToList()));
+            return true;
+        }
+        catch (Exception ex)
+        {
+            ErrorLogService.Write("Away Event Digest save", ex);
+            return false;
+        }
+    }
+}

@@ -54,4 +54,22 @@ public class StoreTests
         Assert.False(reloaded.IsRegular("irc.example.net", "#chat", "bob", "bobby", "h", "mallory"));
         Assert.Empty(reloaded.GetRegulars("other.example.net", "#chat"));
     }
+
+    [Fact]
+    public void AwayDigestsAreKeptUntilTheirChannelOrNetworkGoes()
+    {
+        static ChannelEventDigest Digest(string network, string channel) => new("irc." + network + ".net", network, channel,
+            DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow, 2, 0, 0, 0, 1, 0, 0, 0, 0, 0, []);
+        ChannelEventDigestService.Store(Digest("alpha", "#a"));
+        ChannelEventDigestService.Store(Digest("alpha", "#b"));
+        ChannelEventDigestService.Store(Digest("beta", "#a"));
+        ChannelEventDigestService.RemoveChannel("alpha", "IRC.alpha.net", "#A");
+        ChannelEventDigestService.RemoveNetwork("beta", "irc.beta.net");
+        var saved = System.Text.Json.JsonSerializer.Deserialize<List<ChannelEventDigest>>(
+            File.ReadAllText(Path.Combine(AppProfilePaths.RootPath, "away-event-digests.json")))!;
+        var kept = Assert.Single(saved);
+        Assert.Equal(("alpha", "#b", "2 joined, 1 kick"), (kept.NetworkName, kept.Channel, kept.Summary));
+        Assert.True(ChannelEventDigestService.TryClearAll());
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(AppProfilePaths.RootPath, "away-event-digests.json")));
+    }
 }
