@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;

@@ -1,3 +1,5 @@
+using System.IO;
+using TorreTia.Core;
 using System.Text.Json;
 using TorreTia.App.ViewModels;
 
