@@ -35,10 +35,11 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
         return await seen;
     }
 
-    private async Task<IrcClient> Connect(string nick, bool tls = false, string? alt = null)
+    private async Task<IrcClient> Connect(string nick, bool tls = false, string? alt = null, string? host = null)
     {
         var profile = server.Profile(nick + _id, tls);
         if (alt is not null) profile.AltNickname = alt + _id;
+        if (host is not null) (profile.Host, profile.AllowInvalidCert) = (host, true);
         var client = new IrcClient(profile);
         _clients.Add(client);
         var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -188,5 +189,28 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
         var client = await Connect("tls", tls: true);
         Assert.Equal(ConnectionState.Connected, client.State);
         Assert.NotNull(client.TlsProtocol);
+    }
+
+    [Fact]
+    public async Task StsOfferedOverPlaintext_UpgradesTheNextConnectToTls()
+    {
+        // "localhost" keeps the learned policy away from the other tests' 127.0.0.1.
+        await using (var offering = new ScriptedIrcServer())
+        await using (var first = new IrcClient(offering.Profile("localhost")))
+        {
+            await first.ConnectAsync();
+            await offering.Expect("USER ");
+            await offering.Send($"CAP * LS :sts=port={server.TlsPort},duration=300");
+            await offering.Expect("CAP END");
+        }
+        try
+        {
+            var client = await Connect("sts", host: "localhost");
+            Assert.NotNull(client.TlsProtocol);
+        }
+        finally
+        {
+            StsPolicyStore.Set("localhost", 0, TimeSpan.Zero);
+        }
     }
 }
