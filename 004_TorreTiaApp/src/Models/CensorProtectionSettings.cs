@@ -8,6 +8,6 @@ namespace TorreTia.App.Models
         public CensorWordGroup GroupOne { get; set; } = new();
         public CensorWordGroup GroupTwo { get; set; } = new();
         public List<ChannelComboFlagGroup> ChannelComboFlags { get; set; } = new();
-        public List<string> BadChannels { get; set; } = new();
+        public BadChannelSettings BadChannels { get; set; } = new();
     }
 }

@@ -1,5 +1,3 @@
-using TorreTia.App.Services;
-
 namespace TorreTia.App.Models
 {
     /// <summary>
