@@ -44,6 +44,7 @@ namespace TorreTia.App.ViewModels
         UrlCatcher,
         WebInfo,
         WebLinks,
+        UnclassifiedTraffic,
         // Another name for a private conversation; it shares Query's number.
         Private = Query
     }

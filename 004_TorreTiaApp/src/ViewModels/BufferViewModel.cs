@@ -104,6 +104,14 @@ public sealed class BufferViewModel : ViewModelBase
         set => SetField(ref _isPinned, value);
     }
 
+    /// <summary>The channel's key (+k) as the client knows it; null without one.</summary>
+    public string? ChannelKey => Kind == BufferKind.Channel && Network.Client.TryGetChannelState(_name, out var state)
+        ? state.Key
+        : null;
+
+    /// <summary>Timestamped client-state notes kept for diagnostics.</summary>
+    public List<string> Diagnostics { get; } = [];
+
     // ---- Unread, mentions and notification state ----------------------------------------------
 
     public int UnreadCount => _unreadCount;
@@ -149,6 +157,13 @@ public sealed class BufferViewModel : ViewModelBase
         IsNotified = false;
         NotificationHighlightLevel = ChannelHighlightLevel.None;
         if (changed) RaiseAttentionChanged();
+    }
+
+    /// <summary>Takes the buffer out of the sidebar's active view: read, and no attention signalled.</summary>
+    public void ResetConversationActivity()
+    {
+        MarkRead();
+        LastQualifyingActivity = null;
     }
 
     /// <summary>
@@ -297,7 +312,9 @@ public sealed class BufferViewModel : ViewModelBase
             && client.TryGetChannelUserState(_name, inlineNick, out var inlineFound))
             inlineState = inlineFound;
 
-        var networkKey = UserNotesService.NetworkKey(Network.Profile);
+        bool conversation = kind <= MessageKind.Notice && fromUser;
+        bool namesUser = !suppressNotification && (isMention || (conversation && !fromSelf && MatchesMentionText(text)));
+        var networkKey = ChannelRegularsService.NetworkKey(Network.Profile);
         var line = new MessageLine
         {
             Kind = kind,
@@ -319,7 +336,7 @@ public sealed class BufferViewModel : ViewModelBase
             SenderWasRegular = fromUser && Kind == BufferKind.Channel
                 && ChannelRegularsService.Instance.IsRegular(networkKey, _name, sender,
                     senderIdentValue ?? string.Empty, senderHostValue ?? string.Empty, senderAccount ?? string.Empty),
-            NoteText = fromUser ? UserNotesService.Instance.GetNoteText(networkKey, sender) : null,
+            NoteText = fromUser ? UserNotesService.Instance.GetNoteText(Network.Profile.Host, sender) : null,
             InlineUserNick = inlineNick,
             InlineUserIdent = inlineIdent ?? inlineState?.User,
             InlineUserHost = inlineHost ?? inlineState?.Host,
@@ -332,6 +349,7 @@ public sealed class BufferViewModel : ViewModelBase
             IsPrivateConversation = isPrivateConversation || Kind == BufferKind.Query,
             NavigationBufferName = navigationBufferName,
             NavigationMessageLocalId = navigationMessageLocalId,
+            IsMentionForPreview = namesUser,
         };
 
         if (archivedHistory || restored)
@@ -348,7 +366,6 @@ public sealed class BufferViewModel : ViewModelBase
         TrimToScrollback();
 
         bool counts = countUnread && activity && countsAsActivity && !isClientNotice && !isNotice && !fromSelf;
-        bool conversation = kind <= MessageKind.Notice && fromUser;
         if (counts && !ConversationAttentionPolicy.IsAlreadySeen(_isActive, NotificationCenter.IsMainWindowActive))
         {
             // The first unread line after a read carries the divider.
@@ -359,8 +376,7 @@ public sealed class BufferViewModel : ViewModelBase
                 line.IsUnreadBoundary = true;
             }
             _unreadCount++;
-            if (!suppressNotification
-                && (isMention || (conversation && (Kind == BufferKind.Query || MatchesMentionText(text)))))
+            if (namesUser || (conversation && !suppressNotification && Kind == BufferKind.Query))
                 _mentionCount++;
             RaiseAttentionChanged();
         }
@@ -508,13 +524,13 @@ public sealed class BufferViewModel : ViewModelBase
     {
         SetUserRefreshPending(false);
         var client = Network.Client;
-        if (!_isJoinedChannel && !client.IsOnChannel(_name) || !client.TryGetChannelState(_name, out var state))
+        if ((!_isJoinedChannel && !client.IsOnChannel(_name)) || !client.TryGetChannelState(_name, out var state))
         {
             Users.Clear();
             return;
         }
         var profile = Network.Profile;
-        var networkKey = UserNotesService.NetworkKey(profile);
+        var networkKey = ChannelRegularsService.NetworkKey(profile);
         var entries = state.Users.Values
             .Select(user =>
             {
@@ -536,7 +552,7 @@ public sealed class BufferViewModel : ViewModelBase
                     IsWatched = Network.IsWatchingForOnline(user.Nick),
                     IsRegular = ChannelRegularsService.Instance.IsRegular(networkKey, _name, user.Nick,
                         user.User ?? string.Empty, user.Host ?? string.Empty, user.Account ?? string.Empty),
-                    HasNote = UserNotesService.Instance.HasNote(networkKey, user.Nick),
+                    HasNote = UserNotesService.Instance.HasNote(profile.Host, user.Nick),
                     AliasSummary = aliasSummary,
                 };
             })

@@ -19,6 +19,7 @@ namespace TorreTia.App.ViewModels
         Raw,
         Translation,
         AliasTracker,
+        Private,
         // Other names the code uses for the kinds above; each shares its kind's number, so
         // checks such as "kind <= Notice" still read them as conversation.
         Normal = Chat,

@@ -53,6 +53,9 @@ public sealed class MessageLine : ViewModelBase
     /// <summary>Colour (#RRGGBB) the body is drawn in, for highlighted lines.</summary>
     public string? SmartHighlightColorHex { get; set; }
 
+    /// <summary>True when the line named the user as it arrived; searches keep it a mention later.</summary>
+    public bool IsMentionForPreview { get; init; }
+
     /// <summary>True for lines of a private conversation; their sender takes the PM colours.</summary>
     public bool IsPrivateConversation { get; init; }
 
