@@ -69,13 +69,11 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
         client.StateChanged += s => { lock (states) states.Add(s); };
         await WaitFor<bool>(h => client.Registered += () => h(true), _ => true, () => client.ConnectAsync());
         Assert.Equal([ConnectionState.Connecting, ConnectionState.Registering, ConnectionState.Connected], states);
-        Assert.Equal(TestNetName, client.NetworkName);
+        Assert.Equal(NgircdFixture.NetworkName, client.NetworkName);
 
         var second = await Connect("reg", alt: "regalt");
         Assert.Equal("regalt" + _id, second.CurrentNick);
     }
-
-    private const string TestNetName = NgircdFixture.NetworkName;
 
     [Fact]
     public async Task ChannelMessageNoticeAndAction_ReachTheOtherMember()
