@@ -183,6 +183,16 @@ public static class AnopeCommands
     /// <summary>KICK <b>kickType</b> <b>channel</b> ON|OFF - kickType is a kicker name such as
     /// BADWORDS/BOLDS/CAPS/COLORS/FLOOD/REPEAT/REVERSES/UNDERLINES, taken as a raw string.</summary>
     public static string BotKickerToggle(string kickType, string channel, string onOff) => $"KICK {kickType} {channel} {onOff}";
+    /// <summary>
+    /// BotServ SET options for a channel's bot, each "SET #c OPTION ON|OFF", e.g.
+    /// BotDontKickOps("#c", "ON") gives "SET #c DONTKICKOPS ON".
+    /// </summary>
+    public static string BotDontKickOps(string channel, string onOff) => "SET " + channel + " DONTKICKOPS " + onOff;
+    public static string BotDontKickVoices(string channel, string onOff) => "SET " + channel + " DONTKICKVOICES " + onOff;
+    public static string BotPrivate(string channel, string onOff) => "SET " + channel + " PRIVATE " + onOff;
+    /// <summary>NOBOT keeps a bot from being assigned to the channel again.</summary>
+    public static string BotNoBotOnDrop(string channel, string onOff) => "SET " + channel + " NOBOT " + onOff;
+    public static string BotSymbiosisMode(string channel, string onOff) => "SET " + channel + " SYMBIOSIS " + onOff;
 
     // OperServ.
     public static string AkillAdd(string mask, string reason) => "AKILL ADD " + mask + " " + reason;
