@@ -1,6 +1,5 @@
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
-using TorreTia.Core.Messaging;
 using TorreTia.PluginApi;
 
 namespace TorreTia.App.Services;
@@ -154,7 +153,7 @@ public sealed partial class CommandProcessor
                     }
                     // The status text returned by the refresh request is shown as-is, and the
                     // request itself is subject to rate limiting.
-                    buffer.AddLine(MessageKind.System, "", $"[TorreTia IAL] {channel}: {network.RequestIalWhoRefresh(channel, manual: true)} (rate-limited)");
+                    buffer.AddLine(MessageKind.System, "", $"[TorreTia IAL] {channel}: {network.RequestIalWhoRefresh(channel, force: true)} (rate-limited)");
                     return;
                 }
             case "ialrefreshall":
@@ -265,7 +264,7 @@ public sealed partial class CommandProcessor
                     var joinKey = parts.Length > 1 ? parts[1] : null;
                     network.RememberJoinKey(channelName, joinKey);
                     await RunForLiveSessionAsync(network, buffer, cmd, () =>
-                        network.Client.JoinChannelAsync(channelName, joinKey));
+                        network.Client.JoinAsync(channelName, joinKey));
                     return;
                 }
 
@@ -276,7 +275,7 @@ public sealed partial class CommandProcessor
                     // normalized as a channel name first.
                     var target = rest.Length > 0 ? NormalizeChannelName(network.Client, rest) : buffer.Name;
                     await RunForLiveSessionAsync(network, buffer, cmd, () =>
-                        network.Client.PartChannelAsync(target));
+                        network.Client.PartAsync(target));
                     return;
                 }
 
@@ -321,7 +320,7 @@ public sealed partial class CommandProcessor
             case "me":
                 if (buffer.Kind != BufferKind.Channel && buffer.Kind != BufferKind.Query)
                 { buffer.AddLine(MessageKind.Error, "", "Not in a channel or query."); return; }
-                await SendChatChunksAsync(network, buffer, buffer, buffer.Name, rest, isAction: true);
+                await SendChatChunksAsync(network, buffer, buffer, buffer.Name, rest, action: true);
                 return;
 
             case "nick":
@@ -411,7 +410,7 @@ public sealed partial class CommandProcessor
                     }
                     void OnStateChanged(ConnectionState state)
                     {
-                        if (state == ConnectionState.Disconnected || state == ConnectionState.Failed)
+                        if (state == ConnectionState.Disconnected)
                             CleanupNamesRequest();
                     }
 
@@ -547,7 +546,7 @@ public sealed partial class CommandProcessor
                     try
                     {
                         if (!await network.TryRunLiveSessionSendAsync(cycleSessionGeneration, () =>
-                               network.Client.PartChannelAsync(cycleChannel, "Hopping")))
+                               network.Client.PartAsync(cycleChannel, "Hopping")))
                         {
                             network.CancelHopping(cycleChannel);
                             if (network.OwnsLiveBuffer(buffer))
@@ -566,7 +565,7 @@ public sealed partial class CommandProcessor
                         }
                         network.RememberJoinKey(cycleChannel, cycleKey);
                         if (!await network.TryRunLiveSessionSendAsync(cycleSessionGeneration, () =>
-                               network.Client.JoinChannelAsync(cycleChannel, cycleKey)))
+                               network.Client.JoinAsync(cycleChannel, cycleKey)))
                         {
                             network.CancelHopping(cycleChannel);
                             if (network.OwnsLiveBuffer(buffer))
@@ -643,9 +642,9 @@ public sealed partial class CommandProcessor
                     // "*!*@host.example" or "bob@*" are used as typed.
                     var mask = msg.Contains('!') || msg.Contains('@') ? msg : msg + "!*@*";
                     if (cmd == "ban")
-                        await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.BanMaskAsync(banChannel, mask));
+                        await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.BanAsync(banChannel, mask));
                     else
-                        await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.UnbanMaskAsync(banChannel, mask));
+                        await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.UnbanAsync(banChannel, mask));
                     return;
                 }
 
@@ -741,7 +740,7 @@ public sealed partial class CommandProcessor
                     var sessionGeneration = network.CaptureLiveSessionGeneration();
                     // The session-change error is shown only if the send was refused and the
                     // buffer is still owned by the live session.
-                    if (!await network.TryRunLiveSessionSendAsync(sessionGeneration, () => network.Client.SendMessageAsync(target, command)) &&
+                    if (!await network.TryRunLiveSessionSendAsync(sessionGeneration, () => network.Client.PrivmsgAsync(target, command)) &&
                         network.OwnsLiveBuffer(buffer))
                     {
                         buffer.AddLine(MessageKind.Error, "", "/identify was not sent because the IRC session changed. Try again on the current connection.");
@@ -830,7 +829,7 @@ public sealed partial class CommandProcessor
                         // before any server echo of it can arrive.
                         network.RememberOutgoingNotice(parts[0], chunk);
                         var accepted = await network.TryRunLiveSessionSendAsync(noticeGeneration, () =>
-                            network.Client.SendNotice(parts[0], chunk));
+                            network.Client.NoticeAsync(parts[0], chunk));
                         // Do not continue if the live session declined a chunk.
                         if (!accepted || !network.OwnsLiveBuffer(buffer))
                             break;
@@ -876,12 +875,12 @@ public sealed partial class CommandProcessor
             case "time":
                 if (rest.Length == 0)
                 { buffer.AddLine(MessageKind.Error, "", "Usage: /time <nick>"); return; }
-                await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.SendCtcpRequestAsync(rest.Trim(), "TIME"));
+                await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.CtcpRequestAsync(rest.Trim(), "TIME"));
                 return;
             case "version":
                 if (rest.Length == 0)
                 { buffer.AddLine(MessageKind.Error, "", "Usage: /version <nick>"); return; }
-                await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.SendCtcpRequestAsync(rest.Trim(), "VERSION"));
+                await RunForLiveSessionAsync(network, buffer, cmd, () => network.Client.CtcpRequestAsync(rest.Trim(), "VERSION"));
                 return;
 
             case "oper":
@@ -999,9 +998,7 @@ public sealed partial class CommandProcessor
                     var parts = rest.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length < 2)
                     { buffer.AddLine(MessageKind.Error, "", "Usage: /sajoin <nick> <#channel>"); return; }
-                    // Arguments are passed channel first and nick second, the reverse of the typed
-                    // order.
-                    await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.ForceJoinAsync(parts[1], parts[0]));
+                    await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.SaJoinAsync(parts[0], parts[1]));
                     return;
                 }
 
@@ -1010,9 +1007,8 @@ public sealed partial class CommandProcessor
                     var parts = rest.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length < 2)
                     { buffer.AddLine(MessageKind.Error, "", "Usage: /sapart <nick> <#channel> [reason]"); return; }
-                    // Channel first, then nick, then an optional reason of null when none was
-                    // typed.
-                    await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.ForcePartAsync(parts[1], parts[0], parts.Length > 2 ? parts[2] : null));
+                    // Nick, then channel, then an optional reason of null when none was typed.
+                    await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.SaPartAsync(parts[0], parts[1], parts.Length > 2 ? parts[2] : null));
                     return;
                 }
 
@@ -1227,7 +1223,7 @@ public sealed partial class CommandProcessor
 
                     network.RememberOutgoingNotice(opNoticeTarget, chunk);
                     var accepted = await network.TryRunLiveSessionSendAsync(opNoticeSessionGeneration, () =>
-                        network.Client.SendNotice(opNoticeTarget, chunk));
+                        network.Client.NoticeAsync(opNoticeTarget, chunk));
                     if (!accepted || !network.OwnsLiveBuffer(buffer))
                         break;
 
@@ -1257,7 +1253,7 @@ public sealed partial class CommandProcessor
                         return;
 
                     if (!await network.TryRunLiveSessionSendAsync(wallchopsGeneration, () =>
-                           network.Client.SendMessageAsync("@" + buffer.Name, rest)) || !network.OwnsLiveBuffer(buffer))
+                           network.Client.PrivmsgAsync("@" + buffer.Name, rest)) || !network.OwnsLiveBuffer(buffer))
                         return;
 
                     buffer.AddLine(MessageKind.Notice, network.Client.CurrentNick,
@@ -1559,7 +1555,7 @@ public sealed partial class CommandProcessor
                     ? network.Buffers.FirstOrDefault(b =>
                         b.Name.Equals(parts[0], StringComparison.OrdinalIgnoreCase)) ?? buffer
                     : network.GetOrCreateBuffer(displayName, BufferKind.Query);
-                await SendChatChunksAsync(network, buffer, target, parts[0], parts[1], isAction: true);
+                await SendChatChunksAsync(network, buffer, target, parts[0], parts[1], action: true);
                 return;
             }
 
@@ -1593,7 +1589,7 @@ public sealed partial class CommandProcessor
                         // All chunks for every channel are bound to the one generation captured
                         // before the loop. The first failed channel stops the whole batch, so
                         // later channels are never messaged after a failure.
-                        if (!await SendChatChunksAsync(network, buffer, target, ch, rest, sessionGeneration: amsgGeneration))
+                        if (!await SendChatChunksAsync(network, buffer, target, ch, rest, expectedSessionGeneration: amsgGeneration))
                         {
                             // A failure caused by a session change is not reported a second time
                             // here. It is reported by the check at the top of the next pass, or
@@ -1629,7 +1625,7 @@ public sealed partial class CommandProcessor
 
                         // Same rules as /amsg, sent as an action: one generation for the batch,
                         // channels without a tab are skipped, and the first failure stops it.
-                        if (!await SendChatChunksAsync(network, buffer, target, ch, rest, isAction: true, sessionGeneration: ameGeneration))
+                        if (!await SendChatChunksAsync(network, buffer, target, ch, rest, action: true, expectedSessionGeneration: ameGeneration))
                         {
                             if (network.IsLiveSessionCurrent(ameGeneration) && network.OwnsLiveBuffer(buffer))
                                 buffer.AddLine(MessageKind.Error, "", $"Mass action stopped after {ameSent} channel{(ameSent == 1 ? "" : "s")} because a send did not complete.");
@@ -1660,7 +1656,7 @@ public sealed partial class CommandProcessor
                         }
 
                         if (!await network.TryRunLiveSessionSendAsync(partAllGeneration, () =>
-                                network.Client.PartChannelAsync(ch)))
+                                network.Client.PartAsync(ch)))
                         {
                             if (network.OwnsLiveBuffer(buffer))
                                 buffer.AddLine(MessageKind.Error, "", $"Part-all stopped after {partAllSent} channel{(partAllSent == 1 ? "" : "s")} because a PART did not complete on the original IRC session.");
@@ -1832,7 +1828,7 @@ public sealed partial class CommandProcessor
                     // High-impact operator commands go through the typed oper
                     // action path; everything else is sent on the live session.
                     if (IsHighImpactOperRawCommand(raw))
-                        await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.SendLineAsync(raw));
+                        await RunTypedOperActionAsync(network, buffer, cmd, () => network.Client.SendRawAsync(raw));
                     else
                         await SendRawForLiveSessionAsync(network, buffer, raw, cmd);
                     return;

@@ -8,6 +8,9 @@ namespace TorreTia.App.Services;
 /// </summary>
 public sealed partial class CommandProcessor
 {
+    /// <summary>How long /names waits for the end of the NAMES reply before saying it timed out.</summary>
+    public const int NamesReplyTimeoutMs = 15000;
+
     private readonly object _recentInputGate = new();
     private readonly Dictionary<(NetworkViewModel Network, BufferViewModel Buffer, string Raw), DateTime> _recentInputs = new();
     private readonly object _typedOperActionGate = new();
