@@ -217,7 +217,7 @@ namespace TorreTia.App.ViewModels
         {
             // A reconnect since the hold changes the generation, and the held notice is then
             // discarded unseen.
-            if (!IsCurrentLiveSession(generation))
+            if (!IsLiveSessionCurrent(generation))
                 return;
 
             var pending = _pendingGenericKlines.FirstOrDefault(x => x.Id == id);
@@ -573,7 +573,7 @@ namespace TorreTia.App.ViewModels
             void Apply()
             {
                 foreach (var target in deliveryTargets)
-                    target.AddLine(kind, displaySender, text, timestamp, isHistorical, notifyWorthy);
+                    target.Destination.AddLine(kind, displaySender, text, timestamp, isHistorical, notifyWorthy && target.OwnsAttention);
             }
         }
 
@@ -607,7 +607,7 @@ namespace TorreTia.App.ViewModels
                 return false;
             // Also requires registration and current channel membership. A blank nick skips the
             // user check.
-            if (State != ConnectionState.Registered || !Client.IsOnChannel(channel)) return false;
+            if (State != ConnectionState.Connected || !Client.IsOnChannel(channel)) return false;
             return string.IsNullOrWhiteSpace(nick) || Client.IsChannelUser(channel, nick);
         }
 

@@ -100,7 +100,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly DispatcherTimer _uptimeTimer;
     private readonly DispatcherTimer _isonTimer;
     private readonly DispatcherTimer _lagCheckTimer;
-    private readonly DispatcherTimer _historicalPlaybackSummaryTimer;
+    private DispatcherTimer _historicalPlaybackSummaryTimer;
     private readonly DispatcherTimer _transientStateHousekeepingTimer;
     private const int MaxQueuedHistoricalPlaybackMessages = 30_000;
     private const int MaxPendingHistoricalMessagesPerChannel = 5_000;
@@ -121,7 +121,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     {
         // Events stamped with an earlier session's generation are dropped, so a KICK that arrives
         // late after a reconnect cannot change the new session's state.
-        if (!IsCurrentLiveSession(eventGeneration))
+        if (!IsLiveSessionCurrent(eventGeneration))
             return;
         MaybeRelieveTransientTrackerPressure();
         // Only a channel-kind buffer counts. A buffer of another kind under the same name is
