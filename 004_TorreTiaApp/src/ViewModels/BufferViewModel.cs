@@ -222,8 +222,9 @@ public sealed class BufferViewModel : ViewModelBase
     public int ArchivedSessionMessageCount => _archivedSessionMessages.Count;
 
     /// <summary>
-    /// Adds a line and returns it. A line the user has not seen (buffer not selected, or the main
-    /// window inactive) counts as unread, and as a mention when it names the user, comes from
+    /// Adds a line and returns it. Historical lines (replayed or loaded history) go in by time and
+    /// count nowhere. A line the user has not seen (buffer not selected, or the main window
+    /// inactive) counts as unread, and as a mention when it names the user, comes from
     /// another user in a private conversation, or is flagged isMention. Lines from other users in
     /// channels and private conversations, and lines flagged notifyWorthy, go to the notification
     /// handler unless suppressNotification is set. archivedHistory and restored lines are older
@@ -354,18 +355,17 @@ public sealed class BufferViewModel : ViewModelBase
 
         if (archivedHistory || restored)
         {
-            // Older history goes in by time and is kept out of the scrollback trim.
-            int index = 0;
-            while (index < Messages.Count && Messages[index].Timestamp <= line.Timestamp) index++;
-            Messages.Insert(index, line);
+            // History loaded on request goes in by time and is kept out of the scrollback trim.
+            InsertByTime(line);
             _scrollbackAllowance++;
             return line;
         }
 
-        Messages.Add(line);
+        if (isHistorical) InsertByTime(line);
+        else Messages.Add(line);
         TrimToScrollback();
 
-        bool counts = countUnread && activity && countsAsActivity && !isClientNotice && !isNotice && !fromSelf;
+        bool counts = countUnread && activity && countsAsActivity && !isClientNotice && !isNotice && !fromSelf && !isHistorical;
         if (counts && !ConversationAttentionPolicy.IsAlreadySeen(_isActive, NotificationCenter.IsMainWindowActive))
         {
             // The first unread line after a read carries the divider.
@@ -386,6 +386,14 @@ public sealed class BufferViewModel : ViewModelBase
         if (notifies && !suppressNotification)
             NotificationCenter.Raise(this, line);
         return line;
+    }
+
+    /// <summary>Puts the line after every line not newer than it (replayed and loaded history).</summary>
+    private void InsertByTime(MessageLine line)
+    {
+        int index = Messages.Count;
+        while (index > 0 && Messages[index - 1].Timestamp > line.Timestamp) index--;
+        Messages.Insert(index, line);
     }
 
     /// <summary>Adds a system line from the client.</summary>
