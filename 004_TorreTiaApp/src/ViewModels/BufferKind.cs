@@ -8,7 +8,10 @@ namespace TorreTia.App.ViewModels
         Server,
         Channel,
         Query,
-        Notices,
+        // Another name for a private conversation; it shares Query's number, and Query stays
+        // the name the number prints as. Notices keeps 3.
+        Private = Query,
+        Notices = 3,
         Whois,
         Rwho,
         OperLog,
@@ -44,8 +47,6 @@ namespace TorreTia.App.ViewModels
         UrlCatcher,
         WebInfo,
         WebLinks,
-        UnclassifiedTraffic,
-        // Another name for a private conversation; it shares Query's number.
-        Private = Query
+        UnclassifiedTraffic
     }
 }

@@ -21,14 +21,15 @@ namespace TorreTia.App.ViewModels
         AliasTracker,
         Private,
         // Other names the code uses for the kinds above; each shares its kind's number, so
-        // checks such as "kind <= Notice" still read them as conversation.
-        Normal = Chat,
-        Message = Chat,
-        Privmsg = Chat,
+        // checks such as "kind <= Notice" still read them as conversation. In this order the
+        // shared numbers still print (and are stored) as Chat and System.
+        UserCommand = System,
         Status = System,
+        Protection = System,
         Info = System,
         Own = System,
-        Protection = System,
-        UserCommand = System
+        Normal = Chat,
+        Privmsg = Chat,
+        Message = Chat
     }
 }
