@@ -110,7 +110,7 @@ public sealed class NetworkScriptHost : IScriptHost
     public string NickMode => _network.Client.PrefixModeLetters;
     public string ConnectionStatus => _network.State switch
     {
-        ConnectionState.Connecting or ConnectionState.Reconnecting => "connecting",
+        ConnectionState.Connecting or ConnectionState.Registering or ConnectionState.Identifying => "connecting",
         ConnectionState.Connected => "connected",
         _ => "disconnected"
     };
@@ -178,7 +178,7 @@ public sealed class NetworkScriptHost : IScriptHost
             () => _network.Client.PrivmsgAsync(target, $"\u0001ACTION {text}\u0001"), "mSL send action");
     }
 
-    public void Join(string channel, string key)
+    public void Join(string channel, string? key)
     {
         var generation = _network.CaptureLiveSessionGeneration();
         // A stale session is checked before the join key is remembered, so no key is recorded for
@@ -189,14 +189,14 @@ public sealed class NetworkScriptHost : IScriptHost
             () => _network.Client.JoinAsync(channel, key), "mSL join");
     }
 
-    public void Part(string channel, string reason)
+    public void Part(string channel, string? reason)
     {
         var generation = _network.CaptureLiveSessionGeneration();
         _network.ObserveLiveSessionSend(generation,
             () => _network.Client.PartAsync(channel, reason), "mSL part");
     }
 
-    public void Kick(string channel, string nick, string reason)
+    public void Kick(string channel, string nick, string? reason)
     {
         var generation = _network.CaptureLiveSessionGeneration();
         _network.ObserveLiveSessionSend(generation,
@@ -323,12 +323,12 @@ public sealed class NetworkScriptHost : IScriptHost
         return dispatcher.CheckAccess() ? action() : dispatcher.Invoke(action);
     }
 
-    public void SetTimer(string name, int repeatCount, double intervalSeconds, string commandToRun, string sourceScriptFile)
+    public void SetTimer(string? name, int repeatCount, double intervalSeconds, string commandToRun, string sourceScriptFile)
     {
         OnTimerDispatcher(() => SetTimerOnDispatcher(name, repeatCount, intervalSeconds, commandToRun, sourceScriptFile));
     }
 
-    private void SetTimerOnDispatcher(string name, int repeatCount, double intervalSeconds, string commandToRun, string sourceScriptFile)
+    private void SetTimerOnDispatcher(string? name, int repeatCount, double intervalSeconds, string commandToRun, string sourceScriptFile)
     {
         // Validate before touching or replacing an existing timer; otherwise a
         // malformed definition silently removes the previous active timer.
@@ -674,7 +674,7 @@ public sealed class NetworkScriptHost : IScriptHost
                 "*** Timestamp display changed for this session, but TorreTia could not save the setting.",
                 isNotice: true);
     }
-    public void SetTitleBar(string text) => NotificationCenter.RequestTitleBarChange(text);
+    public void SetTitleBar(string? text) => NotificationCenter.RequestTitleBarChange(text ?? "");
     public void Beep()
     {
         try { System.Media.SystemSounds.Beep.Play(); }

@@ -70,6 +70,8 @@ namespace TorreTia.App.Services
         private readonly object _runtimeErrorRateGate = new();
         private readonly Dictionary<string, RuntimeErrorRateState> _runtimeErrorRates = new(StringComparer.Ordinal);
         private static readonly TimeSpan RuntimeErrorRepeatWindow = TimeSpan.FromSeconds(10);
+        /// <summary>Live managers, so the static RunIrcHook can find a network's scripts by name.</summary>
+        private static readonly List<ScriptManager> LiveManagers = new();
 
         /// <summary>
         /// Per-key state; only LastSeen advances on suppressed repeats.
@@ -222,6 +224,7 @@ namespace TorreTia.App.Services
             network.Client.CtcpRequestReceived += OnCtcpRequestReceived;
             network.Client.CtcpReplyReceived += OnCtcpReplyReceived;
             network.Client.Numeric += OnNumeric;
+            lock (LiveManagers) LiveManagers.Add(this);
         }
 
         /// <summary>Loads scripts once at profile start.</summary>
@@ -233,6 +236,85 @@ namespace TorreTia.App.Services
                 return;
             _scriptsLoadedThisSession = true;
             ReloadScripts();
+        }
+
+        /// <summary>
+        /// Called on every Connected state: the first call loads the scripts (firing LOAD and
+        /// START), and each call fires the CONNECT event.
+        /// </summary>
+        public Task RaiseReconnectAsync(CancellationToken cancellationToken)
+        {
+            if (_disposed || cancellationToken.IsCancellationRequested)
+                return Task.CompletedTask;
+            LoadScripts();
+            if (ScriptingEnabled)
+                FireSafely("CONNECT", _network.Client.CurrentNick, Array.Empty<string>(), _network.Client.CurrentNick, null, () => _network.ServerBuffer);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Runs one script event for IRC traffic that reaches no manager's subscriptions (the
+        /// join-message probe's own session). The handlers of the named network's loaded scripts
+        /// run on a fresh engine and send through that network; their echoes and errors come back
+        /// as the output instead of going to a window. Commands stays empty, since mSL handlers
+        /// send for themselves.
+        /// </summary>
+        public static PluginEventResult RunIrcHook(string networkName, string hookName, string ownNick, string? sourceNick,
+            string target, string text, string? userHost = null, string? rawLine = null)
+        {
+            if (!AppSettings.Instance.ScriptingEnabled)
+                return PluginEventResult.None;
+            ScriptManager? manager;
+            lock (LiveManagers)
+                manager = LiveManagers.FirstOrDefault(m => !m._disposed
+                    && string.Equals(m._network.Profile.Name, networkName, StringComparison.OrdinalIgnoreCase));
+            return manager?.RunHook(hookName, ownNick, sourceNick, target, text, userHost, rawLine) ?? PluginEventResult.None;
+        }
+
+        private PluginEventResult RunHook(string hookName, string ownNick, string? sourceNick, string target, string text,
+            string? userHost, string? rawLine)
+        {
+            var output = new List<string>();
+            var handled = false;
+            var failed = false;
+            var host = new NetworkScriptHost(_network, _network.ServerBuffer, null, output.Add);
+            var engine = new ScriptEngine(host);
+            host.Engine = engine;
+            try
+            {
+                foreach (var script in LoadedScripts.Where(s => s.Enabled && s.Error is null))
+                {
+                    var path = Path.Combine(ScriptsFolder, script.FileName);
+                    engine.LoadScript(JsonFileSafety.ReadAllTextWithRetryBounded(path, 8L * 1024 * 1024), path);
+                }
+
+                var nick = string.IsNullOrWhiteSpace(sourceNick) ? ownNick : sourceNick!;
+                var channel = IsChannelName(target) ? target : null;
+                engine.FireEvent(hookName, text, text.Split(' ', StringSplitOptions.RemoveEmptyEntries), nick, channel,
+                    (evt, ex) =>
+                    {
+                        failed = true;
+                        output.Add($"Script error in '{DisplayHandler(evt)}': {ex.Message}");
+                        AddDiagnostic("Runtime error", DisplayFile(evt), hookName, DisplayHandler(evt), ex.Message, true, evt.SourceLine);
+                    },
+                    evt => handled = true,
+                    ScriptUserAccessService.Resolve(nick, userHost!),
+                    level => ScriptUserAccessService.CanAccess(nick, userHost!, level),
+                    userHost: userHost, rawMessage: rawLine);
+            }
+            catch (Exception ex) when (ScriptExceptionSafety.IsRecoverable(ex))
+            {
+                failed = true;
+                output.Add(ex.Message);
+            }
+            finally
+            {
+                host.Deactivate();
+            }
+
+            return !handled && output.Count == 0
+                ? PluginEventResult.None
+                : new PluginEventResult(handled, Array.Empty<string>(), output.Count == 0 ? null : string.Join(" ", output), failed ? "error" : null);
         }
 
         /// <summary>Runs a typed loaded script alias. Built-in/raw commands continue through SEND/Raw processing.</summary>
@@ -282,11 +364,11 @@ namespace TorreTia.App.Services
                     || (commandName.Equals("timer", StringComparison.OrdinalIgnoreCase) && arguments.Trim().Length == 0))
                 {
                     var timers = _host.GetTimers();
-                    buffer.AddLine(MessageKind.Info, "", $"*** Active timers on {_network.DisplayLabel}: {timers.Count} named, {_host.GetUnnamedTimerCount()} unnamed");
+                    buffer.AddLine(MessageKind.System, "", $"*** Active timers on {_network.DisplayLabel}: {timers.Count} named, {_host.GetUnnamedTimerCount()} unnamed");
                     foreach (var timer in timers)
                     {
                         buffer.AddLine(
-                            MessageKind.Info,
+                            MessageKind.System,
                             "",
                             $"*** {timer.Name}: reps={timer.RepetitionsRemaining}, delay={timer.IntervalSeconds:0.###}s, next={(timer.SecondsUntilNextRun ?? timer.IntervalSeconds):0.###}s, runs={timer.ExecutionCount}, errors={timer.ErrorCount}, last={(timer.LastRunUtc?.ToString("HH:mm:ss 'UTC'") ?? "never")}, {(timer.IsPaused ? "paused" : "running")}");
                     }
@@ -948,6 +1030,7 @@ namespace TorreTia.App.Services
             _network.Client.CtcpReplyReceived -= OnCtcpReplyReceived;
             _network.Client.Numeric -= OnNumeric;
             _host.Deactivate();
+            lock (LiveManagers) LiveManagers.Remove(this);
             // Drop every external subscriber with the service. Timer/UI work
             // can otherwise outlive the connection and keep old networks alive.
             ScriptsReloaded = null;
