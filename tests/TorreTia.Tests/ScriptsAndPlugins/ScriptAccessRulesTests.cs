@@ -1,5 +1,5 @@
-using System.Reflection;
 using TorreTia.App.Services;
+using TorreTia.Tests.Start;
 
 namespace TorreTia.Tests.ScriptsAndPlugins;
 
@@ -9,12 +9,8 @@ namespace TorreTia.Tests.ScriptsAndPlugins;
 /// </summary>
 public class ScriptAccessRulesTests
 {
-    static ScriptAccessRulesTests()
-    {
-        // users.ini sits under the profile root; the program's own test bootstrap isolates it.
-        typeof(AppProfilePaths).GetMethod("ConfigureForTests", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [Path.Combine(Path.GetTempPath(), "torretia-tests-profile")]);
-    }
+    // users.ini sits under the profile root, which the shared test profile isolates.
+    public ScriptAccessRulesTests() => TestProfile.Ensure();
 
     [Theory]
     [InlineData("3", 3, true)]

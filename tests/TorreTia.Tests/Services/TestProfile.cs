@@ -5,12 +5,8 @@ namespace TorreTia.Tests.Services;
 /// <summary>Points the App's profile folder at a fresh temporary folder before a store test runs.</summary>
 internal static class TestProfile
 {
-    private static readonly Lazy<string> _root = new(() =>
-    {
-        var root = Path.Combine(Path.GetTempPath(), "TorreTia.Tests-" + Guid.NewGuid().ToString("N"));
-        AppProfilePaths.ConfigureForTests(root);
-        return root;
-    });
+    // The profile can be configured once per process, so this shares the Start tests' root.
+    private static readonly Lazy<string> _root = new(Start.TestProfile.Ensure);
 
     /// <summary>Call first in every test class that touches a store writing under the profile.</summary>
     public static string Ensure() => _root.Value;
