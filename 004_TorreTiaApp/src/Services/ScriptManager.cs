@@ -364,11 +364,11 @@ namespace TorreTia.App.Services
                     || (commandName.Equals("timer", StringComparison.OrdinalIgnoreCase) && arguments.Trim().Length == 0))
                 {
                     var timers = _host.GetTimers();
-                    buffer.AddLine(MessageKind.System, "", $"*** Active timers on {_network.DisplayLabel}: {timers.Count} named, {_host.GetUnnamedTimerCount()} unnamed");
+                    buffer.AddLine(MessageKind.Info, "", $"*** Active timers on {_network.DisplayLabel}: {timers.Count} named, {_host.GetUnnamedTimerCount()} unnamed");
                     foreach (var timer in timers)
                     {
                         buffer.AddLine(
-                            MessageKind.System,
+                            MessageKind.Info,
                             "",
                             $"*** {timer.Name}: reps={timer.RepetitionsRemaining}, delay={timer.IntervalSeconds:0.###}s, next={(timer.SecondsUntilNextRun ?? timer.IntervalSeconds):0.###}s, runs={timer.ExecutionCount}, errors={timer.ErrorCount}, last={(timer.LastRunUtc?.ToString("HH:mm:ss 'UTC'") ?? "never")}, {(timer.IsPaused ? "paused" : "running")}");
                     }
