@@ -6,7 +6,7 @@ namespace TorreTia.App.Models
     /// </summary>
     public class ProtectionAction
     {
-        public ProtectionActionType Type { get; set; } = ProtectionActionType.Kick;
+        public ProtectionActionType Type { get; set; }
         /// <summary>
         /// The raw IRC command template run by a Custom action.
         /// </summary>
