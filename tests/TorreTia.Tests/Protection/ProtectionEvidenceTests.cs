@@ -1,5 +1,5 @@
 using TorreTia.App.Services;
-using TorreTia.Tests.Start;
+using TorreTia.Tests.Services;
 
 namespace TorreTia.Tests.Protection;
 
