@@ -22,7 +22,7 @@ public sealed class ConnectionDiagnosticResult
 /// Checks that an IRC server can be reached: name lookup, TCP connect, then (when used) the TLS
 /// handshake. Each stage after a failed one is skipped.
 /// </summary>
-public static class ConnectionDiagnosticsService
+public static partial class ConnectionDiagnosticsService
 {
     private static readonly TimeSpan StageTimeout = TimeSpan.FromSeconds(10);
 
