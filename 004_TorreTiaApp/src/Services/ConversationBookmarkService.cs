@@ -210,7 +210,7 @@ public static class ConversationBookmarkService
         try
         {
             // Reads at most 16 MiB and trims to the newest MaxBookmarks on every load.
-            if (JsonFileSafety.TryDeserializeWithLastGood<List<ConversationBookmark>>(DataPath, out var items, maximumBytes: 16L * 1024 * 1024) && items is not null)
+            if (JsonFileSafety.TryDeserializeWithLastGood<List<ConversationBookmark>>(DataPath, out var items, maxBytes: 16L * 1024 * 1024) && items is not null)
                 return items
                     .OrderByDescending(x => x.BookmarkedAt)
                     .Take(MaxBookmarks)

@@ -118,7 +118,7 @@ public static class QueryHistoryRestoreService
             (entries, durable) = await Task.Run(() =>
             {
                 var all = ActivityHistoryService
-                    .ReadForBuffer(networkName, networkHost, bufferName, maxCount: 5000)
+                    .ReadForBuffer(networkName, networkHost, bufferName, max: 5000)
                     .ToList();
                 // Reads twice the limit, at least 800, so enough lines remain after duplicates are
                 // dropped.
