@@ -1,80 +1,27 @@
-using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using TorreTia.Core;
+using TorreTia.Tests.Core;
 
 namespace TorreTia.Tests.Commands;
 
 /// <summary>
-/// The services, oper and NAMES senders of IrcClient, against a raw listener that plays the
-/// server: it welcomes the client and records every line that reaches it.
+/// The services, oper and NAMES senders of IrcClient: the line that reaches a scripted server
+/// (Core's test peer) is the one the command means, and on the shared ngIRCd a services command
+/// reaches the services nick.
 /// </summary>
-public class ServicesSenderTests
+[Collection(NgircdCollection.Name)]
+public class ServicesSenderTests(NgircdFixture ngircd)
 {
-    private sealed class RawServer : IAsyncDisposable
+    private static async Task<(ScriptedIrcServer Server, IrcClient Client)> ConnectAsync(string networkName = "TestNet")
     {
-        private readonly TcpListener _listener = new(IPAddress.IPv6Any, 0);
-        private readonly BlockingCollection<string> _lines = new();
-        private StreamWriter? _writer;
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public RawServer()
-        {
-            _listener.Server.DualMode = true;
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        private async Task ServeAsync()
-        {
-            using var tcp = await _listener.AcceptTcpClientAsync();
-            var stream = tcp.GetStream();
-            using var reader = new StreamReader(stream, Encoding.UTF8);
-            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n", AutoFlush = true };
-            while (await reader.ReadLineAsync() is { } line)
-            {
-                if (line.StartsWith("USER ", StringComparison.Ordinal))
-                    await SendAsync(":irc.test 001 tester :Welcome");
-                _lines.Add(line);
-            }
-        }
-
-        public Task SendAsync(string line) => _writer!.WriteLineAsync(line);
-
-        /// <summary>Waits for the client to send this line; the lines before it are returned.</summary>
-        public string Expect(string expected)
-        {
-            var seen = new List<string>();
-            while (_lines.TryTake(out var line, TimeSpan.FromSeconds(10)))
-            {
-                if (line == expected)
-                    return string.Join(" | ", seen);
-                seen.Add(line);
-            }
-            throw new TimeoutException($"'{expected}' not sent; got: {string.Join(" | ", seen)}");
-        }
-
-        public ValueTask DisposeAsync()
-        {
-            _listener.Stop();
-            return ValueTask.CompletedTask;
-        }
+        var server = new ScriptedIrcServer();
+        var profile = server.Profile();
+        profile.Name = networkName;
+        var client = new IrcClient(profile);
+        await server.Register(client);
+        return (server, client);
     }
 
-    private static async Task<IrcClient> ConnectAsync(RawServer server, string networkName = "TestNet")
-    {
-        var client = new IrcClient(new ServerProfile
-        {
-            Name = networkName, Host = "localhost", Port = server.Port, UseTls = false,
-            UseTorreTiaGateway = false, Nickname = "tester", ServicesSoftwareOverride = "Anope",
-        });
-        await client.ConnectAsync();
-        for (var i = 0; i < 200 && client.State != ConnectionState.Connected; i++)
-            await Task.Delay(25);
-        Assert.Equal(ConnectionState.Connected, client.State);
-        return client;
-    }
+    private static Task Expect(ScriptedIrcServer server, string line) => server.Expect(l => l == line);
 
     public static TheoryData<string, Func<IrcClient, Task>, string> Sends => new()
     {
@@ -108,21 +55,25 @@ public class ServicesSenderTests
     [MemberData(nameof(Sends))]
     public async Task A_sender_puts_the_meant_line_on_the_wire(string _, Func<IrcClient, Task> send, string expected)
     {
-        await using var server = new RawServer();
-        await using var client = await ConnectAsync(server);
-        await send(client);
-        server.Expect(expected);
+        var (server, client) = await ConnectAsync();
+        await using (server)
+        await using (client)
+        {
+            await send(client);
+            await Expect(server, expected);
+        }
     }
 
     [Fact]
     public async Task On_DALnet_services_are_addressed_at_services_dal_net_and_WHY_takes_the_entry()
     {
-        await using var server = new RawServer();
-        await using var client = await ConnectAsync(server, "DALnet");
+        var (server, client) = await ConnectAsync("DALnet");
+        await using var _ = server;
+        await using var __ = client;
         Assert.True(await client.ChanServWhyAsync("#moss", "bob", "3"));
-        server.Expect("PRIVMSG ChanServ@services.dal.net :WHY #moss bob 3");
+        await Expect(server, "PRIVMSG ChanServ@services.dal.net :WHY #moss bob 3");
         await client.SendNickServCommandAsync("INFO bob");
-        server.Expect("PRIVMSG NickServ@services.dal.net :INFO bob");
+        await Expect(server, "PRIVMSG NickServ@services.dal.net :INFO bob");
     }
 
     [Fact]
@@ -135,31 +86,50 @@ public class ServicesSenderTests
     [Fact]
     public async Task An_armed_drop_answers_ChanServs_confirmation_request_and_a_cleared_one_does_not()
     {
-        await using var server = new RawServer();
-        await using var client = await ConnectAsync(server);
+        var (server, client) = await ConnectAsync();
+        await using var _ = server;
+        await using var __ = client;
         await client.ConcealChanServDropConfirmationRequestAsync("#moss", "#moss");
         await client.ConcealChanServDropConfirmationRequestAsync("#kept", "#kept");
         client.ClearChanServDropConfirmationRequest("#kept");
-        await server.SendAsync(":ChanServ!s@services NOTICE tester :Please confirm by replying with /msg ChanServ DROP #kept K1");
-        await server.SendAsync(":ChanServ!s@services NOTICE tester :Please confirm by replying with /msg ChanServ DROP #moss ab12");
-        Assert.DoesNotContain("DROP #kept", server.Expect("PRIVMSG ChanServ :DROP #moss ab12"));
+        await server.Send(
+            ":ChanServ!s@services NOTICE me :Please confirm by replying with /msg ChanServ DROP #kept K1",
+            ":ChanServ!s@services NOTICE me :Please confirm by replying with /msg ChanServ DROP #moss ab12");
+        Assert.Equal("PRIVMSG ChanServ :DROP #moss ab12", await server.Expect(l => l.Contains(" :DROP ")));
     }
 
     [Fact]
     public async Task Only_a_status_holder_can_moderate_a_channel()
     {
-        await using var server = new RawServer();
-        await using var client = await ConnectAsync(server);
-        await server.SendAsync(":tester!u@h JOIN #ops");
-        await server.SendAsync(":irc.test 353 tester = #ops :@tester bob");
-        await server.SendAsync(":irc.test 366 tester #ops :End of NAMES");
-        await server.SendAsync(":tester!u@h JOIN #plain");
-        await server.SendAsync(":irc.test 353 tester = #plain :tester @bob");
-        await server.SendAsync(":irc.test 366 tester #plain :End of NAMES");
-        for (var i = 0; i < 200 && !(client.TryGetChannelState("#plain", out var plain) && plain.Users.Count == 2); i++)
-            await Task.Delay(25);
+        var (server, client) = await ConnectAsync();
+        await using var _ = server;
+        await using var __ = client;
+        await server.Send(
+            ":me!u@h JOIN #ops", ":irc.test 353 me = #ops :@me bob", ":irc.test 366 me #ops :End of NAMES",
+            ":me!u@h JOIN #plain", ":irc.test 353 me = #plain :me @bob", ":irc.test 366 me #plain :End of NAMES");
+        await server.Sync();
         Assert.True(client.CanModerateChannel("#ops"));
         Assert.False(client.CanModerateChannel("#plain"));
         Assert.False(client.CanModerateChannel("#elsewhere"));
+    }
+
+    [Fact]
+    public async Task On_a_real_server_a_ChanServ_command_reaches_the_ChanServ_nick()
+    {
+        await using var chanServ = new IrcClient(ngircd.Profile("ChanServ"));
+        await using var user = new IrcClient(ngircd.Profile("csuser" + Environment.ProcessId % 1000));
+        foreach (var client in new[] { chanServ, user })
+        {
+            var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.Registered += () => registered.TrySetResult();
+            await client.ConnectAsync();
+            await registered.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+        var received = new TaskCompletionSource<ChatMessageEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        chanServ.MessageReceived += e => { if (e.Text.StartsWith("ACCESS ", StringComparison.Ordinal)) received.TrySetResult(e); };
+
+        Assert.True(await user.SendChatServAsync("ACCESS #moss LIST"));
+        var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((user.CurrentNick, "ACCESS #moss LIST"), (message.FromNick, message.Text));
     }
 }
