@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using TorreTia.Core.Models;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;

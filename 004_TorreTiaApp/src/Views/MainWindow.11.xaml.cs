@@ -1,7 +1,6 @@
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
-using TorreTia.Protocol;
 using TorreTia.Scripting;
 using Microsoft.Win32;
 using System;

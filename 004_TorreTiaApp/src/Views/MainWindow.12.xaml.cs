@@ -15,8 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using TorreTia.App.ViewModels;
 using TorreTia.App.Services;
-using TorreTia.Core.Irc;
-using TorreTia.App.Plugins;
 
 namespace TorreTia.App.Views;
 

@@ -409,6 +409,12 @@ public partial class MainWindow : Window
 
     private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        string? p = e.PropertyName;
+        if (p == nameof(MainViewModel.ActiveBuffer)
+            || p == nameof(MainViewModel.IsActiveJoinedChannel)
+            || p == nameof(MainViewModel.IsShowingAnyInfoPanel))
+            RefreshComposerIdentityBadge();
+
         if (e.PropertyName == "ActiveTopicRaw")
         {
             RefreshTopicTextDisplay();

@@ -1,4 +1,3 @@
-using TorreTia.App.Controls;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;

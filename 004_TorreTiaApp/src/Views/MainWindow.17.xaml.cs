@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using TorreTia.App.Plugins;
 using TorreTia.Core;
 using System.Windows.Shell;
 using TorreTia.App.Services;

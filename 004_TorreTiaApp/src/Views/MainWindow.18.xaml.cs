@@ -13,7 +13,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using TorreTia.Core;
 using TorreTia.App.Services;
-using TorreTia.App.Services.Outbox;
 using TorreTia.App.ViewModels;
 
 namespace TorreTia.App.Views

@@ -6,14 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using TorreTia.App.Helpers;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
-using TorreTia.Core.Models;
-using TorreTia.Core.Scripting;
-using TorreTia.Core.Services;
 using TorreTia.Scripting;
 using Forms = System.Windows.Forms;
 

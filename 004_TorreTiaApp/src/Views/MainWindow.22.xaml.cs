@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Controls;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
-using TorreTia.App.Windows;
 using TorreTia.Core;
 
 namespace TorreTia.App.Views;

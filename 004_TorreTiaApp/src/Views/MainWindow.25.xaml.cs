@@ -133,6 +133,15 @@ namespace TorreTia.App.Views
         /// </summary>
         public void InitializeComponent()
         {
+            // The window's own resources: the text box menu and the menu item style that
+            // the constructor looks up.
+            var textContextMenu = new ContextMenu();
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Cut });
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Copy });
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Paste });
+            Resources["TextContextMenu"] = textContextMenu;
+            Resources["ContextMenuItem"] = new Style(typeof(MenuItem));
+
             PreviewKeyDown += MainWindow_PreviewKeyDown;
 
             var fileMenu = new MenuItem { Header = "_File" };
@@ -632,28 +641,6 @@ namespace TorreTia.App.Views
         }
 
         /// <summary>
-        /// Refreshes check marks only. An item is checked when its Tag matches the active theme,
-        /// ignoring case. The Custom item is not in the loop, so its check state is never changed
-        /// here.
-        /// </summary>
-        private void ThemeMenuItem_Click(object sender, RoutedEventArgs e)
-        {
-            foreach (var item in ThemeMenuItems())
-                item.IsChecked = string.Equals(item.Tag?.ToString(), _config.ActiveTheme, StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>
-        /// ShowDialog blocks until the selector closes. The dialog result is ignored, so the theme
-        /// is reapplied however the window was closed.
-        /// </summary>
-        private void ThemeBuilder_Click(object sender, RoutedEventArgs e)
-        {
-            var selector = new ThemeSelectorWindow(_config) { Owner = this };
-            selector.ShowDialog();
-            ApplyTheme();
-        }
-
-        /// <summary>
         /// The iterator reads the fields when enumerated, not when called. It deliberately leaves
         /// out the Custom item.
         /// </summary>
@@ -673,31 +660,6 @@ namespace TorreTia.App.Views
             yield return ThemePigeonItem;
             yield return ThemeLinuxItem;
         }
-
-        private void ClearBuffer_Click(object sender, RoutedEventArgs e)
-        {
-            // Covers both no selection and a selected tree node that is not a buffer.
-            if (BufferTree.SelectedItem is BufferViewModel buffer)
-                ClearBufferView(buffer);
-            else
-                AddInfo("No buffer selected");
-        }
-
-        private void RejoinChannelBanner_Click(object sender, RoutedEventArgs e)
-        {
-            // Returns silently when nothing is selected or the buffer is not a channel.
-            if (BufferTree.SelectedItem is not BufferViewModel buffer || buffer.Kind != IrcChannelKind.Channel) return;
-            var client = _manager.GetClient(buffer.NetworkId);
-            // A missing or disconnected client also gets no feedback.
-            if (client != null && client.IsConnected)
-            {
-                client.QueueMessage("JOIN " + buffer.Name);
-                // Reports only that the command was queued, not that the server accepted the join.
-                AddInfo("Join request sent");
-            }
-        }
-
-        private void ChannelQuickActions_Click(object sender, RoutedEventArgs e) => OpenChannelQuickActions(sender as FrameworkElement);
 
         /// <summary>
         /// Shows a freshly built menu each time; nothing keeps a reference to it.
@@ -746,19 +708,5 @@ namespace TorreTia.App.Views
             // Opening the menu is not modal; this method returns while the menu is still shown.
             menu.IsOpen = true;
         }
-
-        private void ChannelInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
-
-        private void ChannelShortcutDashboard_Click(object sender, RoutedEventArgs e) => OpenChannelMembersForSelected();
-
-        private void ChannelShortcutInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
-
-        private void ChannelShortcutProtection_Click(object sender, RoutedEventArgs e) => OpenChannelProtectionForSelected();
-
-        private void ChannelShortcutTimeline_Click(object sender, RoutedEventArgs e) => OpenChannelTimelineForSelected();
-
-        private void ChannelShortcutWhois_Click(object sender, RoutedEventArgs e) => OpenChannelConversationForSelected();
-
-        private void ChannelShortcutRejoin_Click(object sender, RoutedEventArgs e) => OpenChannelAwardManagerForSelected();
     }
 }

@@ -168,15 +168,6 @@ public partial class MainWindow : Window
             "main-window activation status refresh");
     }
 
-    private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        string? p = e.PropertyName;
-        if (p == nameof(MainViewModel.ActiveBuffer)
-            || p == nameof(MainViewModel.IsActiveJoinedChannel)
-            || p == nameof(MainViewModel.IsShowingAnyInfoPanel))
-            RefreshComposerIdentityBadge();
-    }
-
     private void TrayIcon_Closed(object? sender, EventArgs e)
     {
         DisposeTrayIcon();

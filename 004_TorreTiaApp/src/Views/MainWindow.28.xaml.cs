@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
-using TorreTia.App.Imaging;
 using TorreTia.Core;
 
 namespace TorreTia.App.Views;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using TorreTia.App.Commands;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;

@@ -16,7 +16,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using TorreTia.App.Security;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;

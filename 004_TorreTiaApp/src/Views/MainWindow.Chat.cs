@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using System.Windows;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
-using TorreTia.Core.IRC;
 
 namespace TorreTia.App.Views;
 

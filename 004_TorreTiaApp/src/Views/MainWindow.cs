@@ -7,9 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using TorreTia.App.Services;
-using TorreTia.App.UI;
 using TorreTia.App.ViewModels;
-using TorreTia.Scripting.Mirc;
 
 namespace TorreTia.App.Views;
 

@@ -76,10 +76,10 @@ namespace TorreTia.App.Views
         private long _webCompanionSnapshotSequence;
         private DateTimeOffset _webProtectionEventsLastRead;
         private ProtectionEvent[] _webProtectionEvents = Array.Empty<ProtectionEvent>();
-        private readonly ThemeManager _themeManager;
+        private readonly ThemeManager _themeManager = new();
         private readonly AutoAwayService _autoAwayService;
         private readonly PluginManager _pluginManager;
-        private readonly AccountService _accountService;
+        private readonly AccountService _accountService = new();
 
         // ── Now Playing add-on auto-announcements ─────────────────────────────
         private readonly Dictionary<string, string> _nowPlayingLastTrackByChannel = new(StringComparer.OrdinalIgnoreCase);
