@@ -440,19 +440,19 @@ public partial class MainWindow : Window
         void Add(string title, string category, string subtitle, string searchText, Action action, string gesture = "")
             => items.Add(new CommandPaletteItem(title, category, subtitle, action, searchText, gesture));
 
-        Add("Back to Previous Conversation", "Navigation", "Return to the conversation you viewed previously.", "back previous conversation history channel query", () => ExecuteConversationHistoryCommand("/back"), "Alt+Left");
-        Add("Forward to Next Conversation", "Navigation", "Move forward again after using Back.", "forward next conversation history channel query", () => ExecuteConversationHistoryCommand("/forward"), "Alt+Right");
+        Add("Back to Previous Conversation", "Navigation", "Return to the conversation you viewed previously.", "back previous conversation history channel query", () => NavigateConversationHistory(-1), "Alt+Left");
+        Add("Forward to Next Conversation", "Navigation", "Move forward again after using Back.", "forward next conversation history channel query", () => NavigateConversationHistory(1), "Alt+Right");
         Add("Quick Switcher...", "Navigation", "Jump to any open channel, private message or status buffer.", "conversation channel query recent switch jump", OpenQuickSwitcher, "Ctrl+Shift+K");
         Add("Recent Conversations...", "Navigation", "Open your most recently viewed conversations in MRU order.", "recent conversations history mru previous channels queries tabs", OpenRecentConversations, "Ctrl+Shift+H");
         Add("Global Network Dashboard...", "Network", "See every configured network across all groups with live health and attention totals.", "network dashboard global groups health ping unread mentions connect", OpenGlobalNetworkDashboard, "Ctrl+Shift+G");
         Add("Global Conversation Dashboard...", "Navigation", "See and manage every open conversation across all networks.", "conversation dashboard global channels queries unread mentions pinned recent activity", OpenGlobalConversationDashboard, "Ctrl+Shift+C");
         Add("Quick Reply Snippets...", "Messaging", "Insert reusable local text into the current message composer without sending it.", "snippet snippets canned reply reusable text greeting template response", OpenQuickSnippets, "Ctrl+Alt+S");
-        Add("Symbols & Alt Codes...", "Messaging", "Insert a symbol or traditional Windows Alt-code character at the current cursor position.", "symbols alt codes ascii characters unicode arrows hearts currency math box drawing", () => OpenAltCodePicker(null), "");
+        Add("Symbols & Alt Codes...", "Messaging", "Insert a symbol or traditional Windows Alt-code character at the current cursor position.", "symbols alt codes ascii characters unicode arrows hearts currency math box drawing", () => SymbolPickerButton_Click(this, new RoutedEventArgs()), "");
 
-        Add("New Network...", "Network", "Add another IRC network/server profile.", "server add connection", () => AddServerButton_Click(this, new RoutedEventArgs()));
-        Add("Connect Current Network", "Network", "Connect the network for the active tab.", "server online reconnect", () => ConnectButton_Click(this, new RoutedEventArgs()));
-        Add("Disconnect Current Network", "Network", "Disconnect the network for the active tab.", "server offline quit", () => DisconnectButton_Click(this, new RoutedEventArgs()));
-        Add("Edit Current Network...", "Network", "Open settings for the active IRC network.", "server settings sasl nick", () => SettingsButton_Click(this, new RoutedEventArgs()));
+        Add("New Network...", "Network", "Add another IRC network/server profile.", "server add connection", () => NewNetwork_Click(this, new RoutedEventArgs()));
+        Add("Connect Current Network", "Network", "Connect the network for the active tab.", "server online reconnect", () => ConnectActive_Click(this, new RoutedEventArgs()));
+        Add("Disconnect Current Network", "Network", "Disconnect the network for the active tab.", "server offline quit", () => DisconnectActive_Click(this, new RoutedEventArgs()));
+        Add("Edit Current Network...", "Network", "Open settings for the active IRC network.", "server settings sasl nick", () => EditActiveNetwork_Click(this, new RoutedEventArgs()));
         Add("Join Channel...", "IRC", "Enter a channel name and join it on the current network.", "join channel room", JoinChannelFromPalette);
         Add("User Card...", "IRC", "Look up a nickname and open the unified TorreTia user card.", "user card history aliases note local time nick watch evidence whois", UserCardFromPalette);
         Add("User Card (WHOIS)...", "IRC", "Look up a nickname and show the focused WHOIS card.", "whois user info nick", WhoisFromPalette);
@@ -461,48 +461,48 @@ public partial class MainWindow : Window
         foreach (var status in TorreTia.App.Services.StatusProfileService.All)
         {
             var captured = status.Name;
-            Add("Status: " + captured, "Status", "Switch TorreTia to the " + captured + " status profile.", "available working gaming away do not disturb dnd notifications tts", () => SelectStatusProfile_Click(captured, this, new RoutedEventArgs()));
+            Add("Status: " + captured, "Status", "Switch TorreTia to the " + captured + " status profile.", "available working gaming away do not disturb dnd notifications tts", () => SetStatusProfileFromPalette(captured));
         }
-        Add("TorreTia Account...", "Settings", "Open TorreTia account and gateway settings.", "account gateway login subscription", () => AccountSettingsButton_Click(this, new RoutedEventArgs()));
-        Add("Options...", "Settings", "Open general TorreTia options.", "preferences settings notifications logging translation", () => OptionsButton_Click(this, new RoutedEventArgs()));
-        Add("Theme Builder...", "Appearance", "Create, import, export, or edit a TorreTia theme.", "theme colour color background mosstheme", () => AppearanceButton_Click(this, new RoutedEventArgs()));
-        Add("Channel Workspaces...", "Navigation", "Group networks and channels into named workspaces and activate them together.", "workspace favourites favorites channels groups work friends gaming", OpenChannelWorkspaces);
-        Add("Add-ons & Protections...", "Tools", "Open add-ons and Channel Protection.", "addons protection moderation slaps now playing", () => AddonsWindow.OpenProtections(this));
-        Add("Dashboard...", "Tools", "Open TorreTia's dashboard and network information.", "dashboard health links ai statistics", () => DashboardButton_Click(this, new RoutedEventArgs()));
-        Add("Message Search...", "Tools", "Search scrollback, structured history, and local logs.", "find history logs messages nick date", () => MessageSearchButton_Click(this, new RoutedEventArgs()));
-        Add("People & Notes...", "Users", "Browse and manage people you have saved, including notes, aliases, birthday and identity details.", "contacts people users notes aliases birthday local time friends nick", OpenPeopleWorkbench);
+        Add("TorreTia Account...", "Settings", "Open TorreTia account and gateway settings.", "account gateway login subscription", () => Account_Click(this, new RoutedEventArgs()));
+        Add("Options...", "Settings", "Open general TorreTia options.", "preferences settings notifications logging translation", () => Options_Click(this, new RoutedEventArgs()));
+        Add("Theme Builder...", "Appearance", "Create, import, export, or edit a TorreTia theme.", "theme colour color background mosstheme", () => ThemeBuilder_Click(this, new RoutedEventArgs()));
+        Add("Channel Workspaces...", "Navigation", "Group networks and channels into named workspaces and activate them together.", "workspace favourites favorites channels groups work friends gaming", () => Workspaces_Click(this, new RoutedEventArgs()));
+        Add("Add-ons & Protections...", "Tools", "Open add-ons and Channel Protection.", "addons protection moderation slaps now playing", () => Protections_Click(this, new RoutedEventArgs()));
+        Add("Dashboard...", "Tools", "Open TorreTia's dashboard and network information.", "dashboard health links ai statistics", () => Dashboard_Click(this, new RoutedEventArgs()));
+        Add("Message Search...", "Tools", "Search scrollback, structured history, and local logs.", "find history logs messages nick date", () => MessageSearch_Click(this, new RoutedEventArgs()));
+        Add("People & Notes...", "Users", "Browse and manage people you have saved, including notes, aliases, birthday and identity details.", "contacts people users notes aliases birthday local time friends nick", () => UserContacts_Click(this, new RoutedEventArgs()));
         Add("Mentions Inbox...", "Tools", "Review recent messages that matched your nick or Highlight Words.", "mentions highlights inbox attention unread", OpenMentionsInbox, "Ctrl+Shift+M");
         Add("Next Unread", "Navigation", "Jump to the next conversation with unread messages.", "next unread channel query navigation", () => NavigateUnread(false), "Ctrl+Shift+U");
         Add("Next Mention", "Navigation", "Jump to the next conversation that has unread mention-level activity.", "next mention highlight attention navigation", () => NavigateUnread(true), "Ctrl+Shift+J");
         Add("Mark All Read", "Navigation", "Clear unread and mention counters across every conversation.", "read clear unread mentions all", MarkAllConversationsRead, "Ctrl+Shift+R");
         Add("Conversation Bookmarks...", "Tools", "Browse IRC messages you deliberately saved for later.", "bookmarks saved messages quotes evidence notes", OpenConversationBookmarks);
         Add("Moderation History...", "Tools", "Browse locally observed kick and ban-kick history across networks and channels.", "moderation kick bankick ban history operator reason channel user", OpenModerationHistory);
-        Add("Log Viewer...", "Tools", "Browse TorreTia's local log files.", "logs history files", () => LogsButton_Click(this, new RoutedEventArgs()));
-        Add("Smart Highlight Rules...", "Tools", "Manage advanced word, nick, host, channel, and regex highlights.", "highlight mention regex sound tts toast", OpenSmartHighlights);
-        Add("Connection Diagnostics...", "Tools", "Test DNS, TCP, TLS and IRC connection stages.", "diagnostics dns tls sasl connection troubleshoot", () => ConnectionDiagnosticsMenuItem_Click(this, new RoutedEventArgs()));
-        Add("Raw IRC Viewer...", "Tools", "Watch live incoming and outgoing IRC lines for the selected network.", "raw irc protocol debug diagnostics server lines", () => RawIrcViewerMenuItem_Click(this, new RoutedEventArgs()));
-        Add("UI Responsiveness...", "Tools", "Review locally recorded UI stalls and busy-channel freeze diagnostics.", "performance freeze freezing lag stall responsiveness render queue memory", () => UiResponsivenessMenuItem_Click(this, new RoutedEventArgs()));
-        Add("Privacy Dashboard...", "Privacy", "See what TorreTia stores locally and which features can communicate outside your PC.", "privacy local data logs api ollama tor uploads", () => PrivacyDashboardMenuItem_Click(this, new RoutedEventArgs()));
-        Add("Local Data & Retention...", "Privacy", "Review local storage, retention periods, sizes and cleanup controls.", "privacy storage cleanup retention clear history evidence logs", () => LocalDataRetentionMenuItem_Click(this, new RoutedEventArgs()));
-        Add("Scheduled IRC Commands...", "Tools", "Create or manage local scheduled IRC commands.", "schedule timer msg notice topic join", () => ScheduledCommandsMenuItem_Click(this, new RoutedEventArgs()));
-        Add("Script Manager...", "Tools", "Manage TorreTia scripts.", "scripts automation", () => ScriptsButton_Click(this, new RoutedEventArgs()));
-        Add("Script Editor...", "Tools", "Open the TorreTia script editor.", "scripts code editor", () => ScriptEditorMenu_Click(this, new RoutedEventArgs()));
-        Add("User Lists...", "Users", "Manage ignore lists, Nick Watch, permanent bans and trusted operators.", "users ignore nick watch bans trusted operators", () => UserListsButton_Click(this, new RoutedEventArgs()));
-        Add("Help Topics...", "Help", "Open TorreTia's built-in help.", "help documentation manual", () => HelpButton_Click(this, new RoutedEventArgs()));
-        Add("Report Bug / Suggestion...", "Help", "Send feedback from inside TorreTia.", "bug suggestion feature feedback", () => FeedbackButton_Click(this, new RoutedEventArgs()));
-        Add("Create Support Bundle...", "Help", "Create a privacy-limited diagnostic ZIP for beta/support troubleshooting.", "support bundle diagnostics beta freeze crash logs troubleshooting", () => CreateSupportBundleMenuItem_Click(this, new RoutedEventArgs()));
+        Add("Log Viewer...", "Tools", "Browse TorreTia's local log files.", "logs history files", () => LogViewer_Click(this, new RoutedEventArgs()));
+        Add("Smart Highlight Rules...", "Tools", "Manage advanced word, nick, host, channel, and regex highlights.", "highlight mention regex sound tts toast", () => SmartHighlightRules_Click(this, new RoutedEventArgs()));
+        Add("Connection Diagnostics...", "Tools", "Test DNS, TCP, TLS and IRC connection stages.", "diagnostics dns tls sasl connection troubleshoot", () => ConnectionDiagnostics_Click(this, new RoutedEventArgs()));
+        Add("Raw IRC Viewer...", "Tools", "Watch live incoming and outgoing IRC lines for the selected network.", "raw irc protocol debug diagnostics server lines", () => RawIrcViewer_Click(this, new RoutedEventArgs()));
+        Add("UI Responsiveness...", "Tools", "Review locally recorded UI stalls and busy-channel freeze diagnostics.", "performance freeze freezing lag stall responsiveness render queue memory", () => UiResponsiveness_Click(this, new RoutedEventArgs()));
+        Add("Privacy Dashboard...", "Privacy", "See what TorreTia stores locally and which features can communicate outside your PC.", "privacy local data logs api ollama tor uploads", () => PrivacyDashboard_Click(this, new RoutedEventArgs()));
+        Add("Local Data & Retention...", "Privacy", "Review local storage, retention periods, sizes and cleanup controls.", "privacy storage cleanup retention clear history evidence logs", () => LocalData_Click(this, new RoutedEventArgs()));
+        Add("Scheduled IRC Commands...", "Tools", "Create or manage local scheduled IRC commands.", "schedule timer msg notice topic join", () => ScheduledCommands_Click(this, new RoutedEventArgs()));
+        Add("Script Manager...", "Tools", "Manage TorreTia scripts.", "scripts automation", () => ScriptManager_Click(this, new RoutedEventArgs()));
+        Add("Script Editor...", "Tools", "Open the TorreTia script editor.", "scripts code editor", () => ScriptEditor_Click(this, new RoutedEventArgs()));
+        Add("User Lists...", "Users", "Manage ignore lists, Nick Watch, permanent bans and trusted operators.", "users ignore nick watch bans trusted operators", () => UserLists_Click(this, new RoutedEventArgs()));
+        Add("Help Topics...", "Help", "Open TorreTia's built-in help.", "help documentation manual", () => HelpTopics_Click(this, new RoutedEventArgs()));
+        Add("Report Bug / Suggestion...", "Help", "Send feedback from inside TorreTia.", "bug suggestion feature feedback", () => ReportFeedback_Click(this, new RoutedEventArgs()));
+        Add("Create Support Bundle...", "Help", "Create a privacy-limited diagnostic ZIP for beta/support troubleshooting.", "support bundle diagnostics beta freeze crash logs troubleshooting", () => CreateSupportBundle_Click(this, new RoutedEventArgs()));
 
         // Current Channel entries are offered only when a channel was active at build time.
         var channelBuffer = ViewModel.ActiveBuffer;
         if (channelBuffer is not null && channelBuffer.Kind == BufferKind.Channel)
         {
             var channel = channelBuffer.Name;
-            Add("Channel Protection...", "Current Channel", "Configure Channel Protection for " + channel + ".", "protection moderation flood clone nickname ban kick", () => ChannelProtectionMenuItem_Click(this, new RoutedEventArgs()));
+            Add("Channel Protection...", "Current Channel", "Configure Channel Protection for " + channel + ".", "protection moderation flood clone nickname ban kick", () => ChannelShortcutProtection_Click(this, new RoutedEventArgs()));
             Add("Moderation Evidence...", "Current Channel", "Review Channel Protection evidence for " + channel + ".", "evidence protection moderation cases", () => ModerationEvidenceMenuItem_Click(this, new RoutedEventArgs()));
             Add("AI Moderation Review...", "Current Channel", "Ask local Ollama to review recent moderation-relevant behaviour in " + channel + ".", "ai moderation review ollama behaviour operator advisory", () => AiModerationReviewMenuItem_Click(this, new RoutedEventArgs()));
-            Add("Activity Timeline...", "Current Channel", "Open the structured activity timeline for " + channel + ".", "timeline history joins parts kicks topic events", () => ChannelTimelineMenuItem_Click(this, new RoutedEventArgs()));
+            Add("Activity Timeline...", "Current Channel", "Open the structured activity timeline for " + channel + ".", "timeline history joins parts kicks topic events", () => ChannelShortcutTimeline_Click(this, new RoutedEventArgs()));
             Add("Channel Settings...", "Current Channel", "Open per-channel settings for " + channel + ".", "channel settings translation tts notifications logging", () => ChannelSettingsMenuItem_Click(this, new RoutedEventArgs()));
-            Add("Translate & Send", "Current Channel", "Translate the current input using this channel's configured language, preview it, then send.", "translate language send", () => TranslateInputContextMenu_Click(this, new RoutedEventArgs()));
+            Add("Translate & Send", "Current Channel", "Translate the current input using this channel's configured language, preview it, then send.", "translate language send", () => TranslateSend_Click(this, new RoutedEventArgs()));
         }
 
         return items;

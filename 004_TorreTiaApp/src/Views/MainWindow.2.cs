@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             if (_hiddenInTray) RefreshTrayIndicators();
             if (WindowState != System.Windows.WindowState.Minimized)
             {
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "Status widget timer");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widget timer");
                 RefreshTopUtilityBufferShortcuts();
                 RefreshComposerIdentityBadge();
             }
@@ -69,70 +69,12 @@ public partial class MainWindow : Window
         StartupTimingService.Mark("MainWindow InitializeComponent starting");
         InitializeComponent();
         // Both lookups use "as", so a missing or mistyped resource yields null, and every helper
-        // above then skips setting the style.
+        // that builds menus then skips setting the style.
         _messageContextMenu = Resources["TextContextMenu"] as ContextMenu;
         _menuItemStyle = Resources["ContextMenuItem"] as Style;
-        // Loaded handlers run in subscription order, so ApplySettings runs before any of the
-        // recovery dialogs below. The dialogs then appear in order: notes, missing settings,
-        // unreadable settings.
+        // Loaded handlers run in subscription order, so ApplySettings runs before the recovery
+        // dialogs subscribed further down.
         Loaded += (_, _) => ApplySettings();
-
-        // The Consume* calls run once, here in the constructor. The dialogs are deferred to Loaded
-        // so they have a shown owner window to centre on.
-        var notesBackupPath = UserNotesService.Instance.ConsumeLoadRecoveryBackupPath();
-        if (notesBackupPath != null)
-        {
-            // The notes text names the backup path so the user can swap it in manually after
-            // closing the app.
-            Loaded += (_, _) =>
-                System.Windows.MessageBox.Show(
-                    this,
-                    "Your usernotes.json couldn't be read on startup, so TorreTia started with no saved notes.\n\n" +
-                    "Your real notes weren't deleted. They've been saved here:\n" +
-                    $"{notesBackupPath}\n\n" +
-                    "If you'd like to try recovering them, close TorreTia, delete the current usernotes.json, " +
-                    "rename the backup file above to usernotes.json, and restart.",
-                    "User Notes Couldn't Be Loaded",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
-        }
-
-        // This case and the unreadable-settings case below are checked independently, so both
-        // dialogs can appear in one startup.
-        var missingRecoverySource = AppSettings.ConsumeMissingFileRecoverySourcePath();
-        if (missingRecoverySource != null)
-        {
-            Loaded += (_, _) =>
-                System.Windows.MessageBox.Show(
-                    this,
-                    $"TorreTia found that settings.json was missing, but this was not treated as a fresh install. Your saved settings were automatically restored from:\n\n{missingRecoverySource}\n\nA validated recovery copy was used before any normal startup save could run.",
-                    "Settings Automatically Recovered",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Information);
-        }
-
-        // Presence of a backup path means settings.json was unreadable. Whether it was also
-        // recovered is decided inside the handler.
-        var backupPath = AppSettings.ConsumeLoadRecoveryBackupPath();
-        if (backupPath != null)
-        {
-            Loaded += (_, _) =>
-            {
-                // Counts as recovered when either the last-good flag is set or a recovery source
-                // path exists. The message falls back to the literal name "settings.json.lastgood"
-                // when no path was recorded.
-                var recovered = AppSettings.SettingsRecoveredFromLastGood || AppSettings.SettingsRecoverySourcePath != null;
-                // Information icon when recovered, Warning when the file was only preserved.
-                System.Windows.MessageBox.Show(
-                    this,
-                    recovered
-                        ? $"Your settings.json couldn't be read on startup, but TorreTia automatically recovered a validated saved copy.\n\nThe unreadable file was preserved here:\n{backupPath}\n\nRecovery source:\n{AppSettings.SettingsRecoverySourcePath ?? "settings.json.lastgood"}"
-                        : $"Your settings.json couldn't be read on startup. The unreadable file was preserved here:\n{backupPath}",
-                    recovered ? "Settings Recovered" : "Settings Couldn't Be Loaded",
-                    MessageBoxButton.OK,
-                    recovered ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            };
-        }
 
         InitializeDesktopChannelActivity();
 
@@ -204,7 +146,7 @@ public partial class MainWindow : Window
                 RestoreTaskbarAfterMinimize();
                 RefreshAwayButton();
                 RefreshActiveUserLocalTime();
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "Status widgets after restore");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widgets after restore");
                 // The rebuild needs an active buffer. With none, the flag stays set, so the next
                 // restore that has a buffer still rebuilds.
                 if (_transcriptDirtyWhileMinimized && ViewModel.ActiveBuffer != null)
@@ -241,7 +183,7 @@ public partial class MainWindow : Window
             NotificationCenter.IsMainWindowActive = true;
             // The selected buffer counts as read once the window is activated.
             ViewModel?.ActiveBuffer?.MarkRead();
-            TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "main-window activation status refresh");
+            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "main-window activation status refresh");
         };
         Deactivated += (_, _) => NotificationCenter.IsMainWindowActive = false;
         NotificationCenter.ExpandRequested += OnExpandRequested;
@@ -358,7 +300,7 @@ public partial class MainWindow : Window
                 // with network probes enabled.
                 if (!AppSettings.Instance.TrySave())
                     ErrorLogService.Write("Status widget settings", new IOException("TorreTia could not save the status-widget preference."));
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: true), "Status widget refresh");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: true), "Status widget refresh");
             }
         };
 

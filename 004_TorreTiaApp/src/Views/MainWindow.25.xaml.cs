@@ -400,7 +400,7 @@ namespace TorreTia.App.Views
             InputBox.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(InputBox_Pasting));
             var translateMenu = new ContextMenu();
             for (var i = 0; i < 4; i++)
-                translateMenu.Items.Add(LayoutMenuItem(string.Empty, GenZTranslate_Click));
+                translateMenu.Items.Add(LayoutMenuItem(string.Empty, OnGenZTranslateDraftClick));
             InputBox.ContextMenu = translateMenu;
 
             var composer = new DockPanel();

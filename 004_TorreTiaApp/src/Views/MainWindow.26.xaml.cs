@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         // Skip redrawing the visible panels while the window is minimised.
         if (WindowState != WindowState.Minimized)
         {
-            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceLookups: false), "Status widget timer");
+            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widget timer");
             RefreshTopUtilityBufferShortcuts();
             RefreshComposerIdentityBadge();
         }
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
 
         // Redraw the status widgets; the cached status lookups are left alone
         // since this is not a forced refresh.
-        TaskReliability.Observe(RefreshStatusWidgetsAsync(forceLookups: false), "Status widgets after restore");
+        TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widgets after restore");
 
         // If no buffer is active, the dirty flag stays set, so the rebuild happens on a later
         // restore when a buffer is active.
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         // app for a while).
         ViewModel?.ActiveBuffer?.MarkRead();
         TaskReliability.Observe(
-            RefreshStatusWidgetsAsync(forceLookups: false),
+            RefreshStatusWidgetsAsync(forceNowPlaying: false),
             "main-window activation status refresh");
     }
 
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
                     "Status widget settings",
                     new IOException("TorreTia could not save the status-widget preference."));
             }
-            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceLookups: true), "Status widget refresh");
+            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: true), "Status widget refresh");
         }
     }
 
