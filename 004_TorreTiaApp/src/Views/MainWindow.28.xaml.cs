@@ -363,8 +363,8 @@ public partial class MainWindow : Window
                     "K-Line",
                     "Mask to ban (edit as needed)",
                     "*@" + (knownHost ?? "host"),
-                    enableNowButton: false,
-                    applyText: "Save")
+                    allowEmpty: false,
+                    actionText: "Save")
                 { Owner = this };
                 // Cancel or an empty mask ends the action before the duration is asked for. Each
                 // later dialog follows the same rule.
@@ -373,8 +373,8 @@ public partial class MainWindow : Window
                     "K-Line",
                     "Duration in minutes (0 = permanent)",
                     "60",
-                    enableNowButton: false,
-                    applyText: "Save")
+                    allowEmpty: false,
+                    actionText: "Save")
                 { Owner = this };
                 if (durDialog.ShowDialog() != true || durDialog.ResultName.Length == 0) return;
                 // The duration is trimmed, parsed as a whole number and must fall in 0..525600
@@ -412,16 +412,16 @@ public partial class MainWindow : Window
                     "G-Line",
                     "Mask to ban (edit as needed)",
                     "*@" + (knownHost ?? "host"),
-                    enableNowButton: false,
-                    applyText: "Save")
+                    allowEmpty: false,
+                    actionText: "Save")
                 { Owner = this };
                 if (maskDialog.ShowDialog() != true || maskDialog.ResultName.Length == 0) return;
                 var durDialog = new RenameGroupWindow(
                     "G-Line",
                     "Duration in minutes (0 = permanent)",
                     "0",
-                    enableNowButton: false,
-                    applyText: "Save")
+                    allowEmpty: false,
+                    actionText: "Save")
                 { Owner = this };
                 if (durDialog.ShowDialog() != true || durDialog.ResultName.Length == 0) return;
                 if (!int.TryParse(durDialog.ResultName.Trim(), out var durationMinutes)
@@ -470,8 +470,8 @@ public partial class MainWindow : Window
                     "SAJOIN",
                     "Channel",
                     channelContext ?? "#",
-                    enableNowButton: false,
-                    applyText: "Join")
+                    allowEmpty: false,
+                    actionText: "Join")
                 { Owner = this };
                 if (dialog.ShowDialog() != true || dialog.ResultName.Length == 0)
                     return;
@@ -490,7 +490,7 @@ public partial class MainWindow : Window
                 long releaseSession = net.CaptureLiveSessionGeneration();
                 // The reason is optional, so an empty reason is passed through as it stands. Only
                 // cancelling the dialog stops the part.
-                var reason = new RenameGroupWindow("SAPART", "Reason (optional)", "", enableNowButton: true, applyText: "Part") { Owner = this };
+                var reason = new RenameGroupWindow("SAPART", "Reason (optional)", "", allowEmpty: true, actionText: "Part") { Owner = this };
                 if (reason.ShowDialog() != true) return;
                 TaskReliability.Observe(
                     RunQuickIrcOperActionAsync(
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
                 long releaseSession = net.CaptureLiveSessionGeneration();
                 // The dialog is prefilled with the current nick. A second Yes/No confirmation is
                 // required before the raw SANICK line is sent.
-                var dialog = new RenameGroupWindow("SANICK", "New nickname", nick, enableNowButton: false, applyText: "Change nick") { Owner = this };
+                var dialog = new RenameGroupWindow("SANICK", "New nickname", nick, allowEmpty: false, actionText: "Change nick") { Owner = this };
                 if (dialog.ShowDialog() != true || dialog.ResultName.Length == 0) return;
                 if (MessageBox.Show(
                         this,
@@ -605,8 +605,8 @@ public partial class MainWindow : Window
                     "Notice User",
                     $"Notice to {nick}",
                     "",
-                    enableNowButton: false,
-                    applyText: "Send")
+                    allowEmpty: false,
+                    actionText: "Send")
                 { Owner = this };
                 // Cancel, empty or whitespace-only text sends nothing. The text is trimmed before
                 // sending.

@@ -596,7 +596,7 @@ public partial class MainWindow
         {
             if (action == "warn")
             {
-                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, actionText: "Save") { Owner = window };
                 // A cancelled dialog or blank warning sends nothing.
                 if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.ResultName)) return;
                 if (!CanUseCurrentSession(requireOp: false)) { Stop(requireOp: false); return; }
@@ -610,7 +610,7 @@ public partial class MainWindow
 
             if (action == "kick")
             {
-                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
                 if (dialog.ShowDialog() != true) return;
                 if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
                 // A blank reason falls back to the default text instead of sending an empty kick
@@ -625,7 +625,7 @@ public partial class MainWindow
 
             if (action != "kickban") return;
 
-            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
             if (combinedDialog.ShowDialog() != true) return;
             if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
             var reasonCombined = string.IsNullOrWhiteSpace(combinedDialog.ResultName) ? "Automated join message" : combinedDialog.ResultName.Trim();

@@ -459,7 +459,7 @@ public partial class MainWindow : Window
 
     private void NewNetwork_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new RenameGroupWindow("New Network", "Heading name (e.g. the network's name)", "New Network", validateAgainstExistingNames: false, actionText: "Save")
+        var dialog = new RenameGroupWindow("New Network", "Heading name (e.g. the network's name)", "New Network", actionText: "Save")
         {
             Owner = this
         };

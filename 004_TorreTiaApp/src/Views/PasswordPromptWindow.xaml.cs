@@ -7,16 +7,16 @@ public partial class PasswordPromptWindow : Window
 {
     private readonly bool _allowEmpty;
 
-    public PasswordPromptWindow(string title, string prompt, bool allowEmpty = false, string confirmText = "Continue")
+    public PasswordPromptWindow(string title, string prompt, bool allowEmpty = false, string actionText = "Continue")
     {
         InitializeComponent();
         Services.WindowPlacementService.Attach(this, "PasswordPrompt");
         Title = title;
         PromptText.Text = prompt;
         _allowEmpty = allowEmpty;
-        // A blank or whitespace confirmText falls back to "Continue", so the default button always
+        // A blank or whitespace actionText falls back to "Continue", so the default button always
         // has a label.
-        ConfirmButton.Content = string.IsNullOrWhiteSpace(confirmText) ? "Continue" : confirmText;
+        ConfirmButton.Content = string.IsNullOrWhiteSpace(actionText) ? "Continue" : actionText;
         Loaded += (_, _) => PasswordBox.Focus();
     }
 

@@ -12,9 +12,16 @@ public partial class RenameGroupWindow : Window
     /// </summary>
     public string ResultName { get; private set; } = "";
 
-    public RenameGroupWindow(string title, string prompt, string initialValue, bool allowEmpty = false, string actionText = "Save")
+    /// <param name="multiline">Lets the box take several lines; Enter then starts a new line.</param>
+    public RenameGroupWindow(string title, string prompt, string initialValue = "", bool allowEmpty = false, string actionText = "Save", bool multiline = false)
     {
         InitializeComponent();
+        if (multiline)
+        {
+            NameBox.AcceptsReturn = true;
+            NameBox.TextWrapping = TextWrapping.Wrap;
+            NameBox.MinHeight = 80;
+        }
         WindowPlacementService.Attach(this, "RenameGroup");
         Title = title;
         PromptText.Text = prompt;
@@ -53,7 +60,7 @@ public partial class RenameGroupWindow : Window
 
     private void NameBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && !NameBox.AcceptsReturn)
             Ok_Click(sender, e);
     }
 }

@@ -628,8 +628,7 @@ namespace TorreTia.App.Views
                 "Remove from all ignore lists",
                 "Nickname or exact ignore pattern",
                 suggestion,
-                showOptions: false,
-                okButtonText: "Save")
+                actionText: "Save")
             {
                 Owner = this,
             };
