@@ -108,6 +108,19 @@ public partial class ChannelInfoWindow : Window
         window.ShowDialog();
     }
 
+    /// <summary>
+    /// Puts the given channel text (a topic or a command) on the clipboard. A clipboard held by
+    /// another program is reported instead of thrown.
+    /// </summary>
+    public static void CopyChannelCommand(string text)
+    {
+        try { Clipboard.SetText(text); }
+        catch (System.Runtime.InteropServices.ExternalException ex)
+        {
+            MessageBox.Show("Could not copy to the clipboard: " + ex.Message, "TorreTia", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
     private void Buffer_Retired(object? sender, EventArgs e)

@@ -156,6 +156,53 @@ public partial class ChannelSettingsWindow : Window
     }
 
     /// <summary>
+    /// Builds one checkbox per known mode letter in ModesContainer, ticked from the channel's
+    /// current modes, and records those modes, key and limit as the baseline Apply compares to.
+    /// </summary>
+    private void SeedModeCheckboxes()
+    {
+        var state = _net.Client.TryGetChannelState(_channel, out var current) ? current : null;
+        foreach (var (flag, label) in KnownModeLabels)
+        {
+            var box = new System.Windows.Controls.CheckBox
+            {
+                Content = $"+{flag}  {label}",
+                IsChecked = state?.Modes.Contains(flag) == true,
+                Margin = new Thickness(0, 2, 0, 2),
+            };
+            _modeBoxes[flag] = box;
+            ModesContainer.Children.Add(box);
+            if (box.IsChecked == true) _originalModes.Add(flag);
+        }
+        _originalKey = string.IsNullOrEmpty(state?.Key) ? null : state!.Key;
+        _originalLimit = state?.Limit;
+        KeyEnabledBox.IsChecked = _originalKey != null;
+        KeyBox.Text = _originalKey ?? "";
+        LimitEnabledBox.IsChecked = _originalLimit != null;
+        LimitBox.Text = _originalLimit?.ToString() ?? "";
+    }
+
+    /// <summary>
+    /// Runs an operation tied to this window's lifetime, giving up after the timeout or when the
+    /// window closes. A failure is logged under the given name rather than thrown.
+    /// </summary>
+    private async Task GuardedAsyncOperation(string name, Func<Task> operation, TimeSpan timeout)
+    {
+        var lifetime = BeginLifetimeOperation();
+        try
+        {
+            await operation().WaitAsync(timeout, lifetime.Token);
+        }
+        catch (OperationCanceledException) { }
+        catch (TimeoutException) { }
+        catch (Exception ex)
+        {
+            TorreTia.App.Services.ErrorLogService.Write(name, ex);
+        }
+        finally { EndLifetimeOperation(lifetime); }
+    }
+
+    /// <summary>
     /// Every call must be matched by one EndLifetimeOperation with the returned source. The count
     /// decides when the shared source may be disposed.
     /// </summary>

@@ -122,6 +122,13 @@ public partial class JoinMessageScanWindow : Window
             : $"{_count} join/part-triggered message{(_count == 1 ? "" : "s")} observed. Select a result to warn, kick, or kick + ban the sender.");
     }
 
+    /// <summary>
+    /// Ends the scan of the given channel on the window's own thread: cancelled when the user
+    /// pressed Cancel scan (which disabled the button), otherwise complete.
+    /// </summary>
+    public Task FinishProbeAsync(string channel)
+        => Dispatcher.InvokeAsync(() => Finish(cancelled: !_isClosed && !CancelButton.IsEnabled)).Task;
+
     private void ResultsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         RefreshModerationButtons();

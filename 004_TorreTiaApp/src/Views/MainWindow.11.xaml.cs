@@ -396,7 +396,7 @@ public partial class MainWindow
             },
             "Recent Conversations",
             "Your 12 most recently viewed open conversations. The list is session-only and updates as you move around TorreTia.",
-            startInConversationOrder: true)
+            preserveOrderWhenEmpty: true)
         {
             Owner = this
         };

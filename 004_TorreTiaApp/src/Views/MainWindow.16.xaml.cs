@@ -107,8 +107,8 @@ public partial class MainWindow : Window
             return;
         }
         _nickWatchDashboard = new NickWatchDashboardWindow(
-            get: () => ViewModel.NetworkGroups.SelectMany(g => g.Networks).ToArray(),
-            onAction: NickWatchDashboardAction) { Owner = this };
+            networks: () => ViewModel.NetworkGroups.SelectMany(g => g.Networks).ToArray(),
+            action: NickWatchDashboardAction) { Owner = this };
         // Clearing the field on close lets the next click build a fresh window.
         _nickWatchDashboard.Closed += (_, _) => _nickWatchDashboard = null;
         _nickWatchDashboard.Show();
@@ -186,8 +186,8 @@ public partial class MainWindow : Window
         if (isWatchView && !_notifyWatchActivityLog && _embeddedNickWatchDashboard is null)
         {
             _embeddedNickWatchDashboard = new NickWatchDashboardPanel(
-                get: () => ViewModel.NetworkGroups.SelectMany(g => g.Networks).ToArray(),
-                onAction: NickWatchDashboardAction);
+                networks: () => ViewModel.NetworkGroups.SelectMany(g => g.Networks).ToArray(),
+                action: NickWatchDashboardAction);
             NotifyWatchDashboardContent.Content = _embeddedNickWatchDashboard;
         }
 

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         if (itemStyle != null) birthdays.Style = itemStyle;
         var birthdayManager = new MenuItem { Header = "Birthday Manager...", IsEnabled = settings.FunBirthdaysEnabled };
         if (itemStyle != null) birthdayManager.Style = itemStyle;
-        birthdayManager.Click += (_, _) => new BirthdayManagerWindow(net, buffer.Name) { Owner = this }.Show();
+        birthdayManager.Click += (_, _) => new BirthdayManagerWindow(ViewModel, net, buffer) { Owner = this }.Show();
         birthdays.Items.Add(birthdayManager);
         birthdays.Items.Add(AddFunItem("List saved birthdays", "/birthday list", settings.FunBirthdaysEnabled));
         fun.Items.Add(birthdays);

@@ -157,7 +157,7 @@ public partial class MainWindow : Window
     /// Saving in the editor reloads scripts on every network, not only the active one.
     /// </summary>
     void ScriptEditor_Click(object sender, RoutedEventArgs e)
-        => new ScriptEditorWindow(null, reload: () => {
+        => new ScriptEditorWindow(null, reloadScripts: () => {
             foreach (var net in ViewModel.NetworkGroups.SelectMany(g => g.Networks))
                 net.ScriptManager.ReloadScripts();
         }) { Owner = this }.Show();

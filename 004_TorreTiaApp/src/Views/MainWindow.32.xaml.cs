@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                 translated,
                 modeLabel,
                 GenZTranslationService.LastUsedLocalAi,
-                isDraftReplacement: true,
+                draftOnly: true,
                 fallbackReason: GenZTranslationService.LastFallbackReason) { Owner = this };
             if (modal.ShowDialog() == true)
             {

@@ -185,9 +185,7 @@ public partial class MainWindow
         var scanBuffer = net.EnsureLifecycleBuffer($"Probe: {channel}", BufferKind.Scan, lifecycle, lifecycle.Generation);
         scanBuffer.AddLine(MessageKind.System, "", $"Join Message Scan on {channel}: listening for join-triggered non-Services private messages or relevant channel messages…");
         var window = new JoinMessageScanWindow(channel) { Owner = this };
-        window.SendWarningRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "warn", result);
-        window.KickRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kick", result);
-        window.KickBanRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kickban", result);
+        window.ModerationRequested += (action, result) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, action, result);
         window.Show();
 
         // May be null. RunProbeSessionAsync then returns without doing anything, and

@@ -265,7 +265,7 @@ public partial class MainWindow
             }
             var dialog = new TranslateSendWindow(
                 buf.Name, original, result.Translated, result.DisplayLanguage ?? languageDisplay,
-                result.UsedLocalAi, speechMode: false) { Owner = this };
+                result.UsedLocalAi, draftOnly: false) { Owner = this };
             if (dialog.ShowDialog() != true) return;
             if (!buf.Network.IsLiveSessionCurrent(session) || !buf.Network.OwnsLiveBuffer(buf))
                 return;

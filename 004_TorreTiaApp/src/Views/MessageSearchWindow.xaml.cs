@@ -115,7 +115,7 @@ namespace TorreTia.App.Views
         /// This body runs after the base constructor but before Loaded. The first search on load
         /// therefore already uses these prefilled filters.
         /// </summary>
-        public MessageSearchWindow(MainViewModel viewModel, string networkName, string buffer, string nick, string? words = null)
+        public MessageSearchWindow(MainViewModel viewModel, string? networkName, string? buffer, string? nick = null, string? words = null)
             : this(viewModel)
         {
             if (!string.IsNullOrWhiteSpace(networkName) && NetworkBox.Items.Contains(networkName))

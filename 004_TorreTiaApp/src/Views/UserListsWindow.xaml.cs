@@ -34,9 +34,24 @@ namespace TorreTia.App.Views
         private string? _selectedPermanentBanEntry;
         private string? _selectedTrustedOpEntry;
 
+        /// <summary>The tab a caller opens the lists on; Userlist is the window's first tab.</summary>
+        public enum BuddyListTab
+        {
+            Userlist = 0,
+        }
+
         public UserListsWindow(
             MainViewModel mainViewModel,
-            NetworkViewModel initialNetwork,
+            NetworkViewModel? initialNetwork = null,
+            BuddyListTab preselectTab = BuddyListTab.Userlist,
+            string? preselectQuery = null)
+            : this(mainViewModel, initialNetwork, (int)preselectTab, preselectQuery)
+        {
+        }
+
+        public UserListsWindow(
+            MainViewModel mainViewModel,
+            NetworkViewModel? initialNetwork,
             int initialTabIndex = 0,
             string? initialEntry = null)
         {
