@@ -390,13 +390,6 @@ namespace TorreTia.App.Views
         #endregion
 
         #region slash-command-reference
-        private sealed record CommandHelp(
-            string Name,
-            string Syntax,
-            string Description,
-            string Example,
-            string Keywords);
-
         private static readonly CommandHelp[] CommandReference = new[]
         {
             new CommandHelp("/server", "/server [-m] <host>[:+port]",

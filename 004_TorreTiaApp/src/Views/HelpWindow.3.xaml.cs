@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TorreTia.App.Help;
 using TorreTia.App.Services;
 using WpfControls = System.Windows.Controls;
 
