@@ -184,9 +184,7 @@ public partial class MainWindow
         var scanBuffer = net.EnsureLifecycleBuffer($"Probe: {channel}", BufferKind.Scan, lifecycle, lifecycle.Generation);
         scanBuffer.AddLine(MessageKind.System, "", $"Join Message Scan on {channel}: listening for join-triggered non-Services private messages or relevant channel messages…");
         var window = new JoinMessageScanWindow(channel) { Owner = this };
-        window.SendWarningRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "warn", result);
-        window.KickRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kick", result);
-        window.KickBanRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kickban", result);
+        window.ModerationRequested += (action, result) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, action, result);
         window.Show();
 
         // May be null. RunProbeSessionAsync then returns without doing anything, and
@@ -595,7 +593,7 @@ public partial class MainWindow
         {
             if (action == "warn")
             {
-                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, actionText: "Save") { Owner = window };
                 // A cancelled dialog or blank warning sends nothing.
                 if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.ResultName)) return;
                 if (!CanUseCurrentSession(requireOp: false)) { Stop(requireOp: false); return; }
@@ -609,7 +607,7 @@ public partial class MainWindow
 
             if (action == "kick")
             {
-                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
                 if (dialog.ShowDialog() != true) return;
                 if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
                 // A blank reason falls back to the default text instead of sending an empty kick
@@ -624,7 +622,7 @@ public partial class MainWindow
 
             if (action != "kickban") return;
 
-            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
             if (combinedDialog.ShowDialog() != true) return;
             if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
             var reasonCombined = string.IsNullOrWhiteSpace(combinedDialog.ResultName) ? "Automated join message" : combinedDialog.ResultName.Trim();
