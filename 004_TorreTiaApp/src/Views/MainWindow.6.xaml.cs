@@ -253,7 +253,7 @@ public partial class MainWindow
                     }
                     if (string.Equals(command, "ERROR", StringComparison.OrdinalIgnoreCase))
                     {
-                        lastIrcError = StripIrcFormatting(trailing ?? raw);
+                        lastIrcError = MircTextFormatter.StripFormatting(trailing ?? raw);
                         return;
                     }
 
@@ -276,7 +276,7 @@ public partial class MainWindow
                     if (string.Equals(command, "PRIVMSG", StringComparison.OrdinalIgnoreCase) && p.Count >= 1 && trailing != null)
                     {
                         var dest = p[0];
-                        var text = StripIrcFormatting(trailing);
+                        var text = MircTextFormatter.StripFormatting(trailing);
                         // Scripts see every probe PRIVMSG first. A handled result suppresses
                         // listing, but the script's commands and output are still applied.
                         triggerHookResult = ScriptManager.RunIrcHook(net.Network.Name, OnMessageHookName, net.Nick, sourceNick, dest, text, from, raw);
@@ -309,7 +309,7 @@ public partial class MainWindow
                     else if (string.Equals(command, "NOTICE", StringComparison.OrdinalIgnoreCase) && trailing != null)
                     {
                         var dest = p.Count > 0 ? p[0] : null;
-                        var text = StripIrcFormatting(trailing);
+                        var text = MircTextFormatter.StripFormatting(trailing);
                         var isChannel = dest != null && (dest.StartsWith("#", StringComparison.Ordinal) || dest.StartsWith("&", StringComparison.Ordinal));
                         // Notices aimed at other channels are ignored entirely.
                         if (isChannel && !string.Equals(dest, channel, StringComparison.OrdinalIgnoreCase))
@@ -321,7 +321,7 @@ public partial class MainWindow
                     }
                     else if (string.Equals(command, "INVITE", StringComparison.OrdinalIgnoreCase) && trailing != null)
                     {
-                        AddResult("Invite", sourceNick, sourceHost, "invites to " + StripIrcFormatting(trailing));
+                        AddResult("Invite", sourceNick, sourceHost, "invites to " + MircTextFormatter.StripFormatting(trailing));
                     }
                 }
 
@@ -331,7 +331,7 @@ public partial class MainWindow
                 activeClient.Error += OnError;
                 void OnError(string error)
                 {
-                    lastIrcError = StripIrcFormatting(error);
+                    lastIrcError = MircTextFormatter.StripFormatting(error);
                     buf.AddLine(MessageKind.System, "", $"  • IRC error during probe: {lastIrcError}");
                 }
 
