@@ -140,7 +140,7 @@ public partial class MainWindow : Window
                 if (!net.Client.IsOper || !AppSettings.Instance.IrcOpCommandsEnabled) return;
                 var killReason = new IrcOperReasonWindow("Kill User", IrcOperReasonWindow.ReasonKind.Kill) { Owner = this };
                 if (killReason.ShowDialog() == true)
-                    TaskReliability.Observe(RunQuickIrcOperActionAsync(net, net.CaptureLiveSessionGeneration(), async () => await net.Client.KillUserAsync(nick, killReason.ResultReason), "KILL", true), "Nick Watch KILL");
+                    TaskReliability.Observe(RunQuickIrcOperActionAsync(net, net.CaptureLiveSessionGeneration(), async () => await net.Client.KillAsync(nick, killReason.ResultReason), "KILL", true), "Nick Watch KILL");
                 break;
             case "kline":
                 if (!net.Client.IsOper || !AppSettings.Instance.IrcOpCommandsEnabled) return;
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
                 if (reason.ShowDialog() == true)
                 {
                     var mask = maskInput.ResultName.Trim();
-                    TaskReliability.Observe(RunQuickIrcOperActionAsync(net, net.CaptureLiveSessionGeneration(), async () => await net.Client.AddKlineAsync(mask, mins, reason.ResultReason), "KLINE", true), "Nick Watch KLINE");
+                    TaskReliability.Observe(RunQuickIrcOperActionAsync(net, net.CaptureLiveSessionGeneration(), async () => await net.Client.KLineAsync(mins.ToString(), mask, reason.ResultReason), "KLINE", true), "Nick Watch KLINE");
                 }
                 break;
             case "remove":

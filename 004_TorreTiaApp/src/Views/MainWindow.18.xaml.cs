@@ -336,7 +336,7 @@ namespace TorreTia.App.Views
                             var reason = PromptGui.InputBox(
                                 $"Optional kick reason for {nick} in {channelContext}:",
                                 "Send OperServ Kick", "", this);
-                            net.Client.PrivateMessage(operTarget, $"KICK {channelContext} {nick} {reason}");
+                            _ = net.Client.PrivmsgAsync(operTarget, $"KICK {channelContext} {nick} {reason}");
                         });
                     }, true, "Kicks this person from this channel using OperServ's authority, rather than needing ops here yourself."));
                 }
@@ -347,7 +347,7 @@ namespace TorreTia.App.Views
                     {
                         var reason = PromptGui.InputBox(
                             $"Optional kill reason for {nick}:", "Send OperServ Kill", "", this);
-                        net.Client.PrivateMessage(operTarget, $"KILL {nick} {reason}");
+                        _ = net.Client.PrivmsgAsync(operTarget, $"KILL {nick} {reason}");
                     });
                 }, true, "Disconnects this person from the network immediately. A one-off disconnect, not a ban - they can reconnect right away unless also AKilled."));
 
@@ -369,7 +369,7 @@ namespace TorreTia.App.Views
                         // Blank expiry sends a permanent AKILL. Otherwise the expiry is trimmed
                         // and any leading '+' is removed before one is added back, so " +7d" and
                         // "7d" both become "+7d". For example: "AKILL ADD +1d bob!*@* spam".
-                        net.Client.PrivateMessage(operTarget, string.IsNullOrWhiteSpace(expiry)
+                        _ = net.Client.PrivmsgAsync(operTarget, string.IsNullOrWhiteSpace(expiry)
                             ? $"AKILL ADD {banMask} {reason}"
                             : $"AKILL ADD +{expiry.Trim().TrimStart('+')} {banMask} {reason}");
                     });
@@ -391,7 +391,7 @@ namespace TorreTia.App.Views
                         var reason = PromptGui.InputBox(
                             $"Optional kill reason for {nick}:", "Send IRC Kill", "", this);
                         // A cancelled prompt is passed on as an empty reason rather than null.
-                        net.Client.SendIrcKill(nick, reason ?? "");
+                        _ = net.Client.KillAsync(nick, reason ?? "");
                     }), true,
                     "Disconnects this person from the network immediately using the raw IRC KILL command - universal syntax, works regardless of what services software (if any) this network runs."));
 
@@ -413,7 +413,7 @@ namespace TorreTia.App.Views
                 forceMenu.Items.Add(CreateItem("SAJOIN this channel", () =>
                     TryRun("Could not send SAJOIN", () =>
                     {
-                        if (channelContext != null) net.Client.SendSaJoin(nick, channelContext);
+                        if (channelContext != null) _ = net.Client.SaJoinAsync(nick, channelContext);
                     }), channelContext != null,
                     "Forcibly joins this user to the current channel on ircds that support SAJOIN (including UnrealIRCd)."));
 
@@ -421,14 +421,14 @@ namespace TorreTia.App.Views
                     TryRun("Could not send SAJOIN", () =>
                     {
                         var channel = PromptGui.InputBox($"Channel to force {nick} into:", "Send SAJOIN", channelContext ?? "#", this);
-                        if (!string.IsNullOrWhiteSpace(channel)) net.Client.SendSaJoin(nick, channel);
+                        if (!string.IsNullOrWhiteSpace(channel)) _ = net.Client.SaJoinAsync(nick, channel);
                     }), true,
                     "Forcibly joins this user to a channel. Support and permissions vary by ircd/operclass."));
 
                 forceMenu.Items.Add(CreateItem("SAPART this channel...", () =>
                     TryRun("Could not send SAPART", () =>
                     {
-                        if (channelContext != null) net.Client.SendSaPart(nick, channelContext);
+                        if (channelContext != null) _ = net.Client.SaPartAsync(nick, channelContext);
                     }), channelContext != null,
                     "Forcibly parts this user from the current channel on ircds that support SAPART."));
 
@@ -439,7 +439,7 @@ namespace TorreTia.App.Views
                         // Nothing is sent unless the new nick is non-blank and the confirmation is
                         // accepted.
                         if (!string.IsNullOrWhiteSpace(nextNick) && CustomMessageBox.ShowConfirmation($"Force {nick} to change nick to {nextNick.Trim()}?", "Send SANICK"))
-                            net.Client.SendSaNick(nick, nextNick);
+                            _ = net.Client.ForceNickAsync(nick, nextNick);
                     }), true,
                     "Forcibly changes this user's nickname on ircds that support SANICK. A confirmation is required."));
 
@@ -521,7 +521,7 @@ namespace TorreTia.App.Views
                 {
                     // Sends to the nick before opening and activating the buffer for the
                     // conversation.
-                    net.Client.PrivateMessage(nick, "");
+                    _ = net.Client.PrivmsgAsync(nick, "");
                     net.OpenBufferForConversation(nick, activate: true);
                     RefreshUi();
                 });
@@ -534,7 +534,7 @@ namespace TorreTia.App.Views
                     var noticeText = PromptGui.InputBox($"Notice {nick}:", "Send Notice", "", this);
                     if (!string.IsNullOrWhiteSpace(noticeText))
                     {
-                        net.Client.Notice(nick, noticeText);
+                        _ = net.Client.NoticeAsync(nick, noticeText);
                         RefreshUi();
                     }
                 });

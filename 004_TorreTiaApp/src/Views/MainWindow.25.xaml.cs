@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using TorreTia.App.Models;
+using TorreTia.App.ViewModels;
 using TorreTia.Core;
 using Ellipse = System.Windows.Shapes.Ellipse;
 
@@ -666,18 +667,17 @@ namespace TorreTia.App.Views
         /// </summary>
         private void OpenChannelQuickActions(FrameworkElement? anchor = null)
         {
-            if (BufferTree.SelectedItem is not BufferViewModel b || b.Kind != IrcChannelKind.Channel)
+            if (BufferTree.SelectedItem is not BufferViewModel b || b.Kind != BufferKind.Channel)
             {
                 MessageBox.Show("Select a channel first", "Channel Tools", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            // The recent-conversation target is only overwritten by a non-blank channel name, so a
+            // The recent-conversation history only takes a channel with a non-blank name, so a
             // nameless buffer leaves the previous one in place.
             if (!string.IsNullOrWhiteSpace(b.Name))
             {
-                _config.LastRecentConversationTarget = b.Name;
-                _config.LastRecentConversationNetworkId = b.NetworkId;
+                RecordConversationHistory(b);
             }
 
             // The menu is anchored to the clicking element if one exists, otherwise the
@@ -687,17 +687,17 @@ namespace TorreTia.App.Views
             {
                 PlacementTarget = anchor ?? Keyboard.FocusedElement as UIElement ?? this
             };
-            AddContextItem(menu, "Channel info card", (_, _) => OpenChannelInfoForSelected());
+            AddContextItem(menu, "Channel info card", (_, _) => OpenActiveChannelInfo());
             AddContextItem(menu, "Channel access groups", (_, _) => OpenChannelAccessGroupsForSelected());
             AddContextItem(menu, "Temporary bans and quiets", (_, _) => OpenChannelBanQuietManagerForSelected());
             AddContextItem(menu, "Voted actions", (_, _) => OpenVoteActionManagerForSelected());
-            AddContextItem(menu, "Raid and spam protection", (_, _) => OpenChannelProtectionForSelected());
+            AddContextItem(menu, "Raid and spam protection", (_, _) => OpenActiveChannelProtection());
             AddContextItem(menu, "Voice, halfop, and op awards", (_, _) => OpenChannelAwardManagerForSelected());
             AddContextItem(menu, "Channel praise dashboard", (_, _) => OpenChannelPraiseForSelected());
-            AddContextItem(menu, "Members and stored contacts", (_, _) => OpenChannelMembersForSelected());
+            AddContextItem(menu, "Members and stored contacts", (_, _) => OpenActiveChannelDashboard());
             AddContextItem(menu, "Searchable conversation", (_, _) => OpenChannelConversationForSelected());
             AddContextItem(menu, "Message tools", (_, _) => OpenRoomToolsForSelected());
-            AddContextItem(menu, "Channel timeline", (_, _) => OpenChannelTimelineForSelected());
+            AddContextItem(menu, "Channel timeline", (_, _) => OpenActiveChannelTimeline());
             AddContextItem(menu, "Move to the active channel view", (_, _) => OpenChannelWorkspaceForSelected(false));
             AddContextItem(menu, "Move to a compact channel hub", (_, _) => OpenChannelWorkspaceForSelected(true));
             AddContextItem(menu, "Who is in this channel", (_, _) => InvokeWhoCommand());
