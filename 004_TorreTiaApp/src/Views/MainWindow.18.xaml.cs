@@ -294,13 +294,13 @@ namespace TorreTia.App.Views
                 if (itemStyle != null) slapMenu.Style = itemStyle;
 
                 slapMenu.Items.Add(CreateItem("Random Slap", () =>
-                    TryRun("Could not send random slap", () => SendSlap(net, displayBuffer, nick, preview: false, largeTrout: false)), true));
+                    TryRun("Could not send random slap", () => _ = SendRandomSlapAsync(net, displayBuffer, channelContext, nick)), true));
                 slapMenu.Items.Add(CreateItem("Preview Random Slap", () =>
-                    TryRun("Could not preview random slap", () => SendSlap(net, displayBuffer, nick, preview: true, largeTrout: false)), true,
+                    TryRun("Could not preview random slap", () => PreviewRandomSlap(displayBuffer, nick)), true,
                     "Puts the /me slap in the message box first so you can edit it before pressing Enter."));
                 AddSeparatorIfPossible(slapMenu, separatorStyle);
                 slapMenu.Items.Add(CreateItem("Classic Large Trout", () =>
-                    TryRun("Could not send large trout", () => SendSlap(net, displayBuffer, nick, preview: false, largeTrout: true)), true));
+                    TryRun("Could not send large trout", () => _ = SendRandomSlapAsync(net, displayBuffer, channelContext, nick, classic: true)), true));
 
                 contextMenu.Items.Add(slapMenu);
             }
