@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using TorreTia.App.Models;
+using TorreTia.App.ViewModels;
 using TorreTia.Core;
 using Ellipse = System.Windows.Shapes.Ellipse;
 
@@ -133,6 +134,15 @@ namespace TorreTia.App.Views
         /// </summary>
         public void InitializeComponent()
         {
+            // The window's own resources: the text box menu and the menu item style that
+            // the constructor looks up.
+            var textContextMenu = new ContextMenu();
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Cut });
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Copy });
+            textContextMenu.Items.Add(new MenuItem { Command = ApplicationCommands.Paste });
+            Resources["TextContextMenu"] = textContextMenu;
+            Resources["ContextMenuItem"] = new Style(typeof(MenuItem));
+
             PreviewKeyDown += MainWindow_PreviewKeyDown;
 
             var fileMenu = new MenuItem { Header = "_File" };
@@ -391,7 +401,7 @@ namespace TorreTia.App.Views
             InputBox.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(InputBox_Pasting));
             var translateMenu = new ContextMenu();
             for (var i = 0; i < 4; i++)
-                translateMenu.Items.Add(LayoutMenuItem(string.Empty, GenZTranslate_Click));
+                translateMenu.Items.Add(LayoutMenuItem(string.Empty, OnGenZTranslateDraftClick));
             InputBox.ContextMenu = translateMenu;
 
             var composer = new DockPanel();
@@ -632,28 +642,6 @@ namespace TorreTia.App.Views
         }
 
         /// <summary>
-        /// Refreshes check marks only. An item is checked when its Tag matches the active theme,
-        /// ignoring case. The Custom item is not in the loop, so its check state is never changed
-        /// here.
-        /// </summary>
-        private void ThemeMenuItem_Click(object sender, RoutedEventArgs e)
-        {
-            foreach (var item in ThemeMenuItems())
-                item.IsChecked = string.Equals(item.Tag?.ToString(), _config.ActiveTheme, StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>
-        /// ShowDialog blocks until the selector closes. The dialog result is ignored, so the theme
-        /// is reapplied however the window was closed.
-        /// </summary>
-        private void ThemeBuilder_Click(object sender, RoutedEventArgs e)
-        {
-            var selector = new ThemeSelectorWindow(_config) { Owner = this };
-            selector.ShowDialog();
-            ApplyTheme();
-        }
-
-        /// <summary>
         /// The iterator reads the fields when enumerated, not when called. It deliberately leaves
         /// out the Custom item.
         /// </summary>
@@ -674,48 +662,22 @@ namespace TorreTia.App.Views
             yield return ThemeLinuxItem;
         }
 
-        private void ClearBuffer_Click(object sender, RoutedEventArgs e)
-        {
-            // Covers both no selection and a selected tree node that is not a buffer.
-            if (BufferTree.SelectedItem is BufferViewModel buffer)
-                ClearBufferView(buffer);
-            else
-                AddInfo("No buffer selected");
-        }
-
-        private void RejoinChannelBanner_Click(object sender, RoutedEventArgs e)
-        {
-            // Returns silently when nothing is selected or the buffer is not a channel.
-            if (BufferTree.SelectedItem is not BufferViewModel buffer || buffer.Kind != IrcChannelKind.Channel) return;
-            var client = _manager.GetClient(buffer.NetworkId);
-            // A missing or disconnected client also gets no feedback.
-            if (client != null && client.IsConnected)
-            {
-                client.QueueMessage("JOIN " + buffer.Name);
-                // Reports only that the command was queued, not that the server accepted the join.
-                AddInfo("Join request sent");
-            }
-        }
-
-        private void ChannelQuickActions_Click(object sender, RoutedEventArgs e) => OpenChannelQuickActions(sender as FrameworkElement);
-
         /// <summary>
         /// Shows a freshly built menu each time; nothing keeps a reference to it.
         /// </summary>
         private void OpenChannelQuickActions(FrameworkElement? anchor = null)
         {
-            if (BufferTree.SelectedItem is not BufferViewModel b || b.Kind != IrcChannelKind.Channel)
+            if (BufferTree.SelectedItem is not BufferViewModel b || b.Kind != BufferKind.Channel)
             {
                 MessageBox.Show("Select a channel first", "Channel Tools", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            // The recent-conversation target is only overwritten by a non-blank channel name, so a
+            // The recent-conversation history only takes a channel with a non-blank name, so a
             // nameless buffer leaves the previous one in place.
             if (!string.IsNullOrWhiteSpace(b.Name))
             {
-                _config.LastRecentConversationTarget = b.Name;
-                _config.LastRecentConversationNetworkId = b.NetworkId;
+                RecordConversationHistory(b);
             }
 
             // The menu is anchored to the clicking element if one exists, otherwise the
@@ -725,17 +687,17 @@ namespace TorreTia.App.Views
             {
                 PlacementTarget = anchor ?? Keyboard.FocusedElement as UIElement ?? this
             };
-            AddContextItem(menu, "Channel info card", (_, _) => OpenChannelInfoForSelected());
+            AddContextItem(menu, "Channel info card", (_, _) => OpenActiveChannelInfo());
             AddContextItem(menu, "Channel access groups", (_, _) => OpenChannelAccessGroupsForSelected());
             AddContextItem(menu, "Temporary bans and quiets", (_, _) => OpenChannelBanQuietManagerForSelected());
             AddContextItem(menu, "Voted actions", (_, _) => OpenVoteActionManagerForSelected());
-            AddContextItem(menu, "Raid and spam protection", (_, _) => OpenChannelProtectionForSelected());
+            AddContextItem(menu, "Raid and spam protection", (_, _) => OpenActiveChannelProtection());
             AddContextItem(menu, "Voice, halfop, and op awards", (_, _) => OpenChannelAwardManagerForSelected());
             AddContextItem(menu, "Channel praise dashboard", (_, _) => OpenChannelPraiseForSelected());
-            AddContextItem(menu, "Members and stored contacts", (_, _) => OpenChannelMembersForSelected());
+            AddContextItem(menu, "Members and stored contacts", (_, _) => OpenActiveChannelDashboard());
             AddContextItem(menu, "Searchable conversation", (_, _) => OpenChannelConversationForSelected());
             AddContextItem(menu, "Message tools", (_, _) => OpenRoomToolsForSelected());
-            AddContextItem(menu, "Channel timeline", (_, _) => OpenChannelTimelineForSelected());
+            AddContextItem(menu, "Channel timeline", (_, _) => OpenActiveChannelTimeline());
             AddContextItem(menu, "Move to the active channel view", (_, _) => OpenChannelWorkspaceForSelected(false));
             AddContextItem(menu, "Move to a compact channel hub", (_, _) => OpenChannelWorkspaceForSelected(true));
             AddContextItem(menu, "Who is in this channel", (_, _) => InvokeWhoCommand());
@@ -746,19 +708,5 @@ namespace TorreTia.App.Views
             // Opening the menu is not modal; this method returns while the menu is still shown.
             menu.IsOpen = true;
         }
-
-        private void ChannelInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
-
-        private void ChannelShortcutDashboard_Click(object sender, RoutedEventArgs e) => OpenChannelMembersForSelected();
-
-        private void ChannelShortcutInfo_Click(object sender, RoutedEventArgs e) => OpenChannelInfoForSelected();
-
-        private void ChannelShortcutProtection_Click(object sender, RoutedEventArgs e) => OpenChannelProtectionForSelected();
-
-        private void ChannelShortcutTimeline_Click(object sender, RoutedEventArgs e) => OpenChannelTimelineForSelected();
-
-        private void ChannelShortcutWhois_Click(object sender, RoutedEventArgs e) => OpenChannelConversationForSelected();
-
-        private void ChannelShortcutRejoin_Click(object sender, RoutedEventArgs e) => OpenChannelAwardManagerForSelected();
     }
 }

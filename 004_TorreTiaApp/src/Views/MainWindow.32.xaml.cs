@@ -6,11 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using TorreTia.App.Constants;
-using TorreTia.App.Mcp;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
-using TorreTia.App.Utilities;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
 using TorreTia.PluginApi;
@@ -64,7 +61,7 @@ public partial class MainWindow : Window
                 translated,
                 modeLabel,
                 GenZTranslationService.LastUsedLocalAi,
-                isDraftReplacement: true,
+                draftOnly: true,
                 fallbackReason: GenZTranslationService.LastFallbackReason) { Owner = this };
             if (modal.ShowDialog() == true)
             {
