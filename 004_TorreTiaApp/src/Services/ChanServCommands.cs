@@ -17,4 +17,6 @@ public static class ChanServCommands
     public static string Status(string channel) => "STATUS " + channel;
     /// <summary>Plain INFO: without ALL, services leave out the key and other private settings.</summary>
     public static string InfoAllSafe(string channel) => "INFO " + channel;
+    /// <summary>The drop confirmation line as shown, with its confirmation code concealed.</summary>
+    public static string DropConcealed(string channel) => "DROP " + channel + " ****";
 }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
-using TorreTia.Core.Models;
 
 namespace TorreTia.App.Views;
 

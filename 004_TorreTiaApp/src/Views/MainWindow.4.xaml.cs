@@ -32,7 +32,7 @@ public partial class MainWindow : Window
 		// Captured once, when the menu is built rather than when an item is clicked. The
 		// access-level confirmation passes this generation on, tying the action to the session
 		// that was live when the menu opened.
-		ulong menuSessionGeneration = net.CaptureLiveSessionGeneration();
+		long menuSessionGeneration = net.CaptureLiveSessionGeneration();
 		// Falls back to the server buffer when the channel has no live buffer. The confirmation
 		// and drop flows always write to this one buffer.
 		BufferViewModel displayBuffer = net.FindLiveBuffer(channel, BufferKind.Channel) ?? net.ServerBuffer;
@@ -55,6 +55,8 @@ public partial class MainWindow : Window
 		{
 			currentIndex = 0;
 		}
+		// Compares positions in levels; a level missing from the array gives -1 and always passes.
+		bool HasChanServPrivilege(string need) => currentIndex >= Array.IndexOf(levels, need);
 		MenuItem myAccessMenu = new MenuItem
 		{
 			Header = "My Access"
@@ -260,7 +262,7 @@ public partial class MainWindow : Window
 			}, HasChanServPrivilege("AOP"), "Invites you into this channel - useful if it's invite-only (+i) and you're not in it.");
 			AddDynamicChanServMenuItem(chanServMenu, "Set Topic...", delegate
 			{
-				RunChanServTextCommand(net, channel, "Channel topic", "Set Channel Topic", null, () => net.Client.SetTopicAsync(channel));
+				RunChanServTextCommand(net, channel, "Channel topic", "Set Channel Topic", null, () => net.Client.SetTopicAsync(channel, TextInput.Text));
 			}, HasChanServPrivilege("AOP"), "Changes this channel's topic through ChanServ.");
 			if (HasChanServPrivilege("AOP") && (isDalnet || isAtheme || isAnope))
 			{
@@ -334,15 +336,15 @@ public partial class MainWindow : Window
 				}, HasChanServPrivilege("Founder"), "Applies DALnet's recommended flag preset for a channel that's actively being flooded or abused.");
 				AddDynamicChanServMenuItem(xflagsMenu, "Set Custom...", delegate
 				{
-					TextPromptWindow textPromptWindow = new TextPromptWindow("Set XFlags", "Enter flag settings as FLAG=VALUE pairs, space-separated. Example: REPEATBAN=ON FLOODPRO=ON BANONHICCUP=ON", "", net.Client.PreferenceSnapshot)
+					RenameGroupWindow textPromptWindow = new RenameGroupWindow("Set XFlags", "Enter flag settings as FLAG=VALUE pairs, space-separated. Example: REPEATBAN=ON FLOODPRO=ON BANONHICCUP=ON", "")
 					{
 						Owner = this
 					};
 					// A cancelled dialog or blank text sends nothing. The pairs are trimmed, then
 					// sent verbatim, and the preview shows the same string.
-					if (textPromptWindow.ShowDialog() == true && !string.IsNullOrWhiteSpace(textPromptWindow.TextValue))
+					if (textPromptWindow.ShowDialog() == true && !string.IsNullOrWhiteSpace(textPromptWindow.ResultName))
 					{
-						string pairs = textPromptWindow.TextValue.Trim();
+						string pairs = textPromptWindow.ResultName.Trim();
 						RunChanServNamedOnlyCommand(net, "Set XFlags on " + channel, delegate
 						{
 							net.Client.SendChatServAsync("XFLAGS " + channel + " SET " + pairs);
@@ -580,13 +582,13 @@ public partial class MainWindow : Window
 				{
 					_ = net.Client.ConcealChanServDropConfirmationRequestAsync(channel, escaped);
 					net.QueueChannelRegistrationDropTombstone(channel);
-					RequestTextCorrection(OpenMessageTopicLogs(), net, displayBuffer, ChatServCommands.DropConcealed(channel));
+					RequestTextCorrection(OpenMessageTopicLogs(), net, displayBuffer, ChanServCommands.DropConcealed(channel));
 					net.ClearRuntimeSnapshotState();
 					net.RemoveChannelStateForAction(channel, "ChanServ drop");
 					net.Client.InvalidateRuntimeSnapshot();
 					// The returned session id is captured here so that only this drop's correction
 					// session is finished when the send succeeds.
-					ulong correctionSession = net.MarkTransientSessionCorrection(updateSnapshot: true, clearStaleAdditions: true);
+					long correctionSession = net.MarkTransientSessionCorrection(updateSnapshot: true, clearStaleAdditions: true);
 					standardFounderActionAwaiter.Start(string.Format("ChanServ drop for {0} failed", channel));
 					StatusMessage.Text = "Drop channel: waiting for " + channel + " to leave the live channel list";
 					// ContinueWith runs off the UI thread. Reading task.Result rethrows a faulted
@@ -634,7 +636,7 @@ public partial class MainWindow : Window
 		}, enabled: true, "Shows this person's access level on the channel.");
 		AddDynamicChanServMenuItem(chanServMenu, "Why Opped", delegate
 		{
-			TextPromptWindow textPromptWindow = new TextPromptWindow("Why Opped", "Optional: which ChanServ access entry should DALnet explain? Leave blank to explain the current status.", "", net.Client.PreferenceSnapshot)
+			RenameGroupWindow textPromptWindow = new RenameGroupWindow("Why Opped", "Optional: which ChanServ access entry should DALnet explain? Leave blank to explain the current status.", "", allowEmpty: true)
 			{
 				Owner = this
 			};
@@ -643,7 +645,7 @@ public partial class MainWindow : Window
 				// The prompt may return an empty string, meaning explain the current status. The
 				// preview picks its command text by services software, and only the DALnet form
 				// includes the optional entry.
-				RunNamedChanServCommand(net, "ChanServ why", channel, "ChanServ why", () => net.Client.ChanServWhyAsync(channel, targetNick, textPromptWindow.TextValue), sendToServer: false, isDalnet ? ("WHY " + channel + " " + targetNick + ((textPromptWindow.TextValue.Length > 0) ? (" " + textPromptWindow.TextValue) : "")) : (isAtheme ? ("WHY " + channel + " " + targetNick) : ("ACCESS " + channel + " LIST")));
+				RunNamedChanServCommand(net, "ChanServ why", channel, "ChanServ why", () => net.Client.ChanServWhyAsync(channel, targetNick, textPromptWindow.ResultName), sendToServer: false, isDalnet ? ("WHY " + channel + " " + targetNick + ((textPromptWindow.ResultName.Length > 0) ? (" " + textPromptWindow.ResultName) : "")) : (isAtheme ? ("WHY " + channel + " " + targetNick) : ("ACCESS " + channel + " LIST")));
 			}
 		}, isDalnet | isAtheme, "Explains why this person currently has the status they have (which access entry granted it).");
 		AddDynamicChanServMenuItem(chanServMenu, "Op", delegate
@@ -813,7 +815,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private void AddBotServMenu(ItemsControl menu, NetworkViewModel net, string channel, Style? itemStyle)
 	{
-		ulong menuSessionGeneration = net.CaptureLiveSessionGeneration();
+		long menuSessionGeneration = net.CaptureLiveSessionGeneration();
 		bool isAnope = string.Equals(net.Client.DetectedServicesSoftware, "Anope", StringComparison.OrdinalIgnoreCase);
 		bool isAtheme = string.Equals(net.Client.DetectedServicesSoftware, "Atheme", StringComparison.OrdinalIgnoreCase);
 		// The level is compared case-sensitively with "Founder"; any other level, including "SOP",
@@ -834,6 +836,31 @@ public partial class MainWindow : Window
 			botMenu.Style = itemStyle;
 		}
 		string? target = net.ResolveServicesTarget("BotServ");
+		// Each flag or kicker option gets an On and an Off entry, sent to BotServ for this channel.
+		void AddBotServFlagMenuItem(string label, Func<string, string, string> build, string tooltip)
+		{
+			MenuItem flagMenu = GetOrAddChanServSubmenu(botMenu, label);
+			flagMenu.ToolTip = tooltip;
+			foreach (string value in new[] { "ON", "OFF" })
+			{
+				AddBotServSubItem(flagMenu, value == "ON" ? "On" : "Off", delegate
+				{
+					RunBotServChannelAction(net, "BotServ " + label + " " + value, channel, target, build(channel, value));
+				}, tooltip);
+			}
+		}
+		void AddBotServKickerMenuItem(MenuItem parent, string label, string kickType, string tooltip)
+		{
+			MenuItem kickMenu = GetOrAddChanServSubmenu(parent, label);
+			kickMenu.ToolTip = tooltip;
+			foreach (string value in new[] { "ON", "OFF" })
+			{
+				AddBotServSubItem(kickMenu, value == "ON" ? "On" : "Off", delegate
+				{
+					RunBotServChannelAction(net, "BotServ kicker " + label + " " + value, channel, target, AnopeCommands.BotKickerToggle(kickType, channel, value));
+				}, tooltip);
+			}
+		}
 		AddBotServSubItem(botMenu, "Info", delegate
 		{
 			RunBotServChannelAction(net, "BotServ info", channel, target, isAtheme ? ("INFO " + channel) : (isAnope ? ("INFO " + channel + " ALL") : "INFO " + channel));

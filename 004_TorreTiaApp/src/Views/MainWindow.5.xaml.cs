@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using TorreTia.App.Behaviors;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
@@ -27,7 +26,7 @@ namespace TorreTia.App.Views
         {
             // The generation is captured once, when the menu is built, not when an item is
             // clicked. Every service send in this menu carries this value rather than a fresh one.
-            int menuSessionGeneration = net.CaptureLiveSessionGeneration();
+            long menuSessionGeneration = net.CaptureLiveSessionGeneration();
             MenuItem menu = new MenuItem
             {
                 Header = "X"
@@ -45,7 +44,7 @@ namespace TorreTia.App.Views
 
             // Available to everyone, any access level.
             AddChannelCommand(menu, "Channel Info", () =>
-                net.SendLiveService(target, "INFO " + channel, menuSessionGeneration), itemStyle,
+                SendLiveService(net, target, "INFO " + channel, menuSessionGeneration), itemStyle,
                 "Shows whether this channel is registered, who it's registered to, its description, and URL.");
             // Cancelling sends nothing. A blank answer sends "ACCESS #chan" to check yourself,
             // while a name gives "ACCESS #chan name".
@@ -56,13 +55,13 @@ namespace TorreTia.App.Views
                     "") { Owner = this };
                 if (dlg.ShowDialog() != true) return;
                 string targetUser = dlg.ResultName.Trim();
-                net.SendLiveService(target, targetUser.Length == 0 ? "ACCESS " + channel : "ACCESS " + channel + " " + targetUser, menuSessionGeneration);
+                SendLiveService(net, target, targetUser.Length == 0 ? "ACCESS " + channel : "ACCESS " + channel + " " + targetUser, menuSessionGeneration);
             }, itemStyle, "Shows a user's access level in this channel.");
             AddChannelCommand(menu, "Channel Status", () =>
-                net.SendLiveService(target, "INFO " + channel + " ALL", menuSessionGeneration), itemStyle,
+                SendLiveService(net, target, "INFO " + channel + " ALL", menuSessionGeneration), itemStyle,
                 "Shows channel flags, settings, modes, user/op counts, and authenticated users. Higher access levels see more detail (e.g. the channel key, if set).");
             AddChannelCommand(menu, "Ban List", () =>
-                net.SendLiveService(target, "BANLIST " + channel, menuSessionGeneration), itemStyle,
+                SendLiveService(net, target, "BANLIST " + channel, menuSessionGeneration), itemStyle,
                 "Shows the channel's ban list.");
             AddChannelCommand(menu, "Search Ban List...", () =>
             {
@@ -72,7 +71,7 @@ namespace TorreTia.App.Views
                 if (dlg.ShowDialog() != true) return;
                 string pattern = dlg.ResultName.Trim();
                 // A blank pattern falls back to the plain BANLIST, which lists every ban.
-                net.SendLiveService(target, pattern.Length == 0 ? "BANLIST " + channel : "BANLIST " + channel + " " + pattern, menuSessionGeneration);
+                SendLiveService(net, target, pattern.Length == 0 ? "BANLIST " + channel : "BANLIST " + channel + " " + pattern, menuSessionGeneration);
             }, itemStyle, "Searches the channel's ban list in X for a specific pattern.");
             AddChannelCommand(menu, "Support Registration...", () =>
             {
@@ -81,7 +80,7 @@ namespace TorreTia.App.Views
                     "") { Owner = this };
                 if (dlg.ShowDialog() != true) return;
                 string msg = dlg.ResultName.Trim();
-                net.SendLiveService(target, msg.Length == 0 ? "SUPPORT " + channel : "SUPPORT " + channel + " " + msg, menuSessionGeneration);
+                SendLiveService(net, target, msg.Length == 0 ? "SUPPORT " + channel : "SUPPORT " + channel + " " + msg, menuSessionGeneration);
             }, itemStyle, "Votes for or against this channel's pending registration application. Only works while an application is active.");
             AddChannelCommand(menu, "Remove Myself From Channel", () =>
             {
@@ -92,7 +91,7 @@ namespace TorreTia.App.Views
                 string reason = dlg.ResultName.Trim();
                 // A non-empty reason is appended after " :", so it may contain spaces, for example
                 // "REMUSER #chan :not active". A blank reason sends the bare command.
-                net.SendLiveService(target, reason.Length == 0 ? "REMUSER " + channel : "REMUSER " + channel + " :" + reason, menuSessionGeneration);
+                SendLiveService(net, target, reason.Length == 0 ? "REMUSER " + channel : "REMUSER " + channel + " :" + reason, menuSessionGeneration);
             }, itemStyle, "Removes you from this channel's access list, if you no longer want to be on it. You can't do this if you're the channel manager.");
 
             if (HasProtectiveChannelAccess(net, channel, "AOP"))
@@ -102,40 +101,40 @@ namespace TorreTia.App.Views
                 MenuItem myModes = AddSubmenu(menu, "My Modes");
                 AddChannelCommand(myModes, "Voice Me", () =>
                 {
-                    net.SendLine("MODE " + channel + " +v " + who);
+                    SendLine(net, "MODE " + channel + " +v " + who);
                 }, itemStyle, "Gives yourself voice.");
                 AddChannelCommand(myModes, "Devoice Me", () =>
                 {
-                    net.SendLine("MODE " + channel + " -v " + who);
+                    SendLine(net, "MODE " + channel + " -v " + who);
                 }, itemStyle, "Removes your own voice.");
                 AddChannelCommand(myModes, "Op Me", () =>
                 {
-                    net.SendLine("MODE " + channel + " +o " + who);
+                    SendLine(net, "MODE " + channel + " +o " + who);
                 }, itemStyle, "Gives yourself channel operator status.");
                 AddChannelCommand(myModes, "Deop Me", () =>
                 {
-                    net.SendLine("MODE " + channel + " -o " + who);
+                    SendLine(net, "MODE " + channel + " -o " + who);
                 }, itemStyle, "Removes your own channel operator status.");
 
                 // The service name handed back by the dialog chooses the text. X gets its own
                 // VOICE command, and any other name gets a MODE line with the {0} and {1}
                 // placeholders.
                 AddChannelCommand(menu, "Voice...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Voice", null, true,
-                    service => net.SendLiveService(service, service == "X" ? "VOICE " + channel + " {0}" : "MODE {1} +v {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format(service == "X" ? "VOICE " + channel + " {0}" : "MODE {1} +v {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Gives voice to one or more users.");
                 AddChannelCommand(menu, "Devoice...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Devoice", null, false,
-                    service => net.SendLiveService(service, service == "X" ? "DEVOICE " + channel + " {0}" : "MODE {1} -v {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format(service == "X" ? "DEVOICE " + channel + " {0}" : "MODE {1} -v {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Removes voice from one or more users.");
                 AddChannelCommand(menu, "Op...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Give Channel Operator (op)", null, true,
-                    service => net.SendLiveService(service, service == "X" ? "OP " + channel + " {0}" : "MODE {1} +o {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format(service == "X" ? "OP " + channel + " {0}" : "MODE {1} +o {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Gives channel operator status to one or more users.");
                 AddChannelCommand(menu, "Deop...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Take Channel Operator (op) Away", null, false,
-                    service => net.SendLiveService(service, service == "X" ? "DEOP " + channel + " {0}" : "MODE {1} -o {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format(service == "X" ? "DEOP " + channel + " {0}" : "MODE {1} -o {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Removes channel operator status from one or more users.");
-                AddChannelCommand(menu, "Kick...", () => ChannelModeDialog.RunKick(this, net, channel, service => net.SendLiveService(service, "KICK " + channel + " {0} :{1}", menuSessionGeneration), who), itemStyle,
+                AddChannelCommand(menu, "Kick...", () => ChannelModeDialog.RunKick(this, net, channel, (service, values) => SendLiveService(net, service, string.Format("KICK " + channel + " {0} :{1}", values), menuSessionGeneration), who), itemStyle,
                     "Kicks a user from the channel through X.");
                 AddChannelCommand(menu, "Set Topic...", () =>
-                    ChannelModeDialog.RunTopic(this, net, channel, topic => net.SendLiveService(target, "TOPIC " + channel + " :" + topic, menuSessionGeneration)), itemStyle,
+                    ChannelModeDialog.RunTopic(this, net, channel, topic => SendLiveService(net, target, "TOPIC " + channel + " :" + topic, menuSessionGeneration)), itemStyle,
                     "Sets the channel topic through X. Your username is prepended to the topic you set.");
                 // The ban needs two dialogs. A blank name or a cancel on either dialog sends
                 // nothing, while a blank duration sends an untimed ban.
@@ -157,7 +156,7 @@ namespace TorreTia.App.Views
                     // For example, nick1 with duration 2h gives "BAN #chan nick1 !T 2h", and an
                     // empty duration gives "BAN #chan nick1".
                     string line = timed ? command + " " + channel + " " + banned + " !T " + durationText : command + " " + channel + " " + banned;
-                    net.SendLiveService(service, line, menuSessionGeneration);
+                    SendLiveService(net, service, line, menuSessionGeneration);
                 }), itemStyle, "Bans one or more users for a set duration. Ban access 75+ kickbans; 74 or below just prevents the person from being opped. Minimum duration is 5 minutes, maximum 365 days.");
                 AddChannelCommand(menu, "Unban...", () => ChannelModeDialog.RunUnban(this, "Remove a Ban", "X", target, channel, service =>
                 {
@@ -167,16 +166,16 @@ namespace TorreTia.App.Views
                     if (dlg.ShowDialog() != true) return;
                     string unbanned = dlg.ResultName.Trim();
                     if (unbanned.Length == 0) return;
-                    net.SendLiveService(service, "UNBAN " + channel + " " + unbanned, menuSessionGeneration);
+                    SendLiveService(net, service, "UNBAN " + channel + " " + unbanned, menuSessionGeneration);
                 }), itemStyle, "Removes a ban from the channel.");
                 AddChannelCommand(menu, "Invite Me", () =>
                 {
-                    net.SendLiveService(target, "INVITE " + channel, menuSessionGeneration);
+                    SendLiveService(net, target, "INVITE " + channel, menuSessionGeneration);
                 }, itemStyle, "Invites you into the channel - useful if it's +i, +k, or you're banned.");
                 AddChannelCommand(menu, "Set My Auto-Invite...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Set Auto-Invite (INV) On or Off", null, true,
-                    service => net.SendLiveService(service, "INV " + channel, menuSessionGeneration), net, who, singleUserOnly: true), itemStyle,
+                    (service, _) => SendLiveService(net, service, "INV " + channel, menuSessionGeneration), net, who, singleUserOnly: true), itemStyle,
                     "Turns your personal auto-invite for this channel on or off. Only you can set this for yourself.");
-                AddChannelCommand(menu, "Set Channel Mode...", () => ChannelModeDialog.RunChannelMode(this, channel, service => net.SendLiveService(service, "MODE " + channel + " {0}", menuSessionGeneration)), itemStyle,
+                AddChannelCommand(menu, "Set Channel Mode...", () => ChannelModeDialog.RunChannelMode(this, channel, (service, values) => SendLiveService(net, service, string.Format("MODE " + channel + " {0}", values), menuSessionGeneration)), itemStyle,
                     "Sets channel modes through X. Op/deop/voice/devoice aren't accepted here - use the dedicated commands for those.");
                 // Suspension goes through X only. For any other service name the callback returns
                 // before sending anything, even though the command word has already been picked.
@@ -192,7 +191,7 @@ namespace TorreTia.App.Views
                             // duration switches, and the reason follows the targets directly.
                             if (durationText.Equals("permanent", StringComparison.OrdinalIgnoreCase) || durationText.Length == 0)
                             {
-                                net.SendLiveService(service, command + " " + channel + " " + targets + " " + reason, menuSessionGeneration);
+                                SendLiveService(net, service, command + " " + channel + " " + targets + " " + reason, menuSessionGeneration);
                                 return;
                             }
 
@@ -210,11 +209,11 @@ namespace TorreTia.App.Views
                             }
                             // The reason is always the last argument, after any duration switches.
                             args.Add(reason);
-                            net.SendLiveService(service, string.Join(" ", WithChannelModeDurationSwitches(args)), menuSessionGeneration);
+                            SendLiveService(net, service, string.Join(" ", WithChannelModeDurationSwitches(args)), menuSessionGeneration);
                         }
                         else
                         {
-                            net.SendLiveService(service, command + " " + channel + " " + targets, menuSessionGeneration);
+                            SendLiveService(net, service, command + " " + channel + " " + targets, menuSessionGeneration);
                         }
                     }, net), itemStyle, "Suspends a user's access in this channel for a set duration. You can't suspend someone with access equal to or higher than your own.");
                 // This callback acts only when the dialog returns X with the "remove" action. The
@@ -230,38 +229,38 @@ namespace TorreTia.App.Views
                         if (dlg.ShowDialog() != true) return;
                         string unsuspended = dlg.ResultName.Trim();
                         if (unsuspended.Length == 0) return;
-                        net.SendLiveService(service, "UNSUSPEND " + channel + " " + unsuspended + (reason.Length > 0 ? " :" + reason : ""), menuSessionGeneration);
+                        SendLiveService(net, service, "UNSUSPEND " + channel + " " + unsuspended + (reason.Length > 0 ? " :" + reason : ""), menuSessionGeneration);
                     }, net), itemStyle, "Removes a suspension from a user's access in this channel.");
                 AddChannelCommand(menu, "Kick By Hostmask...", () => ChannelModeDialog.RunMassKick(this, net, channel,
-                    service => net.SendLiveService(service, "KICKMASK " + channel + " {0} :{1}", menuSessionGeneration)), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format("KICKMASK " + channel + " {0} :{1}", values), menuSessionGeneration)), itemStyle,
                     "Kicks everyone matching a hostmask at once - you won't be kicked even if you match it. Useful during heavy channel flooding.");
             }
 
             // SOP: full channel management without owner-only powers.
             if (HasProtectiveChannelAccess(net, channel, "SOP"))
             {
-                AddChannelCommand(menu, "Add User...", () => { ChannelMetadataWindow.RunChannelUserAdd(this, channel, session => net.SendLiveService(target, session, menuSessionGeneration)); }, itemStyle,
+                AddChannelCommand(menu, "Add User...", () => { ChannelMetadataWindow.RunChannelUserAdd(this, channel, session => SendLiveService(net, target, session, menuSessionGeneration)); }, itemStyle,
                     "Adds a new user to the channel's access list. You can't give access equal to or higher than your own.");
                 AddChannelCommand(menu, "Remove User...", () => ChannelModeDialog.RunUserTargets(this, "Remove a User from the Access List", "REMOVE...", "Who do you want to remove? (account names, separated by commas or spaces)", "X", target, channel,
-                    targets => net.SendLiveService(target, "REMUSER " + channel + " " + targets, menuSessionGeneration)), itemStyle, "Removes a user from the channel's access list. You need higher access than the user you're removing.");
+                    targets => SendLiveService(net, target, "REMUSER " + channel + " " + targets, menuSessionGeneration)), itemStyle, "Removes a user from the channel's access list. You need higher access than the user you're removing.");
                 AddChannelCommand(menu, "Set User Access...", () => ChannelModeDialog.RunUserLevel(this, "Set a User's Access", "X", target, channel,
-                    (targets, level) => net.SendLiveService(target, "SET " + channel + " " + targets + " " + level, menuSessionGeneration)), itemStyle, "Changes an existing user's access level in the channel. Can't set it equal to or higher than your own, and can't modify a user with access higher than your own.");
+                    (targets, level) => SendLiveService(net, target, "SET " + channel + " " + targets + " " + level, menuSessionGeneration)), itemStyle, "Changes an existing user's access level in the channel. Can't set it equal to or higher than your own, and can't modify a user with access higher than your own.");
                 AddChannelCommand(menu, "Set User Automode...", () => ChannelModeDialog.RunAutomode(this, "Set User Automode", "X", target, channel,
-                    (user, mode) => net.SendLiveService(target, "SET " + channel + " " + user + " AUTOMODE " + mode, menuSessionGeneration)), itemStyle, "Sets what a user automatically receives when they join - op, voice, or nothing.");
+                    (user, mode) => SendLiveService(net, target, "SET " + channel + " " + user + " AUTOMODE " + mode, menuSessionGeneration)), itemStyle, "Sets what a user automatically receives when they join - op, voice, or nothing.");
                 // Only an explicit OK sends CLEARCHAN. Any other result from the box leaves the
                 // channel untouched.
                 AddChannelCommand(menu, "Clear Modes (locked out)", () =>
                 {
                     var result = TorreTia.App.Themed.ThemedMessageBox.Show(this, "Clear +i, +l, and +k from " + channel + " (meant for when you're locked out of a channel because +i, +l, or +k is set). Go ahead?", "Clear Lockout Modes", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
                     if (result != MessageBoxResult.OK) return;
-                    net.SendLiveService(target, "CLEARCHAN " + channel + " RESETMODES", menuSessionGeneration);
+                    SendLiveService(net, target, "CLEARCHAN " + channel + " RESETMODES", menuSessionGeneration);
                 }, itemStyle, "Clears +i, +l, and +k from the channel - meant for regaining entry if you're locked out.");
                 AddChannelCommand(menu, "Make X Join Channel", () =>
                 {
-                    net.SendLiveService(target, "JOIN " + channel, menuSessionGeneration);
+                    SendLiveService(net, target, "JOIN " + channel, menuSessionGeneration);
                 }, itemStyle, "Tells X to join this channel.");
                 AddChannelCommand(menu, "Set Channel Feature...", () => ChannelMetadataWindow.RunChannelSet(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Changes a channel feature - covers settings like AUTOTOPIC, DESCRIPTION, URL, KEYWORDS, USERFLAGS, FLOATLIM, FLOODPRO, and JOINLIM plus their sub-options.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Changes a channel feature - covers settings like AUTOTOPIC, DESCRIPTION, URL, KEYWORDS, USERFLAGS, FLOATLIM, FLOODPRO, and JOINLIM plus their sub-options.");
             }
 
             if (HasProtectiveChannelAccess(net, channel, "Founder"))
@@ -271,7 +270,7 @@ namespace TorreTia.App.Views
                     // Only Yes sends PART. Any other answer keeps X in the channel.
                     var result = TorreTia.App.Themed.ThemedMessageBox.Show(this, "Make X leave " + channel + "? If you're able to rejoin (you're not on the bans list), you'll still have the +q access.\n\nUndernet's own documentation calls this \"usually a bad idea.\" Do you want to do it anyway?", "Make X Leave Channel", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (result != MessageBoxResult.Yes) return;
-                    net.SendLiveService(target, "PART " + channel, menuSessionGeneration);
+                    SendLiveService(net, target, "PART " + channel, menuSessionGeneration);
                 }, itemStyle, "Tells X to leave the channel entirely. Undernet's own documentation calls this usually a bad idea.");
             }
 
@@ -286,7 +285,7 @@ namespace TorreTia.App.Views
         {
             // As in the X menu, this generation is fixed when the menu is built and is reused by
             // every Q send below.
-            int menuSessionGeneration = net.CaptureLiveSessionGeneration();
+            long menuSessionGeneration = net.CaptureLiveSessionGeneration();
             MenuItem menu = new MenuItem
             {
                 Header = "Q"
@@ -302,12 +301,12 @@ namespace TorreTia.App.Views
 
             // Everyone, any access level.
             AddChannelCommand(menu, "View Access List", () =>
-            { net.SendLiveService(target, "ACCESS " + channel + " LIST", menuSessionGeneration); }, itemStyle,
+            { SendLiveService(net, target, "ACCESS " + channel + " LIST", menuSessionGeneration); }, itemStyle,
                 "Shows everyone's access flags on this channel.");
             // There is no prompt here; it always asks about the nick captured when the menu was
             // built.
             AddChannelCommand(menu, "Check My Access...", () =>
-            { net.SendLiveService(target, "ACCESS " + channel + " GLOBAL " + who, menuSessionGeneration); }, itemStyle,
+            { SendLiveService(net, target, "ACCESS " + channel + " GLOBAL " + who, menuSessionGeneration); }, itemStyle,
                 "Shows a specific person's access flags on this channel.");
             AddChannelCommand(menu, "Users On Channel", () =>
             {
@@ -318,17 +317,17 @@ namespace TorreTia.App.Views
                 watchWindow.Show();
             }, itemStyle, "Lists everyone currently on the channel along with their account name and flags.");
             AddChannelCommand(menu, "Invite Me", () =>
-            { net.SendLiveService(target, "INVITEME " + channel, menuSessionGeneration); }, itemStyle,
+            { SendLiveService(net, target, "INVITEME " + channel, menuSessionGeneration); }, itemStyle,
                 "Invites you into this channel - useful if it's +i, +k, or you're banned.");
 
             // This sits outside every access check, so Voice Me appears at any access level. It is
             // sent as a raw MODE, not through Q.
             AddChannelCommand(menu, "Voice Me", () =>
             {
-                net.SendLine("MODE " + channel + " +v " + who);
+                SendLine(net, "MODE " + channel + " +v " + who);
             }, itemStyle, "Gives yourself voice.");
             AddChannelCommand(menu, "Unban Me", () =>
-            { net.SendLiveService(target, "UNBAN " + channel, menuSessionGeneration); }, itemStyle,
+            { SendLiveService(net, target, "UNBAN " + channel, menuSessionGeneration); }, itemStyle,
                 "Removes every ban currently affecting you on this channel.");
             AddChannelCommand(menu, "Request Ownership...", () =>
             {
@@ -339,7 +338,7 @@ namespace TorreTia.App.Views
                 string reason = dlg.ResultName.Trim();
                 // A reason is required for REQUESTOWNER, so a blank answer sends nothing.
                 if (reason.Length == 0) return;
-                net.SendLiveService(target, "REQUESTOWNER " + channel + " " + reason, menuSessionGeneration);
+                SendLiveService(net, target, "REQUESTOWNER " + channel + " " + reason, menuSessionGeneration);
             }, itemStyle,
                 "Requests ownership of this channel - only works if there's currently no owner and you're the highest-access user remaining.");
 
@@ -347,13 +346,13 @@ namespace TorreTia.App.Views
             {
                 AddChannelCommand(menu, "Op Me", () =>
                 {
-                    net.SendLine("MODE " + channel + " +o " + who);
+                    SendLine(net, "MODE " + channel + " +o " + who);
                 }, itemStyle, "Gives yourself channel operator status.");
                 AddChannelCommand(menu, "Voice...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Voice", null, true,
-                    service => net.SendLiveService(service, "MODE {1} +v {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format("MODE {1} +v {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Gives voice to one or more users.");
                 AddChannelCommand(menu, "Op...", () => ChannelModeDialog.RunUserModeThroughX(this, channel, "Give Channel Operator (op)", null, true,
-                    service => net.SendLiveService(service, "MODE {1} +o {0}", menuSessionGeneration), net, who), itemStyle,
+                    (service, values) => SendLiveService(net, service, string.Format("MODE {1} +o {0}", values), menuSessionGeneration), net, who), itemStyle,
                     "Gives channel operator status to one or more users.");
                 AddChannelCommand(menu, "Set Topic...", () =>
                 {
@@ -364,18 +363,18 @@ namespace TorreTia.App.Views
                     string topic = dlg.ResultName.Trim();
                     // A blank topic sends a bare TOPIC, which the prompt describes as restoring
                     // the stored topic. Non-empty text follows " :" so it may contain spaces.
-                    net.SendLiveService(target, topic.Length == 0 ? "TOPIC " + channel : "TOPIC " + channel + " :" + topic, menuSessionGeneration);
+                    SendLiveService(net, target, topic.Length == 0 ? "TOPIC " + channel : "TOPIC " + channel + " :" + topic, menuSessionGeneration);
                 }, itemStyle, "Sets the channel topic through Q. Leaving it blank restores the previously stored topic.");
                 AddChannelCommand(menu, "View Channel Flags", () =>
-                { net.SendLiveService(target, "CHANFLAGS " + channel, menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "CHANFLAGS " + channel, menuSessionGeneration); }, itemStyle,
                     "Shows this channel's current CHANFLAGS settings (auto-op, bitch mode, enforce, etc.).");
                 AddChannelCommand(menu, "View Enforced Modes", () =>
-                { net.SendLiveService(target, "GETMODE " + channel, menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "GETMODE " + channel, menuSessionGeneration); }, itemStyle,
                     "Shows which channel modes Q is currently enforcing.");
 
                 MenuItem bans = AddSubmenu(menu, "Bans");
                 AddChannelCommand(bans, "List", () =>
-                { net.SendLiveService(target, "BANS " + channel + " LIST", menuSessionGeneration); }, itemStyle, "Shows every permanent ban Q is enforcing on this channel.");
+                { SendLiveService(net, target, "BANS " + channel + " LIST", menuSessionGeneration); }, itemStyle, "Shows every permanent ban Q is enforcing on this channel.");
                 AddChannelCommand(bans, "Remove...", () =>
                 {
                     RenameGroupWindow dlg = new RenameGroupWindow("Remove Ban",
@@ -384,7 +383,7 @@ namespace TorreTia.App.Views
                     if (dlg.ShowDialog() != true) return;
                     string pattern = dlg.ResultName.Trim();
                     if (pattern.Length == 0) return;
-                    net.SendLiveService(target, "BANS " + channel + " REMOVE " + pattern, menuSessionGeneration);
+                    SendLiveService(net, target, "BANS " + channel + " REMOVE " + pattern, menuSessionGeneration);
                 }, itemStyle, "Removes a specific ban by its number or mask.");
                 AddChannelCommand(bans, "Remove All Matching Mask...", () =>
                 {
@@ -394,71 +393,71 @@ namespace TorreTia.App.Views
                     if (dlg.ShowDialog() != true) return;
                     string mask = dlg.ResultName.Trim();
                     if (mask.Length == 0) return;
-                    net.SendLiveService(target, "BANS " + channel + " REMOVEALL " + mask, menuSessionGeneration);
+                    SendLiveService(net, target, "BANS " + channel + " REMOVEALL " + mask, menuSessionGeneration);
                 }, itemStyle, "Removes every ban overlapping a given mask, both channel bans and Q's own registered bans.");
                 AddChannelCommand(bans, "View Ban Timer", () =>
-                { net.SendLiveService(target, "GET " + channel + " BTIME", menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "GET " + channel + " BTIME", menuSessionGeneration); }, itemStyle,
                     "Shows how long channel bans are kept before Q automatically removes them.");
                 AddChannelCommand(bans, "View Auto-Limit", () =>
-                { net.SendLiveService(target, "GET " + channel + " ALIM", menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "GET " + channel + " ALIM", menuSessionGeneration); }, itemStyle,
                     "Shows the current auto-limit threshold (used with CHANFLAGS +c to resist join floods).");
 
                 AddChannelCommand(menu, "Recent Op History", () =>
-                { net.SendLiveService(target, "OPLIST " + channel, menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "OPLIST " + channel, menuSessionGeneration); }, itemStyle,
                     "Shows the last 10 people opped on this channel by Q, and who was responsible.");
                 AddChannelCommand(menu, "View Welcome Message", () =>
-                { net.SendLiveService(target, "GETWMSG " + channel, menuSessionGeneration); }, itemStyle,
+                { SendLiveService(net, target, "GETWMSG " + channel, menuSessionGeneration); }, itemStyle,
                     "Shows the message currently sent to people when they join (if CHANFLAGS +w is enabled).");
             }
 
             if (HasProtectiveChannelAccess(net, channel, "SOP"))
             {
                 AddChannelCommand(menu, "Channel Status", () =>
-                { net.SendLiveService(target, "CSTATS " + channel, menuSessionGeneration); }, itemStyle, "Shows statistics for this channel - total joins and peak size, both lifetime and since the last reset.");
+                { SendLiveService(net, target, "CSTATS " + channel, menuSessionGeneration); }, itemStyle, "Shows statistics for this channel - total joins and peak size, both lifetime and since the last reset.");
                 AddChannelCommand(menu, "Reset Channel Stats...", () =>
                 {
                     var result = TorreTia.App.Themed.ThemedMessageBox.Show(this, "Reset " + channel + "'s statistics? This only resets the resettable counter - the lifetime counter is unaffected.", "Reset Channel Stats", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (result != MessageBoxResult.Yes) return;
-                    net.SendLiveService(target, "CLEARCSTATS " + channel, menuSessionGeneration);
+                    SendLiveService(net, target, "CLEARCSTATS " + channel, menuSessionGeneration);
                 }, itemStyle, "Resets the resettable statistics counter - the lifetime counter is unaffected.");
-                AddChannelCommand(menu, "Add User...", () => { ChannelMetadataWindow.RunQChannelUserAdd(this, channel, session => net.SendLiveService(target, session, menuSessionGeneration)); }, itemStyle,
+                AddChannelCommand(menu, "Add User...", () => { ChannelMetadataWindow.RunQChannelUserAdd(this, channel, session => SendLiveService(net, target, session, menuSessionGeneration)); }, itemStyle,
                         "Adds one or more users to the CHANLEV access list, up to 18 at once.");
                 AddChannelCommand(menu, "Remove User...", () => ChannelModeDialog.RunUserTargets(this, "Remove a User from the CHANLEV", "ACCESS... REMOVE", "Who do you want to remove? (account names, separated by commas or spaces)", "Q", target, channel,
-                    targets => net.SendLiveService(target, "ACCESS " + channel + " REMOVE " + targets, menuSessionGeneration)), itemStyle, "Removes one or more users from the CHANLEV access list. Can't remove the channel owner.");
+                    targets => SendLiveService(net, target, "ACCESS " + channel + " REMOVE " + targets, menuSessionGeneration)), itemStyle, "Removes one or more users from the CHANLEV access list. Can't remove the channel owner.");
                 AddChannelCommand(menu, "Edit User Flags...", () => ChannelMetadataWindow.RunAccessModify(this, "Edit a User's CHANLEV", channel, "Q", target,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Changes a specific person's CHANLEV flags. The owner flag (+n) can't be set this way - use Give Owner instead.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Changes a specific person's CHANLEV flags. The owner flag (+n) can't be set this way - use Give Owner instead.");
                 AddChannelCommand(menu, "Set Channel Flags...", () => ChannelMetadataWindow.RunSetChanflags(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Changes this channel's CHANFLAGS settings (auto-op, bitch mode, enforce, welcome message, etc.).");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Changes this channel's CHANFLAGS settings (auto-op, bitch mode, enforce, welcome message, etc.).");
                 AddChannelCommand(menu, "Set Enforced Modes...", () => ChannelMetadataWindow.RunSetMode(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Sets which channel modes Q enforces. This replaces the whole list every time, not just adds to it.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Sets which channel modes Q enforces. This replaces the whole list every time, not just adds to it.");
 
                 MenuItem qBans = AddSubmenu(menu, "Bans");
                 AddChannelCommand(qBans, "Temporary Ban...", () => ChannelMetadataWindow.RunSetBan(this, "Temporary Ban a Hostmask", channel, "Q", target, false,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Bans a hostmask for a set duration - automatically removed when it expires.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Bans a hostmask for a set duration - automatically removed when it expires.");
                 AddChannelCommand(qBans, "Permanent Ban...", () => ChannelMetadataWindow.RunSetBan(this, "Permanent Ban a Hostmask", channel, "Q", target, true,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Bans a hostmask permanently until manually removed.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Bans a hostmask permanently until manually removed.");
                 AddChannelCommand(qBans, "Clear All Bans...", () =>
                 {
                     var result = TorreTia.App.Themed.ThemedMessageBox.Show(this, "Clear ALL bans Q is enforcing on " + channel + "? This removes both channel bans and Q's own (permanent) bans, and is more thorough than \"Remove All Channel Bans\".", "Clear All Bans", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                     if (result != MessageBoxResult.Yes) return;
-                    net.SendLiveService(target, "CLEARCHAN " + channel + " F", menuSessionGeneration);
+                    SendLiveService(net, target, "CLEARCHAN " + channel + " F", menuSessionGeneration);
                 }, itemStyle, "Removes every ban Q is enforcing on this channel, including permanent ones. More thorough than Remove All Channel Bans.");
                 AddChannelCommand(qBans, "Remove All Channel Bans", () =>
-                { net.SendLiveService(target, "BANS " + channel + " REMOVEALL BANS", menuSessionGeneration); }, itemStyle, "Removes all channel bans, but not Q's own permanent bans set via Temporary/Permanent Ban.");
+                { SendLiveService(net, target, "BANS " + channel + " REMOVEALL BANS", menuSessionGeneration); }, itemStyle, "Removes all channel bans, but not Q's own permanent bans set via Temporary/Permanent Ban.");
                 AddChannelCommand(qBans, "Set Ban Timer...", () => ChannelMetadataWindow.RunBanTime(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Sets how long channel bans last before Q automatically removes them.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Sets how long channel bans last before Q automatically removes them.");
                 AddChannelCommand(qBans, "Set Auto-Limit...", () => ChannelMetadataWindow.RunAutoLimit(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Sets the auto-limit threshold - needs CHANFLAGS +c enabled to actually take effect.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Sets the auto-limit threshold - needs CHANFLAGS +c enabled to actually take effect.");
                 menu.Items.Add(qBans);
 
                 AddChannelCommand(menu, "Recover Channel...", () => ChannelMetadataWindow.RunRecover(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Forcibly reclaims this channel from a takeover - deops everyone unprotected, clears bans, and removes lockout modes.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Forcibly reclaims this channel from a takeover - deops everyone unprotected, clears bans, and removes lockout modes.");
                 AddChannelCommand(menu, "Clear All Modes...", () => ChannelMetadataWindow.RunClearModes(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Clears every channel mode except any Q is specifically enforcing.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Clears every channel mode except any Q is specifically enforcing.");
                 // After the service command, the user's own captured nick is also sent a raw MODE
                 // -o outside the session generation.
                 AddChannelCommand(menu, "Deop Everyone...", () => ChannelMetadataWindow.RunDeopAll(this, channel,
-                    session => { net.SendLiveService(target, session, menuSessionGeneration); net.SendLine("MODE " + channel + " -o " + who); }), itemStyle, "Removes operator status from everyone in the channel at once, except those with the protect flag.");
+                    session => { SendLiveService(net, target, session, menuSessionGeneration); SendLine(net, "MODE " + channel + " -o " + who); }), itemStyle, "Removes operator status from everyone in the channel at once, except those with the protect flag.");
                 AddChannelCommand(menu, "Set Welcome Message...", () =>
                 {
                     RenameGroupWindow dlg = new RenameGroupWindow("Set Welcome Message: " + channel,
@@ -467,14 +466,14 @@ namespace TorreTia.App.Views
                     if (dlg.ShowDialog() != true) return;
                     string wmsg = dlg.ResultName.Trim();
                     // The " :" is always added, so a blank message is sent as "SETWMSG #chan :".
-                    net.SendLiveService(target, "SETWMSG " + channel + " :" + wmsg, menuSessionGeneration);
+                    SendLiveService(net, target, "SETWMSG " + channel + " :" + wmsg, menuSessionGeneration);
                 }, itemStyle, "Sets the message sent to people when they join. Requires CHANFLAGS +w to actually display it.");
             }
 
             if (HasProtectiveChannelAccess(net, channel, "Founder"))
             {
                 AddChannelCommand(menu, "Give Owner...", () => ChannelMetadataWindow.RunGiveOwner(this, channel,
-                    session => net.SendLiveService(target, session, menuSessionGeneration)), itemStyle, "Gives someone complete control over this channel, including the ability to remove you. The target must already be a master. Two-step: Q sends back a code you must confirm.");
+                    session => SendLiveService(net, target, session, menuSessionGeneration)), itemStyle, "Gives someone complete control over this channel, including the ability to remove you. The target must already be a master. Two-step: Q sends back a code you must confirm.");
             }
 
             return menu;
@@ -545,7 +544,7 @@ namespace TorreTia.App.Views
                 return false;
             }
 
-            int generation = net.CaptureLiveSessionGeneration();
+            long generation = net.CaptureLiveSessionGeneration();
             // RunContinuationsAsynchronously keeps the awaiting code below from running inline
             // inside the ChannelWhoCompleted event when the result is set.
             TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>(
@@ -568,7 +567,7 @@ namespace TorreTia.App.Views
                 // If the send is refused for this generation, the method returns false without
                 // writing a buffer line.
                 if (!await net.TryRunLiveSessionSendAsync(generation,
-                        () => net.Client.RequestWhoAsync(channel)))
+                        () => net.Client.WhoAsync(channel)))
                     return false;
 
                 // When the window closes, the lifetime token cancels the delay task. WhenAny still
