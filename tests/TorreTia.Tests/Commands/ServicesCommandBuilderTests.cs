@@ -43,6 +43,7 @@ public class ServicesCommandBuilderTests
         { DalnetCommands.ManagerXList("#c"), "MANAGER #c LIST L" },
         { DalnetCommands.XFlagSet("#c", "NO_NOTICE:ON TALK_JOIN_TIME:30"), "XFLAGS #c SET NO_NOTICE:ON TALK_JOIN_TIME:30" },
         { DalnetCommands.MassDeop("#c"), "MDEOP #c" },
+        { ChanServCommands.DropConcealed("#c"), "DROP #c ****" },
     };
 
     [Theory]
