@@ -1121,15 +1121,15 @@ namespace TorreTia.App.Services
             }
         }
 
-        private string _dccTransferNotificationMode = "Notify";
+        private string _dccTransferNotificationMode = "All";
         public string DccTransferNotificationMode
         {
             get => _dccTransferNotificationMode;
             set
             {
-                // Only "OpenCentre" and "Manual" with that exact casing are kept. Anything else
-                // becomes "Notify".
-                string normalized = value is "OpenCentre" or "Manual" ? value : "Notify";
+                // Only "Completion" and "None" (the Security Centre's choices) with that exact
+                // casing are kept. Anything else becomes "All".
+                string normalized = value is "Completion" or "None" ? value : "All";
                 if (_dccTransferNotificationMode != normalized) { _dccTransferNotificationMode = normalized; OnChanged(); }
             }
         }
