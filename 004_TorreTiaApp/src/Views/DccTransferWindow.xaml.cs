@@ -87,9 +87,9 @@ namespace TorreTia.App.Views
                     _session.PreparePassive(_passiveAdvertisedIp, _passivePort);
                     // Captured before sending so the response is not sent on an IRC session that
                     // reconnected in the meantime.
-                    var generation = _network.CaptureLiveSessionGeneration();
+                    var passiveGeneration = _network.CaptureLiveSessionGeneration();
                     DccOffer response = _session.PassiveResponse!;
-                    if (!await _network.TryRunLiveSessionSendAsync(generation,
+                    if (!await _network.TryRunLiveSessionSendAsync(passiveGeneration,
                         () => _network.Client.PrivmsgAsync(_offer.PeerNick, "\u0001" + response.ToCtcpPayload() + "\u0001")))
                         throw new IOException("IRC connection ended before the passive response was sent.");
                     QueueUi(() => StatusText.Text = $"Passive offer accepted; waiting for sender on port {response.Port}...");
