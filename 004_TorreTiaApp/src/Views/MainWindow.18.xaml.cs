@@ -153,14 +153,14 @@ namespace TorreTia.App.Views
             AddSeparator(userInfoMenu);
 
             userInfoMenu.Items.Add(CreateItem("DCC Send File...", () =>
-                TryRun("Could not start DCC SEND", () => _ = BeginDccFileTransferFlowAsync(net, nick, displayBuffer)), true,
+                TryRun("Could not start DCC SEND", () => InitiateDccSend(net, nick)), true,
                 "Send a file directly to this nick. Requires a reachable IPv4 address and possibly router port forwarding."));
 
             userInfoMenu.Items.Add(CreateItem("DCC Chat...", () =>
             {
                 TryRun("Could not start DCC chat", () =>
                 {
-                    _ = BeginDccChatFlowAsync(net, nick, displayBuffer);
+                    InitiateDccChat(net, nick);
                 });
             }, true, "Starts a direct, private text chat with this person, bypassing the server entirely - only works reliably if you're reachable at your local IP (same network, or with the chosen port forwarded)."));
 
@@ -554,14 +554,14 @@ namespace TorreTia.App.Views
             communicationMenu.Items.Add(ctcp);
 
             communicationMenu.Items.Add(CreateItem("DCC Send File...", () =>
-                TryRun("Could not start DCC SEND", () => _ = BeginDccFileTransferFlowAsync(net, nick, displayBuffer)), true,
+                TryRun("Could not start DCC SEND", () => InitiateDccSend(net, nick)), true,
                 "Send a file directly to this nick. Requires a reachable IPv4 address and possibly router port forwarding."));
 
             communicationMenu.Items.Add(CreateItem("DCC Chat...", () =>
             {
                 TryRun("Could not start DCC chat", () =>
                 {
-                    _ = BeginDccChatFlowAsync(net, nick, displayBuffer);
+                    InitiateDccChat(net, nick);
                 });
             }, true, "Starts a direct, private text chat with this person, bypassing the server once connected."));
 

@@ -428,7 +428,7 @@ namespace TorreTia.App.Views
                 // The user has accepted this exact offer. Close the prompt immediately
                 // and hand the transfer to normal background work.
                 window.Close();
-                _ = AcceptDccOfferAsync(net, offer, generation, save);
+                AcceptDccOffer(net, generation, offer, window, save);
             };
             window.Show();
         }
