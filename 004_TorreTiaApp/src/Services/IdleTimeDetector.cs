@@ -2,10 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace TorreTia.App.Services;
 
-/// <summary>
-/// How long the user has left keyboard and mouse alone, from Windows' last-input tick (the
-/// script identifier $idle). Zero when Windows cannot tell.
-/// </summary>
+/// <summary>How long the user has not touched keyboard or mouse, from Windows' last-input time.</summary>
 public static class IdleTimeDetector
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -15,15 +12,18 @@ public static class IdleTimeDetector
         public uint Time;
     }
 
-    [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")]
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetLastInputInfo(ref LastInputInfo info);
 
+    /// <summary>Zero when Windows cannot say (or off Windows).</summary>
     public static TimeSpan GetIdleTime()
     {
+        if (!OperatingSystem.IsWindows()) return TimeSpan.Zero;
         var info = new LastInputInfo { Size = (uint)Marshal.SizeOf<LastInputInfo>() };
         if (!GetLastInputInfo(ref info)) return TimeSpan.Zero;
-        // Both ticks are 32-bit milliseconds, so the unsigned difference stays right across the
-        // 49.7-day wrap.
-        return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.Time));
+        // Both counts are milliseconds since boot in 32 bits; unsigned subtraction survives the wrap.
+        uint idleMs = unchecked((uint)Environment.TickCount - info.Time);
+        return TimeSpan.FromMilliseconds(idleMs);
     }
 }
