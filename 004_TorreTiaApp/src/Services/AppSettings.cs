@@ -101,6 +101,30 @@ namespace TorreTia.App.Services
         public static bool SettingsWriteProtectionActive { get; private set; }
         public static bool SettingsMissingFromExistingProfile { get; private set; }
         public static string? SettingsRecoveryReason { get; private set; }
+
+        /// <summary>
+        /// The backup of an unreadable settings.json, handed out once so the start-up warning
+        /// shows only one time; null when the file loaded normally.
+        /// </summary>
+        public static string? ConsumeLoadRecoveryBackupPath()
+        {
+            var path = SettingsLoadFailedBackupPath;
+            SettingsLoadFailedBackupPath = null;
+            return path;
+        }
+
+        private static bool _missingFileRecoveryReported;
+
+        /// <summary>
+        /// Where settings.json came back from when it was missing at start-up, handed out once;
+        /// null when it was not missing.
+        /// </summary>
+        public static string? ConsumeMissingFileRecoverySourcePath()
+        {
+            if (!SettingsRecoveredFromMissingLiveFile || _missingFileRecoveryReported) return null;
+            _missingFileRecoveryReported = true;
+            return SettingsRecoverySourcePath;
+        }
         /// <summary>
         /// Both flags are per process, so each kind of message is logged once per run.
         /// </summary>
@@ -348,8 +372,34 @@ namespace TorreTia.App.Services
         }
 
         /// <summary>
+        /// Stores the profile under network|channel, replacing any entry whose key differs only in
+        /// case. Saving is left to the caller.
+        /// </summary>
+        public void SetChannelBehaviorProfile(string network, string channel, ChannelBehaviorProfile profile)
+        {
+            string key = network + "|" + channel;
+            foreach (var existing in ChannelBehaviorProfiles.Keys.Where(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase)).ToList())
+                ChannelBehaviorProfiles.Remove(existing);
+            ChannelBehaviorProfiles[key] = profile;
+            OnChanged(nameof(ChannelBehaviorProfiles));
+        }
+
+        /// <summary>
         /// A null per-channel setting inherits the global value.
         /// </summary>
+        /// <summary>
+        /// The services login saved with the network profile of this server host, read from the
+        /// saved profiles at the time of asking; null when no saved profile has that host.
+        /// </summary>
+        public CredentialEntry? ResolveCredential(string? server)
+        {
+            if (string.IsNullOrWhiteSpace(server)) return null;
+            var profile = new ProfileStore().Load()
+                .SelectMany(group => group.Servers)
+                .FirstOrDefault(p => string.Equals(p.Host?.Trim(), server.Trim(), StringComparison.OrdinalIgnoreCase));
+            return profile is null ? null : new CredentialEntry(profile.ServicesAccount, profile.ServicesPassword);
+        }
+
         public bool IsChannelLoggingEnabled(string network, string channel)
             => GetChannelBehaviorProfile(network, channel).LoggingEnabled ?? EnableLogging;
 
@@ -1071,15 +1121,15 @@ namespace TorreTia.App.Services
             }
         }
 
-        private string _dccTransferNotificationMode = "Notify";
+        private string _dccTransferNotificationMode = "All";
         public string DccTransferNotificationMode
         {
             get => _dccTransferNotificationMode;
             set
             {
-                // Only "OpenCentre" and "Manual" with that exact casing are kept. Anything else
-                // becomes "Notify".
-                string normalized = value is "OpenCentre" or "Manual" ? value : "Notify";
+                // Only "Completion" and "None" (the Security Centre's choices) with that exact
+                // casing are kept. Anything else becomes "All".
+                string normalized = value is "Completion" or "None" ? value : "All";
                 if (_dccTransferNotificationMode != normalized) { _dccTransferNotificationMode = normalized; OnChanged(); }
             }
         }
@@ -1295,6 +1345,13 @@ namespace TorreTia.App.Services
         public int TotalKickCount { get; set; }
 
         public List<string> CloneProtectionIgnoredHosts { get; set; } = new();
+        /// <summary>The clone-protection ignore list, read and replaced as a whole.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public IReadOnlyList<string> IgnoredHosts
+        {
+            get => CloneProtectionIgnoredHosts;
+            set => CloneProtectionIgnoredHosts = value.ToList();
+        }
         public List<string> ChannelProtectionIgnoredCommandPrefixes { get; set; } = new();
         public List<string> AliasTrackerIgnoredHosts { get; set; } = new();
         public List<string> GlobalIgnoredNicks { get; set; } = new();
@@ -1485,6 +1542,9 @@ namespace TorreTia.App.Services
             get => _awayLogChannelMentions;
             set { if (_awayLogChannelMentions != value) { _awayLogChannelMentions = value; OnChanged(); } }
         }
+
+        /// <summary>Messages logged while away (newest last), kept with the settings.</summary>
+        public List<TorreTia.App.ViewModels.AwayLogEntry> AwayLog { get; set; } = new();
 
         public const int AliasTrackerMaxPerHostDefault = 20;
         private int _aliasTrackerMaxPerHost = AliasTrackerMaxPerHostDefault;
@@ -1784,6 +1844,28 @@ namespace TorreTia.App.Services
         {
             get => _showOtherOperNotices;
             set { if (_showOtherOperNotices != value) { _showOtherOperNotices = value; OnChanged(); } }
+        }
+
+        private bool _notifyOnPm = true;
+        /// <summary>Private messages mark their tab and call for attention.</summary>
+        public bool NotifyOnPm
+        {
+            get => _notifyOnPm;
+            set { if (_notifyOnPm != value) { _notifyOnPm = value; OnChanged(); } }
+        }
+
+        private bool _playSoundOnPm = true;
+        public bool PlaySoundOnPm
+        {
+            get => _playSoundOnPm;
+            set { if (_playSoundOnPm != value) { _playSoundOnPm = value; OnChanged(); } }
+        }
+
+        private bool _flashOnPm = true;
+        public bool FlashOnPm
+        {
+            get => _flashOnPm;
+            set { if (_flashOnPm != value) { _flashOnPm = value; OnChanged(); } }
         }
 
         private bool _flashOnNotice = true;

@@ -115,6 +115,24 @@ public static class ConversationBookmarkService
         }
     }
 
+    /// <summary>
+    /// Bookmarks the line, or removes its bookmark when it has one. True (with the bookmark) only
+    /// when the line ends up bookmarked.
+    /// </summary>
+    public static bool Toggle(BufferViewModel buffer, MessageLine line, out ConversationBookmark? bookmark)
+    {
+        lock (Sync)
+        {
+            if (LoadUnlocked().Any(x => SameLine(x, buffer, line)))
+            {
+                bookmark = null;
+                Remove(buffer, line);
+                return false;
+            }
+            return TryAdd(buffer, line, "", out bookmark, out _);
+        }
+    }
+
     public static bool Remove(BufferViewModel buffer, MessageLine line)
     {
         lock (Sync)
@@ -192,7 +210,7 @@ public static class ConversationBookmarkService
         try
         {
             // Reads at most 16 MiB and trims to the newest MaxBookmarks on every load.
-            if (JsonFileSafety.TryDeserializeWithLastGood<List<ConversationBookmark>>(DataPath, out var items, maximumBytes: 16L * 1024 * 1024) && items is not null)
+            if (JsonFileSafety.TryDeserializeWithLastGood<List<ConversationBookmark>>(DataPath, out var items, maxBytes: 16L * 1024 * 1024) && items is not null)
                 return items
                     .OrderByDescending(x => x.BookmarkedAt)
                     .Take(MaxBookmarks)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using TorreTia.Core.Models;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
@@ -225,7 +224,7 @@ public partial class MainWindow
             .SelectMany(g => g.Networks)
             .ToList();
         var activeNetworks = networks
-            .Where(n => n.State != NetworkState.Disconnected)
+            .Where(n => n.State != TorreTia.Core.ConnectionState.Disconnected)
             .ToList();
 
         string prompt;

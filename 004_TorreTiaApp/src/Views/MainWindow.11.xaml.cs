@@ -1,7 +1,6 @@
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
-using TorreTia.Protocol;
 using TorreTia.Scripting;
 using Microsoft.Win32;
 using System;
@@ -396,7 +395,7 @@ public partial class MainWindow
             },
             "Recent Conversations",
             "Your 12 most recently viewed open conversations. The list is session-only and updates as you move around TorreTia.",
-            startInConversationOrder: true)
+            preserveOrderWhenEmpty: true)
         {
             Owner = this
         };

@@ -13,7 +13,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using TorreTia.Core;
 using TorreTia.App.Services;
-using TorreTia.App.Services.Outbox;
 using TorreTia.App.ViewModels;
 
 namespace TorreTia.App.Views
@@ -101,7 +100,7 @@ namespace TorreTia.App.Views
                         if (isRegular)
                             regularService.RemoveRegular(regularNetworkKey, channelContext!, nick);
                         else
-                            regularService.AddManualRegular(regularNetworkKey, channelContext!, nick);
+                            regularService.AddOrUpdateRegular(regularNetworkKey, channelContext!, nick);
                     }), true, regularToolTip));
             }
 
@@ -153,14 +152,14 @@ namespace TorreTia.App.Views
             AddSeparator(userInfoMenu);
 
             userInfoMenu.Items.Add(CreateItem("DCC Send File...", () =>
-                TryRun("Could not start DCC SEND", () => _ = BeginDccFileTransferFlowAsync(net, nick, displayBuffer)), true,
+                TryRun("Could not start DCC SEND", () => InitiateDccSend(net, nick)), true,
                 "Send a file directly to this nick. Requires a reachable IPv4 address and possibly router port forwarding."));
 
             userInfoMenu.Items.Add(CreateItem("DCC Chat...", () =>
             {
                 TryRun("Could not start DCC chat", () =>
                 {
-                    _ = BeginDccChatFlowAsync(net, nick, displayBuffer);
+                    InitiateDccChat(net, nick);
                 });
             }, true, "Starts a direct, private text chat with this person, bypassing the server entirely - only works reliably if you're reachable at your local IP (same network, or with the chosen port forwarded)."));
 
@@ -295,13 +294,13 @@ namespace TorreTia.App.Views
                 if (itemStyle != null) slapMenu.Style = itemStyle;
 
                 slapMenu.Items.Add(CreateItem("Random Slap", () =>
-                    TryRun("Could not send random slap", () => SendSlap(net, displayBuffer, nick, preview: false, largeTrout: false)), true));
+                    TryRun("Could not send random slap", () => _ = SendRandomSlapAsync(net, displayBuffer, channelContext, nick)), true));
                 slapMenu.Items.Add(CreateItem("Preview Random Slap", () =>
-                    TryRun("Could not preview random slap", () => SendSlap(net, displayBuffer, nick, preview: true, largeTrout: false)), true,
+                    TryRun("Could not preview random slap", () => PreviewRandomSlap(displayBuffer, nick)), true,
                     "Puts the /me slap in the message box first so you can edit it before pressing Enter."));
                 AddSeparatorIfPossible(slapMenu, separatorStyle);
                 slapMenu.Items.Add(CreateItem("Classic Large Trout", () =>
-                    TryRun("Could not send large trout", () => SendSlap(net, displayBuffer, nick, preview: false, largeTrout: true)), true));
+                    TryRun("Could not send large trout", () => _ = SendRandomSlapAsync(net, displayBuffer, channelContext, nick, classic: true)), true));
 
                 contextMenu.Items.Add(slapMenu);
             }
@@ -337,7 +336,7 @@ namespace TorreTia.App.Views
                             var reason = PromptGui.InputBox(
                                 $"Optional kick reason for {nick} in {channelContext}:",
                                 "Send OperServ Kick", "", this);
-                            net.Client.PrivateMessage(operTarget, $"KICK {channelContext} {nick} {reason}");
+                            _ = net.Client.PrivmsgAsync(operTarget, $"KICK {channelContext} {nick} {reason}");
                         });
                     }, true, "Kicks this person from this channel using OperServ's authority, rather than needing ops here yourself."));
                 }
@@ -348,7 +347,7 @@ namespace TorreTia.App.Views
                     {
                         var reason = PromptGui.InputBox(
                             $"Optional kill reason for {nick}:", "Send OperServ Kill", "", this);
-                        net.Client.PrivateMessage(operTarget, $"KILL {nick} {reason}");
+                        _ = net.Client.PrivmsgAsync(operTarget, $"KILL {nick} {reason}");
                     });
                 }, true, "Disconnects this person from the network immediately. A one-off disconnect, not a ban - they can reconnect right away unless also AKilled."));
 
@@ -370,7 +369,7 @@ namespace TorreTia.App.Views
                         // Blank expiry sends a permanent AKILL. Otherwise the expiry is trimmed
                         // and any leading '+' is removed before one is added back, so " +7d" and
                         // "7d" both become "+7d". For example: "AKILL ADD +1d bob!*@* spam".
-                        net.Client.PrivateMessage(operTarget, string.IsNullOrWhiteSpace(expiry)
+                        _ = net.Client.PrivmsgAsync(operTarget, string.IsNullOrWhiteSpace(expiry)
                             ? $"AKILL ADD {banMask} {reason}"
                             : $"AKILL ADD +{expiry.Trim().TrimStart('+')} {banMask} {reason}");
                     });
@@ -392,7 +391,7 @@ namespace TorreTia.App.Views
                         var reason = PromptGui.InputBox(
                             $"Optional kill reason for {nick}:", "Send IRC Kill", "", this);
                         // A cancelled prompt is passed on as an empty reason rather than null.
-                        net.Client.SendIrcKill(nick, reason ?? "");
+                        _ = net.Client.KillAsync(nick, reason ?? "");
                     }), true,
                     "Disconnects this person from the network immediately using the raw IRC KILL command - universal syntax, works regardless of what services software (if any) this network runs."));
 
@@ -414,7 +413,7 @@ namespace TorreTia.App.Views
                 forceMenu.Items.Add(CreateItem("SAJOIN this channel", () =>
                     TryRun("Could not send SAJOIN", () =>
                     {
-                        if (channelContext != null) net.Client.SendSaJoin(nick, channelContext);
+                        if (channelContext != null) _ = net.Client.SaJoinAsync(nick, channelContext);
                     }), channelContext != null,
                     "Forcibly joins this user to the current channel on ircds that support SAJOIN (including UnrealIRCd)."));
 
@@ -422,14 +421,14 @@ namespace TorreTia.App.Views
                     TryRun("Could not send SAJOIN", () =>
                     {
                         var channel = PromptGui.InputBox($"Channel to force {nick} into:", "Send SAJOIN", channelContext ?? "#", this);
-                        if (!string.IsNullOrWhiteSpace(channel)) net.Client.SendSaJoin(nick, channel);
+                        if (!string.IsNullOrWhiteSpace(channel)) _ = net.Client.SaJoinAsync(nick, channel);
                     }), true,
                     "Forcibly joins this user to a channel. Support and permissions vary by ircd/operclass."));
 
                 forceMenu.Items.Add(CreateItem("SAPART this channel...", () =>
                     TryRun("Could not send SAPART", () =>
                     {
-                        if (channelContext != null) net.Client.SendSaPart(nick, channelContext);
+                        if (channelContext != null) _ = net.Client.SaPartAsync(nick, channelContext);
                     }), channelContext != null,
                     "Forcibly parts this user from the current channel on ircds that support SAPART."));
 
@@ -440,7 +439,7 @@ namespace TorreTia.App.Views
                         // Nothing is sent unless the new nick is non-blank and the confirmation is
                         // accepted.
                         if (!string.IsNullOrWhiteSpace(nextNick) && CustomMessageBox.ShowConfirmation($"Force {nick} to change nick to {nextNick.Trim()}?", "Send SANICK"))
-                            net.Client.SendSaNick(nick, nextNick);
+                            _ = net.Client.ForceNickAsync(nick, nextNick);
                     }), true,
                     "Forcibly changes this user's nickname on ircds that support SANICK. A confirmation is required."));
 
@@ -522,7 +521,7 @@ namespace TorreTia.App.Views
                 {
                     // Sends to the nick before opening and activating the buffer for the
                     // conversation.
-                    net.Client.PrivateMessage(nick, "");
+                    _ = net.Client.PrivmsgAsync(nick, "");
                     net.OpenBufferForConversation(nick, activate: true);
                     RefreshUi();
                 });
@@ -535,7 +534,7 @@ namespace TorreTia.App.Views
                     var noticeText = PromptGui.InputBox($"Notice {nick}:", "Send Notice", "", this);
                     if (!string.IsNullOrWhiteSpace(noticeText))
                     {
-                        net.Client.Notice(nick, noticeText);
+                        _ = net.Client.NoticeAsync(nick, noticeText);
                         RefreshUi();
                     }
                 });
@@ -554,14 +553,14 @@ namespace TorreTia.App.Views
             communicationMenu.Items.Add(ctcp);
 
             communicationMenu.Items.Add(CreateItem("DCC Send File...", () =>
-                TryRun("Could not start DCC SEND", () => _ = BeginDccFileTransferFlowAsync(net, nick, displayBuffer)), true,
+                TryRun("Could not start DCC SEND", () => InitiateDccSend(net, nick)), true,
                 "Send a file directly to this nick. Requires a reachable IPv4 address and possibly router port forwarding."));
 
             communicationMenu.Items.Add(CreateItem("DCC Chat...", () =>
             {
                 TryRun("Could not start DCC chat", () =>
                 {
-                    _ = BeginDccChatFlowAsync(net, nick, displayBuffer);
+                    InitiateDccChat(net, nick);
                 });
             }, true, "Starts a direct, private text chat with this person, bypassing the server once connected."));
 

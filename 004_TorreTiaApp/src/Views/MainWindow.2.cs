@@ -58,7 +58,7 @@ public partial class MainWindow : Window
             if (_hiddenInTray) RefreshTrayIndicators();
             if (WindowState != System.Windows.WindowState.Minimized)
             {
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "Status widget timer");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widget timer");
                 RefreshTopUtilityBufferShortcuts();
                 RefreshComposerIdentityBadge();
             }
@@ -68,6 +68,13 @@ public partial class MainWindow : Window
 
         StartupTimingService.Mark("MainWindow InitializeComponent starting");
         InitializeComponent();
+        // Both lookups use "as", so a missing or mistyped resource yields null, and every helper
+        // that builds menus then skips setting the style.
+        _messageContextMenu = Resources["TextContextMenu"] as ContextMenu;
+        _menuItemStyle = Resources["ContextMenuItem"] as Style;
+        // Loaded handlers run in subscription order, so ApplySettings runs before the recovery
+        // dialogs subscribed further down.
+        Loaded += (_, _) => ApplySettings();
 
         InitializeDesktopChannelActivity();
 
@@ -139,7 +146,7 @@ public partial class MainWindow : Window
                 RestoreTaskbarAfterMinimize();
                 RefreshAwayButton();
                 RefreshActiveUserLocalTime();
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "Status widgets after restore");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "Status widgets after restore");
                 // The rebuild needs an active buffer. With none, the flag stays set, so the next
                 // restore that has a buffer still rebuilds.
                 if (_transcriptDirtyWhileMinimized && ViewModel.ActiveBuffer != null)
@@ -176,7 +183,7 @@ public partial class MainWindow : Window
             NotificationCenter.IsMainWindowActive = true;
             // The selected buffer counts as read once the window is activated.
             ViewModel?.ActiveBuffer?.MarkRead();
-            TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: false), "main-window activation status refresh");
+            TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: false), "main-window activation status refresh");
         };
         Deactivated += (_, _) => NotificationCenter.IsMainWindowActive = false;
         NotificationCenter.ExpandRequested += OnExpandRequested;
@@ -293,7 +300,7 @@ public partial class MainWindow : Window
                 // with network probes enabled.
                 if (!AppSettings.Instance.TrySave())
                     ErrorLogService.Write("Status widget settings", new IOException("TorreTia could not save the status-widget preference."));
-                TaskReliability.Observe(RefreshStatusWidgetsAsync(refreshNetworkProbes: true), "Status widget refresh");
+                TaskReliability.Observe(RefreshStatusWidgetsAsync(forceNowPlaying: true), "Status widget refresh");
             }
         };
 

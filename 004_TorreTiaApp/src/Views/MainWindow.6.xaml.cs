@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using TorreTia.App.Commands;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
@@ -185,9 +184,7 @@ public partial class MainWindow
         var scanBuffer = net.EnsureLifecycleBuffer($"Probe: {channel}", BufferKind.Scan, lifecycle, lifecycle.Generation);
         scanBuffer.AddLine(MessageKind.System, "", $"Join Message Scan on {channel}: listening for join-triggered non-Services private messages or relevant channel messages…");
         var window = new JoinMessageScanWindow(channel) { Owner = this };
-        window.SendWarningRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "warn", result);
-        window.KickRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kick", result);
-        window.KickBanRequested += (result, input) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, "kickban", result);
+        window.ModerationRequested += (action, result) => HandleJoinScanModerationAsync(window, net, scanBuffer, channel, action, result);
         window.Show();
 
         // May be null. RunProbeSessionAsync then returns without doing anything, and
@@ -256,7 +253,7 @@ public partial class MainWindow
                     }
                     if (string.Equals(command, "ERROR", StringComparison.OrdinalIgnoreCase))
                     {
-                        lastIrcError = StripIrcFormatting(trailing ?? raw);
+                        lastIrcError = MircTextFormatter.StripFormatting(trailing ?? raw);
                         return;
                     }
 
@@ -279,7 +276,7 @@ public partial class MainWindow
                     if (string.Equals(command, "PRIVMSG", StringComparison.OrdinalIgnoreCase) && p.Count >= 1 && trailing != null)
                     {
                         var dest = p[0];
-                        var text = StripIrcFormatting(trailing);
+                        var text = MircTextFormatter.StripFormatting(trailing);
                         // Scripts see every probe PRIVMSG first. A handled result suppresses
                         // listing, but the script's commands and output are still applied.
                         triggerHookResult = ScriptManager.RunIrcHook(net.Network.Name, OnMessageHookName, net.Nick, sourceNick, dest, text, from, raw);
@@ -312,7 +309,7 @@ public partial class MainWindow
                     else if (string.Equals(command, "NOTICE", StringComparison.OrdinalIgnoreCase) && trailing != null)
                     {
                         var dest = p.Count > 0 ? p[0] : null;
-                        var text = StripIrcFormatting(trailing);
+                        var text = MircTextFormatter.StripFormatting(trailing);
                         var isChannel = dest != null && (dest.StartsWith("#", StringComparison.Ordinal) || dest.StartsWith("&", StringComparison.Ordinal));
                         // Notices aimed at other channels are ignored entirely.
                         if (isChannel && !string.Equals(dest, channel, StringComparison.OrdinalIgnoreCase))
@@ -324,7 +321,7 @@ public partial class MainWindow
                     }
                     else if (string.Equals(command, "INVITE", StringComparison.OrdinalIgnoreCase) && trailing != null)
                     {
-                        AddResult("Invite", sourceNick, sourceHost, "invites to " + StripIrcFormatting(trailing));
+                        AddResult("Invite", sourceNick, sourceHost, "invites to " + MircTextFormatter.StripFormatting(trailing));
                     }
                 }
 
@@ -334,7 +331,7 @@ public partial class MainWindow
                 activeClient.Error += OnError;
                 void OnError(string error)
                 {
-                    lastIrcError = StripIrcFormatting(error);
+                    lastIrcError = MircTextFormatter.StripFormatting(error);
                     buf.AddLine(MessageKind.System, "", $"  • IRC error during probe: {lastIrcError}");
                 }
 
@@ -596,7 +593,7 @@ public partial class MainWindow
         {
             if (action == "warn")
             {
-                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Warn join-message sender", $"Private warning to {nick}", "Please do not send automated messages or notices to users when they join this channel.", multiline: false, actionText: "Save") { Owner = window };
                 // A cancelled dialog or blank warning sends nothing.
                 if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.ResultName)) return;
                 if (!CanUseCurrentSession(requireOp: false)) { Stop(requireOp: false); return; }
@@ -610,7 +607,7 @@ public partial class MainWindow
 
             if (action == "kick")
             {
-                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+                var dialog = new RenameGroupWindow("Kick join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
                 if (dialog.ShowDialog() != true) return;
                 if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
                 // A blank reason falls back to the default text instead of sending an empty kick
@@ -625,7 +622,7 @@ public partial class MainWindow
 
             if (action != "kickban") return;
 
-            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, applyText: "Save") { Owner = window };
+            var combinedDialog = new RenameGroupWindow("Kick + Ban join-message sender", $"Reason for kicking {nick}", "Automated join message", multiline: true, actionText: "Save") { Owner = window };
             if (combinedDialog.ShowDialog() != true) return;
             if (!CanUseCurrentSession(requireOp: true)) { Stop(requireOp: true); return; }
             var reasonCombined = string.IsNullOrWhiteSpace(combinedDialog.ResultName) ? "Automated join message" : combinedDialog.ResultName.Trim();

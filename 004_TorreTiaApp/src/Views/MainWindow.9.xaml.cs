@@ -16,7 +16,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using TorreTia.App.Security;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
@@ -428,7 +427,7 @@ namespace TorreTia.App.Views
                 // The user has accepted this exact offer. Close the prompt immediately
                 // and hand the transfer to normal background work.
                 window.Close();
-                _ = AcceptDccOfferAsync(net, offer, generation, save);
+                AcceptDccOffer(net, generation, offer, window, save);
             };
             window.Show();
         }
