@@ -35,7 +35,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// Per channel: (name, users, users with address, users without). The last two predicates are
     /// exact complements, so they always sum to the user count.
     /// </summary>
-    public IReadOnlyList<(string, int, int, int)> GetIalChannelCoverage()
+    public IReadOnlyList<(string Channel, int AggregateCount, int WithAddress, int WithoutAddress)> GetIalChannelCoverage()
     {
         return Channels.Values
             .OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase)

@@ -27,9 +27,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
         var window = TimeSpan.FromSeconds(t.MassBanUsersWindowSeconds);
         // Expired entries are pruned before the duplicate check, so a mask banned again after it
         // has left the window counts as a new ban.
-        list.RemoveAll(p => now - p.When > window);
+        list.RemoveAll(p => now - p.Timestamp > window);
         // Dedup repeated masks (an op typing the same mask twice shouldn't rearm).
-        if (!list.Any(p => string.Equals(p.Mask, mask, StringComparison.OrdinalIgnoreCase)))
+        if (!list.Any(p => string.Equals(p.User, mask, StringComparison.OrdinalIgnoreCase)))
             list.Add((now, mask));
 
         if (list.Count < t.MassBanUsersCount) return;
@@ -144,7 +144,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // The window is floored at 1 second. The description below still shows the configured
         // value.
         var window = TimeSpan.FromSeconds(Math.Max(1, t1.TextFloodWindowSeconds));
-        list.RemoveAll(entry => now - entry.When > window);
+        list.RemoveAll(entry => now - entry.Timestamp > window);
 
         var total = list.Sum(entry => entry.Bytes);
         // The threshold is inclusive. With a 500-byte limit, three 200-byte lines inside the
@@ -442,10 +442,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // Text is compared case-insensitively. Any different message replaces the tracked text and
         // restarts the count at one.
         if (_repeatingTracking.TryGetValue(key, out var tracking)
-            && string.Equals(tracking.Text, text, StringComparison.OrdinalIgnoreCase))
+            && string.Equals(tracking.LastMessage, text, StringComparison.OrdinalIgnoreCase))
         {
-            tracking.Times.Add(now);
-            tracking.Times.RemoveAll(timestamp => now - timestamp > window);
+            tracking.Timestamps.Add(now);
+            tracking.Timestamps.RemoveAll(timestamp => now - timestamp > window);
         }
         else
         {
@@ -453,10 +453,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
             tracking = _repeatingTracking[key];
         }
 
-        if (tracking.Times.Count < t1.RepeatingCount) return;
+        if (tracking.Timestamps.Count < t1.RepeatingCount) return;
         // Only the timestamps are cleared. The text is kept, so the same message must be repeated
         // the full count again to trigger.
-        tracking.Times.Clear();
+        tracking.Timestamps.Clear();
         RunTextProtection1Action(channel, nick, "Repeating",
             t1.RepeatingActions, buf, $"repeated the same message {t1.RepeatingCount}+ times", text);
     }
@@ -532,9 +532,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
         var now = DateTimeOffset.Now;
         list.Add((now, count));
         var window = TimeSpan.FromSeconds(t2.AttributeFloodWindowSeconds);
-        list.RemoveAll(entry => now - entry.When > window);
+        list.RemoveAll(entry => now - entry.Timestamp > window);
 
-        var total = list.Sum(entry => entry.Count);
+        var total = list.Sum(entry => entry.Attributes);
         if (total < t2.AttributeFloodCount) return;
         list.Clear();
         RunTextProtection2Action(channel, nick, "AttributeFlood",

@@ -381,7 +381,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // When the WHOIS is not registered, nothing is sent.
         if (!RegisterSilentWhois(nick))
             return System.Threading.Tasks.Task.CompletedTask;
-        return SendRegisteredSilentWhoisAsync(nick, generation, sendLegacySilentWhois: false, queryNetworkForNickServAccount: false);
+        return SendRegisteredSilentWhoisAsync(nick, generation, throttleForZnc: false);
     }
 
 
@@ -451,7 +451,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             _nickWatchChannelPending[nick] = DateTimeOffset.UtcNow;
             if (RegisterSilentWhois(nick))
                 TaskReliability.Observe(
-                    SendRegisteredSilentWhoisAsync(nick, generation, sendLegacySilentWhois: false, queryNetworkForNickServAccount: false),
+                    SendRegisteredSilentWhoisAsync(nick, generation, throttleForZnc: false),
                     "Nick Watch WHOIS channel poll");
             else
                 _nickWatchChannelPending.Remove(nick);

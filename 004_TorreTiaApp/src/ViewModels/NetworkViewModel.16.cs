@@ -45,7 +45,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 if (IsLikelyZncSession())
                     RequestZncRecoveryNamesOnce(channel, membershipGeneration, "Membership recovery NAMES");
                 else
-                    ObserveLiveSessionSend(membershipGeneration, () => Client.NamesAsync(channel), "Membership recovery NAMES");
+                    ObserveLiveSessionSend(membershipGeneration, () => Client.SendRawAsync("NAMES " + channel), "Membership recovery NAMES");
             }
         }
 
@@ -106,7 +106,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // before the location lookup starts. A null buffer means the location is only raised as an
         // event and never printed.
         var locationDisplayBuffer = _manualWhoisTarget.TryGetValue(locationFold, out var manualLocation)
-            ? manualLocation.TargetBuffer
+            ? manualLocation.Buffer
             : null;
         // The pending clone check is removed before the other conditions are tested, so it is used
         // up by this reply even when the nick turns out to have operator text or the channel is no
@@ -114,30 +114,30 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // line.
         if (_pendingCloneCheck.Remove(info.Nick, out var cloneTarget)
             && string.IsNullOrEmpty(info.OperatorText)
-            && IsLiveChannelContext(cloneTarget.ChannelName, cloneTarget.TargetBuffer, info.Nick))
+            && IsLiveChannelContext(cloneTarget.Channel, cloneTarget.Buffer, info.Nick))
         {
             // This is recorded by folded nick before protection runs. The set is capped at 8192
             // entries.
             AddBoundedSessionKey(_cloneOperStatusCheckedNicks, Client.FoldIrcIdentifier(info.Nick), 8192);
             if (AppSettings.Instance.ChannelProtectionEnabled)
-                CheckCloneProtection(cloneTarget.ChannelName, info.Nick, cloneTarget.TargetBuffer);
+                CheckCloneProtection(cloneTarget.Channel, info.Nick, cloneTarget.Buffer);
         }
         if (_pendingJoinWhois.Remove(info.Nick, out var recipients))
         {
             foreach (var recipient in recipients)
             {
-                if (!IsLiveChannelContext(recipient.ChannelName, recipient.TargetBuffer, info.Nick)) continue;
+                if (!IsLiveChannelContext(recipient.Channel, recipient.Buffer, info.Nick)) continue;
                 // The channel being joined is left out, and duplicates are compared without regard
                 // to case. For example, "@#moss", "#Moss" and "#lobby" for recipient "#lobby"
                 // gives "#moss", because the first spelling is kept.
                 var otherChannels = info.Channels.Where(raw => !string.IsNullOrWhiteSpace(raw))
-                    .Select(raw => Client.RemoveStatusPrefixes(raw.Trim()))
+                    .Select(raw => Client.NormalizeMembershipChannel(raw.Trim()))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
-                    .Where(c => !c.Equals(recipient.ChannelName, StringComparison.OrdinalIgnoreCase))
+                    .Where(c => !c.Equals(recipient.Channel, StringComparison.OrdinalIgnoreCase))
                     .ToList();
                 if (otherChannels.Count > 0)
                 {
-                    recipient.TargetBuffer.AddLine(MessageKind.System, "", $"↳ {info.Nick} is also in: {string.Join(", ", otherChannels)}",
+                    recipient.Buffer.AddLine(MessageKind.System, "", $"↳ {info.Nick} is also in: {string.Join(", ", otherChannels)}",
                         usernameText: info.Nick, identUsernameText: info.User, hostText: info.Host, accountText: info.Account);
                 }
             }
@@ -152,8 +152,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
             var operSuffix = string.Join(", ", suffixParts);
             foreach (var recipient in operRecipients)
             {
-                var channel = recipient.ChannelName;
-                var buffer = recipient.TargetBuffer;
+                var channel = recipient.Channel;
+                var buffer = recipient.Buffer;
                 if (!IsLiveChannelContext(channel, buffer, info.Nick)) continue;
                 buffer.AddLine(MessageKind.System, "", $"*** {info.Nick} {operSuffix}");
             }
@@ -166,8 +166,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             foreach (var recipient in identityRecipients)
             {
-                if (IsLiveChannelContext(recipient.ChannelName, recipient.TargetBuffer, info.Nick))
-                    CheckUserIdentityProtection(recipient.ChannelName, info.Nick, recipient.TargetBuffer, announce: false, info: info);
+                if (IsLiveChannelContext(recipient.Channel, recipient.Buffer, info.Nick))
+                    CheckUserIdentityProtection(recipient.Channel, info.Nick, recipient.Buffer, requestWhoisIfNeeded: false, whois: info);
             }
         }
 
@@ -188,8 +188,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 .ToList();
             foreach (var recipient in badChannelRecipients)
             {
-                var checkChannel = recipient.ChannelName;
-                var target = recipient.TargetBuffer;
+                var checkChannel = recipient.Channel;
+                var target = recipient.Buffer;
                 var scanGeneration = recipient.ScanGeneration;
                 if (!AppSettings.Instance.ChannelProtectionEnabled && !scanGeneration.HasValue)
                     continue;
@@ -339,7 +339,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 ? Stopwatch.GetElapsedTime(sendStarted).TotalMilliseconds
                 : -1;
             ErrorLogService.WriteMessage("WHOIS timing", $"network={Profile.Name} nick={info.Nick} stage=completed total_ms={totalMs:F0} after_send_ms={afterSendMs:F0}");
-            var displayTarget = manualWhois.TargetBuffer;
+            var displayTarget = manualWhois.Buffer;
             if (WhoisResultRoutingPolicy.IsDedicatedWhoisTarget(displayTarget, WhoisBuffer))
             {
                 // A user command may come from another active BNC channel/PM even when the

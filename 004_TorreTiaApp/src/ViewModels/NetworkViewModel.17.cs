@@ -183,7 +183,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         isSilent = !e.IsSelf && ShouldThrottleMembershipChurn(e.Channel, e.Nick, e.UserHost, buf2);
 
-        isKnownSplit = !e.IsSelf && IsLikelyNetsplitRejoin(e.Channel, e.Nick);
+        isKnownSplit = !e.IsSelf && IsLikelyNetsplitRejoin(e.Channel, e.Nick, consume: false);
 
         if (!e.IsSelf && !e.IsMembershipRecovery && !isKnownSplit && AppSettings.Instance.ChannelRegularsAddonEnabled)
         {
@@ -208,7 +208,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             var regulars = ChannelRegularsService.Instance;
             var regularsKey = ChannelRegularsService.NetworkKey(Profile);
             regulars.EnrichKnownRegular(regularsKey, e.Channel, e.Nick, user, host, channelUser?.Account);
-            regulars.ObserveActivity(regularsKey, e.Channel, e.Nick, user, host, channelUser?.Account, isJoin: true, occurredUtc: null);
+            regulars.ObserveActivity(regularsKey, e.Channel, e.Nick, user, host, channelUser?.Account, joined: true, messaged: false, when: null);
         }
 
         // For others, the join line is shown unless throttled or ignored. For our own join it is
@@ -321,9 +321,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
             if (!isKnownSplit && !e.IsSelf)
                 CheckPermanentBlocklist(e.Channel, e.Nick, e.UserHost, buf2);
             if (!isKnownSplit && !e.IsSelf)
-                CheckNicknameProtection(e.Channel, e.Nick, buf2, e.UserHost, rolloutSuppressed: true);
+                CheckNicknameProtection(e.Channel, e.Nick, buf2, e.UserHost, isJoin: true);
             if (!isKnownSplit && !e.IsSelf && !isSilent)
-                CheckUserIdentityProtection(e.Channel, e.Nick, buf2, rolloutSuppressed: true);
+                CheckUserIdentityProtection(e.Channel, e.Nick, buf2, requestWhoisIfNeeded: true);
             if (!isKnownSplit && !e.IsSelf && !isSilent)
                 CheckCloneProtection(e.Channel, e.Nick, buf2);
             if (!isKnownSplit && !e.IsSelf)
@@ -336,10 +336,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
         else if (isKnownSplit)
         {
             if (!e.IsSelf && settings.ChannelProtectionEnabled)
-                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, buf2, rolloutSuppressed: true);
+                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, buf2, isNetsplitReturn: isKnownSplit);
             // The split signal is read without consuming it earlier in this method and is consumed
             // only here, after the split path has run.
-            IsLikelyNetsplitRejoin(e.Channel, e.Nick, consumeSignal: true);
+            IsLikelyNetsplitRejoin(e.Channel, e.Nick, consume: true);
         }
 
         if (!isKnownSplit)
@@ -599,12 +599,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         {
                             // Keeps the observed row count and timestamp; only the status text
                             // changes.
-                            _ialWhoChannelStatus[channel] = (timeoutStatus.RowsObserved, timeoutStatus.UpdatedAt, $"WHO attempt {attempt} timed out (no 315)");
+                            _ialWhoChannelStatus[channel] = (timeoutStatus.Count, timeoutStatus.LastAt, $"WHO attempt {attempt} timed out (no 315)");
                         }
                     }
                     else if (_ialWhoChannelStatus.TryGetValue(channel, out var completedStatus))
                     {
-                        _ialWhoChannelStatus[channel] = (completedStatus.RowsObserved, completedStatus.UpdatedAt, completedStatus.RowsObserved == 0 ? "completed: no matching WHO rows" : "completed");
+                        _ialWhoChannelStatus[channel] = (completedStatus.Count, completedStatus.LastAt, completedStatus.Count == 0 ? "completed: no matching WHO rows" : "completed");
                     }
                 }
                 finally
@@ -631,7 +631,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             Interlocked.Increment(ref _ialWhoFailedChannels);
             if (_ialWhoChannelStatus.TryGetValue(channel, out var failed))
             {
-                _ialWhoChannelStatus[channel] = (failed.RowsObserved, failed.UpdatedAt, "failed: WHO timed out twice; manual /ialrefresh can retry");
+                _ialWhoChannelStatus[channel] = (failed.Count, failed.LastAt, "failed: WHO timed out twice; manual /ialrefresh can retry");
             }
         }
         catch (OperationCanceledException)

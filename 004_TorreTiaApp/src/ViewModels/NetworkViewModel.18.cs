@@ -515,7 +515,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             || !Client.IrcEquals(e.FromNick, "*status"))
             return false;
         foreach (ZncListChansEntry entry in ZncListChansParser.ExtractEntries(
-                     e.Text, Client.NormalizeMembershipChannel, IrcClient.IsChannelName))
+                     e.Text, Client.NormalizeMembershipChannel, Client.IsChannelName))
         {
             // Some ZNC broadcasts repeat the same status command for each attached client.
             // Do not let a later, identical line erase an already-actionable joined status.

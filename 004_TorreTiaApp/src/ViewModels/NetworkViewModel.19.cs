@@ -39,7 +39,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // Anything not claimed above is routed like other IRCop output; if the
             // oper routing does not take it, it goes to the buffer of the last command.
             if (!RouteOperLine(MessageKind.System, "", line, DateTimeOffset.Now,
-                isNotice: false, reportWhenHidden: true, isError: false, isCtcp: false))
+                false, true, false, false))
             {
                 // The line goes to the result buffer of the last command when oper routing rejects
                 // it.
@@ -106,7 +106,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     CheckCtcpChannelRequest(e.Target, e.Nick, e.Command, buf);
                     // Channel CTCP is inbound protection evidence even when it is not a channel-flood
                     // event.
-                    CheckCtcpAbuseProtection(e.Target, e.Nick, e.Command, buf, isFlood: false, args: e.Args);
+                    CheckCtcpAbuseProtection(e.Target, e.Nick, e.Command, buf, isAction: false, args: e.Args);
                 }
                 return;
             }
@@ -233,7 +233,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // WALLOPS is an operator message channel, so route it like any other
             // IRCop notice.
             if (!RouteOperLine(MessageKind.System, e.From, line, DateTimeOffset.Now,
-                isNotice: false, reportWhenHidden: true, isError: false, isCtcp: false))
+                false, true, false, false))
             {
                 ServerBuffer.AddLine(MessageKind.System, "", line);
             }
@@ -363,7 +363,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         var isSelfKill = Client.IrcEquals(e.TargetNick, Client.CurrentNick);
         // The channel list has to be read here, before dispatch. Inside the callback a self-KILL
         // may already have emptied it.
-        var affectedChannels = Client.GetJoinedChannels().ToArray();
+        var affectedChannels = Client.Channels.Keys.ToArray();
         DispatchIfLiveSession(dispatchSession, () =>
         {
             // The retired check sits inside the callback, so a session retired between the KILL
@@ -587,7 +587,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         CompleteSilentWhois(target);
                         MarkTimedOutSilentWhois(targetKey);
                         _hostLookupRequested.Remove(target);
-                        ClearSilentWhoisDependents(target, terminal: true);
+                        ClearSilentWhoisDependents(target, markManualScanTimeout: true);
                         return;
                     }
                 }
@@ -597,7 +597,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
             // Errors follow the same IRCop routing rules as NOTICEs and numerics.
             if (RouteOperLine(MessageKind.Error, "", text, DateTimeOffset.Now,
-                isNotice: false, reportWhenHidden: false, isError: false, isCtcp: false)) return;
+                false, false, false, false)) return;
 
             // De-dupe identical errors back-to-back.
             if (text == _lastErrorText

@@ -25,7 +25,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         foreach (var key in _mentionSpamOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _mentionSpamOffenseCounts.Remove(key);
         foreach (var key in _inviteSpamOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _inviteSpamOffenseCounts.Remove(key);
         foreach (var key in _phraseProtectionOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _phraseProtectionOffenseCounts.Remove(key);
-        foreach (var key in _ctcpAbuseOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _ctcpAbuseOffenseCounts.Remove(key);
+        foreach (var key in _ctcpAbuseOffenseCounts.Keys.Where(k => ChannelMatches(k.Owner, channel)).ToList()) _ctcpAbuseOffenseCounts.Remove(key);
         foreach (var key in _joinFloodOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _joinFloodOffenseCounts.Remove(key);
         foreach (var key in _censorOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _censorOffenseCounts.Remove(key);
         foreach (var key in _takeoverOffenseCounts.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _takeoverOffenseCounts.Remove(key);
@@ -36,16 +36,16 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // This tracker and the others removed with a plain Remove are keyed by the channel name
         // alone, so one call clears the channel's entry.
         _massNickFloodOffenseCounts.Remove(channel);
-        foreach (var key in _membershipChurn.Keys.Where(k => ChannelMatches(k.channel, channel)).ToList()) _membershipChurn.Remove(key);
+        foreach (var key in _membershipChurn.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _membershipChurn.Remove(key);
         foreach (var key in _suspiciousNicknameReentries.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _suspiciousNicknameReentries.Remove(key);
-        foreach (var key in _simulationOutputCoalescing.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _simulationOutputCoalescing.Remove(key);
+        foreach (var key in _simulationOutputCoalescing.Keys.Where(k => ChannelMatches(k.Target, channel)).ToList()) _simulationOutputCoalescing.Remove(key);
         foreach (var key in _joinPartTimestamps.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _joinPartTimestamps.Remove(key);
         foreach (var key in _mentionSpamRecentNicks.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _mentionSpamRecentNicks.Remove(key);
         foreach (var key in _inviteSpamTimestamps.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _inviteSpamTimestamps.Remove(key);
-        foreach (var key in _ctcpAbuseTimestamps.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _ctcpAbuseTimestamps.Remove(key);
+        foreach (var key in _ctcpAbuseTimestamps.Keys.Where(k => ChannelMatches(k.Owner, channel)).ToList()) _ctcpAbuseTimestamps.Remove(key);
         foreach (var key in _recentIdentityProtectionMatches.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _recentIdentityProtectionMatches.Remove(key);
-        foreach (var key in _recentNetsplitQuits.Keys.Where(k => ChannelMatches(k.channel, channel)).ToList()) _recentNetsplitQuits.Remove(key);
-        foreach (var key in _recentChannelQuits.Keys.Where(k => ChannelMatches(k.channel, channel)).ToList()) _recentChannelQuits.Remove(key);
+        foreach (var key in _recentNetsplitQuits.Keys.Where(k => ChannelMatches(k.Owner, channel)).ToList()) _recentNetsplitQuits.Remove(key);
+        foreach (var key in _recentChannelQuits.Keys.Where(k => ChannelMatches(k.Channel, channel)).ToList()) _recentChannelQuits.Remove(key);
         _channelQuitBursts.Remove(channel);
         _likelyNetsplitRecoveryUntil.Remove(channel);
         _massJoinTimestamps.Remove(channel);
@@ -263,7 +263,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             if (_heldForWhois.ContainsKey(heldFolded))
             {
                 _recentWhois.Remove(heldFolded);
-                FlushHeld(e.OldNick);
+                FlushHeld(e.OldNick, null);
             }
 
             FollowOpenQueryNickChange(e.OldNick, e.NewNick);

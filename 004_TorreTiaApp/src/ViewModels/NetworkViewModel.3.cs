@@ -165,7 +165,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             if (!Client.IsChannelUser(channel.Name, e.Nick)) continue;
             if (_bufferIndex.TryGetValue(channel.Name, out var buffer) && buffer.Kind == BufferKind.Channel)
-                CheckUserIdentityProtection(channel.Name, e.Nick, buffer);
+                CheckUserIdentityProtection(channel.Name, e.Nick, buffer, requestWhoisIfNeeded: true);
         }
     }
 

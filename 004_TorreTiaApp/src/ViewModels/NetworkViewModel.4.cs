@@ -30,7 +30,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<(string Owner, string Channel), SuspiciousNicknameReentryState> _suspiciousNicknameReentries = new();
     private readonly Dictionary<(string Owner, string Channel), int> _nicknameProtectionOffenseCounts = new();
 
-    private readonly Dictionary<string, List<(string Hostmask, BufferViewModel Buffer)>> _pendingIdentityProtectionWhois = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer)>> _pendingIdentityProtectionWhois = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<(string Channel, string Hostmask), int> _identityProtectionOffenseCounts = new();
     private readonly Dictionary<(string Owner, string Channel, string Nick, string Owners), DateTimeOffset> _recentIdentityProtectionMatches = new();
 
@@ -90,7 +90,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<string, (string Nick, string Hostmask)> _lastJoinModerationByChannel = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, string Phase, DateTimeOffset At, string Hostmask)>> _pendingJoinWhois = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer)>> _pendingOperAnnounce = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, Guid? ReautomationRuleId)>> _pendingBadChannelsCheck = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, Guid? ScanGeneration)>> _pendingBadChannelsCheck = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _manualBadChannelWhoisTimeouts = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _lastAwayReplySent = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _awayReplyInFlight = new(StringComparer.OrdinalIgnoreCase);
@@ -112,7 +112,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<string, BufferViewModel> _autoMessageWhoisTarget = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _lateChannelTrafficNotified = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<(MessageKind Kind, string Message, string Source, DateTimeOffset At, BufferViewModel Buffer)>> _heldForWhois = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (BufferViewModel Buffer, bool IsOperatorWhois)> _manualWhoisTarget = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (BufferViewModel Buffer, bool Extended)> _manualWhoisTarget = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, long> _manualWhoisRequestTokens = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, BufferViewModel> _pendingRemoteRealHostWhoisTarget = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _remoteRealHostWhoisAttempted = new(StringComparer.OrdinalIgnoreCase);
@@ -122,7 +122,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<string, WhoisInfo> _latestWhoisByNick = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _silentModeRequests = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, long> _silentModeRequestTokens = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (BufferViewModel Buffer, int Mode, long Token, DateTimeOffset StartedAt)> _manualChannelLists = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (BufferViewModel Destination, int Count, long Generation, DateTimeOffset Started)> _manualChannelLists = new(StringComparer.Ordinal);
     private readonly Dictionary<string, GameBotObservation> _gameBotObservations = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _sessionAutoIgnoredGameBots = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _announcedAutoIgnoredGameBots = new(StringComparer.OrdinalIgnoreCase);

@@ -64,7 +64,7 @@ namespace TorreTia.App.ViewModels
             foreach (var ip in _massNickFloodEvents.Keys.ToList())
             {
                 var window = TimeSpan.FromSeconds(Math.Max(1, GetProtectionProfile(ip).Options.MassNickFloodWindowSeconds));
-                _massNickFloodEvents[ip].RemoveAll(x => now - x.When > window);
+                _massNickFloodEvents[ip].RemoveAll(x => now - x.Timestamp > window);
                 if (_massNickFloodEvents[ip].Count == 0) _massNickFloodEvents.Remove(ip);
             }
 
@@ -83,7 +83,7 @@ namespace TorreTia.App.ViewModels
                 _lastAwayReplySent.Remove(expired);
 
             EnsureLocalFloodGuardCapacity(now);
-            foreach (var expired in _simulationOutputCoalescing.Where(x => now - x.Value.Since > TimeSpan.FromMinutes(2)).Select(x => x.Key).ToList())
+            foreach (var expired in _simulationOutputCoalescing.Where(x => now - x.Value.LastAt > TimeSpan.FromMinutes(2)).Select(x => x.Key).ToList())
                 _simulationOutputCoalescing.Remove(expired);
 
             foreach (var expired in _recentNetsplitQuits.Where(x => now - x.Value > NetsplitRejoinWindow).Select(x => x.Key).ToList())
@@ -101,7 +101,7 @@ namespace TorreTia.App.ViewModels
                 _likelyNetsplitRecoveryUntil.Remove(channel);
             foreach (var key in _comboFlagHits.Keys.ToList())
             {
-                var group = GetProtectionProfile(key.Channel).TextProtection1.ComboFlags.FirstOrDefault(g => g.Id == key.GroupId);
+                var group = GetProtectionProfile(key.Channel).TextProtection1.ComboFlags.FirstOrDefault(g => g.Id == key.RuleId);
                 // A combo group removed from the profile takes its recorded hits with it.
                 if (group == null) { _comboFlagHits.Remove(key); continue; }
                 var window = TimeSpan.FromSeconds(Math.Max(1, group.WindowSeconds));
@@ -209,7 +209,7 @@ namespace TorreTia.App.ViewModels
         private bool StartSilentWhois(string nick, string operation)
             => StartSilentWhois(nick, operation, CaptureLiveSessionGeneration());
 
-        public IReadOnlyList<(string, string)> GetObservedBans(string channel)
+        public IReadOnlyList<(string Mask, string By)> GetObservedBans(string channel)
             => _observedBans.TryGetValue(channel, out var bans) ? bans : Array.Empty<(string, string)>();
 
         /// <summary>

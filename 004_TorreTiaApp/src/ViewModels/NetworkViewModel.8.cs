@@ -292,11 +292,11 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         if (_simulationOutputCoalescing.TryGetValue(key, out var state))
         {
-            if (now - state.LastVisible < SimulationOutputCoalesceWindow)
+            if (now - state.LastAt < SimulationOutputCoalesceWindow)
             {
                 // LastVisible is kept, not moved to now. A constant stream of triggers therefore
                 // still shows one line per window rather than being hidden forever.
-                _simulationOutputCoalescing[key] = (state.LastVisible, state.Suppressed + 1);
+                _simulationOutputCoalescing[key] = (state.LastAt, state.Suppressed + 1);
                 return true;
             }
 
@@ -312,7 +312,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // Evicts 1024 entries with the oldest LastVisible, which may discard pending
             // suppressed counts for those keys.
             foreach (var oldKey in _simulationOutputCoalescing
-                         .OrderBy(x => x.Value.LastVisible)
+                         .OrderBy(x => x.Value.LastAt)
                          .Take(Math.Max(1, 4096 / 4))
                          .Select(x => x.Key)
                          .ToList())
@@ -362,7 +362,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         triggerText,
                         "protection exception",
                         string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                            ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                            ? GetCensorDisplaySpans(channel, triggerText)
                             : null);
                 }
 
@@ -390,7 +390,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         triggerText,
                         "protection exception",
                         string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                            ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                            ? GetCensorDisplaySpans(channel, triggerText)
                             : null);
                 }
 
@@ -416,7 +416,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     triggerText,
                     $"immune ({reason})",
                     string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                        ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                        ? GetCensorDisplaySpans(channel, triggerText)
                         : null);
             }
 

@@ -478,7 +478,7 @@ public sealed partial class NetworkViewModel
             else { Interlocked.Increment(ref _ialWhoParsed); if (populated) Interlocked.Increment(ref _ialWhoPopulated); }
             // Update per-channel status for the diagnostics panel.
             if (_ialWhoChannelStatus.TryGetValue(channel, out var ws))
-                _ialWhoChannelStatus[channel] = (ws.replies + 1, ws.at, reason);
+                _ialWhoChannelStatus[channel] = (ws.Count + 1, ws.LastAt, reason);
         });
         observeWEND(Client, channel =>
         {
@@ -548,7 +548,7 @@ public sealed partial class NetworkViewModel
                             // Clear host lookup dedup so a later lookup can
                             // re-run the probe for this nick.
                             _hostLookupRequested.Remove(nick);
-                            ClearSilentWhoisDependents(nick, requireHost: true);
+                            ClearSilentWhoisDependents(nick, markManualScanTimeout: true);
                             return;
                         }
                     }

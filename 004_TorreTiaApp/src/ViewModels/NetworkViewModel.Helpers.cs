@@ -32,7 +32,7 @@ public sealed partial class NetworkViewModel
     private sealed record QueuedHistoricalPlayback(ChatMessageEventArgs Message, long ConnectionAttemptSerial);
 
     /// <summary>A channel-combination flag group that matched an observed channel, with the terms that matched.</summary>
-    private sealed record ChannelComboMatch(ChannelComboFlagGroup Group, string ObservedChannel, IReadOnlyList<string> MatchedWords);
+    private readonly record struct ChannelComboMatch(ChannelComboFlagGroup Group, string ObservedChannel, IReadOnlyList<string> MatchedWords);
 
     /// <summary>Per channel and identity: when a flagged suspicious nick last re-entered and how many simulation notices were coalesced.</summary>
     private sealed class SuspiciousNicknameReentryState
@@ -52,7 +52,7 @@ public sealed partial class NetworkViewModel
     }
 
     /// <summary>A DALnet auto-privilege waiting for the WHOIS that proves the nick is registered.</summary>
-    private sealed record PendingDalnetPrivilege(string Channel, string Nick, string UserHost, string Mode, long Generation, DateTimeOffset Expires);
+    private sealed record PendingDalnetPrivilege(string Channel, string Nick, string UserHost, char Mode, long Generation, DateTimeOffset Expires);
 
     /// <summary>Join/part events of one identity in one channel inside the churn window.</summary>
     private sealed class MembershipChurnState

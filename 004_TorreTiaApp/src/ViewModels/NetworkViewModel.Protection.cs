@@ -60,7 +60,7 @@ public sealed partial class NetworkViewModel
 
         var outcome = DescribeProtectionOutcome(channel, nick, host, "Censor", action);
         var reason = $"{nick} matched {description}.";
-        ExecuteProtectionAction(action, channel, nick, host, buf, "Censor", reason, displayChat: true);
+        ExecuteProtectionAction(action, channel, nick, host, buf, "Censor", reason, showTriggerInline: true);
         // The "*** Censor" line is written only when enforcing, not in simulation.
         if (!ShouldSimulateProtection(channel))
             buf.AddLine(MessageKind.System, "", $"*** Censor: {reason} Outcome: {outcome}.", null, false, true);
@@ -100,7 +100,7 @@ public sealed partial class NetworkViewModel
             return "no action — user matches a protection exception";
         }
 
-        var actionDescription = DescribeSimulatedProtectionAction(action, nick, host, effectiveUser, new List<string> { nick });
+        var actionDescription = DescribeSimulatedProtectionAction(action, nick, host, effectiveUser, new List<string> { nick }, kickHostGroup: false);
         return ShouldSimulateProtection(channel) ? $"simulation — would {actionDescription}" : $"enforce — {actionDescription}";
     }
 
@@ -207,7 +207,7 @@ public sealed partial class NetworkViewModel
                     if (action is not null && !string.IsNullOrEmpty(host))
                     {
                         ExecuteProtectionAction(action, channel, nick, host, buf, "Join Flood",
-                            $"User joined/parted {settings.JoinPartFloodCount}+ times rapidly.", displayChat: false);
+                            $"User joined/parted {settings.JoinPartFloodCount}+ times rapidly.", showTriggerInline: false);
                         buf.AddLine(MessageKind.System, "",
                             $"*** Join flood: {nick} joined/parted {settings.JoinPartFloodCount}+ times rapidly - {action}.",
                             null, false, true);
@@ -242,7 +242,7 @@ public sealed partial class NetworkViewModel
             {
                 _lastMassJoinTrigger[channel] = now;
                 ExecuteProtectionAction(settings.MassJoinAction, channel, nick, host, buf, "Join Flood",
-                    $"Mass join detected: {massHistory.Count} joins within {settings.MassJoinWindowSeconds}s.", displayChat: false);
+                    $"Mass join detected: {massHistory.Count} joins within {settings.MassJoinWindowSeconds}s.", showTriggerInline: false);
                 if (!ShouldSimulateProtection(channel))
                     buf.AddLine(MessageKind.System, "",
                         $"*** Mass join flood detected in {channel}: {massHistory.Count} joins in {settings.MassJoinWindowSeconds}s - {settings.MassJoinAction}.",

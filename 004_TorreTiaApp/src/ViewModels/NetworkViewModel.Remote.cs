@@ -83,9 +83,9 @@ public sealed partial class NetworkViewModel
             if (!_massNickFloodEvents.TryGetValue(channel, out var massEvents)) _massNickFloodEvents[channel] = massEvents = [];
             massEvents.Add((now, userKey));
             var massWindow = TimeSpan.FromSeconds(Math.Max(1, protectionOptions.MassNickFloodWindowSeconds));
-            massEvents.RemoveAll(x => now - x.At > massWindow);
+            massEvents.RemoveAll(x => now - x.Timestamp > massWindow);
             // Counted over events still inside the window, case-insensitively.
-            var distinctUsers = massEvents.Select(x => x.SourceKey).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            var distinctUsers = massEvents.Select(x => x.Nick).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Both limits must hold. With count 5 and distinct users 3, five changes by only two
             // users do not trigger.
             if (massEvents.Count >= Math.Max(2, protectionOptions.MassNickFloodCount) && distinctUsers >= Math.Max(2, protectionOptions.MassNickFloodDistinctUsers)) {

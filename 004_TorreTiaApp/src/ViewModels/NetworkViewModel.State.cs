@@ -632,13 +632,13 @@ public sealed partial class NetworkViewModel
     /// <summary>Channel names compared the server's way (CASEMAPPING).</summary>
     private bool ChannelMatches(string a, string b) => Client.IrcEquals(a, b);
 
-    /// <summary>Glob match (* and ?) of an IRC name, folded with the server's case mapping.</summary>
-    private bool MatchesWildcardPattern(string pattern, string value)
+    /// <summary>Glob match (* and ?) of an IRC name or mask, folded with the rfc1459 case mapping.</summary>
+    private static bool MatchesWildcardPattern(string pattern, string value)
     {
-        if (string.IsNullOrEmpty(pattern)) return false;
-        var regex = "^" + System.Text.RegularExpressions.Regex.Escape(Client.FoldIrcIdentifier(pattern))
+        if (string.IsNullOrEmpty(pattern) || value is null) return false;
+        var regex = "^" + System.Text.RegularExpressions.Regex.Escape(IrcCaseMapping.Fold(pattern, "rfc1459"))
             .Replace("\\*", ".*").Replace("\\?", ".") + "$";
-        return System.Text.RegularExpressions.Regex.IsMatch(Client.FoldIrcIdentifier(value), regex,
+        return System.Text.RegularExpressions.Regex.IsMatch(IrcCaseMapping.Fold(value, "rfc1459"), regex,
             System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 

@@ -147,7 +147,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // A nick-only mask is never tested against the bans, so a kick without a user@host always
         // records wasAutoBan = false.
         var wasAutoBan = !string.IsNullOrWhiteSpace(e.UserHost)
-            && GetObservedBans(e.Channel).Any(b => MatchesWildcardPattern(b.Pattern, fullMask));
+            && GetObservedBans(e.Channel).Any(b => MatchesWildcardPattern(b.Mask, fullMask));
         UserModerationHistoryService.RecordKick(
             Profile.Name, Profile.Host, e.Channel,
             e.Nick, e.UserHost, e.Kicker, e.Reason, wasAutoBan);
@@ -291,7 +291,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     {
         // Matching keys are copied with ToList before removal, because changing a Dictionary while
         // enumerating it throws.
-        foreach (var key in _manualWhoisTarget.Where(x => ReferenceEquals(x.Value.SourceBuffer, buffer)).Select(x => x.Key).ToList())
+        foreach (var key in _manualWhoisTarget.Where(x => ReferenceEquals(x.Value.Buffer, buffer)).Select(x => x.Key).ToList())
         {
             _manualWhoisTarget.Remove(key);
             // The request token goes together with its target, so no token is left behind without
@@ -315,21 +315,21 @@ public sealed partial class NetworkViewModel : ViewModelBase
         foreach (var key in _pendingIdentityProtectionWhois.Keys.ToList())
         {
             var list = _pendingIdentityProtectionWhois[key];
-            list.RemoveAll(x => ReferenceEquals(x.Source, buffer));
+            list.RemoveAll(x => ReferenceEquals(x.Buffer, buffer));
             if (list.Count == 0)
                 _pendingIdentityProtectionWhois.Remove(key);
         }
         foreach (var key in _pendingOperAnnounce.Keys.ToList())
         {
             var list = _pendingOperAnnounce[key];
-            list.RemoveAll(x => ReferenceEquals(x.SourceBuffer, buffer));
+            list.RemoveAll(x => ReferenceEquals(x.Buffer, buffer));
             if (list.Count == 0)
                 _pendingOperAnnounce.Remove(key);
         }
         foreach (var key in _pendingBadChannelsCheck.Keys.ToList())
         {
             var list = _pendingBadChannelsCheck[key];
-            list.RemoveAll(x => ReferenceEquals(x.SourceBuffer, buffer));
+            list.RemoveAll(x => ReferenceEquals(x.Buffer, buffer));
             if (list.Count == 0)
                 _pendingBadChannelsCheck.Remove(key);
         }
@@ -342,7 +342,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 _pendingJoinWhois.Remove(key);
         }
         foreach (var key in _pendingCloneCheck
-            .Where(x => ReferenceEquals(x.Value.Source, buffer))
+            .Where(x => ReferenceEquals(x.Value.Buffer, buffer))
             .Select(x => x.Key)
             .ToList())
         {
