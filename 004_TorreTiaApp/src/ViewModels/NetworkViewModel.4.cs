@@ -336,7 +336,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             Interval = TimeSpan.FromMinutes(5)
         };
-        _transientStateHousekeepingTimer.Tick += (_, _) => CleanupTransientProtectionState();
+        _transientStateHousekeepingTimer.Tick += (_, _) => PruneTransientSessionState(DateTimeOffset.Now);
 
         Client.HistoricalStateEventObserved += OnHistoricalStateEventObserved;
         // The timestamp is taken on the client thread before the UI call, so it reflects when the

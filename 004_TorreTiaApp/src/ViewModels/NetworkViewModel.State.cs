@@ -745,4 +745,166 @@ public sealed partial class NetworkViewModel
         if (text.Contains("End of /STATS", StringComparison.OrdinalIgnoreCase)) _statsKRouteUntil = DateTimeOffset.MinValue;
         return true;
     }
+
+    // ---- Session display and bookkeeping -------------------------------------------------------
+
+    private string _status = "";
+    private string _currentServerDisplay = "Unknown";
+    private string _ircLagDisplay = "-";
+    private int _outboundMessageCount;
+    private string _sentThisHourDisplay = "0";
+    private bool _persistedWasConnected;
+    private DateTimeOffset? _connectedSessionStartedAt;
+    private DateTimeOffset? _lastConnectionSession;
+    private string _connectedSinceDisplay = "-";
+    private bool _processCompletedNetsplitReconcile;
+    private bool _scheduledReconnectDuringNetsplit;
+    private bool _isDisposed;
+    private readonly object _playbackSummarySync = new();
+
+    /// <summary>Channels a join was sent for and not yet confirmed.</summary>
+    private HashSet<string> PendingChannelJoin { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>One line telling the network and its connection state.</summary>
+    public string Status
+    {
+        get => _status;
+        private set => SetField(ref _status, value);
+    }
+
+    public string CurrentServerDisplay
+    {
+        get => _currentServerDisplay;
+        private set => SetField(ref _currentServerDisplay, value);
+    }
+
+    public string IrcLagDisplay
+    {
+        get => _ircLagDisplay;
+        private set => SetField(ref _ircLagDisplay, value);
+    }
+
+    public string SentThisHourDisplay => _sentThisHourDisplay;
+
+    /// <summary>Writes a client-side line into a buffer.</summary>
+    private static void AddChatMessage(BufferViewModel buffer, MessageKind kind, string text)
+        => buffer.AddLine(kind, "", text);
+
+    /// <summary>Tells bindings that the session counters changed; they are kept for this run only.</summary>
+    private void PersistSessionStatistics() => OnPropertyChanged(nameof(SentThisHourDisplay));
+
+    /// <summary>Shows whether SASL is configured; the result of the exchange is set when it arrives.</summary>
+    private void UpdateSaslHealthStatus()
+        => SaslHealthDisplay = string.IsNullOrWhiteSpace(Profile.SaslUsername) && !Profile.BncUseSasl ? "Not configured" : "Pending";
+
+    /// <summary>Resets the services login record for a new session.</summary>
+    private void UpdateServicesIdentificationStatus()
+    {
+        if (_lastServicesIdentifySuccess is null)
+            LastServicesIdentifyMessage = Profile.AutoIdentify
+                ? "Waiting for the services login of this session."
+                : "Automatic services login is off for this network.";
+    }
+
+    /// <summary>
+    /// Runs one reconnect step; a step that has not finished after 30 seconds is logged and left to
+    /// finish on its own, and a cancelled step ends quietly.
+    /// </summary>
+    private async Task RunReconnectTimingWithTimeoutAsync(string label, Func<Task> work, CancellationToken ct)
+    {
+        var task = work();
+        try
+        {
+            var finished = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(30), ct)).ConfigureAwait(false);
+            if (!ReferenceEquals(finished, task))
+            {
+                if (!ct.IsCancellationRequested)
+                    ErrorLogService.Write($"{label} on {DisplayLabel}", new TimeoutException($"{label} took longer than 30 seconds."));
+                return;
+            }
+            await task.ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+        }
+    }
+
+    /// <summary>A temporary part forgets the channel for the automatic rejoin after reconnect.</summary>
+    private void ForgetJoinedChannelForAutoRestore(string channel)
+    {
+        lock (_joinedChannelSync)
+        {
+            _joinedChannelsThisConnection.Remove(channel);
+            _joinedChannelKeysThisConnection.Remove(channel);
+            _channelsToRestoreAfterReconnect.Remove(channel);
+            _channelKeysToRestoreAfterReconnect.Remove(channel);
+        }
+    }
+
+    /// <summary>Remembers a NOTICE the user sent (raw "NOTICE target :text"), so its echo is not shown twice.</summary>
+    private void RecordOutgoingNoticeEcho(string line)
+    {
+        if (!line.StartsWith("NOTICE ", StringComparison.OrdinalIgnoreCase)) return;
+        var rest = line[7..];
+        var space = rest.IndexOf(' ');
+        if (space <= 0) return;
+        var text = rest[(space + 1)..];
+        RememberOutgoingNotice(rest[..space], text.StartsWith(':') ? text[1..] : text);
+    }
+
+    /// <summary>Opens (or finds) the query buffer for a nick, selecting it when asked.</summary>
+    private BufferViewModel EnsureConversationBuffer(string nick, bool activate)
+    {
+        var buffer = GetOrCreateBuffer(nick, BufferKind.Query);
+        if (activate) SelectedBuffer = buffer;
+        return buffer;
+    }
+
+    /// <summary>The oper buffer a traffic category lands in, made visible.</summary>
+    private BufferViewModel GetOrCreateOpsBufferForCategory(OperatorTrafficCategory category)
+    {
+        var buffer = SelectOperBuffer(category, AppSettings.Instance);
+        EnsureBufferVisible(buffer);
+        return buffer;
+    }
+
+    /// <summary>Puts back a draft saved for this buffer's conversation on this logical target.</summary>
+    private void RestoreTargetScopedDraft(BufferViewModel buffer)
+    {
+        if (_targetScopedDrafts.TryTake(BuildLogicalTargetKey(), buffer.Kind, buffer.Name, out var draft) && string.IsNullOrEmpty(buffer.DraftText))
+            buffer.DraftText = draft;
+    }
+
+    /// <summary>Orders the channel section by the saved sidebar order, unknown channels last by name.</summary>
+    private void ApplyChannelSort()
+    {
+        var order = Profile.SidebarBufferOrder;
+        int Rank(BufferViewModel b)
+        {
+            var index = order.FindIndex(w => string.Equals(w, "channel:" + b.Name, StringComparison.OrdinalIgnoreCase));
+            return index < 0 ? int.MaxValue : index;
+        }
+        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(b => b.Kind == BufferKind.Channel)
+            .OrderBy(Rank).ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase).ToList());
+    }
+
+    /// <summary>
+    /// The automatic answer to an incoming DCC offer under a policy: "Reject" refuses every offer,
+    /// "AllowList" accepts only the nicks listed in the DCC allow list, and "Ask" leaves it to the
+    /// user.
+    /// </summary>
+    private (bool Accept, string Reason) GetIncomingDccDecision(string policy, string nick)
+    {
+        if (string.Equals(policy, "Reject", StringComparison.Ordinal))
+            return (false, "DCC policy rejects all offers");
+        if (string.Equals(policy, "AllowList", StringComparison.Ordinal))
+        {
+            var allowed = AppSettings.Instance.DccAllowedSenders
+                .Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return allowed.Any(a => Client.IrcEquals(a, nick))
+                ? (true, "")
+                : (false, $"{nick} is not on the DCC allow list");
+        }
+        return (true, "");
+    }
 }
