@@ -449,7 +449,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 _lagCheckTimer.Start();
                 _transientStateHousekeepingTimer.Start();
                 _ = RefreshDalnetKlineOperabilityAsync();
-                _ = RefreshNeededNickMonitorsAsync();
+                ActivateWatchList();
 
             }
             else
@@ -542,6 +542,6 @@ public sealed partial class NetworkViewModel : ViewModelBase
         Client.MonitorNicksOffline += nicks =>
             _dispatcher.Invoke(() => OnMonitorOffline(nicks));
         Client.MonitorCapabilitiesChanged += () =>
-            _dispatcher.Invoke(() => _ = RefreshNeededNickMonitorsAsync());
+            _dispatcher.Invoke(ActivateWatchList);
     }
 }

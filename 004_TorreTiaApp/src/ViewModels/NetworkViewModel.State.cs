@@ -907,4 +907,51 @@ public sealed partial class NetworkViewModel
         }
         return (true, "");
     }
+
+    /// <summary>True unless the user asked for the disconnect or the network is closing, so the client will reconnect.</summary>
+    private bool IsClientReconnectPendingOrRunning => !_intentionalDisconnect && !_isClosing && !_isRetired;
+
+    private void NickWatchChannelTimer_Tick(object? sender, EventArgs e) => PollWatchedNickChannels();
+
+    /// <summary>
+    /// Flushes playback lines queued while the session was not yet Connected; a flush already
+    /// scheduled is left to run.
+    /// </summary>
+    private Task DrainHistoricalPlaybackQueueAsync(CancellationToken ct)
+    {
+        if (!ct.IsCancellationRequested && !_historicalPlaybackQueue.IsEmpty
+            && Interlocked.Exchange(ref _historicalPlaybackFlushScheduled, 1) == 0)
+            DispatchIfActive(FlushHistoricalPlaybackMessages, DispatcherPriority.Background);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The label of a Bahamut RWHO output field flag; flags without a known name show the letter.</summary>
+    private static string RwhoFieldLabel(char flag) => flag switch
+    {
+        'n' => "Nick",
+        'u' => "User",
+        'h' => "Host",
+        'i' => "IP",
+        's' => "Server",
+        'f' => "Flags",
+        'c' => "Channel",
+        'd' => "Hops",
+        't' => "Signon",
+        'm' => "Modes",
+        'g' => "Real name",
+        _ => "Field " + flag,
+    };
+
+    /// <summary>
+    /// A combo word or pattern made comparable the way phrase protection does it (substitutions
+    /// folded, punctuation dropped, lower case); a pattern keeps its * and ? wildcards.
+    /// </summary>
+    private static string NormalizeComboToken(string value, bool normalizePunctuation, bool foldCommonSubstitutions, bool isPattern)
+    {
+        if (!isPattern) return PhraseProtectionMatcher.NormalizeText(value, normalizePunctuation, foldCommonSubstitutions, caseSensitive: false);
+        var sb = new System.Text.StringBuilder(value.Length);
+        foreach (var ch in value)
+            sb.Append(ch is '*' or '?' ? ch.ToString() : PhraseProtectionMatcher.NormalizeText(ch.ToString(), normalizePunctuation, foldCommonSubstitutions, caseSensitive: false));
+        return sb.ToString();
+    }
 }
