@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using TorreTia.Core;
-using TorreTia.Core.Events;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TorreTia.App.Common;
-using TorreTia.App.Converters;
 using TorreTia.App.Models;
-using TorreTia.Plugins;
 using TorreTia.App.Services;
 using TorreTia.App.Views;
 using TorreTia.Core;

@@ -1,5 +1,3 @@
-using TorreTia.App.Controls;
-using TorreTia.App.Dialogs;
 using TorreTia.App.Services;
 using TorreTia.Core;
 using TorreTia.PluginApi;

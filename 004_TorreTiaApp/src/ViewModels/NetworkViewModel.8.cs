@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Windows;
-using TorreTia.App.Controls;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.Core;

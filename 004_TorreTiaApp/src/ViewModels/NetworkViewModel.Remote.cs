@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.Core;
-using TorreTia.Core.Networking;
-using TorreTia.Core.Protocol;
 
 namespace TorreTia.App.ViewModels;
 

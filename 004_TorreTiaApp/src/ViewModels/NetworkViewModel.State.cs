@@ -954,4 +954,72 @@ public sealed partial class NetworkViewModel
             sb.Append(ch is '*' or '?' ? ch.ToString() : PhraseProtectionMatcher.NormalizeText(ch.ToString(), normalizePunctuation, foldCommonSubstitutions, caseSensitive: false));
         return sb.ToString();
     }
+
+    // ---- Connection lifecycle ------------------------------------------------------------------
+
+    /// <summary>Oper-buffer lines from an earlier connection younger than this are kept after a reconnect.</summary>
+    private static readonly TimeSpan ReconnectRareOccurrenceMinimumAge = TimeSpan.FromMinutes(30);
+
+    private bool _isMotdInFlight;
+    private readonly List<string> _diagnosticEvents = [];
+
+    /// <summary>Where the MOTD is shown: the server buffer.</summary>
+    private BufferViewModel MotdBuffer => ServerBuffer;
+
+    /// <summary>Ends a MOTD capture that a disconnect or reconnect cut short.</summary>
+    private void ResetMotdCapture(BufferViewModel buffer) => _isMotdInFlight = false;
+
+    /// <summary>
+    /// After a reconnect, drops the lines of an oper buffer that came before this connection and
+    /// are older than minimumAge, so stale one-off notices of the previous connection do not pile up.
+    /// </summary>
+    private void PrunePreviousConnectionRareOccurrences(BufferViewModel buffer, TimeSpan minimumAge)
+    {
+        var cutoff = DateTimeOffset.Now - minimumAge;
+        var sessionStart = _liveSessionStartedUtc;
+        for (int i = buffer.Messages.Count - 1; i >= 0; i--)
+        {
+            var line = buffer.Messages[i];
+            if (line.Timestamp < cutoff && line.Timestamp < sessionStart) buffer.Messages.RemoveAt(i);
+        }
+    }
+
+    /// <summary>Where a transport diagnostic came from.</summary>
+    private enum DiagnosticEventSource
+    {
+        Diagnostics,
+        WebSocket,
+    }
+
+    /// <summary>Failures, refusals and time-outs are important; other transport chatter is not.</summary>
+    private static bool IsImportantDiagnosticEvent(string message)
+        => message.Contains("fail", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("error", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("refused", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("timed out", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("timeout", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Keeps a transport diagnostic in the server buffer's diagnostics (the last 500); an
+    /// important one is also written to the server buffer.
+    /// </summary>
+    private void RecordDiagnosticEvent(string message, bool important, DiagnosticEventSource source)
+    {
+        var entry = $"{DateTimeOffset.Now:HH:mm:ss} [{source}] {message}";
+        DispatchIfActive(() =>
+        {
+            ServerBuffer.Diagnostics.Add(entry);
+            if (ServerBuffer.Diagnostics.Count > 500) ServerBuffer.Diagnostics.RemoveAt(0);
+            if (important) ServerBuffer.AddLine(MessageKind.System, "", "*** " + message);
+        });
+    }
+
+    /// <summary>On disconnect, channel buffers stop showing membership; their topics are announced again on rejoin.</summary>
+    private void ClearDisconnectedChannelPresenceAndTopicState()
+    {
+        foreach (var buffer in Buffers.Where(b => b.Kind == BufferKind.Channel && !b.IsRetired))
+            buffer.IsJoinedChannel = false;
+        _announcedTopicSnapshots.Clear();
+        lock (_joinedChannelSync) _joinedChannelsThisConnection.Clear();
+    }
 }
