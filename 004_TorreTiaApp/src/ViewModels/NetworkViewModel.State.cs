@@ -1022,4 +1022,59 @@ public sealed partial class NetworkViewModel
         _announcedTopicSnapshots.Clear();
         lock (_joinedChannelSync) _joinedChannelsThisConnection.Clear();
     }
+
+    /// <summary>
+    /// Ends the automatic background WHO review of channel user lists when the connection is lost:
+    /// waiting channels are released and forgotten. With a target buffer, the number of channels
+    /// left unreviewed is reported there.
+    /// </summary>
+    private void CompleteAutomaticUserListReviewAfterDisconnect(BufferViewModel? target = null)
+    {
+        var pending = _backgroundChannelWhoCompletions.Count + _ialWhoQueued.Count;
+        foreach (var key in _backgroundChannelWhoCompletions.Keys.ToList())
+        {
+            if (_backgroundChannelWhoCompletions.TryRemove(key, out var completion)) completion.TrySetResult(false);
+        }
+        _ialWhoQueued.Clear();
+        _backgroundChannelWhoRequestedThisSession.Clear();
+        if (target is not null && pending > 0)
+            target.AddLine(MessageKind.System, "", $"*** Automatic user-list review stopped by the disconnect ({pending} channel{(pending == 1 ? "" : "s")} not reviewed).");
+    }
+
+    /// <summary>Marks every channel whose WHO was still queued or awaited as interrupted, so diagnostics show where it stopped.</summary>
+    private void FlushBatchedIalWhoObservations()
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var entry in _ialWhoChannelStatus.ToArray())
+        {
+            if (entry.Value.LastTransport == "queued" || entry.Value.LastTransport.StartsWith("WHO attempt", StringComparison.Ordinal))
+                _ialWhoChannelStatus[entry.Key] = (entry.Value.Count, now, "interrupted: disconnected");
+        }
+    }
+
+    // ---- IAL WHO diagnostics (/ial) ------------------------------------------------------------
+
+    /// <summary>WHO requests awaiting their end reply, and when a WHO last completed.</summary>
+    public (int Pending, DateTimeOffset? LastWho) GetIalWhoDiagnostics()
+        => (_backgroundChannelWhoCompletions.Count, _lastIalWhoCompletedUtc);
+
+    /// <summary>The background WHO queue: queued, completed, waiting and failed channels, the next channel and the WHOs in flight.</summary>
+    public (int Queued, long Completed, int Pending, long Failed, string NextChannel, int Active) GetIalWhoQueueDiagnostics()
+    {
+        var queued = _ialWhoQueued.Count;
+        var active = _backgroundChannelWhoCompletions.Count;
+        return (queued, Interlocked.Read(ref _ialWhoCompletedChannels), Math.Max(0, queued - active),
+            Interlocked.Read(ref _ialWhoFailedChannels), _ialWhoQueued.Keys.FirstOrDefault() ?? "-", active);
+    }
+
+    /// <summary>The WHO request and reply counters of this network.</summary>
+    public (long Started, long Replies, long Parsed, long Stored, long ParseFailed, long Failures) GetIalWhoCounters()
+        => (Interlocked.Read(ref _ialWhoSent), Interlocked.Read(ref _ialWhoReplies), Interlocked.Read(ref _ialWhoParsed),
+            Interlocked.Read(ref _ialWhoPopulated), Interlocked.Read(ref _ialWhoParsingFailures), Interlocked.Read(ref _ialWhoTimeouts));
+
+    /// <summary>The last background WHO state of a channel, with the rows it returned.</summary>
+    public string GetIalWhoStatus(string channel)
+        => _ialWhoChannelStatus.TryGetValue(channel, out var status)
+            ? $"{status.LastTransport}; {status.Count} row{(status.Count == 1 ? "" : "s")}"
+            : "no WHO queued";
 }
