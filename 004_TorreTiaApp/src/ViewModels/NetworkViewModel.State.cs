@@ -41,9 +41,6 @@ public sealed partial class NetworkViewModel
     private readonly Dictionary<BufferViewModel, double> _scrollPositions = new();
     private readonly Dictionary<string, string> _rememberedJoinKeys = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _myAccessLevels = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _ignoreReasons = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _aliasTrackerIdentHosts = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _cloneProtectionIgnoredHosts = new(StringComparer.OrdinalIgnoreCase);
     private DateTimeOffset _statsKRouteStartedUntil;
 
     /// <summary>The ISON poll timer: the same timer the Connected state starts and every other state stops.</summary>
@@ -666,59 +663,72 @@ public sealed partial class NetworkViewModel
 
     // ---- Ignore and notify ---------------------------------------------------------------------
 
-    public bool IsIgnoring(string nick) => MatchesIgnoreList(Profile.FullyIgnoredNicks, nick) is not null;
+    public bool IsIgnoring(string nick) => MatchesFullIgnore(nick);
 
     public bool IsNotifyWhenOnline(string nick) => _watchedNicks.Contains(nick);
 
-    /// <summary>Ignores everything from the nick or mask.</summary>
+    /// <summary>Ignores everything from the nick or mask on this network, with an optional reason.</summary>
     public void IgnoreEverything(string pattern, string? reason = null)
     {
         if (!Profile.FullyIgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.FullyIgnoredNicks.Add(pattern);
-        if (!string.IsNullOrWhiteSpace(reason)) _ignoreReasons["full:" + pattern] = reason.Trim();
+        if (!string.IsNullOrWhiteSpace(reason)) SetIgnoreReason(pattern, reason, fullIgnore: true);
         NotifyProfileChanged();
     }
 
     public void StopIgnoringEverything(string pattern)
     {
         Profile.FullyIgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
-        _ignoreReasons.Remove("full:" + pattern);
+        SetIgnoreReason(pattern, "", fullIgnore: true);
         NotifyProfileChanged();
     }
 
-    /// <summary>Ignores private messages and notices from the nick or mask.</summary>
+    /// <summary>Ignores private messages and notices from the nick or mask on this network, with an optional reason.</summary>
     public void IgnorePrivates(string pattern, string? reason = null)
     {
         if (!Profile.IgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.IgnoredNicks.Add(pattern);
-        if (!string.IsNullOrWhiteSpace(reason)) _ignoreReasons["private:" + pattern] = reason.Trim();
+        if (!string.IsNullOrWhiteSpace(reason)) SetIgnoreReason(pattern, reason, fullIgnore: false);
         NotifyProfileChanged();
     }
 
     public void StopIgnoringPrivates(string pattern)
     {
         Profile.IgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
-        _ignoreReasons.Remove("private:" + pattern);
+        SetIgnoreReason(pattern, "", fullIgnore: false);
         NotifyProfileChanged();
     }
 
+    /// <summary>The reason stored for an ignore entry, matched without regard to case; null when none.</summary>
     private string? GetIgnoreReason(string pattern, bool fullIgnore)
-        => _ignoreReasons.TryGetValue((fullIgnore ? "full:" : "private:") + pattern, out var reason) ? reason : null;
-
-    /// <summary>The first entry that names the nick or whose mask matches it; null when none does.</summary>
-    private string? MatchesIgnoreList(IEnumerable<string> entries, string nick)
     {
-        foreach (var entry in entries)
-        {
-            if (Client.IrcEquals(entry, nick)) return entry;
-            if ((entry.Contains('*') || entry.Contains('?')) && MatchesWildcardPattern(entry, nick)) return entry;
-        }
-        return null;
+        var reasons = fullIgnore ? Profile.FullIgnoreReasons : Profile.PrivateIgnoreReasons;
+        var key = reasons.Keys.FirstOrDefault(k => string.Equals(k, pattern, StringComparison.OrdinalIgnoreCase));
+        return key is null ? null : reasons[key];
     }
 
-    /// <summary>Uses the ident rather than the host as the alias-tracker key for a shared host.</summary>
-    public bool UseIdentForAliasTrackerHost(string host) => !string.IsNullOrWhiteSpace(host) && _aliasTrackerIdentHosts.Add(host.Trim());
+    /// <summary>
+    /// Adds a shared host to the alias tracker's list of hosts tracked by ident, drops the host
+    /// buckets that list now covers, and saves. False when the settings could not be saved.
+    /// </summary>
+    public bool UseIdentForAliasTrackerHost(string host)
+    {
+        if (string.IsNullOrWhiteSpace(host)) return false;
+        var hosts = AppSettings.Instance.AliasTrackerIgnoredHosts;
+        if (!hosts.Contains(host.Trim(), StringComparer.OrdinalIgnoreCase)) hosts.Add(host.Trim());
+        CleanupConfiguredSharedAliasHosts();
+        return AppSettings.Instance.TrySave();
+    }
 
-    /// <summary>Leaves a host out of clone detection (shared hosts, bouncers).</summary>
-    public bool IgnoreHostForCloneProtection(string host) => !string.IsNullOrWhiteSpace(host) && _cloneProtectionIgnoredHosts.Add(host.Trim());
+    /// <summary>
+    /// Adds a host to the global clone-protection ignore list and saves. False when the settings
+    /// could not be saved.
+    /// </summary>
+    public bool IgnoreHostForCloneProtection(string host)
+    {
+        if (string.IsNullOrWhiteSpace(host)) return false;
+        var hosts = AppSettings.Instance.CloneProtectionIgnoredHosts;
+        if (!hosts.Contains(host.Trim(), StringComparer.OrdinalIgnoreCase)) hosts.Add(host.Trim());
+        return AppSettings.Instance.TrySave();
+    }
 
     /// <summary>Applies a WATCH report of a watched nick coming online or going offline.</summary>
     private void OnNotifyStatusChanged(string nick, bool isOnline) => HandleMonitorTransition([nick], isOnline);
