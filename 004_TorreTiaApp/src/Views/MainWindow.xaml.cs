@@ -36,7 +36,7 @@ namespace TorreTia.App.Views
 
 
 
-        private readonly DispatcherTimer _channelSortingTimer = null!;
+        private readonly DispatcherTimer _channelSortingTimer = new() { Interval = TimeSpan.FromSeconds(30) };
         private string? _lastComposerIdentityKey;
         private bool _composerInputCenterQueued;
         private bool _genZTranslationInProgress;
