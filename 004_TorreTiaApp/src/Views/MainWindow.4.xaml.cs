@@ -336,15 +336,15 @@ public partial class MainWindow : Window
 				}, HasChanServPrivilege("Founder"), "Applies DALnet's recommended flag preset for a channel that's actively being flooded or abused.");
 				AddDynamicChanServMenuItem(xflagsMenu, "Set Custom...", delegate
 				{
-					RenameGroupWindow textPromptWindow = new RenameGroupWindow("Set XFlags", "Enter flag settings as FLAG=VALUE pairs, space-separated. Example: REPEATBAN=ON FLOODPRO=ON BANONHICCUP=ON", "")
+					TextPromptWindow textPromptWindow = new TextPromptWindow("Set XFlags", "Enter flag settings as FLAG=VALUE pairs, space-separated. Example: REPEATBAN=ON FLOODPRO=ON BANONHICCUP=ON", "", null)
 					{
 						Owner = this
 					};
 					// A cancelled dialog or blank text sends nothing. The pairs are trimmed, then
 					// sent verbatim, and the preview shows the same string.
-					if (textPromptWindow.ShowDialog() == true && !string.IsNullOrWhiteSpace(textPromptWindow.ResultName))
+					if (textPromptWindow.ShowDialog() == true && !string.IsNullOrWhiteSpace(textPromptWindow.TextValue))
 					{
-						string pairs = textPromptWindow.ResultName.Trim();
+						string pairs = textPromptWindow.TextValue.Trim();
 						RunChanServNamedOnlyCommand(net, "Set XFlags on " + channel, delegate
 						{
 							net.Client.SendChatServAsync("XFLAGS " + channel + " SET " + pairs);
@@ -636,7 +636,7 @@ public partial class MainWindow : Window
 		}, enabled: true, "Shows this person's access level on the channel.");
 		AddDynamicChanServMenuItem(chanServMenu, "Why Opped", delegate
 		{
-			RenameGroupWindow textPromptWindow = new RenameGroupWindow("Why Opped", "Optional: which ChanServ access entry should DALnet explain? Leave blank to explain the current status.", "", allowEmpty: true)
+			TextPromptWindow textPromptWindow = new TextPromptWindow("Why Opped", "Optional: which ChanServ access entry should DALnet explain? Leave blank to explain the current status.", "", null)
 			{
 				Owner = this
 			};
@@ -645,7 +645,7 @@ public partial class MainWindow : Window
 				// The prompt may return an empty string, meaning explain the current status. The
 				// preview picks its command text by services software, and only the DALnet form
 				// includes the optional entry.
-				RunNamedChanServCommand(net, "ChanServ why", channel, "ChanServ why", () => net.Client.ChanServWhyAsync(channel, targetNick, textPromptWindow.ResultName), sendToServer: false, isDalnet ? ("WHY " + channel + " " + targetNick + ((textPromptWindow.ResultName.Length > 0) ? (" " + textPromptWindow.ResultName) : "")) : (isAtheme ? ("WHY " + channel + " " + targetNick) : ("ACCESS " + channel + " LIST")));
+				RunNamedChanServCommand(net, "ChanServ why", channel, "ChanServ why", () => net.Client.ChanServWhyAsync(channel, targetNick, textPromptWindow.TextValue), sendToServer: false, isDalnet ? ("WHY " + channel + " " + targetNick + ((textPromptWindow.TextValue.Length > 0) ? (" " + textPromptWindow.TextValue) : "")) : (isAtheme ? ("WHY " + channel + " " + targetNick) : ("ACCESS " + channel + " LIST")));
 			}
 		}, isDalnet | isAtheme, "Explains why this person currently has the status they have (which access entry granted it).");
 		AddDynamicChanServMenuItem(chanServMenu, "Op", delegate
