@@ -469,7 +469,7 @@ public partial class MainWindow : Window
         Add("Options...", "Settings", "Open general TorreTia options.", "preferences settings notifications logging translation", () => OptionsButton_Click(this, new RoutedEventArgs()));
         Add("Theme Builder...", "Appearance", "Create, import, export, or edit a TorreTia theme.", "theme colour color background mosstheme", () => AppearanceButton_Click(this, new RoutedEventArgs()));
         Add("Channel Workspaces...", "Navigation", "Group networks and channels into named workspaces and activate them together.", "workspace favourites favorites channels groups work friends gaming", OpenChannelWorkspaces);
-        Add("Add-ons & Protections...", "Tools", "Open add-ons and Channel Protection.", "addons protection moderation slaps now playing", () => AddonsWindow.OpenProtections(this));
+        Add("Add-ons & Protections...", "Tools", "Open add-ons and Channel Protection.", "addons protection moderation slaps now playing", () => Protections_Click(this, new RoutedEventArgs()));
         Add("Dashboard...", "Tools", "Open TorreTia's dashboard and network information.", "dashboard health links ai statistics", () => DashboardButton_Click(this, new RoutedEventArgs()));
         Add("Message Search...", "Tools", "Search scrollback, structured history, and local logs.", "find history logs messages nick date", () => MessageSearchButton_Click(this, new RoutedEventArgs()));
         Add("People & Notes...", "Users", "Browse and manage people you have saved, including notes, aliases, birthday and identity details.", "contacts people users notes aliases birthday local time friends nick", OpenPeopleWorkbench);
