@@ -205,7 +205,7 @@ public static class MircText
                 var userLink = new Run(prefix.Substring(userNickIndex, line.InlineUserNick.Length))
                 {
                     Foreground = AppSettings.Instance.UseNickColors
-                        ? NickColorProvider.ForRole(line.InlineUserNick, rank: null, wasOperator: false, isAway: line.InlineUserWasAway)
+                        ? NickColorProvider.ForRole(line.InlineUserNick, prefix: null, isIrcOperator: false, away: line.InlineUserWasAway, regular: false)
                         : textForeground,
                     FontWeight = FontWeights.Bold,
                     Cursor = Cursors.Hand,
@@ -259,7 +259,7 @@ public static class MircText
                     var userLink = new Run(line.Text.Substring(nickIndex, line.InlineUserNick.Length))
                     {
                         Foreground = AppSettings.Instance.UseNickColors
-                            ? NickColorProvider.ForRole(line.InlineUserNick, rank: null, wasOperator: false, isAway: line.InlineUserWasAway)
+                            ? NickColorProvider.ForRole(line.InlineUserNick, prefix: null, isIrcOperator: false, away: line.InlineUserWasAway, regular: false)
                             : textForeground,
                         FontWeight = FontWeights.Bold,
                         Cursor = Cursors.Hand,
