@@ -303,8 +303,8 @@ public partial class MainWindow : Window
         AddQPersonalMenu(menu, buf.Network, itemStyle);
         AddOperServMenu(menu, buf.Network, itemStyle);
         AddCustomPopupMenus(menu, buf.Network, buf, "status", itemStyle: itemStyle);
-        AddScriptContextMenus(menu, buf.Network, "status", buf,
-            menuStyle: itemStyle,
+        AddScriptContextMenus(menu, buf.Network, "status", buf, "", "",
+            itemStyle: itemStyle,
             separatorStyle: Application.Current.Resources["MossSeparatorStyle"] as Style);
 
         // Each builder may add nothing, for example with services disabled and no detected

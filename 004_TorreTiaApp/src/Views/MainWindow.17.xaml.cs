@@ -533,7 +533,7 @@ public partial class MainWindow
 
         // Handled only once a menu is about to open, so the right-click goes no further.
         e.Handled = true;
-        var menu = BuildPersonMenu(buffer.Network, entry.Nick, buffer, buffer.Name, container, contextType: "nick");
+        var menu = BuildPersonMenu(buffer.Network, entry.Nick, buffer, buffer.Name, container, scriptLocation: "nick");
         menu.IsOpen = true;
     }
 }

@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             // If the session changed while sending, the input is not credited to auto-away and
             // false is returned.
             if (network.IsLiveSessionCurrent(generation))
-                _autoAwayService.NotifyUserInput(network, broadcast: true);
+                _autoAwayService.NotifyUserInput(network, isNormalChat: true);
             return network.IsLiveSessionCurrent(generation);
         }
 
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             if (matches.Length != 1 || matches[0].State != ConnectionState.Connected) return false;
             // The companion's away has no automatic return requested; it lasts until
             // ReturnWebCompanionFromAway or another return.
-            _autoAwayService.GoAway(matches[0], reason, scheduleAutomaticReturn: false);
+            _autoAwayService.GoAway(matches[0], reason, triggeredByIdle: false);
             return true;
         }
 

@@ -322,7 +322,7 @@ public partial class MainWindow : Window
         {
             menu.Items.Add(LabelItem("Random slap!", () => TaskReliability.Observe(SendRandomSlapAsync(net, displayBuffer, channelContext, nick), "Random slap")));
             menu.Items.Add(LabelItem("Preview selected slap template!", () => PreviewRandomSlap(displayBuffer, nick)));
-            menu.Items.Add(LabelItem("Random trout slap!", () => TaskReliability.Observe(SendRandomSlapAsync(net, displayBuffer, channelContext, nick, trout: true), "Classic trout slap")));
+            menu.Items.Add(LabelItem("Random trout slap!", () => TaskReliability.Observe(SendRandomSlapAsync(net, displayBuffer, channelContext, nick, classic: true), "Classic trout slap")));
         }
 
         Sep(menu);

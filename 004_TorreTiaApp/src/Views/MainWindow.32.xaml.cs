@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             if (!EnsureImageUploadsEnabled(true))
                 return;
             // Screenshots always go to the temp image host.
-            await TakeScreenshotAndUploadAsync(forceTempImageHost: true);
+            await TakeScreenshotAndUploadAsync(hideTorreTiaFirst: true);
             return;
         }
         if (e.Key == Key.Enter)
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                     npTarget.AddLine(MessageKind.System, "", "*** The Now Playing add-on is disabled. Enable it under Tools → Add-ons.");
                     return;
                 }
-                await PreviewNowPlayingAsync(npTarget, sendAsCtcp: true);
+                await PreviewNowPlayingAsync(npTarget, replaceCurrentInput: true);
                 return;
             }
 
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
             {
                 var awayNet = ViewModel.ActiveBuffer?.Network;
                 if (awayNet is not null)
-                    _autoAwayService.NotifyUserInput(awayNet, countsAsActivity: ctrlHeld || !inputTrimmed.StartsWith('/'));
+                    _autoAwayService.NotifyUserInput(awayNet, isNormalChat: ctrlHeld || !inputTrimmed.StartsWith('/'));
             }
 
             // Split pasted multi-line text into individual messages.

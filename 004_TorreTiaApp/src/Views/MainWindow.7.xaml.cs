@@ -374,7 +374,7 @@ public partial class MainWindow
 
     private async Task UploadImageBytesAsync(byte[] bytes, string fileName, BufferViewModel? originBuffer = null)
     {
-        if (!EnsureImageUploadsEnabled(showDialog: true))
+        if (!EnsureImageUploadsEnabled(showPrompt: true))
             return;
         originBuffer ??= ViewModel.ActiveBuffer;
         if (originBuffer == null)

@@ -86,7 +86,7 @@ public partial class MainWindow : Window
     {
         _inputDiagnosticMode = "input-multiline-paste";
         // The finally block resets the mode to idle even when sending throws.
-        try { await TrySendMultipleLinesAsync(lines, buffer, showEmptyWarning: false); }
+        try { await TrySendMultipleLinesAsync(lines, buffer); }
         finally { _inputDiagnosticMode = "idle"; }
     }
 

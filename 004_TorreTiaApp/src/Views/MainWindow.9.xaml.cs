@@ -110,7 +110,7 @@ namespace TorreTia.App.Views
                 {
                     if (_windowLifetimeCts.IsCancellationRequested)
                         return;
-                    if (network.State == ConnectionState.Registered)
+                    if (network.State == ConnectionState.Connected)
                         network.ReconcileExistingBncChannels();
                 }
             }
@@ -252,7 +252,7 @@ namespace TorreTia.App.Views
             string currentDestination = $"{network.Profile.Host}:{(network.Profile.UseTls ? "+" : "")}{network.Profile.Port}";
             // A generation is held only for a registered connection. For any other state it stays
             // null, and the check after the dialog is skipped.
-            long? heldSessionGeneration = network.State == ConnectionState.Registered
+            long? heldSessionGeneration = network.State == ConnectionState.Connected
                 ? network.CaptureLiveSessionGeneration()
                 : null;
             MessageBoxResult choice = MessageBox.Show(this,
@@ -332,16 +332,16 @@ namespace TorreTia.App.Views
         {
             _networkActionInProgress.Remove(net);
             _quickOperActionInProgress.Remove(net);
-            _channelActionInProgress.RemoveWhere(entry => ReferenceEquals(entry.network, net));
+            _channelActionInProgress.RemoveWhere(entry => ReferenceEquals(entry.Network, net));
             ReleaseRemovedNetworkUiState(net);
             if (_channelListWindows.TryGetValue(net, out var cw)) cw.Close();
             if (_aliasViewerWindows.TryGetValue(net, out var avw)) avw.Close();
             // The offer lists are copied first, because each Close runs a Closed handler that
             // removes the pair from the same list.
-            foreach (var pair in _dccOfferWindows.Where(x => x.net == net).ToList())
-                pair.window.Close();
-            foreach (var pair in _dccChatOfferWindows.Where(x => x.net == net).ToList())
-                pair.window.Close();
+            foreach (var pair in _dccOfferWindows.Where(x => x.Network == net).ToList())
+                pair.Window.Close();
+            foreach (var pair in _dccChatOfferWindows.Where(x => x.Network == net).ToList())
+                pair.Window.Close();
         }
 
         private void ReleaseRemovedNetworkUiState(NetworkViewModel network)
@@ -399,7 +399,7 @@ namespace TorreTia.App.Views
 
         private void ShowDccOfferWindow(NetworkViewModel net, DccOffer offer)
         {
-            while (_dccOfferWindows.Count >= 6) _dccOfferWindows[0].window.Close();
+            while (_dccOfferWindows.Count >= 6) _dccOfferWindows[0].Window.Close();
             // The generation is captured here and handed to the accept path, so an accepted offer
             // can be tied to the session it arrived on. If that session is already not current, no
             // prompt is shown.
@@ -411,7 +411,7 @@ namespace TorreTia.App.Views
             // registered. This stops an offer from a dropped session being accepted later.
             PropertyChangedEventHandler remover = (_, e) =>
             {
-                if (e.PropertyName == nameof(NetworkViewModel.IsOperationInProgress) && net.State != ConnectionState.Registered)
+                if (e.PropertyName == nameof(NetworkViewModel.IsOperationInProgress) && net.State != ConnectionState.Connected)
                     window.Close();
             };
             net.PropertyChanged += remover;
@@ -420,7 +420,7 @@ namespace TorreTia.App.Views
                 // Unsubscribing matters because the network outlives the prompt. Its event would
                 // otherwise keep the closed window and this handler alive.
                 net.PropertyChanged -= remover;
-                _dccOfferWindows.RemoveAll(pair => ReferenceEquals(pair.window, window));
+                _dccOfferWindows.RemoveAll(pair => ReferenceEquals(pair.Window, window));
             };
             window.Accepted += save =>
             {
@@ -434,21 +434,21 @@ namespace TorreTia.App.Views
 
         private void ShowDccChatOfferWindow(NetworkViewModel net, DccChatOffer offer)
         {
-            while (_dccChatOfferWindows.Count >= 6) _dccChatOfferWindows[0].window.Close();
+            while (_dccChatOfferWindows.Count >= 6) _dccChatOfferWindows[0].Window.Close();
             var generation = net.CaptureLiveSessionGeneration();
             if (!net.IsLiveSessionCurrent(generation)) return;
             var window = new DccChatOfferWindow(offer) { Owner = this };
             _dccChatOfferWindows.Add((window, net));
             PropertyChangedEventHandler remover = (_, e) =>
             {
-                if (e.PropertyName == nameof(NetworkViewModel.IsOperationInProgress) && net.State != ConnectionState.Registered)
+                if (e.PropertyName == nameof(NetworkViewModel.IsOperationInProgress) && net.State != ConnectionState.Connected)
                     window.Close();
             };
             net.PropertyChanged += remover;
             window.Closed += (_, _) =>
             {
                 net.PropertyChanged -= remover;
-                _dccChatOfferWindows.RemoveAll(pair => ReferenceEquals(pair.window, window));
+                _dccChatOfferWindows.RemoveAll(pair => ReferenceEquals(pair.Window, window));
             };
             window.Accepted += () =>
             {

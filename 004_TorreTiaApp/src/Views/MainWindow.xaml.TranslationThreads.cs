@@ -103,7 +103,7 @@ public partial class MainWindow
             // like a typed message.
             SetInputPlainText(dialog.TextToSend);
             ViewModel.InputText = dialog.TextToSend;
-            _autoAwayService.NotifyUserInput(buf.Network, active: true);
+            _autoAwayService.NotifyUserInput(buf.Network, isNormalChat: true);
             // This is recorded before the send is awaited. A send that throws below leaves the
             // thread entry in place.
             RecordPendingThreadOutgoing(dialog.TextToSend);
@@ -274,7 +274,7 @@ public partial class MainWindow
             await ViewModel.SendTextAsync(dialog.TextToSend, buf);
             // The draft is cleared only after SendTextAsync returns. Every failure path keeps it.
             _translationBadgeDraft = "";       // only after a successful reviewed send
-            _autoAwayService.NotifyUserInput(buf.Network, active: true);
+            _autoAwayService.NotifyUserInput(buf.Network, isNormalChat: true);
         }
         catch (OperationCanceledException) when (_windowLifetimeCts.IsCancellationRequested) { return; }
         catch (Exception ex)
