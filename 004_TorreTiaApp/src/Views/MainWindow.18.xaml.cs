@@ -176,7 +176,7 @@ namespace TorreTia.App.Views
             // The user's host, if known, gates the host-based actions below. Live
             // channel membership is preferred, then reported identity evidence, then
             // a recently observed identity.
-            var knownChannelUser = net.Client.Channels.Values.Select(c => c.Users.FirstOrDefault(u => string.Equals(u.Nick, nick, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(u => u != null);
+            var knownChannelUser = net.Client.Channels.Values.Select(c => c.Users.Values.FirstOrDefault(u => string.Equals(u.Nick, nick, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(u => u != null);
             // The host comes from the first channel, in dictionary order, whose user list holds
             // this nick case-insensitively. A found user can still have a null Host, in which case
             // the Solsazo and observed-history fallbacks below are tried.
@@ -232,7 +232,7 @@ namespace TorreTia.App.Views
                         // then re-sorted and written to settings, to the live client's clone-host
                         // list and to disk, in that order. For example, ["b.example"] plus
                         // "A.example" gives ["A.example", "b.example"].
-                        var ignored = AppSettings.Instance.IgnoredHosts;
+                        var ignored = AppSettings.Instance.IgnoredHosts.ToArray();
                         if (ignored.Any(h => string.Equals(h, knownHost, StringComparison.OrdinalIgnoreCase)))
                             return;
 
@@ -271,7 +271,7 @@ namespace TorreTia.App.Views
                         if (current.Any(m => string.Equals(m, mask, StringComparison.OrdinalIgnoreCase)))
                             return;
 
-                        current = current.Concat([mask]).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToArray();
+                        current = current.Concat([mask]).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToList();
                         AppSettings.Instance.TrustedOpMasks = current;
                         AppSettings.Instance.Save();
                     }), true,
@@ -673,7 +673,7 @@ namespace TorreTia.App.Views
                 // before the list is re-sorted and saved.
                 var current = AppSettings.Instance.NowPlayingPlaybackUsers.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 if (nowPlayingPlaybackItem.IsChecked) current.Add(nowPlayingPlaybackKey); else current.Remove(nowPlayingPlaybackKey);
-                AppSettings.Instance.NowPlayingPlaybackUsers = current.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
+                AppSettings.Instance.NowPlayingPlaybackUsers = current.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
                 AppSettings.Instance.Save();
                 WriteClientLog($"NOW PLAYING START controls {(nowPlayingPlaybackItem.IsChecked ? "enabled" : "disabled")} for {nick}", net);
             });
