@@ -434,11 +434,10 @@ public partial class MainWindow : Window
     {
         var items = new List<CommandPaletteItem>();
 
-        // Add takes searchText before action, but the item constructor takes action first, so keep
-        // the order when editing. Gesture strings are only display text and must be kept in step
-        // with the keys in MainWindow_PreviewKeyDown by hand.
+        // Add takes searchText before action; the item takes them by name. Gesture strings are only
+        // display text and must be kept in step with the keys in MainWindow_PreviewKeyDown by hand.
         void Add(string title, string category, string subtitle, string searchText, Action action, string gesture = "")
-            => items.Add(new CommandPaletteItem(title, category, subtitle, action, searchText, gesture));
+            => items.Add(new CommandPaletteItem { Title = title, Category = category, Description = subtitle, Execute = action, Keywords = searchText, Shortcut = gesture });
 
         Add("Back to Previous Conversation", "Navigation", "Return to the conversation you viewed previously.", "back previous conversation history channel query", () => NavigateConversationHistory(-1), "Alt+Left");
         Add("Forward to Next Conversation", "Navigation", "Move forward again after using Back.", "forward next conversation history channel query", () => NavigateConversationHistory(1), "Alt+Right");

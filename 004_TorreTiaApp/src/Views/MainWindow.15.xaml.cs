@@ -1,6 +1,7 @@
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
+using TorreTia.Core;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -93,12 +94,12 @@ public partial class MainWindow : Window
                 return;
             }
             // An empty or whitespace username falls back to the current nick. Example: no saved
-            // username while connected as "moss" sends "<IdentifyVerb> moss <password>".
+            // username while connected as "moss" sends the convention's identify line for moss.
             string username = string.IsNullOrWhiteSpace(credential.Username)
                 ? net.Client.CurrentNick : credential.Username;
             _ = SendObservedPrivmsgAsync(net, menuSessionGeneration,
                 net.ResolveServicesTarget(nick),
-                $"{convention.IdentifyVerb} {username} {credential.Password}");
+                NetworkServicesCatalog.BuildIdentifyCommand(convention, username, net.Client.CurrentNick, credential.Password));
         }, tooltip: "Logs you into your account with services, using the login details saved for this network.");
 
         // Only a NickServ-style bot gets the full item set. Under any other services nick, the

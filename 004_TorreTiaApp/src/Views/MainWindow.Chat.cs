@@ -275,7 +275,7 @@ public partial class MainWindow
         HideOlderLoggedMessagesPanel();
         var operationCts = new CancellationTokenSource();
         _olderLoggedMessagesAvailabilityCts = operationCts;
-        _ = TaskReliability.Observe(RefreshOlderLoggedMessagesAvailabilityAsync(buffer, earliest, operationCts),
+        TaskReliability.Observe(RefreshOlderLoggedMessagesAvailabilityAsync(buffer, earliest, operationCts),
             $"Older logged messages availability");
     }
 
@@ -384,7 +384,7 @@ public partial class MainWindow
         var operationCts = new CancellationTokenSource();
         _olderLoggedMessagesAutoHideCts = operationCts;
         _olderLoggedMessagesPanelBuffer = buffer;
-        _ = TaskReliability.Observe(AutoHideOlderLoggedMessagesAsync(buffer, operationCts), "Older logged messages auto-hide");
+        TaskReliability.Observe(AutoHideOlderLoggedMessagesAsync(buffer, operationCts), "Older logged messages auto-hide");
     }
 
     private async Task AutoHideOlderLoggedMessagesAsync(BufferViewModel buffer, CancellationTokenSource operationCts)
@@ -515,7 +515,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             // Never let a diagnostic-log failure become another async void.
-            _ = TaskReliability.Observe(Task.Run(() =>
+            TaskReliability.Observe(Task.Run(() =>
                 ErrorLogService.Write("OlderLoggedMessagesLoad", ex)), "older-message load diagnostic");
             if (ReferenceEquals(_olderLoggedMessagesLoadCts, operationCts))
                 _olderLoggedMessagesLoadCts = null;
