@@ -68,7 +68,7 @@ public partial class MainWindow
 
         // Passed to the scan so its progress events can be told apart from those of another scan
         // on the same network.
-        var scanId = Guid.NewGuid();
+        long scanId = Interlocked.Increment(ref _badChannelScanSequence);
         var cancellation = new CancellationTokenSource();
         try
         {
@@ -77,21 +77,26 @@ public partial class MainWindow
             var results = new BadChannelScanWindow(channel, counts.Eligible, counts.KnownOper, 0,
                     ruleCounts.BadChannel, ruleCounts.ChannelCombination)
             { Owner = this };
-            results.CancelRequested += CancelBadChannelScan;
-            results.ReviewActionRequested += (matches, action) => ActBadChannelScanMatchesAsync(net, buf, channel, matches, action);
-            results.BadChannelListRequested += () => OpenBadChannelListById(net, channel);
-            results.ProtectionSettingsRequested += () => OpenChannelProtection(net, channel);
+            var session = new BadChannelScanSession
+            {
+                cancellation = cancellation, net = net, channel = channel, resultsWindow = results,
+                patterns = patterns, scanId = scanId, owner = this
+            };
+            results.CancelRequested += session.CancelScan;
+            results.ReviewActionRequested += session.ApplyManualActionAsync;
+            results.BadChannelListRequested += session.EditScanList;
+            results.ProtectionSettingsRequested += session.OpenChannelProtection;
             // Subscribed only for the lifetime of this scan. The inner finally removes it and
             // CancelRequested again so a finished scan no longer reacts to the window or to later
             // progress.
-            net.BadChannelScanProgressChanged += ApplyBadChannelScanProgress;
-            results.Closed += BadChannelScanClosed;
+            net.BadChannelScanProgressChanged += session.OnScanProgressChanged;
+            results.Closed += session.ResultsWindow_Closed;
             results.Show();
             buf.AddLine(MessageKind.System, "", $"*** Bad-channel scan started: profile {profileSource}; {counts.Eligible} candidate(s) using reply-paced WHOIS; known IRCops excluded, operator status checked; results are review-only.");
 
             try
             {
-                var status = await net.ScanChannelForBadChannelsAsync(channel, scanId, UpdateBadChannelScanPhase, cancellation.Token);
+                var status = await net.ScanChannelForBadChannelsAsync(channel, scanId, session.OnNickQueued, cancellation.Token);
                 results.FinishQueueing(status.CheckedOrQueued, status.Skipped, status.SkippedUnknownOper, status.PendingSkipped, status.Cancelled, status.OutputStalled);
                 buf.AddLine(MessageKind.System, "", status.OutputStalled
                     ? $"*** Bad-channel scan stopped after {status.CheckedOrQueued} check(s) because the IRC server did not answer three WHOIS requests in a row. This usually means WHOIS throttling; try again later."
@@ -113,8 +118,8 @@ public partial class MainWindow
             }
             finally
             {
-                results.CancelRequested -= CancelBadChannelScan;
-                net.BadChannelScanProgressChanged -= ApplyBadChannelScanProgress;
+                results.CancelRequested -= session.CancelScan;
+                net.BadChannelScanProgressChanged -= session.OnScanProgressChanged;
             }
         }
         finally

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         public string channel;
         public BadChannelScanWindow resultsWindow;
         public System.Collections.Generic.List<string> patterns;
-        public System.Guid scanId;
+        public long scanId;
         public MainWindow owner;
 
         internal void
