@@ -709,9 +709,9 @@ public partial class MainWindow
             
         Add("Clones", () => ShowCloneScanResults(net, buf, channel),
             "Finds two or more current channel users sharing the same known host.");
-        Add("Mask...", () => ShowChannelMaskScanPrompt(net, buf, channel),
+        Add("Mask...", () => ShowChannelMaskScan(net, buf, channel),
             "Search by a full or partial nick!ident@host mask, nick, ident, host or account. Wildcards * and ? are supported.");
-        Add("Refresh channel information", () => RefreshChannelInformation(net, buf, channel),
+        Add("Refresh channel information", () => _ = RefreshChannelScanInformationAsync(net, buf, channel),
             "Requests one fresh WHO for this channel. Normal scans use information TorreTia already has and do not WHOIS everyone.");
         Add("Bad channels (slow)...", () => _ = RunBadChannelScanAsync(net, buf, channel),
             "Slowly WHOISes confirmed non-IRCops against the configured bad-channel list. Known IRC operators and unknown-status users are skipped; a live window shows progress, matches and Cancel Scan.");

@@ -388,13 +388,13 @@ public partial class MainWindow
         }));
         quotePanel.Items.Add(new Separator());
 
-        quotePanel.Items.Add(Item("Nick: > message",   () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickQuote)));
-        quotePanel.Items.Add(Item("Nick said: message",() => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickSaid)));
-        quotePanel.Items.Add(Item("> message",         () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.QuoteOnly)));
-        quotePanel.Items.Add(Item("Nick: message",     () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickColon)));
+        quotePanel.Items.Add(Item("Nick: > message",   () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickQuote)));
+        quotePanel.Items.Add(Item("Nick said: message",() => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickSaid)));
+        quotePanel.Items.Add(Item("> message",         () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.QuoteOnly)));
+        quotePanel.Items.Add(Item("Nick: message",     () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickColon)));
 
         if (!string.IsNullOrWhiteSpace(AppSettings.Instance.QuoteReplyCustomTemplate))
-            quotePanel.Items.Add(Item("Custom template", () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.Custom)));
+            quotePanel.Items.Add(Item("Custom template", () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.Custom)));
 
         quotePanel.Items.Add(new Separator());
         quotePanel.Items.Add(Item("Copy default quote", () =>
