@@ -254,7 +254,7 @@ namespace TorreTia.App.Views
                         if (current.Any(h => string.Equals(h, knownHost, StringComparison.OrdinalIgnoreCase)))
                             return;
 
-                        current = current.Concat([knownHost!]).OrderBy(h => h, StringComparer.OrdinalIgnoreCase).ToArray();
+                        current = current.Concat([knownHost!]).OrderBy(h => h, StringComparer.OrdinalIgnoreCase).ToList();
                         AppSettings.Instance.PermanentBanList = current;
                         AppSettings.Instance.Save();
                     }), true,
@@ -509,7 +509,7 @@ namespace TorreTia.App.Views
                 var globalIgnoreTab = person_hasGlobalFullIgnore ? 1 : 0;
                 var globalIgnoreEntry = person_globalEverythingIgnorePatterns ?? person_globalIgnorePatterns;
                 person_ignoreMenu.Items.Add(CreateItem("Manage All networks ignores...", () =>
-                    TryRun("Could not open User Lists", () => OpenListsWindow(net.Profile.Name, globalIgnoreTab, select: identity => DoesAllNetworksPatternMatchForGuiSelection(identity, globalIgnoreEntry))), true,
+                    TryRun("Could not open User Lists", () => OpenUserListsForAllNetworks(globalIgnoreTab, globalIgnoreEntry)), true,
                     "Open User Lists at the matching All networks ignore rule."));
             }
             var communicationMenu = new MenuItem { Header = "Communication" };
@@ -582,7 +582,7 @@ namespace TorreTia.App.Views
                 if (itemStyle != null) notifyItem.Style = itemStyle;
                 communicationMenu.Items.Add(notifyItem);
                 communicationMenu.Items.Add(CreateItem("Manage All networks Nick Watch...", () =>
-                    TryRun("Could not open User Lists", () => OpenListsWindow(net.Profile.Name, 3, select: identity => DoesAllNetworksNotifyMatchForGuiSelection(identity, nick))), true,
+                    TryRun("Could not open User Lists", () => OpenUserListsForAllNetworks(3, nick)), true,
                     "Open User Lists at this All networks Nick Watch entry."));
             }
             else
@@ -693,7 +693,7 @@ namespace TorreTia.App.Views
                         return;
 
                     var current = AppSettings.Instance.PermanentBanList;
-                    current = current.Concat([knownHost]).OrderBy(h => h, StringComparer.OrdinalIgnoreCase).ToArray();
+                    current = current.Concat([knownHost]).OrderBy(h => h, StringComparer.OrdinalIgnoreCase).ToList();
                     AppSettings.Instance.PermanentBanList = current;
                     AppSettings.Instance.Save();
                 });
@@ -712,7 +712,7 @@ namespace TorreTia.App.Views
                         return;
 
                     var current = AppSettings.Instance.TrustedOpMasks;
-                    current = current.Concat([trustedMask]).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToArray();
+                    current = current.Concat([trustedMask]).OrderBy(m => m, StringComparer.OrdinalIgnoreCase).ToList();
                     AppSettings.Instance.TrustedOpMasks = current;
                     AppSettings.Instance.Save();
                 });
@@ -720,7 +720,7 @@ namespace TorreTia.App.Views
             userListsMenu.Items.Add(trustUserMenu);
             AddSeparator(userListsMenu);
             userListsMenu.Items.Add(CreateItem("Manage User Lists...", () =>
-                TryRun("Could not open User Lists", () => OpenListsWindow(net.Profile.Name, 3, select: identity => DoesAllNetworksNotifyMatchForGuiSelection(identity, nick))), true,
+                TryRun("Could not open User Lists", () => new UserListsWindow(ViewModel, net, 3, nick) { Owner = this }.ShowDialog()), true,
                 "Open User Lists for this network to edit entries, reasons, patterns and All networks rules."));
             // Top-level order after this point is User Lists, Communication, then the channel-only
             // status and moderation menus, the Fun menu, and custom and script menus.

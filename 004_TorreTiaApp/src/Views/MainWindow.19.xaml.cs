@@ -592,7 +592,7 @@ public partial class MainWindow : Window
             var match = TriggerService.EvaluateFirst(
                 buffer.Network.Profile.Triggers,
                 triggerLine.Text,
-                triggerLine.From,
+                triggerLine.Sender,
                 isActiveBuffer: buffer.IsActive,
                 isWatchedBuffer: buffer.Kind == BufferKind.Query
                     ? buffer.Network.Profile.WatchBuffers.Contains(buffer.Name, StringComparer.OrdinalIgnoreCase)
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
                 // Trailing underscores are dropped so "moss__" is alerted by "moss". Characters
                 // that are legal in a nick count as part of the word, so "moss: hi" matches but
                 // "mossy" and "moss_bot" do not. Watched channels alert on every line.
-                var nick = System.Text.RegularExpressions.Regex.Escape(buffer.Network.Client.Nick.TrimEnd('_'));
+                var nick = System.Text.RegularExpressions.Regex.Escape(buffer.Network.Client.CurrentNick.TrimEnd('_'));
                 var isWatched = buffer.Network.Profile.WatchBuffers.Contains(buffer.Name.TrimStart('#'), StringComparer.OrdinalIgnoreCase);
                 if (!isWatched &&
                     !System.Text.RegularExpressions.Regex.IsMatch(plainTriggerText,
