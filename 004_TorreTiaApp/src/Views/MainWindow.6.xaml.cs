@@ -209,7 +209,7 @@ public partial class MainWindow
                 return;
 
             var displayChannel = string.IsNullOrWhiteSpace(liveChannel) ? channel : liveChannel.Trim();
-            window.AddResult(new JoinMessageScanResult(DateTimeOffset.Now, normalizedNick, userHost?.Trim() ?? "", displayChannel, source, detail));
+            window.AddResult(normalizedNick, userHost?.Trim() ?? "", $"[{DateTimeOffset.Now:HH:mm:ss}] {displayChannel} · {source}: {detail}");
 
             var bullet = surface ? "• " : "  • ";
             scanBuffer.AddLine(MessageKind.System, "", $"{bullet}{source} from {(normalizedNick == "(unknown)" ? "unknown sender" : $"{normalizedNick} ({userHost?.Trim()})")}: {detail}");
@@ -772,6 +772,7 @@ public partial class MainWindow
         }
         else
         {
+            var cloneScan = new CloneScanContext { win = win, net = net, scanGeneration = scanGeneration, channel = channel, buf = buf, owner = this };
             foreach (var (host, nicks) in groups)
             {
                 var headerRow = new DockPanel { Margin = new Thickness(0, 10, 0, 4), LastChildFill = true };
@@ -788,11 +789,16 @@ public partial class MainWindow
                 var groupKickBan = CreateCloneGroupActionButton("Kick + Ban All", canModerateGroup);
                 groupKickBan.ToolTip = canModerateGroup ? "Sets one host ban for this shared host, then kicks every nick shown in the group." : "You need channel operator/moderator privileges to ban and kick these users.";
 
-                // The warning goes to the channel as a whole and does not use the group's host or
-                // nicks.
-                groupWarn.Click += (_, _) => { _ = PostWarningCommandAsync(net, buf, channel); };
-                groupKick.Click += (_, _) => { _ = KickAllCloneNicksAsync(net, buf, channel, nicks, scanGeneration); };
-                groupKickBan.Click += (_, _) => { _ = KickBanAllCloneNicksAsync(net, buf, channel, host, nicks, scanGeneration); };
+                // The warning names the group's nicks in the channel; Warn must come first in the
+                // button list, as it only needs a live session.
+                var cloneButtons = new CloneGroupButtons
+                {
+                    groupButtons = new[] { groupWarn, groupKick, groupKickBan },
+                    group = new CloneGroupContext { nicks = nicks, host = host, scan = cloneScan }
+                };
+                groupWarn.Click += cloneButtons.Warn_Click;
+                groupKick.Click += cloneButtons.KickAll_Click;
+                groupKickBan.Click += cloneButtons.KickBanAll_Click;
 
                 groupButtons.Children.Add(groupWarn);
                 groupButtons.Children.Add(groupKick);
