@@ -334,9 +334,9 @@ public partial class MainWindow
                 // the finally for every exit path.
                 activeClient.PrivateLineReceived += ProbeLine;
                 activeClient.Error += OnError;
-                void OnError(string error)
+                void OnError(ClientErrorEventArgs error)
                 {
-                    lastIrcError = MircTextFormatter.StripFormatting(error);
+                    lastIrcError = MircTextFormatter.StripFormatting(error.Message);
                     buf.AddLine(MessageKind.System, "", $"  • IRC error during probe: {lastIrcError}");
                 }
 
