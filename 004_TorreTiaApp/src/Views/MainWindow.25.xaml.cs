@@ -61,6 +61,7 @@ namespace TorreTia.App.Views
         internal TextBlock StatusReminderText = null!;
         internal Border StatusNowPlayingWidget = null!;
         internal TextBlock StatusNowPlayingText = null!;
+        internal TextBlock StatusMessage = null!;
         internal ColumnDefinition PeopleGapColumn = null!;
         internal ColumnDefinition NickListColumn = null!;
         internal TextBox SidebarConversationSearchBox = null!;
@@ -319,6 +320,7 @@ namespace TorreTia.App.Views
             StatusNowPlayingText = new TextBlock();
             StatusNowPlayingWidget = new Border { Child = StatusNowPlayingText };
 
+            StatusMessage = new TextBlock();
             var statusBar = new StackPanel { Orientation = Orientation.Horizontal };
             AddLayoutChildren(statusBar,
                 StatusConnectionWidget,
@@ -328,7 +330,8 @@ namespace TorreTia.App.Views
                 StatusUnreadWidget,
                 StatusMutedWidget,
                 StatusReminderWidget,
-                StatusNowPlayingWidget);
+                StatusNowPlayingWidget,
+                StatusMessage);
 
             var closePrivateMessagesButton = LayoutButton("Close Private Messages", ClosePrivateMessages_Click);
             var resetMenu = new ContextMenu();
