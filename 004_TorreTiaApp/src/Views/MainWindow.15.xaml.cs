@@ -170,7 +170,7 @@ public partial class MainWindow : Window
                 enabled: !isDalnet,
                 tooltip: "Logs you out of your account without disconnecting - the opposite of Identify Now.");
 
-            MenuItem accessMenu = AddSubMenu(nickMenu, "Access List");
+            MenuItem accessMenu = AddSubmenu(nickMenu, "Access List");
             AddMenuItem(accessMenu, "List", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, "ACCESS LIST"),
                 tooltip: "Shows the hostmasks allowed to identify to your account without a password.");
             AddMenuItem(accessMenu, "Add...", () => ShowTextInputDialog("Add Access Entry", "ACCESS ADD",
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             // and value pair instead of a submenu.
             if (isAnope)
             {
-                MenuItem setMenu = AddSubMenu(nickMenu, "Set");
+                MenuItem setMenu = AddSubmenu(nickMenu, "Set");
                 AddMenuItem(setMenu, "Email...", () => ShowTextInputDialog("Change Email", $"SET {who} EMAIL",
                     (email, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET {who} EMAIL {email}"), "Email address"),
                     tooltip: "Changes the email address associated with your account.");
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
             }
             else if (!isDalnet)
             {
-                MenuItem setMenu = AddSubMenu(nickMenu, "Set");
+                MenuItem setMenu = AddSubmenu(nickMenu, "Set");
                 AddMenuItem(setMenu, "Email...", () => ShowTextInputDialog("Change Email", "SET EMAIL",
                     (email, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET EMAIL {email}"), "Email address"),
                     tooltip: "Changes the email address associated with your account.");
