@@ -119,6 +119,19 @@ public partial class MainWindow
         void Hop() => TaskReliability.Observe(HopChannelAsync(net, channel), "Channel quick-action hop");
         void Part() => TaskReliability.Observe(PartChannelAsync(), "Channel quick-action part");
         void Rejoin() => TaskReliability.Observe(RejoinChannelAsync(), "Channel quick-action rejoin");
+
+        Add("Channel Info", OpenChannelInfo, tooltip: "Shows this channel's topic, modes and members.");
+        Add("Channel Settings...", OpenChannelSettings);
+        Add("Channel Protection...", OpenProtection);
+        Add("Protection Evidence...", OpenProtectionEvidence);
+        Add("Activity Timeline", OpenActivityTimeline);
+        Add("My History Here", OpenMyHistory);
+        AddSeparator();
+        Add("Copy Topic", CopyTopic, enabled: topicText.Length > 0);
+        AddSeparator();
+        Add("Hop (Leave and Rejoin)", Hop);
+        Add("Rejoin", Rejoin);
+        Add("Leave Channel...", Part);
     }
 
     private void AddAnopeChanServMenu(
@@ -473,5 +486,88 @@ public partial class MainWindow
             // services unchanged.
             Send(target, AnopeCommands.EntryMsgDel(channel, p.ResultName));
         }
+
+        // My Access records this user's level on the channel, saved with the network profiles;
+        // the items below are shown by that level and by the detected services.
+        var myAccessMenu = AddParent(chanServMenu, "My Access");
+        foreach (var lvl in levels)
+        {
+            Add(myAccessMenu, Describe(lvl), () =>
+            {
+                net.SetMyAccessLevel(channel, lvl);
+                if (!ViewModel.TrySaveProfiles())
+                    displayBuffer.AddLine(MessageKind.Error, "",
+                        "*** My Access was set for this session, but TorreTia could not save it. Try again before restarting.");
+            });
+        }
+        ChanServSeparator();
+        Add(chanServMenu, "Info", Info);
+        Add(chanServMenu, "Access List", Access);
+        Add(chanServMenu, "Register Channel...", RegisterAnope, visible: isAnope);
+        Add(chanServMenu, "Register Channel...", RegisterDalnet, visible: isDalnet && !isAnope);
+        Add(chanServMenu, "Register Channel", RegisterAtheme, visible: !isDalnet && !isAnope);
+        Add(chanServMenu, "Invite Me", Invite, visible: HasLevel("AOP"));
+        Add(chanServMenu, "Set Topic...", Topic, visible: HasLevel("AOP"));
+        if (HasLevel("AOP") && (isDalnet || isAnope || isAtheme))
+        {
+            var hopMenu = AddParent(chanServMenu, "HOP List");
+            Add(hopMenu, "List", ListHop);
+            Add(hopMenu, "Add...", AddHop);
+            Add(hopMenu, "Del...", DelHop);
+        }
+        if (isDalnet && HasLevel("AOP"))
+        {
+            var managerMenu = AddParent(chanServMenu, "Manager List");
+            Add(managerMenu, "List", ManagerList);
+            Add(managerMenu, "List (detailed)", ManagerXList);
+            Add(managerMenu, "Add...", ManagerAdd, visible: HasLevel("Founder"));
+            Add(managerMenu, "Remove...", ManagerDel, visible: HasLevel("Founder"));
+            Add(managerMenu, "Wipe Entire List...", ManagerWipe, visible: HasLevel("Founder"));
+            var xflagsMenu = AddParent(chanServMenu, "XFlags");
+            Add(xflagsMenu, "View Current Settings", XFlagView);
+            Add(xflagsMenu, "Reset to Default", XFlagDefault, visible: HasLevel("Founder"));
+            Add(xflagsMenu, "Set to Recommended (anti-flood)", XFlagRecommended, visible: HasLevel("Founder"));
+            Add(xflagsMenu, "Set Custom...", XFlagSet, visible: HasLevel("Founder"));
+            Add(chanServMenu, "Mass Deop Channel...", MassDeop);
+        }
+        if (HasLevel("SOP"))
+        {
+            var akickMenu = AddParent(chanServMenu, "AKick");
+            Add(akickMenu, "List", AkickListFn);
+            Add(akickMenu, "Add...", AkickAdd);
+            Add(akickMenu, "Del...", AkickDel);
+            if (isAtheme)
+            {
+                var bansMenu = AddParent(chanServMenu, "Bans");
+                Add(bansMenu, "Search...", BanSearch);
+                Add(bansMenu, "Clear All...", BanClear);
+            }
+            Add(chanServMenu, "Count", Count, visible: isDalnet || isAtheme);
+            Add(chanServMenu, "Get Key", GetKey, visible: isAtheme || isAnope);
+            Add(chanServMenu, "Channel Status", Suspend, visible: isAtheme || isAnope);
+            Add(chanServMenu, "Sync Channel", Sync, visible: isAtheme || isAnope);
+            Add(chanServMenu, "Mass Kick (evacuate channel)...", MassKick, visible: isDalnet);
+        }
+        if (HasLevel("Founder") && isAnope)
+        {
+            var setMenu = AddParent(chanServMenu, "Set");
+            Add(setMenu, "Description...", SetDescription);
+            Add(setMenu, "Mode Lock...", SetModeLock);
+            Add(setMenu, "URL...", SetUrl);
+            Add(setMenu, "Email...", SetEmail);
+            AnopeSetToggle(setMenu, "Keep Topic", AnopeCommands.SetKeepTopic, "When on, the topic is remembered and restored even if the channel empties out completely.");
+            AnopeSetToggle(setMenu, "Private", AnopeCommands.SetPrivate, "When on, hides this channel from the LIST command.");
+            AnopeSetToggle(setMenu, "Restricted", AnopeCommands.SetRestricted, "When on, only people with access can join this channel at all.");
+            AnopeSetToggle(setMenu, "Secure", AnopeCommands.SetSecure, "When on, only hostmasks on the access list can gain status.");
+            AnopeSetToggle(setMenu, "Secure Ops", AnopeCommands.SetSecureOps, "When on, only people with real access can be opped.");
+            AnopeSetToggle(setMenu, "Peace", AnopeCommands.SetPeace, "When on, users can't use ChanServ commands against others who outrank them.");
+            AnopeSetToggle(setMenu, "Persist", AnopeCommands.SetPersist, "When on, the channel stays alive even when completely empty.");
+            var entryMenu = AddParent(chanServMenu, "Entry Message");
+            Add(entryMenu, "List", AnopeEntryMsg);
+            Add(entryMenu, "Add...", AnopeEntryMsgAdd);
+            Add(entryMenu, "Delete...", AnopeEntryMsgDel);
+        }
+        // The Services menu is attached only after all its items are added.
+        menu.Items.Add(chanServMenu);
     }
 }
