@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
@@ -154,7 +155,7 @@ public partial class ThemeBuilderWindow : Window
         ValidationText.Text = string.Empty;
         // This is a live preview only. Apply & Save persists it, and OnClosing replaces it with
         // the restore point.
-        try { _themeManager.Apply(theme, save: false); }
+        try { _themeManager.Apply(theme, persist: false); }
         catch (Exception ex) { ValidationText.Text = "Preview failed: " + ex.Message; }
     }
 
@@ -315,7 +316,7 @@ public partial class ThemeBuilderWindow : Window
         {
             // A false result means the theme is active but not saved. The baseline and restore
             // point stay as they were, so the window stays marked unsaved.
-            if (_themeManager.Apply(theme, save: true))
+            if (_themeManager.Apply(theme, persist: true))
             {
                 // This becomes the new restore point, so closing keeps the saved theme instead of
                 // reverting. The font settings are read after Apply so the restore point includes
@@ -373,6 +374,6 @@ public partial class ThemeBuilderWindow : Window
         _allowClose = true;
         AppSettings.Instance.MessageFontFamily = _restoreFontFamily;
         AppSettings.Instance.MessageFontSize = _restoreFontSize;
-        _themeManager.Apply(_restoreTheme, save: false);
+        _themeManager.Apply(_restoreTheme, persist: false);
     }
 }
