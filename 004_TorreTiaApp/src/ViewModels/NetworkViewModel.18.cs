@@ -1,5 +1,3 @@
-using TorreTia.App.Controls;
-using TorreTia.App.Dialogs;
 using TorreTia.App.Services;
 using TorreTia.Core;
 using TorreTia.PluginApi;
@@ -515,7 +513,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             || !Client.IrcEquals(e.FromNick, "*status"))
             return false;
         foreach (ZncListChansEntry entry in ZncListChansParser.ExtractEntries(
-                     e.Text, Client.NormalizeMembershipChannel, IrcClient.IsChannelName))
+                     e.Text, Client.NormalizeMembershipChannel, Client.IsChannelName))
         {
             // Some ZNC broadcasts repeat the same status command for each attached client.
             // Do not let a later, identical line erase an already-actionable joined status.

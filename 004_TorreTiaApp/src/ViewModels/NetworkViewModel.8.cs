@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Windows;
-using TorreTia.App.Controls;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.Core;
@@ -292,11 +291,11 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         if (_simulationOutputCoalescing.TryGetValue(key, out var state))
         {
-            if (now - state.LastVisible < SimulationOutputCoalesceWindow)
+            if (now - state.LastAt < SimulationOutputCoalesceWindow)
             {
                 // LastVisible is kept, not moved to now. A constant stream of triggers therefore
                 // still shows one line per window rather than being hidden forever.
-                _simulationOutputCoalescing[key] = (state.LastVisible, state.Suppressed + 1);
+                _simulationOutputCoalescing[key] = (state.LastAt, state.Suppressed + 1);
                 return true;
             }
 
@@ -312,7 +311,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // Evicts 1024 entries with the oldest LastVisible, which may discard pending
             // suppressed counts for those keys.
             foreach (var oldKey in _simulationOutputCoalescing
-                         .OrderBy(x => x.Value.LastVisible)
+                         .OrderBy(x => x.Value.LastAt)
                          .Take(Math.Max(1, 4096 / 4))
                          .Select(x => x.Key)
                          .ToList())
@@ -362,7 +361,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         triggerText,
                         "protection exception",
                         string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                            ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                            ? GetCensorDisplaySpans(channel, triggerText)
                             : null);
                 }
 
@@ -390,7 +389,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         triggerText,
                         "protection exception",
                         string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                            ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                            ? GetCensorDisplaySpans(channel, triggerText)
                             : null);
                 }
 
@@ -416,7 +415,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     triggerText,
                     $"immune ({reason})",
                     string.Equals(category, "Censor", StringComparison.OrdinalIgnoreCase)
-                        ? GetCensorDisplaySpans(channel, triggerText, traceFalsePositive: true)
+                        ? GetCensorDisplaySpans(channel, triggerText)
                         : null);
             }
 

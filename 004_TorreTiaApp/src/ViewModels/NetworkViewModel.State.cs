@@ -632,13 +632,13 @@ public sealed partial class NetworkViewModel
     /// <summary>Channel names compared the server's way (CASEMAPPING).</summary>
     private bool ChannelMatches(string a, string b) => Client.IrcEquals(a, b);
 
-    /// <summary>Glob match (* and ?) of an IRC name, folded with the server's case mapping.</summary>
-    private bool MatchesWildcardPattern(string pattern, string value)
+    /// <summary>Glob match (* and ?) of an IRC name or mask, folded with the rfc1459 case mapping.</summary>
+    private static bool MatchesWildcardPattern(string pattern, string value)
     {
-        if (string.IsNullOrEmpty(pattern)) return false;
-        var regex = "^" + System.Text.RegularExpressions.Regex.Escape(Client.FoldIrcIdentifier(pattern))
+        if (string.IsNullOrEmpty(pattern) || value is null) return false;
+        var regex = "^" + System.Text.RegularExpressions.Regex.Escape(IrcCaseMapping.Fold(pattern, "rfc1459"))
             .Replace("\\*", ".*").Replace("\\?", ".") + "$";
-        return System.Text.RegularExpressions.Regex.IsMatch(Client.FoldIrcIdentifier(value), regex,
+        return System.Text.RegularExpressions.Regex.IsMatch(IrcCaseMapping.Fold(value, "rfc1459"), regex,
             System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }
 
@@ -745,4 +745,336 @@ public sealed partial class NetworkViewModel
         if (text.Contains("End of /STATS", StringComparison.OrdinalIgnoreCase)) _statsKRouteUntil = DateTimeOffset.MinValue;
         return true;
     }
+
+    // ---- Session display and bookkeeping -------------------------------------------------------
+
+    private string _status = "";
+    private string _currentServerDisplay = "Unknown";
+    private string _ircLagDisplay = "-";
+    private int _outboundMessageCount;
+    private string _sentThisHourDisplay = "0";
+    private bool _persistedWasConnected;
+    private DateTimeOffset? _connectedSessionStartedAt;
+    private DateTimeOffset? _lastConnectionSession;
+    private string _connectedSinceDisplay = "-";
+    private bool _processCompletedNetsplitReconcile;
+    private bool _scheduledReconnectDuringNetsplit;
+    private bool _isDisposed;
+    private readonly object _playbackSummarySync = new();
+
+    /// <summary>Channels a join was sent for and not yet confirmed.</summary>
+    private HashSet<string> PendingChannelJoin { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>One line telling the network and its connection state.</summary>
+    public string Status
+    {
+        get => _status;
+        private set => SetField(ref _status, value);
+    }
+
+    public string CurrentServerDisplay
+    {
+        get => _currentServerDisplay;
+        private set => SetField(ref _currentServerDisplay, value);
+    }
+
+    public string IrcLagDisplay
+    {
+        get => _ircLagDisplay;
+        private set => SetField(ref _ircLagDisplay, value);
+    }
+
+    public string SentThisHourDisplay => _sentThisHourDisplay;
+
+    /// <summary>Writes a client-side line into a buffer.</summary>
+    private static void AddChatMessage(BufferViewModel buffer, MessageKind kind, string text)
+        => buffer.AddLine(kind, "", text);
+
+    /// <summary>Tells bindings that the session counters changed; they are kept for this run only.</summary>
+    private void PersistSessionStatistics() => OnPropertyChanged(nameof(SentThisHourDisplay));
+
+    /// <summary>Shows whether SASL is configured; the result of the exchange is set when it arrives.</summary>
+    private void UpdateSaslHealthStatus()
+        => SaslHealthDisplay = string.IsNullOrWhiteSpace(Profile.SaslUsername) && !Profile.BncUseSasl ? "Not configured" : "Pending";
+
+    /// <summary>Resets the services login record for a new session.</summary>
+    private void UpdateServicesIdentificationStatus()
+    {
+        if (_lastServicesIdentifySuccess is null)
+            LastServicesIdentifyMessage = Profile.AutoIdentify
+                ? "Waiting for the services login of this session."
+                : "Automatic services login is off for this network.";
+    }
+
+    /// <summary>
+    /// Runs one reconnect step; a step that has not finished after 30 seconds is logged and left to
+    /// finish on its own, and a cancelled step ends quietly.
+    /// </summary>
+    private async Task RunReconnectTimingWithTimeoutAsync(string label, Func<Task> work, CancellationToken ct)
+    {
+        var task = work();
+        try
+        {
+            var finished = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(30), ct)).ConfigureAwait(false);
+            if (!ReferenceEquals(finished, task))
+            {
+                if (!ct.IsCancellationRequested)
+                    ErrorLogService.Write($"{label} on {DisplayLabel}", new TimeoutException($"{label} took longer than 30 seconds."));
+                return;
+            }
+            await task.ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+        }
+    }
+
+    /// <summary>A temporary part forgets the channel for the automatic rejoin after reconnect.</summary>
+    private void ForgetJoinedChannelForAutoRestore(string channel)
+    {
+        lock (_joinedChannelSync)
+        {
+            _joinedChannelsThisConnection.Remove(channel);
+            _joinedChannelKeysThisConnection.Remove(channel);
+            _channelsToRestoreAfterReconnect.Remove(channel);
+            _channelKeysToRestoreAfterReconnect.Remove(channel);
+        }
+    }
+
+    /// <summary>Remembers a NOTICE the user sent (raw "NOTICE target :text"), so its echo is not shown twice.</summary>
+    private void RecordOutgoingNoticeEcho(string line)
+    {
+        if (!line.StartsWith("NOTICE ", StringComparison.OrdinalIgnoreCase)) return;
+        var rest = line[7..];
+        var space = rest.IndexOf(' ');
+        if (space <= 0) return;
+        var text = rest[(space + 1)..];
+        RememberOutgoingNotice(rest[..space], text.StartsWith(':') ? text[1..] : text);
+    }
+
+    /// <summary>Opens (or finds) the query buffer for a nick, selecting it when asked.</summary>
+    private BufferViewModel EnsureConversationBuffer(string nick, bool activate)
+    {
+        var buffer = GetOrCreateBuffer(nick, BufferKind.Query);
+        if (activate) SelectedBuffer = buffer;
+        return buffer;
+    }
+
+    /// <summary>The oper buffer a traffic category lands in, made visible.</summary>
+    private BufferViewModel GetOrCreateOpsBufferForCategory(OperatorTrafficCategory category)
+    {
+        var buffer = SelectOperBuffer(category, AppSettings.Instance);
+        EnsureBufferVisible(buffer);
+        return buffer;
+    }
+
+    /// <summary>Puts back a draft saved for this buffer's conversation on this logical target.</summary>
+    private void RestoreTargetScopedDraft(BufferViewModel buffer)
+    {
+        if (_targetScopedDrafts.TryTake(BuildLogicalTargetKey(), buffer.Kind, buffer.Name, out var draft) && string.IsNullOrEmpty(buffer.DraftText))
+            buffer.DraftText = draft;
+    }
+
+    /// <summary>Orders the channel section by the saved sidebar order, unknown channels last by name.</summary>
+    private void ApplyChannelSort()
+    {
+        var order = Profile.SidebarBufferOrder;
+        int Rank(BufferViewModel b)
+        {
+            var index = order.FindIndex(w => string.Equals(w, "channel:" + b.Name, StringComparison.OrdinalIgnoreCase));
+            return index < 0 ? int.MaxValue : index;
+        }
+        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(b => b.Kind == BufferKind.Channel)
+            .OrderBy(Rank).ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase).ToList());
+    }
+
+    /// <summary>
+    /// The automatic answer to an incoming DCC offer under a policy: "Reject" refuses every offer,
+    /// "AllowList" accepts only the nicks listed in the DCC allow list, and "Ask" leaves it to the
+    /// user.
+    /// </summary>
+    private (bool Accept, string Reason) GetIncomingDccDecision(string policy, string nick)
+    {
+        if (string.Equals(policy, "Reject", StringComparison.Ordinal))
+            return (false, "DCC policy rejects all offers");
+        if (string.Equals(policy, "AllowList", StringComparison.Ordinal))
+        {
+            var allowed = AppSettings.Instance.DccAllowedSenders
+                .Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return allowed.Any(a => Client.IrcEquals(a, nick))
+                ? (true, "")
+                : (false, $"{nick} is not on the DCC allow list");
+        }
+        return (true, "");
+    }
+
+    /// <summary>True unless the user asked for the disconnect or the network is closing, so the client will reconnect.</summary>
+    private bool IsClientReconnectPendingOrRunning => !_intentionalDisconnect && !_isClosing && !_isRetired;
+
+    private void NickWatchChannelTimer_Tick(object? sender, EventArgs e) => PollWatchedNickChannels();
+
+    /// <summary>
+    /// Flushes playback lines queued while the session was not yet Connected; a flush already
+    /// scheduled is left to run.
+    /// </summary>
+    private Task DrainHistoricalPlaybackQueueAsync(CancellationToken ct)
+    {
+        if (!ct.IsCancellationRequested && !_historicalPlaybackQueue.IsEmpty
+            && Interlocked.Exchange(ref _historicalPlaybackFlushScheduled, 1) == 0)
+            DispatchIfActive(FlushHistoricalPlaybackMessages, DispatcherPriority.Background);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The label of a Bahamut RWHO output field flag; flags without a known name show the letter.</summary>
+    private static string RwhoFieldLabel(char flag) => flag switch
+    {
+        'n' => "Nick",
+        'u' => "User",
+        'h' => "Host",
+        'i' => "IP",
+        's' => "Server",
+        'f' => "Flags",
+        'c' => "Channel",
+        'd' => "Hops",
+        't' => "Signon",
+        'm' => "Modes",
+        'g' => "Real name",
+        _ => "Field " + flag,
+    };
+
+    /// <summary>
+    /// A combo word or pattern made comparable the way phrase protection does it (substitutions
+    /// folded, punctuation dropped, lower case); a pattern keeps its * and ? wildcards.
+    /// </summary>
+    private static string NormalizeComboToken(string value, bool normalizePunctuation, bool foldCommonSubstitutions, bool isPattern)
+    {
+        if (!isPattern) return PhraseProtectionMatcher.NormalizeText(value, normalizePunctuation, foldCommonSubstitutions, caseSensitive: false);
+        var sb = new System.Text.StringBuilder(value.Length);
+        foreach (var ch in value)
+            sb.Append(ch is '*' or '?' ? ch.ToString() : PhraseProtectionMatcher.NormalizeText(ch.ToString(), normalizePunctuation, foldCommonSubstitutions, caseSensitive: false));
+        return sb.ToString();
+    }
+
+    // ---- Connection lifecycle ------------------------------------------------------------------
+
+    /// <summary>Oper-buffer lines from an earlier connection younger than this are kept after a reconnect.</summary>
+    private static readonly TimeSpan ReconnectRareOccurrenceMinimumAge = TimeSpan.FromMinutes(30);
+
+    private bool _isMotdInFlight;
+    private readonly List<string> _diagnosticEvents = [];
+
+    /// <summary>Where the MOTD is shown: the server buffer.</summary>
+    private BufferViewModel MotdBuffer => ServerBuffer;
+
+    /// <summary>Ends a MOTD capture that a disconnect or reconnect cut short.</summary>
+    private void ResetMotdCapture(BufferViewModel buffer) => _isMotdInFlight = false;
+
+    /// <summary>
+    /// After a reconnect, drops the lines of an oper buffer that came before this connection and
+    /// are older than minimumAge, so stale one-off notices of the previous connection do not pile up.
+    /// </summary>
+    private void PrunePreviousConnectionRareOccurrences(BufferViewModel buffer, TimeSpan minimumAge)
+    {
+        var cutoff = DateTimeOffset.Now - minimumAge;
+        var sessionStart = _liveSessionStartedUtc;
+        for (int i = buffer.Messages.Count - 1; i >= 0; i--)
+        {
+            var line = buffer.Messages[i];
+            if (line.Timestamp < cutoff && line.Timestamp < sessionStart) buffer.Messages.RemoveAt(i);
+        }
+    }
+
+    /// <summary>Where a transport diagnostic came from.</summary>
+    private enum DiagnosticEventSource
+    {
+        Diagnostics,
+        WebSocket,
+    }
+
+    /// <summary>Failures, refusals and time-outs are important; other transport chatter is not.</summary>
+    private static bool IsImportantDiagnosticEvent(string message)
+        => message.Contains("fail", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("error", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("refused", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("timed out", StringComparison.OrdinalIgnoreCase)
+        || message.Contains("timeout", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Keeps a transport diagnostic in the server buffer's diagnostics (the last 500); an
+    /// important one is also written to the server buffer.
+    /// </summary>
+    private void RecordDiagnosticEvent(string message, bool important, DiagnosticEventSource source)
+    {
+        var entry = $"{DateTimeOffset.Now:HH:mm:ss} [{source}] {message}";
+        DispatchIfActive(() =>
+        {
+            ServerBuffer.Diagnostics.Add(entry);
+            if (ServerBuffer.Diagnostics.Count > 500) ServerBuffer.Diagnostics.RemoveAt(0);
+            if (important) ServerBuffer.AddLine(MessageKind.System, "", "*** " + message);
+        });
+    }
+
+    /// <summary>On disconnect, channel buffers stop showing membership; their topics are announced again on rejoin.</summary>
+    private void ClearDisconnectedChannelPresenceAndTopicState()
+    {
+        foreach (var buffer in Buffers.Where(b => b.Kind == BufferKind.Channel && !b.IsRetired))
+            buffer.IsJoinedChannel = false;
+        _announcedTopicSnapshots.Clear();
+        lock (_joinedChannelSync) _joinedChannelsThisConnection.Clear();
+    }
+
+    /// <summary>
+    /// Ends the automatic background WHO review of channel user lists when the connection is lost:
+    /// waiting channels are released and forgotten. With a target buffer, the number of channels
+    /// left unreviewed is reported there.
+    /// </summary>
+    private void CompleteAutomaticUserListReviewAfterDisconnect(BufferViewModel? target = null)
+    {
+        var pending = _backgroundChannelWhoCompletions.Count + _ialWhoQueued.Count;
+        foreach (var key in _backgroundChannelWhoCompletions.Keys.ToList())
+        {
+            if (_backgroundChannelWhoCompletions.TryRemove(key, out var completion)) completion.TrySetResult(false);
+        }
+        _ialWhoQueued.Clear();
+        _backgroundChannelWhoRequestedThisSession.Clear();
+        if (target is not null && pending > 0)
+            target.AddLine(MessageKind.System, "", $"*** Automatic user-list review stopped by the disconnect ({pending} channel{(pending == 1 ? "" : "s")} not reviewed).");
+    }
+
+    /// <summary>Marks every channel whose WHO was still queued or awaited as interrupted, so diagnostics show where it stopped.</summary>
+    private void FlushBatchedIalWhoObservations()
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var entry in _ialWhoChannelStatus.ToArray())
+        {
+            if (entry.Value.LastTransport == "queued" || entry.Value.LastTransport.StartsWith("WHO attempt", StringComparison.Ordinal))
+                _ialWhoChannelStatus[entry.Key] = (entry.Value.Count, now, "interrupted: disconnected");
+        }
+    }
+
+    // ---- IAL WHO diagnostics (/ial) ------------------------------------------------------------
+
+    /// <summary>WHO requests awaiting their end reply, and when a WHO last completed.</summary>
+    public (int Pending, DateTimeOffset? LastWho) GetIalWhoDiagnostics()
+        => (_backgroundChannelWhoCompletions.Count, _lastIalWhoCompletedUtc);
+
+    /// <summary>The background WHO queue: queued, completed, waiting and failed channels, the next channel and the WHOs in flight.</summary>
+    public (int Queued, long Completed, int Pending, long Failed, string NextChannel, int Active) GetIalWhoQueueDiagnostics()
+    {
+        var queued = _ialWhoQueued.Count;
+        var active = _backgroundChannelWhoCompletions.Count;
+        return (queued, Interlocked.Read(ref _ialWhoCompletedChannels), Math.Max(0, queued - active),
+            Interlocked.Read(ref _ialWhoFailedChannels), _ialWhoQueued.Keys.FirstOrDefault() ?? "-", active);
+    }
+
+    /// <summary>The WHO request and reply counters of this network.</summary>
+    public (long Started, long Replies, long Parsed, long Stored, long ParseFailed, long Failures) GetIalWhoCounters()
+        => (Interlocked.Read(ref _ialWhoSent), Interlocked.Read(ref _ialWhoReplies), Interlocked.Read(ref _ialWhoParsed),
+            Interlocked.Read(ref _ialWhoPopulated), Interlocked.Read(ref _ialWhoParsingFailures), Interlocked.Read(ref _ialWhoTimeouts));
+
+    /// <summary>The last background WHO state of a channel, with the rows it returned.</summary>
+    public string GetIalWhoStatus(string channel)
+        => _ialWhoChannelStatus.TryGetValue(channel, out var status)
+            ? $"{status.LastTransport}; {status.Count} row{(status.Count == 1 ? "" : "s")}"
+            : "no WHO queued";
 }
