@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using TorreTia.App.Models;
 using TorreTia.App.Services;
-using TorreTia.Core.IRC;
 
 namespace TorreTia.App.Views;
 

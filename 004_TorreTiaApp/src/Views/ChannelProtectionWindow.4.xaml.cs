@@ -128,7 +128,7 @@ public partial class ChannelProtectionWindow : Window
         switch (CategoryCombo.SelectedItem as string)
         {
             case "Nickname protection":
-                CommitNicknameProtectionFields();
+                CommitNicknameProtectionFields(persist: false);
                 break;
             case "Host / ident / account protection":
                 IdentityProtectionCategory_Changed(this, new RoutedEventArgs());

@@ -320,7 +320,7 @@ public partial class ChannelProtectionWindow
     private void NicknameProtectionActions_Click(object sender, RoutedEventArgs e)
     {
         var profile = GetSelectedProfile();
-        var actionsWindow = new ProtectionActionsWindow(profile.NicknameProtection.Actions, "Nickname protection", readOnly: false)
+        var actionsWindow = new ProtectionActionsWindow(profile.NicknameProtection.Actions, "Nickname protection", editingGlobalDefaults: false)
         {
             Owner = this
         };
@@ -474,7 +474,7 @@ public partial class ChannelProtectionWindow
     private void IdentityProtectionActions_Click(object sender, RoutedEventArgs e)
     {
         var profile = GetSelectedProfile();
-        var actionsWindow = new ProtectionActionsWindow(profile.UserIdentityProtection.Actions, "Host / ident / account protection", readOnly: false)
+        var actionsWindow = new ProtectionActionsWindow(profile.UserIdentityProtection.Actions, "Host / ident / account protection", editingGlobalDefaults: false)
         {
             Owner = this
         };
@@ -545,7 +545,7 @@ public partial class ChannelProtectionWindow
         // Pending field edits are committed and saved before the actions dialog opens.
         MentionSpamProtectionCategory_Changed(sender, e);
         var profile = GetSelectedProfile();
-        var actionsWindow = new ProtectionActionsWindow(profile.MentionSpamProtection.Actions, "Mass-highlight / mention spam", readOnly: false)
+        var actionsWindow = new ProtectionActionsWindow(profile.MentionSpamProtection.Actions, "Mass-highlight / mention spam", editingGlobalDefaults: false)
         {
             Owner = this
         };
@@ -596,7 +596,7 @@ public partial class ChannelProtectionWindow
         // Commits the visible CTCP fields before opening the actions dialog.
         CtcpAbuseProtectionCategory_Changed(sender, e);
         var profile = GetSelectedProfile();
-        var actionsWindow = new ProtectionActionsWindow(profile.CtcpAbuseProtection.Actions, "CTCP abuse protection", readOnly: false)
+        var actionsWindow = new ProtectionActionsWindow(profile.CtcpAbuseProtection.Actions, "CTCP abuse protection", editingGlobalDefaults: false)
         {
             Owner = this
         };

@@ -47,11 +47,11 @@ namespace TorreTia.App.Views
 
         private void GlobalProtectionNumber_LostFocus(object sender, RoutedEventArgs e)
         {
-            _settings.ChannelFloodWarnThreshold = ParseInt(GlobalFloodWarnBox, _settings.ChannelFloodWarnThreshold, 1, 100000);
-            _settings.ChannelFloodKickThreshold = ParseInt(GlobalFloodKickBox, _settings.ChannelFloodKickThreshold, 1, 100000);
-            _settings.ChannelFloodWindowSeconds = ParseInt(GlobalFloodWindowBox, _settings.ChannelFloodWindowSeconds, 1, 100000);
+            _settings.ChannelFloodWarnThreshold = ParseIntInRange(GlobalFloodWarnBox, _settings.ChannelFloodWarnThreshold, 1, 100000);
+            _settings.ChannelFloodKickThreshold = ParseIntInRange(GlobalFloodKickBox, _settings.ChannelFloodKickThreshold, 1, 100000);
+            _settings.ChannelFloodWindowSeconds = ParseIntInRange(GlobalFloodWindowBox, _settings.ChannelFloodWindowSeconds, 1, 100000);
             // The rejoin delay is limited to 1..60 seconds. The flood fields allow up to 100000.
-            _settings.AutoRejoinOnKickDelaySeconds = ParseInt(GlobalAutoRejoinDelayBox, _settings.AutoRejoinOnKickDelaySeconds, 1, 60);
+            _settings.AutoRejoinOnKickDelaySeconds = ParseIntInRange(GlobalAutoRejoinDelayBox, _settings.AutoRejoinOnKickDelaySeconds, 1, 60);
             _settings.Save();
             // Reload so each box shows the value actually stored after range limiting, not what
             // was typed.
@@ -127,6 +127,11 @@ namespace TorreTia.App.Views
             // Must run after _preselectedChannel and the staged profile are set. Filling the combo
             // raises SelectionChanged, and the status text reads both.
             RefreshProfileCombo(preselectChannel);
+            // The XAML lists placeholder items in these three combos; ItemsSource throws unless
+            // the Items collection is empty first.
+            ProtectionTemplateCombo.Items.Clear();
+            ExceptionScopeCombo.Items.Clear();
+            CategoryCombo.Items.Clear();
             ProtectionTemplateCombo.ItemsSource = ProtectionProfileTemplateService.TemplateNames;
             ProtectionTemplateCombo.SelectedItem = "Normal";
             ExceptionScopeCombo.ItemsSource = ExceptionScopes.Select(x => x.Item1).ToArray();

@@ -90,7 +90,7 @@ public partial class WordComboFlagEditorWindow : Window
     private void Actions_Click(object sender, RoutedEventArgs e)
     {
         new ProtectionActionsWindow(_working.Actions,
-            "Flagged word combination", unlimited: false) { Owner = this }.ShowDialog();
+            "Flagged word combination", editingGlobalDefaults: false) { Owner = this }.ShowDialog();
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e)
