@@ -1575,6 +1575,62 @@ public partial class DashboardWindow : Window
     }
 
     /// <summary>
+    /// Fills the Totals box from the filtered events: all, enforced, simulated, distinct nicks and
+    /// distinct channels (a channel counts once per network), plus the busiest category.
+    /// </summary>
+    private void RenderProtectionTotals(IReadOnlyList<ProtectionEvent> events)
+    {
+        var simulated = events.Count(IsSimulationEvent);
+        ProtectionTotalText.Text = $"Total: {events.Count:N0}";
+        ProtectionEnforcedText.Text = $"Enforced: {events.Count - simulated:N0}";
+        ProtectionSimulatedText.Text = $"Simulated: {simulated:N0}";
+        ProtectionUsersText.Text = $"Users: {events.Select(e => e.Nick).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).Count():N0}";
+        ProtectionChannelsText.Text = $"Channels: {events.Where(e => !string.IsNullOrWhiteSpace(e.Channel)).Select(e => e.Network + "\n" + e.Channel).Distinct(StringComparer.OrdinalIgnoreCase).Count():N0}";
+        var top = events.Where(e => !string.IsNullOrWhiteSpace(e.Category))
+            .GroupBy(e => e.Category, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(g => g.Count())
+            .FirstOrDefault();
+        SummaryText.Text = events.Count == 0
+            ? "No Channel Protection activity in this range."
+            : top is null
+                ? $"{events.Count:N0} protection action(s) in this range."
+                : $"{events.Count:N0} protection action(s) in this range; most frequent category: {top.Key} ({top.Count():N0}).";
+    }
+
+    /// <summary>
+    /// Fills the Evidence feedback box from reviewed cases. As in the Evidence window, the
+    /// false-positive rate counts decided cases (Correct or False Positive) only, so Unsure is left
+    /// out: 6 correct and 2 false positives give 25%.
+    /// </summary>
+    private void RenderEvidenceFeedback(IReadOnlyList<(ProtectionEvidenceCase Case, ProtectionEvidenceReview Review)> rows)
+    {
+        static string Rate(int correct, int falsePositive)
+            => correct + falsePositive > 0 ? $"{falsePositive * 100.0 / (correct + falsePositive):0.#}%" : "n/a";
+
+        var correct = rows.Count(r => r.Review.Verdict == "Correct");
+        var falsePositive = rows.Count(r => r.Review.Verdict == "False Positive");
+        var unsure = rows.Count(r => r.Review.Verdict == "Unsure");
+        ProtectionReviewedText.Text = $"Reviewed: {rows.Count:N0}";
+        ProtectionCorrectText.Text = $"Correct: {correct:N0}";
+        ProtectionFalsePositiveText.Text = $"False positive: {falsePositive:N0}";
+        ProtectionUnsureText.Text = $"Unsure: {unsure:N0}";
+        ProtectionFeedbackText.Text = rows.Count == 0
+            ? "No reviewed evidence cases in this range. Mark cases Correct, False Positive or Unsure in the Evidence Log to see tuning feedback here."
+            : $"False-positive rate: {Rate(correct, falsePositive)} of decided cases.";
+        FeedbackByCategoryList.ItemsSource = rows
+            .GroupBy(r => string.IsNullOrWhiteSpace(r.Case.Category) ? "(none)" : r.Case.Category, StringComparer.OrdinalIgnoreCase)
+            .Select(g =>
+            {
+                var groupCorrect = g.Count(r => r.Review.Verdict == "Correct");
+                var groupFalsePositive = g.Count(r => r.Review.Verdict == "False Positive");
+                return new ProtectionFeedbackRow(g.Key, g.Count(), groupCorrect, groupFalsePositive,
+                    g.Count(r => r.Review.Verdict == "Unsure"), Rate(groupCorrect, groupFalsePositive));
+            })
+            .OrderByDescending(r => r.Reviewed)
+            .ToList();
+    }
+
+    /// <summary>
     /// A "Simulation:" prefix on the action type marks an event that was simulated and not
     /// enforced.
     /// </summary>

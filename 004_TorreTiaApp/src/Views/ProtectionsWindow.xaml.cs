@@ -2,6 +2,7 @@ using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
