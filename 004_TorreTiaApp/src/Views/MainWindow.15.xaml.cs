@@ -1,6 +1,7 @@
 using TorreTia.App.Models;
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
+using TorreTia.Core;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -93,12 +94,12 @@ public partial class MainWindow : Window
                 return;
             }
             // An empty or whitespace username falls back to the current nick. Example: no saved
-            // username while connected as "moss" sends "<IdentifyVerb> moss <password>".
+            // username while connected as "moss" sends the convention's identify line for moss.
             string username = string.IsNullOrWhiteSpace(credential.Username)
                 ? net.Client.CurrentNick : credential.Username;
             _ = SendObservedPrivmsgAsync(net, menuSessionGeneration,
                 net.ResolveServicesTarget(nick),
-                $"{convention.IdentifyVerb} {username} {credential.Password}");
+                NetworkServicesCatalog.BuildIdentifyCommand(convention, username, net.Client.CurrentNick, credential.Password));
         }, tooltip: "Logs you into your account with services, using the login details saved for this network.");
 
         // Only a NickServ-style bot gets the full item set. Under any other services nick, the
@@ -169,7 +170,7 @@ public partial class MainWindow : Window
                 enabled: !isDalnet,
                 tooltip: "Logs you out of your account without disconnecting - the opposite of Identify Now.");
 
-            MenuItem accessMenu = AddSubMenu(nickMenu, "Access List");
+            MenuItem accessMenu = AddSubmenu(nickMenu, "Access List");
             AddMenuItem(accessMenu, "List", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, "ACCESS LIST"),
                 tooltip: "Shows the hostmasks allowed to identify to your account without a password.");
             AddMenuItem(accessMenu, "Add...", () => ShowTextInputDialog("Add Access Entry", "ACCESS ADD",
@@ -184,7 +185,7 @@ public partial class MainWindow : Window
             // and value pair instead of a submenu.
             if (isAnope)
             {
-                MenuItem setMenu = AddSubMenu(nickMenu, "Set");
+                MenuItem setMenu = AddSubmenu(nickMenu, "Set");
                 AddMenuItem(setMenu, "Email...", () => ShowTextInputDialog("Change Email", $"SET {who} EMAIL",
                     (email, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET {who} EMAIL {email}"), "Email address"),
                     tooltip: "Changes the email address associated with your account.");
@@ -206,7 +207,7 @@ public partial class MainWindow : Window
             }
             else if (!isDalnet)
             {
-                MenuItem setMenu = AddSubMenu(nickMenu, "Set");
+                MenuItem setMenu = AddSubmenu(nickMenu, "Set");
                 AddMenuItem(setMenu, "Email...", () => ShowTextInputDialog("Change Email", "SET EMAIL",
                     (email, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET EMAIL {email}"), "Email address"),
                     tooltip: "Changes the email address associated with your account.");
@@ -303,8 +304,8 @@ public partial class MainWindow : Window
         AddQPersonalMenu(menu, buf.Network, itemStyle);
         AddOperServMenu(menu, buf.Network, itemStyle);
         AddCustomPopupMenus(menu, buf.Network, buf, "status", itemStyle: itemStyle);
-        AddScriptContextMenus(menu, buf.Network, "status", buf,
-            menuStyle: itemStyle,
+        AddScriptContextMenus(menu, buf.Network, "status", buf, "", "",
+            itemStyle: itemStyle,
             separatorStyle: Application.Current.Resources["MossSeparatorStyle"] as Style);
 
         // Each builder may add nothing, for example with services disabled and no detected

@@ -68,7 +68,7 @@ public partial class MainWindow
 
         // Passed to the scan so its progress events can be told apart from those of another scan
         // on the same network.
-        var scanId = Guid.NewGuid();
+        long scanId = Interlocked.Increment(ref _badChannelScanSequence);
         var cancellation = new CancellationTokenSource();
         try
         {
@@ -77,21 +77,26 @@ public partial class MainWindow
             var results = new BadChannelScanWindow(channel, counts.Eligible, counts.KnownOper, 0,
                     ruleCounts.BadChannel, ruleCounts.ChannelCombination)
             { Owner = this };
-            results.CancelRequested += CancelBadChannelScan;
-            results.ReviewActionRequested += (matches, action) => ActBadChannelScanMatchesAsync(net, buf, channel, matches, action);
-            results.BadChannelListRequested += () => OpenBadChannelListById(net, channel);
-            results.ProtectionSettingsRequested += () => OpenChannelProtection(net, channel);
+            var session = new BadChannelScanSession
+            {
+                cancellation = cancellation, net = net, channel = channel, resultsWindow = results,
+                patterns = patterns, scanId = scanId, owner = this
+            };
+            results.CancelRequested += session.CancelScan;
+            results.ReviewActionRequested += session.ApplyManualActionAsync;
+            results.BadChannelListRequested += session.EditScanList;
+            results.ProtectionSettingsRequested += session.OpenChannelProtection;
             // Subscribed only for the lifetime of this scan. The inner finally removes it and
             // CancelRequested again so a finished scan no longer reacts to the window or to later
             // progress.
-            net.BadChannelScanProgressChanged += ApplyBadChannelScanProgress;
-            results.Closed += BadChannelScanClosed;
+            net.BadChannelScanProgressChanged += session.OnScanProgressChanged;
+            results.Closed += session.ResultsWindow_Closed;
             results.Show();
             buf.AddLine(MessageKind.System, "", $"*** Bad-channel scan started: profile {profileSource}; {counts.Eligible} candidate(s) using reply-paced WHOIS; known IRCops excluded, operator status checked; results are review-only.");
 
             try
             {
-                var status = await net.ScanChannelForBadChannelsAsync(channel, scanId, UpdateBadChannelScanPhase, cancellation.Token);
+                var status = await net.ScanChannelForBadChannelsAsync(channel, scanId, session.OnNickQueued, cancellation.Token);
                 results.FinishQueueing(status.CheckedOrQueued, status.Skipped, status.SkippedUnknownOper, status.PendingSkipped, status.Cancelled, status.OutputStalled);
                 buf.AddLine(MessageKind.System, "", status.OutputStalled
                     ? $"*** Bad-channel scan stopped after {status.CheckedOrQueued} check(s) because the IRC server did not answer three WHOIS requests in a row. This usually means WHOIS throttling; try again later."
@@ -113,8 +118,8 @@ public partial class MainWindow
             }
             finally
             {
-                results.CancelRequested -= CancelBadChannelScan;
-                net.BadChannelScanProgressChanged -= ApplyBadChannelScanProgress;
+                results.CancelRequested -= session.CancelScan;
+                net.BadChannelScanProgressChanged -= session.OnScanProgressChanged;
             }
         }
         finally
@@ -204,7 +209,7 @@ public partial class MainWindow
                 return;
 
             var displayChannel = string.IsNullOrWhiteSpace(liveChannel) ? channel : liveChannel.Trim();
-            window.AddResult(new JoinMessageScanResult(DateTimeOffset.Now, normalizedNick, userHost?.Trim() ?? "", displayChannel, source, detail));
+            window.AddResult(normalizedNick, userHost?.Trim() ?? "", $"[{DateTimeOffset.Now:HH:mm:ss}] {displayChannel} · {source}: {detail}");
 
             var bullet = surface ? "• " : "  • ";
             scanBuffer.AddLine(MessageKind.System, "", $"{bullet}{source} from {(normalizedNick == "(unknown)" ? "unknown sender" : $"{normalizedNick} ({userHost?.Trim()})")}: {detail}");
@@ -329,9 +334,9 @@ public partial class MainWindow
                 // the finally for every exit path.
                 activeClient.PrivateLineReceived += ProbeLine;
                 activeClient.Error += OnError;
-                void OnError(string error)
+                void OnError(ClientErrorEventArgs error)
                 {
-                    lastIrcError = MircTextFormatter.StripFormatting(error);
+                    lastIrcError = MircTextFormatter.StripFormatting(error.Message);
                     buf.AddLine(MessageKind.System, "", $"  • IRC error during probe: {lastIrcError}");
                 }
 
@@ -704,9 +709,9 @@ public partial class MainWindow
             
         Add("Clones", () => ShowCloneScanResults(net, buf, channel),
             "Finds two or more current channel users sharing the same known host.");
-        Add("Mask...", () => ShowChannelMaskScanPrompt(net, buf, channel),
+        Add("Mask...", () => ShowChannelMaskScan(net, buf, channel),
             "Search by a full or partial nick!ident@host mask, nick, ident, host or account. Wildcards * and ? are supported.");
-        Add("Refresh channel information", () => RefreshChannelInformation(net, buf, channel),
+        Add("Refresh channel information", () => _ = RefreshChannelScanInformationAsync(net, buf, channel),
             "Requests one fresh WHO for this channel. Normal scans use information TorreTia already has and do not WHOIS everyone.");
         Add("Bad channels (slow)...", () => _ = RunBadChannelScanAsync(net, buf, channel),
             "Slowly WHOISes confirmed non-IRCops against the configured bad-channel list. Known IRC operators and unknown-status users are skipped; a live window shows progress, matches and Cancel Scan.");
@@ -767,6 +772,7 @@ public partial class MainWindow
         }
         else
         {
+            var cloneScan = new CloneScanContext { win = win, net = net, scanGeneration = scanGeneration, channel = channel, buf = buf, owner = this };
             foreach (var (host, nicks) in groups)
             {
                 var headerRow = new DockPanel { Margin = new Thickness(0, 10, 0, 4), LastChildFill = true };
@@ -783,11 +789,16 @@ public partial class MainWindow
                 var groupKickBan = CreateCloneGroupActionButton("Kick + Ban All", canModerateGroup);
                 groupKickBan.ToolTip = canModerateGroup ? "Sets one host ban for this shared host, then kicks every nick shown in the group." : "You need channel operator/moderator privileges to ban and kick these users.";
 
-                // The warning goes to the channel as a whole and does not use the group's host or
-                // nicks.
-                groupWarn.Click += (_, _) => { _ = PostWarningCommandAsync(net, buf, channel); };
-                groupKick.Click += (_, _) => { _ = KickAllCloneNicksAsync(net, buf, channel, nicks, scanGeneration); };
-                groupKickBan.Click += (_, _) => { _ = KickBanAllCloneNicksAsync(net, buf, channel, host, nicks, scanGeneration); };
+                // The warning names the group's nicks in the channel; Warn must come first in the
+                // button list, as it only needs a live session.
+                var cloneButtons = new CloneGroupButtons
+                {
+                    groupButtons = new[] { groupWarn, groupKick, groupKickBan },
+                    group = new CloneGroupContext { nicks = nicks, host = host, scan = cloneScan }
+                };
+                groupWarn.Click += cloneButtons.Warn_Click;
+                groupKick.Click += cloneButtons.KickAll_Click;
+                groupKickBan.Click += cloneButtons.KickBanAll_Click;
 
                 groupButtons.Children.Add(groupWarn);
                 groupButtons.Children.Add(groupKick);

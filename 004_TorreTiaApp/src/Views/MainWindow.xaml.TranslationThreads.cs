@@ -103,7 +103,7 @@ public partial class MainWindow
             // like a typed message.
             SetInputPlainText(dialog.TextToSend);
             ViewModel.InputText = dialog.TextToSend;
-            _autoAwayService.NotifyUserInput(buf.Network, active: true);
+            _autoAwayService.NotifyUserInput(buf.Network, isNormalChat: true);
             // This is recorded before the send is awaited. A send that throws below leaves the
             // thread entry in place.
             RecordPendingThreadOutgoing(dialog.TextToSend);
@@ -274,7 +274,7 @@ public partial class MainWindow
             await ViewModel.SendTextAsync(dialog.TextToSend, buf);
             // The draft is cleared only after SendTextAsync returns. Every failure path keeps it.
             _translationBadgeDraft = "";       // only after a successful reviewed send
-            _autoAwayService.NotifyUserInput(buf.Network, active: true);
+            _autoAwayService.NotifyUserInput(buf.Network, isNormalChat: true);
         }
         catch (OperationCanceledException) when (_windowLifetimeCts.IsCancellationRequested) { return; }
         catch (Exception ex)
@@ -388,13 +388,13 @@ public partial class MainWindow
         }));
         quotePanel.Items.Add(new Separator());
 
-        quotePanel.Items.Add(Item("Nick: > message",   () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickQuote)));
-        quotePanel.Items.Add(Item("Nick said: message",() => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickSaid)));
-        quotePanel.Items.Add(Item("> message",         () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.QuoteOnly)));
-        quotePanel.Items.Add(Item("Nick: message",     () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickColon)));
+        quotePanel.Items.Add(Item("Nick: > message",   () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickQuote)));
+        quotePanel.Items.Add(Item("Nick said: message",() => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickSaid)));
+        quotePanel.Items.Add(Item("> message",         () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.QuoteOnly)));
+        quotePanel.Items.Add(Item("Nick: message",     () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.NickColon)));
 
         if (!string.IsNullOrWhiteSpace(AppSettings.Instance.QuoteReplyCustomTemplate))
-            quotePanel.Items.Add(Item("Custom template", () => InsertQuoteStyle(clickedLine, TorreTia.App.Services.QuoteReplyStyle.Custom)));
+            quotePanel.Items.Add(Item("Custom template", () => InsertQuoteReply(clickedLine, TorreTia.App.Services.QuoteReplyStyle.Custom)));
 
         quotePanel.Items.Add(new Separator());
         quotePanel.Items.Add(Item("Copy default quote", () =>
