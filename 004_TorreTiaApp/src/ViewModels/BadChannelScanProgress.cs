@@ -1,11 +1,11 @@
 namespace TorreTia.App.ViewModels;
 
 /// <summary>
-/// The outcome of checking one nick in a bad-channel scan, reported to the scan's window.
-/// ScanId is the live-session generation the scan was started under.
+/// The outcome of checking one nick in a bad-channel scan, reported to the scan's window,
+/// which keeps only the progress of its own scan (ScanId).
 /// </summary>
 public sealed record BadChannelScanProgress(
-    long ScanId,
+    Guid ScanId,
     string Channel,
     string Nick,
     string? MatchedChannel,
