@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Threading;
 using TorreTia.App.Services;
+using TorreTia.App.Views;
 using TorreTia.Core;
 
 namespace TorreTia.App.ViewModels;

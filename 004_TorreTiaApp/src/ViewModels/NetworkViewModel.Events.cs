@@ -699,7 +699,7 @@ public sealed partial class NetworkViewModel
                     _dispatcher.InvokeAsync(() =>
                     {
                         // The conversation buffer is created without activating it.
-                        var buf = EnsureConversationBuffer(e.Sender, activate: false);
+                        var buf = OpenBufferForConversation(e.Sender, activate: false);
                         var kind = e.IsAction ? MessageKind.Action : MessageKind.Notice;
                         // The server-supplied time is used when present, otherwise local receipt
                         // time.
@@ -725,7 +725,7 @@ public sealed partial class NetworkViewModel
                         settings.CtcpTranscriptTypes.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries),
                         StringComparer.OrdinalIgnoreCase);
                     if (!allowedTypes.Contains(e.Command)) return;
-                    var buf = EnsureConversationBuffer(e.Nick, activate: false);
+                    var buf = OpenBufferForConversation(e.Nick, activate: false);
                     // Parameters are appended after a space only when non-empty.
                     var extra = !string.IsNullOrEmpty(e.Args) ? $" {e.Args}" : "";
                     buf.AddLine(MessageKind.Notice, e.Nick,
@@ -746,7 +746,7 @@ public sealed partial class NetworkViewModel
                     _ = RouteOperLine(MessageKind.Notice, e.Nick, text, DateTimeOffset.Now, false, false, false, false);
                     if (AppSettings.Instance.ShowCtcpInTranscript)
                     {
-                        var buf = EnsureConversationBuffer(e.Nick, activate: false);
+                        var buf = OpenBufferForConversation(e.Nick, activate: false);
                         buf.AddLine(MessageKind.Notice, e.Nick, text);
                     }
                 })), "CTCP-reply queue");

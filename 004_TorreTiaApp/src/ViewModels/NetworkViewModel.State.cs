@@ -40,7 +40,6 @@ public sealed partial class NetworkViewModel
     private readonly List<string> _openProfileChannels = [];
     private readonly Dictionary<BufferViewModel, double> _scrollPositions = new();
     private readonly Dictionary<string, string> _rememberedJoinKeys = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _myAccessLevels = new(StringComparer.OrdinalIgnoreCase);
     private DateTimeOffset _statsKRouteStartedUntil;
 
     /// <summary>The ISON poll timer: the same timer the Connected state starts and every other state stops.</summary>
@@ -590,11 +589,11 @@ public sealed partial class NetworkViewModel
         _hopRequestTokens.Remove(channel);
     }
 
-    /// <summary>Records the access level services reported for this user in a channel.</summary>
+    /// <summary>Records the access level services reported for this user in a channel, in the profile GetMyAccessLevel reads.</summary>
     public void SetMyAccessLevel(string channel, string level)
     {
-        _myAccessLevels[channel] = level;
-        if (_bufferIndex.TryGetValue(channel, out var buffer)) buffer.RefreshUsers();
+        Profile.ChannelAccessLevels[channel] = level;
+        NotifyProfileChanged();
     }
 
     /// <summary>True when this user holds half-op or above in the channel, or is an IRC operator.</summary>
@@ -796,6 +795,12 @@ public sealed partial class NetworkViewModel
 
     public string SentThisHourDisplay => _sentThisHourDisplay;
 
+    /// <summary>"host:port" of the profile's server.</summary>
+    public string DisplayEndpoint => $"{Profile.Host}:{Profile.Port}";
+
+    /// <summary>True while a refresh of the unread summary is queued.</summary>
+    public bool IsUnreadSummaryRefreshPending => _unreadSummaryRefreshPending;
+
     /// <summary>Writes a client-side line into a buffer.</summary>
     private static void AddChatMessage(BufferViewModel buffer, MessageKind kind, string text)
         => buffer.AddLine(kind, "", text);
@@ -863,7 +868,7 @@ public sealed partial class NetworkViewModel
     }
 
     /// <summary>Opens (or finds) the query buffer for a nick, selecting it when asked.</summary>
-    private BufferViewModel EnsureConversationBuffer(string nick, bool activate)
+    public BufferViewModel OpenBufferForConversation(string nick, bool activate)
     {
         var buffer = GetOrCreateBuffer(nick, BufferKind.Query);
         if (activate) SelectedBuffer = buffer;
