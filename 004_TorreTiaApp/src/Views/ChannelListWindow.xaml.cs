@@ -1,7 +1,7 @@
 using TorreTia.App.Services;
 using TorreTia.App.ViewModels;
 using TorreTia.Core;
-using TorreTia.Core.IrcClient;
+using static TorreTia.Core.IrcClient;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
