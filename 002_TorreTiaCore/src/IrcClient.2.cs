@@ -12,7 +12,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// count). A nick in several channels counts once, and it counts as known if any of its entries
     /// has both parts non-blank and not "*".
     /// </summary>
-    public (int, int, int) GetIalCounts()
+    public (int Users, int Hostnames, int Channels) GetIalCounts()
     {
         // Nicks are folded by the server case mapping first, so the grouping itself compares
         // ordinally.
@@ -55,7 +55,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// The second lookup can find nothing if the user left in between; the address then reads as
     /// empty strings.
     /// </summary>
-    public IReadOnlyList<(string, string, string)> GetIalMemberships(string nick)
+    public IReadOnlyList<(string Channel, string Ident, string Host)> GetIalMemberships(string nick)
     {
         return Channels.Values
             .Where(c => TryGetChannelUser(c, nick, out _))

@@ -968,7 +968,7 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// </summary>
     public event Action<UnhandledNumericEventArgs>? UnhandledNumeric;
 
-    public ServerProfile Profile { get; }
+    public ServerProfile Profile { get; private set; }
     public string CurrentNick { get; private set; }
     public ConnectionState State { get; private set; }
 

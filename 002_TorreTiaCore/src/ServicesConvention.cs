@@ -11,4 +11,8 @@ public sealed class ServicesConvention
     public required string[] NetworkNames { get; init; }
     public required string ServicesNick { get; init; }
     public required string IdentifyTemplate { get; init; }
+    /// <summary>The verb that registers an account, followed by password and email.</summary>
+    public string RegisterVerb { get; init; } = "REGISTER";
+    /// <summary>The verb that changes an account setting, e.g. followed by nick, PASSWORD, old and new.</summary>
+    public string SetVerb { get; init; } = "SET";
 }
