@@ -147,6 +147,18 @@ public sealed class ServerProfile
     /// </summary>
     public long TotalConnectedSeconds { get; set; }
     public bool UseFullServicesAddress { get; set; }
+    /// <summary>
+    /// Notification triggers for this network, tried in order; the first match wins.
+    /// </summary>
+    public List<TriggerRule> Triggers { get; set; } = new();
+    /// <summary>
+    /// Buffers that alert on every line: query nicks, and channel names without their leading '#'.
+    /// </summary>
+    public List<string> WatchBuffers { get; set; } = new();
+    /// <summary>
+    /// Private messages on this network call for attention (with the App's PM notification on).
+    /// </summary>
+    public bool EnablePrivateMessageTrigger { get; set; } = true;
 
     /// <summary>
     /// Deep copy for editing. Every list and dictionary is a new instance and each endpoint is a
@@ -202,6 +214,9 @@ public sealed class ServerProfile
         JoinScanDirectNickServAccount = JoinScanDirectNickServAccount,
         JoinScanDirectNickServPassword = JoinScanDirectNickServPassword,
         UseFullServicesAddress = UseFullServicesAddress,
+        Triggers = Triggers.Select(t => t.Clone()).ToList(),
+        WatchBuffers = new List<string>(WatchBuffers),
+        EnablePrivateMessageTrigger = EnablePrivateMessageTrigger,
         PostConnectCommands = new List<string>(PostConnectCommands),
         IgnoredNicks = new List<string>(IgnoredNicks),
         FullyIgnoredNicks = new List<string>(FullyIgnoredNicks),
@@ -271,6 +286,9 @@ public sealed class ServerProfile
         JoinScanDirectNickServAccount = other.JoinScanDirectNickServAccount;
         JoinScanDirectNickServPassword = other.JoinScanDirectNickServPassword;
         UseFullServicesAddress = other.UseFullServicesAddress;
+        Triggers = other.Triggers.Select(t => t.Clone()).ToList();
+        WatchBuffers = new List<string>(other.WatchBuffers);
+        EnablePrivateMessageTrigger = other.EnablePrivateMessageTrigger;
         PostConnectCommands = new List<string>(other.PostConnectCommands);
         IgnoredNicks = new List<string>(other.IgnoredNicks);
         FullyIgnoredNicks = new List<string>(other.FullyIgnoredNicks);
