@@ -772,6 +772,19 @@ public sealed class MainViewModel : ViewModelBase
         return $"{networkName.ToLowerInvariant()}|{buffer.Kind}|{bufferName}";
     }
 
+    /// <summary>
+    /// Takes over the notification for a line a trigger matched: the buffer is marked notified at
+    /// the high highlight level (a critical level stays). The count is left alone. True when
+    /// handled, so the caller skips its PM and mention handling.
+    /// </summary>
+    public bool ProcessTriggerMatch(BufferViewModel buffer, MessageLine line, TriggerMatch match)
+    {
+        buffer.IsNotified = true;
+        if (buffer.NotificationHighlightLevel < ChannelHighlightLevel.High)
+            buffer.NotificationHighlightLevel = ChannelHighlightLevel.High;
+        return true;
+    }
+
     public void SaveProfiles() => TrySaveProfiles();
 
     public bool TrySaveProfiles()
