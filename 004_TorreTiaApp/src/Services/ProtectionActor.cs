@@ -11,14 +11,18 @@ public static partial class ProtectionActor
     /// <summary>
     /// Sets the ban the options describe in the channel and records it in the protection activity
     /// log under <paramref name="source"/>; with <paramref name="export"/> it also stores an
-    /// evidence case. Throws when the policy refuses, so a live-session send reports it as not done.
+    /// evidence case. When the policy refuses it says why in the buffer and throws, so a live-session
+    /// send reports the ban as not done.
     /// </summary>
     public static async Task ApplyAsync(NetworkViewModel net, BufferViewModel buf, string channel,
         ChannelProtectionOptions options, ModerationPolicy policy, ModerationOrigin origin, bool export, string source)
     {
         var mask = options.ResolveBanMask();
         if (policy.RefusalFor(net.CanModerate(channel), mask) is { } refusal)
+        {
+            buf.AddLine(MessageKind.System, "", $"*** {source}: no ban was set in {channel}: {refusal}.");
             throw new InvalidOperationException($"{source}: ban in {channel} refused: {refusal}.");
+        }
 
         await net.Client.BanAsync(channel, mask!);
         ProtectionEventLog.Record(net.Client.NetworkName ?? net.Profile.Name, channel, source, "Ban", mask!);
