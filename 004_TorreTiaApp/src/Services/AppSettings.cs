@@ -1078,6 +1078,22 @@ namespace TorreTia.App.Services
             set { if (_autoReplyToCtcp != value) { _autoReplyToCtcp = value; OnChanged(); } }
         }
 
+        private bool _showCtcpInTranscript = false;
+        /// <summary>Whether incoming CTCP requests and replies are also written to the sender's query.</summary>
+        public bool ShowCtcpInTranscript
+        {
+            get => _showCtcpInTranscript;
+            set { if (_showCtcpInTranscript != value) { _showCtcpInTranscript = value; OnChanged(); } }
+        }
+
+        private string _ctcpTranscriptTypes = "VERSION,PING";
+        /// <summary>Comma-separated CTCP request types (case-insensitive) that the transcript shows.</summary>
+        public string CtcpTranscriptTypes
+        {
+            get => _ctcpTranscriptTypes;
+            set { value ??= string.Empty; if (_ctcpTranscriptTypes != value) { _ctcpTranscriptTypes = value; OnChanged(); } }
+        }
+
         private bool _changeNickRandomlyOnProtectionTrigger = false;
         public bool ChangeNickRandomlyOnProtectionTrigger
         {

@@ -545,4 +545,101 @@ public sealed partial class NetworkViewModel : ViewModelBase
         Client.MonitorCapabilitiesChanged += () =>
             _dispatcher.Invoke(ActivateWatchList);
     }
+
+    /// <summary>
+    /// Raises the plug-in incoming-message hook for a message on the client's thread, before it is
+    /// dispatched. Returns the message to show (carrying any text or channel a plug-in rewrote), or
+    /// null when a plug-in suppressed it.
+    /// </summary>
+    private ChatMessageEventArgs? ApplyIncomingMessageHooks(ChatMessageEventArgs msg)
+    {
+        // Runs on the client's thread. Plugin hooks are raised here, before dispatching, so the
+        // UI-thread handler sees any text or channel the plugin rewrote.
+        //
+        // We check PluginHooks.HasIncomingListeners first: when no plugin is
+        // subscribed the object[] and PluginHookData are never allocated.
+        if (PluginHooks.HasIncomingListeners)
+        {
+            var isChannel = Client.IsChannelName(msg.Target);
+            var channel = isChannel ? msg.Target : null;
+            var hostMask = msg.FromUserHost;
+            var hookData = new PluginHookData(channel);
+            object[]? hookArgs = null;
+            // The argument layout differs per kind. Private, notice and other messages put the
+            // text at 3 and the buffer name at 4; action and channel messages put the target
+            // at 3 and the text at 4. Only channel messages let a plugin change the channel.
+            var hookTextIndex = 3;
+            var hookChannelIndex = -1;
+            if (!isChannel && !msg.IsNotice && !msg.IsAction && !msg.IsServerOrigin)
+            {
+                hookArgs = [Profile.Id, msg.FromNick, hostMask ?? string.Empty, msg.Text, msg.FromNick, hookData];
+            }
+            else if (msg.IsAction)
+            {
+                hookArgs = [Profile.Id, msg.FromNick, hostMask ?? string.Empty, channel ?? msg.FromNick, msg.Text, hookData];
+                hookTextIndex = 4;
+            }
+            else if (msg.IsNotice)
+            {
+                hookArgs = [Profile.Id, msg.FromNick, hostMask ?? string.Empty, msg.Text, ServerBuffer.Name, hookData];
+            }
+            else if (!string.IsNullOrWhiteSpace(channel))
+            {
+                hookArgs = [Profile.Id, msg.FromNick, hostMask ?? string.Empty, channel, msg.Text, hookData];
+                hookTextIndex = 4;
+                hookChannelIndex = 3;
+            }
+            else
+            {
+                hookArgs = [Profile.Id, msg.FromNick, hostMask ?? string.Empty, msg.Text, ServerBuffer.Name, hookData];
+            }
+
+            // A private message from our own nick is marked suppressed without raising the
+            // hook, so while listeners exist it is not dispatched.
+            bool suppressed = false;
+            if (!isChannel && !msg.IsNotice && !msg.IsAction &&
+                string.Equals(msg.FromNick, Client.CurrentNick, StringComparison.OrdinalIgnoreCase))
+            {
+                suppressed = true;
+            }
+            else
+            {
+                // A throwing plugin is logged and does not stop delivery; any Suppress it set
+                // before throwing still applies.
+                try { PluginHooks.RaiseIncomingMessage(hookArgs); }
+                catch (Exception ex) { DebugConsoleService.Log("incoming hook", "A plug-in's incoming-message hook failed.", ex, Profile.Name); }
+                suppressed = hookData.Suppress;
+            }
+
+            if (suppressed)
+            {
+                return null;
+            }
+
+            // Write modified fields back so the shown text / channel
+            // reflect any changes the plugin made via Set* methods.
+            // A non-string value in the slot keeps the original.
+            var text = hookArgs[hookTextIndex] as string ?? msg.Text;
+            var target = hookChannelIndex >= 0 ? hookArgs[hookChannelIndex] as string ?? msg.Target : msg.Target;
+            if (!ReferenceEquals(text, msg.Text) || !ReferenceEquals(target, msg.Target))
+            {
+                msg = new ChatMessageEventArgs
+                {
+                    FromNick = msg.FromNick,
+                    Target = target,
+                    Text = text,
+                    FromUserHost = msg.FromUserHost,
+                    IsAction = msg.IsAction,
+                    IsNotice = msg.IsNotice,
+                    ChannelStatusPrefix = msg.ChannelStatusPrefix,
+                    MessageId = msg.MessageId,
+                    IsHistorical = msg.IsHistorical,
+                    IsServerOrigin = msg.IsServerOrigin,
+                    Timestamp = msg.Timestamp
+                };
+            }
+        }
+
+        return msg;
+    }
 }

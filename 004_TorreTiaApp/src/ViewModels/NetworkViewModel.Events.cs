@@ -262,7 +262,13 @@ public sealed partial class NetworkViewModel
         const string id = "main";
         // Messages carry the connection attempt serial, unlike the live-session generation used by
         // the neighbouring events.
-        observeM(Client, e => OnMessageReceived(e, CaptureConnectionAttemptSerial()));
+        // Plug-in hooks run first on the client's thread; a suppressed message goes no further.
+        observeM(Client, e =>
+        {
+            var attemptSerial = CaptureConnectionAttemptSerial();
+            var hooked = ApplyIncomingMessageHooks(e);
+            if (hooked is not null) OnMessageReceived(hooked, attemptSerial);
+        });
         observeN(Client, e => OnNumericForRwho(e, CaptureLiveSessionGeneration()));
         observeJ(Client, e => OnChannelJoined(e, CaptureLiveSessionGeneration()));
         observeJF(Client, e => OnChannelJoinFailed(e, CaptureLiveSessionGeneration()));
@@ -500,7 +506,19 @@ public sealed partial class NetworkViewModel
             });
         });
         observeWR(Client, e =>
-        { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnWhoisResult(e)); });
+        {
+            var generation = CaptureLiveSessionGeneration();
+            // Hook arguments are built on the client thread and only when a WHOIS listener exists;
+            // otherwise null is passed.
+            var hookArgs = PluginHooks.HasWhoisListeners
+                ? new object[] { Profile.Id, e.Info.Nick }
+                : null;
+            DispatchIfLiveSession(generation, () =>
+            {
+                OnWhoisResult(e);
+                PluginHooks.RaiseWhoisResult(hookArgs);
+            });
+        });
         observeTY(Client, e =>
         { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnTypingReceived(e)); });
         observeAW(Client, e =>

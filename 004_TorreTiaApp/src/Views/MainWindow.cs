@@ -13,6 +13,9 @@ namespace TorreTia.App.Views;
 
 public partial class MainWindow
 {
+    /// <summary>The application's main window, or null before it is shown or off the UI app.</summary>
+    public static MainWindow? Current => Application.Current?.MainWindow as MainWindow;
+
     internal void RecoverBlankBncChannelLocalHistory(BufferViewModel buffer)
     {
         if (buffer.Kind == BufferKind.Server || buffer.IsRetired)
