@@ -299,7 +299,7 @@ public static class WorkspaceService
         !network.IsRetired &&
         vm.NetworkGroups.Any(group => group.Networks.Contains(network));
 
-    public static async Task<(int connected, int joined, int missing)> ActivateAsync(
+    public static async Task<(int Connected, int Joined, int Missing)> ActivateAsync(
         MainViewModel vm,
         WorkspaceDefinition workspace,
         CancellationToken cancellationToken = default,

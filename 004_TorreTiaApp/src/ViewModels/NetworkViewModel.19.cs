@@ -161,6 +161,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 notify: true);
             // Only a request goes to the user here. Nothing in this handler opens a DCC
             // connection.
+            _dccOffersRequestedThisSession++;
             NotificationCenter.RequestDccOffer(this, offer);
         }, DispatcherPriority.Normal);
     }

@@ -267,7 +267,7 @@ public sealed partial class NetworkViewModel
 
     private string BuildLogicalTargetKey() => LogicalSessionTarget.Build(Profile);
 
-    public bool OwnsClient(IrcClient? client) => client is not null && ReferenceEquals(client, Client) && !_isRetired;
+    public bool OwnsClient(IrcClient? client) => client is not null && (ReferenceEquals(client, Client) || ReferenceEquals(client, _joinScanClient)) && !_isRetired;
 
     /// <summary>True while the buffer belongs to this network and has not been closed.</summary>
     public bool OwnsLiveBuffer(BufferViewModel? buffer)
@@ -891,7 +891,7 @@ public sealed partial class NetworkViewModel
     }
 
     /// <summary>Orders the channel section by the saved sidebar order, unknown channels last by name.</summary>
-    private void ApplyChannelSort()
+    internal void ApplyChannelSort()
     {
         var order = Profile.SidebarBufferOrder;
         int Rank(BufferViewModel b)

@@ -19,7 +19,7 @@ public sealed class ConnectionStateToBrushConverter : IValueConverter
             {
                 ConnectionState.Connected => Brushes.MediumSeaGreen,
                 ConnectionState.Connecting => Brushes.Goldenrod,
-                ConnectionState.Authenticating => Brushes.Goldenrod,
+                ConnectionState.Identifying => Brushes.Goldenrod,
                 _ => Brushes.DimGray
             }
             : Brushes.DimGray;

@@ -186,7 +186,7 @@ namespace TorreTia.App.Views
             // Solsazo evidence is consulted only when live membership gave no host. A non-blank
             // IP wins over the cloak, and hostSource records which one was used so the K-Line and
             // G-Line tooltips can name it.
-            if (knownHost is null && net.TryGetRecentSolsazoReportedIdentity(nick, out var solsazoIp, out var solsazoCloak))
+            if (knownHost is null && net.TryGetRecentAyoadeReportedIdentity(nick, out var solsazoIp, out var solsazoCloak))
             {
                 knownHost = !string.IsNullOrWhiteSpace(solsazoIp) ? solsazoIp : solsazoCloak;
                 hostSource = !string.IsNullOrWhiteSpace(solsazoIp) ? "Solsazo IP evidence" : "Solsazo masked-host evidence";

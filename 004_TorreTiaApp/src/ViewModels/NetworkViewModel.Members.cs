@@ -1,0 +1,212 @@
+using System.Windows.Threading;
+using TorreTia.App.Services;
+using TorreTia.Core;
+
+namespace TorreTia.App.ViewModels;
+
+/// <summary>
+/// Members the windows and the other NetworkViewModel parts call: the network's identity as the
+/// join-message probe reads it, the probe's own client, services-side moderation, manual
+/// temporary bans, alias lookups and the sidebar order.
+/// </summary>
+public sealed partial class NetworkViewModel
+{
+    /// <summary>The connection settings the join-message probe connects with.</summary>
+    public sealed record NetworkEndpoint(string Name, string? Username, string? Password, bool Tls,
+        string? SaslUsername, string? SaslPassword, bool SaslSmartSaslEnabled);
+
+    private IrcClient? _joinScanClient;
+    private string? _lastOperatorCommandLine;
+    private int _dccOffersRequestedThisSession;
+
+    public string Name => Profile.Name;
+    public string Host => Profile.Host;
+    public int Port => Profile.Port;
+    public string Nick => Client.CurrentNick;
+
+    /// <summary>The profile's connection settings; SASL is always the smart kind (see IrcClient.Configure).</summary>
+    public NetworkEndpoint Network => new(Profile.Name, Profile.Username, Profile.ServerPassword, Profile.UseTls,
+        Profile.SaslUsername, Profile.SaslPassword, true);
+
+    /// <summary>The live-session generation, as highlight matches record it.</summary>
+    public long LiveSessionId => CaptureLiveSessionGeneration();
+
+    /// <summary>
+    /// Keeps the last operator command line sent, so a reply can be read against the command
+    /// that asked for it.
+    /// </summary>
+    private void CaptureAliasCommandForParser(string line)
+    {
+        if (!string.IsNullOrWhiteSpace(line)) _lastOperatorCommandLine = line.Trim();
+    }
+
+    /// <summary>Records a submitted operator command in the server buffer's diagnostics.</summary>
+    private void RecordScriptErrorLine(string line)
+        => ServerBuffer.Diagnostics.Add($"{DateTimeOffset.Now:HH:mm:ss} Operator command sent: {line}");
+
+    /// <summary>
+    /// On DALnet, checks after connecting whether this session holds IRC operator status (which
+    /// K-lines need) and notes it in the server diagnostics.
+    /// </summary>
+    private async Task RefreshDalnetKlineOperabilityAsync()
+    {
+        if (!IsDalnetConnection()) return;
+        var generation = CaptureLiveSessionGeneration();
+        await TryRunLiveSessionSendAsync(generation, () => Client.RequestUserModesAsync());
+        if (IsLiveSessionCurrent(generation))
+            ServerBuffer.Diagnostics.Add($"{DateTimeOffset.Now:HH:mm:ss} DALnet K-line commands {(Client.IsOper ? "available (IRC operator)" : "unavailable until you are an IRC operator")}.");
+    }
+
+    /// <summary>
+    /// Notes in the monitor buffer that the DCC offers this session delivered can no longer be
+    /// answered; the offer windows close themselves when the session ends.
+    /// </summary>
+    private void QueueOutstandingDccOffersForDisconnectedSession(string reason, bool confirmTransferCancellation)
+    {
+        var outstanding = _dccOffersRequestedThisSession;
+        _dccOffersRequestedThisSession = 0;
+        if (outstanding == 0) return;
+        OperMonitorBuffer.AddLine(MessageKind.System, "",
+            $"*** {outstanding} DCC offer(s) from this session can no longer be accepted: {reason}." +
+            (confirmTransferCancellation ? " Transfers still running were cancelled." : ""));
+    }
+
+    /// <summary>The probe client for a join-message scan, or null when the network cannot start one.</summary>
+    public IrcClient? AcquirePermanentClientForLifecycle(SessionLifecycleToken lifecycle, bool reserveSession)
+    {
+        if (lifecycle.IsCancelled || !EnsurePermanentClient(reserveSession)) return null;
+        return _joinScanClient ??= new IrcClient(Profile.Clone());
+    }
+
+    /// <summary>
+    /// Ends the join-scan session: the reservation is lifted and the probe disconnected, after
+    /// <paramref name="holdSeconds"/> when given unless the protection actor reused the probe.
+    /// </summary>
+    public void ReleaseManualJoinScanSession(bool reusedProtectionActor, int? holdSeconds = null)
+    {
+        IsOperationInProgress = false;
+        var probe = _joinScanClient;
+        _joinScanClient = null;
+        if (probe is null) return;
+        async Task CloseAsync()
+        {
+            if (holdSeconds is int seconds && !reusedProtectionActor)
+                await Task.Delay(TimeSpan.FromSeconds(seconds));
+            await probe.DisconnectAsync("Join scan finished");
+            await probe.DisposeAsync();
+        }
+        TaskReliability.Observe(CloseAsync(), "join scan probe close");
+    }
+
+    /// <summary>A buffer for one run of a network task, shown in the sidebar.</summary>
+    public BufferViewModel EnsureLifecycleBuffer(string name, BufferKind kind, SessionLifecycleToken lifecycle, long generation)
+    {
+        var buffer = GetOrCreateBuffer(name, kind);
+        EnsureBufferVisible(buffer);
+        buffer.AddLine(MessageKind.System, "", $"*** {lifecycle.Purpose} run {generation} on {lifecycle.NetworkName}");
+        return buffer;
+    }
+
+    /// <summary>Kicks through ChanServ, so it works without channel operator status.</summary>
+    public Task<bool> ExecuteKickViaPseudoAsync(string channel, string nick, string reason)
+    {
+        var generation = CaptureLiveSessionGeneration();
+        return TryRunLiveSessionSendAsync(generation, () => Client.ChanServCommandAsync("KICK", channel, nick, reason, string.IsNullOrEmpty(reason)));
+    }
+
+    /// <summary>Bans the nick's host (or the nick) through ChanServ.</summary>
+    public Task<bool> ExecuteBanViaPseudoAsync(string channel, string nick, string reason)
+    {
+        var generation = CaptureLiveSessionGeneration();
+        var mask = Client.TryGetChannelUserState(channel, nick, out var user) && !string.IsNullOrEmpty(user.Host)
+            ? "*!*@" + user.Host
+            : nick + "!*@*";
+        return TryRunLiveSessionSendAsync(generation, () => Client.ChanServCommandAsync("BAN", channel, nick, mask, false));
+    }
+
+    /// <summary>Bans the mask through ChanServ, then kicks the nick through it.</summary>
+    public async Task<bool> ExecuteBanKickViaPseudoAsync(string channel, string nick, string mask)
+    {
+        var generation = CaptureLiveSessionGeneration();
+        if (!await TryRunLiveSessionSendAsync(generation, () => Client.ChanServCommandAsync("BAN", channel, nick, mask, false)))
+            return false;
+        return await TryRunLiveSessionSendAsync(generation, () => Client.ChanServCommandAsync("KICK", channel, nick, "Banned", false));
+    }
+
+    /// <summary>Asks for the channel's ban list; the listed entries for the mask are shown where the list lands.</summary>
+    public Task<bool> ManageBansAsync(string channel, string mask, string label)
+    {
+        var generation = CaptureLiveSessionGeneration();
+        return TryRunLiveSessionSendAsync(generation, () => Client.RequestBanListAsync(channel));
+    }
+
+    /// <summary>
+    /// Sets a ban that is lifted after <paramref name="duration"/>. A mask already on the channel
+    /// is left alone: applied, but not newly added, and no removal is scheduled.
+    /// </summary>
+    public async Task<(bool Applied, bool NewlyAdded)> TryManualTemporaryBanAsync(string channel, string mask, TimeSpan duration, BufferViewModel buffer, long generation)
+    {
+        if (!IsLiveSessionCurrent(generation)) return (false, false);
+        if (GetObservedBans(channel).Any(b => string.Equals(b.Mask, mask, StringComparison.OrdinalIgnoreCase)))
+            return (true, false);
+        var applied = await ExecuteTemporaryProtectionBanAsync(channel, mask, Array.Empty<string>(), "", false, duration, buffer, generation);
+        return (applied, applied);
+    }
+
+    /// <summary>The host of the alias bucket that lists the nick, if any.</summary>
+    public bool TryGetKnownAliasHost(string nick, out string host)
+    {
+        host = "";
+        var key = FindKnownAliasKey(nick);
+        if (key is null) return false;
+        var at = key.IndexOf('@');
+        host = at >= 0 ? key[(at + 1)..] : key;
+        return host.Length > 0;
+    }
+
+    /// <summary>The ident of the alias bucket that lists the nick, for buckets keyed by ident.</summary>
+    public bool TryGetKnownAliasIdent(string nick, out string ident)
+    {
+        ident = "";
+        var key = FindKnownAliasKey(nick);
+        var at = key?.IndexOf('@') ?? -1;
+        if (at <= 0) return false;
+        ident = key![..at];
+        return true;
+    }
+
+    private string? FindKnownAliasKey(string nick)
+        => Profile.KnownAliases.FirstOrDefault(kv => kv.Value.Contains(nick, StringComparer.OrdinalIgnoreCase)).Key;
+
+    /// <summary>Saves the current channel and query order as the profile's sidebar order.</summary>
+    public void RememberSidebarBufferOrder()
+    {
+        Profile.SidebarBufferOrder = Buffers
+            .Where(b => b.Kind is BufferKind.Channel or BufferKind.Query)
+            .Select(b => (b.Kind == BufferKind.Channel ? "channel:" : "query:") + b.Target)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
+    /// <summary>Moves pinned channels and queries ahead of the unpinned ones, keeping each group's order.</summary>
+    public void ReorderBuffersForPins()
+    {
+        var slots = Buffers.Select((b, i) => (b, i)).Where(x => x.b.Kind is BufferKind.Channel or BufferKind.Query).ToList();
+        var ordered = slots.Where(x => x.b.IsPinned).Concat(slots.Where(x => !x.b.IsPinned)).Select(x => x.b).ToList();
+        for (var k = 0; k < slots.Count; k++)
+        {
+            var from = Buffers.IndexOf(ordered[k]);
+            if (from != slots[k].i) Buffers.Move(from, slots[k].i);
+        }
+        ApplyChannelSort();
+    }
+
+    /// <summary>Members sharing a host in the channel's last NAMES snapshot, two or more per host.</summary>
+    public List<(string Host, List<string> Nicks)> ScanChannelForClones(string channel)
+        => Client.GetLastNamesSnapshot(channel)
+            .Where(u => !string.IsNullOrWhiteSpace(u.Host))
+            .GroupBy(u => u.Host!, StringComparer.OrdinalIgnoreCase)
+            .Where(g => g.Count() >= 2)
+            .Select(g => (g.Key, g.Select(u => u.Nick).ToList()))
+            .ToList();
+}
