@@ -5,7 +5,7 @@ namespace TorreTia.App.ViewModels;
 /// which keeps only the progress of its own scan (ScanId).
 /// </summary>
 public sealed record BadChannelScanProgress(
-    Guid ScanId,
+    long ScanId,
     string Channel,
     string Nick,
     string? MatchedChannel,

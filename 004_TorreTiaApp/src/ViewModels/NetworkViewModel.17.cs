@@ -386,7 +386,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 }
                 else if (_pendingBadChannelsCheck.Count < 512)
                 {
-                    _pendingBadChannelsCheck[e.Nick] = new List<(string, BufferViewModel, Guid?)> { (e.Channel, buf2, null) };
+                    _pendingBadChannelsCheck[e.Nick] = new List<(string, BufferViewModel, long?)> { (e.Channel, buf2, null) };
                     StartSilentWhois(e.Nick, "Silent WHOIS", eventGeneration);
                 }
             }

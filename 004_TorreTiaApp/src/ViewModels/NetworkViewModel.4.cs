@@ -91,7 +91,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     private readonly Dictionary<string, (string Nick, string Hostmask)> _lastJoinModerationByChannel = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, string Phase, DateTimeOffset At, string Hostmask)>> _pendingJoinWhois = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer)>> _pendingOperAnnounce = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, Guid? ScanGeneration)>> _pendingBadChannelsCheck = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<(string Channel, BufferViewModel Buffer, long? ScanGeneration)>> _pendingBadChannelsCheck = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _manualBadChannelWhoisTimeouts = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _lastAwayReplySent = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _awayReplyInFlight = new(StringComparer.OrdinalIgnoreCase);

@@ -216,8 +216,8 @@ namespace TorreTia.App.ViewModels
         /// Scan ids are formatted without hyphens. Channel and nick are folded so differently cased
         /// replies land on the same key.
         /// </summary>
-        private string BuildManualBadChannelWhoisTimeoutKey(Guid scanId, string channel, string nick)
-            => $"{scanId:N}|{Client.FoldIrcIdentifier(channel)}|{Client.FoldIrcIdentifier(nick)}";
+        private string BuildManualBadChannelWhoisTimeoutKey(long scanId, string channel, string nick)
+            => $"{scanId}|{Client.FoldIrcIdentifier(channel)}|{Client.FoldIrcIdentifier(nick)}";
 
         private bool WhoisChannelEntryMatches(string? whoisEntry, string channel)
             => string.Equals(Client.NormalizeMembershipChannel(whoisEntry), channel, StringComparison.OrdinalIgnoreCase);

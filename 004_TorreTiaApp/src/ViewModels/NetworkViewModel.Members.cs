@@ -209,4 +209,25 @@ public sealed partial class NetworkViewModel
             .Where(g => g.Count() >= 2)
             .Select(g => (g.Key, g.Select(u => u.Nick).ToList()))
             .ToList();
+
+    /// <summary>
+    /// Runs services detection again and waits for its outcome (a reply, or Core's timeout), then
+    /// for the display to take it, so <see cref="ServicesSoftwareDisplay"/> is current afterwards.
+    /// </summary>
+    public async Task RefreshServicesHealthAsync()
+    {
+        var detected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnDetected(string? software, string? version) => detected.TrySetResult();
+        Client.ServicesSoftwareDetected += OnDetected;
+        try
+        {
+            await Client.RefreshServicesDetectionAsync();
+            await Task.WhenAny(detected.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            Client.ServicesSoftwareDetected -= OnDetected;
+        }
+        await _dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
+    }
 }
