@@ -18,6 +18,10 @@ public sealed partial class NetworkViewModel
     private IrcClient? _joinScanClient;
     private string? _lastOperatorCommandLine;
     private int _dccOffersRequestedThisSession;
+    private readonly Dictionary<string, DateTimeOffset> _channelRegistrationDropTombstones = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTimeOffset> _concealedChatServCommands = new(StringComparer.OrdinalIgnoreCase);
+    private long _transientCorrectionSerial;
+    private long _activeTransientCorrectionSession;
 
     public string Name => Profile.Name;
     public string Host => Profile.Host;
@@ -230,4 +234,56 @@ public sealed partial class NetworkViewModel
         }
         await _dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
     }
+
+    /// <summary>Marks a ChanServ command the menus sent for their own use, so it is not taken for the user's.</summary>
+    public void ConcealSilentChatServCommand(string command)
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var stale in _concealedChatServCommands.Where(kv => kv.Value < now).Select(kv => kv.Key).ToList())
+            _concealedChatServCommands.Remove(stale);
+        _concealedChatServCommands[command] = now.AddSeconds(30);
+    }
+
+    /// <summary>Records that a ChanServ DROP for the channel was sent and awaits its outcome.</summary>
+    public void QueueChannelRegistrationDropTombstone(string channel)
+        => _channelRegistrationDropTombstones[Client.FoldIrcIdentifier(channel)] = DateTimeOffset.UtcNow;
+
+    /// <summary>Forgets the pending DROP (it was not sent).</summary>
+    public void ClearChannelRegistrationDropTombstone(string channel)
+        => _channelRegistrationDropTombstones.Remove(Client.FoldIrcIdentifier(channel));
+
+    /// <summary>Forgets which channels' member lists and topics were already taken as current.</summary>
+    public void ClearRuntimeSnapshotState()
+    {
+        _selectedChannelNamesVerified.Clear();
+        _announcedTopicSnapshots.Clear();
+    }
+
+    /// <summary>Drops the per-channel state kept for a channel after an action that changed it.</summary>
+    public void RemoveChannelStateForAction(string channel, string reason)
+    {
+        _lastChannelLimitRefresh.Remove(channel);
+        _lastJoinModerationByChannel.Remove(channel);
+        _announcedTopicSnapshots.Remove(channel);
+        foreach (var key in _manualChannelLists.Keys.Where(k => k.StartsWith(Client.FoldIrcIdentifier(channel) + "\u001F", StringComparison.Ordinal)).ToList())
+            _manualChannelLists.Remove(key);
+        ServerBuffer.Diagnostics.Add($"{DateTimeOffset.Now:HH:mm:ss} Channel state for {channel} cleared ({reason}).");
+    }
+
+    /// <summary>
+    /// Starts a correction of the session's view after a change the server has yet to confirm,
+    /// returning its id; optionally the runtime snapshot and stale late-traffic notes are cleared.
+    /// </summary>
+    public long MarkTransientSessionCorrection(bool updateSnapshot, bool clearStaleAdditions)
+    {
+        if (updateSnapshot) ClearRuntimeSnapshotState();
+        if (clearStaleAdditions) _lateChannelTrafficNotified.Clear();
+        var id = Interlocked.Increment(ref _transientCorrectionSerial);
+        Interlocked.Exchange(ref _activeTransientCorrectionSession, id);
+        return id;
+    }
+
+    /// <summary>Finishes the correction when it is still the latest one; false otherwise.</summary>
+    public bool TryFinishTransientCorrectionSession(long session)
+        => Interlocked.CompareExchange(ref _activeTransientCorrectionSession, 0, session) == session;
 }

@@ -125,7 +125,7 @@ public partial class ChannelSettingsWindow : Window
             "Channel Settings topic refresh");
 
         SeedModeCheckboxes();
-        LoadTopicIntoBox(_net.Client.GetChannelState(channel)?.Topic);
+        LoadTopicIntoBox(_net.Client.TryGetChannelState(channel, out var channelState) ? channelState.Topic : null);
 
         TorreTia.App.Services.ChannelRegularsService.Instance.RegularsChanged += ChannelRegulars_Changed;
         RefreshRegularsList();
@@ -451,7 +451,7 @@ public partial class ChannelSettingsWindow : Window
         }
 
         var ok = TorreTia.App.Services.ChannelRegularsService.Instance.AddOrUpdateRegular(
-            RegularNetworkKey, _channel, nick, identity?.User, identity?.Host, identity?.Account, enabled: true);
+            RegularNetworkKey, _channel, nick, identity?.User, identity?.Host, identity?.Account, isManual: true);
         if (!ok)
         {
             RegularsStatusText.Text = "TorreTia could not save this regular. Check that the TorreTia profile folder is writable and try again.";

@@ -284,7 +284,7 @@ public partial class MainWindow
                         var text = MircTextFormatter.StripFormatting(trailing);
                         // Scripts see every probe PRIVMSG first. A handled result suppresses
                         // listing, but the script's commands and output are still applied.
-                        triggerHookResult = ScriptManager.RunIrcHook(net.Network.Name, OnMessageHookName, net.Nick, sourceNick, dest, text, from, raw);
+                        triggerHookResult = ScriptManager.RunIrcHook(net.Network.Name, OnMessageHookName, net.Nick, sourceNick, dest, text, sourceHost, raw);
                         triggerHandled = triggerHookResult.Handled;
                         ApplyScriptCommands(net, buf, triggerHookResult.Commands);
                         if (!string.IsNullOrWhiteSpace(triggerHookResult.OutputMessage))

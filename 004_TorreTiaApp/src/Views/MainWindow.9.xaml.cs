@@ -300,7 +300,7 @@ namespace TorreTia.App.Views
                     request.Host,
                     request.Port,
                     request.UseTls,
-                    persistent: true);
+                    directServer: true);
                 buffer.AddLine(MessageKind.System, "",
                     $"Using {destination} for this TorreTia session only.");
             }
