@@ -115,6 +115,23 @@ public partial class MainWindow : Window
             // use the nick held when the menu opened, even if it changes before the click.
             string who = net.Client.CurrentNick;
 
+            // An ON/OFF account setting as a submenu with On and Off; each sends the setting's
+            // command line to NickServ for the account of the nick the menu was opened under.
+            void AddOnOffSetting(ItemsControl parent, string label, string tooltip, string account, Func<string, string> command)
+            {
+                MenuItem settingMenu = AddSubmenu(parent, label);
+                settingMenu.ToolTip = tooltip;
+                AddMenuItem(settingMenu, "On", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, command("ON")),
+                    tooltip: $"Turns {label} on for {account}.");
+                AddMenuItem(settingMenu, "Off", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, command("OFF")),
+                    tooltip: $"Turns {label} off for {account}.");
+            }
+            void AddAnopeOnOffSetting(string label, Func<string, string> command, string tooltip, ItemsControl parent, string account)
+                => AddOnOffSetting(parent, label, tooltip, account, command);
+            // Atheme 7 takes "SET <OPTION> ON|OFF" for the identified account.
+            void AddAtheme7OnOffSetting(string option, string label, string account, string tooltip, ItemsControl parent)
+                => AddOnOffSetting(parent, label, tooltip, account, onOff => $"SET {option} {onOff}");
+
             AddMenuItem(nickMenu, "Info", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"INFO {who}"),
                 tooltip: "Shows registration details for your nick - when it was registered, last seen, etc.");
             AddMenuItem(nickMenu, "Status", () => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"STATUS {who}"),
