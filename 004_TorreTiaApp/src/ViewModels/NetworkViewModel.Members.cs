@@ -286,4 +286,32 @@ public sealed partial class NetworkViewModel
     /// <summary>Finishes the correction when it is still the latest one; false otherwise.</summary>
     public bool TryFinishTransientCorrectionSession(long session)
         => Interlocked.CompareExchange(ref _activeTransientCorrectionSession, 0, session) == session;
+
+    /// <summary>Services-side tools of this network (the DALnet "where am I opped" check).</summary>
+    public NetworkServicesTools ServicesTools => new(this);
+
+    /// <summary>Services-side tools bound to one network.</summary>
+    public sealed class NetworkServicesTools(NetworkViewModel network)
+    {
+        /// <summary>
+        /// After confirmation, lists in the server buffer the joined channels where this session
+        /// holds channel operator status.
+        /// </summary>
+        public void PromptAndScan()
+        {
+            var answer = System.Windows.MessageBox.Show(
+                "List the channels you are in where you hold channel operator status (@)?",
+                "Where am I opped in?", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+            if (answer != System.Windows.MessageBoxResult.Yes) return;
+            var client = network.Client;
+            var opped = network.Buffers
+                .Where(b => b.Kind == BufferKind.Channel && client.IsOnChannel(b.Name))
+                .Where(b => client.TryGetChannelUserState(b.Name, client.CurrentNick, out var self) && self.Modes.Contains('o'))
+                .Select(b => b.Name)
+                .ToList();
+            network.ServerBuffer.AddLine(MessageKind.System, "", opped.Count == 0
+                ? "*** You are not a channel operator in any channel you are in."
+                : $"*** Channel operator in {opped.Count} channel(s): {string.Join(", ", opped)}");
+        }
+    }
 }

@@ -711,5 +711,56 @@ namespace TorreTia.App.Views
             // Opening the menu is not modal; this method returns while the menu is still shown.
             menu.IsOpen = true;
         }
+
+        /// <summary>The channel selected in the sidebar, or null (with a hint) when none is.</summary>
+        private BufferViewModel? SelectedChannelForTools()
+        {
+            if (BufferTree.SelectedItem is BufferViewModel b && b.Kind == BufferKind.Channel) return b;
+            MessageBox.Show("Select a channel first", "Channel Tools", MessageBoxButton.OK, MessageBoxImage.Information);
+            return null;
+        }
+
+        /// <summary>Asks ChanServ for the channel's access list; the reply shows with the services notices.</summary>
+        private void OpenChannelAccessGroupsForSelected()
+        {
+            if (SelectedChannelForTools() is not { } b) return;
+            TaskReliability.Observe(b.Network.Client.RequestChanServAccessListAsync(b.Name), "channel access list");
+        }
+
+        /// <summary>Lists the channel's bans in its own buffer.</summary>
+        private void OpenChannelBanQuietManagerForSelected()
+        {
+            if (SelectedChannelForTools() is not { } b) return;
+            var net = b.Network;
+            var generation = net.CaptureLiveSessionGeneration();
+            net.RegisterManualChannelListRequest(b.Name, "ban", b);
+            TaskReliability.Observe(net.TryRunLiveSessionSendAsync(generation, () => net.Client.RequestBanListAsync(b.Name)), "channel ban list");
+        }
+
+        /// <summary>Searches the channel's messages.</summary>
+        private void OpenRoomToolsForSelected()
+        {
+            if (SelectedChannelForTools() is not { } b) return;
+            new MessageSearchWindow(ViewModel, b.Network.Profile.Name, b.Name) { Owner = this }.Show();
+        }
+
+        /// <summary>Shows the channel in the main view, or in its compact dashboard window.</summary>
+        private void OpenChannelWorkspaceForSelected(bool compact)
+        {
+            if (SelectedChannelForTools() is not { } b) return;
+            if (compact) new ChannelMiniDashboardWindow(ViewModel, b) { Owner = this }.Show();
+            else ViewModel.ActiveBuffer = b;
+        }
+
+        // Voted actions, op awards and the praise dashboard have no window in this program yet.
+        private void OpenVoteActionManagerForSelected() => ShowChannelToolUnavailable("Voted actions");
+        private void OpenChannelAwardManagerForSelected() => ShowChannelToolUnavailable("Voice, halfop, and op awards");
+        private void OpenChannelPraiseForSelected() => ShowChannelToolUnavailable("Channel praise dashboard");
+
+        private void ShowChannelToolUnavailable(string tool)
+        {
+            if (SelectedChannelForTools() is null) return;
+            MessageBox.Show(tool + " is not available in this version of TorreTia.", "Channel Tools", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
     }
 }

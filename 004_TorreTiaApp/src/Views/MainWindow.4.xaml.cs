@@ -936,4 +936,30 @@ public partial class MainWindow : Window
 		// The BotServ submenu is appended to the caller's menu only after all its items are built.
 		menu.Items.Add(botMenu);
 	}
+
+	// Concealed command lines shown for a services action, per buffer, until the send is known to
+	// have failed.
+	private readonly Dictionary<BufferViewModel, string> _requestedTextCorrections = new();
+
+	/// <summary>The buffer where services replies (and their topic and message logs) land for the active network.</summary>
+	private BufferViewModel? OpenMessageTopicLogs() => ViewModel.ActiveBuffer?.Network.NoticesBuffer;
+
+	/// <summary>
+	/// Shows a sent services command in its concealed form (secrets masked) in the buffer the user
+	/// acted from and in the services log, instead of the line as sent.
+	/// </summary>
+	private void RequestTextCorrection(BufferViewModel? servicesLog, NetworkViewModel net, BufferViewModel buffer, string concealedText)
+	{
+		_requestedTextCorrections[buffer] = concealedText;
+		buffer.AddLine(MessageKind.System, "", "-> ChanServ " + concealedText);
+		if (servicesLog != null && !ReferenceEquals(servicesLog, buffer) && net.OwnsLiveBuffer(servicesLog))
+			servicesLog.AddLine(MessageKind.System, "", "-> ChanServ " + concealedText);
+	}
+
+	/// <summary>Withdraws the concealed line: the command was not sent after all.</summary>
+	private void ClearRequestedTextCorrection(NetworkViewModel net, BufferViewModel buffer)
+	{
+		if (_requestedTextCorrections.Remove(buffer, out var text) && net.OwnsLiveBuffer(buffer))
+			buffer.AddLine(MessageKind.System, "", "*** Not sent: ChanServ " + text);
+	}
 }

@@ -248,7 +248,7 @@ public partial class MainWindow
         if (ownerGroup != null)
             menu.Items.Add(CreateMenuItem("Remove...", async () => await RemoveSelectedNetworkAsync(), true));
         if ((net.Client.NetworkName ?? "").Contains("dalnet", StringComparison.OrdinalIgnoreCase))
-            menu.Items.Add(CreateMenuItem("Where am I opped in? (DALnet)", () => net.Services.PromptAndScan(), true));
+            menu.Items.Add(CreateMenuItem("Where am I opped in? (DALnet)", () => net.ServicesTools.PromptAndScan(), true));
         menu.IsOpen = true;
     }
 
