@@ -50,6 +50,11 @@ public sealed class MessageLine : ViewModelBase
     /// <summary>Words hidden by the censor, shown as click-to-reveal spans.</summary>
     public IReadOnlyList<CensoredWordSpan> CensoredWords { get; init; } = [];
 
+    /// <summary>The channel sender's nick colour by role, read from the current colour settings
+    /// each time the transcript binds it.</summary>
+    public System.Windows.Media.Brush SenderChannelNickBrush
+        => NickColorProvider.ForRole(Sender, SenderRankSymbol, SenderWasIrcOperator, SenderWasAway, SenderWasRegular);
+
     /// <summary>Colour (#RRGGBB) the body is drawn in, for highlighted lines.</summary>
     public string? SmartHighlightColorHex { get; set; }
 
