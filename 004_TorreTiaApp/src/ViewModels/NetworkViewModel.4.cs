@@ -342,7 +342,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         Client.HistoricalStateEventObserved += OnHistoricalStateEventObserved;
         // The timestamp is taken on the client thread before the UI call, so it reflects when the
         // lag was measured rather than when the display updated.
-        Client.LagMeasured += latency =>
+        _onLagMeasured = latency =>
         {
             var now = DateTimeOffset.UtcNow;
             _dispatcher.Invoke(() => IrcLagDisplay = $"{latency.TotalMilliseconds:F0} ms at {now:HH:mm:ss} (server timed event {TimeSpan.FromSeconds(20).TotalSeconds:F0}s, PING {TimeSpan.FromSeconds(30).TotalSeconds:F0}s)");
@@ -358,7 +358,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // thread does not wait. By the time the lambda runs, the connection may have moved on,
         // which is why the session lookup below reads Client.State rather than the captured
         // state.
-        Client.StateChanged += state => _dispatcher.InvokeAsync(() =>
+        _onStateChanged = state => _dispatcher.InvokeAsync(() =>
         {
             Status = $"{Profile.Name}: {state}";
             if (state == ConnectionState.Connected)
@@ -524,9 +524,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
             _dispatcher.Invoke(() => OnNumericReceived(e));
         Client.ServerInfoLine += line =>
             _dispatcher.Invoke(() => OnRawMessageReceived(line));
-        Client.CtcpReplyReceived += e =>
+        _onCtcpReplyReceived = e =>
             _dispatcher.Invoke(() => OnCtcpReplyReceived(e));
-        Client.CtcpRequestReceived += e =>
+        _onCtcpRequestReceived = e =>
             _dispatcher.Invoke(() => OnCtcpRequestReceived(e));
         Client.DccOfferReceived += offer =>
             _dispatcher.Invoke(() => OnDccOfferReceived(offer));

@@ -190,6 +190,7 @@ public sealed partial class NetworkViewModel
         observeHP(Client, _ => Interlocked.Increment(ref _historicalPlaybackStateEvents));
         observeLAG(Client, lag =>
         {
+            _onLagMeasured?.Invoke(lag);
             // The generation is captured when the event is raised, not when the queued action
             // runs, so the check refers to the session that produced the sample.
             var generation = CaptureLiveSessionGeneration();
@@ -240,6 +241,7 @@ public sealed partial class NetworkViewModel
         });
         observe(Client, s =>
         {
+            _onStateChanged?.Invoke(s);
             if (_isRetired) return;
             // Only Connecting starts a new attempt: the serial is incremented atomically and the
             // target key is built at that moment. Every other state reuses the current serial and
@@ -749,6 +751,7 @@ public sealed partial class NetworkViewModel
                     buf.AddLine(MessageKind.Notice, e.Nick,
                         $"[CTCP] {e.Nick} {e.Command}{extra}");
                 })), "CTCP queue");
+            _onCtcpRequestReceived?.Invoke(e);
         });
 
         observeCTCPR(Client, e =>
@@ -768,6 +771,7 @@ public sealed partial class NetworkViewModel
                         buf.AddLine(MessageKind.Notice, e.Nick, text);
                     }
                 })), "CTCP-reply queue");
+            _onCtcpReplyReceived?.Invoke(e);
         });
 
         // ISON WATCH and MONITOR status observers.

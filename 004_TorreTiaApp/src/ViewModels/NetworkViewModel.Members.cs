@@ -16,6 +16,13 @@ public sealed partial class NetworkViewModel
         string? SaslUsername, string? SaslPassword, bool SaslSmartSaslEnabled);
 
     private IrcClient? _joinScanClient;
+
+    // The constructor's handlers for client events AttachClient also subscribes: set before
+    // AttachClient runs and called from its single subscription, so each event is wired once.
+    private Action<TimeSpan>? _onLagMeasured;
+    private Action<ConnectionState>? _onStateChanged;
+    private Action<CtcpRequestEventArgs>? _onCtcpRequestReceived;
+    private Action<CtcpReplyEventArgs>? _onCtcpReplyReceived;
     private string? _lastOperatorCommandLine;
     private int _dccOffersRequestedThisSession;
     private readonly Dictionary<string, DateTimeOffset> _channelRegistrationDropTombstones = new(StringComparer.OrdinalIgnoreCase);
