@@ -18,6 +18,10 @@ public sealed partial class NetworkViewModel
     private IrcClient? _joinScanClient;
     private string? _lastOperatorCommandLine;
     private int _dccOffersRequestedThisSession;
+    private readonly Dictionary<string, DateTimeOffset> _channelRegistrationDropTombstones = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, DateTimeOffset> _concealedChatServCommands = new(StringComparer.OrdinalIgnoreCase);
+    private long _transientCorrectionSerial;
+    private long _activeTransientCorrectionSession;
 
     public string Name => Profile.Name;
     public string Host => Profile.Host;
@@ -229,5 +233,85 @@ public sealed partial class NetworkViewModel
             Client.ServicesSoftwareDetected -= OnDetected;
         }
         await _dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
+    }
+
+    /// <summary>Marks a ChanServ command the menus sent for their own use, so it is not taken for the user's.</summary>
+    public void ConcealSilentChatServCommand(string command)
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var stale in _concealedChatServCommands.Where(kv => kv.Value < now).Select(kv => kv.Key).ToList())
+            _concealedChatServCommands.Remove(stale);
+        _concealedChatServCommands[command] = now.AddSeconds(30);
+    }
+
+    /// <summary>Records that a ChanServ DROP for the channel was sent and awaits its outcome.</summary>
+    public void QueueChannelRegistrationDropTombstone(string channel)
+        => _channelRegistrationDropTombstones[Client.FoldIrcIdentifier(channel)] = DateTimeOffset.UtcNow;
+
+    /// <summary>Forgets the pending DROP (it was not sent).</summary>
+    public void ClearChannelRegistrationDropTombstone(string channel)
+        => _channelRegistrationDropTombstones.Remove(Client.FoldIrcIdentifier(channel));
+
+    /// <summary>Forgets which channels' member lists and topics were already taken as current.</summary>
+    public void ClearRuntimeSnapshotState()
+    {
+        _selectedChannelNamesVerified.Clear();
+        _announcedTopicSnapshots.Clear();
+    }
+
+    /// <summary>Drops the per-channel state kept for a channel after an action that changed it.</summary>
+    public void RemoveChannelStateForAction(string channel, string reason)
+    {
+        _lastChannelLimitRefresh.Remove(channel);
+        _lastJoinModerationByChannel.Remove(channel);
+        _announcedTopicSnapshots.Remove(channel);
+        foreach (var key in _manualChannelLists.Keys.Where(k => k.StartsWith(Client.FoldIrcIdentifier(channel) + "\u001F", StringComparison.Ordinal)).ToList())
+            _manualChannelLists.Remove(key);
+        ServerBuffer.Diagnostics.Add($"{DateTimeOffset.Now:HH:mm:ss} Channel state for {channel} cleared ({reason}).");
+    }
+
+    /// <summary>
+    /// Starts a correction of the session's view after a change the server has yet to confirm,
+    /// returning its id; optionally the runtime snapshot and stale late-traffic notes are cleared.
+    /// </summary>
+    public long MarkTransientSessionCorrection(bool updateSnapshot, bool clearStaleAdditions)
+    {
+        if (updateSnapshot) ClearRuntimeSnapshotState();
+        if (clearStaleAdditions) _lateChannelTrafficNotified.Clear();
+        var id = Interlocked.Increment(ref _transientCorrectionSerial);
+        Interlocked.Exchange(ref _activeTransientCorrectionSession, id);
+        return id;
+    }
+
+    /// <summary>Finishes the correction when it is still the latest one; false otherwise.</summary>
+    public bool TryFinishTransientCorrectionSession(long session)
+        => Interlocked.CompareExchange(ref _activeTransientCorrectionSession, 0, session) == session;
+
+    /// <summary>Services-side tools of this network (the DALnet "where am I opped" check).</summary>
+    public NetworkServicesTools ServicesTools => new(this);
+
+    /// <summary>Services-side tools bound to one network.</summary>
+    public sealed class NetworkServicesTools(NetworkViewModel network)
+    {
+        /// <summary>
+        /// After confirmation, lists in the server buffer the joined channels where this session
+        /// holds channel operator status.
+        /// </summary>
+        public void PromptAndScan()
+        {
+            var answer = System.Windows.MessageBox.Show(
+                "List the channels you are in where you hold channel operator status (@)?",
+                "Where am I opped in?", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+            if (answer != System.Windows.MessageBoxResult.Yes) return;
+            var client = network.Client;
+            var opped = network.Buffers
+                .Where(b => b.Kind == BufferKind.Channel && client.IsOnChannel(b.Name))
+                .Where(b => client.TryGetChannelUserState(b.Name, client.CurrentNick, out var self) && self.Modes.Contains('o'))
+                .Select(b => b.Name)
+                .ToList();
+            network.ServerBuffer.AddLine(MessageKind.System, "", opped.Count == 0
+                ? "*** You are not a channel operator in any channel you are in."
+                : $"*** Channel operator in {opped.Count} channel(s): {string.Join(", ", opped)}");
+        }
     }
 }
