@@ -337,7 +337,7 @@ public sealed class BufferViewModel : ViewModelBase
             SenderWasRegular = fromUser && Kind == BufferKind.Channel
                 && ChannelRegularsService.Instance.IsRegular(networkKey, _name, sender,
                     senderIdentValue ?? string.Empty, senderHostValue ?? string.Empty, senderAccount ?? string.Empty),
-            NoteText = fromUser ? UserNotesService.Instance.GetNoteText(Network.Profile.Host, sender) : null,
+            NoteText = fromUser ? UserNotesService.Instance.GetNoteText(Network.Profile.Host ?? string.Empty, sender) : null,
             InlineUserNick = inlineNick,
             InlineUserIdent = inlineIdent ?? inlineState?.User,
             InlineUserHost = inlineHost ?? inlineState?.Host,
