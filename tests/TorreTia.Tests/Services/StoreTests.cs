@@ -56,6 +56,19 @@ public class StoreTests
     }
 
     [Fact]
+    public void LinkLibraryIgnoreRulesStoreAndReadBack()
+    {
+        // Links themselves enter only through Record(BufferViewModel, …), which loads WPF; the ignore list is the part Linux can run.
+        var added = LinkLibraryService.IgnoreDomain("https://www.Example.org/a");
+        Assert.Equal((true, "example.org"), (added.RuleSaved, added.DisplayValue));
+        Assert.True(LinkLibraryService.IgnoreDomain("http://EXAMPLE.org/b").RuleSaved); // the same rule again is kept once
+        var rule = Assert.Single(LinkLibraryService.ReadIgnores(), r => r.Value == "example.org");
+        Assert.Equal("Domain", rule.Kind);
+        Assert.True(LinkLibraryService.RemoveIgnore(rule.Id));
+        Assert.DoesNotContain(LinkLibraryService.ReadIgnores(), r => r.Value == "example.org");
+    }
+
+    [Fact]
     public void AwayDigestsAreKeptUntilTheirChannelOrNetworkGoes()
     {
         static ChannelEventDigest Digest(string network, string channel) => new("irc." + network + ".net", network, channel,
