@@ -362,7 +362,11 @@ public sealed class BufferViewModel : ViewModelBase
         }
 
         if (isHistorical) InsertByTime(line);
-        else Messages.Add(line);
+        else
+        {
+            Messages.Add(line);
+            LinkLibraryService.Record(this, line);
+        }
         TrimToScrollback();
 
         bool counts = countUnread && activity && countsAsActivity && !isClientNotice && !isNotice && !fromSelf && !isHistorical;

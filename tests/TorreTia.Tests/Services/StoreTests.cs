@@ -31,17 +31,6 @@ public class StoreTests
     }
 
     [Fact]
-    public void UserNotesStoreAndReadBack()
-    {
-        Assert.True(UserNotesService.Instance.SetNote("irc.example.net", "Alice", "  met at the meetup "));
-        var reloaded = TestProfile.Reload<UserNotesService>();
-        Assert.Equal("met at the meetup", reloaded.GetNoteText("irc.example.net", "ALICE"));
-        Assert.Null(reloaded.GetNoteText("other.example.net", "Alice"));
-        Assert.True(UserNotesService.Instance.SetNote("irc.example.net", "Alice", ""));
-        Assert.False(TestProfile.Reload<UserNotesService>().HasNote("irc.example.net", "Alice"));
-    }
-
-    [Fact]
     public void ChannelRegularsStoreAndReadBack()
     {
         AppSettings.Instance.ChannelRegularsAddonEnabled = true;

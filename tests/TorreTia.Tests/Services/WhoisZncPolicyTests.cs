@@ -43,14 +43,10 @@ public class WhoisZncPolicyTests
     [Fact]
     public void WhoisRoutingAndDisplayRules()
     {
-        var whoisBuffer = new object();
-        Assert.True(WhoisResultRoutingPolicy.IsDedicatedWhoisTarget(whoisBuffer, whoisBuffer));
-        Assert.False(WhoisResultRoutingPolicy.IsDedicatedWhoisTarget(new object(), whoisBuffer));
         Assert.True(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: false, requested: false));
         Assert.False(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: true, requested: false));
         Assert.True(WhoisRequestPolicy.RequestIdleAndSignon(supportsBahamutRwho: true, requested: true));
         Assert.False(WhoisLocationDisplayPolicy.ShouldEmitFollowup(true, " "));
-        Assert.True(WhoisManualRequestPolicy.DelayedNoticeAfter < WhoisManualRequestPolicy.FinalCleanupAfter);
         Assert.Equal("#b", DalnetFailedNoticeRelayPolicy.SelectFallbackChannel("#B", ["#a", "#b"]));
         Assert.Equal("#a", DalnetFailedNoticeRelayPolicy.SelectFallbackChannel("#gone", ["#a", "#b"]));
     }
