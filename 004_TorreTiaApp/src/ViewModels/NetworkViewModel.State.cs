@@ -495,7 +495,12 @@ public sealed partial class NetworkViewModel
     {
         if (e.PropertyName is nameof(BufferViewModel.UnreadCount) or nameof(BufferViewModel.MentionCount)
             or nameof(BufferViewModel.HasUnread) or nameof(BufferViewModel.IsMentioned))
+        {
             UpdateUnreadTotals();
+            // The sidebar sections' marks follow their buffers' unread state too.
+            ChannelsSection.NotifyBufferSummaryChanged();
+            PrivateMessagesSection.NotifyBufferSummaryChanged();
+        }
     }
 
     /// <summary>Recounts unread lines and mentions over the network's buffers and raises the totals that changed.</summary>
