@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
 using TorreTia.App.Services;
 
 namespace TorreTia.App.Views;
@@ -8,44 +7,14 @@ namespace TorreTia.App.Views;
 /// <summary>
 /// The prompts of the X and Q channel menus that change a channel's registration: access entries,
 /// features, flags, enforced modes, bans and recovery. Each Run* asks for its fields, builds the
-/// service command line and hands it to the menu's send callback.
+/// service command line and hands it to the menu's send callback. The prompts are
+/// <see cref="ChannelModeDialog"/>'s labelled fields.
 /// </summary>
-public partial class ChannelMetadataWindow : Window
+public static class ChannelMetadataWindow
 {
-    private readonly List<TextBox> _fields = new();
-
-    /// <summary>The trimmed field texts; read only when the window was confirmed.</summary>
-    public string[] Values => _fields.Select(f => f.Text.Trim()).ToArray();
-
-    public ChannelMetadataWindow(string title, string prompt, params (string Label, string Initial)[] fields)
-    {
-        InitializeComponent();
-        Title = title;
-        PromptText.Text = prompt;
-        foreach (var (label, initial) in fields)
-        {
-            FieldsPanel.Children.Add(new TextBlock { Text = label, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 2) });
-            var box = new TextBox { Text = initial };
-            _fields.Add(box);
-            FieldsPanel.Children.Add(box);
-        }
-        Loaded += (_, _) => { if (_fields.Count > 0) { _fields[0].Focus(); _fields[0].SelectAll(); } };
-    }
-
-    private void Ok_Click(object sender, RoutedEventArgs e)
-    {
-        // The first field is the one each command needs.
-        if (_fields.Count > 0 && _fields[0].Text.Trim().Length == 0)
-        {
-            MessageBox.Show(this, "Fill in \"" + ((TextBlock)FieldsPanel.Children[0]).Text + "\" first.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        DialogResult = true;
-    }
-
     private static string[]? Ask(Window owner, string title, string prompt, params (string, string)[] fields)
     {
-        var window = new ChannelMetadataWindow(title, prompt, fields) { Owner = owner };
+        var window = new ChannelModeDialog(title, prompt, "OK", fields) { Owner = owner };
         return window.ShowDialog() == true ? window.Values : null;
     }
 
