@@ -30,37 +30,13 @@ public sealed class ChannelModerationReviewWindow : Window
     public ChannelModerationReviewWindow(BufferViewModel buffer)
     {
         _buffer = buffer;
-        Title = "Moderation Evidence - " + buffer.Name;
-        Width = 920;
-        Height = 560;
-        MinWidth = 560;
-        MinHeight = 340;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Moderation Evidence - " + buffer.Name, 920, 560, 560, 340);
 
-        var root = new DockPanel { Margin = new Thickness(12) };
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(bar, Dock.Bottom);
-        var refresh = new Button { Content = "Refresh", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var refresh = CodeBuiltWindow.RowButton("Refresh");
         refresh.Click += async (_, _) => await LoadAsync();
-        var close = new Button { Content = "Close", MinWidth = 80, IsCancel = true };
-        close.Click += (_, _) => Close();
-        bar.Children.Add(refresh);
-        bar.Children.Add(close);
-        root.Children.Add(bar);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
-        var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
-        Grid.SetColumn(_cases, 0);
-        Grid.SetColumn(_details, 2);
-        grid.Children.Add(_cases);
-        grid.Children.Add(_details);
-        root.Children.Add(grid);
-        Content = root;
+        var bar = CodeBuiltWindow.ButtonRow(8, refresh, CodeBuiltWindow.CloseButton(this));
+        var panes = CodeBuiltWindow.SideBySide(_cases, new GridLength(2, GridUnitType.Star), _details, new GridLength(3, GridUnitType.Star));
+        Content = CodeBuiltWindow.Docked(new UIElement[0], new UIElement[] { bar, _status }, panes);
 
         _cases.DisplayMemberPath = nameof(CaseRow.Summary);
         _cases.SelectionChanged += (_, _) => _details.Text = (_cases.SelectedItem as CaseRow)?.Details ?? "";

@@ -22,49 +22,22 @@ public sealed class OperatorActionHistoryWindow : Window
 
     public OperatorActionHistoryWindow()
     {
-        Title = "Operator Action History";
-        Width = 980;
-        Height = 620;
-        MinWidth = 600;
-        MinHeight = 380;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Operator Action History", 980, 620, 600, 380);
 
-        var view = new GridView();
-        foreach (var (header, path, width) in new[]
-                 {
-                     ("When", nameof(OperatorActionHistoryService.Entry.When), 150.0),
-                     ("Network", nameof(OperatorActionHistoryService.Entry.Network), 120.0),
-                     ("Action", nameof(OperatorActionHistoryService.Entry.Action), 90.0),
-                     ("Target", nameof(OperatorActionHistoryService.Entry.Target), 200.0),
-                     ("Reason", nameof(OperatorActionHistoryService.Entry.Reason), 240.0),
-                     ("Result", nameof(OperatorActionHistoryService.Entry.Result), 150.0),
-                 })
-            view.Columns.Add(new GridViewColumn { Header = header, Width = width, DisplayMemberBinding = new System.Windows.Data.Binding(path) });
-        _list.View = view;
+        _list.View = CodeBuiltWindow.Columns(
+            ("When", nameof(OperatorActionHistoryService.Entry.When), 150.0),
+            ("Network", nameof(OperatorActionHistoryService.Entry.Network), 120.0),
+            ("Action", nameof(OperatorActionHistoryService.Entry.Action), 90.0),
+            ("Target", nameof(OperatorActionHistoryService.Entry.Target), 200.0),
+            ("Reason", nameof(OperatorActionHistoryService.Entry.Reason), 240.0),
+            ("Result", nameof(OperatorActionHistoryService.Entry.Result), 150.0));
 
-        var root = new DockPanel { Margin = new Thickness(12) };
-        DockPanel.SetDock(_filter, Dock.Top);
-        root.Children.Add(_filter);
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(bar, Dock.Bottom);
-        var refresh = new Button { Content = "Refresh", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var refresh = CodeBuiltWindow.RowButton("Refresh");
         refresh.Click += (_, _) => Reload();
-        var backup = new Button { Content = "Back up...", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var backup = CodeBuiltWindow.RowButton("Back up...");
         backup.Click += (_, _) => Backup();
-        var close = new Button { Content = "Close", MinWidth = 80, IsCancel = true };
-        close.Click += (_, _) => Close();
-        bar.Children.Add(refresh);
-        bar.Children.Add(backup);
-        bar.Children.Add(close);
-        root.Children.Add(bar);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
-        DockPanel.SetDock(_details, Dock.Bottom);
-        root.Children.Add(_details);
-        root.Children.Add(_list);
-        Content = root;
+        var bar = CodeBuiltWindow.ButtonRow(8, refresh, backup, CodeBuiltWindow.CloseButton(this));
+        Content = CodeBuiltWindow.Docked(new UIElement[] { _filter }, new UIElement[] { bar, _status, _details }, _list);
 
         _filter.TextChanged += (_, _) => Reload();
         _list.SelectionChanged += (_, _) => _details.Text = _list.SelectedItem is OperatorActionHistoryService.Entry e ? Describe(e) : "";

@@ -23,42 +23,23 @@ public sealed class ScriptUsersWindow : Window
 
     public ScriptUsersWindow()
     {
-        Title = "Script Users (users.ini)";
-        Width = 620;
-        Height = 480;
-        MinWidth = 460;
-        MinHeight = 320;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Script Users (users.ini)", 620, 480, 460, 320);
 
         _rules = new ObservableCollection<ScriptUserAccessService.UserRule>(ScriptUserAccessService.GetRules());
         _list.ItemsSource = _rules;
 
-        var root = new DockPanel { Margin = new Thickness(12) };
         var help = new TextBlock
         {
             Text = "Levels are numbers separated by commas, e.g. 2 or 3,5. Start with = to make them exact-only (=5). Masks use * and ? wildcards, e.g. nick!*@*.",
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 8),
         };
-        DockPanel.SetDock(help, Dock.Top);
-        root.Children.Add(help);
 
-        var bottom = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(bottom, Dock.Bottom);
-        var save = new Button { Content = "Save", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var save = CodeBuiltWindow.RowButton("Save");
         save.Click += (_, _) => Save();
-        var close = new Button { Content = "Close", MinWidth = 80, IsCancel = true };
-        close.Click += (_, _) => Close();
-        bottom.Children.Add(save);
-        bottom.Children.Add(close);
-        root.Children.Add(bottom);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
+        var bottom = CodeBuiltWindow.ButtonRow(8, save, CodeBuiltWindow.CloseButton(this));
 
         var editor = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(editor, Dock.Bottom);
         editor.Children.Add(new TextBlock { Text = "Levels", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
         editor.Children.Add(_levelsBox);
         editor.Children.Add(new TextBlock { Text = "Mask", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
@@ -72,11 +53,9 @@ public sealed class ScriptUsersWindow : Window
         };
         editor.Children.Add(add);
         editor.Children.Add(remove);
-        root.Children.Add(editor);
 
         _list.ItemTemplate = new DataTemplate { VisualTree = RuleText() };
-        root.Children.Add(_list);
-        Content = root;
+        Content = CodeBuiltWindow.Docked(new UIElement[] { help }, new UIElement[] { bottom, _status, editor }, _list);
         WindowPlacementService.Attach(this, "ScriptUsers");
     }
 

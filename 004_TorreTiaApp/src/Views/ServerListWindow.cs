@@ -21,42 +21,22 @@ public sealed class ServerListWindow : Window
 
     public ServerListWindow()
     {
-        Title = "Choose a Network";
-        Width = 640;
-        Height = 520;
-        MinWidth = 480;
-        MinHeight = 340;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Choose a Network", 640, 520, 480, 340);
 
-        var view = new GridView();
-        view.Columns.Add(new GridViewColumn { Header = "Network", Width = 170, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(KnownServer.Network)) });
-        view.Columns.Add(new GridViewColumn { Header = "Server", Width = 200, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(KnownServer.Host)) });
-        view.Columns.Add(new GridViewColumn { Header = "Port", Width = 60, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(KnownServer.Port)) });
-        view.Columns.Add(new GridViewColumn { Header = "TLS", Width = 50, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(KnownServer.UseTls)) });
-        _list.View = view;
+        _list.View = CodeBuiltWindow.Columns(
+            ("Network", nameof(KnownServer.Network), 170.0),
+            ("Server", nameof(KnownServer.Host), 200.0),
+            ("Port", nameof(KnownServer.Port), 60.0),
+            ("TLS", nameof(KnownServer.UseTls), 50.0));
         _list.SelectionMode = SelectionMode.Single;
         _list.ItemsSource = KnownServers.All;
 
-        var root = new DockPanel { Margin = new Thickness(12) };
         var label = new TextBlock { Text = "Filter", Margin = new Thickness(0, 0, 0, 4) };
-        DockPanel.SetDock(label, Dock.Top);
-        DockPanel.SetDock(_filter, Dock.Top);
-        root.Children.Add(label);
-        root.Children.Add(_filter);
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(buttons, Dock.Bottom);
-        var ok = new Button { Content = "Use this server", MinWidth = 110, Margin = new Thickness(0, 0, 8, 0), IsDefault = true };
+        var ok = CodeBuiltWindow.RowButton("Use this server", 110);
+        ok.IsDefault = true;
         ok.Click += (_, _) => Accept();
-        var cancel = new Button { Content = "Cancel", MinWidth = 80, IsCancel = true };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        root.Children.Add(buttons);
-        DockPanel.SetDock(_description, Dock.Bottom);
-        root.Children.Add(_description);
-        root.Children.Add(_list);
-        Content = root;
+        var buttons = CodeBuiltWindow.ButtonRow(8, ok, CodeBuiltWindow.CancelButton());
+        Content = CodeBuiltWindow.Docked(new UIElement[] { label, _filter }, new UIElement[] { buttons, _description }, _list);
 
         _filter.TextChanged += (_, _) =>
         {

@@ -24,44 +24,19 @@ public sealed class UserContactsWindow : Window
     public UserContactsWindow(MainViewModel viewModel)
     {
         _viewModel = viewModel;
-        Title = "Contacts";
-        Width = 900;
-        Height = 560;
-        MinWidth = 560;
-        MinHeight = 320;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Contacts", 900, 560, 560, 320);
 
-        var view = new GridView();
-        foreach (var (header, path, width) in new[]
-                 {
-                     ("Nick", nameof(ContactRow.Nick), 140.0), ("Network", nameof(ContactRow.Network), 150.0),
-                     ("Online", nameof(ContactRow.Online), 60.0), ("Birthday", nameof(ContactRow.Birthday), 130.0),
-                     ("Their time", nameof(ContactRow.LocalTime), 150.0), ("Note", nameof(ContactRow.Note), 240.0),
-                 })
-            view.Columns.Add(new GridViewColumn { Header = header, Width = width, DisplayMemberBinding = new System.Windows.Data.Binding(path) });
-        _list.View = view;
+        _list.View = CodeBuiltWindow.Columns(
+            ("Nick", nameof(ContactRow.Nick), 140.0), ("Network", nameof(ContactRow.Network), 150.0),
+            ("Online", nameof(ContactRow.Online), 60.0), ("Birthday", nameof(ContactRow.Birthday), 130.0),
+            ("Their time", nameof(ContactRow.LocalTime), 150.0), ("Note", nameof(ContactRow.Note), 240.0));
 
-        var root = new DockPanel { Margin = new Thickness(12) };
-        DockPanel.SetDock(_filter, Dock.Top);
-        root.Children.Add(_filter);
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(bar, Dock.Bottom);
-        var edit = new Button { Content = "Edit note...", MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
+        var edit = CodeBuiltWindow.RowButton("Edit note...", 90);
         edit.Click += (_, _) => EditSelected();
-        var delete = new Button { Content = "Delete", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var delete = CodeBuiltWindow.RowButton("Delete");
         delete.Click += (_, _) => DeleteSelected();
-        var close = new Button { Content = "Close", MinWidth = 80, IsCancel = true };
-        close.Click += (_, _) => Close();
-        bar.Children.Add(edit);
-        bar.Children.Add(delete);
-        bar.Children.Add(close);
-        root.Children.Add(bar);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
-        root.Children.Add(_list);
-        Content = root;
+        var bar = CodeBuiltWindow.ButtonRow(8, edit, delete, CodeBuiltWindow.CloseButton(this));
+        Content = CodeBuiltWindow.Docked(new UIElement[] { _filter }, new UIElement[] { bar, _status }, _list);
 
         _filter.TextChanged += (_, _) => Reload();
         _list.MouseDoubleClick += (_, _) => EditSelected();

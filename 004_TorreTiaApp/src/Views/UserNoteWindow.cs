@@ -27,13 +27,7 @@ public sealed class UserNoteWindow : Window
         _networkHost = networkHost;
         _nick = nick;
         var notes = UserNotesService.Instance;
-        Title = $"Note - {nick}" + (network is null ? "" : $" ({network.Profile.Name})");
-        Width = 460;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.PromptFrame(this, $"Note - {nick}" + (network is null ? "" : $" ({network.Profile.Name})"), 460);
 
         _noteBox.Text = notes.GetNoteText(networkHost, nick) ?? "";
         if (notes.GetLocalTimeOffsetMinutes(networkHost, nick) is int offset)
@@ -52,13 +46,9 @@ public sealed class UserNoteWindow : Window
         root.Children.Add(new TextBlock { Text = "Birthday (MM-DD or YYYY-MM-DD)", Margin = new Thickness(0, 10, 0, 4) });
         root.Children.Add(_birthdayBox);
         root.Children.Add(_status);
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-        var save = new Button { Content = "Save", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
+        var save = CodeBuiltWindow.RowButton("Save");
         save.Click += (_, _) => Save();
-        var cancel = new Button { Content = "Cancel", MinWidth = 80, IsCancel = true };
-        buttons.Children.Add(save);
-        buttons.Children.Add(cancel);
-        root.Children.Add(buttons);
+        root.Children.Add(CodeBuiltWindow.ButtonRow(12, save, CodeBuiltWindow.CancelButton()));
         Content = root;
 
         _offsetBox.TextChanged += (_, _) => ShowOffsetPreview();

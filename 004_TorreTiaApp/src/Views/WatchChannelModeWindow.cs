@@ -28,33 +28,18 @@ public sealed class WatchChannelModeWindow : Window
     {
         _channel = channel;
         _network = network;
-        Title = "Users on " + channel;
-        Width = 680;
-        Height = 540;
-        MinWidth = 420;
-        MinHeight = 300;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.Frame(this, "Users on " + channel, 680, 540, 420, 300);
 
-        var view = new GridView();
-        view.Columns.Add(new GridViewColumn { Header = "Nick", Width = 160, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(UserRow.Nick)) });
-        view.Columns.Add(new GridViewColumn { Header = "Status", Width = 70, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(UserRow.Status)) });
-        view.Columns.Add(new GridViewColumn { Header = "Account", Width = 140, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(UserRow.Account)) });
-        view.Columns.Add(new GridViewColumn { Header = "Host", Width = 260, DisplayMemberBinding = new System.Windows.Data.Binding(nameof(UserRow.Host)) });
-        _users.View = view;
+        _users.View = CodeBuiltWindow.Columns(
+            ("Nick", nameof(UserRow.Nick), 160.0),
+            ("Status", nameof(UserRow.Status), 70.0),
+            ("Account", nameof(UserRow.Account), 140.0),
+            ("Host", nameof(UserRow.Host), 260.0));
 
-        var root = new DockPanel { Margin = new Thickness(12) };
-        DockPanel.SetDock(_modes, Dock.Top);
-        root.Children.Add(_modes);
-        var close = new Button { Content = "Close", MinWidth = 80, IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
-        close.Click += (_, _) => Close();
-        DockPanel.SetDock(close, Dock.Bottom);
-        root.Children.Add(close);
-        DockPanel.SetDock(_status, Dock.Bottom);
-        root.Children.Add(_status);
-        root.Children.Add(_users);
-        Content = root;
+        var close = CodeBuiltWindow.CloseButton(this);
+        close.HorizontalAlignment = HorizontalAlignment.Right;
+        close.Margin = new Thickness(0, 8, 0, 0);
+        Content = CodeBuiltWindow.Docked(new UIElement[] { _modes }, new UIElement[] { close, _status }, _users);
 
         _timer.Tick += (_, _) => Refresh();
         Loaded += (_, _) =>

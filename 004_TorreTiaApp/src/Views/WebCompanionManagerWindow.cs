@@ -36,13 +36,7 @@ public sealed class WebCompanionManagerWindow : Window
         _messaging = messaging;
         _enable = enable;
         _disable = disable;
-        Title = "Web Companion";
-        Width = 520;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "PanelBackground");
-        SetResourceReference(ForegroundProperty, "AppForeground");
+        CodeBuiltWindow.PromptFrame(this, "Web Companion", 520);
 
         var root = new StackPanel { Margin = new Thickness(14) };
         root.Children.Add(new TextBlock
