@@ -119,12 +119,7 @@ public class ServicesSenderTests(NgircdFixture ngircd)
         await using var chanServ = new IrcClient(ngircd.Profile("ChanServ"));
         await using var user = new IrcClient(ngircd.Profile("csuser" + Environment.ProcessId % 1000));
         foreach (var client in new[] { chanServ, user })
-        {
-            var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            client.Registered += () => registered.TrySetResult();
-            await client.ConnectAsync();
-            await registered.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        }
+            await TestClients.Register(client);
         var received = new TaskCompletionSource<ChatMessageEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         chanServ.MessageReceived += e => { if (e.Text.StartsWith("ACCESS ", StringComparison.Ordinal)) received.TrySetResult(e); };
 

@@ -10,15 +10,12 @@ namespace TorreTia.Tests.Core;
 public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
 {
     private static int _next;
-    private readonly List<IrcClient> _clients = new();
+    private readonly TestClients _clients = new();
     private readonly string _id = $"{Environment.ProcessId % 1000}x{Interlocked.Increment(ref _next)}";
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public async Task DisposeAsync()
-    {
-        foreach (var client in _clients) await client.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _clients.DisposeAsync();
 
     /// <summary>Subscribes and gives the first event that matches, within 10 s.</summary>
     private static Task<T> Seen<T>(Action<Action<T>> subscribe, Func<T, bool> match)
@@ -40,13 +37,7 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
         var profile = server.Profile(nick + _id, tls);
         if (alt is not null) profile.AltNickname = alt + _id;
         if (host is not null) (profile.Host, profile.AllowInvalidCert) = (host, true);
-        var client = new IrcClient(profile);
-        _clients.Add(client);
-        var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Registered += () => registered.TrySetResult();
-        await client.ConnectAsync();
-        await registered.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        return client;
+        return await _clients.Connect(profile);
     }
 
     private async Task<(IrcClient A, IrcClient B, string Channel)> TwoInChannel()
@@ -63,8 +54,7 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
     public async Task Connect_GoesThroughRegistering_AndTakenNickFallsBackToAlternate()
     {
         var profile = server.Profile("reg" + _id);
-        var client = new IrcClient(profile);
-        _clients.Add(client);
+        var client = _clients.New(profile);
         var states = new List<ConnectionState>();
         client.StateChanged += s => { lock (states) states.Add(s); };
         await WaitFor<bool>(h => client.Registered += () => h(true), _ => true, () => client.ConnectAsync());

@@ -46,10 +46,7 @@ public sealed class AppSupportTests(NgircdFixture server)
         var channel = "#s" + _id;
         var names = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         client.NamesEnd += _ => names.TrySetResult();
-        var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Registered += () => registered.TrySetResult();
-        await client.ConnectAsync();
-        await registered.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        await TestClients.Register(client);
         await client.JoinAsync(channel);
         await names.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.NotEmpty(client.GetLastNamesSnapshot(channel));

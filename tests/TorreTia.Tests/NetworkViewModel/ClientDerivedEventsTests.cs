@@ -15,26 +15,14 @@ namespace TorreTia.Tests.NetworkViewModel;
 public sealed class ClientDerivedEventsTests(NgircdFixture server) : IAsyncLifetime
 {
     private static int _next;
-    private readonly List<IrcClient> _clients = new();
+    private readonly TestClients _clients = new();
     private readonly string _id = $"{Environment.ProcessId % 1000}d{Interlocked.Increment(ref _next)}";
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public async Task DisposeAsync()
-    {
-        foreach (var client in _clients) await client.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _clients.DisposeAsync();
 
-    private async Task<IrcClient> Connect(ServerProfile profile)
-    {
-        var client = new IrcClient(profile);
-        _clients.Add(client);
-        var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Registered += () => registered.TrySetResult();
-        await client.ConnectAsync();
-        await registered.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        return client;
-    }
+    private Task<IrcClient> Connect(ServerProfile profile) => _clients.Connect(profile);
 
     [Fact]
     public async Task ChannelNotice_IsReported_PrivateNoticeIsNot_AndRemovedHandlersStop()
@@ -104,12 +92,11 @@ public sealed class ClientDerivedEventsTests(NgircdFixture server) : IAsyncLifet
             await reader.ReadLineAsync();
         });
 
-        var client = new IrcClient(new ServerProfile
+        var client = _clients.New(new ServerProfile
         {
             Name = "fake", Host = "127.0.0.1", Port = port, UseTls = false, UseTorreTiaGateway = false,
             Nickname = "me", AltNickname = "me_", Username = "tt", RealName = "t", AutoIdentify = false,
         });
-        _clients.Add(client);
         var seen = new List<string>();
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void Add(string s) { lock (seen) seen.Add(s); }
