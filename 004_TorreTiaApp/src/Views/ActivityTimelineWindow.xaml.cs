@@ -182,15 +182,7 @@ public partial class ActivityTimelineWindow
 
     /// <summary>Depth-first search of the visual tree below parent for the first T.</summary>
     private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
-    {
-        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
-        {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
-            if (child is T found) return found;
-            if (FindVisualChild<T>(child) is { } nested) return nested;
-        }
-        return null;
-    }
+        => VisualTreeSearch.FindVisualChild<T>(parent);
 
     private bool IsNearNewest()
     {
