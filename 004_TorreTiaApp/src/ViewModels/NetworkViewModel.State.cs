@@ -667,32 +667,32 @@ public sealed partial class NetworkViewModel
     public bool IsNotifyWhenOnline(string nick) => _watchedNicks.Contains(nick);
 
     /// <summary>Ignores everything from the nick or mask on this network, with an optional reason.</summary>
-    public void IgnoreEverything(string pattern, string? reason = null)
-    {
-        if (!Profile.FullyIgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.FullyIgnoredNicks.Add(pattern);
-        if (!string.IsNullOrWhiteSpace(reason)) SetIgnoreReason(pattern, reason, fullIgnore: true);
-        NotifyProfileChanged();
-    }
+    public void IgnoreEverything(string pattern, string? reason = null) => AddIgnore(pattern, reason, fullIgnore: true);
 
-    public void StopIgnoringEverything(string pattern)
-    {
-        Profile.FullyIgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
-        SetIgnoreReason(pattern, "", fullIgnore: true);
-        NotifyProfileChanged();
-    }
+    public void StopIgnoringEverything(string pattern) => RemoveIgnore(pattern, fullIgnore: true);
 
     /// <summary>Ignores private messages and notices from the nick or mask on this network, with an optional reason.</summary>
-    public void IgnorePrivates(string pattern, string? reason = null)
+    public void IgnorePrivates(string pattern, string? reason = null) => AddIgnore(pattern, reason, fullIgnore: false);
+
+    public void StopIgnoringPrivates(string pattern) => RemoveIgnore(pattern, fullIgnore: false);
+
+    /// <summary>The profile's full-ignore list, or its private-ignore list.</summary>
+    private List<string> IgnoreList(bool fullIgnore) => fullIgnore ? Profile.FullyIgnoredNicks : Profile.IgnoredNicks;
+
+    /// <summary>Adds the pattern once (regardless of case) with its reason, if one is given, and saves.</summary>
+    private void AddIgnore(string pattern, string? reason, bool fullIgnore)
     {
-        if (!Profile.IgnoredNicks.Contains(pattern, StringComparer.OrdinalIgnoreCase)) Profile.IgnoredNicks.Add(pattern);
-        if (!string.IsNullOrWhiteSpace(reason)) SetIgnoreReason(pattern, reason, fullIgnore: false);
+        var list = IgnoreList(fullIgnore);
+        if (!list.Contains(pattern, StringComparer.OrdinalIgnoreCase)) list.Add(pattern);
+        if (!string.IsNullOrWhiteSpace(reason)) SetIgnoreReason(pattern, reason, fullIgnore);
         NotifyProfileChanged();
     }
 
-    public void StopIgnoringPrivates(string pattern)
+    /// <summary>Removes the pattern (regardless of case) and its reason, and saves.</summary>
+    private void RemoveIgnore(string pattern, bool fullIgnore)
     {
-        Profile.IgnoredNicks.RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
-        SetIgnoreReason(pattern, "", fullIgnore: false);
+        IgnoreList(fullIgnore).RemoveAll(p => string.Equals(p, pattern, StringComparison.OrdinalIgnoreCase));
+        SetIgnoreReason(pattern, "", fullIgnore);
         NotifyProfileChanged();
     }
 
