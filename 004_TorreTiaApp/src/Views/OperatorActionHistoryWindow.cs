@@ -54,12 +54,11 @@ public sealed class OperatorActionHistoryWindow : Window
 
     private void Reload()
     {
-        var terms = _filter.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var terms = CodeBuiltWindow.FilterWords(_filter);
         try
         {
             var rows = OperatorActionHistoryService.ReadAll()
-                .Where(e => terms.All(t => $"{e.Network} {e.Operator} {e.Action} {e.Target} {e.Nicknames} {e.VisibleHost} {e.RealIpOrHost} {e.Channels} {e.Reason}"
-                    .Contains(t, StringComparison.OrdinalIgnoreCase)))
+                .Where(e => CodeBuiltWindow.HasAllWords($"{e.Network} {e.Operator} {e.Action} {e.Target} {e.Nicknames} {e.VisibleHost} {e.RealIpOrHost} {e.Channels} {e.Reason}", terms))
                 .ToList();
             _list.ItemsSource = rows;
             _status.Text = $"{rows.Count} action{(rows.Count == 1 ? "" : "s")}, newest first";

@@ -40,9 +40,9 @@ public sealed class ServerListWindow : Window
 
         _filter.TextChanged += (_, _) =>
         {
-            var terms = _filter.Text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+            var terms = CodeBuiltWindow.FilterWords(_filter);
             _list.ItemsSource = KnownServers.All
-                .Where(s => terms.All(t => $"{s.Network} {s.Host} {s.Description}".Contains(t, System.StringComparison.OrdinalIgnoreCase)))
+                .Where(s => CodeBuiltWindow.HasAllWords($"{s.Network} {s.Host} {s.Description}", terms))
                 .ToList();
         };
         _list.SelectionChanged += (_, _) => _description.Text = (_list.SelectedItem as KnownServer)?.Description ?? "";

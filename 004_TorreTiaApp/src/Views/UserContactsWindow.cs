@@ -55,7 +55,7 @@ public sealed class UserContactsWindow : Window
     private void Reload()
     {
         var notes = UserNotesService.Instance;
-        var terms = _filter.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var terms = CodeBuiltWindow.FilterWords(_filter);
         var rows = notes.GetAllNotes()
             .Select(note =>
             {
@@ -72,7 +72,7 @@ public sealed class UserContactsWindow : Window
                     (note.Text ?? "").ReplaceLineEndings(" "),
                     note.NetworkHost);
             })
-            .Where(row => terms.All(t => $"{row.Nick} {row.Network} {row.Note}".Contains(t, StringComparison.OrdinalIgnoreCase)))
+            .Where(row => CodeBuiltWindow.HasAllWords($"{row.Nick} {row.Network} {row.Note}", terms))
             .ToList();
         _list.ItemsSource = rows;
         _status.Text = $"{rows.Count} saved {(rows.Count == 1 ? "person" : "people")}";
