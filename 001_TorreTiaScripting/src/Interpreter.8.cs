@@ -55,10 +55,11 @@ public sealed partial class Interpreter {
     /// such alias is defined.
     /// </summary>
     public string CallAlias(string name, IReadOnlyList<string> args, bool asIdentifier = false) {
-        // CallAlias does not reset the statement counter, so nested calls share the budget of the
-        // run that started them.
+        // A call with no run under way starts a fresh statement budget; nested calls share the
+        // budget of the run that started them.
         if (!_aliases.TryGetValue(name, out var def))
             throw new ScriptRuntimeException("No such alias: " + name);
+        if (_frames.Count == 0) _statementsExecutedThisRun = 0;
         // IsIdentifierCall is per frame, so a call as $identifier does not leak into
         // other uses of the same alias.
         _frames.Push(new Frame { Args = args.ToList(), IsIdentifierCall = asIdentifier });

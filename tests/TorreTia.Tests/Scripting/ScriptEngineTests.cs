@@ -98,6 +98,13 @@ public class ScriptEngineTests
     }
 
     [Fact]
+    public void RunCommand_EachTypedAliasStartsAFreshStatementBudget()
+    {
+        _engine.LoadScript("alias sum {\n var %i = 0\n var %t = 0\n while (%i < 1000) {\n inc %i\n inc %t %i\n }\n return %t\n}");
+        for (var call = 0; call < 100; call++) Assert.Equal("500500", _engine.RunCommand("sum"));
+    }
+
+    [Fact]
     public void RunCommand_UnknownAliasThrows()
         => Assert.Throws<ScriptRuntimeException>(() => _engine.RunCommand("nosuch a b"));
 }
