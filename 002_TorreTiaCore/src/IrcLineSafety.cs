@@ -12,6 +12,12 @@ public static class IrcLineSafety
     public const int MaxContentBytes = 510;
 
     /// <summary>
+    /// Room for the ":nick!user@host " prefix a server adds when it relays a line: a nick of 30,
+    /// a user of 10 and a host of 63 bytes at most.
+    /// </summary>
+    public const int RelayPrefixBytes = 1 + 30 + 1 + 10 + 1 + 63 + 1;
+
+    /// <summary>
     /// On success error is "". A null, empty or whitespace-only line fails.
     /// </summary>
     public static bool TryValidate(string line, out string error)
@@ -50,7 +56,8 @@ public static class IrcLineSafety
         string wrapperPrefix, string wrapperSuffix,
         out IReadOnlyList<string> chunks, out string error)
     {
-        // Each chunk must fit "command target :prefix chunk suffix" within 510 bytes. Cuts fall
+        // Each chunk must fit "command target :prefix chunk suffix" within 510 bytes, less the
+        // prefix the server adds when it relays the line, so no chunk is cut on relay. Cuts fall
         // only on grapheme boundaries, so combining sequences and surrogate pairs stay whole.
         chunks = Array.Empty<string>();
         error = string.Empty;
@@ -67,8 +74,8 @@ public static class IrcLineSafety
 
         string framing = $"{command} {target} :{wrapperPrefix}{wrapperSuffix}";
         int framingBytes = System.Text.Encoding.UTF8.GetByteCount(framing);
-        // Example: "PRIVMSG #c :" with no wrapper is 12 bytes, which leaves 498 for text.
-        int limit = MaxContentBytes - framingBytes;
+        // Example: "PRIVMSG #c :" with no wrapper is 12 bytes, which leaves 391 for text.
+        int limit = MaxContentBytes - RelayPrefixBytes - framingBytes;
         if (limit <= 0)
         {
             error = $"IRC target/framing is too long to leave room for message text ({framingBytes} UTF-8 bytes before text).";
@@ -104,8 +111,8 @@ public static class IrcLineSafety
             }
             int take = chars;
             // Breaks at whitespace only when that keeps at least half the chunk and more text
-            // remains; otherwise it hard-cuts at the byte limit. Example: with 498 chars fitting,
-            // a last space ending at 300 takes 300, but one ending at 100 takes all 498.
+            // remains; otherwise it hard-cuts at the byte limit. Example: with 391 chars fitting,
+            // a last space ending at 300 takes 300, but one ending at 100 takes all 391.
             if (lastWhitespace > 0 && lastWhitespace >= chars / 2 && chars < remaining.Length) take = lastWhitespace;
             var part = remaining[..take].TrimEnd();
             if (part.Length == 0) part = remaining[..take]; // preserve an intentionally long leading-space chunk

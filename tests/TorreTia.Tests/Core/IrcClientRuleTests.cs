@@ -134,7 +134,7 @@ public sealed class IrcClientRuleTests
 
     [Theory]
     [MemberData(nameof(SplitCases))]
-    public void Split_FillsEachLineToTheByteLimitWithoutBreakingWordsOrCharacters(string kind, string wrapPrefix, string wrapSuffix)
+    public void Split_FillsEachLineToTheByteLimitLessTheRelayPrefixWithoutBreakingWordsOrCharacters(string kind, string wrapPrefix, string wrapSuffix)
     {
         Splitter split = kind switch
         {
@@ -144,15 +144,16 @@ public sealed class IrcClientRuleTests
         };
         var command = kind == "NOTICE" ? "NOTICE" : "PRIVMSG";
         int LineBytes(string chunk) => Encoding.UTF8.GetByteCount($"{command} #c :{wrapPrefix}{chunk}{wrapSuffix}");
+        const int limit = IrcLineSafety.MaxContentBytes - IrcLineSafety.RelayPrefixBytes;
 
         var unbroken = new string('a', 1000);
         Assert.True(split("#c", unbroken, out var hard, out _));
-        Assert.Equal(IrcLineSafety.MaxContentBytes, LineBytes(hard[0]));
+        Assert.Equal(limit, LineBytes(hard[0]));
         Assert.Equal(unbroken, string.Concat(hard));
 
         var words = string.Join(' ', Enumerable.Repeat("wörd", 300));
         Assert.True(split("#c", words, out var soft, out _));
-        Assert.All(soft, c => Assert.True(LineBytes(c) <= IrcLineSafety.MaxContentBytes && c.EndsWith("wörd") && c.StartsWith("wörd")));
+        Assert.All(soft, c => Assert.True(LineBytes(c) <= limit && c.EndsWith("wörd") && c.StartsWith("wörd")));
         Assert.Equal(words, string.Join(' ', soft));
 
         Assert.False(split("#c", "two\nlines", out _, out _));

@@ -81,6 +81,19 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task LongMessage_SplitIntoChunks_ArrivesWholeAfterTheServerRelaysIt()
+    {
+        var (a, b, channel) = await TwoInChannel();
+        var text = string.Join(' ', Enumerable.Range(0, 200).Select(i => $"word{i:D3}"));
+        Assert.True(IrcClient.TrySplitPrivmsg(channel, text, out var chunks, out _));
+        var received = new List<string>();
+        var all = Seen<ChatMessageEventArgs>(h => b.MessageReceived += h, m => { received.Add(m.Text); return received.Count == chunks.Count; });
+        foreach (var chunk in chunks) await a.PrivmsgAsync(channel, chunk);
+        await all;
+        Assert.Equal(text, string.Join(' ', received));
+    }
+
+    [Fact]
     public async Task PrivateMessage_ArrivesAddressedToTheRecipient()
     {
         var a = await Connect("pma");
