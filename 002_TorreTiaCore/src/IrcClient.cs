@@ -691,9 +691,9 @@ public sealed partial class IrcClient : IAsyncDisposable
     /// <summary>
     /// Fired when another user INVITEs us to a channel. Accepting is up to
     /// the caller.
-    /// Payload: (channel, inviter).
+    /// Payload: (inviter, channel).
     /// </summary>
-    public event Action<(string channel, string inviter)>? InviteReceived;
+    public event Action<(string inviter, string channel)>? InviteReceived;
 
     /// <summary>
     /// Fired for WALLOPS traffic — operator broadcasts. Payload is the

@@ -104,6 +104,18 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Invite_NamesTheInviterAndTheChannel()
+    {
+        var a = await Connect("inva");
+        var b = await Connect("invb");
+        var channel = "#i" + _id;
+        await WaitFor<ChannelJoinedEventArgs>(h => a.ChannelJoined += h, e => e.IsSelf, () => a.JoinAsync(channel));
+        var invite = await WaitFor<(string, string)>(h => b.InviteReceived += e => h((e.inviter, e.channel)), _ => true,
+            () => a.InviteAsync(b.CurrentNick, channel));
+        Assert.Equal((a.CurrentNick, channel), invite);
+    }
+
+    [Fact]
     public async Task CtcpVersion_IsAnsweredAutomatically()
     {
         var a = await Connect("cva");
