@@ -221,13 +221,9 @@ public sealed partial class IrcClient : IAsyncDisposable
                 // LUSERS replies are only shown while a LUSERS request is being watched. 266
                 // closes the watch; otherwise it lapses when the expiry passes.
                 if (_lusersWatchExpiry <= DateTime.UtcNow) break;
-                var lusersText = msg.Trailing;
-                if (string.IsNullOrWhiteSpace(lusersText))
-                {
-                    // Without a trailing text parameter, show the parameters after the leading target.
-                    var skip = msg.Parameters.Count > 0 ? 1 : 0;
-                    lusersText = string.Join(' ', msg.Parameters.Skip(skip));
-                }
+                // Shows the parameters after the leading target, so a count such as "2" in
+                // "2 :channels formed" stays with its text.
+                var lusersText = string.Join(' ', msg.Parameters.Skip(1));
                 if (!string.IsNullOrWhiteSpace(lusersText))
                 {
                     ServerInfoLine?.Invoke(lusersText);

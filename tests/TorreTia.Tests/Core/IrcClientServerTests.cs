@@ -197,6 +197,15 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Lusers_ShowsEachCountWithItsText()
+    {
+        var a = await Connect("lus");
+        await WaitFor<ChannelJoinedEventArgs>(h => a.ChannelJoined += h, e => e.IsSelf, () => a.JoinAsync("#l" + _id));
+        var line = await WaitFor<string>(h => a.ServerInfoLine += h, l => l.Contains("channels formed"), () => a.RequestLusersAsync());
+        Assert.Matches(@"^[1-9]\d* channels formed$", line);
+    }
+
+    [Fact]
     public async Task Tls_ConnectsToTheTlsPortWithASelfSignedCertificate()
     {
         var client = await Connect("tls", tls: true);
