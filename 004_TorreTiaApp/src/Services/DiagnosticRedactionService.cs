@@ -22,7 +22,7 @@ public static class DiagnosticRedactionService
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private static readonly Regex NamedSecret = new(
-        @"\b(password|passwd|pwd|pass|secret|token|api[_-]?key|authorization)(\s*[=:]\s*)(""[^""]*""|\S+)",
+        @"\b(password|passwd|pwd|pass|secret|token|api[_-]?key|authorization)(\s*[=:]\s*)(?!Bearer\s)(""[^""]*""|\S+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     private static readonly Regex BearerToken = new(

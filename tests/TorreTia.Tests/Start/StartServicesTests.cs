@@ -85,6 +85,7 @@ public class RedactionTests
     [InlineData("could not identify user, login failed password=s3cret token: abc123", "could not identify user, login failed password=[REDACTED] token: [REDACTED]")]
     [InlineData("/ns ghost me s3cret", "/ns ghost [REDACTED]")]
     [InlineData("GET https://bob:s3cret@example.org/x Authorization Bearer abc.def", "GET https://[REDACTED]@example.org/x Authorization Bearer [REDACTED]")]
+    [InlineData("Authorization: Bearer abc.def", "Authorization: Bearer [REDACTED]")]
     public void SecretsAreHidden(string line, string expected)
         => Assert.Equal(expected, DiagnosticRedactionService.Redact(line));
 
