@@ -104,7 +104,8 @@ public static class TranslationService
         if (_cachedLocalAiStatus is { } cached) return cached;
         var s = AppSettings.Instance;
         var status = await OllamaClient.CheckStatusAsync(s.OllamaBaseUrl, s.TranslationOllamaModel, cancellationToken).ConfigureAwait(false);
-        _cachedLocalAiStatus = status;
+        // Only a ready model is kept, so a local AI that comes up later is found at the next use.
+        if (status.ModelInstalled) _cachedLocalAiStatus = status;
         return status;
     }
 
@@ -212,7 +213,9 @@ public static class TranslationService
         var body = await HttpContentSafety.ReadStringAsync(response.Content, 512 * 1024, ct, "online translation").ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(body);
-        var translated = doc.RootElement.GetProperty("responseData").GetProperty("translatedText").GetString();
+        var translated = doc.RootElement.TryGetProperty("responseData", out var data) && data.TryGetProperty("translatedText", out var t) ? t.GetString() : null;
+        if (doc.RootElement.TryGetProperty("responseStatus", out var status) && status.ToString() != "200")
+            throw new InvalidOperationException($"The online translator answered {status}: {translated}");
         string? detected = source != "auto" ? source : null;
         if (detected is null && doc.RootElement.TryGetProperty("matches", out var matches) && matches.ValueKind == JsonValueKind.Array)
             detected = matches.EnumerateArray().Select(m => m.TryGetProperty("source", out var src) ? src.GetString() : null)

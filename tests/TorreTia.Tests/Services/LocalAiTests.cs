@@ -9,14 +9,15 @@ public class LocalAiTests
 {
     public LocalAiTests() => TestProfile.Ensure();
 
-    /// <summary>Answers like Ollama on a loopback port: the model list, and a generate reply that echoes the prompt.</summary>
-    private static (HttpListener Listener, string BaseUrl, List<string> Requests) StartOllama()
+    /// <summary>Answers like Ollama on a loopback port (a free one unless given): the model list, and a generate reply
+    /// that echoes the prompt's length unless one is given.</summary>
+    private static (HttpListener Listener, string BaseUrl, List<string> Requests) StartOllama(string? baseUrl = null, string? generated = null)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var baseUrl = $"http://127.0.0.1:{port}/";
+        baseUrl ??= $"http://127.0.0.1:{port}/";
         var listener = new HttpListener();
         listener.Prefixes.Add(baseUrl);
         listener.Start();
@@ -31,7 +32,7 @@ public class LocalAiTests
                 lock (requests) requests.Add(context.Request.Url!.AbsolutePath + " " + body);
                 var reply = context.Request.Url!.AbsolutePath == "/api/tags"
                     ? """{"models":[{"name":"llama3.2:latest"}]}"""
-                    : System.Text.Json.JsonSerializer.Serialize(new { response = "summary of " + body.Length + " chars" });
+                    : System.Text.Json.JsonSerializer.Serialize(new { response = generated ?? "summary of " + body.Length + " chars" });
                 var bytes = Encoding.UTF8.GetBytes(reply);
                 context.Response.ContentType = "application/json";
                 await context.Response.OutputStream.WriteAsync(bytes);
@@ -64,6 +65,22 @@ public class LocalAiTests
         listener.Close();
         var status = await AwaySummaryService.CheckStatusAsync(baseUrl, "llama3.2", CancellationToken.None);
         Assert.False(status.Reachable);
+    }
+
+    [Fact]
+    public async Task TranslationFindsTheLocalAiThatCameUpAfterItsFirstUse()
+    {
+        var (down, baseUrl, _) = StartOllama();
+        down.Close();
+        var settings = AppSettings.Instance;
+        settings.TranslationUseLocalAiWhenAvailable = true;
+        (settings.OllamaBaseUrl, settings.TranslationOllamaModel, settings.TranslationAllowOnlineFallback) = (baseUrl, "llama3.2", false);
+        TranslationService.InvalidateLocalAiStatus();
+        Assert.NotNull((await TranslationService.TranslateForSendingAsync("hello friend", "de", CancellationToken.None)).Error);
+
+        var (listener, _, _) = StartOllama(baseUrl, """{"language":"en","translation":"hallo Freund"}""");
+        using var _ = listener;
+        Assert.Equal("hallo Freund", (await TranslationService.TranslateForSendingAsync("hello friend", "de", CancellationToken.None)).Translated);
     }
 
     [Theory]
