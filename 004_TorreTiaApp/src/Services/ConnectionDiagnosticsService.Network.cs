@@ -8,7 +8,7 @@ public static partial class ConnectionDiagnosticsService
     public static async Task<List<ConnectionDiagnosticResult>> RunAsync(NetworkViewModel network, CancellationToken cancellationToken)
     {
         var profile = network.Profile;
-        var results = await ProbeEndpointAsync(profile.Host, profile.Port, profile.UseTls, cancellationToken).ConfigureAwait(false);
+        var results = await ProbeEndpointAsync(profile.Host, profile.Port, profile.UseTls, profile.AllowInvalidCert, cancellationToken).ConfigureAwait(false);
         results.Add(network.State == Core.ConnectionState.Connected
             ? new ConnectionDiagnosticResult
             {

@@ -26,7 +26,7 @@ public static partial class ConnectionDiagnosticsService
 {
     private static readonly TimeSpan StageTimeout = TimeSpan.FromSeconds(10);
 
-    public static async Task<List<ConnectionDiagnosticResult>> ProbeEndpointAsync(string host, int port, bool useTls, CancellationToken cancellationToken)
+    public static async Task<List<ConnectionDiagnosticResult>> ProbeEndpointAsync(string host, int port, bool useTls, bool allowInvalidCert, CancellationToken cancellationToken)
     {
         var results = new List<ConnectionDiagnosticResult>();
         host = (host ?? "").Trim();
@@ -35,6 +35,7 @@ public static partial class ConnectionDiagnosticsService
         IPAddress[] addresses;
         try
         {
+            if (host.Length == 0) throw new ArgumentException("No server host is set.");
             addresses = IPAddress.TryParse(host, out var literal)
                 ? [literal]
                 : await Dns.GetHostAddressesAsync(host, cancellationToken).WaitAsync(StageTimeout, cancellationToken).ConfigureAwait(false);
@@ -69,7 +70,7 @@ public static partial class ConnectionDiagnosticsService
         try
         {
             await using var tls = new SslStream(client.GetStream(), leaveInnerStreamOpen: false);
-            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, cancellationToken)
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host, RemoteCertificateValidationCallback = allowInvalidCert ? (_, _, _, _) => true : null }, cancellationToken)
                 .WaitAsync(StageTimeout, cancellationToken).ConfigureAwait(false);
             var certificate = tls.RemoteCertificate;
             results.Add(Pass("TLS handshake", watch,

@@ -869,7 +869,7 @@ public partial class NetworkSettingsWindow : Window
         try
         {
             var results = await TorreTia.App.Services.ConnectionDiagnosticsService
-                .ProbeEndpointAsync(host, port, useTls, operationCts.Token);
+                .ProbeEndpointAsync(host, port, useTls, AllowInvalidCertBox.IsChecked == true, operationCts.Token);
             if (_isClosed)
                 return;
             // The first stage reporting FAIL, compared ignoring case, decides the status line.
