@@ -11,9 +11,9 @@ public class ServicesCommandBuilderTests
     {
         { AnopeCommands.Kick("#c", "bob", ""), "KICK #c bob" },
         { AnopeCommands.KickBan("#c", "bob", "flood"), "KICKBAN #c bob flood" },
-        { AthemeCommands.Kick("#c", "bob", null!), "KICK #c bob" },
+        { AthemeCommands.Kick("#c", "amy", null!), "KICK #c amy" },
         { AthemeCommands.Close("#c", ""), "CLOSE #c ON" },
-        { XCommands.Kick("#c", "bob", ""), "KICK #c bob" },
+        { XCommands.Kick("#c", "cat", ""), "KICK #c cat" },
         { XCommands.Ban("#c", "*!*@h", "3d", "", ""), "BAN #c *!*@h 3d" },
         { QCommands.TempBan("#c", "*!*@h", "1h", ""), "TEMPBAN #c *!*@h 1h" },
         { QCommands.Op("#c", null), "OP #c" },
