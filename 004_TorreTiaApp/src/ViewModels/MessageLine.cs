@@ -96,9 +96,15 @@ public sealed class MessageLine : ViewModelBase
         set
         {
             if (SetField(ref _translationPreviewText, value))
+            {
                 OnPropertyChanged(nameof(HasTranslationPreview));
+                OnPropertyChanged(nameof(TranslationPreviewToolTip));
+            }
         }
     }
+
+    /// <summary>The badge's tooltip: the language the line was translated from, and the translation.</summary>
+    public string TranslationPreviewToolTip => $"Translated from {TranslationPreviewLanguage}: {_translationPreviewText}";
 
     public bool HasTranslationPreview => !string.IsNullOrWhiteSpace(_translationPreviewText);
 }
