@@ -230,6 +230,7 @@ public sealed class BufferViewModel : ViewModelBase
     /// handler unless suppressNotification is set. archivedHistory and restored lines are older
     /// history: they go in by time, count nowhere and notify nobody. Client notices (isClientNotice,
     /// isNotice) and lines with countUnread, activity or countsAsActivity false do not count.
+    /// Live lines go to the Link Library, the chat log and the activity history.
     /// The inline-user arguments (nick/nickSender/userNick/usernameText, user/identUsernameText,
     /// host/hostText/userHost, accountName/accountText) name a user the text refers to; tags and
     /// identityKey carry its alias identity. backgroundColor colours the line. renderImmediately,
@@ -366,6 +367,8 @@ public sealed class BufferViewModel : ViewModelBase
         {
             Messages.Add(line);
             LinkLibraryService.Record(this, line);
+            LoggingService.Log(line.NetworkName, _name, sender, text, line.Timestamp.LocalDateTime);
+            ActivityHistoryService.Record(this, line);
         }
         TrimToScrollback();
 
