@@ -69,6 +69,18 @@ public sealed class SmartHighlightService
         return MessageMatches(rule, message ?? "");
     }
 
+    /// <summary>
+    /// Checks a live line against the enabled rules in order; the first that matches raises
+    /// Matched for the session and target and is returned. Null when none matches.
+    /// </summary>
+    public SmartHighlightRule? Check(long sessionId, string target, string network, string nick, string user,
+        string host, string account, string message, string messageType, string myNick)
+    {
+        var rule = Rules.FirstOrDefault(r => r.Enabled && Test(r, network, target, nick, user, host, account, message, messageType, myNick));
+        if (rule is not null) Matched?.Invoke(new SmartHighlightMatch(sessionId, target));
+        return rule;
+    }
+
     private static bool MessageMatches(SmartHighlightRule rule, string message)
     {
         var pattern = rule.MessageText?.Trim() ?? "";

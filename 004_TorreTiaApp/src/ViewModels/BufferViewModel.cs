@@ -230,7 +230,8 @@ public sealed class BufferViewModel : ViewModelBase
     /// handler unless suppressNotification is set. archivedHistory and restored lines are older
     /// history: they go in by time, count nowhere and notify nobody. Client notices (isClientNotice,
     /// isNotice) and lines with countUnread, activity or countsAsActivity false do not count.
-    /// Live lines go to the Link Library, the chat log and the activity history.
+    /// Live lines go to the Link Library, the chat log and the activity history, and a live line
+    /// from another user is checked against the smart highlight rules.
     /// The inline-user arguments (nick/nickSender/userNick/usernameText, user/identUsernameText,
     /// host/hostText/userHost, accountName/accountText) name a user the text refers to; tags and
     /// identityKey carry its alias identity. backgroundColor colours the line. renderImmediately,
@@ -365,6 +366,12 @@ public sealed class BufferViewModel : ViewModelBase
         if (isHistorical) InsertByTime(line);
         else
         {
+            // A live line from another user takes the colour of the first enabled smart highlight rule it meets.
+            if (conversation && !fromSelf
+                && SmartHighlightService.Instance.Check(Network.LiveSessionId, _name, line.NetworkName, sender, senderIdentValue ?? "",
+                    senderHostValue ?? "", senderAccount ?? "", MircTextFormatter.StripFormatting(text), kind.ToString(), client.CurrentNick ?? "")
+                    is { HighlightMessage: true } rule)
+                line.SmartHighlightColorHex = rule.HighlightColorHex;
             Messages.Add(line);
             LinkLibraryService.Record(this, line);
             LoggingService.Log(line.NetworkName, _name, sender, text, line.Timestamp.LocalDateTime);

@@ -29,4 +29,19 @@ public class SmartHighlightTests
         Assert.True(SmartHighlightService.Instance.Save());
         Assert.Contains(TestProfile.Reload<SmartHighlightService>().Rules, r => r.Id == rule.Id && r.MessageText == "deploy");
     }
+
+    [Fact]
+    public void LiveLinesMeetTheFirstEnabledRuleAndRaiseMatched()
+    {
+        var service = TestProfile.Reload<SmartHighlightService>();
+        service.Rules.Clear();
+        service.Rules.Add(new SmartHighlightRule { Enabled = false, MessageText = "deploy", HighlightColorHex = "#111111" });
+        service.Rules.Add(new SmartHighlightRule { MessageText = "deploy", HighlightColorHex = "#222222" });
+        var matches = new List<SmartHighlightMatch>();
+        service.Matched += matches.Add;
+
+        Assert.Equal("#222222", service.Check(7, "#dev", "Net", "alice", "al", "h", "", "deploy done", "Chat", "bob")?.HighlightColorHex);
+        Assert.Null(service.Check(7, "#dev", "Net", "alice", "al", "h", "", "lunch", "Chat", "bob"));
+        Assert.Equal([new SmartHighlightMatch(7, "#dev")], matches);
+    }
 }
