@@ -667,6 +667,9 @@ public partial class MainWindow : Window
                 if (!appIsActive)
                     ApplicationAttentionService.RequestUserAttention(this);
             }
+            // A private message or mention that got this far also raises the sound, speech, toast and tray alert.
+            if (buffer.Kind is BufferKind.Query or BufferKind.Channel)
+                new MentionAlertScope { window = this, buffer = buffer, channelProfile = channelProfile, plainTriggerText = plainTriggerText, triggerLine = triggerLine }.RaiseAlert();
         });
     }
 

@@ -607,7 +607,7 @@ public partial class MainWindow : Window
     {
         public MainWindow window;
         public BufferViewModel buffer;
-        public ChannelBehaviorProfile channelProfile;
+        public ChannelBehaviorProfile? channelProfile;
         public string plainTriggerText;
         public MessageLine triggerLine;
 
