@@ -83,7 +83,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
         Action remove = () =>
         {
             SaveScrollPosition(buf);
-            _bufferIndex.TryRemove(buf.Target, out _);
+            // Retires the buffer, takes it out of Buffers and the index, and selects its neighbour
+            // when it was the active one.
+            CloseBufferNow(buf);
             _mutedBufferNotificationTypes.TryRemove(NotificationCenterViewModel.BufferId(Profile, buf), out _);
             _openProfileChannels.RemoveAll(c => string.Equals(c, buf.Target, StringComparison.OrdinalIgnoreCase));
             // Sidebar entries carry a "channel:" or "query:" prefix. Both forms are dropped
