@@ -53,7 +53,7 @@ public sealed class ThemeManager
             catch (Exception ex) { ErrorLogService.Write("Custom theme load", ex); }
         }
         // Ordinal, case-sensitive match on the stored name.
-        Apply(Theme.BuiltIn.FirstOrDefault(t => t.Name == name) ?? Theme.Moss, persist: false);
+        Apply(Theme.Named(name) ?? Theme.Moss, persist: false);
     }
 
     /// <summary>

@@ -36,9 +36,15 @@ public sealed class Theme
     public static readonly Theme Minecraft = new() { Name = "Minecraft", Background = "#101810", PanelBackground = "#F218251A", Foreground = "#F4F7EE", Accent = "#73C95C", MutedForeground = "#B8C9AE", UnreadColor = "#F2CF62", MentionColor = "#FF806D", InputBackground = "#F41D2C1E", BackgroundImage = "Assets/Themes/minecraft.jpg", BackgroundDimOpacity = 0.36 };
     public static readonly Theme Anime = new() { Name = "Anime", Background = "#11111D", PanelBackground = "#F2191A2B", Foreground = "#F6F2FF", Accent = "#B397FF", MutedForeground = "#C6BDD9", UnreadColor = "#F0D07A", MentionColor = "#FF87B7", InputBackground = "#F4212035", BackgroundImage = "Assets/Themes/anime.jpg", BackgroundDimOpacity = 0.38 };
     public static readonly Theme DarkSad = new() { Name = "Dark Sad", Background = "#111519", PanelBackground = "#F2181D22", Foreground = "#EEF2F5", Accent = "#8395A7", MutedForeground = "#AEB8C1", UnreadColor = "#D8C58D", MentionColor = "#D98282", InputBackground = "#F41D2329", BackgroundImage = "Assets/Themes/dark-sad.jpg", BackgroundDimOpacity = 0.32 };
-    public static readonly Theme Pigeon = new() { Name = "pigeon", Background = "#171B1E", PanelBackground = "#F21F2529", Foreground = "#F3F5F6", Accent = "#8FC0CE", MutedForeground = "#BBC6CB", UnreadColor = "#E7CE82", MentionColor = "#E78E8E", InputBackground = "#F4262D32", BackgroundImage = "Assets/Themes/pigeon.jpg", BackgroundDimOpacity = 0.34 };
-    public static readonly Theme Linux = new() { Name = "linux", Background = "#101214", PanelBackground = "#F2181B1E", Foreground = "#F4F4F4", Accent = "#F0B94D", MutedForeground = "#BFC2C5", UnreadColor = "#FFD76A", MentionColor = "#F08080", InputBackground = "#F4202428", BackgroundImage = "Assets/Themes/linux.jpg", BackgroundDimOpacity = 0.36 };
+    public static readonly Theme Pigeon = new() { Name = "Pigeon", Background = "#171B1E", PanelBackground = "#F21F2529", Foreground = "#F3F5F6", Accent = "#8FC0CE", MutedForeground = "#BBC6CB", UnreadColor = "#E7CE82", MentionColor = "#E78E8E", InputBackground = "#F4262D32", BackgroundImage = "Assets/Themes/pigeon.jpg", BackgroundDimOpacity = 0.34 };
+    public static readonly Theme Linux = new() { Name = "Linux", Background = "#101214", PanelBackground = "#F2181B1E", Foreground = "#F4F4F4", Accent = "#F0B94D", MutedForeground = "#BFC2C5", UnreadColor = "#FFD76A", MentionColor = "#F08080", InputBackground = "#F4202428", BackgroundImage = "Assets/Themes/linux.jpg", BackgroundDimOpacity = 0.36 };
     public static readonly IReadOnlyList<Theme> BuiltIn = [Moss, Dark, Light, Midnight, Terminal, Irssi, Ocean, Aqua, Minecraft, Anime, DarkSad, Pigeon, Linux];
+
+    /// <summary>
+    /// The built-in theme whose name equals <paramref name="name"/> exactly (the Theme menu's
+    /// headers and the saved preference name them), or null.
+    /// </summary>
+    public static Theme? Named(string? name) => BuiltIn.FirstOrDefault(t => t.Name == name);
 }
 public sealed class ThemeFileDocument
 {

@@ -381,7 +381,7 @@ public partial class MainWindow : Window
 
         // A theme matches only when its name equals the menu item's header text exactly. A
         // non-string header or an unknown name does nothing.
-        var theme = Services.Theme.BuiltIn.FirstOrDefault(t => t.Name == (mi.Header as string));
+        var theme = Services.Theme.Named(mi.Header as string);
         // Apply returning false means the theme is active but could not be saved.
         if (theme is not null && !_themeManager.Apply(theme))
         {
