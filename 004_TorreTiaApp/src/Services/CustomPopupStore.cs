@@ -20,6 +20,9 @@ public sealed class CustomPopupDefinition
 
 public static class CustomPopupStore
 {
+    /// <summary>The destinations Save accepts, as the editor offers them.</summary>
+    public static readonly string[] Destinations = { "Automatic", "Channel", "Nickname", "Custom" };
+
     private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "TorreTia", "custom-popups.json");
@@ -50,7 +53,7 @@ public static class CustomPopupStore
         {
             if (string.IsNullOrWhiteSpace(popup.Name) || popup.Name.Length > 100)
                 throw new InvalidOperationException("Each popup needs a name of up to 100 characters.");
-            if (!new[] { "Automatic", "Channel", "Nickname", "Custom" }.Contains(popup.Destination))
+            if (!Destinations.Contains(popup.Destination))
                 throw new InvalidOperationException($"Popup '{popup.Name}' has an unsupported destination setting.");
             if (string.IsNullOrWhiteSpace(popup.Command) || popup.Command.Length > 450
                 || popup.Command.Contains('\r') || popup.Command.Contains('\n'))
