@@ -306,6 +306,9 @@ public partial class MainWindow
 
     private void PeopleGroupBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        // The choice is kept in the settings, where ApplyPeopleFilter reads it.
+        AppSettings.Instance.NickListGrouping = (PeopleGroupBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "None";
+        AppSettings.Instance.TrySave();
         _peopleSearchDebounceTimer.Stop();
         ApplyPeopleFilter();
     }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using TorreTia.App.Models;
@@ -350,6 +351,25 @@ namespace TorreTia.App.Views
             BufferTree.DragOver += BufferTree_DragOver;
             BufferTree.Drop += BufferTree_Drop;
             BufferTree.MouseDoubleClick += BufferTree_MouseDoubleClick;
+            // Groups hold networks and networks their conversations. Each tree item takes its
+            // expanded state from its view model and gives it back when the user changes it.
+            BufferTree.ItemTemplate = new HierarchicalDataTemplate
+            {
+                ItemsSource = new Binding(nameof(NetworkGroupViewModel.Networks)),
+                VisualTree = SidebarRow(nameof(NetworkGroupViewModel.Name), nameof(NetworkGroupViewModel.HasUnread), nameof(NetworkGroupViewModel.HasMentions)),
+                ItemTemplate = new HierarchicalDataTemplate
+                {
+                    ItemsSource = new Binding(nameof(NetworkViewModel.Buffers)),
+                    VisualTree = SidebarRow(nameof(NetworkViewModel.DisplayLabel), nameof(NetworkViewModel.HasUnread), nameof(NetworkViewModel.HasMentions)),
+                    ItemTemplate = new DataTemplate { VisualTree = SidebarRow(nameof(BufferViewModel.Name), nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned)) }
+                }
+            };
+            var treeItemStyle = new Style(typeof(TreeViewItem));
+            treeItemStyle.Setters.Add(new EventSetter(LoadedEvent, new RoutedEventHandler(BufferTreeItem_Loaded)));
+            treeItemStyle.Setters.Add(new EventSetter(TreeViewItem.ExpandedEvent, new RoutedEventHandler(BufferTreeItem_Expanded)));
+            treeItemStyle.Setters.Add(new EventSetter(TreeViewItem.CollapsedEvent, new RoutedEventHandler(BufferTreeItem_Collapsed)));
+            BufferTree.ItemContainerStyle = treeItemStyle;
+            BufferTree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.NetworkGroups)));
 
             var sidebar = new DockPanel();
             var sidebarHeader = new WrapPanel();
@@ -497,9 +517,15 @@ namespace TorreTia.App.Views
             PeopleSearchBox = new TextBox();
             PeopleSearchBox.TextChanged += PeopleSearchBox_TextChanged;
             PeopleFilterBox = new ComboBox();
+            foreach (var (tag, label) in PeopleFilters)
+                PeopleFilterBox.Items.Add(new ComboBoxItem { Tag = tag, Content = label });
+            PeopleFilterBox.SelectedIndex = 0;
             PeopleFilterBox.SelectionChanged += PeopleFilterBox_SelectionChanged;
             PeopleFilterCount = new TextBlock();
             PeopleGroupBox = new ComboBox();
+            PeopleGroupBox.Items.Add(new ComboBoxItem { Tag = "None", Content = "No grouping" });
+            PeopleGroupBox.Items.Add(new ComboBoxItem { Tag = "Status", Content = "Group by status" });
+            PeopleGroupBox.SelectedIndex = AppSettings.Instance.NickListGrouping == "Status" ? 1 : 0;
             PeopleGroupBox.SelectionChanged += PeopleGroupBox_SelectionChanged;
 
             DesktopActivityResizeGrip = new Thumb();
@@ -532,7 +558,18 @@ namespace TorreTia.App.Views
                 DesktopActivityContent);
             DesktopActivityPanel = new Border { Child = activityContent };
 
-            NickList = new ListBox();
+            // The people list is the active buffer's users, each shown as rank prefix and nick;
+            // grouped by status, each group is headed by its name.
+            var nickText = new FrameworkElementFactory(typeof(TextBlock));
+            var nickBinding = new MultiBinding { StringFormat = "{0}{1}" };
+            nickBinding.Bindings.Add(new Binding(nameof(NickEntry.Rank)));
+            nickBinding.Bindings.Add(new Binding(nameof(NickEntry.Nick)));
+            nickText.SetBinding(TextBlock.TextProperty, nickBinding);
+            var groupHeader = new FrameworkElementFactory(typeof(TextBlock));
+            groupHeader.SetBinding(TextBlock.TextProperty, new Binding("Name"));
+            NickList = new ListBox { ItemTemplate = new DataTemplate { VisualTree = nickText } };
+            NickList.GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = groupHeader } });
+            NickList.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.ActiveBuffer) + "." + nameof(BufferViewModel.Users)));
             NickList.PreviewKeyDown += NickList_PreviewKeyDown;
             NickList.PreviewMouseRightButtonDown += NickList_PreviewMouseRightButtonDown;
 
@@ -600,6 +637,42 @@ namespace TorreTia.App.Views
             root.Children.Add(statusBar);
             root.Children.Add(mainGrid);
             Content = root;
+        }
+
+        /// <summary>
+        /// The people filter's choices: the tags ApplyPeopleFilter (MainWindow.17) tests, with
+        /// "All" first.
+        /// </summary>
+        private static readonly (string Tag, string Label)[] PeopleFilters =
+        [
+            ("All", "All"), ("Active", "Active"), ("Away", "Away"),
+            ("WithQ", "Owners (~)"), ("WithO", "Operators (@)"), ("WithP", "Half-operators (%)"), ("WithH", "With h or H"),
+            ("WithV", "Voiced (+)"), ("WithOv", "Operators and voiced"),
+            ("WithSteward", "Stewards 🛡"), ("WithPolice", "Police 👮"), ("WithHelpop", "Helpops ℹ"), ("WithService", "Services ⚙"), ("WithAv", "With ☑"),
+            ("WithRecognized", "Recognized"), ("WithBanned", "Banned"), ("WithMuted", "Muted"), ("WithDevoice", "Devoiced"), ("WithWatched", "Watched"),
+            ("WithTor", "Tor (scan)"), ("WithVpn", "VPN (scan)"), ("WithCensored", "Censorship (scan)")
+        ];
+
+        /// <summary>
+        /// A sidebar row: the name, then a dot in the unread colour while it has unread lines and
+        /// an @ in the mention colour while it has mentions.
+        /// </summary>
+        private static FrameworkElementFactory SidebarRow(string namePath, string unreadPath, string mentionPath)
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var name = new FrameworkElementFactory(typeof(TextBlock));
+            name.SetBinding(TextBlock.TextProperty, new Binding(namePath));
+            row.AppendChild(name);
+            foreach (var (mark, path, brush) in new[] { (" •", unreadPath, "UnreadBrush"), (" @", mentionPath, "MentionBrush") })
+            {
+                var text = new FrameworkElementFactory(typeof(TextBlock));
+                text.SetValue(TextBlock.TextProperty, mark);
+                text.SetResourceReference(TextBlock.ForegroundProperty, brush);
+                text.SetBinding(VisibilityProperty, new Binding(path) { Converter = new BoolToVisibilityConverter() });
+                row.AppendChild(text);
+            }
+            return row;
         }
 
         /// <summary>
