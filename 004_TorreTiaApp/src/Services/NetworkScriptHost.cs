@@ -674,7 +674,7 @@ public sealed class NetworkScriptHost : IScriptHost
                 "*** Timestamp display changed for this session, but TorreTia could not save the setting.",
                 isNotice: true);
     }
-    public void SetTitleBar(string? text) => NotificationCenter.RequestTitleBarChange(text ?? "");
+    public void SetTitleBar(string? text) => NotificationCenter.RequestTitleBarChange(text);
     public void Beep()
     {
         try { System.Media.SystemSounds.Beep.Play(); }
