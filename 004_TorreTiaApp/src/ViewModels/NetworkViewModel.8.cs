@@ -59,7 +59,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         if (!await TryRunLiveSessionSendAsync(
                 generation,
-                () => Client.BanAsync(channel, $"*!*@{userHost}")))
+                () => Client.BanAsync(channel, $"*!*@{userHost[(userHost.IndexOf('@') + 1)..]}")))
             return;
 
         if (!IsProtectionExecutionContextLive(channel, buf, generation) ||

@@ -171,14 +171,17 @@ public sealed partial class NetworkViewModel
         // profile toggles are.
         if (!CanModerate(channel) || string.IsNullOrEmpty(userHost)) return;
 
-        // Entries that would match anyone are skipped, and the first remaining match wins.
-        var matchedEntry = AppSettings.Instance.PermanentBanList
-            .FirstOrDefault(h => !IsUnsafePermanentBlockPattern(h) && MatchesWildcardPattern(h, userHost));
+        var matchedEntry = FindPermanentBlocklistEntry(AppSettings.Instance.PermanentBanList, userHost);
         if (matchedEntry is null) return;
         var liveSessionGeneration = CurrentLiveSessionGeneration;
         Services.TaskReliability.Observe(ExecutePermanentBlocklistEnforcementAsync(
             channel, nick, userHost, matchedEntry, buf, liveSessionGeneration), "permanent blocklist enforcement");
     }
+
+    /// <summary>The permanent block list holds hosts and host patterns, so each entry is matched against the
+    /// host part of "user@host". Entries that would match anyone are skipped, and the first remaining match wins.</summary>
+    internal static string? FindPermanentBlocklistEntry(IEnumerable<string> entries, string userHost)
+        => entries.FirstOrDefault(h => !IsUnsafePermanentBlockPattern(h) && MatchesWildcardPattern(h, userHost[(userHost.IndexOf('@') + 1)..]));
 
     /// <summary>When a user joins a channel, checks whether their nick!user@host matches a ban observed
     /// on that channel and kicks them.</summary>
