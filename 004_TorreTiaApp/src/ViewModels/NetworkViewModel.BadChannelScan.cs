@@ -48,7 +48,7 @@ public sealed partial class NetworkViewModel
     public (int Eligible, int KnownOper, int UnknownOper) GetBadChannelScanCounts(string channel)
     {
         int eligible = 0, knownOper = 0, unknownOper = 0;
-        foreach (var user in Client.GetLastNamesSnapshot(channel))
+        foreach (var user in Client.TryGetChannelState(channel, out var state) ? state.Users.Values : [])
         {
             if (Client.IrcEquals(user.Nick, Client.CurrentNick)) continue;
             if (IsKnownScanOperator(user)) { knownOper++; continue; }
@@ -72,7 +72,7 @@ public sealed partial class NetworkViewModel
         var buffer = Buffers.FirstOrDefault(b => IsChannelBufferNamed(b, channel)) ?? ServerBuffer;
         int checkedOrQueued = 0, skipped = 0, skippedUnknownOper = 0, pendingSkipped = 0, unanswered = 0;
         bool cancelled = false, stalled = false;
-        foreach (var user in Client.GetLastNamesSnapshot(channel).ToList())
+        foreach (var user in (Client.TryGetChannelState(channel, out var state) ? state.Users.Values : []).ToList())
         {
             if (cancellationToken.IsCancellationRequested || !IsLiveSessionCurrent(generation)) { cancelled = true; break; }
             if (Client.IrcEquals(user.Nick, Client.CurrentNick)) continue;

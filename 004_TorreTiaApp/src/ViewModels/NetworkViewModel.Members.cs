@@ -212,9 +212,9 @@ public sealed partial class NetworkViewModel
         ApplyChannelSort();
     }
 
-    /// <summary>Members sharing a host in the channel's last NAMES snapshot, two or more per host.</summary>
+    /// <summary>The channel's live members sharing a known host (as JOIN and WHO fill it), two or more per host.</summary>
     public List<(string Host, List<string> Nicks)> ScanChannelForClones(string channel)
-        => Client.GetLastNamesSnapshot(channel)
+        => (Client.TryGetChannelState(channel, out var state) ? state.Users.Values : [])
             .Where(u => !string.IsNullOrWhiteSpace(u.Host))
             .GroupBy(u => u.Host!, StringComparer.OrdinalIgnoreCase)
             .Where(g => g.Count() >= 2)
