@@ -514,6 +514,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         });
         Client.RawLine += OnRawDebugLine;
+        // Every line the App sends passes here; the history journals the operator ones (KILL, KLINE, services AKILL).
+        Client.RawLine += e => { if (e.Outgoing) _dispatcher.InvokeAsync(() => OperatorActionHistoryService.Capture(this, e.Line)); };
         // The remaining client events (messages, numerics, channel and user changes, WHOIS,
         // services, MOTD, notices, CTCP transcript, WATCH and MONITOR lists) are wired once, in
         // AttachClient.
