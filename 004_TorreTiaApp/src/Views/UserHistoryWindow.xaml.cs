@@ -977,7 +977,7 @@ public partial class UserHistoryWindow : Window
 
     private void EditNote_Click(object sender, RoutedEventArgs e)
     {
-        var editor = new UserNoteWindow(_network.Profile.Host, _nick, _network)
+        var editor = new UserNoteWindow(UserNotesService.NetworkKey(_network.Profile), _nick, _network)
         {
             Owner = this
         };
