@@ -96,6 +96,15 @@ public static partial class ChannelEventDigestService
         }
     }
 
+    /// <summary>The channel's latest digest, or null when none was recorded.</summary>
+    public static ChannelEventDigest? Find(string networkName, string networkHost, string channel)
+    {
+        lock (Gate)
+        {
+            return LoadLocked().GetValueOrDefault(Key(networkName, networkHost, channel));
+        }
+    }
+
     public static void RemoveChannel(string networkName, string networkHost, string channel)
         => RemoveWhere(d => Key(d.NetworkName, d.NetworkHost, d.Channel) == Key(networkName, networkHost, channel));
 

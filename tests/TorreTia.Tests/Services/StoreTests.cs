@@ -58,6 +58,18 @@ public class StoreTests
     }
 
     [Fact]
+    public void AnAwayDigestIsFoundForItsChannelWithItsEvents()
+    {
+        var started = DateTimeOffset.UtcNow.AddHours(-2);
+        ChannelEventDigestService.Store(new("irc.gamma.net", "gamma", "#Moss", started, started.AddHours(1), 1, 0, 0, 0, 0, 1, 0, 0, 0, 0,
+            [new(started.AddMinutes(5), "Join", "amy", "amy joined"), new(started.AddMinutes(9), "Ban", "op", "op sets mode +b *!*@x")]));
+        var digest = ChannelEventDigestService.Find("Gamma", "IRC.gamma.net", "#moss");
+        Assert.Equal(["Join", "Ban"], digest!.Items.Select(i => i.Type));
+        ChannelEventDigestService.RemoveChannel("gamma", "irc.gamma.net", "#moss");
+        Assert.Null(ChannelEventDigestService.Find("gamma", "irc.gamma.net", "#moss"));
+    }
+
+    [Fact]
     public void AwayDigestsAreKeptUntilTheirChannelOrNetworkGoes()
     {
         static ChannelEventDigest Digest(string network, string channel) => new("irc." + network + ".net", network, channel,
