@@ -222,7 +222,7 @@ namespace TorreTia.App.Views
             add("My User Card (WHOIS)...", OpenActiveChannelSelfWhois);
             add("Channel Settings...", () => new ChannelSettingsWindow(net, channel) { Owner = this }.ShowDialog());
             add("Channel Protection...", OpenActiveChannelProtection);
-            add("Moderation Evidence...", () => new ChannelModerationReviewWindow(buf) { Owner = this }.Show());
+            add("Moderation Evidence...", () => new ProtectionEvidenceWindow(channel) { Owner = this }.ShowDialog());
             add("Activity Timeline...", OpenActiveChannelTimeline);
 
             separator();
