@@ -308,14 +308,8 @@ namespace TorreTia.App.Views
             AddChannelCommand(menu, "Check My Access...", () =>
             { SendLiveService(net, target, "ACCESS " + channel + " GLOBAL " + who, menuSessionGeneration); }, itemStyle,
                 "Shows a specific person's access flags on this channel.");
-            AddChannelCommand(menu, "Users On Channel", () =>
-            {
-                SmartUserListWindow listWindow = new SmartUserListWindow("Users on " + channel);
-                WatchChannelModeWindow watchWindow = new WatchChannelModeWindow(channel, net);
-                listWindow.Owner = watchWindow;
-                watchWindow.Owner = this;
-                watchWindow.Show();
-            }, itemStyle, "Lists everyone currently on the channel along with their account name and flags.");
+            AddChannelCommand(menu, "Users On Channel", () => QUsers(new ServiceMenuContext(net, menuSessionGeneration, target, channel, who)),
+                itemStyle, "Lists everyone currently on the channel along with their account name and flags.");
             AddChannelCommand(menu, "Invite Me", () =>
             { SendLiveService(net, target, "INVITEME " + channel, menuSessionGeneration); }, itemStyle,
                 "Invites you into this channel - useful if it's +i, +k, or you're banned.");
