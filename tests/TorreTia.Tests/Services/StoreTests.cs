@@ -74,4 +74,47 @@ public class StoreTests
         Assert.True(ChannelEventDigestService.TryClearAll());
         Assert.Equal("[]", File.ReadAllText(Path.Combine(AppProfilePaths.RootPath, "away-event-digests.json")));
     }
+
+    [Fact]
+    public void BookmarkNoteRemoveAndClearAllAreSaved()
+    {
+        // Bookmarks enter through TryAdd(BufferViewModel, …), which loads WPF; their saved file stands in for that.
+        var keep = new ConversationBookmark { NetworkHost = "irc.example.net", BufferName = "#a", Sender = "alice", Text = "keep me" };
+        var drop = new ConversationBookmark { NetworkHost = "irc.example.net", BufferName = "#a", Sender = "bob", Text = "drop me" };
+        File.WriteAllText(Path.Combine(AppProfilePaths.RootPath, "conversation-bookmarks.json"), System.Text.Json.JsonSerializer.Serialize(new[] { keep, drop }));
+        var changes = 0;
+        Action changed = () => changes++;
+        ConversationBookmarkService.Changed += changed;
+        try
+        {
+            Assert.True(ConversationBookmarkService.UpdateNote(keep.Id, "  ask alice  "));
+            Assert.True(ConversationBookmarkService.Remove(drop.Id));
+            Assert.False(ConversationBookmarkService.Remove(drop.Id));
+            var saved = Assert.Single(ConversationBookmarkService.ReadAll());
+            Assert.Equal((keep.Id, "ask alice"), (saved.Id, saved.Note));
+            Assert.True(ConversationBookmarkService.TryClearAll());
+            Assert.Empty(ConversationBookmarkService.ReadAll());
+            Assert.Equal(3, changes);
+        }
+        finally
+        {
+            ConversationBookmarkService.Changed -= changed;
+        }
+    }
+
+    [Fact]
+    public void LogSearchReadsLinesDecodedAndKnowsProtectedOnes()
+    {
+        // Filter log and Search all logs match the decoded lines, never an encrypted line's stored form,
+        // which is what makes Open in Notepad ask before writing a decrypted copy.
+        var path = LoggingService.GetBufferLogPath("SearchNet-" + Guid.NewGuid().ToString("N"), "#room");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var stored = "TORRETIA-DPAPI1:" + Convert.ToBase64String("[2026-01-01 10:00:00] bob: the kettle"u8.ToArray());
+        File.WriteAllLines(path, ["[2026-01-01 09:00:00] alice: the blue kettle", stored]);
+
+        var lines = LoggingService.ReadAllLines(path);
+        Assert.Equal("[2026-01-01 09:00:00] alice: the blue kettle", lines[0]);
+        Assert.DoesNotContain("TORRETIA-DPAPI1:", lines[1]);
+        Assert.Equal([false, true], File.ReadLines(path).Select(LoggingService.IsEncryptedStoredLine));
+    }
 }

@@ -52,4 +52,26 @@ public class UserNoteTests
         Assert.ThrowsAny<ArgumentOutOfRangeException>(() => notes.SetBirthday(Host, "Erin", month, day, year));
         Assert.Null(notes.GetBirthday(Host, "Erin"));
     }
+
+    [Fact]
+    public void PersonSavedOnOtherNetworksKeepsTheCopiesWhenUnshared()
+    {
+        const string Other = "other.example.net";
+        var notes = UserNotesService.Instance;
+        Assert.True(notes.SetLocalTimeOffset(Host, "Frank", 60));
+        Assert.True(notes.SetPersonDetailsWithNetworkScope(Host, "Frank", "met at the meetup", "frank", "frank.example.org", "FrankAcct", "Frank F", ["frankie"], [Other, Host]));
+
+        var reloaded = TestProfile.Reload<UserNotesService>();
+        var copy = reloaded.GetSavedPerson(Other, "frankie")!;
+        Assert.Equal(("Frank", "met at the meetup", "FrankAcct", (int?)60), (copy.Nick, copy.Text, copy.ManualAccount, copy.LocalTimeOffsetMinutes));
+        Assert.Equal([Host], copy.SharedNetworkKeys);
+        Assert.Equal([Other], reloaded.GetSavedPerson(Host, "Frank")!.SharedNetworkKeys);
+
+        // Unticking the other network keeps its copy and drops only the link between the two.
+        Assert.True(notes.SetPersonDetailsWithNetworkScope(Host, "Frank", "met at the meetup", "", "", "", "", [], []));
+        reloaded = TestProfile.Reload<UserNotesService>();
+        Assert.Equal("FrankAcct", reloaded.GetSavedPerson(Other, "Frank")!.ManualAccount);
+        Assert.Empty(reloaded.GetSavedPerson(Other, "Frank")!.SharedNetworkKeys);
+        Assert.Empty(reloaded.GetSavedPerson(Host, "Frank")!.SharedNetworkKeys);
+    }
 }
