@@ -28,6 +28,18 @@ public class ScriptAccessRulesTests
         Assert.False(ScriptUserAccessService.CanAccess("mallory", "m@elsewhere.example", 2));
     }
 
+    [Fact]
+    public void ASenderResolvesToItsHighestLevelAndTheFirstMaskGrantingALevel()
+    {
+        ScriptUserAccessService.SaveRules([new("2", "*!*@trusted.example"), new("5", "alice!*@*")]);
+        Assert.Equal(5, ScriptUserAccessService.Resolve("alice", "al@trusted.example"));
+        // Both rules grant level 2; the first in file order is named.
+        Assert.Equal("*!*@trusted.example", ScriptUserAccessService.ResolveMatchingMask("alice", "al@trusted.example", 2));
+        Assert.Equal("alice!*@*", ScriptUserAccessService.ResolveMatchingMask("alice", "al@trusted.example", 3));
+        Assert.Equal("", ScriptUserAccessService.ResolveMatchingMask("alice", "al@trusted.example", 6));
+        Assert.Equal(1, ScriptUserAccessService.Resolve("mallory", "m@elsewhere.example"));
+    }
+
     [Theory]
     [InlineData("=5,2,2", true, "=2,5")]
     [InlineData("4,7,2", true, "4,2,7")]
