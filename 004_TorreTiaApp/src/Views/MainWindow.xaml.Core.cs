@@ -37,6 +37,7 @@ public partial class MainWindow
         bool canDisconnectAll = group.Networks.Any(n => n.State != ConnectionState.Disconnected);
         menu.Items.Add(CreateMenuItem(group.IsExpanded ? "Collapse" : "Expand", () => SetGroupExpanded(group, !group.IsExpanded), true));
         menu.Items.Add(CreateMenuItem("Mark conversations read", () => MarkGroupConversationsRead(group), group.HasUnread || group.HasMentions));
+        menu.Items.Add(CreateMenuItem("Network Overview...", () => new NetworkOverviewWindow(ViewModel, group) { Owner = this }.Show(), true));
         menu.Items.Add(new Separator());
         menu.Items.Add(CreateMenuItem("Connect all", async () => await ConnectAllInGroupAsync(group), canConnectAll));
         menu.Items.Add(CreateMenuItem("Disconnect all", async () => await DisconnectAllInGroupAsync(group), canDisconnectAll));
