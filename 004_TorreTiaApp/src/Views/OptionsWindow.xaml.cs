@@ -378,7 +378,7 @@ public partial class OptionsWindow
         {
             return;
         }
-        Theme? theme = Theme.BuiltIn.FirstOrDefault(t => t.Name == name);
+        Theme? theme = Theme.Named(name);
         // A false result from Apply shows the session-only message. SaveSettings is not called
         // here.
         if (theme is not null && !_themeManager.Apply(theme, true) && OptionsSaveStatusText is not null)

@@ -55,8 +55,7 @@ public partial class ThemeBuilderWindow : Window
         // from reloading the editor recursively.
         if (_loading || BaseThemeBox.SelectedItem is not string name) return;
 
-        var theme = Theme.BuiltIn.FirstOrDefault(t =>
-            string.Equals(t.Name, name, StringComparison.Ordinal));
+        var theme = Theme.Named(name);
         if (theme == null) return;
 
         LoadThemeIntoEditor(theme);
