@@ -728,11 +728,9 @@ public sealed partial class IrcClient : IAsyncDisposable
             return false;
 
         // Parameter 0 of a numeric is the recipient nick and is dropped whenever other parameters
-        // follow.
+        // follow. The trailing text is the last parameter, so it is joined once with the counts.
         var firstVariableParameterIndex = msg.Parameters.Count > 1 ? 1 : 0;
         var text = string.Join(' ', msg.Parameters.Skip(firstVariableParameterIndex));
-        if (!string.IsNullOrWhiteSpace(msg.Trailing))
-            text = string.IsNullOrWhiteSpace(text) ? msg.Trailing! : $"{text} :{msg.Trailing}";
 
         var terminal = command switch
         {

@@ -206,6 +206,16 @@ public sealed class IrcClientServerTests(NgircdFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ServerInfoQuery_ShowsEachRepliesTextOnce()
+    {
+        var a = await Connect("siq");
+        await WaitFor<ChannelJoinedEventArgs>(h => a.ChannelJoined += h, e => e.IsSelf, () => a.JoinAsync("#q" + _id));
+        a.BeginServerInfoQuery("lusers");
+        var line = await WaitFor<ServerInfoQueryLineEventArgs>(h => a.ServerInfoQueryLine += h, e => e.Numeric == 254, () => a.SendRawAsync("LUSERS"));
+        Assert.Matches(@"^[1-9]\d* channels formed$", line.Text);
+    }
+
+    [Fact]
     public async Task Tls_ConnectsToTheTlsPortWithASelfSignedCertificate()
     {
         var client = await Connect("tls", tls: true);
