@@ -374,8 +374,12 @@ public sealed class BufferViewModel : ViewModelBase
                 line.SmartHighlightColorHex = rule.HighlightColorHex;
             Messages.Add(line);
             LinkLibraryService.Record(this, line);
-            LoggingService.Log(line.NetworkName, _name, sender, text, line.Timestamp.LocalDateTime);
-            ActivityHistoryService.Record(this, line);
+            // The Mentions tab holds copies; the line is logged and recorded where it was said.
+            if (Kind != BufferKind.Mentions)
+            {
+                LoggingService.Log(line.NetworkName, _name, sender, text, line.Timestamp.LocalDateTime);
+                ActivityHistoryService.Record(this, line);
+            }
         }
         TrimToScrollback();
 

@@ -872,6 +872,14 @@ public partial class MainWindow : Window
 				Text = "",
 				Width = 220
 			};
+			// OK confirms (Enter) and Cancel closes (Esc), as in ShowTextInputPrompt.
+			StackPanel panel = new StackPanel { Margin = new Thickness(12) };
+			panel.Children.Add(nickInput);
+			StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+			buttons.Children.Add(new Button { Content = "Cancel", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0), IsCancel = true });
+			Button okButton = new Button { Content = "OK", MinWidth = 80, IsDefault = true };
+			buttons.Children.Add(okButton);
+			panel.Children.Add(buttons);
 			Window window = new Window
 			{
 				Title = "Assign BotServ Bot",
@@ -879,7 +887,11 @@ public partial class MainWindow : Window
 				ResizeMode = ResizeMode.NoResize,
 				Owner = this,
 				WindowStartupLocation = WindowStartupLocation.CenterOwner,
-				Content = nickInput
+				Content = panel
+			};
+			okButton.Click += delegate
+			{
+				window.DialogResult = true;
 			};
 			window.ContentRendered += delegate
 			{

@@ -3,8 +3,9 @@ using TorreTia.App.Services;
 namespace TorreTia.Tests.Services;
 
 /// <summary>
-/// BufferViewModel.AddLine hands each live line to LoggingService.Log; the view model holds a WPF
-/// Dispatcher and cannot load here, so the log is tested where the line lands.
+/// BufferViewModel.AddLine hands each live line but the Mentions tab's copies to LoggingService.Log;
+/// the view model holds a WPF Dispatcher and cannot load here, so the log is tested where the line
+/// lands.
 /// </summary>
 public class ChatLogTests
 {
