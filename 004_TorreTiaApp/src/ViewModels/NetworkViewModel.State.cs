@@ -486,10 +486,7 @@ public sealed partial class NetworkViewModel
     }
 
     private void AppNetworkBuffer_CollectionChangedLocal(object? sender, NotifyCollectionChangedEventArgs e)
-    {
-        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Channel).ToList());
-        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Query).ToList());
-    }
+        => RefreshSidebarItems();
 
     private void BufferUnreadPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {

@@ -207,19 +207,30 @@ public partial class MainWindow : Window
         var net   = buf.Network;
         var group = ViewModel.NetworkGroups.FirstOrDefault(g => g.Networks.Contains(net));
         if (group is null) return;
-        // Containers are found level by level, group then network then buffer. Each step runs in
-        // the callback of the step before it.
+        // Containers are found level by level, group then network then (for a channel or private
+        // message) its section then buffer. Each step runs in the callback of the step before it.
+        object? section = buf.Kind switch
+        {
+            BufferKind.Channel => net.ChannelsSection,
+            BufferKind.Query => net.PrivateMessagesSection,
+            _ => null,
+        };
         FindContainerThen(BufferTree, group, groupItem =>
         {
             FindContainerThen(groupItem, net, netItem =>
             {
-                FindContainerThen(netItem, buf, bufItem =>
-                {
-                    bufItem.IsSelected = true;
-                    bufItem.BringIntoView();
-                });
+                if (section is null)
+                    FindContainerThen(netItem, buf, SelectBufferItem);
+                else
+                    FindContainerThen(netItem, section, sectionItem => FindContainerThen(sectionItem, buf, SelectBufferItem));
             });
         });
+
+        static void SelectBufferItem(TreeViewItem bufItem)
+        {
+            bufItem.IsSelected = true;
+            bufItem.BringIntoView();
+        }
     }
 
     /// <summary>

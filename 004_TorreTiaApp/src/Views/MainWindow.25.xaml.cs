@@ -334,13 +334,14 @@ namespace TorreTia.App.Views
                 StatusNowPlayingWidget,
                 StatusMessage);
 
-            var closePrivateMessagesButton = LayoutButton("Close Private Messages", ClosePrivateMessages_Click);
+            var activeOnlyToggle = LayoutToggle("Active", nameof(MainViewModel.SidebarActiveOnly));
             var resetMenu = new ContextMenu();
             resetMenu.Items.Add(LayoutMenuItem("Reset Current Network", ResetActiveCurrentNetwork_Click));
             resetMenu.Items.Add(LayoutMenuItem("Reset All Networks", ResetActiveAllNetworks_Click));
-            closePrivateMessagesButton.ContextMenu = resetMenu;
+            activeOnlyToggle.ContextMenu = resetMenu;
 
             SidebarConversationSearchBox = new TextBox();
+            SidebarConversationSearchBox.SetBinding(TextBox.TextProperty, new Binding(nameof(MainViewModel.SidebarSearchText)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
             SidebarConversationSearchBox.PreviewKeyDown += SidebarConversationSearchBox_PreviewKeyDown;
 
             BufferTree = new TreeView { AllowDrop = true };
@@ -351,20 +352,41 @@ namespace TorreTia.App.Views
             BufferTree.DragOver += BufferTree_DragOver;
             BufferTree.Drop += BufferTree_Drop;
             BufferTree.MouseDoubleClick += BufferTree_MouseDoubleClick;
-            // Groups hold networks and networks their conversations. Each tree item takes its
-            // expanded state from its view model and gives it back when the user changes it.
-            BufferTree.ItemTemplate = new HierarchicalDataTemplate
+            // Groups hold networks, networks their sidebar items (other buffers, then the Channels
+            // and Private Messages sections) and sections their conversations. Each level picks its
+            // template by type. Each tree item takes its expanded state from its view model and
+            // gives it back when the user changes it.
+            foreach (DataTemplate template in new DataTemplate[]
             {
-                ItemsSource = new Binding(nameof(NetworkGroupViewModel.Networks)),
-                VisualTree = SidebarRow(nameof(NetworkGroupViewModel.Name), nameof(NetworkGroupViewModel.HasUnread), nameof(NetworkGroupViewModel.HasMentions)),
-                ItemTemplate = new HierarchicalDataTemplate
+                new HierarchicalDataTemplate(typeof(NetworkGroupViewModel))
                 {
-                    ItemsSource = new Binding(nameof(NetworkViewModel.Buffers)),
-                    VisualTree = SidebarRow(nameof(NetworkViewModel.DisplayLabel), nameof(NetworkViewModel.HasUnread), nameof(NetworkViewModel.HasMentions)),
-                    ItemTemplate = new DataTemplate { VisualTree = SidebarRow(nameof(BufferViewModel.Name), nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned)) }
-                }
-            };
+                    ItemsSource = new Binding(nameof(NetworkGroupViewModel.Networks)),
+                    VisualTree = SidebarRow(nameof(NetworkGroupViewModel.Name), nameof(NetworkGroupViewModel.HasUnread), nameof(NetworkGroupViewModel.HasMentions))
+                },
+                new HierarchicalDataTemplate(typeof(NetworkViewModel))
+                {
+                    ItemsSource = new Binding(nameof(NetworkViewModel.SidebarItems)),
+                    VisualTree = SidebarRow(nameof(NetworkViewModel.DisplayLabel), nameof(NetworkViewModel.HasUnread), nameof(NetworkViewModel.HasMentions))
+                },
+                new HierarchicalDataTemplate(typeof(SidebarSectionViewModel))
+                {
+                    ItemsSource = new Binding(nameof(SidebarSectionViewModel.Buffers)),
+                    VisualTree = SidebarRow(nameof(SidebarSectionViewModel.Title), nameof(SidebarSectionViewModel.HasUnread), nameof(SidebarSectionViewModel.HasMentions))
+                },
+                new DataTemplate(typeof(BufferViewModel)) { VisualTree = SidebarRow(nameof(BufferViewModel.Name), nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned)) }
+            })
+                BufferTree.Resources.Add(template.DataTemplateKey, template);
             var treeItemStyle = new Style(typeof(TreeViewItem));
+            // Each item is shown or hidden by the search text and the Unread Only, @ Only and
+            // Active filters on the window's view model, and by the item's own unread, mention,
+            // selected and notified state, in the order SidebarTreeVisibilityConverter reads them.
+            var treeItemVisibility = new MultiBinding { Converter = new SidebarTreeVisibilityConverter() };
+            treeItemVisibility.Bindings.Add(new Binding());
+            foreach (var path in new[] { nameof(MainViewModel.SidebarSearchText), nameof(MainViewModel.SidebarUnreadOnly), nameof(MainViewModel.SidebarMentionsOnly), nameof(MainViewModel.SidebarActiveOnly) })
+                treeItemVisibility.Bindings.Add(new Binding("DataContext." + path) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(TreeView), 1) });
+            foreach (var path in new[] { nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned), nameof(BufferViewModel.IsActive), nameof(BufferViewModel.IsNotified) })
+                treeItemVisibility.Bindings.Add(new Binding(path));
+            treeItemStyle.Setters.Add(new Setter(VisibilityProperty, treeItemVisibility));
             treeItemStyle.Setters.Add(new EventSetter(LoadedEvent, new RoutedEventHandler(BufferTreeItem_Loaded)));
             treeItemStyle.Setters.Add(new EventSetter(TreeViewItem.ExpandedEvent, new RoutedEventHandler(BufferTreeItem_Expanded)));
             treeItemStyle.Setters.Add(new EventSetter(TreeViewItem.CollapsedEvent, new RoutedEventHandler(BufferTreeItem_Collapsed)));
@@ -378,7 +400,10 @@ namespace TorreTia.App.Views
                 LayoutButton("Next Unread", NextUnread_Click),
                 LayoutButton("Next Mention", NextMention_Click),
                 LayoutButton("Mark All Read", MarkAllRead_Click),
-                closePrivateMessagesButton,
+                LayoutButton("Close Private Messages", ClosePrivateMessages_Click),
+                LayoutToggle("Unread Only", nameof(MainViewModel.SidebarUnreadOnly)),
+                LayoutToggle("@ Only", nameof(MainViewModel.SidebarMentionsOnly)),
+                activeOnlyToggle,
                 LayoutButton("Clear Focus", ClearSidebarFocus_Click),
                 SidebarConversationSearchBox,
                 LayoutButton("Clear", SidebarConversationSearchClear_Click));
@@ -695,6 +720,16 @@ namespace TorreTia.App.Views
             var button = new Button { Content = content };
             button.Click += click;
             return button;
+        }
+
+        /// <summary>
+        /// A toggle whose checked state follows the view model property at path, both ways.
+        /// </summary>
+        private static ToggleButton LayoutToggle(string content, string path)
+        {
+            var toggle = new ToggleButton { Content = content };
+            toggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding(path));
+            return toggle;
         }
 
         /// <summary>
