@@ -30,6 +30,7 @@ public sealed class BufferViewModel : ViewModelBase
     private int _mentionCount;
     private int _notificationCount;
     private bool _isNotified;
+    private DateTimeOffset? _lastQualifyingActivity;
     private ChannelHighlightLevel _notificationHighlightLevel;
     private MessageLine? _unreadBoundary;
     private int _scrollbackAllowance;
@@ -142,7 +143,18 @@ public sealed class BufferViewModel : ViewModelBase
     }
 
     /// <summary>When the tab last signalled attention; a line not newer than this does not signal again.</summary>
-    public DateTimeOffset? LastQualifyingActivity { get; set; }
+    public DateTimeOffset? LastQualifyingActivity
+    {
+        get => _lastQualifyingActivity;
+        set
+        {
+            if (SetField(ref _lastQualifyingActivity, value))
+                OnPropertyChanged(nameof(HasQualifyingActivity));
+        }
+    }
+
+    /// <summary>True while the buffer is in the sidebar's active view: it has signalled since the last reset.</summary>
+    public bool HasQualifyingActivity => _lastQualifyingActivity is not null;
 
     /// <summary>True while a change of the counts waits to be shown (they are shown once per dispatcher pass).</summary>
     public bool IsAttentionRefreshPending => _isAttentionRefreshPending;
