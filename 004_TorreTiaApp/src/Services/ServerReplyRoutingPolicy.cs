@@ -16,11 +16,9 @@ public static class ServerReplyRoutingPolicy
     public static string FormatUnhandledNumeric(NumericEventArgs e)
     {
         var message = e.Message;
-        // The first parameter is skipped because it is the target of the reply. The rest are
-        // joined with spaces.
+        // The first parameter is skipped because it is the target of the reply. The rest, the
+        // trailing text last among them, are joined with spaces.
         var paramsText = string.Join(' ', message.Parameters.Skip(message.Parameters.Count > 0 ? 1 : 0));
-        if (!string.IsNullOrWhiteSpace(message.Trailing))
-            paramsText = string.IsNullOrWhiteSpace(paramsText) ? message.Trailing : $"{paramsText} :{message.Trailing}";
 
         return string.IsNullOrWhiteSpace(paramsText)
             ? $"IRC numeric {e.Numeric:000}"

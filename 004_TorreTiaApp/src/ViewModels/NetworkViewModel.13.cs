@@ -35,8 +35,7 @@ namespace TorreTia.App.ViewModels
             }
 
             // With fewer than seven parameters the reply is shown raw, without field labels.
-            return "WHO: " + string.Join(' ', msg.Parameters.Skip(1)) +
-                   (string.IsNullOrWhiteSpace(msg.Trailing) ? "" : " :" + msg.Trailing);
+            return "WHO: " + string.Join(' ', msg.Parameters.Skip(1));
         }
 
         private static string FormatBahamutRwho354(IrcMessage msg, string outputFlags, bool cookieExpected)
@@ -44,8 +43,8 @@ namespace TorreTia.App.ViewModels
             // Parameters[0] is the client's own nick. The trailing part counts as the last value
             // only when it is not blank.
             var values = msg.Parameters.Skip(1).ToList();
-            if (!string.IsNullOrWhiteSpace(msg.Trailing))
-                values.Add(msg.Trailing);
+            if (values.Count > 0 && string.IsNullOrWhiteSpace(msg.Trailing))
+                values.RemoveAt(values.Count - 1);
 
             var fields = ParseBahamutRwhoFieldFlags(outputFlags);
             // Without recognised field flags nothing can be labelled, so the values are shown raw.

@@ -400,14 +400,12 @@ public sealed partial class NetworkViewModel
         }
     }
     /// <summary>
-    /// Drops the first parameter and keeps the rest plus the trailing text. For example, [me, a, b]
-    /// with trailing "c" gives "WHO: a | b | c".
+    /// Drops the first parameter and keeps the rest, the trailing text last. For example,
+    /// [me, a, b, c] gives "WHO: a | b | c".
     /// </summary>
     private static string FormatGenericWho354(IrcMessage msg)
     {
         var fields = msg.Parameters.Skip(1).ToList();
-        if (!string.IsNullOrWhiteSpace(msg.Trailing))
-            fields.Add(msg.Trailing);
         return "WHO: " + string.Join(" | ", fields);
     }
 }

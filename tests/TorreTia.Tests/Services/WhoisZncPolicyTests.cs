@@ -66,4 +66,12 @@ public class WhoisZncPolicyTests
         Assert.DoesNotContain("Account: bobacct", WhoisDisplayFormatter.Format(info, extended: false));
         Assert.Contains("Account: bobacct", WhoisDisplayFormatter.Format(info, extended: true));
     }
+
+    [Fact]
+    public void UnhandledErrorNumericShowsItsTextOnce()
+    {
+        var reply = IrcMessage.Parse(":irc.test.local 402 me no.such.server :No such server");
+        Assert.Equal("IRC numeric 402: no.such.server No such server",
+            ServerReplyRoutingPolicy.FormatUnhandledNumeric(new NumericEventArgs { Numeric = 402, Message = reply }));
+    }
 }
