@@ -409,10 +409,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void RefreshSidebarItems()
     {
-        // Channel and query buffers move into their sections first, so the count checks below see
-        // the new membership.
-        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Channel).ToList());
-        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Query).ToList());
+        // Channel and query buffers move into their sections first (in the sort mode's order), so
+        // the count checks below see the new membership.
+        ApplyChannelSort();
         ChannelsSection.NotifyBufferSummaryChanged();
         PrivateMessagesSection.NotifyBufferSummaryChanged();
 

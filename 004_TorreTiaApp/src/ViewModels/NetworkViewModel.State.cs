@@ -892,17 +892,39 @@ public sealed partial class NetworkViewModel
             buffer.DraftText = draft;
     }
 
-    /// <summary>Orders the channel section by the saved sidebar order, unknown channels last by name.</summary>
+    /// <summary>
+    /// Fills the channel section in the profile's <see cref="ServerProfile.ChannelSortMode"/>: by name,
+    /// by the client's current user count, by live chat lines of the last 30 minutes, or (custom and
+    /// unknown modes) by the saved sidebar order with unknown channels last; ties go by name. Pinned
+    /// channels come first in every mode. The private messages keep the buffer order, pinned first.
+    /// </summary>
     internal void ApplyChannelSort()
     {
         var order = Profile.SidebarBufferOrder;
+        var mode = Profile.ChannelSortMode?.ToLowerInvariant();
+        var since = DateTimeOffset.Now.AddMinutes(-30);
         int Rank(BufferViewModel b)
         {
             var index = order.FindIndex(w => string.Equals(w, "channel:" + b.Name, StringComparison.OrdinalIgnoreCase));
             return index < 0 ? int.MaxValue : index;
         }
-        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(b => b.Kind == BufferKind.Channel)
-            .OrderBy(Rank).ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase).ToList());
+        int Users(BufferViewModel b) => Client.TryGetChannelState(b.Name, out var state) ? state.Users.Count : 0;
+        int Lines(BufferViewModel b) => b.Messages.Count(line => !line.IsHistorical && line.Timestamp >= since
+            && line.Kind is MessageKind.Chat or MessageKind.Action);
+        Func<BufferViewModel, int> key = mode switch
+        {
+            "name-asc" or "name-desc" => _ => 0,
+            "users-desc" => b => -Users(b),
+            "users-asc" => Users,
+            "activity-desc" => b => -Lines(b),
+            "activity-asc" => Lines,
+            _ => Rank,
+        };
+        var channels = Buffers.Where(b => b.Kind == BufferKind.Channel).OrderBy(b => !b.IsPinned).ThenBy(key);
+        ReplaceAll(ChannelsSection.Buffers, (mode == "name-desc"
+            ? channels.ThenByDescending(b => b.Name, StringComparer.OrdinalIgnoreCase)
+            : channels.ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase)).ToList());
+        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(b => b.Kind == BufferKind.Query).OrderBy(b => !b.IsPinned).ToList());
     }
 
     /// <summary>

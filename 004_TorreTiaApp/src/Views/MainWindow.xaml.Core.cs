@@ -212,6 +212,7 @@ public partial class MainWindow
             item.Click += (_, _) =>
             {
                 net.Profile.ChannelSortMode = option.Value;
+                net.ApplyChannelSort();
                 ViewModel.TrySaveProfiles();
             };
             channelSortingMenu.Items.Add(item);
