@@ -30,7 +30,7 @@ public sealed class BufferViewModel : ViewModelBase
     private int _mentionCount;
     private int _notificationCount;
     private bool _isNotified;
-    private DateTimeOffset? _lastQualifyingActivity;
+    private bool _hasSessionActivity;
     private ChannelHighlightLevel _notificationHighlightLevel;
     private MessageLine? _unreadBoundary;
     private int _scrollbackAllowance;
@@ -143,18 +143,17 @@ public sealed class BufferViewModel : ViewModelBase
     }
 
     /// <summary>When the tab last signalled attention; a line not newer than this does not signal again.</summary>
-    public DateTimeOffset? LastQualifyingActivity
-    {
-        get => _lastQualifyingActivity;
-        set
-        {
-            if (SetField(ref _lastQualifyingActivity, value))
-                OnPropertyChanged(nameof(HasQualifyingActivity));
-        }
-    }
+    public DateTimeOffset? LastQualifyingActivity { get; set; }
 
-    /// <summary>True while the buffer is in the sidebar's active view: it has signalled since the last reset.</summary>
-    public bool HasQualifyingActivity => _lastQualifyingActivity is not null;
+    /// <summary>
+    /// True while the buffer is in the sidebar's active view: a live line has counted as activity
+    /// this session, read or not, since the last Reset Active.
+    /// </summary>
+    public bool HasSessionActivity
+    {
+        get => _hasSessionActivity;
+        private set => SetField(ref _hasSessionActivity, value);
+    }
 
     /// <summary>True while a change of the counts waits to be shown (they are shown once per dispatcher pass).</summary>
     public bool IsAttentionRefreshPending => _isAttentionRefreshPending;
@@ -171,11 +170,12 @@ public sealed class BufferViewModel : ViewModelBase
         if (changed) RaiseAttentionChanged();
     }
 
-    /// <summary>Takes the buffer out of the sidebar's active view: read, and no attention signalled.</summary>
+    /// <summary>Takes the buffer out of the sidebar's active view: read, no attention signalled and no session activity.</summary>
     public void ResetConversationActivity()
     {
         MarkRead();
         LastQualifyingActivity = null;
+        HasSessionActivity = false;
     }
 
     /// <summary>
@@ -241,7 +241,8 @@ public sealed class BufferViewModel : ViewModelBase
     /// channels and private conversations, and lines flagged notifyWorthy, go to the notification
     /// handler unless suppressNotification is set. archivedHistory and restored lines are older
     /// history: they go in by time, count nowhere and notify nobody. Client notices (isClientNotice,
-    /// isNotice) and lines with countUnread, activity or countsAsActivity false do not count.
+    /// isNotice) and lines with countUnread, activity or countsAsActivity false do not count. A live
+    /// line that counts sets HasSessionActivity, seen or not.
     /// Live lines go to the Link Library, the chat log and the activity history, and a live line
     /// from another user is checked against the smart highlight rules.
     /// The inline-user arguments (nick/nickSender/userNick/usernameText, user/identUsernameText,
@@ -396,6 +397,7 @@ public sealed class BufferViewModel : ViewModelBase
         TrimToScrollback();
 
         bool counts = countUnread && activity && countsAsActivity && !isClientNotice && !isNotice && !fromSelf && !isHistorical;
+        if (counts) HasSessionActivity = true;
         if (counts && !ConversationAttentionPolicy.IsAlreadySeen(_isActive, NotificationCenter.IsMainWindowActive))
         {
             // The first unread line after a read carries the divider.

@@ -378,15 +378,17 @@ namespace TorreTia.App.Views
                 BufferTree.Resources.Add(template.DataTemplateKey, template);
             var treeItemStyle = new Style(typeof(TreeViewItem));
             // Each item is shown or hidden by the search text and the Unread Only, @ Only and
-            // Active filters on the window's view model, and by the item's own unread, mention,
-            // selected and session-activity state, in the order SidebarTreeVisibilityConverter
-            // reads them.
+            // Active filters on the window's view model, by the item's own unread, mention,
+            // selected and session-activity state, by the top utility strip setting and by the
+            // item's pin, in the order SidebarTreeVisibilityConverter reads them.
             var treeItemVisibility = new MultiBinding { Converter = new SidebarTreeVisibilityConverter() };
             treeItemVisibility.Bindings.Add(new Binding());
             foreach (var path in new[] { nameof(MainViewModel.SidebarSearchText), nameof(MainViewModel.SidebarUnreadOnly), nameof(MainViewModel.SidebarMentionsOnly), nameof(MainViewModel.SidebarActiveOnly) })
                 treeItemVisibility.Bindings.Add(new Binding("DataContext." + path) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(TreeView), 1) });
-            foreach (var path in new[] { nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned), nameof(BufferViewModel.IsActive), nameof(BufferViewModel.HasQualifyingActivity) })
+            foreach (var path in new[] { nameof(BufferViewModel.HasUnread), nameof(BufferViewModel.IsMentioned), nameof(BufferViewModel.IsActive), nameof(BufferViewModel.HasSessionActivity) })
                 treeItemVisibility.Bindings.Add(new Binding(path));
+            treeItemVisibility.Bindings.Add(new Binding(nameof(AppSettings.ShowTopUtilityBufferShortcuts)) { Source = AppSettings.Instance });
+            treeItemVisibility.Bindings.Add(new Binding(nameof(BufferViewModel.IsPinned)));
             treeItemStyle.Setters.Add(new Setter(VisibilityProperty, treeItemVisibility));
             treeItemStyle.Setters.Add(new EventSetter(LoadedEvent, new RoutedEventHandler(BufferTreeItem_Loaded)));
             treeItemStyle.Setters.Add(new EventSetter(TreeViewItem.ExpandedEvent, new RoutedEventHandler(BufferTreeItem_Expanded)));

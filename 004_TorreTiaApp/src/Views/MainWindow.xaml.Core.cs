@@ -231,6 +231,8 @@ public partial class MainWindow
             // IsChecked has already been toggled by the click when this handler runs.
             net.Profile.AlwaysShowPinnedChannelsInActive = keepPinned.IsChecked;
             ViewModel.TrySaveProfiles();
+            // The tree reads the setting from the profile, which does not notify: rebuild it.
+            BufferTree.Items.Refresh();
         };
         channelSortingMenu.Items.Add(keepPinned);
         menu.Items.Add(channelSortingMenu);

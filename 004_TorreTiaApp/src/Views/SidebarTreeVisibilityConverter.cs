@@ -84,10 +84,9 @@ public sealed class SidebarTreeVisibilityConverter : System.Windows.Data.IMultiV
         return Matches(item, search) ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private static bool IsPromotedUtilityBuffer(BufferKind kind) =>
-        kind is BufferKind.Mentions or BufferKind.Query or BufferKind.Announcements
-            or BufferKind.PrivateNotices or BufferKind.Tracker or BufferKind.NetworkNotices
-            or BufferKind.LinkLog or BufferKind.Log or BufferKind.Debug;
+    // The kinds the top utility strip shows (RefreshTopUtilityBufferShortcuts); channels and
+    // private messages stay in the sidebar.
+    private static bool IsPromotedUtilityBuffer(BufferKind kind) => BufferRoutingService.IsUtilityKind(kind);
 
     /// <summary>
     /// Recursive: sections match through any buffer, networks through their labels, host or any
