@@ -404,8 +404,5 @@ public sealed partial class NetworkViewModel
     /// [me, a, b, c] gives "WHO: a | b | c".
     /// </summary>
     private static string FormatGenericWho354(IrcMessage msg)
-    {
-        var fields = msg.Parameters.Skip(1).ToList();
-        return "WHO: " + string.Join(" | ", fields);
-    }
+        => "WHO: " + string.Join(" | ", msg.Parameters.Skip(1));
 }

@@ -873,13 +873,12 @@ public partial class MainWindow : Window
 				Width = 220
 			};
 			// OK confirms (Enter) and Cancel closes (Esc), as in ShowTextInputPrompt.
+			Button cancelButton = CodeBuiltWindow.RowButton("Cancel");
+			cancelButton.IsCancel = true;
+			Button okButton = new Button { Content = "OK", MinWidth = 80, IsDefault = true };
 			StackPanel panel = new StackPanel { Margin = new Thickness(12) };
 			panel.Children.Add(nickInput);
-			StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-			buttons.Children.Add(new Button { Content = "Cancel", MinWidth = 80, Margin = new Thickness(0, 0, 8, 0), IsCancel = true });
-			Button okButton = new Button { Content = "OK", MinWidth = 80, IsDefault = true };
-			buttons.Children.Add(okButton);
-			panel.Children.Add(buttons);
+			panel.Children.Add(CodeBuiltWindow.ButtonRow(12, cancelButton, okButton));
 			Window window = new Window
 			{
 				Title = "Assign BotServ Bot",
