@@ -15,7 +15,7 @@ public static class WhoisManualRequestPolicy
     public static TimeSpan DelayedNoticeAfter { get; } = TimeSpan.FromSeconds(10);
 
     /// <summary>After this long the pending request is dropped so a later WHOIS starts afresh.</summary>
-    public static TimeSpan FinalCleanupAfter { get; } = TimeSpan.FromSeconds(60);
+    public static TimeSpan FinalCleanupAfter { get; } = TimeSpan.FromMinutes(5);
 }
 
 /// <summary>
