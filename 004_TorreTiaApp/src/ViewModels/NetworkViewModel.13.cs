@@ -654,8 +654,8 @@ namespace TorreTia.App.ViewModels
 
                 void Insert()
                 {
-                    // Guards against adding the same buffer to the tree twice.
-                    if (!Buffers.Contains(candidate)) Buffers.Add(candidate);
+                    // Adds it once, and a channel or query is re-sorted into place.
+                    RestoreBuffer(candidate, kind);
                 }
             }
             else

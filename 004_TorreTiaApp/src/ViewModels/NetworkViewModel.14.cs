@@ -409,9 +409,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
     private void RefreshSidebarItems()
     {
-        // Channel and query buffers move into their sections first (in the sort mode's order), so
-        // the count checks below see the new membership.
-        ApplyChannelSort();
+        // Channel and query buffers move into their sections first, so the count checks below see
+        // the new membership.
+        ReplaceAll(ChannelsSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Channel).ToList());
+        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(buffer => buffer.Kind == BufferKind.Query).ToList());
         ChannelsSection.NotifyBufferSummaryChanged();
         PrivateMessagesSection.NotifyBufferSummaryChanged();
 

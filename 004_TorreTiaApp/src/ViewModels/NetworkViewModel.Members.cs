@@ -199,18 +199,8 @@ public sealed partial class NetworkViewModel
             .ToList();
     }
 
-    /// <summary>Moves pinned channels and queries ahead of the unpinned ones, keeping each group's order.</summary>
-    public void ReorderBuffersForPins()
-    {
-        var slots = Buffers.Select((b, i) => (b, i)).Where(x => x.b.Kind is BufferKind.Channel or BufferKind.Query).ToList();
-        var ordered = slots.Where(x => x.b.IsPinned).Concat(slots.Where(x => !x.b.IsPinned)).Select(x => x.b).ToList();
-        for (var k = 0; k < slots.Count; k++)
-        {
-            var from = Buffers.IndexOf(ordered[k]);
-            if (from != slots[k].i) Buffers.Move(from, slots[k].i);
-        }
-        ApplyChannelSort();
-    }
+    /// <summary>Moves pinned channels and queries ahead of the unpinned ones, in the sort mode's order.</summary>
+    public void ReorderBuffersForPins() => ApplyChannelSort();
 
     /// <summary>The channel's live members sharing a known host (as JOIN and WHO fill it), two or more per host.</summary>
     public List<(string Host, List<string> Nicks)> ScanChannelForClones(string channel)

@@ -893,10 +893,12 @@ public sealed partial class NetworkViewModel
     }
 
     /// <summary>
-    /// Fills the channel section in the profile's <see cref="ServerProfile.ChannelSortMode"/>: by name,
-    /// by the client's current user count, by live chat lines of the last 30 minutes, or (custom and
-    /// unknown modes) by the saved sidebar order with unknown channels last; ties go by name. Pinned
-    /// channels come first in every mode. The private messages keep the buffer order, pinned first.
+    /// Orders the network's channels in <see cref="Buffers"/> by the profile's
+    /// <see cref="ServerProfile.ChannelSortMode"/>: by name, by the client's current user count, by
+    /// live chat lines of the last 30 minutes, or (custom and unknown modes) by the saved sidebar
+    /// order with unknown channels last; ties go by name. Pinned channels come first in every mode.
+    /// The queries go pinned first, then in the saved order, unknown ones keeping their place after
+    /// the saved ones. Each kind takes the slots it already holds in Buffers, which the sections follow.
     /// </summary>
     internal void ApplyChannelSort()
     {
@@ -905,7 +907,8 @@ public sealed partial class NetworkViewModel
         var since = DateTimeOffset.Now.AddMinutes(-30);
         int Rank(BufferViewModel b)
         {
-            var index = order.FindIndex(w => string.Equals(w, "channel:" + b.Name, StringComparison.OrdinalIgnoreCase));
+            var entry = (b.Kind == BufferKind.Channel ? "channel:" : "query:") + b.Name;
+            var index = order.FindIndex(w => string.Equals(w, entry, StringComparison.OrdinalIgnoreCase));
             return index < 0 ? int.MaxValue : index;
         }
         int Users(BufferViewModel b) => Client.TryGetChannelState(b.Name, out var state) ? state.Users.Count : 0;
@@ -921,10 +924,24 @@ public sealed partial class NetworkViewModel
             _ => Rank,
         };
         var channels = Buffers.Where(b => b.Kind == BufferKind.Channel).OrderBy(b => !b.IsPinned).ThenBy(key);
-        ReplaceAll(ChannelsSection.Buffers, (mode == "name-desc"
+        MoveIntoOwnSlots((mode == "name-desc"
             ? channels.ThenByDescending(b => b.Name, StringComparer.OrdinalIgnoreCase)
             : channels.ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase)).ToList());
-        ReplaceAll(PrivateMessagesSection.Buffers, Buffers.Where(b => b.Kind == BufferKind.Query).OrderBy(b => !b.IsPinned).ToList());
+        MoveIntoOwnSlots(Buffers.Where(b => b.Kind == BufferKind.Query).OrderBy(b => !b.IsPinned).ThenBy(Rank).ToList());
+
+        // Places the buffers, in the given order, into the indexes they hold between them. Each
+        // step swaps two of them (two moves), so the buffers in between keep their indexes.
+        void MoveIntoOwnSlots(List<BufferViewModel> ordered)
+        {
+            var slots = Buffers.Select((b, i) => (b, i)).Where(x => ordered.Contains(x.b)).Select(x => x.i).ToList();
+            for (var k = 0; k < slots.Count; k++)
+            {
+                var from = Buffers.IndexOf(ordered[k]);
+                if (from == slots[k]) continue;
+                Buffers.Move(from, slots[k]);
+                Buffers.Move(slots[k] + 1, from);
+            }
+        }
     }
 
     /// <summary>
