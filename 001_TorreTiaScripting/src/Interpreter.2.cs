@@ -82,7 +82,7 @@ public sealed partial class Interpreter
             sortType = args.Count > 2 ? args[2] : "";
             sortBy = args.Count > 3 ? args[3] : "";
         }
-        else if (int.TryParse(args[0], out index))
+        else if (args.Count > 0 && int.TryParse(args[0], out index))
         {
             channel = args.Count > 1 ? args[1] : (EventChannel ?? "");
         }
