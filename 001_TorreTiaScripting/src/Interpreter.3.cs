@@ -44,9 +44,9 @@ public sealed partial class Interpreter
 
             // This maps hour 0 to 12 and 13 to 1.
             int hour12 = local.Hour % 12 == 0 ? 12 : local.Hour % 12;
-            // Zone tokens use the value's own offset, which is zero after forceUtc. For an offset
-            // of -5:30, "zz" gives "-0530" and "z" gives "-5".
-            var offset = value.Offset;
+            // Zone tokens use the offset of the zone the time is shown in, which is zero after
+            // forceUtc. For an offset of -5:30, "zz" gives "-0530" and "z" gives "-5".
+            var offset = forceUtc ? value.Offset : value.ToLocalTime().Offset;
             string sign = offset < TimeSpan.Zero ? "-" : "+";
             var offsetAbs = offset.Duration();
             string meridiem = local.Hour < 12 ? culture.DateTimeFormat.AMDesignator : culture.DateTimeFormat.PMDesignator;
