@@ -652,7 +652,7 @@ public sealed partial class Interpreter
 
         // Searching from index 1 keeps a leading minus as the sign of start, so "-2-" means from
         // the second-last token to the end.
-        var separatorIndex = selectorText.IndexOf('-', 1);
+        var separatorIndex = selectorText.Length == 0 ? -1 : selectorText.IndexOf('-', 1);
         if (separatorIndex < 0) return "";
         if (!int.TryParse(selectorText[..separatorIndex], out var start))
             return "";
