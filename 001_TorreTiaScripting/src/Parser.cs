@@ -294,7 +294,9 @@ public sealed class ExpressionParser
             Advance();
             string text = "+";
             while (Current.Type == TokenType.RawText ||
-                   Current.Type == TokenType.Identifier)
+                   Current.Type == TokenType.Identifier &&
+                   !MircUnaryConditions.Contains(Current.Text) &&
+                   !MircBinaryConditions.Contains(Current.Text))
                 text += Advance().Text;
             return new TemplateExpr(text);
         }
