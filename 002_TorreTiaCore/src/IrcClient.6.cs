@@ -680,7 +680,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             Account = account,
             User = msg.PrefixUser,
             Host = msg.PrefixHost,
-            RealName = msg.Trailing
+            RealName = msg.Parameters.Count >= 3 ? msg.Trailing : null
         });
         EnsureIalId(nick);
         EnrichKnownIdentity(nick, msg.PrefixUser, msg.PrefixHost);
