@@ -352,6 +352,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             try
             {
             var attempts = 0;
+            string? cycleNick = null;
             // The cap of 12 counts every dequeue, including duplicates and channels no longer in
             // Channels, so a flood of hints cannot loop forever.
             while (attempts < 12 && IsCycleSessionCurrent(generation, token))
@@ -361,6 +362,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 {
                     break;
                 }
+                cycleNick = targetNick;
                 if (!_blockedNickChannels.TryDequeue(out var blockingChannel))
                 {
                     break;
@@ -442,10 +444,10 @@ public sealed partial class IrcClient : IAsyncDisposable
                 }
 
                 // Rejoins now only if auto-identify is off or confirmed, and the current nick is
-                // the profile nick. Every other outcome goes to the 45-second deferred watch.
+                // the requested nick. Every other outcome goes to the 45-second deferred watch.
                 if (!Profile.AutoIdentify || _servicesIdentifyConfirmed)
                 {
-                    if (IrcEquals(CurrentNick, Profile.Nickname))
+                    if (IrcEquals(CurrentNick, cycleNick ?? Profile.Nickname))
                     {
                         await RejoinAfterCycleAsync(parted, generation, token).ConfigureAwait(false);
                         return;
@@ -454,7 +456,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 ServerInfoLine?.Invoke("*** Identification not yet confirmed; monitoring for another 45 seconds before requiring manual rejoin: " + string.Join(", ", parted.Select(x => x.Name)) + ".");
                 // Called while this method still holds the gate. The deferred task waits on the
                 // same gate in the background, so it cannot run until the release below.
-                ScheduleDeferredNickRejoin(parted, generation, Profile.Nickname);
+                ScheduleDeferredNickRejoin(parted, generation, cycleNick ?? Profile.Nickname);
             }
             }
             finally
