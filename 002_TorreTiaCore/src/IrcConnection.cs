@@ -223,7 +223,7 @@ public sealed class IrcConnection : IAsyncDisposable
                     : null);
 
             // host is the target name used for SNI and for the certificate name check.
-            try { await sslStream.AuthenticateAsClientAsync(host); }
+            try { await sslStream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, ct); }
             catch (Exception ex)
             {
                 TraceTransport($"tls_failed kind={ExceptionKind(ex)} canceled={ct.IsCancellationRequested}");
@@ -382,12 +382,9 @@ public sealed class IrcConnection : IAsyncDisposable
         }
         finally
         {
-            // After dispose the semaphore may already be disposed, so the release is skipped.
-            if (!_disposed)
-            {
-                try { _writeLock.Release(); }
-                catch (ObjectDisposedException) { /* legitimate shutdown race */ }
-            }
+            // After dispose the semaphore may already be disposed, so a failed release is ignored.
+            try { _writeLock!.Release(); }
+            catch (ObjectDisposedException) { /* legitimate shutdown race */ }
         }
 
         // The counters and LineSent reflect only lines whose flush completed.
@@ -424,6 +421,8 @@ public sealed class IrcConnection : IAsyncDisposable
         _tcpClient?.Dispose();
         _cts?.Dispose();
         // Because the lock is disposed here, ConnectAsync recreates it when _disposed is set.
+        // Taking it first lets every sender already waiting get it, see _disposed and release it.
+        try { await _writeLock!.WaitAsync(); } catch (ObjectDisposedException) { }
         _writeLock!.Dispose();
 
         // Cleared so a later ConnectAsync starts empty and the endpoint and TLS properties report
