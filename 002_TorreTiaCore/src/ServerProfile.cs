@@ -169,6 +169,9 @@ public sealed class ServerProfile
     {
         Id = Id,
         Name = Name,
+        SidebarLabel = SidebarLabel,
+        UseTorreTiaGateway = UseTorreTiaGateway,
+        ChannelSortMode = ChannelSortMode,
         Host = Host,
         Port = Port,
         UseTls = UseTls,
@@ -237,6 +240,9 @@ public sealed class ServerProfile
     public void CopyFrom(ServerProfile other)
     {
         Name = other.Name;
+        SidebarLabel = other.SidebarLabel;
+        UseTorreTiaGateway = other.UseTorreTiaGateway;
+        ChannelSortMode = other.ChannelSortMode;
         Host = other.Host;
         Port = other.Port;
         UseTls = other.UseTls;
