@@ -137,6 +137,9 @@ public static class ActivityHistoryService
                         JsonFileSafety.AppendAllTextWithRetry(path,
                             string.Join(Environment.NewLine, entries.Select(entry => JsonSerializer.Serialize(entry))) + Environment.NewLine);
                         _writesSincePrune += entries.Count;
+                        // The cache only takes entries after their append succeeded, so readers see only
+                        // what was written to the file.
+                        AddWrittenEntriesToCache(entries);
                     }
                 }
                 catch (Exception ex)
@@ -147,9 +150,6 @@ public static class ActivityHistoryService
                     continue;
                 }
 
-                // The cache only takes entries after their append succeeded, so readers see only
-                // what was written to the file.
-                AddWrittenEntriesToCache(entries);
                 foreach (var entry in entries)
                 {
                     // Each subscriber runs in its own try block, so a throwing handler neither
@@ -652,6 +652,11 @@ public static class ActivityHistoryService
 
     private static void EnsureCacheLoaded()
     {
+        lock (CacheLock)
+        {
+            if (_cacheLoaded) return;
+        }
+        lock (WriteLock)
         lock (CacheLock)
         {
             if (_cacheLoaded) return;
