@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -13,7 +14,7 @@ using TorreTia.App.Models;
 
 namespace TorreTia.App.Services
 {
-    public sealed class AppSettings : INotifyPropertyChanged
+    public sealed class AppSettings : INotifyPropertyChanged, IJsonOnDeserializing, IJsonOnDeserialized
     {
         /// <summary>
         /// All four paths sit under AppProfilePaths.RootPath and are fixed once in the static
@@ -134,6 +135,12 @@ namespace TorreTia.App.Services
         public event PropertyChangedEventHandler? PropertyChanged;
         private void OnChanged([CallerMemberName] string? name = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+        // True while the serializer is populating this instance, so saving setters do not write a
+        // partly built object.
+        private bool _isDeserializing;
+        void IJsonOnDeserializing.OnDeserializing() => _isDeserializing = true;
+        void IJsonOnDeserialized.OnDeserialized() => _isDeserializing = false;
 
         private string _messageFontFamily = "Cascadia Code";
         private IrcColorReadabilityMode _ircColorReadability = IrcColorReadabilityMode.ImproveContrast;
@@ -783,7 +790,7 @@ namespace TorreTia.App.Services
                 OnChanged();
                 // This setter saves immediately, still subject to write protection, unlike most
                 // setters here, which rely on a later Save.
-                Save();
+                if (!_isDeserializing) Save();
             }
         }
 
@@ -1908,7 +1915,7 @@ namespace TorreTia.App.Services
                 _showDesktopChannelActivity = value;
                 OnChanged();
                 // Saves immediately, subject to write protection.
-                Save();
+                if (!_isDeserializing) Save();
             }
         }
 
@@ -1924,7 +1931,7 @@ namespace TorreTia.App.Services
                 if (Math.Abs(_desktopChannelActivityHeight - clamped) <= 0.5) return;
                 _desktopChannelActivityHeight = clamped;
                 OnChanged();
-                Save();
+                if (!_isDeserializing) Save();
             }
         }
 
@@ -1939,7 +1946,7 @@ namespace TorreTia.App.Services
                 if (_desktopChannelActivityRange == clamped) return;
                 _desktopChannelActivityRange = clamped;
                 OnChanged();
-                Save();
+                if (!_isDeserializing) Save();
             }
         }
 
