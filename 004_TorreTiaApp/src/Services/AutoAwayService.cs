@@ -88,10 +88,11 @@ namespace TorreTia.App.Services
                 }
 
                 // Self-heal. A network that is no longer away but still has a remembered pre-away
-                // nick, and no nick change in flight, runs the come-back steps again to restore
-                // the nick.
+                // nick, with no nick change or away reapply in flight, runs the come-back steps
+                // again to restore the nick.
                 if (!_awayRequested.Contains(network) && !network.Client.IsAway &&
-                    _preAwayNicks.ContainsKey(network) && !_nickChangePending.Contains(network))
+                    _preAwayNicks.ContainsKey(network) && !_nickChangePending.Contains(network) &&
+                    !_reapplyAwayOnReconnect.Contains(network) && !_reapplyingAway.Contains(network))
                 {
                     TaskReliability.Observe(
                         ApplyComeBackSideEffectsAsync(network),
