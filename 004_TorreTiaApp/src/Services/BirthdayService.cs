@@ -75,7 +75,10 @@ public static class BirthdayService
         month = day = 0; value = value.Trim();
         var formats = new[] { "MM-dd", "M-d", "dd/MM", "d/M", "yyyy-MM-dd", "yyyy/M/d" };
         // Only these exact shapes are accepted. The year in the full-date forms is discarded.
-        if (!DateTime.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)) return false;
+        // Month-day forms are parsed in leap year 2000, so 29 February is accepted in any year.
+        var noYear = new[] { "MM-dd|yyyy", "M-d|yyyy", "dd/MM|yyyy", "d/M|yyyy" };
+        if (!DateTime.TryParseExact(value + "|2000", noYear, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            && !DateTime.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) return false;
         month = date.Month; day = date.Day; return true;
     }
 
