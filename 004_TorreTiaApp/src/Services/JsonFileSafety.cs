@@ -18,6 +18,12 @@ namespace TorreTia.App.Services;
 /// </summary>
 public static class JsonFileSafety
 {
+    /// <summary>
+    /// Live files whose last read failed while they stayed in place. WriteAllTextAtomicWithLastGood
+    /// does not overwrite them until a later read succeeds, so data that could not be read is kept.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, byte> UnreadFiles = new(StringComparer.OrdinalIgnoreCase);
+
     public static void WriteAllTextAtomic(string path, string contents)
     {
         WriteAtomic(path, tempPath => File.WriteAllText(tempPath, contents, new UTF8Encoding(false)));
@@ -362,6 +368,7 @@ public static class JsonFileSafety
         try
         {
             value = JsonSerializer.Deserialize<T>(ReadAllTextWithRetryBounded(path, maxBytes), options);
+            UnreadFiles.TryRemove(Path.GetFullPath(path), out _);
             // A file holding the literal null yields false without any recovery attempt.
             return value is not null;
         }
@@ -397,16 +404,20 @@ public static class JsonFileSafety
             // Other failures, such as a lock that outlasts the retries, leave the live file where
             // it is and report no value.
             ErrorLogService.Write("Local JSON read: " + Path.GetFileName(path), ex);
+            UnreadFiles[Path.GetFullPath(path)] = 0;
             return false;
         }
     }
 
     /// <summary>
     /// The live file is written first; if that throws, the backup is left as it was. A failed
-    /// backup save is only logged, so the caller still sees success.
+    /// backup save is only logged, so the caller still sees success. A file whose last read failed
+    /// is not written.
     /// </summary>
     public static void WriteAllTextAtomicWithLastGood(string path, string contents)
     {
+        if (UnreadFiles.ContainsKey(Path.GetFullPath(path)))
+            throw new IOException("The file could not be read, so it is not overwritten: " + Path.GetFileName(path));
         WriteAllTextAtomic(path, contents);
         try { WriteAllTextAtomic(path + ".lastgood", contents); }
         catch (Exception ex) { ErrorLogService.Write("Last-good backup save: " + Path.GetFileName(path), ex); }
