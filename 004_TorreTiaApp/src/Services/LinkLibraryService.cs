@@ -47,6 +47,13 @@ public static class LinkLibraryService
     /// </summary>
     private static int _generation;
 
+    /// <summary>
+    /// Set under Sync when the last load could not read an existing file, so callers do not save
+    /// over it.
+    /// </summary>
+    private static bool _dataLoadFailed;
+    private static bool _ignoreLoadFailed;
+
     private const int MaxEntries = 10000;
     private const int MaxIgnoreRules = 5000;
     private const long MaxDataFileBytes = 32L * 1024 * 1024;
@@ -180,6 +187,8 @@ public static class LinkLibraryService
                             lock (Sync)
                             {
                                 var entries = LoadUnlocked();
+                                if (_dataLoadFailed)
+                                    throw new IOException("The Link Library file could not be read.");
                                 var ignores = LoadIgnoresUnlocked();
                                 var changed = false;
 
@@ -481,6 +490,8 @@ public static class LinkLibraryService
         lock (Sync)
         {
             var ignores = LoadIgnoresUnlocked();
+            if (_ignoreLoadFailed)
+                return new LinkLibraryIgnoreResult(false, false, 0, rule.Value);
 
             // An existing identical rule is not added again, but the purge below still runs and
             // the result reports success.
@@ -584,6 +595,7 @@ public static class LinkLibraryService
 
     private static List<LinkLibraryIgnoreRule> LoadIgnoresUnlocked()
     {
+        _ignoreLoadFailed = false;
         try
         {
             if (!File.Exists(IgnorePath))
@@ -611,6 +623,7 @@ public static class LinkLibraryService
         }
         catch (Exception ex)
         {
+            _ignoreLoadFailed = ex is not InvalidDataException;
             ErrorLogService.Write("Link Library ignores load", ex);
             return new List<LinkLibraryIgnoreRule>();
         }
@@ -633,6 +646,7 @@ public static class LinkLibraryService
 
     private static List<LinkLibraryEntry> LoadUnlocked()
     {
+        _dataLoadFailed = false;
         try
         {
             if (!File.Exists(DataPath))
@@ -664,6 +678,7 @@ public static class LinkLibraryService
         }
         catch (Exception ex)
         {
+            _dataLoadFailed = ex is not InvalidDataException;
             ErrorLogService.Write("Link Library load", ex);
             return new List<LinkLibraryEntry>();
         }
