@@ -15,16 +15,16 @@ public static class NoticeRoutingService
 {
     /// <summary>
     /// Known services go to the service query under DedicatedWindow or Both. Both also keeps the
-    /// general destination. Any other setting, and any non-service notice, uses only the general
-    /// destination.
+    /// general destination. Any other setting, and any non-service notice, goes to a query already
+    /// open with the sender, else to the general destination.
     /// </summary>
     public static NoticeRoutingDecision Decide(bool hasExistingQuery, bool isKnownService, ServicesReplyDestination servicesReplyDestination, NoticeDestination noticeDestination) =>
         isKnownService ? (servicesReplyDestination switch
         {
             ServicesReplyDestination.DedicatedWindow => new NoticeRoutingDecision(false, true, null),
             ServicesReplyDestination.Both => new NoticeRoutingDecision(false, true, noticeDestination),
-            _ => new NoticeRoutingDecision(false, false, noticeDestination),
-        }) : new NoticeRoutingDecision(false, false, noticeDestination);
+            _ => new NoticeRoutingDecision(hasExistingQuery, false, noticeDestination),
+        }) : new NoticeRoutingDecision(hasExistingQuery, false, noticeDestination);
 
     /// <summary>
     /// Outgoing service commands are echoed to the dedicated query under the same two settings that
