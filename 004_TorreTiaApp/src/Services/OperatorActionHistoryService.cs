@@ -17,7 +17,6 @@ public static class OperatorActionHistoryService
 
     public static void Capture(NetworkViewModel net, string line)
     {
-        if (!string.Equals(net.Client.CurrentNick, "ExampleOperator", StringComparison.OrdinalIgnoreCase)) return;
         // Only records while connected with operator status.
         if (net.Client.State != ConnectionState.Connected || !net.Client.IsOper) return;
 
