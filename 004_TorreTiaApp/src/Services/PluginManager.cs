@@ -95,7 +95,7 @@ public sealed class PluginManager
                 }
                 catch (Exception ex)
                 {
-                    ErrorLogService.Write("Plugin initialize: " + Path.GetFileName(loadedFile.FilePath) + " / " + plugin.Name, ex);
+                    ErrorLogService.Write("Plugin initialize: " + Path.GetFileName(loadedFile.FilePath) + " / " + pluginName, ex);
                     failed.Add(new PluginLoadFailureInfo(Path.GetFileName(loadedFile.FilePath), "Loaded, but failed to initialize: " + ex.GetBaseException().Message));
                 }
                 finally
