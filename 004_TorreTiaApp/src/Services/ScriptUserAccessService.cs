@@ -170,8 +170,13 @@ public static class ScriptUserAccessService
         }
         catch (Exception ex)
         {
-            // If loading fails, every rule is dropped, so every user falls back to level 1.
-            lock (Sync) Rules.Clear();
+            // If loading fails, every rule is dropped, so every user falls back to level 1. After a
+            // read error the next call retries; a file over the limits waits until it changes.
+            lock (Sync)
+            {
+                Rules.Clear();
+                if (ex is not InvalidDataException) { _lastWriteUtc = default; _lastLength = -1; }
+            }
             ErrorLogService.Write("Script users.ini load", ex);
         }
     }
