@@ -146,8 +146,8 @@ public static class SuspiciousNicknameDetector
         // Collapsing repeated letters lets elongated spellings such as "stuuupid" match the word
         // lists below.
         string collapsed = CollapseRepeatedLetters(normalized);
-        bool containsHostileWord = ContainsAny(collapsed, "stupid", "stpid", "stoopid", "idiot", "moron", "dumb");
-        bool containsInsultWord = ContainsAny(collapsed, "jerk", "jerks", "loser", "losers", "fool", "fools");
+        bool containsHostileWord = ContainsAny(collapsed, "stupid", "stpid", "stoopid", "idiot", "moron", "dumb") || ContainsAny(normalized, "stoopid");
+        bool containsInsultWord = ContainsAny(collapsed, "jerk", "jerks", "loser", "losers", "fool", "fools") || ContainsAny(normalized, "fool", "fools");
         int caseTransitions = CountLetterCaseTransitions(nickname);
         // Case switching adds at most one indicator, however many transitions there are.
         int obfuscationIndicators = obfuscationSubstitutions + embeddedSeparators + (caseTransitions >= 2 ? 1 : 0);
