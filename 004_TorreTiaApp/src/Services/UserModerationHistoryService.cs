@@ -14,6 +14,7 @@ public static class UserModerationHistoryService
     private static readonly TimeSpan MaxAge = TimeSpan.FromDays(365);
     private static List<UserModerationHistoryEntry>? _cache;
     private static int _writesSincePrune;
+    private static bool _loaded;
     /// <summary>
     /// JSON Lines: one serialized entry per line, appended as events arrive.
     /// </summary>
@@ -370,6 +371,8 @@ public static class UserModerationHistoryService
             lock (Sync)
             {
                 EnsureLoadedLocked();
+                if (!_loaded)
+                    return false;
                 var before = _cache!;
                 var remaining = before.Where(e => !Matches(e, networkName, networkHost, nick, userHost)).ToList();
                 // Nothing matched, so the file is left untouched.
@@ -408,11 +411,11 @@ public static class UserModerationHistoryService
 
     private static void EnsureLoadedLocked()
     {
-        if (_cache != null) return;
+        if (_cache != null && _loaded) return;
         // The cache is assigned before any file access, so a missing or unreadable file leaves an
-        // empty cache, and later calls never retry the load.
+        // empty cache. After a failed read, later calls retry the load.
         _cache = [];
-        if (!File.Exists(FilePath)) return;
+        if (!File.Exists(FilePath)) { _loaded = true; return; }
         var malformed = 0;
         var loaded = 0;
         var expired = 0;
@@ -451,6 +454,7 @@ public static class UserModerationHistoryService
             // ReadNewest and ReadForUser walk it from the end on that basis.
             while (kept.TryDequeue(out var entry, out _))
                 _cache.Add(entry);
+            _loaded = true;
 
             if (malformed > 0)
                 ErrorLogService.Write("UserModerationHistoryService.Load", new InvalidDataException($"Skipped {malformed} malformed moderation-history record(s)."));
@@ -465,6 +469,7 @@ public static class UserModerationHistoryService
 
     private static void PruneLocked()
     {
+        if (!_loaded) return;
         _cache ??= [];
         var cutoff = DateTimeOffset.Now - MaxAge;
         // Keep the newest MaxEntries within the last year, then sort them back to oldest-first to
