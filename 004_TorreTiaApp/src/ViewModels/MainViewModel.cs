@@ -261,6 +261,8 @@ public sealed class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanConnectActive));
         OnPropertyChanged(nameof(CanDisconnectActive));
         OnPropertyChanged(nameof(HasConnectedNetwork));
+        OnPropertyChanged(nameof(IsActiveQuery));
+        OnPropertyChanged(nameof(IsActivePeopleSidebarVisible));
         OnPropertyChanged(nameof(IsActiveChannel));
         OnPropertyChanged(nameof(IsActiveJoinedChannel));
         OnPropertyChanged(nameof(IsActiveChannelNotJoined));
@@ -275,6 +277,8 @@ public sealed class MainViewModel : ViewModelBase
             if (SetField(ref _infoNetwork, value))
             {
                 OnPropertyChanged(nameof(IsShowingNetworkInfo));
+                OnPropertyChanged(nameof(IsActiveQuery));
+                OnPropertyChanged(nameof(IsActivePeopleSidebarVisible));
                 OnPropertyChanged(nameof(IsShowingAnyInfoPanel));
                 OnPropertyChanged(nameof(CanConnectActive));
                 OnPropertyChanged(nameof(CanDisconnectActive));
@@ -297,6 +301,8 @@ public sealed class MainViewModel : ViewModelBase
             if (SetField(ref _infoGroup, value))
             {
                 OnPropertyChanged(nameof(IsShowingGroupInfo));
+                OnPropertyChanged(nameof(IsActiveQuery));
+                OnPropertyChanged(nameof(IsActivePeopleSidebarVisible));
                 OnPropertyChanged(nameof(IsShowingAnyInfoPanel));
                 OnPropertyChanged(nameof(IsActiveChannel));
                 OnPropertyChanged(nameof(IsActiveJoinedChannel));
