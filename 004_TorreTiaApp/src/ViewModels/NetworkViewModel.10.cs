@@ -114,6 +114,10 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (string.IsNullOrEmpty(channelUser.Host))
             return;
 
+        var mentionPersonalSetting = GetProtectionExemptionReason(profile, channel, "Mention Spam", nick, channelUser, channelUser.Host);
+        if (mentionPersonalSetting != null && profile.Mode != ProtectionRunMode.Simulation)
+            return;
+
         // Settings of 1 and 1 become 2 and 2: one message must name two nicks, and the rolling
         // threshold is never below the single-message one.
         var singleThreshold = Math.Max(2, settings.SingleMessageThreshold);
@@ -156,6 +160,13 @@ public sealed partial class NetworkViewModel : ViewModelBase
         var rollingWindowMatch = recentNicks.Count >= rollingThreshold;
         if (!singleMessageMatch && !rollingWindowMatch)
             return;
+
+        if (profile.Mode == ProtectionRunMode.Simulation && mentionPersonalSetting != null)
+        {
+            ReportSimulationExemption(buf, "Mention Spam", text, mentionPersonalSetting);
+            _mentionSpamRecentNicks.Remove(key);
+            return;
+        }
 
         // The offense is counted before the action lookup, so a null action still moves this key
         // toward later escalation steps.
