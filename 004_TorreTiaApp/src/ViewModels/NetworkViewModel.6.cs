@@ -52,7 +52,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if ((command.Equals("PRIVMSG", StringComparison.OrdinalIgnoreCase) ||
              command.Equals("NOTICE", StringComparison.OrdinalIgnoreCase)) &&
             first.Length >= 3 &&
-            first[1].TrimStart('@', '+') is { Length: > 0 } target &&
+            first[1].TrimStart('@', '+').Split('@')[0] is { Length: > 0 } target &&
             (target.Equals("NickServ", StringComparison.OrdinalIgnoreCase) ||
              target.Equals("NS", StringComparison.OrdinalIgnoreCase) ||
              target.Equals("ChanServ", StringComparison.OrdinalIgnoreCase) ||
