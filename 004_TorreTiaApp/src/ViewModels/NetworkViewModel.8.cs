@@ -632,6 +632,8 @@ public sealed partial class NetworkViewModel : ViewModelBase
             or ProtectionActionType.BanKickSite
             or ProtectionActionType.BanKickChannel
             or ProtectionActionType.BanKickDomain
+            or ProtectionActionType.CloneBan
+            or ProtectionActionType.PermanentBan
             or ProtectionActionType.TempBan
             or ProtectionActionType.OperKLine
             or ProtectionActionType.OperGLine;
