@@ -176,7 +176,7 @@ public sealed partial class NetworkViewModel
             _historicalPlaybackConversationMessages = 0;
             _historicalPlaybackStateEvents = 0;
             _historicalPlaybackHiddenRoutineEvents = 0;
-            _historicalPlaybackChatByTarget.Clear();
+            lock (_playbackSummarySync) _historicalPlaybackChatByTarget.Clear();
         };
         _asyncEventUnsubscribers.Add(() =>
         {
@@ -779,15 +779,19 @@ public sealed partial class NetworkViewModel
         observeOFF(Client, e => { var generation = CaptureLiveSessionGeneration(); DispatchIfLiveSession(generation, () => OnNotifyStatusChanged(e.Nick, false)); });
         observeML2(Client, e =>
         {
-            var display = _friendsTarget is not null &&
-                Client.IrcEquals(e.Target, _friendsTarget);
-            // List entries go to the friends buffer only when their target matches the current
-            // friends target; otherwise they go to the server buffer. Friend entries are added
-            // only while that buffer is visible, and always as online.
-            var writeTarget = display ? (BufferViewModel)_friendsBufferIdentity : ServerBuffer;
-            writeTarget.AddLine(MessageKind.System, "", $"[MONITOR] {e.Nick}");
-            if (display && IsFriendsBufferVisible)
-                FriendsList.Add(new FriendEntry { Nick = e.Nick, IsOnline = true });
+            var generation = CaptureLiveSessionGeneration();
+            DispatchIfLiveSession(generation, () =>
+            {
+                var display = _friendsTarget is not null &&
+                    Client.IrcEquals(e.Target, _friendsTarget);
+                // List entries go to the friends buffer only when their target matches the current
+                // friends target; otherwise they go to the server buffer. Friend entries are added
+                // only while that buffer is visible, and always as online.
+                var writeTarget = display ? (BufferViewModel)_friendsBufferIdentity : ServerBuffer;
+                writeTarget.AddLine(MessageKind.System, "", $"[MONITOR] {e.Nick}");
+                if (display && IsFriendsBufferVisible)
+                    FriendsList.Add(new FriendEntry { Nick = e.Nick, IsOnline = true });
+            });
         });
         observeMF(Client, e =>
         {

@@ -535,7 +535,7 @@ public sealed partial class NetworkViewModel
         }
 
         if (e.IsHistorical && !IsZncBuffExtrasSource(e.FromNick) && kind <= MessageKind.Notice)
-            _historicalPlaybackChatByTarget[buffer.Name] = _historicalPlaybackChatByTarget.GetValueOrDefault(buffer.Name) + 1;
+            lock (_playbackSummarySync) _historicalPlaybackChatByTarget[buffer.Name] = _historicalPlaybackChatByTarget.GetValueOrDefault(buffer.Name) + 1;
 
         if (!e.IsHistorical && isChat && !fromSelf)
         {
