@@ -157,6 +157,7 @@ public partial class ActivityTimelineWindow
             newestMatchingRow = row;
         }
         UpdateStatus();
+        EmptyStatePanel.Visibility = _visibleRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         if (follow && newestMatchingRow != null)
             TimelineList.ScrollIntoView(newestMatchingRow);
     }
