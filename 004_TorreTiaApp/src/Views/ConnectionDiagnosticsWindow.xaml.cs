@@ -80,10 +80,16 @@ public partial class ConnectionDiagnosticsWindow : Window
         if ((NetworkCombo.SelectedItem as NetworkChoice)?.Network == network)
         {
             // Bumping the version before cancelling makes the pending run treat itself as stale,
-            // so its catch and finally leave the status text and buttons alone while the list is
-            // rebuilt without this network.
+            // so its catch and finally leave the status text and buttons alone. This handler resets
+            // them instead, and the list is rebuilt without this network.
             Interlocked.Increment(ref _runVersion);
-            _runCts?.Cancel();
+            if (_runCts != null)
+            {
+                _runCts.Cancel();
+                _runCts = null;
+                CancelButton.IsEnabled = false;
+                StatusText.Text = "Cancelled.";
+            }
         }
 
         // Passing the network explicitly keeps it out of the choices even if NetworkGroups still
