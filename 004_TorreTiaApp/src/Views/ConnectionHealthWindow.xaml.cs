@@ -285,7 +285,7 @@ public partial class ConnectionHealthWindow : Window
             _servicesCheckRunning = false;
             // Runs a refresh to restore button enablement from the current state after the button
             // was disabled above.
-            if (!_isClosed) Refresh();
+            if (!_isClosed) Refresh(force: true);
         }
     }
 
