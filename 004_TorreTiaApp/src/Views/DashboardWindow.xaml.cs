@@ -291,6 +291,12 @@ public partial class DashboardWindow : Window
         {
             combo.SelectedItem = item;
         }
+        else
+        {
+            // The combo is filled later by PopulateLinkFilter, which keeps this choice if it still exists.
+            combo.Items.Add(saved);
+            combo.SelectedItem = saved;
+        }
     }
 
     private static void RestoreColumnWidth(
@@ -1518,6 +1524,14 @@ public partial class DashboardWindow : Window
         catch (OperationCanceledException) when (operationCts.IsCancellationRequested)
         {
         }
+        catch (Exception ex)
+        {
+            ErrorLogService.Write("Dashboard protection refresh", ex);
+            if (!_isClosed)
+            {
+                SummaryText.Text = "TorreTia could not refresh the protection activity.";
+            }
+        }
         finally
         {
             Interlocked.CompareExchange(ref _protectionRefreshCts, null, operationCts);
@@ -1566,6 +1580,10 @@ public partial class DashboardWindow : Window
         }
         catch (OperationCanceledException) when (operationCts.IsCancellationRequested)
         {
+        }
+        catch (Exception ex)
+        {
+            ErrorLogService.Write("Dashboard protection details", ex);
         }
         finally
         {
