@@ -82,7 +82,13 @@ public partial class HelpWindow : Window
             return false;
 
         string normalised = NormaliseCommandSearch(query);
-        return CommandReference.Any(command => CommandMatches(command, normalised));
+        // With a slash any matching command counts. Without one only an exact command name or
+        // alias counts, such as "whois", so other words still find their topic.
+        if (query.Trim().StartsWith('/'))
+            return CommandReference.Any(command => CommandMatches(command, normalised));
+        return CommandReference.Any(command => command.Names
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Any(name => string.Equals(name.TrimStart('/'), normalised, StringComparison.OrdinalIgnoreCase)));
     }
 
     private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -153,10 +159,11 @@ public partial class HelpWindow : Window
                 ? $"{commandMatches} command{(commandMatches == 1 ? "" : "s")}"
                 : $"{visibleCount} found";
 
-        // Slash-command searches focus the full command reference itself.
-        // Normal topic searches continue to find their best matching topic.
+        // Slash-command searches, and bare command names no topic title contains, focus the full
+        // command reference itself. Normal topic searches continue to find their best matching topic.
         if (terms.Length > 0 &&
             SearchLooksLikeCommand(query) &&
+            (query.StartsWith('/') || exactTitleMatch is null) &&
             TopicList.Items.Count > 21 &&
             TopicList.Items[21] is ListBoxItem commandsItem &&
             commandsItem.Visibility == Visibility.Visible)
