@@ -468,6 +468,7 @@ public partial class MainWindow
         var dialog = new ConversationSwitcherWindow(items, buffer =>
         {
             ViewModel.InfoNetwork = null;
+            ViewModel.InfoGroup = null;
             ViewModel.ActiveBuffer = buffer;
             ExpandNetworkInTree(buffer.Network);
             Dispatcher.BeginInvoke(() => InputBox.Focus());
