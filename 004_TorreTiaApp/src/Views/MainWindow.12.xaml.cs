@@ -92,8 +92,8 @@ public partial class MainWindow : Window
     private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Alt combinations and F10 arrive as Key.System, with the real key in SystemKey. The F-key
-        // checks use this value so F10 is still seen. The Alt and Ctrl shortcuts further down
-        // compare e.Key directly.
+        // checks and the Alt+Left/Alt+Right shortcuts use this value so they are still seen. The
+        // Ctrl shortcuts further down compare e.Key directly.
         var effectiveKey = e.Key == Key.System ? e.SystemKey : e.Key;
 
         // Only a bare Tab in the input box completes. Shift+Tab and Ctrl+Tab keep normal focus
@@ -197,14 +197,14 @@ public partial class MainWindow : Window
             }
         }
 
-        if (Keyboard.Modifiers == ModifierKeys.Alt && e.Key == Key.Left)
+        if (Keyboard.Modifiers == ModifierKeys.Alt && effectiveKey == Key.Left)
         {
             e.Handled = true;
             NavigateConversationHistory(-1);
             return;
         }
 
-        if (Keyboard.Modifiers == ModifierKeys.Alt && e.Key == Key.Right)
+        if (Keyboard.Modifiers == ModifierKeys.Alt && effectiveKey == Key.Right)
         {
             e.Handled = true;
             NavigateConversationHistory(1);
