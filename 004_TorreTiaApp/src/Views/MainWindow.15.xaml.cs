@@ -229,7 +229,7 @@ public partial class MainWindow : Window
                     (email, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET EMAIL {email}"), "Email address"),
                     tooltip: "Changes the email address associated with your account.");
                 AddMenuItem(setMenu, "Language...", () => ShowTextInputDialog("Change Language", "SET LANGUAGE",
-                    (lang, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET {who} LANGUAGE {lang}"), "Language code (e.g. EN_US)"),
+                    (lang, _, _) => _ = SendObservedPrivmsgAsync(net, menuSessionGeneration, target, $"SET LANGUAGE {lang}"), "Language code (e.g. EN_US)"),
                     tooltip: "Sets which language services replies to you in.");
                 AddAtheme7OnOffSetting("HIDEMAIL", "Hide Email", who,
                     "When on, hides your email address from showing up in Info to other people.", setMenu);
