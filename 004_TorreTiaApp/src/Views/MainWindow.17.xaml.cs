@@ -440,7 +440,7 @@ public partial class MainWindow
                 "WithBanned" => tags.Contains("🚫") || n.IsBanned,
                 "WithMuted" => tags.Contains("🔇") || n.IsMuted,
                 "WithDevoice" => n.IsDevoiced,
-                "WithWatched" => false,
+                "WithWatched" => n.IsWatched,
                 "WithTor" => n.FingerprintEntries.Any(e => string.Equals(e.Source, "Tor Scan (Moss)", StringComparison.OrdinalIgnoreCase)),
                 "WithVpn" => n.FingerprintEntries.Any(e => string.Equals(e.Source, "VPN Scan (Moss)", StringComparison.OrdinalIgnoreCase)),
                 "WithCensored" => n.FingerprintEntries.Any(e => string.Equals(e.Source, "Internet Censorship Scan (Moss)", StringComparison.OrdinalIgnoreCase)),
