@@ -31,20 +31,6 @@ public partial class MainWindow : Window
             ? null
             : ActiveMessageParagraph.Inlines.LastOrDefault(i => ReferenceEquals(MircText.GetOwningLine(i.Tag), precedingLine));
 
-        // With no rendered predecessor, the lines are appended at the end of the paragraph and the
-        // method returns here.
-        if (anchor == null)
-        {
-            var previous = precedingLine;
-            foreach (var line in lines)
-            {
-                MircText.AppendMessage(ActiveMessageParagraph.Inlines, line, previous);
-                previous = line;
-            }
-
-            return;
-        }
-
         var linePrev = precedingLine;
         foreach (var line in lines)
         {
@@ -57,7 +43,13 @@ public partial class MainWindow : Window
             tmp.Inlines.Clear();
             foreach (var inline in moved)
             {
-                ActiveMessageParagraph.Inlines.InsertAfter(anchor, inline);
+                // With no rendered predecessor, the first inline goes to the start of the paragraph.
+                if (anchor != null)
+                    ActiveMessageParagraph.Inlines.InsertAfter(anchor, inline);
+                else if (ActiveMessageParagraph.Inlines.FirstOrDefault() is { } first)
+                    ActiveMessageParagraph.Inlines.InsertBefore(first, inline);
+                else
+                    ActiveMessageParagraph.Inlines.Add(inline);
                 // Advance the anchor after each insert. Otherwise every inline would land directly
                 // after the original anchor and the order would be reversed.
                 anchor = inline;
