@@ -120,12 +120,15 @@ public partial class MainWindow : Window
 								{
 									// Ticks are matched by header text, so FormatLevelHeader must
 									// give the same string here as when the items were built.
-									menuItem.IsChecked = FormatLevelHeader(check) == menuItem.Header.ToString();
+									menuItem.IsChecked = FormatLevelHeader(lvl) == menuItem.Header.ToString();
 								}
 							}
 						}
-						item.IsChecked = check == lvl;
-						currentIndex = k;
+						if (check == lvl)
+						{
+							item.IsChecked = true;
+							currentIndex = k;
+						}
 					}
 					return true;
 				}, session: SessionCorrectSession(net, menuSessionGeneration));
