@@ -307,7 +307,7 @@ public partial class MainWindow
                         }
                         if (!dest.StartsWith("#", StringComparison.Ordinal) && !dest.StartsWith("&", StringComparison.Ordinal))
                         {
-                            if (!IsJoinScanServiceNick(sourceNick, networkName) || IsTextToSpeechServiceOrZncSender(sourceNick, networkName))
+                            if (!IsJoinScanServiceNick(sourceNick, networkName) && !IsTextToSpeechServiceOrZncSender(sourceNick, networkName))
                                 AddResult("Private message", sourceNick, sourceHost, text);
                         }
                     }
@@ -321,7 +321,7 @@ public partial class MainWindow
                             return;
                         if (isChannel
                             || !IsJoinScanServiceNick(sourceNick, networkName)
-                            || IsTextToSpeechServiceOrZncSender(sourceNick, networkName))
+                            && !IsTextToSpeechServiceOrZncSender(sourceNick, networkName))
                             AddResult(isChannel ? "Channel notice" : "Private notice", sourceNick, sourceHost, isChannel ? $"{dest}: {text}" : text);
                     }
                     else if (string.Equals(command, "INVITE", StringComparison.OrdinalIgnoreCase) && trailing != null)
@@ -403,18 +403,18 @@ public partial class MainWindow
                     }
                     if (fallbackReason?.Contains("second probe window completed", StringComparison.OrdinalIgnoreCase) != true)
                     {
-                        // Any stop within 20 s while the session is still current, including
-                        // nick-in-use or an ERROR, is relabelled as a join timeout. That is the
+                        // Only a wait that ran the full 20 s with no other reason while the
+                        // session is still current is labelled a join timeout. That is the
                         // exact text the retry loop matches.
-                        if (connectStarted > DateTimeOffset.UtcNow.AddSeconds(-20) && !lifecycle.IsCancelled && net.IsLiveSessionCurrent(generation) && net.OwnsClient(activeClient))
+                        if (fallbackReason == null && connectStarted <= DateTimeOffset.UtcNow.AddSeconds(-20) && !lifecycle.IsCancelled && net.IsLiveSessionCurrent(generation) && net.OwnsClient(activeClient))
                         {
                             fallbackReason = $"Nick {nick} could not be joined before timing out after 20s.";
                         }
-                        else if (connectStarted < DateTimeOffset.UtcNow.AddSeconds(-20))
+                        else if (fallbackReason == null && connectStarted < DateTimeOffset.UtcNow.AddSeconds(-20))
                         {
                             fallbackReason = $"Scan was cancelled by the IRC connection while waiting for JOIN; probe window covered the first {defaultProbeSeconds} seconds.";
                         }
-                        else
+                        else if (fallbackReason == null)
                         {
                             fallbackReason = "The scan session ended.";
                         }
