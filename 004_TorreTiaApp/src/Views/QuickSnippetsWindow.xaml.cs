@@ -210,6 +210,11 @@ public partial class QuickSnippetsWindow : Window
             if (_closed || generation != Interlocked.Read(ref _mutationGeneration)) return;
             Reload(preserveEditor);
             SnippetsGrid.SelectedItem = _rows.FirstOrDefault(x => x.Id == item.Id);
+            if (SnippetsGrid.SelectedItem is QuickSnippetItem updated)
+            {
+                PinButton.Content = updated.IsPinned ? "Unpin" : "Pin";
+                PinButton.ToolTip = updated.IsPinned ? "Return this snippet to normal alphabetical ordering" : "Keep this snippet at the top of the list";
+            }
         }
         catch (Exception ex)
         {
