@@ -343,7 +343,7 @@ public partial class ScheduledCommandsWindow : Window
                 "Scheduled IRC Commands",
                 MessageBoxButton.OK,
                 result.StartsWith("Sent", StringComparison.OrdinalIgnoreCase) ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            Reload();
+            Reload(preserveEditor: HasUnsavedEditorChanges());
         }
         catch (Exception ex)
         {
