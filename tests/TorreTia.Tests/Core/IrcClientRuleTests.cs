@@ -100,6 +100,21 @@ public sealed class IrcClientRuleTests
     }
 
     [Fact]
+    public async Task Join_TakesTheRealNameOnlyFromAnExtendedJoin()
+    {
+        await using var server = new ScriptedIrcServer();
+        await using var client = new IrcClient(server.Profile());
+        await server.Register(client,
+            ":me!u@h JOIN :#room",
+            ":ann!a@h JOIN :#room",
+            ":bob!b@h JOIN #room bobacct :Bob Real");
+
+        Assert.True(client.TryGetChannelUserState("#room", "ann", out var ann));
+        Assert.True(client.TryGetChannelUserState("#room", "bob", out var bob));
+        Assert.Equal(((string?)null, (string?)null, "bobacct", "Bob Real"), (ann.Account, ann.RealName, bob.Account, bob.RealName));
+    }
+
+    [Fact]
     public async Task Send_RefusesALineThatWouldSmuggleAnotherCommand()
     {
         await using var server = new ScriptedIrcServer();

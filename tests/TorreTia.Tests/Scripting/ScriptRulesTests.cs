@@ -47,6 +47,7 @@ public class ScriptRulesTests
     [InlineData("$gettok(a.b.c,2-,46)", "b.c")]
     [InlineData("$gettok(a b c,1-2,32)", "a b")]
     [InlineData("$gettok(a.b.c,5,46)", "")]
+    [InlineData("$gettok(a.b.c,,46)", "")]
     public void Gettok_SelectsTokensByPositionOrRange(string text, string expected)
         => Assert.Equal(expected, Eval(text));
 
@@ -64,6 +65,15 @@ public class ScriptRulesTests
         _engine.LoadScript("alias boom {\n echo boom\n}");
         Assert.Equal("ok", Eval("$iif(1,ok,$boom)"));
         Assert.Throws<ScriptRuntimeException>(() => Eval("$iif(1)"));
+    }
+
+    [Theory]
+    [InlineData("+ov", "yes")]
+    [InlineData("+v", "no")]
+    public void Isin_TakesAPlusModeAsTheLeftOperand(string modes, string expected)
+    {
+        _engine.LoadScript("alias hasop {\n if (+o isin $1) {\n return yes\n }\n return no\n}");
+        Assert.Equal(expected, _engine.RunCommand("hasop", [modes]));
     }
 
     [Theory]
