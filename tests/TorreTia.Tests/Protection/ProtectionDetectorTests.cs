@@ -23,6 +23,7 @@ public class ProtectionDetectorTests
     [Theory]
     [InlineData("Alice", SuspiciousNicknameSensitivity.High, false)]
     [InlineData("x!!!__--##@@!!a1b2c3d4", SuspiciousNicknameSensitivity.Low, true)]
+    [InlineData("St00pid.F00l", SuspiciousNicknameSensitivity.Low, true)]
     public void SuspiciousNickname_ScoresAgainstTheSensitivityThreshold(string nick, SuspiciousNicknameSensitivity sensitivity, bool suspicious)
     {
         var result = SuspiciousNicknameDetector.Analyze(nick);

@@ -40,6 +40,16 @@ public class ScriptAccessRulesTests
         Assert.Equal(1, ScriptUserAccessService.Resolve("mallory", "m@elsewhere.example"));
     }
 
+    [Fact]
+    public void AFailedReadOfUsersIniIsRetriedOnTheNextCall()
+    {
+        ScriptUserAccessService.SaveRules([new("5", "alice!*@*")]);
+        // Another program holds users.ini while it is reloaded, so that read fails.
+        using (new FileStream(ScriptUserAccessService.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            ScriptUserAccessService.Reload();
+        Assert.Equal(5, ScriptUserAccessService.Resolve("alice", "al@trusted.example"));
+    }
+
     [Theory]
     [InlineData("=5,2,2", true, "=2,5")]
     [InlineData("4,7,2", true, "4,2,7")]
