@@ -399,9 +399,10 @@ public partial class MainWindow : Window
             return;
 
         e.Handled = true;
-        // InfoNetwork is cleared before the buffer is selected, so the jump lands on the
-        // conversation itself.
+        // InfoNetwork and InfoGroup are cleared before the buffer is selected, so the jump lands
+        // on the conversation itself.
         ViewModel.InfoNetwork = null;
+        ViewModel.InfoGroup = null;
         ViewModel.ActiveBuffer = first;
         ExpandNetworkInTree(first.Network);
 

@@ -125,6 +125,7 @@ public partial class MainWindow : Window
                 break;
             case "message":
                 ViewModel.InfoNetwork = null;
+                ViewModel.InfoGroup = null;
                 ViewModel.ActiveBuffer = net.GetOrCreateBuffer(nick, BufferKind.Query);
                 InputBox.Focus();
                 break;
@@ -523,6 +524,7 @@ private static string BuildSenderHost(MessageLine line) => (line.SenderIdent?.Tr
         if (net is null || string.IsNullOrWhiteSpace(nick) || net.IsKnownServerIdentity(nick))
             return;
         ViewModel.InfoNetwork = null;
+        ViewModel.InfoGroup = null;
         ViewModel.ActiveBuffer = net.GetOrCreateBuffer(nick, BufferKind.Query);
         InputBox.Focus();
     }

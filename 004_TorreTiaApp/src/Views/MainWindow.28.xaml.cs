@@ -590,6 +590,7 @@ public partial class MainWindow : Window
         menu.Items.Add(LabelItem("Private message", () =>
         {
             ViewModel.InfoNetwork = null;
+            ViewModel.InfoGroup = null;
             // GetOrCreateBuffer returns the query buffer for this nick, creating one when none
             // exists. Focus then moves to the input box so the user can type straight away.
             ViewModel.ActiveBuffer = net.GetOrCreateBuffer(nick, BufferKind.Query);
