@@ -76,7 +76,7 @@ public static class DiagnosticRedactionService
 
         if ((command == "PRIVMSG" || command == "NOTICE") && parts.Length == 3)
         {
-            var target = parts[1].TrimStart('@', '+');
+            var target = parts[1].TrimStart('@', '+').Split('@')[0];
             foreach (var service in ServiceTargets)
             {
                 if (target.Equals(service, StringComparison.OrdinalIgnoreCase))
