@@ -31,6 +31,19 @@ public class StoreTests
     }
 
     [Fact]
+    public void AStoreFileThatCouldNotBeReadIsNotSavedOver()
+    {
+        var kept = new ScheduledCommandItem { Recurrence = ScheduledCommandRecurrence.Once, NextRunUtc = DateTimeOffset.UtcNow.AddDays(1), Command = "/away kept" };
+        Assert.True(ScheduledCommandService.Instance.Upsert(kept));
+        ScheduledCommandService unread;
+        // Held open with no sharing, as a scanner would, the file cannot be read when the store loads.
+        using (new FileStream(Path.Combine(AppProfilePaths.RootPath, "scheduled-commands.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            unread = TestProfile.Reload<ScheduledCommandService>();
+        Assert.False(unread.Upsert(new ScheduledCommandItem { NextRunUtc = DateTimeOffset.UtcNow.AddDays(1), Command = "/away new" }));
+        Assert.Contains(TestProfile.Reload<ScheduledCommandService>().Snapshot(), i => i.Id == kept.Id);
+    }
+
+    [Fact]
     public void ChannelRegularsStoreAndReadBack()
     {
         AppSettings.Instance.ChannelRegularsAddonEnabled = true;
@@ -55,6 +68,15 @@ public class StoreTests
         Assert.Equal("Domain", rule.Kind);
         Assert.True(LinkLibraryService.RemoveIgnore(rule.Id));
         Assert.DoesNotContain(LinkLibraryService.ReadIgnores(), r => r.Value == "example.org");
+    }
+
+    [Fact]
+    public void AnUnreadableIgnoreFileIsNotOverwritten()
+    {
+        Assert.True(LinkLibraryService.IgnoreExactUrl("https://kept.example/page").RuleSaved);
+        using (new FileStream(Path.Combine(AppProfilePaths.RootPath, "link-library-ignores.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(LinkLibraryService.IgnoreExactUrl("https://new.example/").RuleSaved);
+        Assert.Contains(LinkLibraryService.ReadIgnores(), r => r.Value == "https://kept.example/page");
     }
 
     [Fact]
