@@ -4,7 +4,7 @@ namespace TorreTia.Tests.Services;
 
 public class ThemeTests
 {
-    /// <summary>The Theme menu's headers (MainWindow.25), in order; clicking one applies Theme.Named(header).</summary>
+    /// <summary>The Theme menu's headers (MainWindow.Layout), in order; clicking one applies Theme.Named(header).</summary>
     [Fact]
     public void EachThemeMenuHeaderNamesItsBuiltInTheme()
     {

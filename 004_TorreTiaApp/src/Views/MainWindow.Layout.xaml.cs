@@ -668,7 +668,7 @@ namespace TorreTia.App.Views
         }
 
         /// <summary>
-        /// The people filter's choices: the tags ApplyPeopleFilter (MainWindow.17) tests, with
+        /// The people filter's choices: the tags ApplyPeopleFilter (MainWindow.UserPeekAndPeopleFilter) tests, with
         /// "All" first.
         /// </summary>
         private static readonly (string Tag, string Label)[] PeopleFilters =
