@@ -649,6 +649,6 @@ public sealed partial class NetworkViewModel : ViewModelBase
     /// <summary>
     /// Ordinal, case-insensitive equality.
     /// </summary>
-    internal static bool cnt(string left, string right)
+    internal static bool EqualsIgnoreCase(string left, string right)
         => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
 }
