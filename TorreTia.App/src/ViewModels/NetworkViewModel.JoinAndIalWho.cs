@@ -42,7 +42,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             buf = channelBuffer;
         }
 
-        var buf2 = e.IsSelf ? GetOrCreateBuffer(e.Channel, BufferKind.Channel) : buf!;
+        var joinBuffer = e.IsSelf ? GetOrCreateBuffer(e.Channel, BufferKind.Channel) : buf!;
         var settings = AppSettings.Instance;
 
         // Joins to #OperHelp on DALnet are mirrored to the visible buffer. They are not mirrored
@@ -56,7 +56,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             // Copied before dispatch because the callback runs later on the UI thread.
             var joinedNick = e.Nick;
-            var sourceBuffer = buf2;
+            var sourceBuffer = joinBuffer;
             DispatchIfLiveSession(eventGeneration, () =>
             {
                 if (sourceBuffer.IsRetired || !Client.IsOnChannel("#OperHelp"))
@@ -88,9 +88,9 @@ public sealed partial class NetworkViewModel : ViewModelBase
             _silentModeRequestedThisSession.Remove(Client.FoldIrcIdentifier(e.Channel));
 
             // Placeholder shown until the silent mode request at the end of this method returns.
-            if (string.IsNullOrWhiteSpace(buf2.ModesDisplay) || buf2.ModesDisplay == "(none set)")
+            if (string.IsNullOrWhiteSpace(joinBuffer.ModesDisplay) || joinBuffer.ModesDisplay == "(none set)")
             {
-                buf2.ModesDisplay = "Modes loading...";
+                joinBuffer.ModesDisplay = "Modes loading...";
             }
 
             _kickAutoRejoinTokens.Remove(e.Channel);
@@ -99,7 +99,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             _liveTrafficMembershipRecoveryNotified.Remove(e.Channel);
             DispatchIfLiveSession(eventGeneration, () =>
             {
-                if (!buf2.IsRetired) buf2.IsJoinedChannel = true;
+                if (!joinBuffer.IsRetired) joinBuffer.IsJoinedChannel = true;
             }, DispatcherPriority.Input);
             // Both sets change under one lock, so a channel is never in both or in neither during
             // reconnect handling.
@@ -181,7 +181,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             });
         }
 
-        isSilent = !e.IsSelf && ShouldThrottleMembershipChurn(e.Channel, e.Nick, e.UserHost, buf2);
+        isSilent = !e.IsSelf && ShouldThrottleMembershipChurn(e.Channel, e.Nick, e.UserHost, joinBuffer);
 
         isKnownSplit = !e.IsSelf && IsLikelyNetsplitRejoin(e.Channel, e.Nick, consume: false);
 
@@ -221,7 +221,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             string? emails = null;
             if (!e.IsSelf && settings.AliasTrackerEnabled)
             {
-                (aliasPart, emails) = PrepareJoinAliasSummary(e.Nick, e.UserHost, buf2);
+                (aliasPart, emails) = PrepareJoinAliasSummary(e.Nick, e.UserHost, joinBuffer);
             }
             var aliasSuffix = string.IsNullOrWhiteSpace(aliasPart) ? "" : " — " + aliasPart;
             var privateIgnorePattern = e.IsSelf ? null : FindPrivateIgnorePattern(e.Nick);
@@ -261,7 +261,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 TrustedIdentityService.Result.InsufficientEvidence => " — [TRUST NOT VERIFIED: insufficient data]",
                 _ => ""
             };
-            buf2.AddLine(MessageKind.Join, "", $"*** {e.Nick}{hostSuffix} has joined {e.Channel}{aliasSuffix}{ignoreSuffix}{trustSuffix}",
+            joinBuffer.AddLine(MessageKind.Join, "", $"*** {e.Nick}{hostSuffix} has joined {e.Channel}{aliasSuffix}{ignoreSuffix}{trustSuffix}",
                 tags: emails,
                 accountName: e.Nick,
                 user: joinUser,
@@ -287,22 +287,22 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     // minutes shows "1h". Duration() keeps a future timestamp from giving a
                     // negative age.
                     var ageText = priorAge.TotalDays >= 1 ? $"{(int)priorAge.TotalDays}d" : priorAge.TotalHours >= 1 ? $"{(int)priorAge.TotalHours}h" : $"{Math.Max(0, (int)priorAge.TotalMinutes)}m";
-                    buf2.AddLine(MessageKind.System, "", $"*** [{prior.Action} HISTORY] {e.Nick}: exact host {hostOnlyDisplay} matches an observed enforcement notice {ageText} ago on {prior.NetworkHost}. Historical host match only; same person and active ban status NOT verified. No automatic action.",
+                    joinBuffer.AddLine(MessageKind.System, "", $"*** [{prior.Action} HISTORY] {e.Nick}: exact host {hostOnlyDisplay} matches an observed enforcement notice {ageText} ago on {prior.NetworkHost}. Historical host match only; same person and active ban status NOT verified. No automatic action.",
                         privMetadataPhase: true);
                 }
             }
             if (!e.IsSelf && trust != TrustedIdentityService.Result.VerifiedAccount && trust != TrustedIdentityService.Result.KnownHost)
             {
-                ShowJoinModerationHistory(e.Nick, e.UserHost, buf2);
+                ShowJoinModerationHistory(e.Nick, e.UserHost, joinBuffer);
             }
             if (!e.IsSelf && !isKnownSplit && settings.AutoWhoisOnJoinEnabled && IsAutoWhoisOnJoinScope(e.Channel))
             {
-                StartJoinWhoisContextLookup(e.Channel, e.Nick, buf2, e.UserHost);
+                StartJoinWhoisContextLookup(e.Channel, e.Nick, joinBuffer, e.UserHost);
             }
         }
 
         // The argument is true only for our own join into the active buffer.
-        buf2.RefreshUsers(e.IsSelf && buf2.IsActive);
+        joinBuffer.RefreshUsers(e.IsSelf && joinBuffer.IsActive);
 
         if (!e.IsSelf && !isSilent)
         {
@@ -311,7 +311,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         if (!e.IsSelf && !isSilent)
         {
-            CheckRepeatOffenderAdvisory(e.Nick, e.UserHost, buf2);
+            CheckRepeatOffenderAdvisory(e.Nick, e.UserHost, joinBuffer);
         }
 
         // Netsplit rejoins skip the protection checks. Only ban enforcement still runs for them,
@@ -319,24 +319,24 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (settings.ChannelProtectionEnabled && !isKnownSplit)
         {
             if (!isKnownSplit && !e.IsSelf)
-                CheckPermanentBlocklist(e.Channel, e.Nick, e.UserHost, buf2);
+                CheckPermanentBlocklist(e.Channel, e.Nick, e.UserHost, joinBuffer);
             if (!isKnownSplit && !e.IsSelf)
-                CheckNicknameProtection(e.Channel, e.Nick, buf2, e.UserHost, isJoin: true);
+                CheckNicknameProtection(e.Channel, e.Nick, joinBuffer, e.UserHost, isJoin: true);
             if (!isKnownSplit && !e.IsSelf && !isSilent)
-                CheckUserIdentityProtection(e.Channel, e.Nick, buf2, requestWhoisIfNeeded: true);
+                CheckUserIdentityProtection(e.Channel, e.Nick, joinBuffer, requestWhoisIfNeeded: true);
             if (!isKnownSplit && !e.IsSelf && !isSilent)
-                CheckCloneProtection(e.Channel, e.Nick, buf2);
+                CheckCloneProtection(e.Channel, e.Nick, joinBuffer);
             if (!isKnownSplit && !e.IsSelf)
-                CheckJoinFlood(e.Channel, e.Nick, e.UserHost, buf2);
+                CheckJoinFlood(e.Channel, e.Nick, e.UserHost, joinBuffer);
             if (!isKnownSplit && !e.IsSelf)
             {
-                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, buf2);
+                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, joinBuffer);
             }
         }
         else if (isKnownSplit)
         {
             if (!e.IsSelf && settings.ChannelProtectionEnabled)
-                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, buf2, isNetsplitReturn: isKnownSplit);
+                CheckBanEnforcement(e.Channel, e.Nick, e.UserHost, joinBuffer, isNetsplitReturn: isKnownSplit);
             // The split signal is read without consuming it earlier in this method and is consumed
             // only here, after the split path has run.
             IsLikelyNetsplitRejoin(e.Channel, e.Nick, consume: true);
@@ -354,12 +354,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
             {
                 if (opBucket.Count < PendingWhoisContextsPerNickLimit)
                 {
-                    opBucket.Add((e.Channel, buf2));
+                    opBucket.Add((e.Channel, joinBuffer));
                 }
             }
             else if (_pendingOperAnnounce.Count < 512)
             {
-                _pendingOperAnnounce[e.Nick] = new List<(string, BufferViewModel)> { (e.Channel, buf2) };
+                _pendingOperAnnounce[e.Nick] = new List<(string, BufferViewModel)> { (e.Channel, joinBuffer) };
                 StartSilentWhois(e.Nick, "Silent WHOIS", eventGeneration);
             }
         }
@@ -381,12 +381,12 @@ public sealed partial class NetworkViewModel : ViewModelBase
                 {
                     if (badBucket.Count < PendingWhoisContextsPerNickLimit)
                     {
-                        badBucket.Add((e.Channel, buf2, null));
+                        badBucket.Add((e.Channel, joinBuffer, null));
                     }
                 }
                 else if (_pendingBadChannelsCheck.Count < 512)
                 {
-                    _pendingBadChannelsCheck[e.Nick] = new List<(string, BufferViewModel, long?)> { (e.Channel, buf2, null) };
+                    _pendingBadChannelsCheck[e.Nick] = new List<(string, BufferViewModel, long?)> { (e.Channel, joinBuffer, null) };
                     StartSilentWhois(e.Nick, "Silent WHOIS", eventGeneration);
                 }
             }
@@ -395,7 +395,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         if (e.IsSelf)
         {
             DispatchIfLiveSession(eventGeneration, () =>
-                NotificationCenter.RequestActivation(buf2),
+                NotificationCenter.RequestActivation(joinBuffer),
                 DispatcherPriority.Normal);
             RequestModesSilently(e.Channel, eventGeneration);
         }
