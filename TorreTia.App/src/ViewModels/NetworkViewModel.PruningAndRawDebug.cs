@@ -178,7 +178,7 @@ namespace TorreTia.App.ViewModels
         /// </summary>
         private static void TrimTransientMap<TKey, TValue>(Dictionary<TKey, TValue> map) where TKey : notnull
         {
-            if (map.Count <= 4_096) return;
+            if (map.Count <= TransientTrackerHardLimit) return;
             int removeCount = Math.Max(1, map.Count - 3_072);
             foreach (var key in map.Keys.Take(removeCount).ToList()) map.Remove(key);
         }

@@ -22,36 +22,36 @@ public sealed partial class NetworkViewModel : ViewModelBase
             return;
 
         // One table over 4096 entries is enough to prune and trim every table in the same pass.
-        bool hasPressure = _selfMessageHistory.Count > 4096
-            || _ctcpFloodHistory.Count > 4096
-            || _dccFloodHistory.Count > 4096
-            || _privateNoticeFloodHistory.Count > 4096
-            || _channelFloodHistory.Count > 4096
-            || _mentionSpamRecentNicks.Count > 4096
-            || _inviteSpamTimestamps.Count > 4096
-            || _ctcpAbuseTimestamps.Count > 4096
-            || _joinPartTimestamps.Count > 4096
-            || _textFloodBytes.Count > 4096
-            || _textScrollTimestamps.Count > 4096
-            || _noticeFloodTimestamps.Count > 4096
-            || _repeatingTracking.Count > 4096
-            || _attributeFloodCounts.Count > 4096
-            || _nickFloodTimestamps.Count > 4096
-            || _hostNickFloodTimestamps.Count > 4096
-            || _massNickFloodEvents.Count > 4096
-            || _comboFlagHits.Count > 4096
-            || _massJoinTimestamps.Count > 4096
-            || _lastMassJoinTrigger.Count > 4096
-            || _lastChannelLimitRefresh.Count > 4096
-            || _recentNetsplitQuits.Count > 4096
-            || _recentChannelQuits.Count > 4096
-            || _channelQuitBursts.Count > 4096
-            || _likelyNetsplitRecoveryUntil.Count > 4096
-            || _recentIdentityProtectionMatches.Count > 4096
-            || _massDeopTimestamps.Count > 4096
-            || _massKickTimestamps.Count > 4096
-            || _massBanTimestamps.Count > 4096
-            || _massBanUsersTimestamps.Count > 4096;
+        bool hasPressure = _selfMessageHistory.Count > TransientTrackerHardLimit
+            || _ctcpFloodHistory.Count > TransientTrackerHardLimit
+            || _dccFloodHistory.Count > TransientTrackerHardLimit
+            || _privateNoticeFloodHistory.Count > TransientTrackerHardLimit
+            || _channelFloodHistory.Count > TransientTrackerHardLimit
+            || _mentionSpamRecentNicks.Count > TransientTrackerHardLimit
+            || _inviteSpamTimestamps.Count > TransientTrackerHardLimit
+            || _ctcpAbuseTimestamps.Count > TransientTrackerHardLimit
+            || _joinPartTimestamps.Count > TransientTrackerHardLimit
+            || _textFloodBytes.Count > TransientTrackerHardLimit
+            || _textScrollTimestamps.Count > TransientTrackerHardLimit
+            || _noticeFloodTimestamps.Count > TransientTrackerHardLimit
+            || _repeatingTracking.Count > TransientTrackerHardLimit
+            || _attributeFloodCounts.Count > TransientTrackerHardLimit
+            || _nickFloodTimestamps.Count > TransientTrackerHardLimit
+            || _hostNickFloodTimestamps.Count > TransientTrackerHardLimit
+            || _massNickFloodEvents.Count > TransientTrackerHardLimit
+            || _comboFlagHits.Count > TransientTrackerHardLimit
+            || _massJoinTimestamps.Count > TransientTrackerHardLimit
+            || _lastMassJoinTrigger.Count > TransientTrackerHardLimit
+            || _lastChannelLimitRefresh.Count > TransientTrackerHardLimit
+            || _recentNetsplitQuits.Count > TransientTrackerHardLimit
+            || _recentChannelQuits.Count > TransientTrackerHardLimit
+            || _channelQuitBursts.Count > TransientTrackerHardLimit
+            || _likelyNetsplitRecoveryUntil.Count > TransientTrackerHardLimit
+            || _recentIdentityProtectionMatches.Count > TransientTrackerHardLimit
+            || _massDeopTimestamps.Count > TransientTrackerHardLimit
+            || _massKickTimestamps.Count > TransientTrackerHardLimit
+            || _massBanTimestamps.Count > TransientTrackerHardLimit
+            || _massBanUsersTimestamps.Count > TransientTrackerHardLimit;
         if (!hasPressure)
             return;
 
