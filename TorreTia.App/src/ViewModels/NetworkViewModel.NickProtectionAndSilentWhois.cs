@@ -28,7 +28,7 @@ namespace TorreTia.App.ViewModels
                 _suspiciousNicknameReentries.Remove(key);
             }
 
-            if (_membershipChurn.Count >= 4096)
+            if (_membershipChurn.Count >= MembershipChurnStateHardLimit)
             {
                 // At 4096 entries this removes the 1024 least recently seen, leaving 3072.
                 var removeCount = Math.Max(1, _membershipChurn.Count - 3072);

@@ -579,7 +579,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         state.LastSeenAt = now;
 
         // Up to four events in the window pass through; the fifth and later are suppressed.
-        if (state.Events.Count <= 4)
+        if (state.Events.Count <= MembershipChurnVisibleEventLimit)
             return false;
 
         state.SuppressedEvents++;
