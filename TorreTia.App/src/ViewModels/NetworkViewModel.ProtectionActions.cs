@@ -306,13 +306,13 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         // Once full, drop the oldest quarter of the entries so many distinct
         // one-off triggers cannot grow the dictionary without limit.
-        if (_simulationOutputCoalescing.Count >= 4096)
+        if (_simulationOutputCoalescing.Count >= SimulationOutputCoalescingHardLimit)
         {
             // Evicts 1024 entries with the oldest LastVisible, which may discard pending
             // suppressed counts for those keys.
             foreach (var oldKey in _simulationOutputCoalescing
                          .OrderBy(x => x.Value.LastAt)
-                         .Take(Math.Max(1, 4096 / 4))
+                         .Take(Math.Max(1, SimulationOutputCoalescingHardLimit / 4))
                          .Select(x => x.Key)
                          .ToList())
             {

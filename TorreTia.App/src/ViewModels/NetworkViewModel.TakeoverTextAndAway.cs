@@ -357,7 +357,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         // The timestamp table is capped. Before a new nick can be stamped at 4096 entries, the
         // 1024 oldest stamps are evicted.
-        if (!_lastAwayReplySent.ContainsKey(key) && _lastAwayReplySent.Count >= 4096)
+        if (!_lastAwayReplySent.ContainsKey(key) && _lastAwayReplySent.Count >= AwayReplyThrottleHardLimit)
         {
             foreach (var item in _lastAwayReplySent
                          .OrderBy(x => x.Value)
