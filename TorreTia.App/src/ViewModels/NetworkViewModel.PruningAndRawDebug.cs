@@ -190,9 +190,9 @@ namespace TorreTia.App.ViewModels
         /// </summary>
         private static int IncrementBoundedOffense<TKey>(Dictionary<TKey, int> counts, TKey key) where TKey : notnull
         {
-            if (!counts.ContainsKey(key) && counts.Count >= 8_192)
+            if (!counts.ContainsKey(key) && counts.Count >= ProtectionOffenseMapHardLimit)
             {
-                int removeCount = Math.Max(1, SuspiciousReentryStateHardLimit);
+                int removeCount = Math.Max(1, ProtectionOffenseMapHardLimit / 4);
                 foreach (var oldKey in counts.Keys.Take(removeCount).ToList()) counts.Remove(oldKey);
             }
             int next = counts.GetValueOrDefault(key) + 1;
