@@ -310,7 +310,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             string chatKey = $"{ident}|{nick}"; // one notice per identity/nick pair per session, across all chats
             // Notice keys are capped at 8192 per session. If AddBoundedSessionKey refuses the key,
             // nothing is shown.
-            if (!AddBoundedSessionKey(_repeatOffenderNotified, chatKey, 8192))
+            if (!AddBoundedSessionKey(_repeatOffenderNotified, chatKey, SessionIdentityCacheHardLimit))
                 return;
             // At most two reasons are listed.
             string reasons = match.Reasons.Count == 0 ? "local protection history matched" : string.Join("; ", match.Reasons.Take(2));
@@ -359,7 +359,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // key is spent.
         string displayKey = Client.FoldIrcIdentifier(buf.Name) + "|" + identityKey.ToLowerInvariant();
         bool summaryIsNew = before.Count > 0
-                            && AddBoundedSessionKey(_aliasSummaryShownThisSession, displayKey, 8192);
+                            && AddBoundedSessionKey(_aliasSummaryShownThisSession, displayKey, SessionIdentityCacheHardLimit);
         string? summary = null;
         if (summaryIsNew)
         {

@@ -32,7 +32,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
     {
         // A false return skips the lookup entirely; the key is recorded before the WHOIS so
         // repeated toggles don't send a second request for the same nick.
-        if (!AddBoundedSessionKey(_hostLookupRequested, nick, 8192))
+        if (!AddBoundedSessionKey(_hostLookupRequested, nick, SessionIdentityCacheHardLimit))
             return;
         // If the WHOIS could not be started, the key is dropped again so a later toggle can retry
         // the lookup.

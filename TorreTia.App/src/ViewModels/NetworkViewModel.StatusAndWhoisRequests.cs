@@ -483,7 +483,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         // The key is recorded before the send so further messages from this nick skip the lookup.
         // The catch in SendAutoMessageWhoisAsync removes it again on failure so a later message
         // can retry.
-        AddBoundedSessionKey(_recentWhois, whoisKey, 8192);
+        AddBoundedSessionKey(_recentWhois, whoisKey, SessionIdentityCacheHardLimit);
         _autoMessageWhoisTarget[whoisKey] = buf!;
         long generation = CurrentLiveSessionGeneration;
         TaskReliability.Observe(SendAutoMessageWhoisAsync(nick, whoisKey, generation), "WHOIS request");

@@ -51,7 +51,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
 
         var networkOperatorConfirmed = WhoisConfirmsIrcOperator(info);
         if (networkOperatorConfirmed && !string.IsNullOrWhiteSpace(info.Nick))
-            AddBoundedSessionKey(_knownOperNicks, info.Nick, 8192);
+            AddBoundedSessionKey(_knownOperNicks, info.Nick, SessionIdentityCacheHardLimit);
         var affectedMembershipChannels = new List<string>();
         foreach (var channel in Client.Channels.Values)
         {
@@ -118,7 +118,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             // This is recorded by folded nick before protection runs. The set is capped at 8192
             // entries.
-            AddBoundedSessionKey(_cloneOperStatusCheckedNicks, Client.FoldIrcIdentifier(info.Nick), 8192);
+            AddBoundedSessionKey(_cloneOperStatusCheckedNicks, Client.FoldIrcIdentifier(info.Nick), SessionIdentityCacheHardLimit);
             if (AppSettings.Instance.ChannelProtectionEnabled)
                 CheckCloneProtection(cloneTarget.Channel, info.Nick, cloneTarget.Buffer);
         }
