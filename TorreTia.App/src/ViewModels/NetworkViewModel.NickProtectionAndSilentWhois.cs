@@ -462,7 +462,7 @@ namespace TorreTia.App.ViewModels
         private void MarkTimedOutSilentWhois(string foldedNick)
         {
             var now = DateTimeOffset.UtcNow;
-            if (_timedOutSilentWhoisUntil.Count >= 8192)
+            if (_timedOutSilentWhoisUntil.Count >= SessionIdentityCacheHardLimit)
             {
                 foreach (var key in _timedOutSilentWhoisUntil
                     .Where(p => p.Value <= now)
@@ -471,11 +471,11 @@ namespace TorreTia.App.ViewModels
                 {
                     _timedOutSilentWhoisUntil.Remove(key);
                 }
-                if (_timedOutSilentWhoisUntil.Count >= 8192)
+                if (_timedOutSilentWhoisUntil.Count >= SessionIdentityCacheHardLimit)
                 {
                     foreach (var key in _timedOutSilentWhoisUntil
                         .OrderBy(p => p.Value)
-                        .Take(Math.Max(1, SuspiciousReentryStateHardLimit))
+                        .Take(Math.Max(1, SessionIdentityCacheHardLimit / 4))
                         .Select(p => p.Key)
                         .ToList())
                     {
