@@ -107,7 +107,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             return;
         }
         // When 512 nicks are already pending, a new nick gets no context lookup at all.
-        if (_pendingJoinWhois.Count >= 512) return;
+        if (_pendingJoinWhois.Count >= PendingJoinWhoisHardLimit) return;
 
         _pendingJoinWhois[nick] = new List<(string, BufferViewModel, string, DateTimeOffset, string?)> { (channel, buf, "", DateTimeOffset.Now, userHost) };
         StartSilentWhois(nick, "Silent WHOIS");
@@ -358,7 +358,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
             // Only one pending check per nick is kept, so a second join while it is pending is not
             // recorded.
             if (_pendingCloneCheck.ContainsKey(nick)) return;
-            if (_pendingCloneCheck.Count >= 512) return;
+            if (_pendingCloneCheck.Count >= PendingAuxiliaryWhoisHardLimit) return;
             _pendingCloneCheck[nick] = (channel, buf);
             StartSilentWhois(nick, "Silent WHOIS");
             return;

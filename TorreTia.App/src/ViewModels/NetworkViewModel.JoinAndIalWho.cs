@@ -357,7 +357,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     opBucket.Add((e.Channel, joinBuffer));
                 }
             }
-            else if (_pendingOperAnnounce.Count < 512)
+            else if (_pendingOperAnnounce.Count < PendingAuxiliaryWhoisHardLimit)
             {
                 _pendingOperAnnounce[e.Nick] = new List<(string, BufferViewModel)> { (e.Channel, joinBuffer) };
                 StartSilentWhois(e.Nick, "Silent WHOIS", eventGeneration);
@@ -384,7 +384,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                         badBucket.Add((e.Channel, joinBuffer, null));
                     }
                 }
-                else if (_pendingBadChannelsCheck.Count < 512)
+                else if (_pendingBadChannelsCheck.Count < PendingAuxiliaryWhoisHardLimit)
                 {
                     _pendingBadChannelsCheck[e.Nick] = new List<(string, BufferViewModel, long?)> { (e.Channel, joinBuffer, null) };
                     StartSilentWhois(e.Nick, "Silent WHOIS", eventGeneration);

@@ -418,7 +418,7 @@ namespace TorreTia.App.ViewModels
                     // A parsed, bounded NAMES list can contain hundreds of
                     // visible users; never let one profile allocate a
                     // contextual WHOIS queue for each of them at once.
-                    if (_pendingIdentityProtectionWhois.Count >= 512)
+                    if (_pendingIdentityProtectionWhois.Count >= PendingIdentityWhoisHardLimit)
                         return;
                     pending = new List<(string, BufferViewModel)>();
                     _pendingIdentityProtectionWhois[nick] = pending;
