@@ -372,7 +372,7 @@ public sealed partial class NetworkViewModel
         // Its text goes to the server buffer with an overflow prefix instead. Existing queries and
         // our own messages still get through.
         if (!isChannel && !fromSelf && !_bufferIndex.ContainsKey(target)
-            && _bufferIndex.Values.Count(candidate => candidate.Kind == BufferKind.Query) >= 512)
+            && _bufferIndex.Values.Count(candidate => candidate.Kind == BufferKind.Query) >= MaxIncomingQueryBuffers)
         {
             // Even when the tab is refused, live chat from real users still runs self-protection
             // and away handling, so the limit can't be used to dodge them.
