@@ -121,7 +121,7 @@ public sealed partial class NetworkViewModel
 
         // A burst of quits (or an explicit netsplit) opens a recovery window
         // so the rejoins that follow are not treated as a mass join flood.
-        if (explicitNetsplit || burst.Count >= 4)
+        if (explicitNetsplit || burst.Count >= LikelyNetsplitQuitBurstCount)
         {
             _likelyNetsplitRecoveryUntil[channel] = now + NetsplitRejoinWindow;
             // Mass-join counting and its cooldown restart from zero, so joins from before the
