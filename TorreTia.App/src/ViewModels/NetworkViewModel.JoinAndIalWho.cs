@@ -541,7 +541,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
         {
             await _backgroundChannelWhoGate.WaitAsync().ConfigureAwait(false);
             acquired = true;
-            for (var attempt = 1; attempt <= 2; attempt++)
+            for (var attempt = 1; attempt <= IalWhoMaxAttempts; attempt++)
             {
                 // A stale session exits without updating the channel status.
                 if (!IsLiveSessionCurrent(generation) || Client.State != ConnectionState.Connected)
@@ -622,7 +622,7 @@ public sealed partial class NetworkViewModel : ViewModelBase
                     Interlocked.Increment(ref _ialWhoCompletedChannels);
                     return;
                 }
-                if (attempt < 2)
+                if (attempt < IalWhoMaxAttempts)
                 {
                     await Task.Delay(IalWhoSchedulerPolicy.RetryBackoff(attempt)).ConfigureAwait(false);
                 }
