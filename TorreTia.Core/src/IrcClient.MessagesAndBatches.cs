@@ -290,7 +290,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                 break;
         }
 
-        var e = new HistoricalStateEventArgs
+        return new HistoricalStateEventArgs
         {
             Command = msg.Command,
             Channel = channel,
@@ -307,7 +307,6 @@ public sealed partial class IrcClient : IAsyncDisposable
             IsSelf = isSelf,
             Timestamp = timestamp,
         };
-        return e;
     }
 
     private static bool IsHistoricalBatchType(string type)

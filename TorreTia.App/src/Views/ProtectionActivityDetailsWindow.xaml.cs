@@ -59,7 +59,7 @@ namespace TorreTia.App.Views
             // Slicing by the prefix's length works for any casing, because the case-insensitive
             // match has the same length.
             var core = simulation ? actionType["Simulation:".Length..] : actionType;
-            var action = core switch
+            return core switch
             {
                 "BanKickNormal" => "Ban + kick (ident + host)",
                 "BanKickSite" => "Ban + kick (exact host)",
@@ -84,7 +84,6 @@ namespace TorreTia.App.Views
                 "RemoveBroadBan" => "Remove broad ban",
                 _ => core
             };
-            return action;
         }
     }
 }
