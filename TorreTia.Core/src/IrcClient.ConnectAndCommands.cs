@@ -606,7 +606,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             var exceedsItems = maxItems is > 0 && batch.Count >= maxItems.Value;
             // 510 bytes is the 512-byte IRC line minus CRLF. With "MONITOR + " (10 bytes) that
             // leaves 500 bytes for the nick list.
-            var exceedsBytes = Encoding.UTF8.GetByteCount(prefix + candidate) > 510;
+            var exceedsBytes = Encoding.UTF8.GetByteCount(prefix + candidate) > IrcLineSafety.MaxContentBytes;
             // The batch.Count > 0 test means a single nick longer than the limit still goes out
             // alone rather than being dropped.
             if (batch.Count > 0 && (exceedsItems || exceedsBytes))

@@ -343,7 +343,7 @@ public sealed partial class IrcClient : IAsyncDisposable
         if (!_recentMessageIds.Add(messageId))
             return false;
         _recentMessageIdOrder.Enqueue(messageId);
-        while (_recentMessageIdOrder.Count > 4096)
+        while (_recentMessageIdOrder.Count > RecentMessageIdLimit)
         {
             var expired = _recentMessageIdOrder.Dequeue();
             _recentMessageIds.Remove(expired);
@@ -750,7 +750,7 @@ public sealed partial class IrcClient : IAsyncDisposable
             {
                 // Rejected names are kept so their closing lines are consumed. The start that hits
                 // the 4096 limit is itself not recorded.
-                if (_discardedBatchRefs.Count < 4096)
+                if (_discardedBatchRefs.Count < MaxDiscardedBatchRefs)
                 {
                     _discardedBatchRefs.Add(name);
                 }
@@ -760,7 +760,7 @@ public sealed partial class IrcClient : IAsyncDisposable
                     Error?.Invoke(new ClientErrorEventArgs
                     {
                         Message =
-                            $"IRCv3 batch rejection tracking exceeded {4096:N0} references; " +
+                            $"IRCv3 batch rejection tracking exceeded {MaxDiscardedBatchRefs:N0} references; " +
                             "unknown batch-tagged lines will be ignored until reconnect for safety.",
                     });
                 }
