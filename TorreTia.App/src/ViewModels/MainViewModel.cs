@@ -662,7 +662,7 @@ public sealed class MainViewModel : ViewModelBase
         if (history.Count == 0 || history[^1] != text)
         {
             history.Add(text);
-            if (history.Count > 500) history.RemoveRange(0, history.Count - 500);
+            if (history.Count > AppSettings.InputHistoryMaxEntries) history.RemoveRange(0, history.Count - AppSettings.InputHistoryMaxEntries);
             // Each save failure type is logged at most once per instance so repeated sends do not
             // flood the error log. The text still went out either way.
             if (!AppSettings.Instance.TrySave() && !_inputHistorySaveFailureLogged)
@@ -698,7 +698,7 @@ public sealed class MainViewModel : ViewModelBase
         {
             // Store the literally-typed text — no leading-slash doubling, no normalisation.
             history.Add(text);
-            if (history.Count > 500) history.RemoveRange(0, history.Count - 500);
+            if (history.Count > AppSettings.InputHistoryMaxEntries) history.RemoveRange(0, history.Count - AppSettings.InputHistoryMaxEntries);
             if (!AppSettings.Instance.TrySave() && !_inputHistorySaveFailureLogged)
             {
                 _inputHistorySaveFailureLogged = true;
