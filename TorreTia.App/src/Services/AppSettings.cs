@@ -176,7 +176,7 @@ namespace TorreTia.App.Services
             set { if (_mediaPreviewsEnabled != value) { _mediaPreviewsEnabled = value; OnChanged(); } }
         }
 
-        private int _mediaPreviewMaxSize = 300;
+        private int _mediaPreviewMaxSize = MediaPreviewMaxSizeDefault;
         public const int MediaPreviewMaxSizeDefault = 300;
         public int MediaPreviewMaxSize
         {

@@ -1244,7 +1244,7 @@ public partial class ProtectionsWindow : Window
 
     private void MediaPreviewDefaults_Click(object sender, RoutedEventArgs e)
     {
-        _settings.MediaPreviewMaxSize = 300;
+        _settings.MediaPreviewMaxSize = AppSettings.MediaPreviewMaxSizeDefault;
         LoadNumericFields();
         SaveSettings();
     }
