@@ -50,7 +50,7 @@ public static class MircTextFormatter
             if (!TorManager.IsReady)
                 await TorManager.EnsureRunningAsync(status ?? (_ => { }));
 
-            string proxyAddress = "127.0.0.1:19050";
+            string proxyAddress = $"127.0.0.1:{AppSettings.BuiltInTorSocksPort}";
             // The client is reused only when the mode and address match the ones it was built
             // with. Any change in the settings builds a new client.
             if (_mediaHttpClient is not null && _cachedProxyMode == "BuiltInTor" && _cachedProxyAddress == proxyAddress)

@@ -1205,7 +1205,7 @@ public partial class ProtectionsWindow : Window
             }
             using var handler = new HttpClientHandler
             {
-                Proxy = new System.Net.WebProxy(new Uri($"socks5://127.0.0.1:{19050}")),
+                Proxy = new System.Net.WebProxy(new Uri($"socks5://127.0.0.1:{AppSettings.BuiltInTorSocksPort}")),
                 UseProxy = true,
             };
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
