@@ -34,9 +34,9 @@ public sealed partial class Interpreter {
             // Remember which script file the alias was defined from.
             var script = ScriptParser.Parse($"alias {name} {{\n{body}\n}}");
             if (script.Aliases.Count == 0) return;
-            var def0 = script.Aliases[0] with { SourceFile = CurrentScriptFile };
+            var alias = script.Aliases[0] with { SourceFile = CurrentScriptFile };
             // Defining an existing name replaces that alias.
-            _aliases[def0.Name] = def0;
+            _aliases[alias.Name] = alias;
         } catch (ScriptParseException ex) {
             // Parse failures surface as runtime errors, so callers handle a single exception type.
             throw new ScriptRuntimeException("Unable to define alias " + name + ": " + ex.Message);

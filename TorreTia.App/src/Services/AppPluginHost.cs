@@ -239,8 +239,8 @@ public sealed class AppPluginHost : IPluginHost, IDisposable
         {
             dispatcher.Invoke(() => net.RegisterScriptWhois(nick));
         }
-        var sendGeneration2 = net.CaptureLiveSessionGeneration();
-        net.ObserveLiveSessionSend(sendGeneration2,
+        var sendGeneration = net.CaptureLiveSessionGeneration();
+        net.ObserveLiveSessionSend(sendGeneration,
             () => net.Client.WhoisAsync(nick),
             $"Plugin silent WHOIS ({network})");
     }

@@ -1305,8 +1305,8 @@ public sealed partial class CommandProcessor
             case "8ball":
             case "eightball":
             {
-                var funSettings8 = AppSettings.Instance;
-                if (!funSettings8.FunAddonsEnabled || !funSettings8.FunEightBallEnabled)
+                var funSettingsEightBall = AppSettings.Instance;
+                if (!funSettingsEightBall.FunAddonsEnabled || !funSettingsEightBall.FunEightBallEnabled)
                 {
                     buffer.AddLine(MessageKind.Error, "", "Magic 8 Ball is disabled under Tools → Add-ons → Fun Add-ons.");
                     return;

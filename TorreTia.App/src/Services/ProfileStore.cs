@@ -116,8 +116,8 @@ public sealed class ProfileStore
                 UnprotectServerNode(item, ref needsMigration);
             }
 
-            var servers2 = JsonSerializer.Deserialize<List<ServerProfile>>(root.ToJsonString()) ?? new List<ServerProfile>();
-            var migratedGroups = SanitizeGroups(servers2.Select(p => new NetworkGroup
+            var legacyServers = JsonSerializer.Deserialize<List<ServerProfile>>(root.ToJsonString()) ?? new List<ServerProfile>();
+            var migratedGroups = SanitizeGroups(legacyServers.Select(p => new NetworkGroup
             {
                 Name = p.Name,
                 Servers = new List<ServerProfile> { p }

@@ -962,18 +962,18 @@ namespace TorreTia.App.Services
                 if (ch == '+') { adding = true; continue; }
                 if (ch == '-') { adding = false; continue; }
 
-                string? target2 = null;
-                // Modes that take no parameter, or whose parameter is missing, leave target2 null
+                string? modeParameter = null;
+                // Modes that take no parameter, or whose parameter is missing, leave modeParameter null
                 // and fire no per-mode event.
                 if (_network.Client.ModeTakesParameter(ch, adding) && parameterIndex < parameters.Length)
-                    target2 = parameters[parameterIndex++];
-                if (string.IsNullOrWhiteSpace(target2))
+                    modeParameter = parameters[parameterIndex++];
+                if (string.IsNullOrWhiteSpace(modeParameter))
                     continue;
 
                 // BAN and UNBAN pass the parameter as a ban mask with no target nick. The other
                 // mode events do the reverse.
                 string? singleEvent = ch switch { 'o' => adding ? "OP" : "DEOP", 'v' => adding ? "VOICE" : "DEVOICE", 'h' => adding ? "HELP" : "DEHELP", 'b' => adding ? "BAN" : "UNBAN", _ => null };
-                if (singleEvent != null) FireSafely(singleEvent, target2!, new[] { target2! }, e.SetBy, e.Channel, target, eventTargetNick: singleEvent is "BAN" or "UNBAN" ? null : target2, eventBanMask: singleEvent is "BAN" or "UNBAN" ? target2 : null);
+                if (singleEvent != null) FireSafely(singleEvent, modeParameter!, new[] { modeParameter! }, e.SetBy, e.Channel, target, eventTargetNick: singleEvent is "BAN" or "UNBAN" ? null : modeParameter, eventBanMask: singleEvent is "BAN" or "UNBAN" ? modeParameter : null);
             }
         }
 
