@@ -8,11 +8,11 @@ namespace TorreTia.App.Views;
 public partial class HelpWindow : Window
 {
     /// <summary>
-    /// Each BuildDailyHelp method builds one topic by adding to ContentPanel in call order.
+    /// Each Build...Help method in this file builds one topic by adding to ContentPanel in call order.
     /// TopicTitle comes first, then each Sub heading is followed by the Body paragraphs that belong
     /// to it. Moving a Body call therefore moves its paragraph under whichever heading precedes it.
     /// </summary>
-    private void BuildDailyHelp3(){
+    private void BuildScrollbackOlderHistoryClearingCurrentBufferHelp(){
         ContentPanel.Children.Add(TopicTitle("Scrollback, Older History & Clearing the Current Buffer"));
         ContentPanel.Children.Add(Sub("Live scrollback"));
         ContentPanel.Children.Add(Body("The current conversation shows live messages plus the amount of in-memory scrollback allowed by your display settings. Scrolling upward pauses normal follow-the-bottom behaviour so you can read older lines without the view constantly jumping."));
@@ -23,7 +23,7 @@ public partial class HelpWindow : Window
         // that keeps it, such as UTF-8, which the C# compiler reads by default.
         ContentPanel.Children.Add(Body("Connection → Clear Current Buffer clears the currently displayed conversation buffer locally. It does not erase other users' messages from IRC. For stored logs/history, use the Log Viewer or Local Data/Privacy controls instead."));
     }
-    private void BuildDailyHelp4(){
+    private void BuildFallbackServersReconnectOrderHelp(){
         ContentPanel.Children.Add(TopicTitle("Fallback Servers & Reconnect Order"));
         ContentPanel.Children.Add(Sub("Primary and fallback servers"));
         ContentPanel.Children.Add(Body("Network Settings can keep a primary IRC endpoint plus reconnect fallback servers. If the primary endpoint cannot be reached, TorreTia can try the saved alternatives rather than leaving the network offline."));
@@ -32,7 +32,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("When troubleshooting"));
         ContentPanel.Children.Add(Body("Use Test server on the endpoint you are editing, then Connection Health/Diagnostics if reconnects continue to fail. If only one fallback fails, remove or correct that entry rather than changing unrelated identity or channel settings."));
     }
-    private void BuildDailyHelp5(){
+    private void BuildStatusProfilesDoNotDisturbHelp(){
         ContentPanel.Children.Add(TopicTitle("Status Profiles & Do Not Disturb"));
         ContentPanel.Children.Add(Sub("What a status profile changes"));
         ContentPanel.Children.Add(Body("Status Profile gives TorreTia a quick local state such as your normal/available state or a quieter profile. Profiles can affect notification behaviour without changing every notification option individually."));
@@ -41,7 +41,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Workspaces"));
         ContentPanel.Children.Add(Body("A workspace can remember a preferred status profile. If a status changes when a workspace opens, review that workspace's saved settings before assuming the global Options were changed."));
     }
-    private void BuildDailyHelp6(){
+    private void BuildConversationRemindersFollowUpHelp(){
         ContentPanel.Children.Add(TopicTitle("Conversation Reminders & Follow-up"));
         ContentPanel.Children.Add(Sub("Purpose"));
         ContentPanel.Children.Add(Body("Conversation reminders are local follow-up markers for something you want to return to later. They do not send a message, create an IRC timer, or notify the other person."));
@@ -50,7 +50,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Local data"));
         ContentPanel.Children.Add(Body("Reminders belong to your TorreTia profile on this computer. Treat them like bookmarks/notes: useful for your own organisation, but not something other IRC users can see."));
     }
-    private void BuildDailyHelp7(){
+    private void BuildReceivingDccFilesSafelyHelp(){
         ContentPanel.Children.Add(TopicTitle("Receiving DCC Files Safely"));
         ContentPanel.Children.Add(Sub("When a file offer arrives"));
         ContentPanel.Children.Add(Body("A DCC file offer identifies the sender and offered file. Accept only files you expected from someone you trust. Decline anything unexpected, especially executable/script/archive files from unknown users."));
@@ -59,7 +59,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("After receiving"));
         ContentPanel.Children.Add(Body("Receiving a file does not make its contents safe. Scan or inspect unfamiliar files before opening them. A completed DCC transfer is a direct file transfer between IRC users, not a guarantee from the IRC network."));
     }
-    private void BuildDailyHelp8(){
+    private void BuildDccChatDirectConnectionTroubleshootingHelp(){
         ContentPanel.Children.Add(TopicTitle("DCC Chat: Direct Connection & Troubleshooting"));
         ContentPanel.Children.Add(Sub("What DCC Chat is"));
         ContentPanel.Children.Add(Body("DCC Chat creates a direct peer-to-peer chat connection rather than sending the conversation through the IRC server. Accept only a direct-chat offer you recognise and want."));
@@ -82,7 +82,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Use ordinary private messages instead"));
         ContentPanel.Children.Add(Body("If DCC Chat cannot connect, continue using the normal private-message/query conversation. That keeps chat on the normal IRC connection and avoids needing a direct inbound/outbound peer connection."));
     }
-    private void BuildDailyHelp9(){
+    private void BuildLogViewerFilterSearchAllLogsClearLogsHelp(){
         ContentPanel.Children.Add(TopicTitle("Log Viewer: Filter, Search All Logs & Clear Logs"));
         ContentPanel.Children.Add(Sub("View one log"));
         ContentPanel.Children.Add(Body("Open Log Viewer and select a log on the left to read it. Enter text and use Filter log to narrow only the selected log view."));
@@ -93,7 +93,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Clear all logs"));
         ContentPanel.Children.Add(Body("Clear all logs permanently deletes the locally stored chat log files after confirmation. New logging continues according to Options. Clearing logs does not clear IRC server history or other people's clients."));
     }
-    private void BuildDailyHelp10(){
+    private void BuildConversationBookmarksPrivateNotesHelp(){
         ContentPanel.Children.Add(TopicTitle("Conversation Bookmarks & Private Notes"));
         ContentPanel.Children.Add(Sub("Save useful messages"));
         ContentPanel.Children.Add(Body("Bookmark a message from its right-click menu when you want to keep an easy reference to it. Conversation Bookmarks collects those saved messages across conversations on this PC."));
@@ -102,7 +102,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Copy, remove or clear"));
         ContentPanel.Children.Add(Body("Copy bookmark copies the selected saved item. Remove bookmark removes one; Clear all removes the complete bookmark collection after confirmation. Refresh reloads the current local bookmark list."));
     }
-    private void BuildDailyHelp11(){
+    private void BuildChannelListServerSearchLocalFilterAutoJoinHelp(){
         ContentPanel.Children.Add(TopicTitle("Channel List: Server Search, Local Filter & Auto-Join"));
         ContentPanel.Children.Add(Sub("Server search"));
         // The wildcard and the >100 filter are quoted as examples that go to the server unchanged.
@@ -115,7 +115,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Join or save"));
         ContentPanel.Children.Add(Body("Double-click a result to join it. Right-click a channel for extra actions, including adding it to the current network's Auto-Join list so TorreTia can join it after future connections."));
     }
-    private void BuildDailyHelp12(){
+    private void BuildServerListChoosingStarterNetworkHelp(){
         ContentPanel.Children.Add(TopicTitle("Server List: Choosing a Starter Network"));
         ContentPanel.Children.Add(Sub("What the list is"));
         ContentPanel.Children.Add(Body("Server List is a short curated list of known public IRC networks. It is a convenience for filling connection details, not a complete directory of every IRC network."));
@@ -124,7 +124,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Custom networks"));
         ContentPanel.Children.Add(Body("You are not limited to Server List. For another network, enter its host, port and TLS/authentication information directly in Network Settings."));
     }
-    private void BuildDailyHelp13(){
+    private void BuildIrcFormattingColoursSymbolsHelp(){
         ContentPanel.Children.Add(TopicTitle("IRC Formatting, Colours & Symbols"));
         ContentPanel.Children.Add(Sub("Formatting shortcuts"));
         ContentPanel.Children.Add(Body("The message editor supports IRC formatting controls such as bold, italic, underline, colour and reset where the target network/client supports them. Keyboard shortcuts include Ctrl+B, Ctrl+I, Ctrl+U, Ctrl+K and Ctrl+O for the related formatting controls."));
@@ -133,7 +133,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Symbols"));
         ContentPanel.Children.Add(Body("Symbol Picker helps insert Unicode symbols and can be searched by symbol, category, Unicode name or Alt code. Remember that fonts and IRC clients can render unusual symbols differently."));
     }
-    private void BuildDailyHelp14(){
+    private void BuildMediaViewerOpenSaveCopyUrlHelp(){
         ContentPanel.Children.Add(TopicTitle("Media Viewer: Open, Save & Copy URL"));
         ContentPanel.Children.Add(Sub("Preview first"));
         ContentPanel.Children.Add(Body("Media Viewer displays supported media that TorreTia has chosen to preview. Use it to inspect the item before deciding whether to open the remote link elsewhere."));
@@ -142,7 +142,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Save As and Copy URL"));
         ContentPanel.Children.Add(Body("Save As stores a local copy when the media type can be saved. Copy URL copies the original media link to the clipboard so you can paste it elsewhere without reopening the message."));
     }
-    private void BuildDailyHelp15(){
+    private void BuildPeopleListSearchFiltersGroupingHelp(){
         ContentPanel.Children.Add(TopicTitle("People List: Search, Filters & Grouping"));
         ContentPanel.Children.Add(Sub("Search locally"));
         ContentPanel.Children.Add(Body("The People search box filters the current channel's visible users using locally known details such as nickname, ident, host or account. It does not send a WHOIS for every person just because you type in the box."));
@@ -151,7 +151,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Flat or grouped"));
         ContentPanel.Children.Add(Body("Choose flat or grouped display according to preference. Grouping is only a TorreTia presentation choice; operator, voice and other role information still comes from the channel's IRC state."));
     }
-    private void BuildDailyHelp16(){
+    private void BuildSmartHighlightsMatchingCooldownsTestingHelp(){
         ContentPanel.Children.Add(TopicTitle("Smart Highlights: Matching, Cooldowns & Testing"));
         ContentPanel.Children.Add(Sub("Choose what should match"));
         ContentPanel.Children.Add(Body("A Smart Highlight rule can narrow attention by message text and, where offered, nickname, account/host or channel. Use simple contains/exact matching unless you specifically need wildcard or regular-expression behaviour."));
@@ -160,7 +160,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Test before relying on it"));
         ContentPanel.Children.Add(Body("Use the rule editor's test controls with representative text/identity details. If a rule never triggers, check the rule itself plus global notification settings, the current Status Profile and any per-channel notification override."));
     }
-    private void BuildDailyHelp17(){
+    private void BuildMslScriptingEventsAliasesHelp(){
         ContentPanel.Children.Add(TopicTitle("mSL Scripting: Events & Aliases"));
         ContentPanel.Children.Add(Sub("Aliases"));
         ContentPanel.Children.Add(Body("Aliases create reusable commands. They are useful for shortening a sequence you type often or wrapping several script actions behind one command name. Keep command names distinctive so they do not accidentally conflict with built-in IRC commands."));
@@ -177,7 +177,7 @@ public partial class HelpWindow : Window
         // command run on No, then the prompt's title and message.
         ContentPanel.Children.Add(Body("A private script can defer a Yes/No decision until after it has checked server state with `/scriptconfirm yes-command|no-command|title|message`. TorreTia shows that generic prompt on the UI thread so waiting for an answer does not block IRC PING/PONG processing; the script still owns all network-specific policy and the commands run after Yes or No."));
     }
-    private void BuildDailyHelp18(){
+    private void BuildMslScriptingVariablesTimersHelp(){
         ContentPanel.Children.Add(TopicTitle("mSL Scripting: Variables & Timers"));
         ContentPanel.Children.Add(Sub("Variables"));
         ContentPanel.Children.Add(Body("Variables let a script remember values while it works. Use local variables for temporary values inside the current routine and longer-lived/global storage only when information genuinely needs to be shared between script actions. Initialise values before testing or calculating with them."));
@@ -233,7 +233,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(HelpExample("on *:START:{\n  /.timerHousekeeping 0 30 checkexpiry\n}"));
         ContentPanel.Children.Add(Body("Enable scripting in Protections / Add-ons. Reload All cancels previously created script timers before loading the new set. Avoid unnecessarily short intervals for commands that send IRC traffic; servers may treat repeated messages as flooding."));
     }
-    private void BuildDailyHelp19(){
+    private void BuildMslScriptingHashTablesScriptDataHelp(){
         ContentPanel.Children.Add(TopicTitle("mSL Scripting: Hash Tables & Script Data"));
         ContentPanel.Children.Add(Sub("Hash tables"));
         ContentPanel.Children.Add(Body("Hash tables store values by named keys and are useful for counters, per-user state, lookup lists and other data that is awkward to keep in many individual variables. Common operations create a table, add/update an item, read/find data, delete an item and free the table."));

@@ -23,7 +23,7 @@ public partial class HelpWindow : Window
     /// one after the other. A caller that wants this topic alone must empty ContentPanel first.
     /// Every builder below has the same shape and follows the same rule.
     /// </summary>
-    private void BuildFinalHelp3()
+    private void BuildReconnectDisconnectConnectionRecoveryHelp()
     {
         // Children keep the order they are added in. The title must come before the first
         // subheading, and each Sub must sit directly before the Body it introduces. Reordering the
@@ -44,7 +44,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("When an unexpected connection loss occurs while you are in a channel, TorreTia leaves an explanation in that retained channel before membership is re-verified. If a later NAMES check shows you are no longer joined and no live PART/KICK was seen, the channel says that the change may have happened while disconnected. Historical self-PART/KICK events replayed by ZNC are also shown as context without changing live state. Allow channel recovery and ZNC playback to finish before manually reopening many channels. Use Connection Health or Diagnostics if the network repeatedly drops."));
     }
 
-    private void BuildFinalHelp4()
+    private void BuildChannelModesKeyUserLimitHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Modes, Key & User Limit"));
         ContentPanel.Children.Add(Sub("Open Channel Settings"));
@@ -56,7 +56,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Mode availability depends on the IRC network. If a mode is rejected, the server normally reports why."));
     }
 
-    private void BuildFinalHelp5()
+    private void BuildKickBanVoiceOperatorShortcutsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Kick, Ban, Voice & Operator Shortcuts"));
         ContentPanel.Children.Add(Sub("From the nick list"));
@@ -75,7 +75,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Before a ban or kick, confirm the nickname/channel and use User Card/WHOIS or protection evidence when identity matters."));
     }
 
-    private void BuildFinalHelp6()
+    private void BuildUserRightClickMenuHelp()
     {
         ContentPanel.Children.Add(TopicTitle("User Right-Click Menu"));
         ContentPanel.Children.Add(Sub("Open it"));
@@ -87,7 +87,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Some actions only make sense in a channel, while channel-status and moderation actions require the appropriate live privileges. Halfop appears only on networks that support it."));
     }
 
-    private void BuildFinalHelp7()
+    private void BuildChannelRightClickMenuHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Right-Click Menu"));
         ContentPanel.Children.Add(Sub("Open it"));
@@ -98,7 +98,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("When an away digest exists, use this menu to review joins, parts, quits, kicks, bans and mode changes that happened while you were away."));
     }
 
-    private void BuildFinalHelp8()
+    private void BuildMessageRightClickMenuHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Message Right-Click Menu"));
         ContentPanel.Children.Add(Sub("Open it"));
@@ -109,7 +109,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("For protection cases, use evidence/history tools rather than relying only on a copied line because they preserve more context."));
     }
 
-    private void BuildFinalHelp9()
+    private void BuildChatDisplayTimestampsNickColoursHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Chat Display, Timestamps & Nick Colours"));
         ContentPanel.Children.Add(Sub("Chat appearance"));
@@ -120,7 +120,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Nickname colours are a local visual aid. If a theme makes names hard to read, adjust theme/contrast or nickname-colour behaviour."));
     }
 
-    private void BuildFinalHelp10()
+    private void BuildSoundsSpeechTextToSpeechHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Sounds, Speech & Text-to-Speech"));
         ContentPanel.Children.Add(Sub("Notification sounds"));
@@ -131,7 +131,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use mute/snooze, notification settings or a quieter Status Profile instead of permanently disabling everything."));
     }
 
-    private void BuildFinalHelp11()
+    private void BuildLoggingEncryptedLogsRetentionHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Logging, Encrypted Logs & Retention"));
         ContentPanel.Children.Add(Sub("Conversation logging"));
@@ -144,7 +144,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use Local Data, Log Viewer and Privacy Dashboard to review and clear/prune local history. This does not remove copies held by servers, bouncers or other users."));
     }
 
-    private void BuildFinalHelp12()
+    private void BuildBackupRestoreImportExportHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Backup, Restore, Import & Export"));
         ContentPanel.Children.Add(Sub("Backup"));
@@ -157,7 +157,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Network Settings also provides import/export for saved network configuration when you do not need a full application-data backup."));
     }
 
-    private void BuildFinalHelp13()
+    private void BuildDownloadsFileTransfersSaveFolderHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Downloads, File Transfers & Save Folder"));
         ContentPanel.Children.Add(Sub("Incoming DCC files"));
@@ -169,7 +169,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Set the download/file-transfer folder in Options when you want received files stored elsewhere."));
     }
 
-    private void BuildFinalHelp14()
+    private void BuildClipboardPasteImageSendingHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Clipboard, Paste & Image Sending"));
         ContentPanel.Children.Add(Sub("Paste text"));
@@ -182,7 +182,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Check Upload Confirmation and make sure the image is appropriate for a public/shareable URL. Keep uploads disabled if you only want ordinary clipboard text."));
     }
 
-    private void BuildFinalHelp15()
+    private void BuildChannelNotificationsPerChannelSettingsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Notifications & Per-Channel Settings"));
         ContentPanel.Children.Add(Sub("Different settings per channel"));
@@ -193,7 +193,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Check both the channel setting and global Notifications/Status Profile settings because global highlight rules can also create attention."));
     }
 
-    private void BuildFinalHelp16()
+    private void BuildNicknameIdentityAccountChangesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Nickname, Identity & Account Changes"));
         ContentPanel.Children.Add(Sub("Changing nick"));
@@ -206,7 +206,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Alias history is advisory. Use current WHOIS/account information when identity matters, especially on shared hosts or bouncers."));
     }
 
-    private void BuildFinalHelp17()
+    private void BuildJoinPartQuitModeEventDisplayHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Join, Part, Quit & Mode Event Display"));
         ContentPanel.Children.Add(Sub("Channel events"));
@@ -217,7 +217,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use available chat/conversation display options when you want less event noise. Relevant protection evidence can still be reviewed separately."));
     }
 
-    private void BuildFinalHelp18()
+    private void BuildServerNoticesWallopsIrcOpTrafficHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Server Notices, WALLOPS & IRCop Traffic"));
         ContentPanel.Children.Add(Sub("Server notices"));
@@ -237,7 +237,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("WALLOPS is operator/network notice traffic. Under Options → Notices → IRC operator traffic, enable ‘Put received WALLOPS in a dedicated WALLOPS tab’ to keep it separate from Status and other operator communications. /wallops sends one only when the server permits your current privileges."));
     }
 
-    private void BuildFinalHelp19()
+    private void BuildTorProxyPrivateMediaLoadingHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Tor, Proxy & Private Media Loading"));
         ContentPanel.Children.Add(Sub("Media privacy"));
@@ -250,7 +250,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Treat unknown links/media as external content. You can keep previews disabled and open only items you choose."));
     }
 
-    private void BuildFinalHelp20()
+    private void BuildFindingFeaturesSettingsCommandsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Finding Features, Settings & Commands"));
         ContentPanel.Children.Add(Sub("Search Help first"));
@@ -264,7 +264,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Search a slash command by name, with or without the leading /. Slash Commands shows syntax, explanation and examples for supported commands."));
     }
 
-    private void BuildControlHelp1()
+    private void BuildDashboardAiSetupChannelSummariesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Dashboard: AI Setup & Channel Summaries"));
         ContentPanel.Children.Add(Sub("Set up local AI"));
@@ -281,7 +281,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Clear result removes the generated summary from the Dashboard display. It does not delete the underlying channel messages or logs."));
     }
 
-    private void BuildControlHelp2()
+    private void BuildDashboardLinksActivityStatisticsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Dashboard: Links, Activity & Statistics"));
         ContentPanel.Children.Add(Sub("Link list"));
@@ -296,7 +296,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Refresh health and Refresh stats update the Dashboard's current status/statistics panels. Use the dedicated Connection Health or protection/history windows when you need more detail."));
     }
 
-    private void BuildControlHelp3()
+    private void BuildChannelProtectionOverridesTemplatesImportExportHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Protection: Overrides, Templates & Import/Export"));
         ContentPanel.Children.Add(Sub("Global settings and channel overrides"));
@@ -316,7 +316,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Apply changes keeps the window open after applying the current edits. Save & close applies them and closes the window. Cancel discards edits that have not been applied."));
     }
 
-    private void BuildControlHelp4()
+    private void BuildChannelProtectionTestingRulesActionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Protection: Testing Rules & Actions"));
         ContentPanel.Children.Add(Sub("Test before enforcing"));

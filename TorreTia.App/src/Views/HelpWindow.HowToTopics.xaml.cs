@@ -11,7 +11,7 @@ public partial class HelpWindow : Window
     /// children and never clears the panel. Calling it twice shows the topic twice. Topics appear
     /// in the order the builders are called.
     /// </summary>
-    private void BuildMoreHelp18()
+    private void BuildFirstRunWelcomeCleanInstallationHelp()
     {
         // Children render in the order they are added. So the title must come first, and each Sub
         // heading must be added just before the Body that belongs under it.
@@ -25,10 +25,10 @@ public partial class HelpWindow : Window
     }
 
     /// <summary>
-    /// The numbers in these method names do not set where a topic appears. Only the order of the
-    /// calls does. The BuildNextHelp numbering also restarts separately from BuildMoreHelp18.
+    /// The names of these methods do not set where a topic appears. Only the order of the
+    /// calls does.
     /// </summary>
-    private void BuildNextHelp1()
+    private void BuildAutoWhoisOnJoinHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Auto-WHOIS on Join"));
         ContentPanel.Children.Add(Sub("What it does"));
@@ -39,7 +39,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Background WHOIS replies are handled quietly where possible. Open a User Card or run /whois nick when you want to request the information yourself."));
     }
 
-    private void BuildNextHelp2()
+    private void BuildNickHoverUserCardsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Nick Hover & User Cards"));
         ContentPanel.Children.Add(Sub("Open a card"));
@@ -50,7 +50,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Alias and repeat-offender information is advisory. Shared hosts, gateways and bouncers can be used by many people, so review the evidence before treating two identities as the same person."));
     }
 
-    private void BuildNextHelp3()
+    private void BuildAutoAwayAwayNicknameHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Auto-Away & Away Nickname"));
         ContentPanel.Children.Add(Sub("Automatic away"));
@@ -65,7 +65,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use /back or the Away/Back moon button. Returning also ends the local away session and can show the Away Event Digest for channel activity collected while you were away. If away deop/re-op is enabled, channels in the Away operator exclusion list are left untouched."));
     }
 
-    private void BuildNextHelp4()
+    private void BuildScreenshotUploadsMossUploadsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Screenshot Uploads / Moss Uploads"));
         ContentPanel.Children.Add(Sub("Enable first"));
@@ -80,7 +80,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Treat uploaded links as shareable/public to anyone who receives the URL. Only upload material you have the right and permission to share."));
     }
 
-    private void BuildNextHelp5()
+    private void BuildMediaPreviewsPrivacyHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Media Previews & Privacy"));
         ContentPanel.Children.Add(Sub("What previews do"));
@@ -91,7 +91,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Only open a link in your browser when you trust the destination. A preview is not a guarantee that a remote site is safe."));
     }
 
-    private void BuildNextHelp6()
+    private void BuildVoiceToTextHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Voice to Text"));
         ContentPanel.Children.Add(Sub("Enable"));
@@ -104,7 +104,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Check Windows microphone permission and the selected input device, then disable/re-enable the add-on. You can always type the message normally instead."));
     }
 
-    private void BuildNextHelp7()
+    private void BuildNowPlayingAutoAnnounceHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Now Playing Auto-Announce"));
         ContentPanel.Children.Add(Sub("Now Playing"));
@@ -115,7 +115,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("You can keep Now Playing enabled for your own status display without automatically sending anything to IRC."));
     }
 
-    private void BuildNextHelp8()
+    private void BuildSlapSystemFunAddonsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Slap System & Fun Add-ons"));
         ContentPanel.Children.Add(Sub("Optional features"));
@@ -128,7 +128,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("These commands send visible chat/actions. Use them only where the channel permits them and avoid repeated use that could be treated as flooding."));
     }
 
-    private void BuildNextHelp9()
+    private void BuildIrcOperatorAlertsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("IRC Operator Alerts"));
         ContentPanel.Children.Add(Sub("Purpose"));
@@ -139,7 +139,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("If operator traffic becomes too busy, adjust the IRC operator traffic/notice settings or disable the add-on. It does not grant operator privileges."));
     }
 
-    private void BuildNextHelp10()
+    private void BuildChannelProtectionSimulationVsEnforceHelp()
     {
         // Simulation/Enforce is a shared concept. The later protection topics (link advertising,
         // clone protection) tell users to start in Simulation and rely on this topic to explain
@@ -155,7 +155,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Watch Simulation results and Protection Evidence first. Set sensible thresholds/exceptions, then enable enforcement only for rules you are comfortable allowing to act automatically."));
     }
 
-    private void BuildNextHelp11()
+    private void BuildCensorWordListsMaskingHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Censor Word Lists & Masking"));
         ContentPanel.Children.Add(Sub("Filtered words"));
@@ -173,7 +173,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Click the masked word to reveal it locally; click again to hide it. Masking changes only the local display and does not change what the person actually sent on IRC."));
     }
 
-    private void BuildNextHelp12()
+    private void BuildNickFloodCloneProtectionHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Nick Flood & Clone Protection"));
         ContentPanel.Children.Add(Sub("Individual nick flood"));
@@ -186,7 +186,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Clone Protection looks at current live membership rather than old aliases. Review Simulation/evidence before enforcing because shared hosts, gateways and bouncers can legitimately contain many users."));
     }
 
-    private void BuildNextHelp13()
+    private void BuildLinkChannelAdvertisingProtectionHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Link / Channel Advertising Protection"));
         ContentPanel.Children.Add(Sub("What it watches"));
@@ -199,7 +199,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("The Link Library is for collecting/browsing links you have seen. Ignoring a link in the library is not the same as configuring a moderation rule unless the protection setting says so."));
     }
 
-    private void BuildNextHelp14()
+    private void BuildBadChannelWatchJoinMessageScanHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Bad Channel Watch & Join Message Scan"));
         ContentPanel.Children.Add(Sub("Bad Channel Watch"));
@@ -210,7 +210,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("You can cancel a scan. Review results before taking action; a match is evidence for you to assess, not proof by itself."));
     }
 
-    private void BuildNextHelp15()
+    private void BuildPermanentBansTrustedUsersHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Permanent Bans & Trusted Users"));
         ContentPanel.Children.Add(Sub("Permanent bans"));
@@ -223,7 +223,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Open User Lists to add, edit or remove rules. Keep rules as specific as practical so another person on a shared host is not accidentally affected."));
     }
 
-    private void BuildNextHelp16()
+    private void BuildIgnoreUsersNickWatchHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Ignore Users & Nick Watch"));
         ContentPanel.Children.Add(Sub("Ignore Privates"));
@@ -241,7 +241,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Nick Watch lets you keep track of selected nicknames. Manage these rules from User Lists and remove them when you no longer need the watch."));
     }
 
-    private void BuildNextHelp17()
+    private void BuildChannelBanListsExceptionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Ban Lists & Exceptions"));
         ContentPanel.Children.Add(Sub("Open"));
@@ -254,7 +254,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Select an entry and use Remove selected, the right-click Remove action, or Delete. You need the channel privileges required by the IRC server to change that list."));
     }
 
-    private void BuildNextHelp18()
+    private void BuildZncRecoveryPlaybackHelp()
     {
         ContentPanel.Children.Add(TopicTitle("ZNC Recovery & Playback"));
         ContentPanel.Children.Add(Sub("After reconnect/startup"));
@@ -279,7 +279,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Opening or reopening a known PM/query automatically restores recent locally retained PM history when available, including when the first thing that recreates the query is a new incoming PM. Older retained lines are merged around live text without being counted as new/unread activity. Missing history may mean local retention has already removed it or the conversation was never observed by this TorreTia profile."));
     }
 
-    private void BuildNextHelp19()
+    private void BuildConversationDraftsMessageInputRecoveryHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Conversation Drafts & Message Input Recovery"));
         ContentPanel.Children.Add(Sub("Drafts"));
@@ -292,7 +292,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Switch away and back or clear/retype the draft, then report the sequence that caused it. Tab completion and nick cycling should continue to work after the input is cleared."));
     }
 
-    private void BuildNextHelp20()
+    private void BuildUnreadMentionsActiveFiltersHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Unread, Mentions & Active Filters"));
         ContentPanel.Children.Add(Sub("Unread Only"));
@@ -307,7 +307,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Shows conversations that have had session activity. Use Reset Active for the current network or all networks when you want to start that session view again; it does not delete chat/history."));
     }
 
-    private void BuildFinalHelp1()
+    private void BuildTlsSslSaslConnectionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("TLS, SSL & SASL Connections"));
         ContentPanel.Children.Add(Sub("Secure connection"));
@@ -320,7 +320,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Check the host, port, TLS setting and SASL details first. Connection Diagnostics can help distinguish a server/port problem from an authentication problem."));
     }
 
-    private void BuildFinalHelp2()
+    private void BuildAutoJoinStartupCommandsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Auto-Join & Startup Commands"));
         ContentPanel.Children.Add(Sub("Auto-join channels"));

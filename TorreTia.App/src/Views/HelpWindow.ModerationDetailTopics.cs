@@ -9,7 +9,7 @@ public partial class HelpWindow : Window
     /// Each builder only appends to ContentPanel and never clears it. A topic lands after whatever
     /// the panel already holds, so the order in which builders are called sets the order of topics.
     /// </summary>
-    private void BuildDailyHelp20()
+    private void BuildMslScriptingErrorsReloadAccessRulesHelp()
     {
         // The title is added first and each Sub comes before its Body, because the panel shows its
         // children in the order they were added.
@@ -33,7 +33,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use Script Manager's diagnostics/troubleshooting information when reporting a scripting problem. Include the smallest script that reproduces it and the exact error text, but remove passwords, tokens and other secrets first."));
     }
 
-    private void BuildCompleteHelp1()
+    private void BuildGlobalSwearMaskingSwearWordListHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Global Swear Masking & Swear Word List"));
         ContentPanel.Children.Add(Sub("Where to find it"));
@@ -47,7 +47,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Put one word or pattern on each line. Plain entries are best for normal words; wildcard entries can cover common endings or variations. Keep the list focused so ordinary words are not hidden accidentally."));
     }
 
-    private void BuildCompleteHelp2()
+    private void BuildNicklistChannelStatusOpHalfopVoiceHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Nicklist Channel Status: Op, Halfop & Voice"));
         ContentPanel.Children.Add(Sub("Right-click a nickname"));
@@ -62,7 +62,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Halfop is only offered when the connected IRC network advertises support for that user mode. Networks differ, so a missing Halfop choice is not necessarily an error."));
     }
 
-    private void BuildCompleteHelp3()
+    private void BuildKickBanReasonsDadJokeMessagesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Kick / Ban Reasons & Dad Joke Messages"));
         ContentPanel.Children.Add(Sub("Quick Kick"));
@@ -76,7 +76,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Choose Kick + Ban, select the ban mask, then enter the kick message. You can always type a custom message even when Dad Joke messages are enabled; leave it blank only when you want the automatic/default reason."));
     }
 
-    private void BuildCompleteHelp4()
+    private void BuildIgnoringUsersMessagesVsChannelActivityHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Ignoring Users: Messages vs Channel Activity"));
         ContentPanel.Children.Add(Sub("Default behaviour"));
@@ -93,7 +93,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Keeping channel activity visible lets you understand changes to the room even when you do not want to read a person's chat. It is especially useful to channel operators."));
     }
 
-    private void BuildCompleteHelp5()
+    private void BuildNetsplitsProtectionRecoveryHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Netsplits & Protection Recovery"));
         ContentPanel.Children.Add(Sub("What TorreTia looks for"));
@@ -106,7 +106,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("A genuinely new user who was not part of the preceding split is not automatically exempted just because they happen to join during recovery."));
     }
 
-    private void BuildCompleteHelp6()
+    private void BuildSuspiciousNicknameDetectionTestToolHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Suspicious Nickname Detection & Test Tool"));
         ContentPanel.Children.Add(Sub("Purpose"));
@@ -119,7 +119,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Nickname heuristics can have false positives. Use Simulation while tuning sensitivity and patterns, especially before assigning disruptive actions such as kicks or bans."));
     }
 
-    private void BuildCompleteHelp7()
+    private void BuildNicknameEvasionPunctuationLeetspeakHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Nickname Evasion, Punctuation & Leetspeak"));
         ContentPanel.Children.Add(Sub("Evasion-aware comparison"));
@@ -130,7 +130,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Your Blocked nickname patterns remain a separate rule and continue to use the pattern mode you selected. Use those patterns when you need a precise contains, wildcard or regular-expression rule rather than relying on heuristic scoring."));
     }
 
-    private void BuildCompleteHelp8()
+    private void BuildRepeatOffenderIntelligenceHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Repeat Offender Intelligence"));
         ContentPanel.Children.Add(Sub("What the advisory means"));
@@ -141,7 +141,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Open User History or Moderation Evidence to see the earlier cases, whether they were Simulation or Enforced, and what actually triggered them before taking action."));
     }
 
-    private void BuildCompleteHelp9()
+    private void BuildServiceBotsProtectionExclusionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Service Bots & Protection Exclusions"));
         ContentPanel.Children.Add(Sub("Network services are different"));
@@ -154,7 +154,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("A random bot is not automatically trusted merely because its nickname looks bot-like. Use trusted-user/protection exclusions deliberately for network-specific clients that TorreTia cannot recognise safely."));
     }
 
-    private void BuildCompleteHelp10()
+    private void BuildOperLoginAuthenticationFailuresHelp()
     {
         ContentPanel.Children.Add(TopicTitle("OPER Login & Authentication Failures"));
         ContentPanel.Children.Add(Sub("Ways to OPER"));
@@ -167,7 +167,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("OPER authentication failures and UnrealIRCd OPER_FAILED notices are routed to IRC Operator Log instead of ordinary Status so operator administration does not clutter normal connection messages."));
     }
 
-    private void BuildCompleteHelp11()
+    private void BuildIrcOperatorLogHelp()
     {
         ContentPanel.Children.Add(TopicTitle("IRC Operator Log: What Goes There"));
         ContentPanel.Children.Add(Sub("Operator-only traffic"));
@@ -184,7 +184,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Networks and IRC server packages label operator notices differently. If a particular operator notice still lands in Status, save the exact line when reporting it so its server-specific form can be recognised safely. During the beta, numeric replies the IRC core does not yet recognise are written to the bounded logs/irc-unhandled-numerics.log diagnostic instead of being dumped noisily into Status."));
     }
 
-    private void BuildCompleteHelp12()
+    private void BuildWhowasHistoricalUserInformationHelp()
     {
         ContentPanel.Children.Add(TopicTitle("WHOWAS: Historical User Information"));
         ContentPanel.Children.Add(Sub("Use /whowas"));
@@ -198,7 +198,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("WHOWAS is not a permanent identity database. The extra real-host/IP fields are controlled by the IRC server and your privileges. If the server has already discarded the record or does not send a field, TorreTia cannot reconstruct it locally."));
     }
 
-    private void BuildCompleteHelp13()
+    private void BuildNamesFullChannelMemberListHelp()
     {
         ContentPanel.Children.Add(TopicTitle("NAMES: Full Channel Member List"));
         ContentPanel.Children.Add(Sub("Use /names #channel"));
@@ -212,7 +212,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Operator, halfop, voice and other rank prefixes are preserved according to what the network sends. Long member lists are split into readable lines rather than intentionally truncated."));
     }
 
-    private void BuildCompleteHelp14()
+    private void BuildInputHistoryUpDownPerConversationHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Input History: Up / Down Per Conversation"));
         ContentPanel.Children.Add(Sub("Recall what you typed"));
@@ -225,7 +225,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Per-conversation input history can persist between TorreTia sessions according to the application's local-data settings."));
     }
 
-    private void BuildCompleteHelp15()
+    private void BuildAwayEventDigestReviewingWhatHappenedHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Away Event Digest: Reviewing What Happened"));
         ContentPanel.Children.Add(Sub("What it summarises"));
@@ -236,7 +236,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Use the available event actions to open the relevant conversation/evidence where offered. Treat summaries as navigation aids; review the underlying messages or evidence before moderating somebody."));
     }
 
-    private void BuildCompleteHelp16()
+    private void BuildLiveMessageOrderHistoryReplayHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Live Message Order & History Replay"));
         ContentPanel.Children.Add(Sub("Live IRC traffic"));
@@ -252,7 +252,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Historical playback is different: replayed lines can be ordered using their original timestamps because the purpose is to reconstruct earlier conversation history rather than represent the order packets are arriving now."));
     }
 
-    private void BuildCompleteHelp17()
+    private void BuildJoinFloodProtectionGenuineMassJoinsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Join Flood Protection: Genuine Mass Joins"));
         ContentPanel.Children.Add(Sub("What counts"));
@@ -265,7 +265,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("Busy public channels can legitimately receive several joins close together. Start in Simulation, review the events, then adjust the count/time window before enabling enforcement."));
     }
 
-    private void BuildCompleteHelp18()
+    private void BuildCensorProtectionVsGlobalDisplayMaskingHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Censor Protection vs Global Display Masking"));
         ContentPanel.Children.Add(Sub("Global masking"));
@@ -278,7 +278,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Body("You can mask a broad personal list globally while keeping the enforcement list narrower, or leave global masking off while still running channel protection. The two lists do not have to match."));
     }
 
-    private void BuildCompleteHelp19()
+    private void BuildOperatorModerationFromNicklistHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Operator Moderation from the Nicklist"));
         ContentPanel.Children.Add(Sub("Channel status"));

@@ -8,7 +8,7 @@ namespace TorreTia.App.Views;
 public partial class HelpWindow : Window
 {
     // === COMPREHENSIVE HELP CONTENT ===
-    private void BuildCompleteHelp20()
+    private void BuildReviewingProtectionAlertsBeforeActingHelp()
     {
         // ContentPanel shows children in the order they are added, so the title must come first
         // and each Sub heading must stay directly above the Body text it introduces.

@@ -87,10 +87,10 @@ public partial class HelpWindow : Window
     /// </summary>
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
     /// <summary>
-    /// Like the other numbered builders, this adds exactly one topic to ContentPanel and never
+    /// Like the other topic builders, this adds exactly one topic to ContentPanel and never
     /// clears it. Whatever shows the topic decides whether earlier content is removed first.
     /// </summary>
-    private void BuildHugeHelp1()
+    private void BuildNetworkSettingsServerListHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Network Settings & Server List"));
         ContentPanel.Children.Add(Sub("Open and save network settings"));
@@ -108,7 +108,7 @@ public partial class HelpWindow : Window
         // checks that against the export code, so a change there has to be mirrored in this text.
         ContentPanel.Children.Add(Body("Export can create a shareable connection file without passwords or channel keys. Import adds settings from such a file; review the server, TLS and nickname before connecting."));
     }
-    private void BuildHugeHelp2()
+    private void BuildMentionsInboxHighlightReviewHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Mentions Inbox & Highlight Review"));
         ContentPanel.Children.Add(Sub("Open Mentions Inbox"));
@@ -120,7 +120,7 @@ public partial class HelpWindow : Window
         // long as the Clear all action stays local.
         ContentPanel.Children.Add(Body("Clear all removes the stored Mentions Inbox entries after confirmation. It does not send anything to IRC and does not erase the live conversation itself."));
     }
-    private void BuildHugeHelp3()
+    private void BuildMessageSearchContextBookmarksHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Message Search, Context & Bookmarks"));
         ContentPanel.Children.Add(Sub("Message Search"));
@@ -136,7 +136,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Privacy"));
         ContentPanel.Children.Add(Body("Search results, bookmark notes and copied message context come from local TorreTia data. Opening or copying them does not post anything back to IRC."));
     }
-    private void BuildHugeHelp4()
+    private void BuildActivityTimelineAwayEventDigestHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Activity Timeline & Away Event Digest"));
         ContentPanel.Children.Add(Sub("Activity Timeline"));
@@ -148,7 +148,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Clear data"));
         ContentPanel.Children.Add(Body("Clear all digests removes the stored away digests after confirmation. Use this when you no longer need the historical away summaries."));
     }
-    private void BuildHugeHelp5()
+    private void BuildJoinMessageScanBadChannelScanHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Join Message Scan & Bad Channel Scan"));
         ContentPanel.Children.Add(Sub("Join Message Scan"));
@@ -161,7 +161,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Related settings"));
         ContentPanel.Children.Add(Body("Bad Channel List opens the list used by that protection. Protection Settings opens the relevant protection controls. A scan is a review tool; do not assume every match requires enforcement without checking the result."));
     }
-    private void BuildHugeHelp6()
+    private void BuildPeopleNotesUserDetailsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("People & Notes / User Details"));
         ContentPanel.Children.Add(Sub("People & Notes"));
@@ -173,7 +173,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Remove saved data"));
         ContentPanel.Children.Add(Body("Remove Saved Data deletes TorreTia's local saved information for that person after confirmation. It does not remove or affect the person on IRC."));
     }
-    private void BuildHugeHelp7()
+    private void BuildWhoisCardUserHistoryHelp()
     {
         ContentPanel.Children.Add(TopicTitle("WHOIS Card & User History"));
         ContentPanel.Children.Add(Sub("WHOIS Card"));
@@ -189,7 +189,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("Interpret identity carefully"));
         ContentPanel.Children.Add(Body("Aliases and repeat-offender information are advisory. Shared hosts, bouncers, gateways and changed accounts can make identity correlation uncertain, so use current WHOIS/account information and the evidence details before treating two appearances as the same person."));
     }
-    private void BuildHugeHelp8()
+    private void BuildDashboardAiChannelSummariesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Dashboard & AI Channel Summaries"));
         ContentPanel.Children.Add(Sub("Dashboard"));
@@ -201,7 +201,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("If AI is unavailable"));
         ContentPanel.Children.Add(Body("Check the displayed Ollama/model status first. If the local AI service or model is unavailable, ordinary IRC features continue working; use the normal message history/search tools until AI is available again."));
     }
-    private void BuildHugeHelp9()
+    private void BuildCommandPaletteQuickSwitcherHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Command Palette & Quick Switcher"));
         ContentPanel.Children.Add(Sub("Command Palette"));
@@ -215,7 +215,7 @@ public partial class HelpWindow : Window
         ContentPanel.Children.Add(Sub("When to use which"));
         ContentPanel.Children.Add(Body("Use Command Palette for actions/settings. Use Quick Switcher when the destination is another conversation."));
     }
-    private void BuildHugeHelp10()
+    private void BuildScriptManagerEditorAccessRulesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Script Manager, Editor & Access Rules"));
         ContentPanel.Children.Add(Sub("Script Manager"));
@@ -229,7 +229,7 @@ public partial class HelpWindow : Window
         // that topic requires this text to be updated so readers can still find it.
         ContentPanel.Children.Add(Body("For mIRC-style syntax, identifiers, aliases, events, variables, timers and hash tables, use the main Scripting (mSL) Help topic. This section explains the windows rather than the scripting language itself."));
     }
-    private void BuildHugeHelp11()
+    private void BuildWordListsCombinationRulesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Word Lists & Combination Rules"));
         ContentPanel.Children.Add(Sub("Word lists"));
@@ -245,7 +245,7 @@ public partial class HelpWindow : Window
         // engine's behaviour, which is not shown here.
         ContentPanel.Children.Add(Body("Use Actions to choose what should happen after the rule matches. Simulation mode is useful while tuning new rules because it lets you review likely matches without immediately enforcing them."));
     }
-    private void BuildHugeHelp12()
+    private void BuildProtectionEvidenceReviewWorkflowHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Protection Evidence Review Workflow"));
         ContentPanel.Children.Add(Sub("Open the evidence log"));
@@ -261,7 +261,7 @@ public partial class HelpWindow : Window
         // delete buttons. It should stay true to what they do.
         ContentPanel.Children.Add(Body("Delete selected removes the selected local case. Delete all evidence clears the evidence store after confirmation. Deleting evidence does not undo an IRC action that already occurred."));
     }
-    private void BuildHugeHelp13()
+    private void BuildMediaViewerUploadConfirmationHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Media Viewer & Upload Confirmation"));
         ContentPanel.Children.Add(Sub("Media Viewer"));

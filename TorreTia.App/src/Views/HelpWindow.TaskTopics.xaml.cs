@@ -9,7 +9,7 @@ public partial class HelpWindow
     /// This builder only appends to ContentPanel and never clears it. The panel must be emptied
     /// before the call, or this page stacks under whatever is already shown.
     /// </summary>
-    private void BuildControlHelp5()
+    private void BuildScriptEditorEditingValidationReloadHelp()
     {
         // The title is added first because children appear in the order they are added, so every
         // later Sub and Body sits below it.
@@ -33,7 +33,7 @@ public partial class HelpWindow
     /// Same shape as the script editor page: one title, then four Sub and Body pairs in reading
     /// order.
     /// </summary>
-    private void BuildControlHelp6()
+    private void BuildScriptManagerCompatibilityTroubleshootingHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Script Manager: Compatibility & Troubleshooting"));
         ContentPanel.Children.Add(Sub("Manage scripts"));
@@ -50,7 +50,7 @@ public partial class HelpWindow
     /// The first paragraph lists the steps in the order the user takes them, from New command to
     /// Save command. Keep that order if the wording changes.
     /// </summary>
-    private void BuildControlHelp7()
+    private void BuildScheduledIrcCommandsCreatingRunningSchedulesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Scheduled IRC Commands: Creating & Running Schedules"));
         ContentPanel.Children.Add(Sub("Create a schedule"));
@@ -67,7 +67,7 @@ public partial class HelpWindow
     /// Four sections: create, use, pin, delete. The delete paragraph states what the action does
     /// not touch, so that limit stays next to the action.
     /// </summary>
-    private void BuildControlHelp8()
+    private void BuildQuickReplySnippetsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Quick Reply Snippets"));
         ContentPanel.Children.Add(Sub("Create a snippet"));
@@ -84,7 +84,7 @@ public partial class HelpWindow
     /// The filter names in the first paragraph are listed in one fixed order. If a filter is added
     /// or renamed, edit that sentence by hand, since nothing here reads the real list.
     /// </summary>
-    private void BuildControlHelp9()
+    private void BuildGlobalConversationDashboardFiltersBulkActionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Global Conversation Dashboard: Filters & Bulk Actions"));
         ContentPanel.Children.Add(Sub("Filter conversations"));
@@ -101,7 +101,7 @@ public partial class HelpWindow
     /// The later paragraphs point to Health and Connection Diagnostics by name. If those views are
     /// renamed, update both mentions together.
     /// </summary>
-    private void BuildControlHelp10()
+    private void BuildGlobalNetworkDashboardBulkConnectionRecoveryHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Global Network Dashboard: Bulk Connection Recovery"));
         ContentPanel.Children.Add(Sub("Network overview"));
@@ -114,7 +114,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Open network moves to the selected network. Health opens its connection-health view. Refresh status updates the dashboard, and Open next mention moves to the next network/conversation requiring mention attention."));
     }
 
-    private void BuildControlHelp11()
+    private void BuildMessageSearchPresetsRecentSearchesExportHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Message Search: Presets, Recent Searches & Export"));
         ContentPanel.Children.Add(Sub("Search"));
@@ -131,7 +131,7 @@ public partial class HelpWindow
     /// The last paragraph notes that clearing kick history cannot undo earlier kicks. Keep that
     /// limit in the same paragraph as the action.
     /// </summary>
-    private void BuildControlHelp12()
+    private void BuildUserCardIdentityHistoryModerationActionsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("User Card: Identity, History & Moderation Actions"));
         ContentPanel.Children.Add(Sub("Open a User Card"));
@@ -148,7 +148,7 @@ public partial class HelpWindow
     /// The Cleanup section orders the removals from narrowest to widest, ending with the one that
     /// clears the whole store.
     /// </summary>
-    private void BuildControlHelp13()
+    private void BuildAliasTrackerAddingMergingCleaningAliasesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Alias Tracker: Adding, Merging & Cleaning Aliases"));
         ContentPanel.Children.Add(Sub("Search and inspect"));
@@ -165,7 +165,7 @@ public partial class HelpWindow
     /// The OPER section states that the server, not this client, accepts or refuses the
     /// credentials. Keep that wording if the paragraph is shortened.
     /// </summary>
-    private void BuildControlHelp14()
+    private void BuildNetworkSettingsAutoJoinTestingOperHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Network Settings: Auto-Join, Testing & OPER"));
         ContentPanel.Children.Add(Sub("Build the Auto-Join list"));
@@ -182,7 +182,7 @@ public partial class HelpWindow
     /// The closing section lists every settings level that can affect an alert. If another level is
     /// added, add it to that sentence too.
     /// </summary>
-    private void BuildControlHelp15()
+    private void BuildOptionsTestingNotificationsSpeechHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Options: Testing Notifications & Speech"));
         ContentPanel.Children.Add(Sub("Test popup"));
@@ -199,7 +199,7 @@ public partial class HelpWindow
     /// The backup page ends by pointing to the separate network export. Together the two paragraphs
     /// show which tool to use for which case.
     /// </summary>
-    private void BuildControlHelp16()
+    private void BuildOptionsBackupRestoreFileLocationsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Options: Backup, Restore & File Locations"));
         ContentPanel.Children.Add(Sub("Export Backup"));
@@ -216,7 +216,7 @@ public partial class HelpWindow
     /// The reset paragraph names each add-on area that has a reset button as one run-on list. The
     /// list is plain text, so it only changes when edited here.
     /// </summary>
-    private void BuildControlHelp17()
+    private void BuildAddonsSetupResetDependencyChecksHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Add-ons: Setup, Reset & Dependency Checks"));
         ContentPanel.Children.Add(Sub("Open Add-ons"));
@@ -233,7 +233,7 @@ public partial class HelpWindow
     /// The final section keeps client-side channel profiles apart from server-side IRC modes. It is
     /// placed last so it follows the three profile actions it sets apart.
     /// </summary>
-    private void BuildControlHelp18()
+    private void BuildChannelProfilesSaveCopyReturnToGlobalSettingsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Profiles: Save, Copy & Return to Global Settings"));
         ContentPanel.Children.Add(Sub("Save channel profile"));
@@ -250,7 +250,7 @@ public partial class HelpWindow
     /// The export paragraph tells the user to set filters first, because the export covers only the
     /// currently filtered cases.
     /// </summary>
-    private void BuildControlHelp19()
+    private void BuildEvidenceReviewTuningExportCleanupHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Evidence Review: Tuning, Export & Cleanup"));
         ContentPanel.Children.Add(Sub("Classify cases"));
@@ -267,7 +267,7 @@ public partial class HelpWindow
     /// The privacy section comes last so it is read after the bundle and report instructions it
     /// qualifies.
     /// </summary>
-    private void BuildControlHelp20()
+    private void BuildSupportBundleErrorLogsBugReportsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Support Bundle, Error Logs & Bug Reports"));
         ContentPanel.Children.Add(Sub("Create Support Bundle"));
@@ -285,7 +285,7 @@ public partial class HelpWindow
     /// <summary>
     /// Unlike the other builders, this page puts two Body paragraphs under its first Sub.
     /// </summary>
-    private void BuildDailyHelp1()
+    private void BuildConnectionControlsStatusBarHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Connection Controls & Status Bar"));
         ContentPanel.Children.Add(Sub("Connect, disconnect and reconnect"));
@@ -306,7 +306,7 @@ public partial class HelpWindow
     /// Three sections rather than four. The page still follows the same title-then-pairs order, so
     /// a new section can be appended as one more Sub and Body pair.
     /// </summary>
-    private void BuildDailyHelp2()
+    private void BuildSidebarPinMoveCloseOrganiseConversationsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Sidebar: Pin, Move, Close & Organise Conversations"));
         ContentPanel.Children.Add(Sub("Organise conversations"));

@@ -11,7 +11,7 @@ public partial class HelpWindow
     /// exactly the order shown on screen. Nothing here clears ContentPanel, so running a builder a
     /// second time adds to its earlier output instead of replacing it.
     /// </summary>
-    private void BuildHugeHelp14()
+    private void BuildConnectionHealthDiagnosticsUiResponsivenessHelp()
     {
         // The title is added first so this topic's sections appear beneath it. Moving this call
         // later would put the title under the previous section's paragraph.
@@ -34,7 +34,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("For connection problems, include the diagnostics report. For freezing or lag, include the UI Responsiveness information. A Support Bundle is useful when a problem needs more context than one screenshot or error line."));
     }
 
-    private void BuildHugeHelp15()
+    private void BuildLogViewerLocalDataPrivacyDashboardHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Log Viewer, Local Data & Privacy Dashboard"));
         ContentPanel.Children.Add(Sub("Log Viewer"));
@@ -51,7 +51,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Privacy Dashboard summarises local privacy-related settings/data without displaying saved passwords or secret values. Use Local Data for retention/cleanup and Refresh privacy after changing related settings."));
     }
 
-    private void BuildHugeHelp16()
+    private void BuildWorkspaceManagerStartupWorkspacesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Workspace Manager & Startup Workspaces"));
         ContentPanel.Children.Add(Sub("Create a workspace"));
@@ -68,7 +68,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Open Workspace begins opening its saved conversations. TorreTia paces joins rather than flooding the server. Workspace opening can continue after the manager closes; use Cancel Opening when offered if you want to stop the remaining joins."));
     }
 
-    private void BuildHugeHelp17()
+    private void BuildIrcOperatorToolsWindowHelp()
     {
         ContentPanel.Children.Add(TopicTitle("IRC Operator Tools Window"));
         ContentPanel.Children.Add(Sub("Find operator commands"));
@@ -83,7 +83,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("If you are not currently an IRC operator, operator-only actions are not intended for normal channel moderation. Use the channel nick/menu moderation controls instead."));
     }
 
-    private void BuildHugeHelp18()
+    private void BuildTroubleshootingBySymptomHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Troubleshooting by Symptom"));
         ContentPanel.Children.Add(Sub("Cannot connect"));
@@ -109,7 +109,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Open UI Responsiveness and Connection Diagnostics, then create a Support Bundle or bug report. Include what you were doing immediately before the problem and whether it happens again after restarting TorreTia."));
     }
 
-    private void BuildMoreHelp1()
+    private void BuildModerationPeopleHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Moderation People"));
         ContentPanel.Children.Add(Sub("What it is"));
@@ -120,7 +120,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Historical matches are context, not an automatic judgement. Shared hosts, changed accounts and old nicknames can be misleading, so confirm live WHOIS/account information before acting."));
     }
 
-    private void BuildMoreHelp2()
+    private void BuildTranslateSendHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Translate & Send"));
         ContentPanel.Children.Add(Sub("Open it"));
@@ -133,7 +133,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Per-channel translation preferences are controlled in Channel Settings. Auto detect can reuse a recent successful incoming detection for Translate & Send. Roman Hindi/Hinglish, Roman Urdu/Punjabi, Roman Gujarati and mixed South Asian chat modes always validate that outgoing words stay in Latin letters."));
     }
 
-    private void BuildMoreHelp3()
+    private void BuildContactsSavedPeopleHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Contacts / Saved People"));
         ContentPanel.Children.Add(Sub("Purpose"));
@@ -146,7 +146,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Removing a saved contact removes the contact entry; it does not ban, ignore or remove that user from IRC. Moderation lists are managed separately in User Lists."));
     }
 
-    private void BuildMoreHelp4()
+    private void BuildProtectionActivityDetailsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Protection Activity Details"));
         ContentPanel.Children.Add(Sub("Open a case"));
@@ -157,7 +157,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Where review controls are available, mark the case correct, false positive or unsure. Reviews help you tune rules later; they do not retroactively change what happened on IRC."));
     }
 
-    private void BuildMoreHelp5()
+    private void BuildServerListHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Server List"));
         ContentPanel.Children.Add(Sub("Choose a server"));
@@ -165,12 +165,12 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Sub("Multiple servers"));
         ContentPanel.Children.Add(Body("Keeping more than one server gives you alternatives if the preferred server is unavailable. TLS/port settings belong to each saved server entry."));
         ContentPanel.Children.Add(Sub("Connected server versus address"));
-        // The pool and round-robin explanation matches the one in BuildMoreHelp10. Edit both
+        // The pool and round-robin explanation matches the one in BuildNetworkOverviewHelp. Edit both
         // together.
         ContentPanel.Children.Add(Body("The address you connect to can be a pool or round-robin address. TorreTia may show a different Connected server after IRC tells it which server actually accepted the connection."));
     }
 
-    private void BuildMoreHelp6()
+    private void BuildChannelListHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel List"));
         ContentPanel.Children.Add(Sub("Load channels"));
@@ -181,7 +181,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Select or double-click a channel when the window offers Join. Secret/private channels normally do not appear in the public list."));
     }
 
-    private void BuildMoreHelp7()
+    private void BuildIrcColourPaletteHelp()
     {
         ContentPanel.Children.Add(TopicTitle("IRC Colour Palette"));
         ContentPanel.Children.Add(Sub("Open the palette"));
@@ -196,7 +196,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Use Ctrl+O to reset IRC formatting. Colour display still depends on the recipient's IRC client and their colour/theme settings."));
     }
 
-    private void BuildMoreHelp8()
+    private void BuildGlobalConversationDashboardHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Global Conversation Dashboard"));
         ContentPanel.Children.Add(Sub("See conversations together"));
@@ -209,7 +209,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Marking something read changes TorreTia's local unread state; it does not send anything to IRC or alter channel history."));
     }
 
-    private void BuildMoreHelp9()
+    private void BuildGlobalNetworkDashboardHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Global Network Dashboard"));
         ContentPanel.Children.Add(Sub("All networks"));
@@ -220,21 +220,21 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Reconnect only the affected network when possible. Reconnecting can interrupt private messages and channel state while the session is rebuilt."));
     }
 
-    private void BuildMoreHelp10()
+    private void BuildNetworkOverviewHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Network Overview"));
         ContentPanel.Children.Add(Sub("What it shows"));
         ContentPanel.Children.Add(Body("Network Overview summarises the selected IRC connection, including the network, actual connected server, connection address and other available status/security information."));
         ContentPanel.Children.Add(Sub("Connection address"));
         // The difference between connection address and connected server is also explained in
-        // BuildMoreHelp5 under "Connected server versus address". Keep the two explanations
+        // BuildServerListHelp under "Connected server versus address". Keep the two explanations
         // consistent.
         ContentPanel.Children.Add(Body("Connection address is what TorreTia dialled. Connected server is the IRC server you ended up on. They can be different when a network uses a server pool."));
         ContentPanel.Children.Add(Sub("Use with diagnostics"));
         ContentPanel.Children.Add(Body("Use Network Overview for a quick picture; use Connection Health or Diagnostics when you need to investigate latency, repeated reconnects or authentication problems."));
     }
 
-    private void BuildMoreHelp11()
+    private void BuildChannelMiniDashboardHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Channel Mini Dashboard"));
         ContentPanel.Children.Add(Sub("Quick channel view"));
@@ -245,7 +245,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Counts and status are based on what TorreTia currently knows. After reconnecting, allow NAMES/WHOIS/recovery information to finish before treating the dashboard as complete."));
     }
 
-    private void BuildMoreHelp12()
+    private void BuildAliasDetailsAliasViewerHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Alias Details & Alias Viewer"));
         ContentPanel.Children.Add(Sub("View aliases"));
@@ -256,7 +256,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Delete or clear incorrect alias records when available. Treat IRCCloud/shared-host matches carefully: a host alone should not be considered proof that two people are the same user."));
     }
 
-    private void BuildMoreHelp13()
+    private void BuildUserNotesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("User Notes"));
         ContentPanel.Children.Add(Sub("Private local notes"));
@@ -267,7 +267,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Before putting important information in a note, make sure the saved identity really belongs to the intended person, especially on shared hosts or bouncers."));
     }
 
-    private void BuildMoreHelp14()
+    private void BuildStatusProfilesHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Status Profiles"));
         ContentPanel.Children.Add(Sub("What a profile does"));
@@ -275,12 +275,12 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Sub("Apply a profile"));
         ContentPanel.Children.Add(Body("Choose the profile from the available status/profile control. The status bar shows the current state when applicable."));
         ContentPanel.Children.Add(Sub("Workspaces"));
-        // This repeats the "Status Profile and startup" section of BuildHugeHelp16. Both describe
+        // This repeats the "Status Profile and startup" section of BuildWorkspaceManagerStartupWorkspacesHelp. Both describe
         // the same workspace option and should say the same thing.
         ContentPanel.Children.Add(Body("A Channel Workspace can optionally apply a Status Profile when it opens, which is useful when different channel sets need different notification behaviour."));
     }
 
-    private void BuildMoreHelp15()
+    private void BuildDesktopToastNotificationsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Desktop / Toast Notifications"));
         ContentPanel.Children.Add(Sub("What happens"));
@@ -291,12 +291,12 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Click a TorreTia notification when Windows allows it to open/focus the relevant conversation. Dismissing the notification does not mark the IRC message as deleted."));
         ContentPanel.Children.Add(Sub("If notifications do not appear"));
         // This checklist repeats the "Missing notifications or sound" paragraph in
-        // BuildHugeHelp18, and this one also names the status profile. Keep both lists in step
+        // BuildTroubleshootingBySymptomHelp, and this one also names the status profile. Keep both lists in step
         // when a notification setting is added or renamed.
         ContentPanel.Children.Add(Body("Check Options → Notifications, the channel's settings, mute/snooze/status profile, Smart Highlight Rules and Windows notification permissions."));
     }
 
-    private void BuildMoreHelp16()
+    private void BuildSidebarNetworkGroupsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Sidebar Network Groups"));
         ContentPanel.Children.Add(Sub("Organise networks"));
@@ -307,7 +307,7 @@ public partial class HelpWindow
         ContentPanel.Children.Add(Body("Collapse groups/networks you are not using and drag/reorder supported items to put frequently used connections near the top. Unread/mention indicators remain useful even when sections are collapsed."));
     }
 
-    private void BuildMoreHelp17()
+    private void BuildPromptsPasswordsConfirmationDialogsHelp()
     {
         ContentPanel.Children.Add(TopicTitle("Prompts, Passwords & Confirmation Dialogs"));
         ContentPanel.Children.Add(Sub("Simple prompts"));
