@@ -11,7 +11,6 @@ using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
-using WpfTreeNode = System.Windows.Controls.TreeViewItem;
 
 namespace TorreTia.App.Views;
 
