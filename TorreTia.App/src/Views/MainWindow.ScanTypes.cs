@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 
         internal void
         Refresh_Click( object sender, System.Windows.RoutedEventArgs e ) {
-            ((System.Windows.UIElement)refreshButton).IsEnabled = false;
+            refreshButton.IsEnabled = false;
             TorreTia.App.Services.TaskReliability.Observe( RefreshAndReopenAsync(), "channel scan refresh" );
         }
 
@@ -55,12 +55,12 @@ public partial class MainWindow : Window
             // window is still open.
             if( await owner.RefreshChannelScanInformationAsync( net, buf, channel ) ) {
                 // If the window was closed during the refresh, it is not reopened.
-                if( ((System.Windows.FrameworkElement)win).IsLoaded ) {
+                if( win.IsLoaded ) {
                     win.Close();
                     owner.ShowChannelUserScanResults( net, buf, channel, title, description, predicate, extraDetail );
                 }
-            } else if (((System.Windows.FrameworkElement)win).IsLoaded)
-                ((System.Windows.UIElement)refreshButton).IsEnabled = true;
+            } else if (win.IsLoaded)
+                refreshButton.IsEnabled = true;
         }
 
         internal void
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             if( resultsWindow.IsClosed || progress.ScanId != scanId || !net.Client.IrcEquals( progress.Channel, channel ) ) {
                 return;
             }
-            ((System.Windows.Threading.DispatcherObject)owner).Dispatcher.BeginInvoke( ( System.Delegate )new System.Action( () => {
+            owner.Dispatcher.BeginInvoke( ( System.Delegate )new System.Action( () => {
                 // The window can close between the check above and the dispatched call, so it is
                 // checked again here.
                 if( resultsWindow.IsClosed ) {
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
             // closed.
             System.Threading.Interlocked.Increment( ref found );
             if( window.IsClosed ) return;
-            ((System.Windows.Threading.DispatcherObject)owner).Dispatcher.BeginInvoke(
+            owner.Dispatcher.BeginInvoke(
                 ( System.Delegate )new System.Action( () => {
                     if (!window.IsClosed) window.AddResult(e.FromNick, e.FromUserHost, line);
                 } ) );
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
         internal void
         OnProbeError( TorreTia.Core.ClientErrorEventArgs e ) {
             if( window.IsClosed ) return;
-            ((System.Windows.Threading.DispatcherObject)owner).Dispatcher.BeginInvoke(
+            owner.Dispatcher.BeginInvoke(
                 ( System.Delegate )new System.Action( () => {
                     if (!window.IsClosed) window.SetStatus("Connecting: " + e.Message);
                 } ) );
@@ -327,8 +327,8 @@ public partial class MainWindow : Window
         internal void
         ShowStaleResultMessage( bool requireModeration ) {
             // No message box is raised once the dispatcher has begun shutting down.
-            if( window.IsClosed || ((System.Windows.Threading.DispatcherObject)owner).Dispatcher.HasShutdownStarted ||
-                ((System.Windows.Threading.DispatcherObject)owner).Dispatcher.HasShutdownFinished ) {
+            if( window.IsClosed || owner.Dispatcher.HasShutdownStarted ||
+                owner.Dispatcher.HasShutdownFinished ) {
                 return;
             }
             // If the session and buffer are still current, the failure must come from membership
@@ -373,17 +373,17 @@ public partial class MainWindow : Window
         internal System.Windows.Controls.MenuItem
         AddScanItem( string header, System.Action action, string tooltip ) {
             System.Windows.Controls.MenuItem newItem = new System.Windows.Controls.MenuItem();
-            ((System.Windows.Controls.HeaderedItemsControl)newItem).Header = ( object )header;
-            ((System.Windows.FrameworkElement)newItem).ToolTip = ( object )tooltip;
+            newItem.Header = ( object )header;
+            newItem.ToolTip = ( object )tooltip;
             System.Windows.Controls.MenuItem item = newItem;
             if( (object)itemStyle != null ) {
-                ((System.Windows.FrameworkElement)item).Style = itemStyle;
+                item.Style = itemStyle;
             }
             item.Click += new System.Windows.RoutedEventHandler( ( object _, System.Windows.RoutedEventArgs _ ) => {
                 action.Invoke();
             }
              );
-            ((System.Windows.Controls.ItemsControl)scanMenu).Items.Add( ( object )item );
+            scanMenu.Items.Add( ( object )item );
             return item;
         }
 
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
             // A clone result is actionable only while all of these hold: the window is shown, the
             // client is connected, the scan's session generation is current, the channel still
             // maps to this same buffer instance, and the client is still on the channel.
-            if( !((System.Windows.UIElement)win).IsVisible || net.State != TorreTia.Core.ConnectionState.Connected ) {
+            if( !win.IsVisible || net.State != TorreTia.Core.ConnectionState.Connected ) {
                 return false;
             }
             if( !net.IsLiveSessionCurrent( scanGeneration ) ) {
@@ -541,31 +541,31 @@ public partial class MainWindow : Window
 
         internal async System.Threading.Tasks.Task RunGroupActionAsync( System.Collections.Generic.IReadOnlyList<System.Windows.Controls.Button> groupButtons, bool requireModeration, System.Func<System.Threading.Tasks.Task> action ) {
             if( !IsStillActionable( requireModeration ) ) {
-                if( ((System.Windows.UIElement)win).IsVisible ) {
+                if( win.IsVisible ) {
                     System.Windows.MessageBox.Show( win, requireModeration ? "This clone result is no longer safe to moderate. The IRC session/channel changed, or you no longer have channel moderation privileges. Run the scan again." : "This clone result belongs to an older IRC session/channel state. Run the scan again before posting from it.", "Clone Scan", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information );
                 }
                 return;
             }
             foreach( System.Windows.Controls.Button button in groupButtons ) {
-                ((System.Windows.UIElement)button).IsEnabled = false;
+                button.IsEnabled = false;
             }
             try {
                 await action();
             } catch( System.Exception ex ) {
                 // An error is shown only while the window is visible and the result is still live.
                 // Otherwise the error is dropped, because it would describe a stale state.
-                if( ((System.Windows.UIElement)win).IsVisible && IsStillActionable( false ) ) {
+                if( win.IsVisible && IsStillActionable( false ) ) {
                     System.Windows.MessageBox.Show( win, ex.Message, "Clone Scan", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning );
                 }
             } finally {
                 // The buttons are re-enabled from fresh state, not restored. groupButtons[0] must
                 // be the Warn button, which only needs a live session. Every later button needs
                 // moderation rights.
-                if( ((System.Windows.UIElement)win).IsVisible ) {
-                    ((System.Windows.UIElement)groupButtons[0]).IsEnabled = IsStillActionable( false );
+                if( win.IsVisible ) {
+                    groupButtons[0].IsEnabled = IsStillActionable( false );
                     bool canModerate = IsStillActionable( true );
                     for( int i = 1; i < groupButtons.Count; i++ ) {
-                        ((System.Windows.UIElement)groupButtons[i]).IsEnabled = canModerate;
+                        groupButtons[i].IsEnabled = canModerate;
                     }
                 }
             }
