@@ -373,17 +373,17 @@ public partial class MainWindow : Window
         internal System.Windows.Controls.MenuItem
         AddScanItem( string header, System.Action action, string tooltip ) {
             System.Windows.Controls.MenuItem newItem = new System.Windows.Controls.MenuItem();
-            newItem.Header = ( object )header;
-            newItem.ToolTip = ( object )tooltip;
+            newItem.Header = header;
+            newItem.ToolTip = tooltip;
             System.Windows.Controls.MenuItem item = newItem;
-            if( (object)itemStyle != null ) {
+            if( itemStyle != null ) {
                 item.Style = itemStyle;
             }
             item.Click += new System.Windows.RoutedEventHandler( ( object _, System.Windows.RoutedEventArgs _ ) => {
                 action.Invoke();
             }
              );
-            scanMenu.Items.Add( ( object )item );
+            scanMenu.Items.Add( item );
             return item;
         }
 
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             if( !net.IsLiveSessionCurrent( scanGeneration ) ) {
                 return false;
             }
-            if( (object)net.FindLiveBuffer( channel, TorreTia.App.ViewModels.BufferKind.Channel ) != (object)buf ) {
+            if( net.FindLiveBuffer( channel, TorreTia.App.ViewModels.BufferKind.Channel ) != buf ) {
                 return false;
             }
             if( !net.Client.IsOnChannel( channel ) ) {
