@@ -153,15 +153,14 @@ public partial class MainWindow : Window
             if( resultsWindow.IsClosed || progress.ScanId != scanId || !net.Client.IrcEquals( progress.Channel, channel ) ) {
                 return;
             }
-            owner.Dispatcher.BeginInvoke( ( System.Delegate )new System.Action( () => {
+            owner.Dispatcher.BeginInvoke( () => {
                 // The window can close between the check above and the dispatched call, so it is
                 // checked again here.
                 if( resultsWindow.IsClosed ) {
                     return;
                 }
                 resultsWindow.ReportCompleted( progress.Nick, progress.MatchedChannel, progress.MatchDescription, progress.ActionOutcome, progress.MatchedBadChannelList, progress.MatchedChannelCombination, progress.TimedOut, progress.IrcOperatorDetected, progress.VerifiedHost );
-            }
-             ) );
+            } );
         }
 
         internal void
@@ -280,18 +279,18 @@ public partial class MainWindow : Window
             System.Threading.Interlocked.Increment( ref found );
             if( window.IsClosed ) return;
             owner.Dispatcher.BeginInvoke(
-                ( System.Delegate )new System.Action( () => {
+                () => {
                     if (!window.IsClosed) window.AddResult(e.FromNick, e.FromUserHost, line);
-                } ) );
+                } );
         }
 
         internal void
         OnProbeError( TorreTia.Core.ClientErrorEventArgs e ) {
             if( window.IsClosed ) return;
             owner.Dispatcher.BeginInvoke(
-                ( System.Delegate )new System.Action( () => {
+                () => {
                     if (!window.IsClosed) window.SetStatus("Connecting: " + e.Message);
-                } ) );
+                } );
         }
     }
 
