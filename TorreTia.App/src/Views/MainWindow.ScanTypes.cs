@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         internal void
         CopyResults_Click( object sender, System.Windows.RoutedEventArgs e ) {
             // The formatter delegate is created on first copy and reused.
-            System.Collections.Generic.IEnumerable<string> lines = System.Linq.Enumerable.Select( users, formatUserLineDelegate ?? ( formatUserLineDelegate = new System.Func<TorreTia.Core.ChannelUser, string>( FormatUserLine ) ) );
+            System.Collections.Generic.IEnumerable<string> lines = System.Linq.Enumerable.Select( users, formatUserLineDelegate ?? ( formatUserLineDelegate = FormatUserLine ) );
             // The header is "title - channel". An empty result set still copies the header and a
             // "No matching users found." line.
             TorreTia.App.Services.ClipboardReliability.TrySetText( owner, title + " - " + channel + "\n" + ( users.Count == 0 ? "No matching users found." : string.Join( "\n", lines ) ), "the channel scan results", "Copy Scan Results" );
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         ResultsWindow_Closed( object sender, System.EventArgs e ) {
             // A new delegate for the same target and method compares equal, so this removes the
             // handler that was added earlier.
-            net.BadChannelScanProgressChanged -= new System.Action<TorreTia.App.ViewModels.BadChannelScanProgress>( OnScanProgressChanged );
+            net.BadChannelScanProgressChanged -= OnScanProgressChanged;
             CancelScan();
         }
 
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
 
         internal void
         ShowChannelOperators( ) {
-            owner.ShowChannelUserScanResults( net, buf, channel, "Channel Operators", "Shows users with operator or higher channel status.", channelOperatorFilter ?? ( channelOperatorFilter = new System.Func<TorreTia.Core.ChannelUser, bool>( IsChannelOperator ) ) );
+            owner.ShowChannelUserScanResults( net, buf, channel, "Channel Operators", "Shows users with operator or higher channel status.", channelOperatorFilter ?? ( channelOperatorFilter = IsChannelOperator ) );
         }
 
         internal bool
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
 
         internal void
         ShowIrcOperators( ) {
-            owner.ShowChannelUserScanResults( net, buf, channel, "IRC Operators", "Shows current members TorreTia knows are IRC operators from WHO or WHOIS information.", ircOperatorFilter ?? ( ircOperatorFilter = new System.Func<TorreTia.Core.ChannelUser, bool>( IsIrcOperator ) ) );
+            owner.ShowChannelUserScanResults( net, buf, channel, "IRC Operators", "Shows current members TorreTia knows are IRC operators from WHO or WHOIS information.", ircOperatorFilter ?? ( ircOperatorFilter = IsIrcOperator ) );
         }
 
         internal bool
@@ -474,7 +474,7 @@ public partial class MainWindow : Window
 
         internal void
         ShowProtectionImmuneUsers( ) {
-            owner.ShowChannelUserScanResults( net, buf, channel, "Protection-Immune Users", "Shows members the current Channel Protection immunity settings would ignore.", protectionImmuneFilter ?? ( protectionImmuneFilter = new System.Func<TorreTia.Core.ChannelUser, bool>( IsProtectionImmune ) ), protectionImmuneDetail ?? ( protectionImmuneDetail = new System.Func<TorreTia.Core.ChannelUser, string>( DescribeProtectionImmunity ) ) );
+            owner.ShowChannelUserScanResults( net, buf, channel, "Protection-Immune Users", "Shows members the current Channel Protection immunity settings would ignore.", protectionImmuneFilter ?? ( protectionImmuneFilter = IsProtectionImmune ), protectionImmuneDetail ?? ( protectionImmuneDetail = DescribeProtectionImmunity ) );
         }
 
         internal bool
