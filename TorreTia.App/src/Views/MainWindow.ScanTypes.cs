@@ -371,10 +371,9 @@ public partial class MainWindow : Window
 
         internal System.Windows.Controls.MenuItem
         AddScanItem( string header, System.Action action, string tooltip ) {
-            System.Windows.Controls.MenuItem newItem = new System.Windows.Controls.MenuItem();
-            newItem.Header = header;
-            newItem.ToolTip = tooltip;
-            System.Windows.Controls.MenuItem item = newItem;
+            System.Windows.Controls.MenuItem item = new System.Windows.Controls.MenuItem();
+            item.Header = header;
+            item.ToolTip = tooltip;
             if( itemStyle != null ) {
                 item.Style = itemStyle;
             }
