@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task InputCommandList_PreviewKeyDown(object sender, KeyEventArgs e)
+    private async Task HandleInputBoxKeyDownAsync(object sender, KeyEventArgs e)
     {
         // Undo a just-autocorrected word: Backspace with the caret right
         // after the corrected word (one space trailing) restores what was

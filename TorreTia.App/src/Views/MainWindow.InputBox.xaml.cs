@@ -310,7 +310,7 @@ public partial class MainWindow
     /// routing.
     /// </summary>
     private void InputBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-        => TaskReliability.Observe(InputCommandList_PreviewKeyDown(sender, e), "Message input key handling");
+        => TaskReliability.Observe(HandleInputBoxKeyDownAsync(sender, e), "Message input key handling");
 
     private async Task UploadClipboardImageAsync(BufferViewModel? originBuffer = null)
     {
