@@ -91,8 +91,8 @@ public partial class MainWindow : Window
 				}
 				ShowChanServConfirmation(display: new[]
 				{
-					new SessionCorrectDisplayContext(displayBuffer, "ChanServ access set")
-				}, net: net, clearAfterSend: false, sessionGeneration: menuSessionGeneration, commandText: SessionCorrectCommandPreviewText($"ACCESS {channel} SET {FormatLevelHeader(lvl)}"), detail: "This changes your own access level on " + channel + " - it grants or removes channel permissions, not the IRC operator status itself.", action: async delegate
+					new ServicesActionDisplayContext(displayBuffer, "ChanServ access set")
+				}, net: net, clearAfterSend: false, sessionGeneration: menuSessionGeneration, commandText: ChanServCommandPreviewText($"ACCESS {channel} SET {FormatLevelHeader(lvl)}"), detail: "This changes your own access level on " + channel + " - it grants or removes channel permissions, not the IRC operator status itself.", action: async delegate
 				{
 					bool success = await net.Client.SetChannelAccessAsync(channel, lvl, "true");
 					if (!success)
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 						}
 					}
 					return true;
-				}, session: SessionCorrectSession(net, menuSessionGeneration));
+				}, session: LiveSessionCheck(net, menuSessionGeneration));
 			};
 			myAccessMenu.Items.Add(item);
 		}
