@@ -112,11 +112,11 @@ public partial class MainWindow : Window
 						string check = levels[k];
 						// Items[0] is "My Access" only because it is added before anything else;
 						// inserting any item ahead of it breaks this lookup.
-						if (chanServMenu.Items[0] is MenuItem item2)
+						if (chanServMenu.Items[0] is MenuItem accessLevelMenu)
 						{
-							foreach (object item3 in item2.Items)
+							foreach (object child in accessLevelMenu.Items)
 							{
-								if (item3 is MenuItem menuItem)
+								if (child is MenuItem menuItem)
 								{
 									// Ticks are matched by header text, so FormatLevelHeader must
 									// give the same string here as when the items were built.
