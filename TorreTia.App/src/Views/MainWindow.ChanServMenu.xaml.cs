@@ -507,22 +507,22 @@ public partial class MainWindow : Window
 			}
 			else if (!isDalnet)
 			{
-				MenuItem setMenu2 = GetOrAddChanServSubmenu(chanServMenu, "Set");
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Entry Message", "Message shown to people when they join", "ENTRYMSG", "Sets a message automatically sent to people when they join this channel.", clearAfterSend: true);
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Mode Lock", "Modes to lock (e.g. +nt-l)", "MLOCK", "Locks specific channel modes on or off - ChanServ automatically re-applies them if anyone tries to change them.");
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "URL", "Channel URL", "URL", "Sets a URL associated with this channel, shown in INFO.", clearAfterSend: true);
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Email", "Channel contact email", "EMAIL", "Sets a contact email associated with this channel.", clearAfterSend: true);
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Anti-flood", "Action to take (e.g. KICKBAN, QUIET) or OFF", "ANTIFLOOD", "Sets what happens automatically to someone who floods this channel.");
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Prefix", "Fantasy-command prefix (e.g. !)", "PREFIX", "Sets the prefix character used for fantasy commands (ChanServ commands typed in-channel, like !op).");
-				AddChanServSetValueMenuItem(setMenu2, net, channel, "Property", "Property name and value (e.g. mykey myvalue)", "PROPERTY", "Sets a custom metadata property on this channel.");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Fantasy", AthemeCommands.SetFantasy, "When on, lets people type ChanServ commands directly in the channel using the fantasy prefix, instead of messaging ChanServ.", "FANTASY");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Keep Topic", AthemeCommands.SetKeepTopic, "When on, the topic is remembered and restored even if the channel empties out completely.", "KEEPTOPIC");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "No Sync", AthemeCommands.SetNoSync, "When on, ChanServ won't automatically fix people's modes to match their access level.", "NOSYNC");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Private", AthemeCommands.SetPrivate, "When on, hides this channel from the LIST command.", "PRIVATE");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Restricted", AthemeCommands.SetRestricted, "When on, only people with access can join this channel at all.", "RESTRICTED");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Secure", AthemeCommands.SetSecure, "When on, only hostmasks on the access list can gain status - stricter channel security.", "SECURE");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Topic Lock", AthemeCommands.SetTopicLock, "When on, only people with access can change the topic.", "TOPICLOCK");
-				AddChanServSetBoolMenuItem(setMenu2, net, channel, "Verbose", AthemeCommands.SetVerbose, "When on, ChanServ announces actions (kicks, bans, etc.) to the channel instead of doing them silently.", "VERBOSE");
+				MenuItem setMenu = GetOrAddChanServSubmenu(chanServMenu, "Set");
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Entry Message", "Message shown to people when they join", "ENTRYMSG", "Sets a message automatically sent to people when they join this channel.", clearAfterSend: true);
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Mode Lock", "Modes to lock (e.g. +nt-l)", "MLOCK", "Locks specific channel modes on or off - ChanServ automatically re-applies them if anyone tries to change them.");
+				AddChanServSetValueMenuItem(setMenu, net, channel, "URL", "Channel URL", "URL", "Sets a URL associated with this channel, shown in INFO.", clearAfterSend: true);
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Email", "Channel contact email", "EMAIL", "Sets a contact email associated with this channel.", clearAfterSend: true);
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Anti-flood", "Action to take (e.g. KICKBAN, QUIET) or OFF", "ANTIFLOOD", "Sets what happens automatically to someone who floods this channel.");
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Prefix", "Fantasy-command prefix (e.g. !)", "PREFIX", "Sets the prefix character used for fantasy commands (ChanServ commands typed in-channel, like !op).");
+				AddChanServSetValueMenuItem(setMenu, net, channel, "Property", "Property name and value (e.g. mykey myvalue)", "PROPERTY", "Sets a custom metadata property on this channel.");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Fantasy", AthemeCommands.SetFantasy, "When on, lets people type ChanServ commands directly in the channel using the fantasy prefix, instead of messaging ChanServ.", "FANTASY");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Keep Topic", AthemeCommands.SetKeepTopic, "When on, the topic is remembered and restored even if the channel empties out completely.", "KEEPTOPIC");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "No Sync", AthemeCommands.SetNoSync, "When on, ChanServ won't automatically fix people's modes to match their access level.", "NOSYNC");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Private", AthemeCommands.SetPrivate, "When on, hides this channel from the LIST command.", "PRIVATE");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Restricted", AthemeCommands.SetRestricted, "When on, only people with access can join this channel at all.", "RESTRICTED");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Secure", AthemeCommands.SetSecure, "When on, only hostmasks on the access list can gain status - stricter channel security.", "SECURE");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Topic Lock", AthemeCommands.SetTopicLock, "When on, only people with access can change the topic.", "TOPICLOCK");
+				AddChanServSetBoolMenuItem(setMenu, net, channel, "Verbose", AthemeCommands.SetVerbose, "When on, ChanServ announces actions (kicks, bans, etc.) to the channel instead of doing them silently.", "VERBOSE");
 			}
 			else
 			{
@@ -746,12 +746,12 @@ public partial class MainWindow : Window
 			// HOP list entries follow the same software gate as half-op modes.
 			if (isDalnet | isAtheme | isAnope)
 			{
-				MenuItem hopMenu2 = GetOrAddChanServSubmenu(chanServMenu, "HOP List");
-				AddDynamicChanServMenuItem(hopMenu2, "Add", delegate
+				MenuItem hopMenu = GetOrAddChanServSubmenu(chanServMenu, "HOP List");
+				AddDynamicChanServMenuItem(hopMenu, "Add", delegate
 				{
 					RunChanServListCommand(net, channel, targetNick, "HOP", "add");
 				}, enabled: true, "Adds this person to the HOP list - they'll automatically get half-op status when they join.");
-				AddDynamicChanServMenuItem(hopMenu2, "Remove", delegate
+				AddDynamicChanServMenuItem(hopMenu, "Remove", delegate
 				{
 					RunChanServListCommand(net, channel, targetNick, "HOP", "del");
 				}, enabled: true, "Removes this person from the HOP list.");
