@@ -399,7 +399,7 @@ namespace TorreTia.App.Views
 
         private void ShowDccOfferWindow(NetworkViewModel net, DccOffer offer)
         {
-            while (_dccOfferWindows.Count >= 6) _dccOfferWindows[0].Window.Close();
+            while (_dccOfferWindows.Count >= MaxPendingDccPromptWindows) _dccOfferWindows[0].Window.Close();
             // The generation is captured here and handed to the accept path, so an accepted offer
             // can be tied to the session it arrived on. If that session is already not current, no
             // prompt is shown.
@@ -434,7 +434,7 @@ namespace TorreTia.App.Views
 
         private void ShowDccChatOfferWindow(NetworkViewModel net, DccChatOffer offer)
         {
-            while (_dccChatOfferWindows.Count >= 6) _dccChatOfferWindows[0].Window.Close();
+            while (_dccChatOfferWindows.Count >= MaxPendingDccPromptWindows) _dccChatOfferWindows[0].Window.Close();
             var generation = net.CaptureLiveSessionGeneration();
             if (!net.IsLiveSessionCurrent(generation)) return;
             var window = new DccChatOfferWindow(offer) { Owner = this };
