@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         var watch = Stopwatch.StartNew();
         var rendered = 0;
         var responsiveBatchLimit = string.Equals(_pendingMessageRenderMode, "rebuild", StringComparison.Ordinal)
-            ? 6
+            ? MessageRebuildBatchSize
             : MessageRenderBatchSize;
         var snapshotBeforeFlush = GetMessageScrollViewer();
         // The paused offset is captured before editing and restored after, so appended text does
