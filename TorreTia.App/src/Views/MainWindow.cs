@@ -546,9 +546,9 @@ public partial class MainWindow
             return;
         }
 
-        if (state.FollowLive && snapshot.Count > 24)
+        if (state.FollowLive && snapshot.Count > InitialTranscriptTailLines)
         {
-            var tailStart = snapshot.Count - 24;
+            var tailStart = snapshot.Count - InitialTranscriptTailLines;
             MessageDisplay.BeginChange();
             try
             {
