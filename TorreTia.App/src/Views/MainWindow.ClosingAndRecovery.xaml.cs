@@ -473,7 +473,6 @@ public partial class MainWindow
             {
                 // Nearest-monitor mode always yields a monitor, even when the window sits off
                 // every screen.
-                const uint MonitorDefaultToNearest = 2;
                 var monitor = MonitorFromWindow(hwnd, MonitorDefaultToNearest);
                 if (monitor != IntPtr.Zero)
                 {
