@@ -136,8 +136,8 @@ namespace TorreTia.App.Services
         private void OnChanged([CallerMemberName] string? name = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-        // True while the serializer is populating this instance, so saving setters do not write a
-        // partly built object.
+        // True while the serializer is populating this instance, so Save, which the saving setters
+        // call, does not write a partly built object.
         private bool _isDeserializing;
         void IJsonOnDeserializing.OnDeserializing() => _isDeserializing = true;
         void IJsonOnDeserialized.OnDeserialized() => _isDeserializing = false;
@@ -790,7 +790,7 @@ namespace TorreTia.App.Services
                 OnChanged();
                 // This setter saves immediately, still subject to write protection, unlike most
                 // setters here, which rely on a later Save.
-                if (!_isDeserializing) Save();
+                Save();
             }
         }
 
@@ -1915,7 +1915,7 @@ namespace TorreTia.App.Services
                 _showDesktopChannelActivity = value;
                 OnChanged();
                 // Saves immediately, subject to write protection.
-                if (!_isDeserializing) Save();
+                Save();
             }
         }
 
@@ -1931,7 +1931,7 @@ namespace TorreTia.App.Services
                 if (Math.Abs(_desktopChannelActivityHeight - clamped) <= 0.5) return;
                 _desktopChannelActivityHeight = clamped;
                 OnChanged();
-                if (!_isDeserializing) Save();
+                Save();
             }
         }
 
@@ -1946,7 +1946,7 @@ namespace TorreTia.App.Services
                 if (_desktopChannelActivityRange == clamped) return;
                 _desktopChannelActivityRange = clamped;
                 OnChanged();
-                if (!_isDeserializing) Save();
+                Save();
             }
         }
 
@@ -2724,9 +2724,12 @@ namespace TorreTia.App.Services
 
         /// <summary>
         /// The result is discarded. Callers that must react to a blocked or failed save call
-        /// TrySave.
+        /// TrySave. Nothing is written while the serializer is still populating this instance.
         /// </summary>
-        public void Save() => TrySave();
+        public void Save()
+        {
+            if (!_isDeserializing) TrySave();
+        }
 
         /// <summary>
         /// Writes settings.json and then .lastgood with identical content. Returns false when write
