@@ -411,7 +411,7 @@ public static class UserModerationHistoryService
 
     private static void EnsureLoadedLocked()
     {
-        if (_cache != null && _loaded) return;
+        if (_loaded) return;
         // The cache is assigned before any file access, so a missing or unreadable file leaves an
         // empty cache. After a failed read, later calls retry the load.
         _cache = [];
